@@ -1,0 +1,365 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+using PortableManager.App.Controls;
+using PortableManager.App.Engine;
+using PortableManager.App.Helpers;
+using PortableManager.App.Infrastructure;
+
+namespace PortableManager.App.Pages
+{
+    public sealed partial class ProgramManagerPage : UserControl, INavigationPage
+    {
+        /// <summary>
+        /// The \r\n breaks the text into two lines in Windows Forms controls.
+        /// </summary>
+        internal const string FilteredEmptyText = "조건에 맞는 프로그램이 없습니다.\r\n검색어 · 분류 · 상태 필터를 바꾸면 이 목록의 프로그램이 다시 보입니다.";
+        /// <summary>
+        /// The trailing space separates the prefix from the condition text that follows it.
+        /// </summary>
+        internal const string EmptyConditionPrefix = "표시중인 조건 : ";
+        internal const string ShareMenuText = "이 프로그램의 설정 공유";
+        internal const string ShareClipboardText = "설정을 클립보드로 복사";
+        internal const string ShareFileText = "설정을 파일로 내보내기";
+        internal const string DbVersionToggleTip = "설정 파일에 저장된 현재 버전이 아닌, 설정에서 연결한 메인DB.json 파일의 버전을 표시합니다";
+        internal const string DbVersionToggleText = "메인 DB 버전 표시";
+        internal const string ForceUpdateText = "강제 설치";
+        internal const int ImmediateSearchLimit = 400;
+        internal const string DbOffText = "현재 버전을 원래 표시로 되돌렸습니다.";
+        const string DbNotHereText = "메인 DB 버전 표시는 프로그램 관리 · 버전 확인 전용 목록에만 적용됩니다. 이 목록은 원래 버전을 표시합니다.";
+        internal const string FolderPathOnlyText = "경로만 변경";
+        internal const string FolderMoveText = "경로 변경 후 파일까지 이동";
+        internal const string ManagedDefaultOnlyTip = "설정의 설치 경로만 '기본 설치 폴더\\프로그램 이름'으로 바꿉니다. 실제 파일은 옮기지 않습니다.";
+        internal const string ManagedDefaultMoveTip = "설치 경로를 '기본 설치 폴더\\프로그램 이름'으로 바꾸고 실제 폴더도 그곳으로 옮깁니다. 실행 중인 프로그램은 먼저 닫고, 옮길 곳에 파일이 있으면 옮기지 않으며, 실패하면 이미 옮긴 폴더도 되돌립니다.";
+        internal const string ManagedCustomOnlyTip = "고른 폴더 아래로 설정의 설치 경로만 바꿉니다. 각 프로그램의 마지막 폴더 이름은 그대로입니다(실제 파일은 그대로).";
+        internal const string ManagedCustomMoveTip = "고른 폴더 아래로 설치 경로를 바꾸고 실제 폴더도 옮깁니다(각 프로그램의 마지막 폴더 이름은 그대로). 적용 전에 모든 프로그램을 확인해 보여 주며, 실행 중인 프로그램은 먼저 닫습니다.";
+        internal const string InstallerDefaultOnlyTip = "다음 다운로드부터 설치 파일을 기본 저장 폴더(Installers)에 저장합니다. 이미 받은 파일은 그대로 둡니다.";
+        internal const string InstallerDefaultMoveTip = "설치 파일 저장 폴더를 기본 저장 폴더(Installers)로 바꾸고, 이 프로그램이 받은 것으로 확인된 설치 파일도 옮깁니다. 적용 전에 옮길 파일을 보여줍니다.";
+        internal const string InstallerCustomOnlyTip = "다음 다운로드부터 설치 파일을 고른 폴더에 저장합니다. 이미 받은 파일은 그대로 둡니다.";
+        internal const string InstallerCustomMoveTip = "설치 파일 저장 폴더를 고른 폴더로 바꾸고, 이 프로그램이 받은 것으로 확인된 설치 파일도 옮깁니다. 적용 전에 옮길 파일을 보여줍니다.";
+        internal const string ManagedDefaultParentText = "기본 설치 폴더로";
+        internal const string ManagedCustomParentText = "설치 폴더를";
+        internal const string InstallerDefaultParentText = "기본 저장 폴더로";
+        internal const string InstallerCustomParentText = "저장 폴더를";
+        /// <summary>
+        /// This is compared with _listPurpose, where an empty string means the managed list and
+        /// "Installer" means the installer list.
+        /// </summary>
+        internal const string LinkListPurpose = "Links";
+        internal const string LinkOpenSelectedText = "선택된 항목의 링크 열기";
+        internal const string LinkOpenAllText = "전체 항목 링크 열기";
+        internal const string LinkRegisterText = "링크 등록";
+        internal const string LinkCopyVersionText = "버전 복사";
+        internal const string SearchPopupTitle = "검색";
+        internal const string SearchPopupOkText = "확인";
+        internal const int InactiveTabIndex = 4;
+        internal const string InactiveListPurpose = "Inactive";
+        internal const string InactiveMenuText = "비활성";
+        internal const string ActivateMenuText = "활성화";
+        internal const string InactiveTabTip = "비활성으로 옮긴 프로그램과 링크입니다. 읽기 전용으로만 보여 주며 버전 확인 · 설치 · 다운로드 · 링크 열기는 하지 않습니다. 오른쪽 클릭 메뉴의 '활성화'로 원래 목록에 되돌립니다.";
+        const string M = "M";
+        const string V = "V";
+        const string I = "I";
+        /// <summary>
+        /// Matched names are lowercase only, so the input must be lowercased or matched
+        /// case-insensitively. The pattern has no ^ or $ anchors, so unless the caller anchors it,
+        /// short alternatives such as sid, pw or code also match inside longer names. Worked cases:
+        /// "api_key" matches via api + "_" + key, and "x-amz-date" matches the x-amz- branch.
+        /// </summary>
+        const string SignInNamePattern = "(?:[a-z0-9_.%-]*(?:token|secret|signature|credential|passw(?:or)?d|passcode|pass[_.-]?phrase|session|sessid|jwt|hmac|ticket|nonce|verifier)(?:[_.-][a-z0-9_.%-]*|id|s)?|(?:[a-z0-9_.%-]*[_.-])?(?:x-)?(?:api|access|auth|secret|private|client|app|resource|license|sas|signing|download|dl|product|serial|subscription|user|aws|awsaccess|account|shared|sharedaccess|storage|master|consumer|oauth|enc|encryption|decryption|merchant|partner|licence|activation|registration|reg|cd|unlock|developer|dev|admin|service|customer|priv)[_-]?key(?:[_.-]?id|s|[_.-]?v?[0-9]+)?|[a-z0-9_.%-]*(?:secret|private|access|api|signing|encryption|pass|session|token|login|install|secure|licen[cs]e)[_.-]?key(?:[_.-]?id|s|[_.-]?v?[0-9]+)?|(?:access|activation|licen[cs]e|unlock|verification)[_-]?code|(?:x-)?key(?:[_.-]?id|s|[_.-]?v?[0-9]+)?|key-pair-id|(?:[a-z0-9_.-]*[_.-])?sig|(?:o?auth[_-]?)?code|auth|authorization|pwd|pw|pass|torrent[_-]?pass|(?:x-)?sign|sid|t?otp|hdnts|hdnea|verify|x-goog-[a-z-]+|x-amz-[a-z-]+)";
+
+        readonly ConfigRepository _repository;
+        readonly IUpdaterEngine _engine;
+        readonly AppLibraryStore _store;
+        readonly VersionCheckService _checks;
+        readonly CategoryStore _categories;
+        readonly IconCache _icons;
+        readonly UiStateStore _uiState;
+        readonly bool _ownsServices;
+        readonly AppLibraryView _grid;
+        readonly InspectorPanel _inspector;
+        readonly SummaryPanel _summary;
+        readonly AppEditorControl _editor;
+        readonly ToolTip _toolTip;
+        readonly Panel _header;
+        readonly ThemedLabel _title;
+        readonly ThemedLabel _countLabel;
+        readonly FlatButton _categoryFilterButton;
+        readonly SegmentedControl _statusFilter;
+        readonly FlatButton _sortButton;
+        readonly SegmentedControl _viewSwitch;
+        readonly SearchBox _search;
+        readonly ContextMenuStrip _categoryMenu;
+        readonly ContextMenuStrip _sortMenu;
+        readonly SegmentedControl _listSwitch;
+        string _listPurpose;
+        string _listEmptyText;
+        StatusView _statusView;
+        bool _settingStatusView;
+        readonly Panel _actionBar;
+        readonly FlatButton _selectAll;
+        readonly ThemedLabel _selectionInfo;
+        readonly FlatButton _checkVersion;
+        readonly FlatButton _checkAllVersions;
+        readonly FlatButton _update;
+        readonly FlatButton _forceUpdate;
+        readonly FlatButton _downloadInstallers;
+        readonly FlatButton _edit;
+        readonly FlatButton _more;
+        readonly ContextMenuStrip _moreMenu;
+        readonly ToolStripMenuItem _sortByName;
+        readonly ToolStripMenuItem _backupSettings;
+        readonly ToolStripMenuItem _restoreSettings;
+        readonly FolderMenuItems _moreFolders;
+        readonly ToolStripMenuItem _manageCategories;
+        readonly ToolStripMenuItem _deleteRegistration;
+        readonly FlatButton _selectUpdateCandidates;
+        readonly FlatButton _selectErrors;
+        readonly FlatButton _clearCheckResults;
+        readonly Surface _statusStrip;
+        readonly ThemedLabel _status;
+        readonly ThemedLabel _statusRight;
+        readonly ContextMenuStrip _managerMenu;
+        readonly ToolStripMenuItem _ctxEdit;
+        readonly ToolStripMenuItem _ctxOpenFolder;
+        readonly ToolStripMenuItem _ctxOpenSource;
+        readonly ToolStripMenuItem _ctxCheckVersion;
+        readonly ToolStripMenuItem _ctxDownloadInstallers;
+        readonly ToolStripMenuItem _ctxUpdate;
+        readonly ToolStripMenuItem _ctxForceUpdate;
+        readonly ToolStripMenuItem _ctxCategory;
+        readonly ToolStripMenuItem _ctxSortByName;
+        readonly FolderMenuItems _ctxFolders;
+        readonly ToolStripMenuItem _ctxDeleteRegistration;
+        readonly ToolStripMenuItem _ctxShare;
+        readonly ToolStripMenuItem _ctxShareClipboard;
+        readonly ToolStripMenuItem _ctxShareFile;
+        readonly Panel _body;
+        readonly OperationStatusPill _opStatus;
+        readonly Surface _progressPanel;
+        /// <summary>
+        /// The WinForms Label is named in full so it cannot resolve to another Label type from the
+        /// imported namespaces.
+        /// </summary>
+        readonly System.Windows.Forms.Label _progressStatus;
+        readonly System.Windows.Forms.Label _progressDetail;
+        readonly ModernProgressBar _progressBar;
+        readonly FlatButton _cancelUpdate;
+        readonly FlatButton _viewResult;
+        /// <summary>
+        /// This belongs to the operation currently running. It is separate from _linkOpenCancel,
+        /// which covers link opening.
+        /// </summary>
+        CancellationTokenSource _operationCancellation;
+        AppItem _editingRow;
+        AppItem _contextTargetRow;
+        readonly UpdateOperationTracker _updateTracker;
+        UpdateBatchResult _lastBatchResult;
+        Action<UpdateBatchResult> _resultPresenter;
+        bool _gridLayoutActivated;
+        bool _updateCapabilityChecked;
+        bool _realUpdatesAllowed;
+        string _updateLockReason;
+        /// <summary>
+        /// Moves are queued in order. The running flag keeps a single worker draining the queue at
+        /// a time.
+        /// </summary>
+        readonly Queue<OrderMove> _pendingOrderMoves;
+        bool _orderSaveWorkerRunning;
+        /// <summary>
+        /// A Windows Forms timer raises Tick on the UI thread, so its handler can touch controls
+        /// directly.
+        /// </summary>
+        readonly System.Windows.Forms.Timer _orderSaveDebounce;
+        bool _inspectorOpen;
+        readonly MemoStore _memos;
+        MemoViewWindow _memoView;
+        int _memoClosedOutsideTick;
+        bool _summaryAutoCollapsed;
+        string _categoryFilterId;
+        string _sortMode;
+        bool _restoringState;
+        string _actionBarLayoutKey;
+        Dictionary<AppItem, CategoryInfo> _viewCategories;
+        Dictionary<string, int> _viewCategoryRank;
+        string _prunedIconKeys;
+        readonly Func<bool> _dispatchBlocked;
+        readonly ListSessionState _session;
+        readonly CompletionSoundService _sound;
+        readonly FlatButton _dbVersionToggle;
+        bool _dbReadPending;
+        public event Action<int> ActionableCountChanged;
+        public event Action<string> StatusMessage;
+        bool _storeNoticeShown;
+        string _selectionInfoMeasuredText;
+        int _selectionInfoMeasuredWidth;
+        Font _selectionInfoWidestFont;
+        int _selectionInfoWidest;
+        Dictionary<FlatButton, string> _barTips;
+        int _mainDbPresenceAnswered;
+        bool _leavePromptOpen;
+        Action _testEnded;
+        static readonly string[] EngineRecordFields;
+        List<string> _lastInstallerLines;
+        bool _lastOperationWasInstaller;
+        InstallerDownloadResult _lastInstallerResult;
+        int _currentJobId;
+        int _postUpdateChecksRunning;
+        List<PendingPostCheck> _postUpdatePending;
+        long _updateJobSequence;
+        Dictionary<string, string> _updateJobBefore;
+        List<AppItem> _orderBase;
+        EventHandler _hookedHandler;
+        FlatButton _linkRegister;
+        bool _linkMode;
+        LinkStore _links;
+        CategoryStore _linkCategories;
+        LinkListView _linkView;
+        FlatButton _linkOpenSelected;
+        FlatButton _linkOpenAll;
+        ContextMenuStrip _linkMenu;
+        ContextMenuStrip _linkMoreMenu;
+        string _linkCategoryFilterId;
+        string _linkSortMode;
+        string _linkQuery;
+        string _programQuery;
+        bool _linkOpening;
+        bool _inspectorShownBeforeLinks;
+        bool _summaryShownBeforeLinks;
+        string _programCue;
+        CancellationTokenSource _linkOpenCancel;
+        bool _searchPopupOpen;
+        Keys _searchPopupClosingKey;
+        bool _liveSearchWaiting;
+        bool _inactiveMode;
+        LinkListView _inactiveView;
+        Surface _inactiveDetail;
+        TextBox _inactiveDetailText;
+        ContextMenuStrip _inactiveMenu;
+        ToolStripMenuItem _ctxInactive;
+        string _inactiveQuery;
+        string _inactiveSortMode;
+        /// <summary>
+        /// These are keyed by string, so each key can hold only one inactive program. Adding a
+        /// duplicate key to a Dictionary throws.
+        /// </summary>
+        readonly Dictionary<string, AppItem> _inactivePrograms;
+        readonly Dictionary<string, LinkItem> _inactiveLinks;
+        internal static readonly string[] InactiveGroupIds;
+        static readonly string[] InactiveGroupNames;
+        static readonly Color[] InactiveGroupColors;
+        List<CategoryInfo> _inactiveGroups;
+
+        static readonly string[] Gh, Wg, Sc, Pa, Sf, Ws, Fh, Ch;
+        #region 매핑
+        static readonly string[,] WinGetTypeMap;
+        static readonly string[,] WinGetScopeMap;
+        static readonly string[,] AssetModeMap;
+        static readonly string[,] GitHubVersionSourceMap;
+        static readonly string[,] WebsiteVersionSourceMap;
+        static readonly string[,] LinkKindMap;
+        static readonly string[,] ChannelMap;
+        static readonly string[,] ScopeMap;
+        static readonly string[,] PasswordModeMap;
+        static readonly string[,] PatchMap;
+
+        static readonly SettingField[] SourceFields;
+
+        static readonly SettingField[] WebsiteHelperFields;
+
+        static readonly SettingField[] VersionFields;
+
+        static readonly SettingField[] ManageFields;
+
+        static readonly SettingField[] InstallerFields;
+
+        string _uncertainChangeNote;
+        #endregion
+
+        /// <summary>
+        /// The Win32 GetFocus returns the focused window only for the calling thread's message
+        /// queue. It returns IntPtr.Zero when that thread has no focus, so it must be called on the
+        /// UI thread.
+        /// </summary>
+        [DllImport("user32.dll", EntryPoint = "GetFocus")]
+        static extern IntPtr GetFocusedHandle();
+
+        public string PageTitle
+        {
+            get
+            {
+                return "프로그램";
+            }
+        }
+
+        public bool HasActiveUpdate
+        {
+            get
+            {
+                return _updateInProgress;
+            }
+        }
+
+        public bool HasActiveInstallerDownload
+        {
+            get
+            {
+                // _lastOperationWasInstaller keeps its value after an operation ends. Only the
+                // pairing with a running tracker makes this reflect a download in progress.
+                return _updateInProgress && _lastOperationWasInstaller;
+            }
+        }
+
+        private bool IsManagedList
+        {
+            get
+            {
+                // An empty purpose marks the managed list. Length throws on null, so _listPurpose
+                // must be set before this is read.
+                return _listPurpose.Length == 0;
+            }
+        }
+
+        private bool IsInstallerList
+        {
+            get
+            {
+                // The comparison is ordinal, so "installer" or "Installer " would not count as the
+                // installer list.
+                return string.Equals(_listPurpose, "Installer", StringComparison.Ordinal);
+            }
+        }
+
+        private bool _updateInProgress
+        {
+            get
+            {
+                // This is derived from the tracker rather than stored, so there is no second flag
+                // to keep in sync when an operation starts or stops.
+                return _updateTracker.IsRunning;
+            }
+        }
+
+        internal Func<Task<EngineResponse>> CapabilitySource { get; set; }
+
+        /// <summary>
+        /// Only repository and engine are required here. Every other dependency is passed on as
+        /// null to the fuller constructor.
+        /// </summary>
+        public ProgramManagerPage(ConfigRepository repository, IUpdaterEngine engine) : this(repository, engine, null, null, null, null, null)
+        {
+        }
+
+        /// <summary>
+        /// A null argument here is passed on unchanged to the full constructor.
+        /// </summary>
+        internal ProgramManagerPage(ConfigRepository repository, IUpdaterEngine engine, AppLibraryStore store, VersionCheckService checks, CategoryStore categories, IconCache icons, UiStateStore uiState) : this(repository, engine, store, checks, categories, icons, uiState, null, null)
+        {
+        }
+    }
+}
