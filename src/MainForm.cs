@@ -234,7 +234,7 @@ namespace PortableManager.App
                 ShowPage("manager");
                 Activate();
                 if (_programManagerPage != null && !_programManagerPage.IsDisposed)
-                    await _programManagerPage.OpenSettingForAsync(name, purpose, field);
+                    await _programManagerPage.ShowEditAppFieldAsync(name, purpose, field);
             };
             // Drop the reference when it goes away for any reason, so the next open
             // builds a fresh one instead of activating a window that no longer exists.

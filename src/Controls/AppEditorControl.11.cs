@@ -318,10 +318,6 @@ namespace PortableManager.App.Controls {
             LayoutColumns();
         }
 
-        private void OnBackClick(object sender, EventArgs e) {
-            Raise(BackRequested);
-        }
-
         private void OnSaveClick(object sender, EventArgs e) {
             RequestSave();
         }
@@ -337,23 +333,8 @@ namespace PortableManager.App.Controls {
             LayoutFooter();
         }
 
-        private void OnSourceDetailsClick(object sender, EventArgs e) {
-            // Source actions are not raised until an app has been loaded into the editor.
-            if (_sourceApp != null) Raise(SourceDetailsRequested);
-        }
-
         private void OnOpenSourcePageClick(object sender, EventArgs e) {
             OpenCurrentSourcePage();
-        }
-
-        private void OnEditedValueChanged(object sender, EventArgs e) {
-            // _loadingValues is set while values are filled in programmatically. Without this
-            // check, loading an app would report it as edited.
-            if (!_loadingValues) Raise(ValuesChanged);
-        }
-
-        private void OnVersionCheckClick(object sender, EventArgs e) {
-            if (_sourceApp != null) Raise(VersionCheckRequested);
         }
 
         private void OnIncludePreReleaseChanged(object sender, EventArgs e) {
@@ -416,10 +397,6 @@ namespace PortableManager.App.Controls {
             if ((_websiteDownloadFileName.Text ?? "").Trim().Length > 0) ShowDownloadNameNote(false);
         }
 
-        private void OnFooterBackClick(object sender, EventArgs e) {
-            Raise(BackRequested);
-        }
-
         private void OnWebsitePageUrlChanged(object sender, EventArgs e) {
             if (!_loadingValues) UpdateWebsiteSummary();
         }
@@ -465,21 +442,9 @@ namespace PortableManager.App.Controls {
             ShowWildcardBuilder();
         }
 
-        private void OnAssistantClick(object sender, EventArgs e) {
-            Raise(AssistantRequested);
-        }
-
         private void OnBrowseInstallPathClick(object sender, EventArgs e) {
             BrowseInstallPath();
         }
 
-        private void OnHelpClick(object sender, EventArgs e) {
-            Raise(HelpRequested);
-        }
-
-        private void OnCopyClick(object sender, EventArgs e) {
-            // Copy is only raised for a loaded app whose _purpose is the empty string.
-            if (_sourceApp != null && _purpose.Length == 0) Raise(CopyRequested);
-        }
     }
 }

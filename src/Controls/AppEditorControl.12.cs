@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
-using PortableManager.App.Core;
 using PortableManager.App.Infrastructure;
 
 namespace PortableManager.App.Controls
@@ -63,11 +62,6 @@ namespace PortableManager.App.Controls
             {
                 UpdateSaveGate();
             }
-        }
-
-        private void PromoteRule3Clicked(object sender, EventArgs e)
-        {
-            Raise(py);
         }
 
         private void RenameClicked(object sender, EventArgs e)

@@ -294,8 +294,6 @@ namespace PortableManager.App.Controls {
         private readonly AutoConfigCard _fileHorseAutoCard;
         private AggregatorAutoSummary _aggregatorSummary;
         private readonly FlatButton _fileHorseChooseFile;
-        private event EventHandler<SourceForgeFilesEventArgs> SourceForgeFilesRequested;
-        private event EventHandler<ExtractionTrialEventArgs> ExtractionTrialRequested;
         private bool _sourceForgeProjectGiven;
         private readonly EditorSection _fileHorseGroup;
         private readonly TextBox _fileHorsePageUrl;
@@ -316,7 +314,6 @@ namespace PortableManager.App.Controls {
         private readonly FlatButton _chocolateyChooseFile;
         private ChocolateyAnalysis _chocolateyAnalysis;
         private int _chocolateyAnalysisGeneration;
-        private event EventHandler<ChocolateyAnalyzeEventArgs> ChocolateyAnalyzeRequested;
         private readonly FlatButton _verify;
         private readonly FlatButton _save;
         private readonly FlatButton _cancel;

@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 
-using PortableManager.App.Language;
 
 namespace PortableManager.App.Controls
 {

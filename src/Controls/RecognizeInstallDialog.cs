@@ -7,7 +7,6 @@ using System.Windows.Forms;
 
 using PortableManager.App.Engine;
 using PortableManager.App.Infrastructure;
-using PortableManager.App.Language;
 
 namespace PortableManager.App.Controls
 {

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using PortableManager.App.Infrastructure;
-using PortableManager.App.Services;
 
 namespace PortableManager.App.Controls
 {

@@ -3,10 +3,6 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using PortableManager.App.Engine;
 using PortableManager.App.Infrastructure;
-using PortableManager.App.Theming;
-using PortableManager.App.Utilities;
-using PortableManager.Core.InstallerKnowledge;
-using PortableManager.Core.Util;
 
 namespace PortableManager.App.Controls
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using PortableManager.App.Infrastructure;
-using PortableManager.Core;
 
 namespace PortableManager.App.Controls
 {

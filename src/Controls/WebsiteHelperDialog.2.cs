@@ -2,9 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Text.RegularExpressions;
-using PortableManager.App.Branding;
 using PortableManager.App.Infrastructure;
-using PortableManager.Core.Models;
 using Orientation = System.Windows.Forms.Orientation;
 
 namespace PortableManager.App.Controls

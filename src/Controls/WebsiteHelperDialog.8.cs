@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using PortableManager.App;
 using PortableManager.App.Controls;
 using PortableManager.App.Infrastructure;
-using PortableManager.App.Native;
 
 namespace PortableManager.App.Controls
 {

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 
-using PortableManager.App.Editions;
 using PortableManager.App.Engine;
 using PortableManager.App.Infrastructure;
 

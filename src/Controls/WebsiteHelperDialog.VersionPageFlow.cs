@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 
-using PortableManager.App.Editions;
 using PortableManager.App.Engine;
 using PortableManager.App.Infrastructure;
 

@@ -5,9 +5,6 @@ using System.Drawing;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using PortableManager.App.Engine;
-using PortableManager.App.UI;
-using PortableManager.Core;
-using PortableManager.Core.Net;
 
 namespace PortableManager.App.Infrastructure {
     /// <summary>

@@ -16,16 +16,6 @@ namespace PortableManager.App.Infrastructure {
         Refused
     }
 
-    internal enum VersionRulePreviewState {
-        NoRule,
-        NoPage,
-        Invalid,
-        NoGroup,
-        NotFound,
-        Found,
-        Multiple
-    }
-
     /// <summary>
     /// Ok is 0, so a default ShareReadKind reads as Ok.
     /// </summary>

@@ -2,7 +2,6 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using System.Collections;
 using System.Collections.Generic;
-using PortableManager.Engine;
 
 namespace PortableManager.App.Infrastructure
 {

@@ -2,9 +2,6 @@ using System;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using PortableManager.App.Engine;
-using PortableManager.App.UI;
-using PortableManager.Core;
-using PortableManager.Core.Net;
 
 namespace PortableManager.App.Infrastructure {
     internal sealed class SourceForgeFilesEventArgs : EventArgs {

@@ -209,7 +209,7 @@ namespace PortableManager.App.Pages {
                 return false;
             }
             // On Save, leaving is allowed only if saving succeeds.
-            return await SavePreparedAppAsync();
+            return await AddPreparedAppAsync();
         }
 
         private async Task<IList<string>> GetGitHubReleaseAssetsAsync(IDictionary<string, object> app) {

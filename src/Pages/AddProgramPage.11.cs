@@ -6,11 +6,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using PortableManager.App.Bridge;
 using PortableManager.App.Controls;
 using PortableManager.App.Engine;
-using PortableManager.App.Pages.Catalog;
-using PortableManager.App.State;
 using PortableManager.App.Infrastructure;
 
 namespace PortableManager.App.Pages {

@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using PortableManager.App.Controls;
 using PortableManager.App.Engine;
 using PortableManager.App.Infrastructure;
-using PortableManager.App.Models;
 
 namespace PortableManager.App.Pages
 {
@@ -492,34 +491,11 @@ namespace PortableManager.App.Pages
             _editor.SaveRequested += async delegate { await CreateCurrentAsync(); };
             _editor.DefaultInstallPathRequested += async delegate { await RecommendInstallRootAsync(); };
             _editor.RecognizeInstallRequested += async delegate { await RecommendInstallEntryAsync(); };
-            _editor.ReleaseFileFetcher = FetchReleaseFileNamesAsync;
-            _editor.AggregatorAutoFillRequested += async delegate(object sender, AggregatorAutoFillEventArgs e)
-            {
-                // These editor helpers report failure as a message string. A null or empty string
-                // means success, and nothing is shown.
-                string error = await _editor.AutoFillFromAggregatorAsync(_repository.Root, e.Origin, e.InstallRootPath);
-                if (!string.IsNullOrEmpty(error))
-                    WorkflowDialog.Info(WorkflowProgram.AppTitle, error, FindForm());
-            };
-            _editor.ChocolateyAnalyzeRequested += async delegate(object sender, ChocolateyAnalyzeEventArgs e)
-            {
-                string error = await _editor.AnalyzeChocolateyPackageAsync(e.PackageId, e.InstallRootPath);
-                if (!string.IsNullOrEmpty(error))
-                    WorkflowDialog.Info(WorkflowProgram.AppTitle, error, FindForm());
-            };
-            _editor.SourceForgeFilesRequested += async delegate(object sender, SourceForgeFilesEventArgs e)
-            {
-                string error = await _editor.RefreshSourceForgeFilesAsync(_repository.Root, e.ProjectIdentifier, Theme.IsDark, e.InstallRootPath);
-                if (!string.IsNullOrEmpty(error))
-                    WorkflowDialog.Info(WorkflowProgram.AppTitle, error, FindForm());
-            };
-            _editor.ExtractionTrialRequested += async delegate(object sender, ExtractionTrialEventArgs e)
-            {
-                // Without an override, the trial falls back to TrialExtractFlow.PromptForPath.
-                string error = await _editor.BuildExtractionTrialAsync(_repository.Root, e.ZipPath, e.RootName, e.ContentsOnly, e.TempLocationOverride ?? TrialExtractFlow.PromptForPath, e.SourceUrl);
-                if (!string.IsNullOrEmpty(error))
-                    WorkflowDialog.Info(WorkflowProgram.TrialExtractTitle, error, FindForm());
-            };
+            _editor.ReleaseFileFetcher = GetGitHubReleaseAssetsAsync;
+            _editor.AggregatorAutoFillRequested += Editor_AggregatorAutoFill;
+            _editor.ChocolateyAnalyzeRequested += Editor_ChocolateyAnalyze;
+            _editor.SourceForgeFilesRequested += Editor_SourceForgeFiles;
+            _editor.ExtractionTrialRequested += OnExtractionTrialRequested;
             _editor.PromoteFolderTreeRequested += async delegate { await PromoteFolderTreeAsync(); };
             _editor.WebsiteHelperRequested += delegate { OpenWebsiteHelper(); };
             _editor.CancelRequested += async delegate { await CancelCurrentWorkAsync(); };

@@ -5,14 +5,8 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
-using PortableManager.App.Actions;
 using PortableManager.App.Controls;
 using PortableManager.App.Infrastructure;
-using PortableManager.App.SourcePulls;
-using PortableManager.App.UpdateSources;
-using PortableManager.Core.Interfaces;
-using PortableManager.Domain.Models;
-using PortableManager.SourceProviders;
 
 namespace PortableManager.App.Pages {
     public sealed partial class AddProgramPage : UserControl, INavigationPage {
@@ -26,7 +20,7 @@ namespace PortableManager.App.Pages {
                 if (_operationCancellation == null) {
                     _pendingTabSearch = false;
                     // An empty tab key means all sources.
-                    if (_unifiedTab.Length == 0) { RunUnifiedSearch(query); return; }
+                    if (_unifiedTab.Length == 0) { PromoteProgressSearch(query); return; }
                     RunProviderSearch(_unifiedTab, query);
                     return;
                 } else {
@@ -47,7 +41,7 @@ namespace PortableManager.App.Pages {
             if (!_searchPanel.Visible || _searchScope.Length > 0 || _operationCancellation != null) { return; }
             string query = (_query.Text ?? "").Trim();
             if (query.Length == 0 || CachedResults(query, _unifiedTab) != null) { return; }
-            if (_unifiedTab.Length == 0) { RunUnifiedSearch(query); return; }
+            if (_unifiedTab.Length == 0) { PromoteProgressSearch(query); return; }
             RunProviderSearch(_unifiedTab, query);
         }
         private List<SearchCandidate> BuildGroupedView(ScopeResults unified) {
@@ -477,7 +471,7 @@ namespace PortableManager.App.Pages {
             _manualNameEdited = false;
             // Search what is on screen: the by-name search of the selected source, or all of them in one pass.
             string provider = CurrentSearchProvider;
-            if (provider.Length == 0) { RunUnifiedSearch(query); return; }
+            if (provider.Length == 0) { PromoteProgressSearch(query); return; }
             RunProviderSearch(provider, query);
         }
     }

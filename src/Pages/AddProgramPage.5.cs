@@ -251,80 +251,6 @@ namespace PortableManager.App.Pages
             }
         }
 
-                        /// <summary>
-                        /// This method is async void, so every failure must be caught inside. The
-                        /// token and _currentSearch are set before the await, which lets
-                        /// CancelCurrentSearch reach this run.
-                        /// </summary>
-                        private async void RunUnifiedSearch(string query)
-        {
-
-            string searchQuery = query ?? "";
-            DropResultsOfAnotherSignIn();
-            CancellationTokenSource cancellation = new CancellationTokenSource();
-            _operationCancellation = cancellation;
-            int operation = _opStatus.Start("통합 검색 중", StatusTone.Info);
-            SearchRun run = new SearchRun(searchQuery, cancellation, operation, "");
-            _currentSearch = run;
-            UpdateSearchButtonText();
-            ScopeResults partial = new ScopeResults(searchQuery);
-            run.ShownRows = false;
-            _unifiedTab = "";
-            if (_filterStrip != null) _filterStrip.Active = "";
-            _shownPartial = null;
-            SetSearchStatus("검색 중...", false);
-            // The reporter captures this same partial object, so progress rows and the final
-            // status end up in one ScopeResults.
-            Progress<EngineProgress> reporter = new Progress<EngineProgress>(delegate(EngineProgress p) { OnSearchProviderEnded(run, partial, p); });
-
-            try
-            {
-                IDictionary<string, object> response = await EngineClient.SearchAppCandidatesAsync(searchQuery, cancellation.Token, reporter).ConfigureAwait(true);
-                // A superseded run leaves the screen alone. The cancel path has already written
-                // the status and finished the operation.
-                if (!ReferenceEquals(_currentSearch, run)) return;
-                string status = EngineData.String(response, "Status", "");
-                string message = EngineData.String(response, "Message", "");
-                // An empty status counts as success. A message that begins with the failure or
-                // error prefix counts as failure, even when the status says Success.
-                if ((status != "Success" && status != "Warning" && status != "") || message.StartsWith("검색 실패", StringComparison.Ordinal) || message.StartsWith("검색 오류", StringComparison.Ordinal))
-                {
-                    string text = status == "Cancelled" || message.StartsWith("검색이 취소", StringComparison.Ordinal) ? "검색이 취소되었습니다." : (IsRefusal(message) ? message + " (여러 출처 중 일부가 막혀도 나머지 결과는 계속 다뤘습니다)" : (string.IsNullOrEmpty(message) ? "검색 실패" : message));
-                    FinishUnifiedSearch(run, partial, searchQuery, text, status == "Cancelled", operation);
-                    return;
-                }
-
-                List<SearchCandidate> rows = ReadCandidates(response);
-                List<ProviderStatus> providers = ReadProviderStatuses(response, rows);
-                List<string> warnings = CollectSearchNotes(response, null);
-                string summary = providers.Count > 0 ? "출처별로 살펴본 결과:\r\n" + FormatProviderStatusLines(providers) + (warnings.Count > 0 ? "............\r\n세부 참고:\r\n" + string.Join("\r\n", warnings.ToArray()) : "") : "";
-                string resultStatus = rows.Count > 0 ? "검색 결과 " + rows.Count + "개 ('" + searchQuery + "')" : "'" + searchQuery + "'에 대한 결과 없음";
-
-                List<ProviderStatus> ready = new List<ProviderStatus>();
-                foreach (ProviderStatus s in providers) if (s.Ok) ready.Add(s);
-                // Results and the unified cache entry are replaced only when at least one provider
-                // succeeded. If every provider failed, the rows already shown stay as they were.
-                if (ready.Count > 0)
-                {
-                    partial.Status = resultStatus;
-                    partial.StatusDetail = summary;
-                    partial.Warnings = new List<string>(warnings);
-                    run.ShownRows = rows.Count > 0;
-                    // 새로 채운 캐시를 각 출처 탭 버튼에 반영합니다. 끝난 탭마다 다시 검색하지 않아도 됩니다.
-                    if (_filterStrip != null) _filterStrip.Refresh();
-                    ShowCurrentResults();
-                    _pendingTabSearch = false;
-                    UpdateSearchButtonText();
-                    _resultCache[CacheKey(QueryKey(searchQuery), "")] = partial;
-                }
-                // The chat suggestion is added only when there are no rows and no provider
-                // succeeded.
-                FinishUnifiedSearch(run, partial, searchQuery, rows.Count == 0 && ready.Count == 0 ? (resultStatus + (summary.Length > 0 ? "\r\n" + summary : "") + "\r\n오른쪽 채팅으로 버전과 가능한 출처를 찾아 보여드릴까요?") : resultStatus, false, operation);
-            }
-            catch (OperationCanceledException) { FinishUnifiedSearch(run, partial, searchQuery, "검색이 취소되었습니다.", true, operation); }
-            catch (Exception ex) { FinishUnifiedSearch(run, partial, searchQuery, "검색 오류: " + ex.Message, false, operation); }
-        }
-
         /// <summary>
         /// When the engine sends "Providers" it is used as sent. Otherwise statuses are rebuilt
         /// from the rows and from warnings that start with "Provider:". A provider with neither
@@ -360,51 +286,6 @@ namespace PortableManager.App.Pages
                 else if (note.Length > 0) statuses.Add(new ProviderStatus { Provider = provider, Ok = false, Refused = IsRefusal(note), Note = note });
             }
             return statuses;
-        }
-
-                        private async void RunProviderSearch(string provider, string query)
-        {
-
-            DropResultsOfAnotherSignIn();
-            CancellationTokenSource cancellation = new CancellationTokenSource();
-            _operationCancellation = cancellation;
-            string searchQuery = query ?? "";
-            string cacheBase = QueryKey(searchQuery);
-            int operation = _opStatus.Start(ProviderTitle(provider) + " 찾는 중", StatusTone.Info);
-            SearchRun providerRun = new SearchRun(searchQuery, cancellation, operation, provider);
-            _currentSearch = providerRun;
-            UpdateSearchButtonText();
-            Progress<EngineProgress> reporter = new Progress<EngineProgress>(delegate(EngineProgress p) { OnSearchProviderEnded(providerRun, new ScopeResults(searchQuery), p); });
-            try
-            {
-                IDictionary<string, object> response = await EngineClient.SearchAppCandidatesAsync(searchQuery, cancellation.Token, reporter, provider).ConfigureAwait(true);
-                string status = EngineData.String(response, "Status", "");
-                string message = EngineData.String(response, "Message", "");
-                List<SearchCandidate> rows = ReadCandidates(response);
-                List<ProviderStatus> providers = ReadProviderStatuses(response, rows);
-                List<ProviderStatus> mine = providers.FindAll(delegate(ProviderStatus s) { return string.Equals(s.Provider, provider, StringComparison.OrdinalIgnoreCase); });
-                List<string> warnings = CollectSearchNotes(response, provider);
-                // Only this provider's own status entry can turn a success-like status into a
-                // failure. NotFound counts as success here, unlike in the unified search.
-                bool ok = (status == "Success" || status == "Warning" || status == "NotFound") && !message.StartsWith("검색 실패", StringComparison.Ordinal) && !message.StartsWith("검색 오류", StringComparison.Ordinal) && !(mine.Count > 0 && !mine[0].Ok);
-                string text;
-                if (ok)
-                {
-                    text = ProviderResultStatus(provider, rows, searchQuery);
-                    if (rows.Count == 0 && warnings.Count > 0) text += "\r\n" + string.Join("\r\n", warnings.ToArray());
-                }
-                else if (status == "Cancelled" || message.StartsWith("검색이 취소", StringComparison.Ordinal))
-                        text = ProviderTitle(provider) + " 검색이 취소되었습니다.";
-                else
-                        text = SplitSearchFailure(string.IsNullOrEmpty(message) ? ProviderTitle(provider) + " 검색 실패" : message, out warnings);
-
-                // Completion time and notes go into the detail only on success. On failure the
-                // notes come from SplitSearchFailure.
-                ScopeResults stored = new ScopeResults(searchQuery) { Rows = rows, Status = text, StatusDetail = SearchCompletedTime() + (ok && warnings.Count > 0 ? "\r\n" + string.Join("\r\n", warnings.ToArray()) : ""), Warnings = warnings, Providers = new List<ProviderStatus> { new ProviderStatus { Provider = provider, Count = rows.Count, Ok = ok, Refused = mine.Count > 0 && mine[0].Refused, Note = mine.Count > 0 ? mine[0].Note : message } }, Blocked = mine.Count > 0 && mine[0].Refused, Error = !ok, Cancelled = status == "Cancelled" || message.StartsWith("검색이 취소", StringComparison.Ordinal) };
-                FinishProviderSearch(providerRun, provider, searchQuery, stored, ok, status == "Cancelled" || message.StartsWith("검색이 취소", StringComparison.Ordinal), operation);
-            }
-            catch (OperationCanceledException) { FinishProviderSearch(providerRun, provider, searchQuery, new ScopeResults(searchQuery) { Status = ProviderTitle(provider) + " 검색이 취소되었습니다.", Providers = new List<ProviderStatus> { new ProviderStatus { Provider = provider, Count = 0, Ok = false, Note = "취소됨" } }, Cancelled = true }, false, true, operation); }
-            catch (Exception ex) { FinishProviderSearch(providerRun, provider, searchQuery, new ScopeResults(searchQuery) { Status = ProviderTitle(provider) + " 검색 오류: " + ex.Message, Providers = new List<ProviderStatus> { new ProviderStatus { Provider = provider, Count = 0, Ok = false, Note = ex.Message } }, Error = true }, false, false, operation); }
         }
 
         private void FinishProviderSearch(SearchRun run, string provider, string query, ScopeResults stored, bool ok, bool cancelled, int operation)
@@ -581,43 +462,6 @@ namespace PortableManager.App.Pages
         {
             // A collapsed strip reports 0 rows.
             get { return !_filterStrip.Collapsed ? _filterStrip.Rows : 0; }
-        }
-
-        // 미리보기가 '가이드에 의존했다'고 느끼지 않도록, 다운로드 링크에서 실제 파일 이름을 한 번 읽어옵니다.
-        // 직접 링크가 아니거나 바이너리면 null을 돌려주고, 그 경우는 버전만 다룹니다.
-        private async Task<IList<string>> FetchReleaseFileNamesAsync(IDictionary<string, object> app)
-        {
-            string provider = EngineData.String(app, "UpdateProvider", "");
-            // GitHub apps use the repo and other apps use the source URL. Only Http apps send a
-            // template.
-            string source = provider == "GitHub" ? EngineData.String(app, "GitHubRepo", "") : EngineData.String(app, "UpdateSourceUrl", "");
-            string template = provider == "Http" ? EngineData.String(app, "DownloadUrlTemplate", "") : "";
-            if (string.IsNullOrWhiteSpace(source) && string.IsNullOrWhiteSpace(template)) return null;
-            try
-            {
-                // Asks only for versions, with no manifest write and a 10-second limit.
-                IDictionary<string, object> response = await EngineClient.RunModeAsync("preview", new Dictionary<string, object>
-                {
-                    { "AppJson", JsonLite.Serialize(app) },
-                    { "GitHubRepo", source },
-                    { "UpdateSourceUrl", source },
-                    { "UpdateProvider", provider },
-                    { "DownloadUrlTemplate", template },
-                    { "AssetRegex", EngineData.String(app, "AssetRegex", "") },
-                    { "AssetSelector", EngineData.String(app, "AssetSelector", "") },
-                    { "VersionOnly", true },
-                    { "NoManifestWrite", true },
-                    { "TimeoutSec", 10 }
-                }).ConfigureAwait(true);
-                List<string> names = new List<string>();
-                IList items = EngineData.List(response, "Items");
-                // Skips "json" and blank downloads. The name is the URL-decoded last path segment;
-                // names starting with "." and malformed URLs are skipped.
-                if (items != null) foreach (object item in items) { IDictionary<string, object> row = item as IDictionary<string, object>; if (row == null) continue; string download = EngineData.String(row, "Download", ""); if (download == "json" || string.IsNullOrWhiteSpace(download)) continue; try { string path = new Uri(download.Trim()).AbsolutePath; string name = WebUtility.UrlDecode(path.Substring(path.LastIndexOf('/') + 1)); if (!name.StartsWith(".")) names.Add(name); } catch (UriFormatException) { } }
-                // Gives null instead of an empty list, and any failure below gives null as well.
-                return names.Count > 0 ? names : null;
-            }
-            catch (Exception) { return null; }
         }
 
         private void OnPurposeSwitchChanged()

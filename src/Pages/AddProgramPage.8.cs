@@ -3,94 +3,13 @@ using System.Drawing.Drawing2D;
 using System.Threading;
 using System.Security.Cryptography;
 using System.Windows.Forms;
-using PortableManager.App.ChocolateyAutoFill;
 using PortableManager.App.Controls;
 using PortableManager.App.Infrastructure;
-using PortableManager.App.InstallDiscovery;
-using PortableManager.Core;
-using PortableManager.Core.Git;
 
 namespace PortableManager.App.Pages
 {
     public sealed partial class AddProgramPage : UserControl, INavigationPage
     {
-        /// <summary>Prepares the clicked search candidate unless the click hit the source link column.</summary>
-        private async void Results_CellDoubleClick(object sender, DataGridViewCellEventArgs e)
-        {
-            if (e.RowIndex < 0) return;
-            // ColumnIndex is -1 on the row header, so the column check is skipped and the
-            // double-click still prepares the candidate.
-            if (e.ColumnIndex >= 0)
-            {
-                DataGridViewColumn column = _results.Columns[e.ColumnIndex];
-                // A double-click on the source link column never prepares the candidate.
-                if (column != null && string.Equals(column.Name, "SourceLink", StringComparison.Ordinal)) return;
-            }
-            // An index past the row count, or a row that is not bound to a SearchCandidate, gives
-            // null.
-            SearchCandidate candidate = e.RowIndex < _results.Rows.Count ? _results.Rows[e.RowIndex].DataBoundItem as SearchCandidate : null;
-            // Only Chocolatey package rows prepare on double-click. A null candidate still falls
-            // through and prepares the current candidate.
-            if (candidate != null && candidate.Kind != CandidateKind.ChocolateyPackage) return;
-            await PrepareCurrentCandidateAsync();
-        }
-
-        private async void Btn_PrepareCandidate_Click(object sender, EventArgs e)
-        {
-            await PrepareCurrentCandidateAsync();
-        }
-
-        /// <summary>Enter in the editor builds the manual app, or returns focus to the name once it is built.</summary>
-        private async void Editor_KeyDown(object sender, KeyEventArgs e)
-        {
-            if (e.KeyCode != Keys.Enter) return;
-            e.Handled = true;
-            // Suppressing the key press keeps Enter from also reaching the focused editor control.
-            e.SuppressKeyPress = true;
-            // Once a manual app is built, Enter never rebuilds it; it only moves focus back to the
-            // name.
-            if (_preparedFromManual && _preparedApp != null)
-            {
-                _editor.FocusProgramName();
-                return;
-            }
-            await CreateManualAppAsync();
-        }
-
-        private async void Btn_CreateManual_Click(object sender, EventArgs e)
-        {
-            await CreateManualAppAsync();
-        }
-
-        private async void Btn_Import_Click(object sender, EventArgs e)
-        {
-            await ImportSharedAsync(false);
-        }
-
-        private async void Btn_BrowseShared_Click(object sender, EventArgs e)
-        {
-            await ImportSharedAsync(true);
-        }
-
-        private async void Btn_Verify_Click(object sender, EventArgs e)
-        {
-            await VerifyPreparedAppAsync();
-        }
-
-        private async void Btn_BrowseGitHub_Click(object sender, EventArgs e)
-        {
-            await BrowseGitHubAssetsAsync();
-        }
-
-        private async void Btn_Save_Click(object sender, EventArgs e)
-        {
-            await SavePreparedAppAsync();
-        }
-
-        private async void Btn_DefaultInstallPath_Click(object sender, EventArgs e)
-        {
-            await SetEditorDefaultInstallPathAsync();
-        }
 
         /// <summary>Scans for an already installed copy and records the chosen result on save; nothing is installed or changed.</summary>
         private async void Btn_RecognizeInstall_Click(object sender, EventArgs e)

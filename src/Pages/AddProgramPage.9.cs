@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using PortableManager.App.Controls;
-using PortableManager.App.Core;
 using PortableManager.App.Engine;
 using PortableManager.App.Infrastructure;
 

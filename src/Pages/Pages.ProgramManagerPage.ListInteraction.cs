@@ -115,7 +115,7 @@ namespace PortableManager.App.Pages
             var targets = new List<AppItem>();
             foreach (PendingPostCheck p in pending) targets.Add(p.Row);
             LastPostUpdateCheckTargets = targets;
-            return RunPostUpdateCheckAsync(pending);
+            return RunPostUpdateChecksAsync(pending);
         }
 
         /// <summary>
@@ -130,109 +130,6 @@ namespace PortableManager.App.Pages
             if (!string.Equals((row.CurrentVersion ?? "").Trim(), (p.Version ?? "").Trim(), StringComparison.OrdinalIgnoreCase)) return null;
             if (row.ResultSequence > p.JobSequence) return null;
             return row;
-        }
-
-        async Task RunPostUpdateCheckAsync(List<PendingPostCheck> pending)
-        {
-            // While this counter is above zero, BusyForPageRebuild stays true. The finally block
-            // lowers it even on an early return.
-            _postUpdateChecksRunning++;
-            var stale = new List<string>();
-            var skipped = new List<string>();
-            try
-            {
-                for (int i = 0; i < pending.Count; i++)
-                {
-                    // Disposal ends the loop without publishing the skipped or stale lists.
-                    if (this.IsDisposed || this.Disposing) return;
-                    PendingPostCheck p = pending[i];
-                    AppItem row = CurrentPostCheckRow(p);
-                    if (row == null) { AppendPostCheckOutcome(stale, p.Id); continue; }
-                    if (!string.IsNullOrEmpty(row.OnlineUrl) && !ProgramMetadata.SourceUrlAllowed(row as NativeProgramItem, row.OnlineUrl)
-                        && !BrowseUrlResolver.LooksSuspicious(row.OnlineUrl))
-                    {
-                        AppendPostCheckOutcome(skipped, p.Id);
-                        continue;
-                    }
-                    // Read before the check overwrites the timestamp and note.
-                    bool wasChecked = row.LastOnlineCheckedAt != null || row.LastOnlineCheckNote != null;
-                    UpdateCheckResult result;
-                    try
-                    {
-                        result = await _engine.RunUpdateCheckAsync(row,
-                            UpdateCheckScope.PostUpdateVerification);
-                    }
-                    catch (Exception ex)
-                    {
-                        AppDiagnostics.LogException("RunPostUpdateCheckAsync", ex);
-                        if (!this.IsDisposed && IsManagedList)
-                        {
-                            _status.Text = "업데이트 확인 서버에 연결할 수 없습니다: " + ex.Message;
-                            _updateStatusLabel.Text = "확인 실패: " + ex.Message;
-                        }
-                        // A failed check ends the whole loop. Items not yet reached are neither
-                        // checked nor listed as stale.
-                        break;
-                    }
-                    if (this.IsDisposed || this.Disposing) return;
-                    // Looked up again after the await, because the list may have changed while the
-                    // check ran.
-                    AppItem current = CurrentPostCheckRow(p);
-                    if (current == null) { AppendPostCheckOutcome(stale, p.Id); continue; }
-                    current.OnlineStatus = result.OnlineStatus;
-                    current.OnlineUrl = result.OnlineUrl;
-                    current.OnlineDownloadUrl = result.OnlineDownloadUrl;
-                    current.OnlineAssetName = result.OnlineAssetName;
-                    current.OnlinePageUrl = result.OnlinePageUrl;
-                    current.OnlineVersionStatus = result.OnlineVersionStatus;
-                    current.OnlineLatestVersion = result.OnlineLatestVersion;
-                    current.OnlineFileStatus = result.OnlineFileStatus;
-                    current.OnlineFileNote = result.OnlineFileNote;
-                    current.CheckMethod = result.CheckMethod;
-                    current.PageDownloadLabel = result.PageDownloadLabel;
-                    current.PageDownloadUrl = result.PageDownloadUrl;
-                    current.PagePickable = result.PagePickable;
-                    current.PagePickNote = result.PagePickNote;
-                    current.OnlineSha256 = result.OnlineSha256;
-                    current.OnlineInstallerIntegrity = result.OnlineInstallerIntegrity;
-                    const string justChecked = "같은 업데이트 확인에서 방금 확인했습니다.";
-                    bool inScopeRef = row.ApprovedLatestVersionFresh;
-                    PortableManager.App.Engine.LatestVersionConfirmationStatus latestStatus =
-                        PortableManager.App.Engine.OfficialPackageStatus.ResolveLatestVersionConfirmationForRecord(
-                            row.MakerConfirmedLatestVersion, row.ApprovedLatestVersion, row.UpdateStatus,
-                            row.OnlineSha256, row.OnlinePageUrl, row.BackupVersion,
-                            row.CurrentVersion, row.OnlineVersionStatus,
-                            inScopeRef ? justChecked : null);
-                    current.ApprovedLatestVersion = latestStatus.ApprovedVersion;
-                    current.ApprovedLatestVersionFresh = latestStatus.ApprovedVersionFresh;
-                    current.ApprovedLatestVersionNote = latestStatus.Note;
-                    current.LastOnlineCheckedAt = DateTime.Now;
-                    current.LastOnlineCheckNote = result.Note;
-                    if (wasChecked) _checks.MarkChecked(current.Id);
-                    PortableManager.App.Infrastructure.LibraryChangedData post = ReconcileAfterOnlineCheck();
-                    _store.Raise(post.WithRows(LibraryChange.GuardOutcomes,
-                        LibraryChange.CheckResults, LibraryChange.OnlineStatus));
-                    // Leaving the managed list stops the remaining checks without publishing their
-                    // lists.
-                    if (this.IsDisposed || this.Disposing || !IsManagedList) return;
-                    _gridSummary.SetText(BuildGridStateSummary(_listPurpose));
-                    _status.Text = "업데이트 확인 완료: " + result.Note;
-                    AppItem refresh = FindRowById(p.Id);
-                    if (refresh != null && !refresh.NeedsRecheck && _editingRow == null && !_grid.Editing)
-                        _grid.RefreshAppRow(refresh);
-                }
-                LastPostUpdateCheckSkipped = skipped.Count > 0 ? skipped : null;
-                if (stale.Count > 0)
-                {
-                    LastPostUpdateStale = stale;
-                    if (!this.IsDisposed && !this.Disposing && IsManagedList) _status.Text = "업데이트 끝난 항목을 확인하는 사이 목록이 바뀌었습니다: " + string.Join(", ", stale.ToArray());
-                }
-            }
-            finally
-            {
-                _postUpdateChecksRunning--;
-                RefreshUpdateButtonsState();
-            }
         }
 
         void AppendPostCheckOutcome(List<string> bucket, string id)

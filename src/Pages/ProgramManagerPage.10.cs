@@ -6,14 +6,12 @@ using System.Drawing.Imaging;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using PortableManager.App.Core;
 using PortableManager.App.Infrastructure;
 
 namespace PortableManager.App.Pages
 {
     public sealed partial class ProgramManagerPage : UserControl, INavigationPage
     {
-        private void OnEditorOpenRequested(object sender, EventArgs e) { var _this = this; _this.OpenEditorForSelected(); }
         private void OnEditorChanged(object sender, EventArgs e) { var _this = this; _this.EditMemo(_this._editingRow); }
         private void OnEditorModeChanged(object sender, EventArgs e)
         {
@@ -25,15 +23,6 @@ namespace PortableManager.App.Pages
             _this._inspector.ShowEditor(true, "설정 편집 · " + (name.Length == 0 ? _this._editingRow.Name : name));
         }
         private void OnInspectorResized(object sender, EventArgs e) { var _this = this; _this.ApplyInspectorWidth(); }
-        private async void OnUpdateHistoryClicked(object sender, EventArgs e) { var _this = this; await _this.OpenUpdateHistoryAsync(); }
-        private async void OnUpdateHistoryRequested(object sender, EventArgs e) { var _this = this; await _this.OpenUpdateHistoryAsync(); }
-        private void OnGridSelectionChanged(object sender, EventArgs e) { var _this = this; _this.BeginEditSelected(); }
-        private async void OnCheckSelectedRowRequested(object sender, EventArgs e) { var _this = this; await _this.CheckSelectedRowAsync(); }
-        /// <summary>
-        /// ConfigureAwait(true) resumes on the UI thread, so controls can be touched after the
-        /// await.
-        /// </summary>
-        private async void OnGridUpdateRequested(object sender, EventArgs e) { var _this = this; await _this.ApplyUpdateAsync(false).ConfigureAwait(true); }
         private void OnOpenFolderRequested(object sender, EventArgs e) { var _this = this; _this.OpenInstallFolder(_this.SelectedRow()); }
         private void OnOpenSourceRequested(object sender, EventArgs e) { var _this = this; _this.OpenSourcePage(_this.SelectedRow()); }
         /// <summary>
@@ -44,7 +33,6 @@ namespace PortableManager.App.Pages
         private void OnSelectUncheckedRowsClicked(object sender, EventArgs e) { var _this = this; _this.SelectRowsByCheckStatus(false); }
         private void OnClearCheckResultsClicked(object sender, EventArgs e) { var _this = this; _this.ClearVersionCheckResults(); }
         private void OnCancelChecksClicked(object sender, EventArgs e) { var _this = this; _this._checks.Cancel(); }
-        private async void OnRunChecksClicked(object sender, EventArgs e) { var _this = this; await _this.RunVersionChecksAsync().ConfigureAwait(true); }
         private void OnSummaryStatusActivated(AppStatus? status) { var _this = this; _this.ApplyStatusFilterFromSummary(status); }
         /// <summary>
         /// Saves the collapsed state only when the user changed it. Restoring saved state or
@@ -68,7 +56,6 @@ namespace PortableManager.App.Pages
         }
 
         private void OnProgressPanelResized(object sender, EventArgs e) { var _this = this; _this.LayoutProgressPanel(); }
-        private void OnStatusTextChanged(object sender, EventArgs e) { var _this = this; ahv?.Invoke(_this._status.Text); }
 
         private void OnStatusStripResized(object sender, EventArgs e)
         {
@@ -84,15 +71,7 @@ namespace PortableManager.App.Pages
         private void OnContextEditClicked(object sender, EventArgs e) { var _this = this; _this.BeginEditRow(_this._contextTargetRow ?? _this.SelectedRow()); }
         private void OnContextOpenFolderClicked(object sender, EventArgs e) { var _this = this; _this.OpenInstallFolder(_this._contextTargetRow ?? _this.SelectedRow()); }
         private void OnContextOpenSourceClicked(object sender, EventArgs e) { var _this = this; _this.OpenSourcePage(_this._contextTargetRow ?? _this.SelectedRow()); }
-        private async void OnContextCheckVersionClicked(object sender, EventArgs e) { var _this = this; await _this.CheckSelectedRowAsync(); }
         private async void OnContextDownloadInstallersClicked(object sender, EventArgs e) { var _this = this; await _this.DownloadInstallersAsync().ConfigureAwait(true); }
-        private async void OnContextUpdateClicked(object sender, EventArgs e) { var _this = this; await _this.ApplyUpdateAsync(false).ConfigureAwait(true); }
-        private async void OnContextForceUpdateClicked(object sender, EventArgs e) { var _this = this; await _this.ApplyUpdateAsync(true).ConfigureAwait(true); }
-        private void OnContextDeleteRegistrationClicked(object sender, EventArgs e) { var _this = this; _this.UnregisterSelected(); }
-        private void OnContextShareClicked(object sender, EventArgs e) { var _this = this; _this.ShareSelection(); }
-        private void OnContextShareClipboardClicked(object sender, EventArgs e) { var _this = this; _this.ShareSelection(); }
-        private void OnContextShareFileClicked(object sender, EventArgs e) { var _this = this; _this.SaveShareFile(); }
-        private async void OnContextInactiveClicked(object sender, EventArgs e) { var _this = this; await _this.MoveOppositeAsync(); }
 
         private void OnManagerMenuOpening(object sender, System.ComponentModel.CancelEventArgs e)
         {
@@ -134,10 +113,6 @@ namespace PortableManager.App.Pages
         /// burst.
         /// </summary>
         private void OnOrderSaveDebounceTick(object sender, EventArgs e) { var _this = this; _this._orderSaveDebounce.Stop(); _this.StartOrderSaveWorker(); }
-        /// <summary>
-        /// The debounce timer is not a child control, so it has to be disposed along with the page.
-        /// </summary>
-        private void OnPageDisposed(object sender, EventArgs e) { var _this = this; _this._orderSaveDebounce.Dispose(); }
         private void OnGridCheckStateChanged(object sender, EventArgs e) { var _this = this; _this.OnCheckStateChanged(); }
         private void OnViewChanged(object sender, EventArgs e) { var _this = this; _this.ApplyView(); }
         private void OnCategoriesChanged(string m) { var _this = this; _this._grid.Invalidate(); _this.RefreshInspector(); }

@@ -9,20 +9,6 @@ namespace PortableManager.App.Pages
 {
     public sealed partial class ProgramManagerPage : UserControl, INavigationPage
     {
-        private async void OnEditorSaveClicked(object sender, EventArgs e)
-        {
-            await SaveEditedAppAsync();
-        }
-
-        private async void OnEditorSetInstallPathClicked(object sender, EventArgs e)
-        {
-            await SetEditorDefaultInstallPathAsync();
-        }
-
-        private async void OnEditorRecognizeInstallClicked(object sender, EventArgs e)
-        {
-            await RecognizeEditedInstallAsync();
-        }
 
         private async void OnEditorAggregatorAutoFillClicked(object sender, AggregatorAutoFillEventArgs e)
         {
@@ -185,11 +171,6 @@ namespace PortableManager.App.Pages
             ShowInspectorDetails();
         }
 
-        private async void OnInspectorCheckVersionsClicked(object sender, EventArgs e)
-        {
-            await CheckVersionsAsync(false);
-        }
-
         private async void OnInspectorSecondaryActionClicked(object sender, EventArgs e)
         {
             // Only acts while the inspector's update button is enabled. Installer lists download,
@@ -207,9 +188,5 @@ namespace PortableManager.App.Pages
             }
         }
 
-        private async void OnInspectorPrimaryActionClicked(object sender, EventArgs e)
-        {
-            await RunSummaryPrimaryActionAsync();
-        }
     }
 }

@@ -7,27 +7,11 @@ using System.Windows.Forms;
 using PortableManager.App;
 using PortableManager.App.Engine;
 using PortableManager.App.Infrastructure;
-using PortableManager.App.Services;
-using PortableManager.App.Updates;
-using PortableManager.App.Updates.JobSystem;
-using PortableManager.App.Updates.Transactions;
-using PortableManager.App.Updates.Locking;
-using PortableManager.App.Updates.Logging;
-using PortableManager.App.Updates.Planning;
-using PortableManager.App.Updates.Reliability;
-using PortableManager.App.Updates.Policies;
-using PortableManager.App.Updates.State;
-using PortableManager.App.Updates.Verification;
-using PortableManager.App.Updates.Recovery;
 
 namespace PortableManager.App.Pages
 {
     public sealed partial class ProgramManagerPage : UserControl, INavigationPage
     {
-        private async void CheckButton_Click(object sender, EventArgs e)
-        {
-            await CheckVersionsAsync(false);
-        }
 
         private async void DownloadButton_Click(object sender, EventArgs e)
         {
@@ -56,26 +40,6 @@ namespace PortableManager.App.Pages
         private async void SortButton_Click(object sender, EventArgs e)
         {
             await SortByNameAsync();
-        }
-
-        private async void RemoveButton_Click(object sender, EventArgs e)
-        {
-            await DeleteSelectedRegistrationsAsync();
-        }
-
-        private async void ShareButton_Click(object sender, EventArgs e)
-        {
-            await ShareSelectedSettingsAsync(false);
-        }
-
-        private async void ShareClipboardButton_Click(object sender, EventArgs e)
-        {
-            await ShareSelectedSettingsAsync(true);
-        }
-
-        private async void DeactivateButton_Click(object sender, EventArgs e)
-        {
-            await DeactivateSelectedProgramsAsync();
         }
 
         private async Task RunDefaultActionAsync()
@@ -191,27 +155,5 @@ namespace PortableManager.App.Pages
             ShowInspectorDetails();
         }
 
-        private async void BeginEditRow(AppItem row)
-        {
-            // The name is read before the await because the row object may be replaced while the
-            // editor is being left.
-            string name = row.Name;
-            if (!await TryLeaveEditorAsync())
-            {
-                return;
-            }
-
-            // Looks the row up again by name and purpose so the editor gets the current entry,
-            // falling back to the clicked row.
-            AppItem target = _store.FindByName(name, row.Purpose) ?? row;
-            // Checked after the await because an update or operation may have started while
-            // leaving the editor.
-            if (_updateInProgress || _operationCancellation != null)
-            {
-                return;
-            }
-
-            OpenEditorForRow(target);
-        }
     }
 }

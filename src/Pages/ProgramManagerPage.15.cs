@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using PortableManager.App.Engine;
 using PortableManager.App.Infrastructure;
-using PortableManager.App.Services;
 
 namespace PortableManager.App.Pages
 {
@@ -86,31 +85,7 @@ namespace PortableManager.App.Pages
                 ended();
             }
 
-            // Each probe sets _operationCancellation for as long as it runs. During that time a
-            // save is refused as another operation in progress. Probe exceptions are not caught
-            // here and reach the picker.
-            _editor.ShowWebsitePicker(websiteResult, async delegate(WebsiteLinkCandidate candidate, string referer)
-            {
-                _operationCancellation = new CancellationTokenSource();
-                try
-                {
-                    EngineResponse response = await _engine.ExecuteAsync(WebsiteTestAction.ProbeRequest(pageUrl, candidate, referer), _operationCancellation.Token).ConfigureAwait(true);
-                    WebsiteProbeData data = WebsiteTestAction.ParseProbeData(response.Data);
-                    return new WebsiteLinkProbeResult
-                    {
-                        Success = response.Success,
-                        Message = response.Message,
-                        Version = data.Version,
-                        FileName = data.FileName,
-                        Url = data.Url
-                    };
-                }
-                finally
-                {
-                    _operationCancellation.Dispose();
-                    _operationCancellation = null;
-                }
-            });
+            _editor.ShowWebsitePicker(websiteResult, (candidate, hosts) => WebsiteTestAction.ProbeAsync(_engine, pageUrl, candidate, hosts));
         }
 
         /// <summary>

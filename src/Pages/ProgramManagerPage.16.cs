@@ -187,38 +187,6 @@ namespace PortableManager.App.Pages
         }
 
         /// <summary>
-        /// Confirms and changes the default path.
-        /// </summary>
-        private async void ChangeDefaultPathAsync()
-        {
-            await ConfirmAndChangeDefaultPathAsync(false);
-        }
-
-        /// <summary>
-        /// Confirms and changes the default path, forgetting the current default.
-        /// </summary>
-        private async void ForgetDefaultPathAsync()
-        {
-            await ConfirmAndChangeDefaultPathAsync(true);
-        }
-
-        /// <summary>
-        /// Moves the selected programs to a custom root.
-        /// </summary>
-        private async void ChangeSelectedRootAsync()
-        {
-            await ChangeSelectedToCustomRootAsync(false);
-        }
-
-        /// <summary>
-        /// Same action for the forgetting mode.
-        /// </summary>
-        private async void ForgetSelectedAndChooseRootAsync()
-        {
-            await ChangeSelectedToCustomRootAsync(true);
-        }
-
-        /// <summary>
         /// Exports the shareable settings of the selected programs.
         /// </summary>
         private async Task ShareConfigActionAsync(bool toFile)

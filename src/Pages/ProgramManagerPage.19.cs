@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using PortableManager.App.Controls;
 using PortableManager.App.Infrastructure;
 using PortableManager.App.Engine;
-using PortableManager.App.Downloads;
 
 namespace PortableManager.App.Pages
 {
@@ -120,7 +119,7 @@ namespace PortableManager.App.Pages
             var anyFailed = false;
             if (programs.Count > 0)
             {
-                var failed = await SetProgramsInactiveAsync(programs, false);
+                var failed = await SetInactiveWork(programs, false);
                 if (failed != null)
                 {
                     anyFailed = true;
@@ -204,7 +203,7 @@ namespace PortableManager.App.Pages
                     ShowInspectorDetails();
                 }
             }
-            var failed = await SetProgramsInactiveAsync(rows, true);
+            var failed = await SetInactiveWork(rows, true);
             if (failed != null)
             {
                 _status.Text = "비활성으로 옮기지 못했습니다: " + failed

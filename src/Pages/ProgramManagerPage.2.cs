@@ -302,7 +302,7 @@ namespace PortableManager.App.Pages
             _editor.SaveRequested += async (_, _) => await SaveEditedRowAsync();
             _editor.DefaultInstallPathRequested += async (_, _) => await SuggestDefaultInstallPathAsync();
             _editor.RecognizeInstallRequested += async (_, _) => await RecognizeInstalledProgramAsync();
-            _editor.ReleaseFileFetcher = FetchReleaseFileNamesAsync;
+            _editor.ReleaseFileFetcher = LoadGitHubReleaseAssetsAsync;
             _editor.AggregatorAutoFillRequested += async (_, e) => await ApplyAggregatorAutoFillAsync(e);
             _editor.ChocolateyAnalyzeRequested += async (_, e) => await AnalyzeChocolateyAsync(e);
             _editor.SourceForgeFilesRequested += async (_, e) => await ReadSourceForgeFilesAsync(e);

@@ -10,7 +10,6 @@ using System.Windows.Forms;
 using PortableManager.App.Controls;
 using PortableManager.App.Engine;
 using PortableManager.App.Infrastructure;
-using PortableManager.App.Resources;
 
 namespace PortableManager.App.Pages
 {

@@ -64,7 +64,7 @@ namespace PortableManager.App.Pages
             if (!_updateCapabilityChecked)
             {
                 _updateCapabilityChecked = true;
-                LoadUpdateCapabilityAsync();
+                RefreshUpdateCapability();
             }
             else ApplyUpdateCapabilityToButtons();
             // Both the set and the sort use ordinal comparison so the signature matches set

@@ -110,40 +110,6 @@ namespace PortableManager.App.Pages
             if (reinstall != null) { reinstall(actionableCount); }
         }
 
-        /// <summary>
-        /// The priority here must match the primary-button branches in UpdateBatchSummary:
-        /// installer selection, then actionable selection, then candidate selection, then a full
-        /// check.
-        /// </summary>
-        private async Task RunSummaryPrimaryActionAsync()
-        {
-            if (_updateInProgress || _operationCancellation != null || _checks.IsRunning) { return; }
-            if (_listPurpose == "Installer" && _grid.SelectedCount > 0)
-            {
-                _update.PerformClick();
-                return;
-            }
-            int selActionable = 0;
-            if (IsManagedList)
-            {
-                foreach (AppItem r in _grid.SelectedItems)
-                {
-                    if (AppStatusInfo.IsActionable(r.Status)) { selActionable++; }
-                }
-            }
-            int candidates = _store.Count(AppStatus.UpdateAvailable) + _store.Count(AppStatus.InstallNeeded)
-                             + _store.Count(AppStatus.Reapply) + _store.Count(AppStatus.Repair);
-            if (selActionable > 0) { _update.PerformClick(); return; }
-            if (candidates > 0 && IsManagedList)
-            {
-                _selectUpdateCandidates.PerformClick();
-                // Only go on to update if selecting candidates actually selected rows. Otherwise
-                // fall through to a full version check.
-                if (_grid.SelectedCount > 0) { _update.PerformClick(); return; }
-            }
-            await CheckVersionsAsync(all: true);
-        }
-
         private void SelectRowsByCheckStatus(bool actionable)
         {
             // Selection is frozen while an update runs.
@@ -438,33 +404,6 @@ namespace PortableManager.App.Pages
             return base.ProcessCmdKey(ref msg, keyData);
         }
 
-        private async void LoadUpdateCapabilityAsync()
-        {
-            try
-            {
-                UpdatePolicySnapshot policy = await _updatePolicy.GetAsync(_appCancellation.Token);
-                // The page may be disposed while the policy loads, so the buttons must not be
-                // touched then.
-                if (IsDisposed || !IsHandleCreated)
-                {
-                    return;
-                }
-
-                _realUpdatesAllowed = policy.AllowRealUpdates;
-                ApplyUpdateCapabilityToButtons();
-            }
-            catch (OperationCanceledException)
-            {
-                return;
-            }
-            catch (Exception)
-            {
-                // Any other failure locks real updates.
-                _realUpdatesAllowed = false;
-                ApplyUpdateCapabilityToButtons();
-            }
-        }
-
         private void ApplyUpdateCapabilityToButtons()
         {
             bool idle = !_updateInProgress && _operationCancellation == null && !_checks.IsRunning;
@@ -545,24 +484,6 @@ namespace PortableManager.App.Pages
             OpenEditorForRow(row);
         }
 
-        /// <summary>Opens the shared editor on one manage-list row found by name and purpose.</summary>
-        internal async Task<bool> OpenSettingForAsync(string name, string purpose, string field)
-        {
-            if (!await TryLeaveEditorAsync()) { return false; }
-            if (IsDisposed) { return false; }
-            AppItem target = _store.FindByName(name, purpose);
-            if (target == null) { return false; }
-            ActivateManageContext(target);
-            // The row actually shown after activation must match the target by name and purpose,
-            // ignoring case, or nothing is opened.
-            AppItem current = _grid.PrimaryItem ?? _editingRow ?? target;
-            if (!string.Equals(current.Name, target.Name, StringComparison.OrdinalIgnoreCase)
-                || !string.Equals(current.Purpose, target.Purpose, StringComparison.OrdinalIgnoreCase)) { return false; }
-            OpenEditorForRow(current);
-            if (_inspector != null && _inspector.Editing) { _inspector.FocusSetting(field); }
-            return true;
-        }
-
         private void OpenEditorForRow(AppItem row)
         {
             if (!_grid.IsSelected(row)) { _grid.SelectOnly(row, true); }
@@ -596,73 +517,11 @@ namespace PortableManager.App.Pages
             get { return _editingRow != null && _editor.IsDirty; }
         }
 
-        /// <summary>Resolves a dirty editor (save, discard or keep editing) before the editor
-        /// context is left.</summary>
-        internal async Task<bool> TryLeaveEditorAsync()
-        {
-            if (_inspector == null || !DeferredEditorActions.TryConsumeLeave(_inspector.Editing, _editor.IsDirty)) { return true; }
-            string requestedCategory = _editor.SelectedCategoryChoice;
-            bool wasDirty = _editor.IsDirty;
-            AppItem editedRow = _editingRow;
-            // A draft key is built only for a dirty draft with a known row.
-            string key = wasDirty && editedRow != null ? DraftScopes.ManageRow(editedRow.Name, editedRow.Purpose, editedRow.EngineId) : "";
-            IDictionary<string, object> draft = wasDirty
-                ? DraftScopes.SnapshotForPersistence(_editor.BuildApp(), editedRow.Raw, PersistenceContext.Manager, requestedCategory)
-                : _editor.BuildApp();
-            if (draft == null) { return false; }
-            Func<string, UnsavedChoice> prompt = UnsavedPrompt;
-            UnsavedChoice choice = wasDirty
-                ? DraftResolution.Resolve(editedRow != null ? editedRow.Name : "",
-                    key, prompt, _drafts, _session, _appCancellation.Token)
-                : UnsavedChoice.Save;
-            // Both None and Cancel keep the user in the editor and block the transition.
-            if (choice == UnsavedChoice.None) { _editor.Focus(); return false; }
-            if (choice == UnsavedChoice.Cancel) { _editor.Focus(); return false; }
-            if (choice == UnsavedChoice.Discard) { _editor.DiscardChanges(); return true; }
-            // Abort without saving when IsStaleRequest reports that the editor no longer holds the
-            // draft that was prompted for.
-            if (wasDirty && DraftScopes.IsStaleRequest(DraftScopes.ManageRow(editedRow.Name, editedRow.Purpose, editedRow.EngineId), editedRow, key, _inspector.Editing, _editor.IsDirty, _editor.BuildApp())) { return false; }
-            if (wasDirty)
-            {
-                DeferredEditorActions.MarkTransitionSaved();
-                return await SaveEditedAppAsync();
-            }
-            // A clean editor only needs its category preview applied before it is left.
-            _editor.ApplyCategoryPreview(draft[PresentationDraft.CategoryKey] == null ? null : (string)draft[PresentationDraft.CategoryKey]);
-            return true;
-        }
-
         private List<string> CategoryNames()
         {
             List<string> names = new List<string>();
             foreach (CategoryInfo c in _categories.Categories) { names.Add(c.Name); }
             return names;
-        }
-
-        private async Task SetEditorDefaultInstallPathAsync()
-        {
-            if (_inspector == null || !_inspector.Editing || _editor.EditorMode != ProgramEditMode.Website) { return; }
-            // Each probe takes a new token. A result is applied only if no newer probe started
-            // while it was awaiting.
-            int token = ++_downloadSourceProbeToken;
-            SearchOptions search = PortableCatalog.ReadOptions();
-            string url = ProgramEditorPanel.GitHubUrlFor(_editor.CurrentApp);
-            string release = null;
-            if (url.Length > 0)
-            {
-                // Cancellation propagates. Any other fetch failure just leaves the release
-                // unknown.
-                try { release = await Task.Run(delegate { return ReleaseVersion.Extract(PageDownload.Fetch(url, search), url); }); }
-                catch (OperationCanceledException) { throw; }
-                catch (Exception) { release = null; }
-            }
-            // The editor may have closed or switched mode during the await, so check again after
-            // each await.
-            if (IsDisposed || _inspector == null || !_inspector.Editing || token != _downloadSourceProbeToken) { return; }
-            string fileName = _editor.ExtensionlessAssetFileName();
-            string dir = await Task.Run(delegate { return DownloadSourceResolver.Resolve(_engine.Paths.Config, fileName, release); });
-            if (IsDisposed || _inspector == null || !_inspector.Editing || token != _downloadSourceProbeToken) { return; }
-            _editor.SetDownloadDirectoryPlaceholder(dir);
         }
 
         private void ApplyInspectorWidth()
@@ -683,57 +542,6 @@ namespace PortableManager.App.Pages
             if (_inspector.Width != width) { _inspector.Width = width; }
         }
 
-        private async Task<IList<string>> FetchReleaseFileNamesAsync(IDictionary<string, object> app)
-        {
-            string url = ProgramEditorPanel.GitHubUrlFor(app);
-            // No GitHub URL means no asset names.
-            if (url.Length == 0) { return new string[0]; }
-            try
-            {
-                return await Task.Run(delegate
-                {
-                    string release = ReleaseVersion.Extract(PageDownload.Fetch(url, PortableCatalog.ReadOptions()), url);
-                    return (IList<string>)PortableManager.App.Browser.GitHubSite.AssetNamesFor(release);
-                });
-            }
-            catch (OperationCanceledException) { throw; }
-            catch (Exception) { return new string[0]; }
-        }
-
-        private async Task BrowseGitHubAssetsAsync()
-        {
-            string url = ProgramEditorPanel.GitHubUrlFor(_editor.CurrentApp);
-            if (url.Length == 0) { _status.Text = "GitHub 주소가 없습니다."; return; }
-            if (!PortableManager.App.Browser.GitHubSite.IsReleasesPageUrl(url))
-            {
-                await BrowseReleaseAssetsAsync(url);
-                return;
-            }
-            _status.Text = "릴리즈 페이지 여는 중...";
-            string releaseUrl = null;
-            try
-            {
-                releaseUrl = await Task.Run(delegate
-                {
-                    string release = ReleaseVersion.Extract(PageDownload.Fetch(url, PortableCatalog.ReadOptions()), url);
-                    return PortableManager.App.Browser.GitHubSite.OrderedAssetUrl(
-                        PortableManager.App.Browser.GitHubSite.ReleaseUrlFor(url), release);
-                });
-            }
-            catch (OperationCanceledException) { throw; }
-            catch (Exception) { }
-            if (_inspector == null || !_inspector.Editing || _editor.EditorMode != ProgramEditMode.Website) { return; }
-            if (releaseUrl == null || releaseUrl.Length < 4)
-            {
-                // No fetchable release to anchor to: fall back to the releases list itself.
-                OpenAssetPicker(url);
-                return;
-            }
-            // Only one browser window may be open at a time.
-            if (BrowserWindow.IsOpen) { _status.Text = "브라우저가 이미 열려 있습니다. 먼저 닫아주세요."; return; }
-            OpenAssetPicker(releaseUrl);
-        }
-
         internal OperationStatusPill OperationStatus
         {
             get { return _opStatus; }
@@ -752,27 +560,6 @@ namespace PortableManager.App.Pages
             // Bring the notice to the front only when it is visible, so a hidden notice is not
             // reordered.
             if (_opStatus.Visible) { _opStatus.BringToFront(); }
-        }
-
-        private async Task VerifyEditedAppAsync()
-        {
-            try { await VerifyEditedAppCoreAsync(); }
-            catch (Exception exception)
-            {
-                // Restore the download button if verification ends before its own restore sites.
-                if (_downloadButton != null && !_downloadButtonOverridden)
-                {
-                    _downloadButton.Text = _downloadButtonOriginalText;
-                    _downloadButton.RestoreProgress();
-                    _downloadButton.Progress = -1;
-                    _downloadButton.Enabled = !_downloadButtonOverridden;
-                }
-                RestoreDownloadButtonText(null, false);
-                _downloadButtonOverridden = false;
-                _downloadButton.FlatAppearance.MouseOverBackColor = Color.FromArgb(249, 249, 249);
-                LogUi("VerifyEditedAppAsync", exception);
-                _status.Text = VerifyEditedAppError(exception);
-            }
         }
 
         private void AssignCategoryByName(AppItem row, string categoryName)

@@ -176,34 +176,6 @@ namespace PortableManager.App.Pages
             return "다른 작업이 끝난 뒤 다시 하세요(바꾼 것 없음).";
         }
 
-        /// <summary>선택 행을 비활성으로 옮깁니다</summary>
-        internal async Task DeactivateSelectedProgramsAsync()
-        {
-            List<AppItem> rows = _session.SelectedRows(_links.InactiveItems());
-            if (rows.Count == 0) return;
-            // Returns before try, so EndMoveBusy runs only once the change has really started.
-            if (!TryStartInactiveChange("비활성으로 옮기기")) return;
-            try
-            {
-                string error = await SetProgramsInactiveAsync(rows, true);
-                CheckExternalInstallPaths();
-                if (error == null) { Toast(TakeUncertainNote() + "을(를) 비활성으로 옮겼습니다. 비활성 보기에서 볼 수 있고 '활성화'로 되돌립니다."); return; }
-                bool partly = IsPartlyChanged(error);
-                _status.Text = error;
-                // Reloads only when the file may hold part of the change. Otherwise the list stays
-                // as drawn.
-                if (partly) ReloadList(null);
-                _actionBarLayoutKey = null;
-                LayoutActionBars();
-            }
-            catch (Exception error)
-            {
-                AppDiagnostics.LogException("Inactive.Deactivate", error);
-                _status.Text = "옮기지 못했습니다 - 관리 장부를 바꾸지 않았습니다(" + error.Message + ")";
-            }
-            finally { EndMoveBusy(); }
-        }
-
         /// <summary>선택한 링크를 비활성으로 옮깁니다</summary>
         internal void DeactivateSelectedLinks()
         {
@@ -220,120 +192,6 @@ namespace PortableManager.App.Pages
                 _status.Text = count + "개 링크를 비활성으로 옮겼습니다. 비활성 탭에서 볼 수 있고 '활성화'로 되돌립니다.";
             }
             catch (Exception error) { ShowLinkSaveError(error); }
-        }
-
-        /// <summary>선택 행을 활성으로 되돌립니다.</summary>
-        internal async Task ActivateSelectedAsync()
-        {
-            List<AppItem> rows = _session.SelectedRows(_store.InactiveItems);
-            if (rows.Count == 0) return;
-            if (InstallConfigEditingBlocked()) return;
-            // Blocked checks come before TryStartInactiveChange, so no busy state is left to undo.
-            // Exceptions are not caught here and go to the caller.
-            if (!TryStartInactiveChange("활성으로 되돌리기")) return;
-            try
-            {
-                string error = await SetProgramsInactiveAsync(rows, false);
-                SyncInactiveIfActive();
-                CheckExternalInstallPaths();
-                RefreshInstallStateFromEngine();
-                if (error == null) { Toast(TakeUncertainNote() + "을(를) 활성으로 되돌렸습니다. 자리 확인도 끝났어요."); }
-                else { _status.Text = error; }
-                _actionBarLayoutKey = null;
-                LayoutActionBars();
-            }
-            finally { EndMoveBusy(); }
-        }
-
-        /// <summary>편집 중인 행의 설치 경로를 엔진이 설치 위치로 받아 두게 합니다.</summary>
-        internal async Task RecognizeEditedInstallAsync()
-        {
-            AppItem row = _editingRow;
-            if (row == null || row.EngineId == "-") return;
-            if (InstallConfigEditingBlocked()) return;
-            LockConfig();
-            StartOperation();
-            try
-            {
-                _editor.Save(_editingRow);
-                SaveBeforeEngine();
-                // Returning here still runs finally, which reloads, unlocks and ends the
-                // operation.
-                if (!AppStates.UsingExternalInstall(_store.FindByKey(row.Key) ?? row)) return;
-                RegistrationResult result = await _engine.RecognizeArrivalAsync(row.EngineId, row.InstallPath, row.Name, _operationCancellation.Token);
-                PrepareAfterResult(result);
-                if (result.Ok) { _status.Text = row.Name + " - 지금 본 값을 내부 설치표에 가져다 두었어요(바꿔 쓰기 전까지)."; ReloadList(row); SelectNamed(row.Name); }
-                else _status.Text = result.Failed ? result.Error ?? "받아 두지 못했어요" : "받아 두지 못했어요 - 목록은 바뀌지 않았습니다.";
-                ShowMismatch(result);
-            }
-            catch (OperationCanceledException)
-            {
-                AppDiagnostics.BreadcrumbSnapshot();
-                _status.Text = "받아 두기를 중지했습니다(목록은 바뀌지 않았습니다).";
-                Toast("받아 두기를 중지했습니다.");
-            }
-            catch (Exception error)
-            {
-                AppDiagnostics.LogException("RecognizeArrival", error);
-                _status.Text = "받아 두지 못했어요 - 자리가 닿지 않았을 수 있습니다(" + error.Message + "). 목록을 새로고침해 확인하세요.";
-            }
-            finally
-            {
-                ReloadList(null);
-                UnlockConfig();
-                EndOperation();
-            }
-        }
-
-        /// <summary>
-        /// 선택 행을 비활성으로 옮기거나 활성으로 되돌립니다. 결과가 확실하지 않으면 설정 파일을 다시 읽어 실제 상태로 판단합니다.
-        /// </summary>
-        private async Task<string> SetProgramsInactiveAsync(List<AppItem> rows, bool inactive)
-        {
-            List<string> keys = new List<string>();
-            foreach (AppItem item in rows)
-            {
-                keys.Add(item.Key);
-            }
-            // Each call gets its own source. Storing it in _operationCancellation makes
-            // InactiveChangeIdle report busy and lets a stop reach the engine.
-            CancellationTokenSource operation = new CancellationTokenSource();
-            _operationCancellation = operation;
-            try
-            {
-                await _engine.SetInactiveAsync(keys, inactive, operation.Token);
-                return null;
-            }
-            catch (OperationCanceledException error)
-            {
-                if (!AppDiagnostics.CleanUserStop(error)) AppDiagnostics.LogException(inactive ? "Inactive.Do" : "Inactive.Undo", error);
-                // The wait uses CancellationToken.None so the same stop cannot cut it short. The
-                // id is built from the direction and the first key only. Callers never pass an
-                // empty list, which keys[0] needs.
-                UncertainResult final = await _engine.WaitForUncertainResultAsync("inactive-" + (inactive ? "add" : "remove") + "-" + keys[0], CancellationToken.None);
-                string outcome = final.Finished ? final.Failed ? " · 로컬 파일은 이전 판단입니다" : " · 로컬 파일은 이미 검증됐어요" : " · 엔진 완료 응답을 받지 못했지만 로컬 파일은 대상 상태로 확인됐어요";
-                return AfterUncertainChange(rows, inactive, "바뀌었는지 확인이 끝나지 않은 채 끊었어요(바뀌었는지는 화면의 상태를 확인)" + outcome);
-            }
-            catch (Exception error)
-            {
-                // A user stop that arrives as some other exception returns at once, without
-                // reloading the config file.
-                if (AppDiagnostics.CleanUserStop(error)) return "중지됨 - 바꾼 것이 없을 수 있어요. 먼저 새로고침하셔야 합니다.";
-                AppDiagnostics.Serious("Inactive.Unclear", error.Message + " (targets=" + keys.Count + ")");
-                UncertainResult final = await _engine.WaitForUncertainResultAsync("inactive-" + (inactive ? "add" : "remove") + "-" + keys[0], CancellationToken.None);
-                string unclear = final.UnclearFinal ? (inactive ? "활성에 남겨 두기" : "비활성 표시 유지") : "승인→이미 바뀜";
-                string prefix = final.UnclearFinal ? "FAIL-OPEN 마무리 승인: " : "바꾸기가 이미 반영됐어요: ";
-                string outcome = final.Finished ? (final.Failed ? " · 로컬 파일 그대로" : " · 로컬 파일 이미 " + unclear) : " · 로컬 파일은 " + unclear + " 상태로 확인됨 · 엔진 응답만 끊김";
-                // answered is true here, so a fully confirmed result stores the "error while
-                // redrawing after save" note instead of the "no completion reply" note.
-                return AfterUncertainChange(rows, inactive, prefix + error.GetType().Name + outcome, true);
-            }
-            finally
-            {
-                // Disposes and clears the field only while it still holds this call's source, so a
-                // newer operation's source is left alone.
-                if (_operationCancellation == operation) { operation.Dispose(); _operationCancellation = null; }
-            }
         }
 
         /// <summary>결과가 확실하지 않은 바꾸기 뒤 설정 파일을 다시 읽어, 요청한 행이 목표 상태인지로 안내 글을 정합니다</summary>
@@ -404,6 +262,8 @@ namespace PortableManager.App.Pages
         private void OnPageDisposed(object sender, EventArgs e)
         {
             _toolTip.Dispose();
+            // The debounce timer is not a child control, so it has to be disposed along with the page.
+            _orderSaveDebounce.Dispose();
             // Icons and UI state are disposed only when this page created them. Shared instances
             // are left to their owner.
             if (_ownsServices)
@@ -453,19 +313,6 @@ namespace PortableManager.App.Pages
         private void OnSortButtonClick(object sender, EventArgs e)
         {
             ShowSortMenu();
-        }
-
-        private void OnViewSwitchChanged(object sender, EventArgs e)
-        {
-            // The anchor is taken before the mode changes so the same place stays in view
-            // afterwards.
-            ScrollAnchor anchor = _grid == null ? null : _grid.CaptureScrollAnchor();
-            _grid.Mode = _viewSwitch.SelectedIndex == 1 ? LibraryViewMode.List : LibraryViewMode.Image;
-            if (anchor != null)
-            {
-                _grid.RestoreScrollAnchor(anchor);
-            }
-            SaveViewState();
         }
 
         private void OnApplyViewRequested(object sender, EventArgs e)

@@ -8,7 +8,6 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using PortableManager.App.Controls;
 using PortableManager.App.Engine;
-using PortableManager.App.Helpers;
 using PortableManager.App.Infrastructure;
 
 namespace PortableManager.App.Pages

@@ -280,7 +280,7 @@ namespace PortableManager.App.Pages {
         // 항목만 엔진에 등록을 요청한다.
         public static async Task<ShareImportOutcome> ImportAsync(IWin32Window owner, IUpdaterEngine engine, string text, CancellationToken token) {
             var read = ProgramShareCodec.Decode(text, AppVersion.Display);
-            if (read.Kind != ShareReadKind.Ready) {
+            if (read.Kind != ShareReadKind.Ok) {
                 Tell(owner, Title, read.Message, MessageBoxIcon.Warning);
                 return null;
             }
