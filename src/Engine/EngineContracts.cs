@@ -74,6 +74,10 @@ namespace PortableManager.App.Engine
     /// </summary>
     internal static class EngineData
     {
+        public static string String(IDictionary<string, object> data, string key) { return String(data, key, ""); }
+
+        public static bool Boolean(IDictionary<string, object> data, string key) { return Boolean(data, key, false); }
+
         public static string String(IDictionary<string, object> data, string key, string fallback)
         {
             if (data == null)
