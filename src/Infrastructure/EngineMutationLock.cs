@@ -235,6 +235,9 @@ namespace PortableManager.App.Infrastructure
                 walked = i + 1;
             }
 
+            // Off Windows the kernel32 calls do not exist; the walk above already refused links, so
+            // the walked full path is the answer.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) { return full; }
             string resolved;
             try { resolved = Resolve(fullyWalked); }
             catch
@@ -281,6 +284,11 @@ namespace PortableManager.App.Infrastructure
         private static FileStream OpenExclusiveRegularFile(string path)
         {
             string full = Path.GetFullPath(path);
+            // Off Windows an unshared FileStream stands in for the kernel32 open.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                return new FileStream(full, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            }
             // Share mode 0 keeps every other opener out while the handle lives. OpenAlways creates
             // the file if missing. The open-reparse-point flag opens a link itself rather than its
             // target, so the attribute check sees it.
