@@ -96,11 +96,6 @@ namespace PortableManager.App.Infrastructure
     internal static class ConfigJson
     {
         /// <summary>
-        /// Deeper nesting is refused, so hostile input cannot exhaust the stack.
-        /// </summary>
-        private const int MaxDepth = 256;
-
-        /// <summary>
         /// Strict JSON (RFC 8259) with one leading U+FEFF allowed. Throws ConfigJsonException;
         /// a repeated name in one object gives a message starting with "같은 키".
         /// </summary>
@@ -108,7 +103,7 @@ namespace PortableManager.App.Infrastructure
         {
             if (json == null) { throw new ConfigJsonException("JSON 내용이 없습니다."); }
             int pos = json.Length > 0 && json[0] == '\uFEFF' ? 1 : 0;
-            JsonNode node = ParseValue(json, ref pos, 0);
+            JsonNode node = ParseValue(json, ref pos);
             SkipSpace(json, ref pos);
             if (pos < json.Length) { throw Error(json, pos, "값 뒤에 다른 내용이 있습니다"); }
             return node;
@@ -210,14 +205,13 @@ namespace PortableManager.App.Infrastructure
             while (pos < json.Length && (json[pos] == ' ' || json[pos] == '\t' || json[pos] == '\n' || json[pos] == '\r')) { pos++; }
         }
 
-        private static JsonNode ParseValue(string json, ref int pos, int depth)
+        private static JsonNode ParseValue(string json, ref int pos)
         {
-            if (depth > MaxDepth) { throw Error(json, pos, "너무 깊게 중첩되어 있습니다"); }
             SkipSpace(json, ref pos);
             if (pos >= json.Length) { throw Error(json, pos, "값이 없습니다"); }
             char c = json[pos];
-            if (c == '{') { return ParseObject(json, ref pos, depth); }
-            if (c == '[') { return ParseArray(json, ref pos, depth); }
+            if (c == '{') { return ParseObject(json, ref pos); }
+            if (c == '[') { return ParseArray(json, ref pos); }
             if (c == '"')
             {
                 int start = pos;
@@ -235,7 +229,7 @@ namespace PortableManager.App.Infrastructure
             return ParseNumber(json, ref pos);
         }
 
-        private static JsonObjectNode ParseObject(string json, ref int pos, int depth)
+        private static JsonObjectNode ParseObject(string json, ref int pos)
         {
             JsonObjectNode obj = new JsonObjectNode();
             HashSet<string> seen = new HashSet<string>(StringComparer.Ordinal);
@@ -253,7 +247,7 @@ namespace PortableManager.App.Infrastructure
                 SkipSpace(json, ref pos);
                 if (pos >= json.Length || json[pos] != ':') { throw Error(json, pos, "':'가 와야 합니다"); }
                 pos++;
-                JsonNode value = ParseValue(json, ref pos, depth + 1);
+                JsonNode value = ParseValue(json, ref pos);
                 obj.Members.Add(new JsonMember { Key = key, RawKey = rawKey, Value = value });
                 SkipSpace(json, ref pos);
                 if (pos < json.Length && json[pos] == ',') { pos++; continue; }
@@ -262,7 +256,7 @@ namespace PortableManager.App.Infrastructure
             }
         }
 
-        private static JsonArrayNode ParseArray(string json, ref int pos, int depth)
+        private static JsonArrayNode ParseArray(string json, ref int pos)
         {
             JsonArrayNode array = new JsonArrayNode();
             pos++;
@@ -270,7 +264,7 @@ namespace PortableManager.App.Infrastructure
             if (pos < json.Length && json[pos] == ']') { pos++; return array; }
             while (true)
             {
-                array.Items.Add(ParseValue(json, ref pos, depth + 1));
+                array.Items.Add(ParseValue(json, ref pos));
                 SkipSpace(json, ref pos);
                 if (pos < json.Length && json[pos] == ',') { pos++; continue; }
                 if (pos < json.Length && json[pos] == ']') { pos++; return array; }
