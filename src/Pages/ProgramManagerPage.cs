@@ -203,7 +203,7 @@ namespace PortableManager.App.Pages
         int _mainDbPresenceAnswered;
         bool _leavePromptOpen;
         Action _testEnded;
-        static readonly string[] EngineRecordFields;
+        static readonly string[] EngineRecordFields = { "Id", "CurrentVersion", "LastTransactionId", "LastUpdateUtc", "ReleaseId", "AssetFingerprint", "SelectorFingerprint", "SelectorChange", "ETag", "SourceVersion", "RollbackPath", "InstalledManifest", "ExternalInstall", "Inactive", "InactiveUtc", "LegacyVersionCapture", "ArchivePasswordProtected", "LastDownloadVersion" };
         List<string> _lastInstallerLines;
         bool _lastOperationWasInstaller;
         InstallerDownloadResult _lastInstallerResult;

@@ -1,0 +1,234 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using PortableManager.App.Engine;
+using PortableManager.App.Infrastructure;
+using Xunit;
+
+namespace PortableManager.Tests
+{
+    // The records jobs through the real engine: add, edit, inactive, delete, order, backup, share.
+    public class RecordsEngineTests : IDisposable
+    {
+        private const string X = "{\"Name\":\"Xed\",\"SourceType\":\"GitHub\",\"Repo\":\"o/xed\",\"InstallPath\":\"Apps\\\\Xed\",\"Id\":\"11111111-1111-1111-1111-111111111111\",\"CurrentVersion\":\"1.0\",\"ETag\":\"e1\"}";
+        private const string Y = "{\"Name\":\"yak\",\"SourceType\":\"WinGet\",\"WinGetPackageId\":\"y.yak\",\"InstallPath\":\"Apps\\\\yak\"}";
+        private readonly List<string> _roots = new List<string>();
+
+        public void Dispose() { foreach (string root in _roots) { try { Directory.Delete(root, true); } catch { } } }
+
+        private string NewRoot(params string[] apps)
+        {
+            string root = Path.Combine(Path.GetTempPath(), "pm-records-" + Guid.NewGuid().ToString("N"));
+            _roots.Add(root);
+            Directory.CreateDirectory(Path.Combine(root, "runtime"));
+            File.WriteAllText(ConfigOf(root), "{\"SchemaVersion\":4,\"Settings\":{\"DefaultAppDir\":\"Apps\"},\"Apps\":[" + string.Join(",", apps) + "]}");
+            return root;
+        }
+
+        private static string ConfigOf(string root) { return Path.Combine(root, "runtime", "config.json"); }
+
+        private static EngineResponse Run(string root, string action, params object[] pairs)
+        {
+            EngineRequest request = new EngineRequest { Action = action };
+            for (int i = 0; i < pairs.Length; i += 2) request.Data[(string)pairs[i]] = pairs[i + 1];
+            return EmbeddedEngine.CreateEngine(root).ExecuteAsync(request, CancellationToken.None).GetAwaiter().GetResult();
+        }
+
+        private static AppLibraryStore Store(string root)
+        {
+            AppLibraryStore store = new AppLibraryStore(new ConfigRepository(ConfigOf(root)));
+            store.Reload(true);
+            return store;
+        }
+
+        private static string Names(string root) { return string.Join(",", Store(root).Items.Select(i => i.Name)); }
+
+        [Fact]
+        public void ManualEntriesAreCreatedAndAddedToTheirListsAndAnEmptyNameIsRefused()
+        {
+            string root = NewRoot(X);
+            Assert.Equal("프로그램 이름을 입력해주세요.", Run(root, "newManualApp", "Provider", "Scoop", "Name", " ").Message);
+            foreach (string purpose in new[] { "", "VersionOnly", "Installer" })
+            {
+                string name = "Tool: " + (purpose.Length == 0 ? "main" : purpose);
+                EngineResponse draft = Run(root, "newManualApp", "Provider", "Scoop", "Name", name);
+                Assert.True(draft.Success, draft.Message);
+                Dictionary<string, object> app = new Dictionary<string, object>(EngineData.Dictionary(draft.Data, "App"));
+                Assert.Equal(Path.Combine("Apps", name.Replace(':', '_')), app["InstallPath"]);
+                Assert.Equal("main", app["ScoopBucket"]);
+                // As the Add page does after "설정 만들기": the list and the source field.
+                app["Purpose"] = purpose;
+                app["ScoopManifest"] = "tool";
+                if (purpose == "Installer") { app["InstallPath"] = ""; app["DownloadFolder"] = "Installers"; }
+                EngineResponse saved = Run(root, "saveNewApp", "App", app);
+                Assert.True(saved.Success, saved.Message);
+                AppItem listed = Store(root).FindByName(name, purpose);
+                Assert.Equal(EngineData.String(EngineData.Dictionary(saved.Data, "App"), "Id"), listed.EngineId);
+            }
+            Dictionary<string, object> clash = new Dictionary<string, object> { { "Name", "Other" }, { "Repo", "o/o" }, { "InstallPath", "Apps\\Xed\\sub" } };
+            Assert.Contains("Xed", Run(root, "saveNewApp", "App", clash).Message);
+        }
+
+        [Fact]
+        public void EditorSaveKeepsRecordsAnUpdateWroteAndTheDefaultPathFollowsTheName()
+        {
+            string root = NewRoot(Y, X);
+            Dictionary<string, object> edited = new Dictionary<string, object>(Store(root).FindByName("Xed").Raw);
+            Dictionary<string, object> loaded = new Dictionary<string, object> { { "Id", edited["Id"] }, { "CurrentVersion", "1.0" }, { "ETag", "e1" } };
+            edited["Name"] = "Xed2";
+            edited["ProcessName"] = "xed.exe";
+            // An update finished while the editor was open.
+            File.WriteAllText(ConfigOf(root), File.ReadAllText(ConfigOf(root)).Replace("\"1.0\"", "\"2.0\""));
+            EngineResponse saved = Run(root, "saveExistingApp", "App", edited, "Index", 1, "ExpectedName", "Xed", "Base", loaded);
+            Assert.True(saved.Success, saved.Message);
+            IDictionary<string, object> raw = Store(root).FindByName("Xed2").Raw;
+            Assert.Equal("2.0", raw["CurrentVersion"]);
+            Assert.Equal("xed.exe", raw["ProcessName"]);
+            Assert.Equal("11111111-1111-1111-1111-111111111111", raw["Id"]);
+            Assert.Contains("변경되었습니다", Run(root, "saveExistingApp", "App", edited, "Index", 1, "ExpectedName", "Xed", "Base", loaded).Message);
+            Assert.Equal(Path.Combine("Apps", "A_b"), EngineData.String(Run(root, "defaultAppPath", "Name", " A/b. ").Data, "InstallPath"));
+        }
+
+        [Fact]
+        public void ProgramsMoveToInactiveAndBackWithNothingElseChanged()
+        {
+            string root = NewRoot(X, Y);
+            EngineResponse moved = Run(root, "setAppsInactive", "Indices", new[] { 1 }, "ExpectedNames", new[] { "YAK " }, "ExpectedIds", new[] { "" }, "Inactive", true);
+            Assert.True(moved.Success, moved.Message);
+            IDictionary<string, object> raw = Store(root).FindByName("yak").Raw;
+            Assert.True(AppStates.IsInactive(raw));
+            Assert.True(raw.ContainsKey("InactiveUtc"));
+            Assert.Equal("Xed,yak", Names(root));
+            Assert.True(Run(root, "setAppsInactive", "Indices", new[] { 1 }, "ExpectedNames", new[] { "yak" }, "ExpectedIds", new[] { "" }, "Inactive", false).Success);
+            raw = Store(root).FindByName("yak").Raw;
+            Assert.False(raw.ContainsKey("Inactive") || raw.ContainsKey("InactiveUtc"));
+            Assert.Equal("y.yak", raw["WinGetPackageId"]);
+        }
+
+        [Fact]
+        public void RegistrationsAreDeletedByTheFastPathOrByTheEngine()
+        {
+            string root = NewRoot(X, Y, "{\"Name\":\"Zed\",\"Repo\":\"o/z\",\"InstallPath\":\"Apps\\\\Zed\"}");
+            Assert.Equal(RegistrationRemovalOutcome.Done, RegistrationRemoval.TryRemove(ConfigOf(root), new[] { 0 }, new[] { "Xed" }).Outcome);
+            // Test-ready artefacts send the removal to the engine.
+            File.WriteAllText(Path.Combine(root, "runtime", "ALLOW_REAL_UPDATES.flag"), "");
+            Assert.Equal(RegistrationRemovalOutcome.UseEngine, RegistrationRemoval.TryRemove(ConfigOf(root), new[] { 1 }, new[] { "Zed" }).Outcome);
+            Directory.CreateDirectory(Path.Combine(root, ".updater-transactions"));
+            File.WriteAllText(Path.Combine(root, ".updater-transactions", "txn-1.json"), "{}");
+            Assert.False(Run(root, "removeApps", "Indices", new[] { 1 }, "ExpectedNames", new[] { "Zed" }, "ExpectedIds", new[] { "" }).Success);
+            File.Delete(Path.Combine(root, ".updater-transactions", "txn-1.json"));
+            EngineResponse removed = Run(root, "removeApps", "Indices", new[] { 1, 1 }, "ExpectedNames", new[] { "Zed", "Zed" }, "ExpectedIds", new[] { "", "" });
+            Assert.True(removed.Success, removed.Message);
+            Assert.Equal(1, EngineData.Int32(removed.Data, "Removed", 0));
+            Assert.Equal("yak", Names(root));
+            Assert.True(Directory.Exists(root));
+        }
+
+        [Fact]
+        public void SortByNameAndDraggedOrderPersistAndAStalePlanIsRefused()
+        {
+            string root = NewRoot(Y.Replace("yak", "Bee"), X, Y);
+            AppLibraryStore store = Store(root);
+            NameSortPlan plan = NameSortPlan.Build(store.Items, store.Items, item => "");
+            EngineResponse sorted = Run(root, "sortAppsByName", "ExpectedKeys", plan.ExpectedKeys, "NewOrder", plan.NewOrder);
+            Assert.True(sorted.Success, sorted.Message);
+            Assert.Equal("Bee,Xed,yak", Names(root));
+            // A drag of yak to the top, keyed on the rows as the page has them.
+            store = Store(root);
+            string[] keys = store.Items.Select((item, i) => NameSortPlan.OrderKey(item, i)).ToArray();
+            Assert.True(Run(root, "moveAppOrder", "ExpectedKeys", keys, "NewOrder", new[] { 2, 0, 1 }).Success);
+            Assert.Equal("yak,Bee,Xed", Names(root));
+            Assert.Contains("목록이 바뀌었습니다", Run(root, "moveAppOrder", "ExpectedKeys", keys, "NewOrder", new[] { 1, 0, 2 }).Message);
+            Assert.Equal("yak,Bee,Xed", Names(root));
+        }
+
+        [Fact]
+        public void BackupOfSelectedProgramsRestoresIntoAnotherConfigWithTheirMemos()
+        {
+            string source = NewRoot(Y, X.Replace("\"ETag\"", "\"ArchivePasswordMode\":\"Stored\",\"ArchivePasswordProtected\":\"blob\",\"ETag\""));
+            string target = NewRoot(Y.Replace("yak", "Other").Replace("}", ",\"Id\":\"11111111-1111-1111-1111-111111111111\"}"));
+            string file = Path.Combine(source, "Backups", "AppSettings.json");
+            AppItem xed = Store(source).FindByName("Xed");
+            MemoStore memos = new MemoStore(Path.Combine(source, "runtime"));
+            memos.Set(xed.EngineId, "Xed", "메모");
+            EngineResponse exported = Run(source, "exportAppSettings", "Indices", new[] { 1 }, "ExpectedNames", new[] { "Xed" }, "OutputPath", file);
+            Assert.True(exported.Success, exported.Message);
+            Assert.Equal(1, memos.WriteSidecar(EngineData.String(exported.Data, "Path"), new[] { xed }));
+            Assert.DoesNotContain("blob", File.ReadAllText(file));
+
+            EngineResponse restored = Run(target, "importAppSettings", "InputPath", file);
+            Assert.True(restored.Success, restored.Message);
+            IDictionary<string, object> raw = Store(target).FindByName("Xed").Raw;
+            Assert.False(raw.ContainsKey("ETag"));
+            Assert.NotEqual("11111111-1111-1111-1111-111111111111", raw["Id"]);
+            Assert.Equal(raw["Id"], EngineData.List(restored.Data, "Ids")[0]);
+            MemoStore restoredMemos = new MemoStore(Path.Combine(target, "runtime"));
+            restoredMemos.ImportSidecar(file, new List<RestoredProgram> { new RestoredProgram { Name = "Xed", EngineId = (string)raw["Id"] } });
+            Assert.Equal("메모", restoredMemos.Get((string)raw["Id"], "Xed"));
+            // A name already in the list cancels the whole restore.
+            Assert.Contains("Xed", Run(target, "importAppSettings", "InputPath", file).Message);
+            Assert.Equal("Other,Xed", Names(target));
+        }
+
+        [Fact]
+        public void SharedSettingsTravelAsPmshareAndRegisterAllOrNothing()
+        {
+            string source = NewRoot(X, Y.Replace("}", ",\"WebsiteAllowedHosts\":\"cdn.example.org\",\"DeleteItems\":[\"old\"]}"));
+            EngineResponse exported = Run(source, "shareExport", "Indices", new[] { 0, 1 }, "ExpectedNames", new[] { "Xed", "yak" }, "ExpectedIds", new[] { "", "" });
+            Assert.True(exported.Success, exported.Message);
+            string json = EngineData.String(exported.Data, "Json");
+            Assert.DoesNotContain("InstallPath", json);
+            Assert.DoesNotContain("CurrentVersion", json);
+            string text = ProgramShareCodec.Encode(json, EngineData.Int32(exported.Data, "Count", 0));
+            Assert.Equal(ShareReadKind.Damaged, ProgramShareCodec.Decode(text.Replace("Bytes: ", "Bytes: 1"), AppVersion.Display).Kind);
+            Assert.Equal(ShareReadKind.NeedsNewerApp, ProgramShareCodec.Decode(text.Replace("\r\nVersion: 1", "\r\nVersion: 2"), AppVersion.Display).Kind);
+            ShareReadResult read = ProgramShareCodec.Decode(text, AppVersion.Display);
+            Assert.Equal(ShareReadKind.Ok, read.Kind);
+
+            // The receiver already has Xed from the same repository and another "yak".
+            string target = NewRoot(X, Y.Replace("y.yak", "other.yak"));
+            ShareInspection inspection = ShareInspection.From(Run(target, "shareInspect", "Json", read.Json).Data);
+            Assert.Equal("Duplicate", inspection.Rows[0].Status);
+            ShareRow yak = inspection.Rows[1];
+            Assert.Equal("NameTaken", yak.Status);
+            Assert.Equal("yak (2)", yak.Name);
+            Assert.Equal(Path.Combine("Apps", "yak (2)"), yak.InstallPath);
+            Assert.Equal("cdn.example.org", yak.Hosts.Single().Host);
+            Assert.Contains(yak.Effects, e => e.StartsWith("[주의]"));
+            object[] decisions = inspection.Rows.Select(r => (object)new Dictionary<string, object> { { "Position", r.Position }, { "Include", r.Registrable } }).ToArray();
+            EngineResponse registered = Run(target, "shareRegister", "Json", read.Json, "Decisions", decisions, "ConfigKey", inspection.ConfigKey);
+            Assert.True(registered.Success, registered.Message);
+            Assert.Equal(1, EngineData.Int32(registered.Data, "Duplicates", 0));
+            Assert.Equal(Path.Combine("Apps", "yak (2)"), Store(target).FindByName("yak (2)").InstallPath);
+            // The list changed since the review: nothing more is registered.
+            Assert.False(Run(target, "shareRegister", "Json", read.Json, "Decisions", decisions, "ConfigKey", inspection.ConfigKey).Success);
+            Assert.Equal("Xed,yak,yak (2)", Names(target));
+        }
+
+        [Fact]
+        public void TheRowGuardRefusesAStaleBatchAndABusyLockAnswersEngineBusy()
+        {
+            string root = NewRoot(X, Y);
+            string before = File.ReadAllText(ConfigOf(root));
+            Assert.Contains("외부에서 변경", Run(root, "setAppsInactive", "Indices", new[] { 1, 0 }, "ExpectedNames", new[] { "yak", "Other" }, "ExpectedIds", new[] { "", "" }, "Inactive", true).Message);
+            Assert.Contains("외부에서 변경", Run(root, "shareExport", "Indices", new[] { 0 }, "ExpectedNames", new[] { "Xed" }, "ExpectedIds", new[] { "22222222-2222-2222-2222-222222222222" }).Message);
+            Assert.Contains("바뀌었습니다", Run(root, "removeApps", "Indices", new[] { 0, 5 }, "ExpectedNames", new[] { "Xed", "yak" }).Message);
+            // Another engine process holds the mutation lock meanwhile.
+            string held = Path.Combine(root, "held");
+            string script = ". '" + EmbeddedEngine.Prepare().CorePath + "'; Initialize-EngineContext -ProjectRoot '" + root
+                + "'; [void](Enter-EngineMutationLock); Set-Content '" + held + "' 1; while (Test-Path '" + held + "') { Start-Sleep -Milliseconds 50 }";
+            using (Process holder = Process.Start(new ProcessStartInfo(ProcessPowerShellEngine.FindPowerShell(), "-NoProfile -Command \"" + script + "\"") { UseShellExecute = false }))
+            {
+                for (int i = 0; i < 300 && !File.Exists(held); i++) Thread.Sleep(50);
+                EngineResponse busy = Run(root, "removeApps", "Indices", new[] { 0 }, "ExpectedNames", new[] { "Xed" });
+                File.Delete(held);
+                holder.WaitForExit(10000);
+                Assert.Equal("ENGINE_BUSY", EngineData.String(busy.Data, "ErrorCode"));
+            }
+            Assert.Equal(before, File.ReadAllText(ConfigOf(root)));
+        }
+    }
+}
