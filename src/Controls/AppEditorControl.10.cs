@@ -48,7 +48,7 @@ namespace PortableManager.App.Controls {
       }
       // The handler is copied to a local first, so an unsubscribe between the null check and the
       // call cannot cause a null call.
-      var handler = qc;
+      var handler = ChocolateyAnalyzeRequested;
       if (handler != null) handler(this, new ChocolateyAnalyzeEventArgs { PackageId = packageId });
     }
 
@@ -97,7 +97,7 @@ namespace PortableManager.App.Controls {
     internal string ChocolateyPayloadPathText { get { return (_chocolateyPayloadPath.Text ?? "").Trim(); } }
 
     private void RaiseAggregatorAutoFill(string provider) {
-      var handler = pz;
+      var handler = AggregatorAutoFillRequested;
       if (handler == null || _sourceApp == null) return;
       var pageInput = _fileHorsePageUrl;
       var pageUrl = (pageInput.Text ?? "").Trim();

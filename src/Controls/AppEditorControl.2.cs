@@ -9,20 +9,12 @@ namespace PortableManager.App.Controls
     public sealed partial class AppEditorControl : UserControl
     {
         /// <summary>
-        /// Because this event declares its own add and remove accessors, C# does not let the class
-        /// raise it by the event's name. The same applies to every event below.
+        /// Field-like, so the class raises it by the event's name. The same applies to every event
+        /// below.
         /// </summary>
-        internal event EventHandler<SourceForgeFilesEventArgs> SourceForgeFilesRequested
-        {
-            add { qa += value; }
-            remove { qa -= value; }
-        }
+        internal event EventHandler<SourceForgeFilesEventArgs> SourceForgeFilesRequested;
 
-        internal event EventHandler<ExtractionTrialEventArgs> ExtractionTrialRequested
-        {
-            add { qb += value; }
-            remove { qb -= value; }
-        }
+        internal event EventHandler<ExtractionTrialEventArgs> ExtractionTrialRequested;
 
         /// <summary>
         /// Null unless the host assigns it, so any reader must handle null. It lets the host
@@ -30,65 +22,25 @@ namespace PortableManager.App.Controls
         /// </summary>
         internal Func<DownloadChoice, string> InstallerChoiceOverride { get; set; }
 
-        internal event EventHandler<ChocolateyAnalyzeEventArgs> ChocolateyAnalyzeRequested
-        {
-            add { qc += value; }
-            remove { qc -= value; }
-        }
+        internal event EventHandler<ChocolateyAnalyzeEventArgs> ChocolateyAnalyzeRequested;
 
-        internal event EventHandler WebsiteHelperRequested
-        {
-            add { qd += value; }
-            remove { qd -= value; }
-        }
+        internal event EventHandler WebsiteHelperRequested;
 
-        public event EventHandler VerifyRequested
-        {
-            add { qe += value; }
-            remove { qe -= value; }
-        }
+        public event EventHandler VerifyRequested;
 
-        public event EventHandler SaveRequested
-        {
-            add { qf += value; }
-            remove { qf -= value; }
-        }
+        public event EventHandler SaveRequested;
 
-        public event EventHandler CancelRequested
-        {
-            add { qg += value; }
-            remove { qg -= value; }
-        }
+        public event EventHandler CancelRequested;
 
-        public event EventHandler DefaultInstallPathRequested
-        {
-            add { qh += value; }
-            remove { qh -= value; }
-        }
+        public event EventHandler DefaultInstallPathRequested;
 
-        public event EventHandler RecognizeInstallRequested
-        {
-            add { qi += value; }
-            remove { qi -= value; }
-        }
+        public event EventHandler RecognizeInstallRequested;
 
-        public event EventHandler GitHubAssetsRequested
-        {
-            add { qj += value; }
-            remove { qj -= value; }
-        }
+        public event EventHandler GitHubAssetsRequested;
 
-        internal event EventHandler MemoRequested
-        {
-            add { qk += value; }
-            remove { qk -= value; }
-        }
+        internal event EventHandler MemoRequested;
 
-        internal event EventHandler ProgramNameChanged
-        {
-            add { ql += value; }
-            remove { ql -= value; }
-        }
+        internal event EventHandler ProgramNameChanged;
 
         /// <summary>
         /// Null until the host assigns it. The host supplies the asynchronous lookup of release

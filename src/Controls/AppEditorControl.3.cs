@@ -132,7 +132,7 @@ namespace PortableManager.App.Controls
             _name = AddText(basics, "표시 이름", null);
             // The _loadingValues guard keeps programmatic filling from being reported as a user
             // rename. The same guard appears on most handlers below.
-            _name.TextChanged += delegate { if (!_loadingValues) Raise(NameChanged); };
+            _name.TextChanged += delegate { if (!_loadingValues) Raise(ProgramNameChanged); };
             _category = AddChoice(basics, "분류", new[]
             {
                 new EditorChoice("기타", "기타"), new EditorChoice("브라우저", "브라우저"),
@@ -159,6 +159,7 @@ namespace PortableManager.App.Controls
             _githubRepo = AddText(_githubGroup, "GitHub 저장소", null);
             _includePreRelease = AddCheck(_githubGroup, "프리릴리스 포함");
             // Remember the user's prerelease choice per purpose during this editing session.
+            _preReleaseByPurpose = new Dictionary<string, bool>();
             _includePreRelease.CheckedChanged += delegate
             {
                 // A null purpose and an empty purpose share one dictionary entry. Values set while
@@ -222,6 +223,7 @@ namespace PortableManager.App.Controls
             _scoopAdvancedStart = scoopRowsStart;
             // Every advanced row starts hidden. The list keeps them so that SetScoopAdvancedOpen
             // can show and hide the same set later.
+            _scoopAdvancedRows = new List<Control>();
             for (int scoopInput = scoopRowsStart; scoopInput < _scoopGroup.Controls.Count; scoopInput++)
             {
                 Control scoopRow = _scoopGroup.Controls[scoopInput];
@@ -295,6 +297,7 @@ namespace PortableManager.App.Controls
             _websiteVersionRegex = AddText(_websiteGroup, "버전 찾기 규칙", null);
             UiKit.SetCue(_websiteVersionRegex, "예: Version\\s*[:\\-]?\\s*v?(?<version>[0-9.]+)");
             _websiteVersionPreview = AddHint(_websiteGroup, "");
+            _websiteVersionRegexRows = new List<Control>();
             for (int i = versionRegexRowsFrom; i < _websiteGroup.Controls.Count; i++)
             {
                 _websiteVersionRegexRows.Add(_websiteGroup.Controls[i]);
@@ -353,6 +356,8 @@ namespace PortableManager.App.Controls
             AddButtonRow(_websiteGroup, _websitePicker);
             // 시험 안내를 버튼과 붙인다 — 떨어지면 확인을 누를 결과인 줄 모른다
             _websitePreview = AddHint(_websiteGroup, "");
+            _websiteFoldRows = new List<Control>();
+            _websiteDownloadRows = new List<Control>();
             for (int i = foldRowsFrom; i < _websiteGroup.Controls.Count; i++)
             {
                 _websiteFoldRows.Add(_websiteGroup.Controls[i]);
@@ -427,7 +432,7 @@ namespace PortableManager.App.Controls
                 Visible = false
             };
             _toolTip.SetToolTip(_githubAssetPicker, "최신 릴리스의 실제 파일 목록에서 받을 파일을 고르면 '파일 선택 규칙'을 그 파일 이름으로 바꿉니다. 이름에 버전이 들어 있으면 다음 버전에서 맞지 않으니 '파일명으로 쉬운 Wildcard 규칙 만들기'로 버전 부분을 *로 바꾸세요.");
-            _githubAssetPicker.Click += delegate { Raise(GitHubPicker); };
+            _githubAssetPicker.Click += delegate { Raise(GitHubAssetsRequested); };
             AddButtonRow(fg, _wildcardBuilder, _githubAssetPicker);
             _excludeRegex = AddText(fg, "제외할 파일 규칙", null);
             _selectHighestAssetVersion = AddCheck(fg, "여러 파일 중 파일명 버전이 가장 높은 항목 선택");
@@ -439,7 +444,7 @@ namespace PortableManager.App.Controls
             _browseInstallPath.Click += delegate { BrowseInstallPath(); };
             _defaultInstallPath = new FlatButton("기본 폴더로", ButtonVariant.Secondary, Glyph.Refresh);
             _toolTip.SetToolTip(_defaultInstallPath, "설정의 기본 설치 폴더 아래 프로그램 이름 폴더로 되돌립니다.");
-            _defaultInstallPath.Click += delegate { Raise(DefaultInstallRequested); };
+            _defaultInstallPath.Click += delegate { Raise(DefaultInstallPathRequested); };
             _recognizeInstall = new FlatButton(RecognizeInstallText, ButtonVariant.Secondary, Glyph.Search);
             _toolTip.SetToolTip(_recognizeInstall, "이 설치 폴더에 이미 있는 프로그램을 찾아 실행 파일의 버전을 읽습니다(실행 · 다운로드 · 파일 변경 없음). 고른 파일과 버전을 확인한 뒤에만 기록합니다.");
             _recognizeInstall.Click += delegate
@@ -517,10 +522,11 @@ namespace PortableManager.App.Controls
             };
             _choosePromoteFolder = new FlatButton("폴더 선택", ButtonVariant.Secondary, Glyph.Folder);
             _toolTip.SetToolTip(_choosePromoteFolder, "이번 배포 파일을 작업 폴더에 받아 풀어 본 뒤 폴더 목록에서 고릅니다(설치 · 저장 안 함).");
-            _choosePromoteFolder.Click += delegate { Raise(PromotePickerRequested); };
+            _choosePromoteFolder.Click += delegate { Raise(PromoteFolderTreeRequested); };
             AddButtonRow(ins, _choosePromoteFolder);
             AddHint(ins, PromoteFolderNote);
             _promoteFolderExample = AddHint(ins, "");
+            _promoteFolderRows = new List<Control>();
             CollectRows(ins, promoteRowsFrom, _promoteFolderRows);
             _renameSettings = AddManageButton(ins, "파일 이름 자동 변경 설정", Glyph.Edit);
             _renameSettings.Click += delegate { ShowRenameSettings(); };
@@ -563,6 +569,7 @@ namespace PortableManager.App.Controls
             // The full construction order of the version section's rows is recorded from index 0
             // before any row is hidden. This lets later reordering or visibility changes rebuild
             // against it.
+            _versionBuiltOrder = new List<Control>();
             CollectRows(ver, 0, _versionBuiltOrder);
 
             // 추가 옵션 구역은 접을 수 있으며 — 접을 때 숨는 건 갈무리된 줄(본문 말고)
@@ -591,6 +598,7 @@ namespace PortableManager.App.Controls
                 _archivePasswordInput.Enabled = ChoiceValue(_archivePasswordMode, "") == "Stored";
                 UpdateExtraOptionsTitle();
             };
+            _extraPasswordRows = new List<Control>();
             CollectRows(_extraSection, extraRows, _extraPasswordRows);
             _extraLineAfterPassword = AddSeparator(_extraSection);
             extraRows = _extraSection.Controls.Count;
@@ -599,11 +607,13 @@ namespace PortableManager.App.Controls
             // These title refreshes are not guarded by _loadingValues, so the folded header also
             // matches values set during loading.
             _createFolders.TextChanged += delegate { UpdateExtraOptionsTitle(); };
+            _extraFolderRows = new List<Control>();
             CollectRows(_extraSection, extraRows, _extraFolderRows);
             _extraLineAfterFolders = AddSeparator(_extraSection);
             extraRows = _extraSection.Controls.Count;
             _allowDowngrade = AddCheck(_extraSection, "낮은 버전 설치 허용");
             _allowDowngrade.CheckedChanged += delegate { UpdateExtraOptionsTitle(); };
+            _extraDowngradeRows = new List<Control>();
             CollectRows(_extraSection, extraRows, _extraDowngradeRows);
             _extraLineAfterDowngrade = AddSeparator(_extraSection);
             extraRows = _extraSection.Controls.Count;
@@ -613,9 +623,11 @@ namespace PortableManager.App.Controls
                 new EditorChoice(ProgramPatchAimp, ProgramPatchAimpLabel)
             });
             _programPatch.SelectedIndexChanged += delegate { ApplyProgramPatchState(); UpdateExtraOptionsTitle(); };
+            _extraPatchRows = new List<Control>();
             CollectRows(_extraSection, extraRows, _extraPatchRows);
             // The whole extra section order, including separators, is recorded after all groups
             // exist. Visibility is applied only after that.
+            _extraBuiltOrder = new List<Control>();
             CollectRows(_extraSection, 0, _extraBuiltOrder);
             ApplyExtraOptionsVisibility();
 

@@ -478,7 +478,7 @@ namespace PortableManager.App.Controls
             // The gate is refreshed before the status is set, so the hint and the status show the
             // same reason. The Save event is raised only when SaveBlocker returns empty.
             if (blocker.Length > 0) { UpdateSaveGate(); SetStatus(NotYetSavedPrefix + blocker); return; }
-            Raise(Save);
+            Raise(SaveRequested);
         }
         internal string SaveHintText { get { return _saveHintShown ? _saveHint.Text : ""; } }
         internal bool SaveButtonEnabled { get { return _save.Enabled; } }
@@ -505,7 +505,7 @@ namespace PortableManager.App.Controls
             // Non-policy purposes never keep an install path. The policy purpose asks the form for
             // a default only when the path is blank, so a typed path is kept.
             if (normalized.Length > 0) _installPath.Text = "";
-            else if ((_installPath.Text ?? "").Trim().Length == 0) Raise(FillDefaultInstallPath);
+            else if ((_installPath.Text ?? "").Trim().Length == 0) Raise(DefaultInstallPathRequested);
             // “설치 파일 — 설치하지 않고 보관” 보관 폴더가 비어 있으면 기본 폴더를 넣는다.
             if (normalized == "Installer")
             {

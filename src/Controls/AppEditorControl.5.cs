@@ -969,7 +969,7 @@ namespace PortableManager.App.Controls
                     // Returning false lets the open combo handle Esc and close its list.
                     return false;
                 }
-                Raise(EditorCancel);
+                Raise(CancelRequested);
                 return true;
             }
             if (keyData == Keys.Enter)
@@ -1006,7 +1006,7 @@ namespace PortableManager.App.Controls
             {
                 return false;
             }
-            Raise(EditorCancel);
+            Raise(CancelRequested);
             return true;
         }
 

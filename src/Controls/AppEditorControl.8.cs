@@ -406,7 +406,7 @@ namespace PortableManager.App.Controls
             }
             SetStatus("GitHub 출처로 바꿨습니다 (저장 전): " + r + (note.Length > 0 ? " · 표시 이름을 '" + note + "'(으)로 바꿨습니다" : "")
                 + " · 최신 릴리스의 파일 목록에서 받을 파일을 고른 뒤 저장하세요.");
-            ContinueAfterSwitch(delegate { if (string.Equals(EngineData.String(_sourceApp, "SourceType", ""), "GitHub", StringComparison.OrdinalIgnoreCase)) Raise(GitHubAssetChoiceRequested); });
+            ContinueAfterSwitch(delegate { if (string.Equals(EngineData.String(_sourceApp, "SourceType", ""), "GitHub", StringComparison.OrdinalIgnoreCase)) Raise(GitHubAssetsRequested); });
             return true;
         }
 

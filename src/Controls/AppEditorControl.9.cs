@@ -515,7 +515,7 @@ public sealed partial class AppEditorControl : UserControl
         }
         // The purpose is set before listeners are told the list changed.
         SetPurpose("Installer");
-        var handler = InstallerListChanged;
+        var handler = PurposeChanged;
         if (handler != null) handler(this, EventArgs.Empty);
         return true;
     }

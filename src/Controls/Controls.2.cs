@@ -373,7 +373,7 @@ namespace PortableManager.App.Controls
             center.Controls.Add(_detail);
 
             Panel footer = new Panel { Dock = DockStyle.Bottom, Height = Theme.S(60), BackColor = Theme.Background };
-            _apply = new FlatButton(move ? "변경하여 이동" : "경로 변경", ButtonVariant.Primary, move ? Glyph.Move : Glyph.FolderOpen);
+            _apply = new FlatButton(move ? "변경하여 이동" : "경로 변경", ButtonVariant.Primary, Glyph.Folder);
             // Cancel is only offered when there is something to cancel; otherwise the button just
             // closes.
             _close = new FlatButton(_preview.CanApply ? "취소" : "닫기", ButtonVariant.Secondary, Glyph.None) { DialogResult = DialogResult.Cancel };

@@ -150,7 +150,7 @@ namespace PortableManager.App.Controls
                 Theme.DrawRound(g, Theme.Blend(backdrop, stateColor, state == StepState.Current ? (Theme.IsDark ? 70 : 60) : (Theme.IsDark ? 35 : 28)), box, Theme.Sf(6), state == StepState.Current ? 1.6f : 1f);
                 int badgeSize = Theme.S(14);
                 RectangleF badge = new RectangleF(rect.Left + Theme.S(10), rect.Top + Theme.S(9), badgeSize, badgeSize);
-                Color badgeColor = StatusToneLabel.IconColor(state == StepState.Attention ? StatusTone.Caution : state == StepState.Done ? StatusTone.Ready : StatusTone.Neutral, fill);
+                Color badgeColor = StatusToneLabel.IconColor(state == StepState.Attention ? StatusTone.Warning : state == StepState.Done ? StatusTone.Success : StatusTone.Neutral, fill);
                 if (state == StepState.Done) Glyphs.Draw(g, Glyph.Check, badge, badgeColor, Math.Max(1.5f, Theme.Sf(1.8f)));
                 else if (state == StepState.Attention) Glyphs.Draw(g, Glyph.Warning, badge, badgeColor, Math.Max(1.5f, Theme.Sf(1.8f)));
                 else if (state == StepState.Current) { using (var dot = new SolidBrush(Theme.Accent)) g.FillEllipse(dot, badge.X + Theme.Sf(3), badge.Y + Theme.Sf(3), badgeSize - Theme.Sf(6), badgeSize - Theme.Sf(6)); }

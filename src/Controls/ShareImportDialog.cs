@@ -341,7 +341,7 @@ namespace PortableManager.App.Controls {
             if (!string.Equals(row.Name, row.SharedName, StringComparison.Ordinal)) b.Append(" (공유된 이름: ").Append(row.SharedName).Append(")");
             b.Append("\r\n목록: ").Append(row.ListLabel).Append(" · 출처: ").Append(row.SourceType);
             if (row.Condition.Length > 0) b.Append("\r\n조건: ").Append(row.Condition);
-            if (row.Purpose == ShareInstallPaths.KeyInstall) {
+            if (row.Purpose == AppPurposes.Manage) {
                 b.Append("\r\n설치 폴더(이 PC): ").Append(row.InstallPath).Append(row.FolderExists ? " - 이미 있는 폴더입니다. 첫 설치 · 업데이트 때 이 폴더를 씁니다." : "");
             } else if (row.Purpose == "Installer") {
                 b.Append("\r\n설치 파일 저장 폴더(이 PC): ").Append(row.DownloadFolder);

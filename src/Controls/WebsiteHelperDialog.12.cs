@@ -9,7 +9,7 @@ namespace PortableManager.App.Controls
     internal sealed partial class WebsiteHelperDialog : ThemedDialog
     {
         // 이 목록을 '설치판 다운로드'(설치하지 않고 확인·저장만) 목적으로 돌리고 다시 시험한다.
-        private async Task SwitchToInstallerAsync()
+        private async Task ChooseDownloadOnlyAsync()
         {
             if (_busy) return;
             // Already an installer list: only the choice is reset to DownloadOnly, with no

@@ -205,7 +205,7 @@ namespace PortableManager.App.Controls
             StatusTone tone = passed ? StatusTone.Success : StatusTone.Warning;
             Theme.FillRound(pe.Graphics, StatusToneLabel.ToneBackColor(tone, back), box, Theme.Sf(6f));
             Theme.DrawRound(pe.Graphics, Theme.Blend(back, passed ? Theme.Success : Theme.Warning, Theme.IsDark ? 45 : 35), box, Theme.Sf(6f), 1f);
-            Glyphs.Draw(pe.Graphics, passed ? Glyph.CheckCircle : Glyph.Warning,
+            Glyphs.Draw(pe.Graphics, passed ? Glyph.Check : Glyph.Warning,
                 new RectangleF(Theme.S(10), Theme.S(10), Theme.S(16), Theme.S(16)),
                 StatusToneLabel.IconColor(tone, StatusToneLabel.ToneBackColor(tone, back)),
                 Math.Max(1.5f, Theme.Sf(1.8f)));

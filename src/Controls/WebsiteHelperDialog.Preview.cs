@@ -12,7 +12,7 @@ using PortableManager.App.Infrastructure;
 namespace PortableManager.App.Controls {
     internal sealed partial class WebsiteHelperDialog {
         // ---- 미리보기 (엔진에 시험을 묻고 결과를 보여 준다) ----
-        private async System.Threading.Tasks.Task<bool> RunPreviewAsync() {
+        private async System.Threading.Tasks.Task<bool> TestAsync() {
             // Runs the engine's dry run for the current settings, at most four times, and returns
             // true only when the last result is Ready. The AIMP flag is consumed here, so an
             // "AimpPortable" choice survives only for the run that its own button started; any

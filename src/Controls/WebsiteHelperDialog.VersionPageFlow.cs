@@ -11,7 +11,7 @@ namespace PortableManager.App.Controls {
         /// When pageUrl is null the address box is read instead. Returns true only when at least
         /// one version statement was found.
         /// </summary>
-        public async System.Threading.Tasks.Task<bool> AnalyzeVersionPageAsync(string pageUrl = null) {
+        public async System.Threading.Tasks.Task<bool> FindVersionStatementsAsync(string pageUrl = null) {
             if (_busy)
                 return false;
             //   주소를 넘겨 받았는데 화면 주소 칸이 비어 있으면 칸을 읽어 온 주소로 고쳐 쓰지 않는다
