@@ -17,6 +17,12 @@ namespace PortableManager.App.Controls
             // The tooltip component is created in code rather than through a designer container,
             // so it is disposed here together with the control.
             Disposed += delegate { _toolTip.Dispose(); };
+            // Nothing is loaded yet: the empty state LoadValues starts each app from, so the
+            // layout passes below can read it.
+            _purpose = "";
+            _websiteDetectedVersion = ""; _websiteDetectedFile = ""; _websitePageText = ""; _websitePageTextUrl = "";
+            _websiteDetectionPage = ""; _websiteState = ""; _websiteFailureField = ""; _websiteFailureText = "";
+            _preserveItems = new List<string>(); _deleteItems = new List<string>(); _renameOriginal = ""; _renameTarget = "";
             Dock = DockStyle.Fill;
             BackColor = Theme.Background;
             BorderStyle = BorderStyle.None;

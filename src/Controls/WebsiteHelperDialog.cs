@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Threading;
@@ -210,6 +211,390 @@ namespace PortableManager.App.Controls
         private int _answerGeneration;
         private int _centerShownCount;
         private bool _versionPageChoiceShown;
+
+        /// <summary>
+        /// Builds the helper window: the address row on top, the work area (steps, summary,
+        /// provider / name / filter / entry rows, then the file list over the version choice area)
+        /// beside the result area, and the status and buttons at the bottom. Nothing is requested
+        /// until '분석' is pressed.
+        /// </summary>
+        public WebsiteHelperDialog(string pageUrl, string programName,
+            Func<string, IProgress<EngineProgress>, CancellationToken, Task<WebsiteHelperAnalysis>> analyze,
+            Func<WebsiteHelperPreviewRequest, IProgress<EngineProgress>, CancellationToken, Task<WebsiteHelperPreview>> preview)
+        {
+            _analyze = analyze;
+            _preview = preview;
+            _programName = programName ?? "";
+            _renameTo = "";
+            _purposeNow = "";
+            _installerChoice = "";
+            _archiveDuplicateChoice = "";
+            _channelChoice = "";
+            _guideChannel = "";
+            _releaseTypeChoice = "";
+            _rangeFrom = "";
+            _pendingHostFile = "";
+            _hostAllowedNow = "";
+            _hostUnsafeReason = "";
+            _lastPreviewKey = "";
+            _detailProviderKind = "";
+            _detailProviderId = "";
+            _phrasePageUrl = "";
+            _guideKind = "";
+            _guideTriedFor = "";
+            _alternativeChosen = "";
+            _analyzedUrl = "";
+            _nextAction = "";
+            _testHintDefault = "";
+            _noVersionLine = "";
+            _busyText = "";
+            _progressText = "";
+            _extractLabel = "EXE 추출 가능 여부 확인";
+            _extraHosts = new List<string>();
+            _extraHostFamilies = new List<string>();
+            _pendingHosts = new List<string>();
+            _deleteItemsAdded = new List<string>();
+            _guideOtherWays = new List<string>();
+            _guideTried = new List<string>();
+            _breathing = new List<FlatButton>();
+
+            Text = "Website 설정 도우미" + (_programName.Length > 0 ? " · " + _programName : "");
+            FormBorderStyle = FormBorderStyle.Sizable;
+            MaximizeBox = true;
+            ClientSize = Theme.S(1200, 780);
+            MinimumSize = Theme.S(760, 560);
+            _helperTip = UiKit.CreateToolTip();
+            int pad = Theme.S(16);
+
+            // ── address row
+            _header = new Panel { Dock = DockStyle.Top, Height = Theme.S(56), BackColor = Theme.Background };
+            _urlLabel = new ThemedLabel { Text = "공식 페이지 주소", Role = "strong", AutoSize = true, UseMnemonic = false };
+            _url = new TextBox { Font = Theme.BodyFont, Text = (pageUrl ?? "").Trim() };
+            _analyzeButton = new FlatButton("분석", ButtonVariant.Primary, Glyph.Search);
+            _helperTip.SetToolTip(_analyzeButton, "페이지와 링크를 읽기만 합니다 (온라인 확인 · 파일은 받지 않음 · 저장 안 함).");
+            _stopButton = new FlatButton("중지", ButtonVariant.Secondary, Glyph.Stop) { Visible = false };
+            _header.Controls.AddRange(new Control[] { _urlLabel, _url, _analyzeButton, _stopButton });
+            _header.Resize += delegate
+            {
+                int y = (_header.Height - _analyzeButton.Height) / 2;
+                _analyzeButton.Location = new Point(_header.ClientSize.Width - pad - _analyzeButton.Width, y);
+                _stopButton.Location = new Point(_header.ClientSize.Width - pad - _stopButton.Width, y);
+                int buttonLeft = Math.Min(_analyzeButton.Left, _stopButton.Left);
+                _urlLabel.Location = new Point(pad, (_header.Height - _urlLabel.Height) / 2);
+                _url.SetBounds(_urlLabel.Right + Theme.S(8), (_header.Height - _url.Height) / 2,
+                    Math.Max(Theme.S(120), buttonLeft - Theme.S(8) - _urlLabel.Right - Theme.S(8)), _url.Height);
+            };
+
+            // ── work area (left or top): steps, summary and the optional rows above the list
+            _steps = new HelperStepStrip { Dock = DockStyle.Top };
+            _summaryPanel = new Panel { Dock = DockStyle.Top, Height = Theme.S(54), Padding = Theme.P(16, 4, 16, 4), BackColor = Theme.Background };
+            _summary = new Label
+            {
+                Dock = DockStyle.Fill, AutoSize = false, AutoEllipsis = true, UseMnemonic = false,
+                ForeColor = Theme.Muted, Font = Theme.MetaFont, BackColor = Color.Transparent
+            };
+            _summaryPanel.Controls.Add(_summary);
+
+            _gitHubRow = new Panel { Dock = DockStyle.Top, Height = Theme.S(52), Visible = false, BackColor = Theme.Background };
+            _gitHubText = NewRowText();
+            _gitHubSwitch = new FlatButton("GitHub로 등록하기", ButtonVariant.Secondary, Glyph.External);
+            _gitHubRow.Controls.AddRange(new Control[] { _gitHubText, _gitHubSwitch });
+
+            _nameRow = new Panel { Dock = DockStyle.Top, Height = Theme.S(48), Visible = false, BackColor = Theme.Background };
+            _nameText = NewRowText();
+            _nameSwitch = new FlatButton("이름 바꾸기", ButtonVariant.Secondary, Glyph.Edit);
+            _nameRow.Controls.AddRange(new Control[] { _nameText, _nameSwitch });
+
+            _filterRow = new Panel { Dock = DockStyle.Top, Height = Theme.S(32), Padding = Theme.P(16, 4, 16, 0), BackColor = Theme.Background };
+            _allLinks = new CheckBox
+            {
+                Text = "모든 링크 보기 (받을 파일이 아닌 링크 · 광고 · 다른 사이트 포함)", AutoSize = true,
+                ForeColor = Theme.Text, Font = Theme.MetaFont, BackColor = Color.Transparent, Location = new Point(pad, Theme.S(6))
+            };
+            _filterRow.Controls.Add(_allLinks);
+
+            _entryRow = new Panel { Dock = DockStyle.Top, Height = Theme.S(52), Visible = false, BackColor = Theme.Background };
+            _entryText = NewRowText();
+            _entryButton = new FlatButton("그 페이지에서 분석", ButtonVariant.Secondary, Glyph.Refresh);
+            _entryRow.Controls.AddRange(new Control[] { _entryText, _entryButton });
+
+            // ── file list over the version choice area
+            _list = new ListView
+            {
+                Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, HideSelection = false,
+                MultiSelect = false, ShowItemToolTips = true, BorderStyle = BorderStyle.None,
+                BackColor = Theme.Card, ForeColor = Theme.Text, Font = Theme.BodyFont
+            };
+            Theme.ApplyNativeTheme(_list);
+            _list.Columns.Add("판단", Theme.S(120));
+            _list.Columns.Add("파일", Theme.S(220));
+            _list.Columns.Add("종류", Theme.S(180));
+            _list.Columns.Add("채널", Theme.S(70));
+            _list.Columns.Add("버전", Theme.S(90));
+            _list.Columns.Add("호스트", Theme.S(120));
+            _list.Columns.Add("링크", Theme.S(220));
+            _list.Columns.Add("근거", Theme.S(200));
+            _list.Columns.Add("확인", Theme.S(120));
+            _listFrame = new Surface { Dock = DockStyle.Fill, Padding = Theme.P(1) };
+            _listFrame.Controls.Add(_list);
+
+            _choicePanel = new Panel { Dock = DockStyle.Top, Height = Theme.S(200), BackColor = Theme.Background };
+            _guidePanel = new Panel { Visible = false, BackColor = Theme.Background };
+            _guideText = new Label { AutoSize = false, UseMnemonic = false, ForeColor = Theme.Text, Font = Theme.BodyFont, BackColor = Color.Transparent };
+            _guidePanel.Controls.Add(_guideText);
+            _guideButtons = new FlatButton[4];
+            _guideActions = new string[_guideButtons.Length];
+            for (int i = 0; i < _guideButtons.Length; i++)
+            {
+                _guideButtons[i] = new FlatButton("", ButtonVariant.Secondary, Glyph.None) { Visible = false };
+                _guidePanel.Controls.Add(_guideButtons[i]);
+            }
+            _choiceLabel = NewCaption("버전 확인 방법");
+            _versionChoice = NewChoice(VersionChoiceLabels);
+            _helperTip.SetToolTip(_versionChoice, VersionMethodHint);
+            _advanced = new CheckBox { Text = "고급", AutoSize = true, ForeColor = Theme.Text, Font = Theme.BodyFont, BackColor = Color.Transparent };
+            _choiceHint = NewHint(VersionMethodHint);
+            _customLabel = NewCaption("버전 찾기 규칙");
+            _customRegex = new TextBox { Font = Theme.BodyFont, Visible = false };
+            _helperTip.SetToolTip(_customRegex, CustomRuleTip);
+            _versionResult = NewHint("");
+            _releaseTypeLabel = NewCaption("배포 구분");
+            _releaseTypeCombo = NewChoice(new[] { "지금 설정과 같은 구분", "구분 없이 가장 최신" });
+            _releaseTypeHint = NewHint("");
+            _pastePhrase = new FlatButton("버전 문구 붙여넣기", ButtonVariant.Secondary, Glyph.Edit);
+            _openVersionPage = new FlatButton("버전이 적힌 다른 페이지 ▸", ButtonVariant.Ghost, Glyph.None);
+            _openManualLink = new FlatButton("다운로드 링크 붙여넣기 ▸", ButtonVariant.Ghost, Glyph.None);
+            _openHostRow = new FlatButton("다운로드 서버 허용 ▸", ButtonVariant.Ghost, Glyph.None);
+            _openRange = new FlatButton("버전 범위 ▸", ButtonVariant.Ghost, Glyph.None);
+            _rangeLabel = NewCaption("버전 범위");
+            _rangeInput = new TextBox { Font = Theme.BodyFont };
+            UiKit.SetCue(_rangeInput, "예: 6 · 6.4 · 6~7");
+            _rangeHint = NewHint(RangeExample);
+            _versionPageLabel = NewCaption("버전 페이지");
+            _versionPageUrl = new TextBox { Font = Theme.BodyFont };
+            UiKit.SetCue(_versionPageUrl, "https://공식 사이트의 소식 · 업데이트 내역 페이지");
+            _versionPageFind = new FlatButton("버전 문구 찾기", ButtonVariant.Secondary, Glyph.Search);
+            _versionPageHint = NewHint(VersionPageHint);
+            _versionPageChoice = NewChoice(new string[0]);
+            _versionPageChoice.Visible = false;
+            _passwordLabel = NewCaption("압축 파일 암호");
+            _passwordChoice = NewChoice(new[] { "암호 없음", "공식 페이지의 공개 암호 사용", "직접 입력 (이 PC에 보호 저장)" });
+            _passwordInput = new TextBox { Font = Theme.BodyFont, UseSystemPasswordChar = true };
+            UiKit.SetCue(_passwordInput, "새로 정하거나 바꿀 때만 입력");
+            _extractText = NewHint("");
+            _downloadOnly = new FlatButton("설치판 다운로드 목록에 등록", ButtonVariant.Secondary, Glyph.Download);
+            _extractTry = new FlatButton(_extractLabel, ButtonVariant.Secondary, Glyph.Search);
+            _helperTip.SetToolTip(_extractTry, ExtractTrialEffect + ".");
+            _otherFile = new FlatButton("다른 파일 선택", ButtonVariant.Ghost, Glyph.List);
+            _aimpPortableText = NewHint("AIMP 공식 설치 파일입니다. 'AIMP 전용 패치 적용'은 이 설치 파일을 격리된 임시 폴더에서 포터블로 실행해 만든 결과를 씁니다 (시험 · 업데이트 때만 실행).");
+            _aimpPortableTry = new FlatButton("AIMP 전용 패치 적용 시험", ButtonVariant.Secondary, Glyph.Search);
+            _hostLabel = NewCaption("허용할 서버");
+            _hostInput = new TextBox { Font = Theme.BodyFont };
+            UiKit.SetCue(_hostInput, "예: dl.example.com 또는 파일 주소 전체");
+            _hostAllow = new FlatButton("이 서버 허용하고 다시 시험", ButtonVariant.Secondary, Glyph.Check);
+            _hostNote = NewHint("");
+            _hostListLabel = NewHint("");
+            _hostRemoveChoice = NewChoice(new string[0]);
+            _hostRemove = new FlatButton("허용 목록에서 빼기", ButtonVariant.Secondary, Glyph.Trash);
+            _manualLabel = NewCaption("다운로드 링크");
+            _manualHref = new TextBox { Font = Theme.BodyFont };
+            UiKit.SetCue(_manualHref, "https://사이트의 다운로드 버튼에서 복사한 링크 주소");
+            _manualHint = NewHint(ManualLinkHint);
+            _testHint = NewHint("");
+            _choicePanel.Controls.AddRange(new Control[]
+            {
+                _guidePanel, _choiceLabel, _versionChoice, _advanced, _choiceHint, _customLabel, _customRegex,
+                _versionResult, _releaseTypeLabel, _releaseTypeCombo, _releaseTypeHint,
+                _pastePhrase, _openVersionPage, _openManualLink, _openHostRow, _openRange,
+                _rangeLabel, _rangeInput, _rangeHint,
+                _versionPageLabel, _versionPageUrl, _versionPageFind, _versionPageHint, _versionPageChoice,
+                _passwordLabel, _passwordChoice, _passwordInput,
+                _extractText, _downloadOnly, _extractTry, _otherFile, _aimpPortableText, _aimpPortableTry,
+                _hostLabel, _hostInput, _hostAllow, _hostNote, _hostListLabel, _hostRemoveChoice, _hostRemove,
+                _manualLabel, _manualHref, _manualHint, _testHint
+            });
+
+            _split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, BackColor = Theme.Background };
+            _split.Panel1.Padding = Theme.P(16, 0, 16, 4);
+            _split.Panel1.Controls.Add(_listFrame);
+            _split.Panel2.Padding = Theme.P(16, 0, 16, 0);
+            _split.Panel2.Controls.Add(_choicePanel);
+
+            // The body scrolls on its own when the window is smaller than its minimum (see
+            // UpdateBodyMinimum). Docking lays out the last-added control first, so the Fill split
+            // goes in first and the rows above it in reverse order.
+            _body = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Theme.Background };
+            _body.Controls.Add(_split);
+            _body.Controls.Add(_entryRow);
+            _body.Controls.Add(_filterRow);
+            _body.Controls.Add(_nameRow);
+            _body.Controls.Add(_gitHubRow);
+            _body.Controls.Add(_summaryPanel);
+            _body.Controls.Add(_steps);
+
+            // ── result area (right or bottom)
+            _detailHost = new Panel { Dock = DockStyle.Fill, AutoScroll = true, Padding = Theme.P(12, 8, 16, 8), BackColor = Theme.Background };
+            _detailTitle = new Label
+            {
+                Text = "선택한 파일 · 시험 결과", Dock = DockStyle.Top, Height = Theme.S(30), AutoSize = false,
+                UseMnemonic = false, ForeColor = Theme.Text, Font = Theme.BodyBoldFont, BackColor = Color.Transparent
+            };
+            _detailProviderRow = new Panel { Dock = DockStyle.Top, Height = Theme.S(96), Visible = false, BackColor = Theme.Background };
+            _detailProviderText = new Label { AutoSize = false, UseMnemonic = false, ForeColor = Theme.Text, Font = Theme.BodyFont, BackColor = Color.Transparent };
+            _detailProviderButton = new FlatButton("GitHub로 등록하기", ButtonVariant.Secondary, Glyph.External);
+            _detailProviderRow.Controls.AddRange(new Control[] { _detailProviderText, _detailProviderButton });
+            _detailStatus = new Label
+            {
+                Dock = DockStyle.Top, AutoSize = false, Visible = false, UseMnemonic = false,
+                Padding = Theme.P(0, 2, 0, 6), ForeColor = Theme.Text, Font = Theme.BodyFont, BackColor = Color.Transparent
+            };
+            _previewText = new TextBox
+            {
+                Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, WordWrap = true, ScrollBars = ScrollBars.Vertical,
+                BorderStyle = BorderStyle.None, BackColor = Theme.Card, ForeColor = Theme.Text, Font = Theme.BodyFont
+            };
+            _detailHost.Controls.Add(_previewText);
+            _detailHost.Controls.Add(_detailStatus);
+            _detailHost.Controls.Add(_detailProviderRow);
+            _detailHost.Controls.Add(_detailTitle);
+
+            _mainSplit = new SplitContainer { Dock = DockStyle.Fill, BackColor = Theme.Border };
+            _mainSplit.Panel1.BackColor = Theme.Background;
+            _mainSplit.Panel2.BackColor = Theme.Background;
+            _mainSplit.Panel1.Controls.Add(_body);
+            _mainSplit.Panel2.Controls.Add(_detailHost);
+
+            // ── status and buttons
+            _footer = new Panel { Dock = DockStyle.Bottom, Height = Theme.S(60), BackColor = Theme.Background };
+            _opStatus = new OperationStatusPill { BackColor = Theme.Background };
+            _status = new StatusToneLabel
+            {
+                AutoSize = false, AutoEllipsis = true, UseMnemonic = false, TextAlign = ContentAlignment.MiddleLeft,
+                ForeColor = Theme.Muted, Font = Theme.MetaFont
+            };
+            _test = new FlatButton("시험", ButtonVariant.Secondary, Glyph.Check);
+            _helperTip.SetToolTip(_test, "고른 파일과 버전 확인 방법으로 링크 확인 · 저장 뒤 확인과 같은 실제 확인 · 다음 버전 모의 시험을 합니다 (저장 안 함).");
+            _apply = new FlatButton("적용", ButtonVariant.Primary, Glyph.Check) { Enabled = false };
+            _helperTip.SetToolTip(_apply, "시험을 통과한 설정을 편집 화면의 Website 세부 설정에 넣습니다 (편집 화면에서 저장해야 반영됨).");
+            _cancel = new FlatButton("닫기", ButtonVariant.Secondary, Glyph.None) { DialogResult = DialogResult.Cancel };
+            _footer.Controls.AddRange(new Control[] { _opStatus, _status, _test, _apply, _cancel });
+            _footer.Resize += delegate
+            {
+                int gap = Theme.S(8);
+                int y = (_footer.Height - _apply.Height) / 2;
+                _cancel.Location = new Point(_footer.ClientSize.Width - pad - _cancel.Width, y);
+                _apply.Location = new Point(_cancel.Left - gap - _apply.Width, y);
+                _test.Location = new Point(_apply.Left - gap - _test.Width, y);
+                int pillWidth = Math.Min(Theme.S(240), Math.Max(0, (_test.Left - pad) / 3));
+                _opStatus.SetBounds(pad, y, pillWidth, _apply.Height);
+                _status.SetBounds(_opStatus.Right + gap, 0, Math.Max(0, _test.Left - gap - _opStatus.Right - gap), _footer.Height);
+            };
+
+            // Shown over the work area while the helper reads pages (see ShowCenterBusy).
+            _centerBusy = new HelperBusyPanel { Visible = false };
+            _busyTimer = new System.Windows.Forms.Timer { Interval = 1000 };
+            _fxTimer = new System.Windows.Forms.Timer { Interval = 40 };
+
+            // The Fill split goes in first, so the header and footer take their strips before it.
+            Controls.Add(_mainSplit);
+            Controls.Add(_header);
+            Controls.Add(_footer);
+            Controls.Add(_centerBusy);
+            CancelButton = _cancel;
+
+            // ── wiring (after every control exists, so no handler sees a half-built window)
+            _url.TextChanged += OnInputChanged;
+            _url.KeyDown += delegate (object sender, KeyEventArgs e) { KeyUrlAsync(e); };
+            _analyzeButton.Click += async delegate { await AnalyzeAsync(); };
+            _stopButton.Click += OnStopClick;
+            _busyTimer.Tick += OnBusyStatusClick;
+            _fxTimer.Tick += FxTimer_Tick;
+            _steps.StepClicked += Steps_StepClick;
+            _gitHubRow.Layout += OnGitHubRowLayout;
+            _gitHubSwitch.Click += OnProviderSwitchClick;
+            _nameRow.Layout += OnNameRowLayout;
+            _nameSwitch.Click += OnRenameClick;
+            _allLinks.CheckedChanged += List_SelectedIndexChanged;
+            _entryRow.Layout += EntryRow_Layout;
+            _entryButton.Click += async delegate { await AutoAnalyzeAsync(); };
+            _list.SelectedIndexChanged += CandidateChoice_Changed;
+            _split.SplitterMoving += Split_SplitterMoving;
+            _split.SplitterMoved += Split_SplitterMoved;
+            _mainSplit.SplitterMoving += MainSplit_SplitterMoving;
+            _mainSplit.SplitterMoved += MainSplit_SplitterMoved;
+            _choicePanel.Resize += ChoicePanel_Resize;
+            _guidePanel.Paint += GuidePanel_Paint;
+            for (int i = 0; i < _guideButtons.Length; i++)
+            {
+                int index = i;
+                _guideButtons[i].Click += async delegate { await ClickGuideAsync(index); };
+            }
+            _versionChoice.SelectedIndexChanged += VersionChoice_SelectedIndexChanged;
+            _advanced.CheckedChanged += Advanced_CheckedChanged;
+            _customRegex.TextChanged += ChoiceInput_Changed;
+            _customRegex.KeyDown += delegate (object sender, KeyEventArgs e) { KeyTestAsync(e); };
+            _releaseTypeCombo.SelectedIndexChanged += ReleaseType_SelectedIndexChanged;
+            _pastePhrase.Click += delegate { PasteNowAsync(); };
+            _openVersionPage.Click += VersionPageToggle_Click;
+            _openManualLink.Click += ManualToggle_Click;
+            _openHostRow.Click += HostToggle_Click;
+            _openRange.Click += RangeClick;
+            _rangeInput.TextChanged += RangeChanged;
+            _versionPageUrl.TextChanged += VersionPageUrl_TextChanged;
+            _versionPageFind.Click += delegate { FindVersionsNowAsync(); };
+            _versionPageChoice.SelectedIndexChanged += Choice_Changed;
+            _passwordChoice.SelectedIndexChanged += PasswordChoice_SelectedIndexChanged;
+            _downloadOnly.Click += delegate { TestDownloadOnlyApiAsync(); };
+            _extractTry.Click += delegate { UseExtractAsync(); };
+            _otherFile.Click += PickOtherFile_Click;
+            _aimpPortableTry.Click += delegate { UseAimpSetupAsync(); };
+            _hostInput.TextChanged += HostInput_TextChanged;
+            _hostInput.KeyDown += delegate (object sender, KeyEventArgs e) { KeyReportAsync(e); };
+            _hostAllow.Click += delegate { AllowAndRetestAsync(); };
+            _hostRemove.Click += RemoveHost_Click;
+            _manualHref.TextChanged += ManualHref_TextChanged;
+            _manualHref.KeyDown += delegate (object sender, KeyEventArgs e) { KeyTestAsync(e); };
+            _detailProviderRow.Paint += DetailProviderRow_Paint;
+            _detailProviderRow.Resize += DetailProviderRow_Resize;
+            _detailProviderButton.Click += DetailProvider_Click;
+            _test.Click += TestClick;
+            _apply.Click += Apply_Click;
+            Activated += FxRefresh_Activated;
+            Deactivate += FxRefresh_Deactivate;
+            VisibleChanged += FxRefresh_VisibleChanged;
+            Disposed += Dialog_Disposed;
+
+            _versionChoice.SelectedIndex = 0;
+            _passwordChoice.SelectedIndex = 0;
+            UpdateRangeHint();
+            UpdateHostNote();
+            UpdateHostList();
+            ApplyPurposeLayout();
+        }
+
+        private static Label NewRowText()
+        {
+            return new Label { AutoSize = false, AutoEllipsis = true, UseMnemonic = false, TextAlign = ContentAlignment.MiddleLeft, ForeColor = Theme.Text, Font = Theme.BodyFont, BackColor = Color.Transparent };
+        }
+
+        /// <summary>A caption the choice area places by its Location, so it sizes itself.</summary>
+        private static Label NewCaption(string text)
+        {
+            return new Label { Text = text, AutoSize = true, UseMnemonic = false, ForeColor = Theme.Text, Font = Theme.BodyFont, BackColor = Color.Transparent };
+        }
+
+        /// <summary>A wrapped note the choice area sizes with SetBounds.</summary>
+        private static Label NewHint(string text)
+        {
+            return new Label { Text = text ?? "", AutoSize = false, UseMnemonic = false, ForeColor = Theme.Muted, Font = Theme.MetaFont, BackColor = Color.Transparent };
+        }
+
+        private static ComboBox NewChoice(string[] items)
+        {
+            ComboBox box = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Font = Theme.BodyFont };
+            box.Items.AddRange(items);
+            return box;
+        }
 
         /// <summary>
         /// The ref bool matches calls whose result is a single BOOL. SetLastError lets a failed
