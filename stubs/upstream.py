@@ -6,9 +6,10 @@ downloads.sourceforge.net, {mirror}.dl.sourceforge.net; PortableApps is its proj
 Chocolatey (community.chocolatey.org, packages.chocolatey.org), FileHorse (www.filehorse.com) and
 vendor websites. Every answer is computed from the data folder stubs/upstream/ (see its README.md).
 
-    python3 stubs/upstream.py [--port 8931] [--block HOST[/PATH]]... [--rate-limit N] [--quiet]
+    python3 stubs/upstream.py [--port 8931] [--block HOST[/PATH]]... [--rate-limit N] [--quiet] [--exit-on-eof]
 
-It listens on 127.0.0.1 only (--port 0 = a free port) and prints "upstream: http://127.0.0.1:PORT".
+It listens on 127.0.0.1 only (--port 0 = a free port) and prints "upstream: http://127.0.0.1:PORT";
+with --exit-on-eof it stops when its standard input closes (so a test's server ends with the test run).
 A request for https://HOST/PATH?Q arrives as GET http://127.0.0.1:PORT/HOST/PATH?Q; the header
 "X-Forwarded-Proto: http" marks a logical http:// URL. Location headers are logical URLs again.
 Unknown hosts and https to an http-only host close the connection unanswered (as a failed connect).
@@ -816,8 +817,10 @@ def main(argv):
             RATE['limit'], i = int(value), i + 1
         elif arg == '--quiet':
             Handler.quiet = True
+        elif arg == '--exit-on-eof':
+            threading.Thread(target=lambda: (sys.stdin.read(), os._exit(0)), daemon=True).start()
         else:
-            sys.exit('usage: upstream.py [--port N] [--block HOST[/PATH]]... [--rate-limit N] [--quiet]')
+            sys.exit('usage: upstream.py [--port N] [--block HOST[/PATH]]... [--rate-limit N] [--quiet] [--exit-on-eof]')
         i += 1
     server = ThreadingHTTPServer(('127.0.0.1', port), Handler)
     server.daemon_threads = True

@@ -22,6 +22,8 @@
 #   Request-EngineInteraction           asks the user through the C# handler; returns @{ Accepted; Answer }
 #   Test-EngineCancelRequested / Assert-EngineNotCancelled   the cancel check; the throw answers Cancelled=true
 #   Write-EngineLog / Get-EngineLogDir  a line in LogDir (default <root>\logs); never throws
+#   Invoke-EngineWebRequest             every HTTP request (GET/HEAD, Range, download to a file, redirects, the
+#                                       GitHub token); honours PORTABLE_MANAGER_UPSTREAM (the stand-in stubs/upstream.py)
 # Response rules: lists go in @(...) (a one-item list stays a list), flags are $true/$false, counts [int],
 # text [string] (a string from Get-Content carries extra members that 5.1 would write as an object).
 
@@ -357,6 +359,103 @@ $script:EngineActions['ping'] = {
 # endregion
 
 # region Upstream web path
+# Every HTTP request of the engine goes through Invoke-EngineWebRequest, and only this function reads the
+# setting PORTABLE_MANAGER_UPSTREAM (for example http://127.0.0.1:8931, the stand-in stubs/upstream.py).
+# When it is set, a request for https://HOST/PATH?Q is sent to {setting}/HOST/PATH?Q, the header
+# X-Forwarded-Proto carrying the logical scheme, and each redirect that comes back is followed the same
+# way. Host checks, GitHub/SourceForge detection and the URLs shown and saved keep the logical URL, which
+# is what the result's Url, Hops and Location hold. Without the setting the real hosts are asked.
+# The token goes only to GitHub's own hosts (release files redirect to signed URLs that need none).
+# Returns StatusCode, Url (the final logical URL), Hops (every logical URL asked), Location (a redirect
+# left unfollowed, past MaximumRedirection), Headers, ContentType, ContentLength, Bytes, Text (for text
+# types) and File (OutFile). An HTTP error status is returned, not thrown; a failed connection throws.
+function Invoke-EngineWebRequest {
+    param(
+        [Parameter(Mandatory = $true)][string]$Uri,
+        [ValidateSet('GET', 'HEAD')][string]$Method = 'GET',
+        [hashtable]$Headers = @{},
+        [string]$Range = '',
+        [string]$OutFile = '',
+        [string]$Token = '',
+        [int]$MaximumRedirection = 10,
+        [int]$TimeoutSec = 100
+    )
+    $upstream = ([string]$env:PORTABLE_MANAGER_UPSTREAM).Trim().TrimEnd('/')
+    [Net.ServicePointManager]::SecurityProtocol = [Net.ServicePointManager]::SecurityProtocol -bor [Net.SecurityProtocolType]::Tls12
+    $logical = [Uri]$Uri
+    $hops = New-Object System.Collections.Generic.List[string]
+    $hops.Add($logical.AbsoluteUri)
+    for ($redirects = 0; ; $redirects++) {
+        $target = $logical
+        if ($upstream) { $target = [Uri]($upstream + '/' + $logical.Host + $logical.PathAndQuery) }
+        $request = [System.Net.WebRequest]::Create($target)
+        $request.Method = $Method
+        $request.AllowAutoRedirect = $false
+        $request.Timeout = $TimeoutSec * 1000
+        $request.ReadWriteTimeout = $TimeoutSec * 1000
+        $request.UserAgent = 'PortableManager'
+        $request.AutomaticDecompression = [Net.DecompressionMethods]::GZip -bor [Net.DecompressionMethods]::Deflate
+        foreach ($name in $Headers.Keys) {
+            $value = [string]$Headers[$name]
+            switch ($name) {
+                'Accept' { $request.Accept = $value }
+                'Referer' { $request.Referer = $value }
+                'User-Agent' { $request.UserAgent = $value }
+                default { $request.Headers[$name] = $value }
+            }
+        }
+        if ($Range -match '^bytes=(\d+)-(\d*)$') {
+            if ($matches[2]) { $request.AddRange([long]$matches[1], [long]$matches[2]) } else { $request.AddRange([long]$matches[1]) }
+        }
+        if ($Token -and @('api.github.com', 'github.com', 'raw.githubusercontent.com') -contains $logical.Host) {
+            $request.Headers['Authorization'] = 'Bearer ' + $Token
+        }
+        if ($upstream) { $request.Headers['X-Forwarded-Proto'] = $logical.Scheme }
+        try { $response = $request.GetResponse() }
+        catch [System.Net.WebException] {
+            $response = $_.Exception.Response
+            if ($null -eq $response) { throw }
+        }
+        $status = [int]$response.StatusCode
+        $location = $response.Headers['Location']
+        if ($location) { $location = (New-Object Uri($logical, $location)).AbsoluteUri }
+        if ($location -and @(301, 302, 303, 307, 308) -contains $status -and $redirects -lt $MaximumRedirection) {
+            $response.Close()
+            $logical = [Uri]$location
+            $hops.Add($location)
+            continue
+        }
+        $contentType = [string]$response.ContentType
+        $contentLength = [long]$response.ContentLength
+        $headerTable = @{}
+        foreach ($key in $response.Headers.AllKeys) { $headerTable[$key] = $response.Headers[$key] }
+        if ($location) { $headerTable['Location'] = $location }
+        $bytes = $null
+        $text = $null
+        try {
+            if ($Method -ne 'HEAD' -and $OutFile) {
+                $file = [IO.File]::Create($OutFile)
+                try { $response.GetResponseStream().CopyTo($file) } finally { $file.Dispose() }
+            } elseif ($Method -ne 'HEAD') {
+                $memory = New-Object IO.MemoryStream
+                $response.GetResponseStream().CopyTo($memory)
+                $bytes = $memory.ToArray()
+                if ($contentType -match '^(text/|application/(json|xml|atom|rss|xhtml|.*\+json|.*\+xml))|^$') {
+                    $encoding = [Text.Encoding]::UTF8
+                    if ($contentType -match 'charset=([\w-]+)') {
+                        try { $encoding = [Text.Encoding]::GetEncoding($matches[1]) } catch { }
+                    }
+                    $text = $encoding.GetString($bytes)
+                }
+            }
+        } finally { $response.Close() }
+        return [pscustomobject]@{
+            StatusCode = $status; Url = $logical.AbsoluteUri; Hops = $hops.ToArray(); Location = [string]$location
+            Headers = $headerTable; ContentType = $contentType; ContentLength = $contentLength
+            Bytes = $bytes; Text = $text; File = $OutFile
+        }
+    }
+}
 # endregion
 
 # region Settings
