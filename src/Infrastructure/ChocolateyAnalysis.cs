@@ -53,7 +53,7 @@ namespace PortableManager.App.Infrastructure {
             return choice;
         }
 
-        internal static void AddStrings(List<string> target, IList values) {
+        private static void AddStrings(List<string> target, IList values) {
             if (values == null) { return; }
             foreach (var item in values) {
                 var value = Convert.ToString(item);

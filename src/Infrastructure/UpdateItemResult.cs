@@ -29,7 +29,7 @@ public sealed class UpdateItemResult
 	{
 		get
 		{
-			return Category == UpdateItemCategory.CheckOnly
+			return Category == UpdateItemCategory.NewInstall
 				|| Category == UpdateItemCategory.Updated
 				|| Category == UpdateItemCategory.UpToDate;
 		}
