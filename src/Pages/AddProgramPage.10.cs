@@ -169,7 +169,25 @@ namespace PortableManager.App.Pages {
             }
         }
 
-        private async Task<bool> TryLeaveEditorAsync() {
+        // 결과를 더블클릭하면 그 줄을 골라 설정을 준비하고, autoCreate이면 준비된 설정을 바로 추가합니다.
+        private async Task PrepareRowAsync(SearchCandidate row, bool autoCreate) {
+            // Expander and no-result rows act on the single click (CellClick), not here.
+            if (row == null || row.Kind != SearchRowKind.Candidate) return;
+            int index = -1;
+            for (int i = 0; i < _results.Rows.Count; i++) {
+                if (ReferenceEquals(_results.Rows[i].DataBoundItem, row)) { index = i; break; }
+            }
+            // The row may have left the grid when streamed results were rebound.
+            if (index < 0) return;
+            _results.CurrentCell = _results.Rows[index].Cells[0];
+            IDictionary<string, object> before = _preparedApp;
+            await VerifyAndPopulate();
+            // Only a draft this preparation made is added; a failed or refused preparation can
+            // leave an earlier draft open, and that one is never added unasked.
+            if (autoCreate && _preparedApp != null && !ReferenceEquals(_preparedApp, before)) await AddPreparedAppAsync();
+        }
+
+        internal async Task<bool> TryLeaveEditorAsync() {
             // Without a prepared app there is nothing to lose.
             if (_preparedApp == null) return true;
             if (_editor.IsPreparing) {
@@ -203,7 +221,7 @@ namespace PortableManager.App.Pages {
                 _searchStatus.Text = "수정한 추가 설정을 저장하지 않고 닫았습니다.";
                 return true;
             }
-            if (choice == UnsavedChoice.Cancel) {
+            if (choice == UnsavedChoice.KeepEditing) {
                 _searchStatus.Text = "추가 설정 편집을 계속합니다.";
                 if (_editor.CanFocus) _editor.Focus();
                 return false;

@@ -200,7 +200,7 @@ namespace PortableManager.App.Pages {
                     _editor.Enabled = true;
                 }
             } else if (_editor.IsWebsiteSource) {
-                await VerifyPreparedWebsiteAsync(app, wasDirty, requestedCategory, ended);
+                await PrepareWebsiteTestAsync(app, wasDirty, requestedCategory, ended);
             } else {
             // Neither a version-only check nor a website source applies here. The engine resolves
             // the latest version and matching files without saving.

@@ -104,7 +104,7 @@ namespace PortableManager.App.Pages
                 ended();
             }
             _editor.ShowWebsitePicker(picker,
-                async (candidate, directUrl) => await ProbeLinkAsync(candidate, directUrl));
+                (candidate, hosts) => WebsiteTestAction.ProbeAsync(_engine, pageUrl, candidate, hosts));
         }
 
         public async Task<bool> AddPreparedAppAsync()
@@ -150,7 +150,7 @@ namespace PortableManager.App.Pages
                 AssignCategory(savedName, EngineData.String(saved, "Id", ""), category);
                 // Read once so the same handler decides both the reload here and the notification
                 // below. With no subscriber the page reloads the repository itself.
-                EventHandler handler = AppAdded;
+                EventHandler handler = ProgramAdded;
                 if (handler == null)
                 {
                     _repository.Load();

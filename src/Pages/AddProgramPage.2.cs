@@ -315,8 +315,8 @@ namespace PortableManager.App.Pages
             _results.CellDoubleClick += async delegate(object sender, DataGridViewCellEventArgs e)
             {
                 if (e.RowIndex < 0 || e.RowIndex >= _results.Rows.Count) return;
-                // A double-click prepares and creates in one step, while the prepare button passes
-                // autoCreate: false.
+                // A double-click prepares and creates in one step, while the prepare button only
+                // prepares.
                 await PrepareRowAsync(_results.Rows[e.RowIndex].DataBoundItem as SearchCandidate, autoCreate: true);
             };
             var resultsFrame = new Surface { Dock = DockStyle.Fill, Padding = Theme.P(1) };
@@ -331,7 +331,7 @@ namespace PortableManager.App.Pages
 
             var searchFooter = new Panel { Dock = DockStyle.Bottom, Height = Theme.S(56), BackColor = Theme.Card };
             _prepare = new FlatButton("선택 후보로 설정 준비", ButtonVariant.Primary, Glyph.ChevronRight);
-            _prepare.Click += async delegate { await PrepareSelectedAsync(autoCreate: false); };
+            _prepare.Click += async delegate { await VerifyAndPopulate(); };
             var prepareHint = new ThemedLabel { Role = "muted", AutoSize = true, Text = "더블클릭해도 준비됩니다" };
             _prepareHint = prepareHint;
             _manualFromSearch = new FlatButton("검색 없이 직접 입력", ButtonVariant.Secondary, Glyph.Edit) { Visible = false };
@@ -409,10 +409,10 @@ namespace PortableManager.App.Pages
                 if (e.KeyCode != Keys.Return) return;
                 e.Handled = true;
                 e.SuppressKeyPress = true;
-                await CreateManualConfigAsync();
+                await ManualCreateClick(null, EventArgs.Empty);
             };
             _manualCreate = new FlatButton("설정 만들기", ButtonVariant.Primary, Glyph.ChevronRight) { Location = new Point(Theme.S(20), Theme.S(84)) };
-            _manualCreate.Click += async delegate { await CreateManualConfigAsync(); };
+            _manualCreate.Click += async delegate { await ManualCreateClick(null, EventArgs.Empty); };
             var guideCaption = new ThemedLabel { Text = "다음 단계", Role = "caption", AutoSize = true, Location = new Point(Theme.S(20), Theme.S(144)) };
             _manualGuide = new ThemedLabel { Role = "body", AutoSize = false, Location = new Point(Theme.S(20), Theme.S(172)), Height = Theme.S(160) };
             _backToSearch = new FlatButton("← 검색으로", ButtonVariant.Ghost, Glyph.Search) { Visible = false };
@@ -445,9 +445,9 @@ namespace PortableManager.App.Pages
                 Text = "다른 사람이 '이 프로그램의 설정 공유'로 보낸 설정 데이터(클립보드의 텍스트 또는 .pmshare 파일)를 확인한 뒤 등록합니다. 확인 창에서 등록을 누르기 전에는 아무것도 저장하지 않습니다."
             };
             _importPaste = new FlatButton(ImportPasteText, ButtonVariant.Primary, Glyph.Backup) { Location = new Point(Theme.S(20), Theme.S(92)) };
-            _importPaste.Click += async delegate { await LoadImportClipboardAsync(); };
+            _importPaste.Click += async delegate { await ImportSharedSettingsAsync(false); };
             _importFile = new FlatButton(ImportFileText, ButtonVariant.Secondary, Glyph.Folder) { Location = new Point(Theme.S(20), Theme.S(140)) };
-            _importFile.Click += async delegate { await LoadImportFileAsync(); };
+            _importFile.Click += async delegate { await ImportSharedSettingsAsync(true); };
             _importStatus = new ThemedLabel { Role = "muted", AutoSize = false, AutoEllipsis = false, Location = new Point(Theme.S(20), Theme.S(196)), Height = Theme.S(72) };
             _importPanel.Controls.AddRange(new Control[] { importGuide, _importPaste, _importFile, _importStatus });
             // Same as the manual panel: re-run the deferred layout whenever the panel resizes, changes size
@@ -486,19 +486,19 @@ namespace PortableManager.App.Pages
                             "여기에서 설정을 확인하고 프로그램을 추가합니다."
             };
             _editor.ProgramNameChanged += delegate { OnEditorNameChanged(); };
-            _editor.VerifyRequested += async delegate { await VerifyEditorSourceAsync(); };
-            _editor.GitHubAssetsRequested += async delegate { await LoadGitHubAssetsAsync(); };
-            _editor.SaveRequested += async delegate { await CreateCurrentAsync(); };
-            _editor.DefaultInstallPathRequested += async delegate { await RecommendInstallRootAsync(); };
-            _editor.RecognizeInstallRequested += async delegate { await RecommendInstallEntryAsync(); };
+            _editor.VerifyRequested += async delegate { await TestEditorClicked(null, EventArgs.Empty); };
+            _editor.GitHubAssetsRequested += async delegate { await GenerateGitHubClicked(null, EventArgs.Empty); };
+            _editor.SaveRequested += async delegate { await AddPreparedAppAsync(); };
+            _editor.DefaultInstallPathRequested += async delegate { await ApplyDefaultInstallPathAsync(); };
+            _editor.RecognizeInstallRequested += Btn_RecognizeInstall_Click;
             _editor.ReleaseFileFetcher = GetGitHubReleaseAssetsAsync;
             _editor.AggregatorAutoFillRequested += Editor_AggregatorAutoFill;
             _editor.ChocolateyAnalyzeRequested += Editor_ChocolateyAnalyze;
             _editor.SourceForgeFilesRequested += Editor_SourceForgeFiles;
             _editor.ExtractionTrialRequested += OnExtractionTrialRequested;
-            _editor.PromoteFolderTreeRequested += async delegate { await PromoteFolderTreeAsync(); };
+            _editor.PromoteFolderTreeRequested += delegate { PrepareFolderList(); };
             _editor.WebsiteHelperRequested += delegate { OpenWebsiteHelper(); };
-            _editor.CancelRequested += async delegate { await CancelCurrentWorkAsync(); };
+            _editor.CancelRequested += delegate { CancelPreparedEditor(); };
 
             _purposeRow = new Panel { Dock = DockStyle.Top, Height = Theme.S(44), BackColor = Theme.Card };
             var purposeCaption = new ThemedLabel { Text = "등록할 목록", Role = "caption", AutoSize = true };

@@ -107,7 +107,7 @@ namespace PortableManager.App.Pages {
             return view;
         }
         private bool HandleSpecialRow(SearchCandidate row) {
-            if (row == null || row.Kind == SearchRowKind.Normal) { return false; }
+            if (row == null || row.Kind == SearchRowKind.Candidate) { return false; }
             if (row.Kind == SearchRowKind.Expander) {
                 // Remove returns false when the group was collapsed, so this one call toggles the
                 // group either way.
@@ -434,7 +434,7 @@ namespace PortableManager.App.Pages {
             Color logo = option.IsSearch || option.IsImport || option.IsLink ? Theme.Accent : UiKit.SourceColor(option.Value);
             Theme.FillRound(g, Theme.Blend(Theme.Card, logo, Theme.IsDark ? 22 : 14), badge, Theme.Sf(7));
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.None;
-            if (option.IsSearch || option.IsImport || option.IsLink) { Glyph glyph = option.IsLink ? Glyph.Link : option.IsImport ? Glyph.Import : Glyph.Search; Glyphs.Draw(g, glyph, new RectangleF(badge.Left + Theme.S(7), badge.Top + Theme.S(7), Theme.S(16), Theme.S(16)), logo, Theme.Sf(1.7f)); }
+            if (option.IsSearch || option.IsImport || option.IsLink) { Glyph glyph = option.IsLink ? Glyph.External : option.IsImport ? Glyph.Restore : Glyph.Search; Glyphs.Draw(g, glyph, new RectangleF(badge.Left + Theme.S(7), badge.Top + Theme.S(7), Theme.S(16), Theme.S(16)), logo, Theme.Sf(1.7f)); }
             else { TextRenderer.DrawText(g, option.Title.Substring(0, 1), Theme.BodyBoldFont, badge, Theme.IsDark ? Theme.Blend(logo, Color.White, 30) : Theme.Blend(logo, Color.Black, 30), TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter); }
             int left = badge.Right + Theme.S(12);
             Rectangle descBounds = SourceDescriptionBounds(row, left);

@@ -451,6 +451,110 @@ namespace PortableManager.App.Pages
             if (_nameColumn.Width != want) _nameColumn.Width = want;
         }
 
+        // 직접 추가 화면: 칸들을 위에서부터 쌓고, 안내 글은 폭에 맞춰 줄을 바꾼 높이로 둡니다.
+        private void LayoutManual()
+        {
+            // _manualLaying also tells the guide's TextChanged handler not to queue another pass.
+            if (_manualLaying || _manualPanel.IsDisposed) return;
+            _manualLaying = true;
+            try
+            {
+                StackModePanel(_manualPanel, _backToSearch);
+                // The back-to-search button keeps its place right of the create button, as
+                // ShowManualMode put it.
+                _backToSearch.Location = new Point(_manualCreate.Right + Theme.S(12), _manualCreate.Top);
+            }
+            finally { _manualLaying = false; }
+        }
+
+        // 불러오기 화면: 붙여 넣기 단추 아래에 파일 단추를 세로로 두고, 상태 글은 그 아래에서 줄을 바꿉니다.
+        private void LayoutImport()
+        {
+            if (_importLaying || _importPanel.IsDisposed) return;
+            _importLaying = true;
+            try { StackModePanel(_importPanel, null); }
+            finally { _importLaying = false; }
+        }
+
+        /// <summary>
+        /// Stacks the children of a mode panel from the top in the order they were added, at the
+        /// constructor's left edge S(20). Text boxes and labels that do not size themselves take
+        /// the inner width, and such a label is as tall as its wrapped text (at least S(24)).
+        /// Buttons and self-sizing captions keep their size. A caption starts a new group S(20)
+        /// below, and its field follows S(6) under it; other rows are S(12) apart. skip is placed
+        /// by the caller.
+        /// </summary>
+        private static void StackModePanel(Panel panel, Control skip)
+        {
+            int x = Theme.S(20);
+            int width = Math.Max(Theme.S(160), panel.ClientSize.Width - Theme.S(40));
+            // AutoScrollPosition.Y is zero or negative, so rows keep their place when scrolled.
+            int y = Theme.S(8) + panel.AutoScrollPosition.Y;
+            Control previous = null;
+            foreach (Control child in panel.Controls)
+            {
+                if (ReferenceEquals(child, skip)) continue;
+                ThemedLabel label = child as ThemedLabel;
+                bool caption = label != null && label.Role == "caption";
+                if (previous != null)
+                {
+                    ThemedLabel above = previous as ThemedLabel;
+                    y = previous.Bottom + (caption ? Theme.S(20) : above != null && above.Role == "caption" ? Theme.S(6) : Theme.S(12));
+                }
+                if (child is TextBox)
+                {
+                    child.SetBounds(x, y, width, child.Height);
+                }
+                else if (label != null && !label.AutoSize)
+                {
+                    string text = label.Text ?? "";
+                    // Empty text is measured as a space, so the label keeps one line of height.
+                    int wanted = TextRenderer.MeasureText(text.Length == 0 ? " " : text, label.Font, new Size(width, int.MaxValue), TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak).Height;
+                    label.SetBounds(x, y, width, Math.Max(Theme.S(24), wanted + Theme.S(4)));
+                }
+                else
+                {
+                    child.Location = new Point(x, y);
+                }
+                previous = child;
+            }
+        }
+
+        // 등록할 목록: 한 줄에 들어가면 전환 단추를, 좁으면 세로로 쌓은 선택 단추를 보입니다.
+        private void LayoutPurposeStack()
+        {
+            if (_purposeRow == null || _purposeSwitch == null || _purposeStack == null || _purposeRow.Controls.Count == 0) return;
+            // The caption is the row's first child; the constructor adds it before the switch.
+            Control caption = _purposeRow.Controls[0];
+            int pad = Theme.S(16);
+            int line = Theme.S(44);
+            caption.Location = new Point(pad, (line - caption.Height) / 2);
+            int left = caption.Right + Theme.S(12);
+            bool stacked = _purposeSwitch.MeasureWidth(false) > _purposeRow.ClientSize.Width - left - pad;
+            int height = line;
+            if (!stacked)
+            {
+                _purposeSwitch.Location = new Point(left, (line - _purposeSwitch.Height) / 2);
+            }
+            else
+            {
+                // One chip per line under the caption, as wide as the row allows.
+                int width = Math.Max(Theme.S(120), _purposeRow.ClientSize.Width - pad * 2);
+                int y = 0;
+                foreach (FlatButton chip in _purposeStackButtons)
+                {
+                    chip.SetBounds(0, y, width, chip.Height);
+                    y = chip.Bottom + Theme.S(4);
+                }
+                _purposeStack.SetBounds(pad, caption.Bottom + Theme.S(8), width, Math.Max(0, y - Theme.S(4)));
+                height = _purposeStack.Bottom + Theme.S(8);
+            }
+            if (_purposeSwitch.Visible == stacked) _purposeSwitch.Visible = !stacked;
+            if (_purposeStack.Visible != stacked) _purposeStack.Visible = stacked;
+            // Changing the height raises Resize again; that pass finds the same layout and stops.
+            if (_purposeRow.Height != height) _purposeRow.Height = height;
+        }
+
         internal bool EditingLayoutActive { get { return _editingLayout; } }
         internal int NameColumnWidth { get { return _nameColumn.Width; } }
 

@@ -217,10 +217,10 @@ namespace PortableManager.App.Pages
                     _importStatus.Text = outcome.Message;
                     if (outcome.Registered.Count == 0) return;
                     registered = true;
-                    // The repository is reloaded before ProgramsChanged fires, so listeners see
-                    // the new entries.
+                    // The repository is reloaded before ProgramAdded fires, so listeners see the
+                    // new entries.
                     _repository.Load();
-                    ProgramsChanged?.Invoke(this, EventArgs.Empty);
+                    ProgramAdded?.Invoke(this, EventArgs.Empty);
                     ProgramShareAction.Tell(FindForm(), "프로그램 설정 불러오기",
                         outcome.Message + "\r\n\r\n확인을 누르면 목록에서 새 항목을 보여 줍니다. 등록한 프로그램은 [버전 확인] · [파일 찾기 테스트] · [설치/업데이트]로 평소처럼 씁니다.",
                         MessageBoxIcon.Asterisk);

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using PortableManager.App.Controls;
@@ -121,6 +123,64 @@ namespace PortableManager.App.Pages
                 editor.InstallPathText,
                 expectedText ?? "",
                 StringComparison.Ordinal);
+        }
+    }
+
+    /// <summary>
+    /// The local preview of the engine's defaultAppPath answer: DefaultAppDir joined with a folder
+    /// name made from the program name. A relative DefaultAppDir gives the relative form, as the
+    /// engine returns it (for example Apps\7-Zip), so the two compare equal; only an absolute
+    /// DefaultAppDir gives a path that is final without the engine. Relative paths are resolved
+    /// against the runtime root only when they are used, so runtimeRoot is not needed here.
+    /// </summary>
+    internal static class DefaultInstallPath
+    {
+        // Characters Windows does not allow in a folder name. A fixed list, so the preview is the
+        // same on every platform the manager runs on.
+        private const string InvalidNameChars = "<>:\"/\\|?*";
+
+        public static bool TryCompute(string runtimeRoot, string defaultAppDir, string programName,
+            out string path, out bool isAbsolute, out string reason)
+        {
+            path = "";
+            isAbsolute = false;
+            string baseDir = (defaultAppDir ?? "").Trim();
+            if (baseDir.Length == 0)
+            {
+                reason = "기본 설치 폴더 설정이 비어 있음";
+                return false;
+            }
+            string folder = FolderName(programName);
+            if (folder.Length == 0)
+            {
+                reason = "이름으로 폴더 이름을 만들 수 없음";
+                return false;
+            }
+            try
+            {
+                path = Path.Combine(baseDir, folder);
+                isAbsolute = Path.IsPathRooted(baseDir);
+            }
+            catch (ArgumentException)
+            {
+                path = "";
+                reason = "기본 설치 폴더 설정에 쓸 수 없는 문자가 있음";
+                return false;
+            }
+            reason = "";
+            return true;
+        }
+
+        // Forbidden and control characters become '_', and trailing dots and spaces are dropped
+        // because Windows drops them from folder names. "a/b. " gives "a_b"; "..." gives "".
+        internal static string FolderName(string programName)
+        {
+            StringBuilder name = new StringBuilder();
+            foreach (char ch in (programName ?? "").Trim())
+            {
+                name.Append(ch < ' ' || InvalidNameChars.IndexOf(ch) >= 0 ? '_' : ch);
+            }
+            return name.ToString().TrimEnd('.', ' ');
         }
     }
 }

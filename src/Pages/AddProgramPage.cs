@@ -43,12 +43,14 @@ namespace PortableManager.App.Pages
         private readonly Controls.SegmentedControl _purposeSwitch;
         private readonly System.Windows.Forms.Panel _purposeStack;
         private readonly Controls.FlatButton[] _purposeStackButtons;
-        private string _purpose;
+        private string _purpose = "";
         private readonly Controls.Surface _leftPane;
         private readonly Controls.Surface _middlePane;
         private readonly Controls.Surface _rightPane;
         private readonly System.Windows.Forms.Panel _body;
         private bool _editingLayout;
+        private bool _manualLaying;
+        private bool _importLaying;
         private bool _manualModeShown;
         private bool _rightPaneShown;
         private System.Threading.CancellationTokenSource _operationCancellation;
@@ -63,16 +65,16 @@ namespace PortableManager.App.Pages
         private int _sourceTipIndex;
         private bool _manualNameEdited;
         private bool _settingManualName;
-        private string _searchScope;
+        private string _searchScope = "";
         private readonly Controls.FlatButton _manualFromSearch;
         private readonly Controls.FlatButton _backToSearch;
         private readonly Controls.ThemedLabel _prepareHint;
         private readonly System.Windows.Forms.DataGridViewTextBoxColumn _editionColumn;
         private readonly System.Windows.Forms.DataGridViewTextBoxColumn _nameColumn;
-        private readonly System.Collections.Generic.Dictionary<string, ScopeResults> _resultCache;
+        private readonly System.Collections.Generic.Dictionary<string, ScopeResults> _resultCache = new System.Collections.Generic.Dictionary<string, ScopeResults>();
         private readonly Controls.ProviderFilterStrip _filterStrip;
-        private string _unifiedTab;
-        private readonly System.Collections.Generic.HashSet<string> _expandedGroups;
+        private string _unifiedTab = "";
+        private readonly System.Collections.Generic.HashSet<string> _expandedGroups = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
         private string _expandedQuery;
         private readonly System.Windows.Forms.Label _searchInfo;
         private readonly System.Windows.Forms.ToolTip _searchTip;
@@ -100,7 +102,7 @@ namespace PortableManager.App.Pages
         private Controls.ThemedLabel _linkStatus;
         private bool _linkModeShown;
         private bool _linkAdding;
-        private readonly System.Collections.Generic.List<string> _linksAddedSinceShown;
+        private readonly System.Collections.Generic.List<string> _linksAddedSinceShown = new System.Collections.Generic.List<string>();
         private bool _forgetAddedLinksHooked;
         private bool _importModeShown;
         private bool _placingFilterStrip;
@@ -110,7 +112,7 @@ namespace PortableManager.App.Pages
         private string _searchInfoShort;
         private bool _statusPaddingQueued;
         private bool _pendingTabSearch;
-        private string _generatedInstallPath;
+        private string _generatedInstallPath = "";
         private bool _leavePromptOpen;
 
         /// <summary>
