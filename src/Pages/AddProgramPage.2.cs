@@ -203,11 +203,16 @@ namespace PortableManager.App.Pages
             };
             _results.Columns.Add(_editionColumn);
             // The ID / 저장소 column is a link column; clicking it opens the candidate's source page.
-            _results.Columns.Add(new DataGridViewLinkColumn
+            var sourceLink = new DataGridViewLinkColumn
             {
                 Name = "SourceLink", HeaderText = "ID / 저장소 (클릭)", DataPropertyName = "Id", AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill,
-                LinkBehavior = LinkBehavior.HoverUnderline, TrackVisitedState = false, ToolTipText = "클릭하면 이 후보의 원본 페이지를 브라우저에서 엽니다."
-            });
+                ToolTipText = "클릭하면 이 후보의 원본 페이지를 브라우저에서 엽니다."
+            };
+            // Mono applies these two to the grid's rows as they are set, so they are set once the
+            // column is in the grid (set earlier, they throw there).
+            _results.Columns.Add(sourceLink);
+            sourceLink.LinkBehavior = LinkBehavior.HoverUnderline;
+            sourceLink.TrackVisitedState = false;
             _results.Columns.Add(new DataGridViewTextBoxColumn
             {
                 HeaderText = "버전", DataPropertyName = "Version", Width = Theme.S(82)
