@@ -354,12 +354,453 @@ $script:EngineActions['ping'] = {
 # endregion
 
 # region Start and close (saveUiState, startupRecovery, updateCapability, saveHelpFontSize)
+
+# Kinds of records in <root>\.updater-transactions, by file-name prefix ('txn-', 'move-', 'direct-'). The
+# regions of those jobs register theirs:
+#     $script:EngineRecoveryKinds['txn-'] = { param([string]$Path, $Recovery) ... }
+# A handler finishes or undoes what its record describes and deletes the record, so that a recovery stopped
+# at any point can run again. $Recovery holds Config (change it and set ConfigChanged = $true to have it
+# saved), DirectRepairApps and RecoveryNotices (lists of strings). Progress: Status = the stage, Detail = the
+# program name. A record that no handler knows stops the start.
+$script:EngineRecoveryKinds = [ordered]@{}
+
+function Get-EngineUpdateCapability {
+    # The DEV lock: real installs and updates run only while runtime\ALLOW_REAL_UPDATES.flag exists.
+    $flag = [System.IO.Path]::Combine([System.IO.Path]::Combine($script:EngineProjectRoot, 'runtime'), 'ALLOW_REAL_UPDATES.flag')
+    if ([System.IO.File]::Exists($flag)) {
+        return [ordered]@{ AllowRealUpdates = $true; LockReason = ''; AuthorizationMode = '실제 업데이트 허용 (ALLOW_REAL_UPDATES.flag)' }
+    }
+    return [ordered]@{
+        AllowRealUpdates = $false
+        LockReason = 'DEV 실제 업데이트 안전 잠금이 켜져 있습니다. runtime\ALLOW_REAL_UPDATES.flag 파일이 있을 때만 실제 설치와 업데이트를 진행합니다.'
+        AuthorizationMode = ''
+    }
+}
+
+function Get-EngineLogDirData {
+    # LogDir as a full path and the raw Settings.LogDir (null when absent), for LogFolderOpener.Remember.
+    param($Config)
+    $raw = Get-EngineValue (Get-EngineValue $Config 'Settings') 'LogDir' $null
+    if ($null -ne $raw) { $raw = [string]$raw }
+    return [ordered]@{ LogDir = [string](Get-EngineLogDir $Config); LogDirSetting = $raw }
+}
+
+function Get-EngineSettings {
+    # config.Settings, added when the file has none.
+    param($Config)
+    $settings = Get-EngineValue $Config 'Settings'
+    if ($null -eq $settings) {
+        $settings = New-Object psobject
+        Set-EngineValue $Config 'Settings' $settings
+    }
+    return $settings
+}
+
+function ConvertTo-EngineClampedInt {
+    param($Value, [int]$Minimum, [int]$Maximum)
+    return [int][Math]::Max($Minimum, [Math]::Min($Maximum, [long]$Value))
+}
+
+$script:EngineActions['updateCapability'] = {
+    param($Request)
+    New-EngineResponse -Message 'OK' -Data (Get-EngineUpdateCapability)
+}
+
+$script:EngineActions['startupRecovery'] = {
+    param($Request)
+    Invoke-EngineLocked {
+        Write-EngineProgress -Status '시작 전 상태 확인 중'
+        $config = Read-EngineConfig
+        $recovery = @{
+            Config = $config; ConfigChanged = $false
+            DirectRepairApps = New-Object System.Collections.Generic.List[string]
+            RecoveryNotices = New-Object System.Collections.Generic.List[string]
+        }
+        $journalDir = [System.IO.Path]::Combine($script:EngineProjectRoot, '.updater-transactions')
+        if ([System.IO.Directory]::Exists($journalDir)) {
+            $records = @([System.IO.Directory]::GetFiles($journalDir) | Sort-Object)
+            foreach ($record in $records) {
+                $name = [System.IO.Path]::GetFileName($record)
+                $handler = $null
+                foreach ($prefix in $script:EngineRecoveryKinds.Keys) {
+                    if ($name.StartsWith($prefix, [System.StringComparison]::OrdinalIgnoreCase)) { $handler = $script:EngineRecoveryKinds[$prefix]; break }
+                }
+                if ($null -eq $handler) {
+                    Stop-EngineAction -Message ('중단된 작업 기록을 처리할 수 없습니다: .updater-transactions\' + $name)
+                }
+                Write-EngineLog ('RECOVER ' + $name)
+                & $handler $record $recovery
+            }
+            if ($recovery.ConfigChanged) { Write-EngineConfig $recovery.Config }
+            if (@([System.IO.Directory]::GetFileSystemEntries($journalDir)).Count -eq 0) {
+                try { [System.IO.Directory]::Delete($journalDir, $false) } catch { }
+            }
+        }
+        $data = Get-EngineLogDirData $recovery.Config
+        $data.UpdateCapability = Get-EngineUpdateCapability
+        $data.DirectRepairRequired = ($recovery.DirectRepairApps.Count -gt 0)
+        $data.DirectRepairApps = @($recovery.DirectRepairApps.ToArray())
+        $data.RecoveryNotices = @($recovery.RecoveryNotices.ToArray())
+        New-EngineResponse -Message 'OK' -Data $data
+    }
+}
+
+$script:EngineActions['saveUiState'] = {
+    param($Request)
+    $state = Get-EngineValue $Request.Data 'State'
+    if ($null -eq $state) { Stop-EngineAction -Message '저장할 창 상태가 없습니다.' }
+    Invoke-EngineLocked {
+        $config = Read-EngineConfig
+        $settings = Get-EngineSettings $config
+        $limits = [ordered]@{
+            ManagerWindowWidth = @(980, 7680); ManagerWindowHeight = @(600, 4320)
+            ManagerWindowX = @(-32768, 32767); ManagerWindowY = @(-32768, 32767); ManagerWindowDpi = @(96, 480)
+        }
+        foreach ($key in $limits.Keys) {
+            $value = Get-EngineValue $state $key
+            if ($null -ne $value) { Set-EngineValue $settings $key (ConvertTo-EngineClampedInt $value $limits[$key][0] $limits[$key][1]) }
+        }
+        $maximized = Get-EngineValue $state 'ManagerWindowMaximized'
+        if ($null -ne $maximized) { Set-EngineValue $settings 'ManagerWindowMaximized' ([string]$maximized -eq 'True') }
+        # An empty list means the widths are not known (the manager page was never built): the stored ones stay.
+        $widths = Get-EngineValue $state 'ManagerGridColumnWidths'
+        if ($null -ne $widths -and @($widths).Count -gt 0) {
+            $clamped = @(foreach ($width in $widths) { ConvertTo-EngineClampedInt $width 40 4096 })
+            Set-EngineValue $settings 'ManagerGridColumnWidths' $clamped
+        }
+        Set-EngineValue $settings 'CSharpUiStateVersion' 1
+        Write-EngineConfig $config
+        New-EngineResponse -Message 'OK'
+    }
+}
+
+$script:EngineActions['saveHelpFontSize'] = {
+    param($Request)
+    $tenths = ConvertTo-EngineClampedInt (Get-EngineValue $Request.Data 'Tenths' 110) 90 160
+    # A newer request cancels this one; it may still be writing, so the newer one waits briefly for the lock.
+    for ($try = 0; $try -lt 40; $try++) {
+        if (Enter-EngineMutationLock) { break }
+        Assert-EngineNotCancelled
+        Start-Sleep -Milliseconds 50
+    }
+    try {
+        Invoke-EngineLocked {
+            $config = Read-EngineConfig
+            $settings = Get-EngineSettings $config
+            Set-EngineValue $settings 'HelpTextFontSizeTenths' $tenths
+            Assert-EngineNotCancelled
+            Write-EngineConfig $config
+            New-EngineResponse -Message 'OK'
+        }
+    }
+    finally { Exit-EngineMutationLock }
+}
+
 # endregion
 
 # region Upstream web path
 # endregion
 
 # region Settings
+
+# The GitHub token. Settings keys: GitHubTokenStorage (Windows | Portable; blank = Windows), GitHubTokenProtected
+# (Windows: the token protected for the current user), GitHubToken (an old plain value; read and moved, never
+# written), GitHubTokenFile (Portable: a file in runtime, not encrypted; a new name for each token, so the
+# settings change whenever the token does) and GitHubTokenEnv (the environment variable whose token comes
+# first; blank = GITHUB_TOKEN). Get-EngineGitHubToken gives the token GitHub requests use ('' = none).
+$script:EngineTokenEnvDefault = 'GITHUB_TOKEN'
+$script:EngineWindowsProtectionMissing = '이 PC에서는 Windows 보호 저장을 쓸 수 없습니다. [토큰 저장 방식]에서 포터블 저장을 골라 주세요.'
+
+function Test-EngineWindowsProtection {
+    if ([System.Environment]::OSVersion.Platform -ne [System.PlatformID]::Win32NT) { return $false }
+    if ($null -eq ('System.Security.Cryptography.ProtectedData' -as [type])) {
+        try { Add-Type -AssemblyName System.Security } catch { }
+    }
+    return ($null -ne ('System.Security.Cryptography.ProtectedData' -as [type]))
+}
+
+function Get-EngineTokenState {
+    param($Settings)
+    $envName = ([string](Get-EngineValue $Settings 'GitHubTokenEnv' '')).Trim()
+    if ($envName.Length -eq 0) { $envName = $script:EngineTokenEnvDefault }
+    $envToken = ([string][Environment]::GetEnvironmentVariable($envName)).Trim()
+    $blob = ([string](Get-EngineValue $Settings 'GitHubTokenProtected' '')).Trim()
+    $plain = ([string](Get-EngineValue $Settings 'GitHubToken' '')).Trim()
+    $file = ([string](Get-EngineValue $Settings 'GitHubTokenFile' '')).Trim()
+    $state = @{ EnvName = $envName; EnvToken = $envToken; Storage = 'Windows'; Place = ''; Present = $false; Token = ''; File = '' }
+    if ($file.Length -gt 0) { $state.File = Resolve-EnginePath $file }
+    # As the settings page reads it: Portable only while no protected or plain value is left.
+    $portable = ([string](Get-EngineValue $Settings 'GitHubTokenStorage' '')).Trim() -eq 'Portable'
+    if ($portable -and $blob.Length -eq 0 -and $plain.Length -eq 0) {
+        $state.Storage = 'Portable'
+        if ($state.File.Length -gt 0 -and [System.IO.File]::Exists($state.File)) {
+            $state.Token = ([System.IO.File]::ReadAllText($state.File, $script:EngineUtf8)).Trim()
+            $state.Present = $state.Token.Length -gt 0
+            $state.Place = 'File'
+        }
+    }
+    elseif ($blob.Length -gt 0) {
+        $state.Present = $true
+        $state.Place = 'Protected'
+        if (Test-EngineWindowsProtection) {
+            try {
+                $bytes = [System.Security.Cryptography.ProtectedData]::Unprotect([Convert]::FromBase64String($blob), $null,
+                    [System.Security.Cryptography.DataProtectionScope]::CurrentUser)
+                $state.Token = $script:EngineUtf8.GetString($bytes).Trim()
+            }
+            catch { $state.Token = '' }
+        }
+    }
+    elseif ($plain.Length -gt 0) {
+        $state.Present = $true
+        $state.Place = 'Plain'
+        $state.Token = $plain
+    }
+    $state.Readable = $state.Present -and $state.Token.Length -gt 0
+    $state.Source = 'None'
+    if ($envToken.Length -gt 0) { $state.Source = 'Environment' }
+    elseif ($state.Readable) { $state.Source = $state.Storage }
+    return $state
+}
+
+function Get-EngineGitHubToken {
+    param($Settings)
+    $state = Get-EngineTokenState $Settings
+    if ($state.EnvToken.Length -gt 0) { return $state.EnvToken }
+    return $state.Token
+}
+
+function New-EngineTokenData {
+    param($State)
+    return [ordered]@{
+        StoredTokenPresent = [bool]$State.Present; StoredTokenReadable = [bool]$State.Readable
+        TokenStorage = [string]$State.Storage; TokenSource = [string]$State.Source; TokenEnvName = [string]$State.EnvName
+    }
+}
+
+function Set-EngineStoredToken {
+    # Stores the token in the given storage and empties the other places. Returns the token file that is no
+    # longer used, for deleting once the config is saved ('' = none).
+    param($Settings, [string]$Storage, [string]$Token)
+    $old = ([string](Get-EngineValue $Settings 'GitHubTokenFile' '')).Trim()
+    if ($old.Length -gt 0) { $old = Resolve-EnginePath $old }
+    if ($Storage -eq 'Windows') {
+        if (-not (Test-EngineWindowsProtection)) { Stop-EngineAction -Message $script:EngineWindowsProtectionMissing }
+        $bytes = [System.Security.Cryptography.ProtectedData]::Protect($script:EngineUtf8.GetBytes($Token), $null,
+            [System.Security.Cryptography.DataProtectionScope]::CurrentUser)
+        Set-EngineValue $Settings 'GitHubTokenProtected' ([Convert]::ToBase64String($bytes))
+        Set-EngineValue $Settings 'GitHubTokenFile' ''
+    }
+    else {
+        $name = 'github_token_' + [guid]::NewGuid().ToString('N').Substring(0, 12) + '.txt'
+        $folder = [System.IO.Path]::Combine($script:EngineProjectRoot, 'runtime')
+        [void][System.IO.Directory]::CreateDirectory($folder)
+        [System.IO.File]::WriteAllText([System.IO.Path]::Combine($folder, $name), $Token, $script:EngineUtf8)
+        Set-EngineValue $Settings 'GitHubTokenFile' ('runtime\' + $name)
+        Set-EngineValue $Settings 'GitHubTokenProtected' ''
+    }
+    Set-EngineValue $Settings 'GitHubToken' ''
+    Set-EngineValue $Settings 'GitHubTokenStorage' $Storage
+    return $old
+}
+
+function Remove-EngineTokenFile {
+    param([string]$Path)
+    if ($Path.Length -gt 0 -and [System.IO.File]::Exists($Path)) { [System.IO.File]::Delete($Path) }
+}
+
+function Test-EngineSettingPath {
+    # The path rules of MainDbReader.ResolvePath, without resolving: '' when the value is usable, else why not.
+    param([string]$Value)
+    if ($Value -match '[\x00-\x1F]') { return '제어 문자가 있습니다' }
+    if ($Value -match '[*?]') { return '와일드카드를 쓸 수 없습니다' }
+    if ($Value -match '^(\\\\[.?]\\|//[./?]/)') { return '장치 경로는 쓸 수 없습니다' }
+    if ($Value -match '^[A-Za-z]:[^\\/]') { return '드라이브 상대 경로는 쓸 수 없습니다' }
+    # On Windows a single leading separator means the current drive; elsewhere it is the file system root.
+    if ([System.IO.Path]::DirectorySeparatorChar -eq '\' -and $Value -match '^[\\/](?![\\/])') { return '현재 드라이브 기준 경로는 쓸 수 없습니다' }
+    $rest = $Value
+    if ($Value -match '^[A-Za-z]:') { $rest = $Value.Substring(2) }
+    if ($rest -match '[:<>"|]') { return 'Windows에서 허용되지 않는 문자 또는 대체 데이터 스트림 구문이 있습니다' }
+    return ''
+}
+
+# The keys the settings page sends: its caption (named in messages), then the allowed values (paths: 'Path').
+$script:EngineSettingRules = [ordered]@{
+    DefaultAppDir = @('기본 설치 폴더', 'Path'); MainDbPath = @('메인 DB', 'Path'); '7ZipPath' = @('7-Zip', 'Path')
+    BandizipPath = @('Bandizip', 'Path'); InnounpPath = @('innounp', 'Path'); LessmsiPath = @('lessmsi', 'Path')
+    TotalCommanderPath = @('Total Commander', 'Path'); BackupDir = @('백업 위치', 'Path')
+    FolderOpenMethod = @('폴더 열기 방식', @('Explorer', 'TC_Running', 'TC_New'))
+    Theme = @('테마', @('Normal', 'Dark', 'Blue', 'Pastel'))
+    InstallApplyMode = @('설치 반영 방식', @('Direct', 'Safe', 'DirectClean'))
+    MakeVersionFolder = @('버전을 폴더로 만들어주기', @(0, 1)); NewProgramCleanInstall = @('설치 동작시 클린 설치', @(0, 1))
+    CompletionSound = @('완료 소리', @(0, 1)); CompletionSoundMinCount = @('일정 갯수 이상시에만 재생', @(0, 1))
+    GitHubTokenStorage = @('토큰 저장 방식', @('Windows', 'Portable'))
+}
+
+function Read-EngineSettingValue {
+    # The value to store for one sent key, in the spelling of the allowed value; throws a message naming the field.
+    param([string]$Key, $Value)
+    $caption = $script:EngineSettingRules[$Key][0]
+    $allowed = $script:EngineSettingRules[$Key][1]
+    $text = ([string]$Value).Trim()
+    if ($allowed -is [string]) {
+        if ($Key -eq 'DefaultAppDir' -and $text.Length -eq 0) { Stop-EngineAction -Message ('[' + $caption + '] 값을 비워 둘 수 없습니다.') }
+        $problem = Test-EngineSettingPath $text
+        if ($problem.Length -gt 0) { Stop-EngineAction -Message ('[' + $caption + '] 경로에 ' + $problem + ': ' + $text) }
+        return $text
+    }
+    foreach ($choice in $allowed) {
+        if ($Value -isnot [bool] -and [string]::Equals($text, [string]$choice, [System.StringComparison]::OrdinalIgnoreCase)) { return $choice }
+    }
+    Stop-EngineAction -Message ('[' + $caption + '] 값이 올바르지 않습니다: ' + $text + ' (' + ($allowed -join ', ') + ' 중 하나)')
+}
+
+$script:EngineActions['settingsStatus'] = {
+    param($Request)
+    $config = Read-EngineConfig
+    $data = New-EngineTokenData (Get-EngineTokenState (Get-EngineSettings $config))
+    $log = Get-EngineLogDirData $config
+    $data.LogDir = $log.LogDir
+    $data.LogDirSetting = $log.LogDirSetting
+    New-EngineResponse -Message 'OK' -Data $data
+}
+
+$script:EngineActions['saveSettings'] = {
+    param($Request)
+    $sent = Get-EngineValue $Request.Data 'Settings'
+    if ($null -eq $sent) { Stop-EngineAction -Message '저장할 설정이 없습니다.' }
+    # The bridge puts the token here from PORTABLE_MANAGER_GITHUB_TOKEN_ONCE; it is never written to a file or log.
+    $token = ([string](Get-EngineValue $sent 'GitHubToken' '')).Trim()
+    if ($token -match '\s') { Stop-EngineAction -Message 'GitHub 토큰에 공백이나 줄바꿈을 넣을 수 없습니다.' }
+    # Every value is checked before anything is written.
+    $values = [ordered]@{}
+    foreach ($key in $script:EngineSettingRules.Keys) {
+        $value = Get-EngineValue $sent $key
+        if ($null -ne $value) { $values[$key] = Read-EngineSettingValue $key $value }
+    }
+    Invoke-EngineLocked {
+        $config = Read-EngineConfig
+        $settings = Get-EngineSettings $config
+        $before = Get-EngineTokenState $settings
+        $storage = $before.Storage
+        if ($values.Contains('GitHubTokenStorage')) { $storage = $values['GitHubTokenStorage'] }
+        foreach ($key in $values.Keys) { Set-EngineValue $settings $key $values[$key] }
+        $oldFile = ''
+        $note = ''
+        if ($token.Length -gt 0) {
+            $oldFile = Set-EngineStoredToken $settings $storage $token
+            $note = '새 토큰 저장됨'
+        }
+        elseif ($before.Present -and ($storage -ne $before.Storage -or $before.Place -eq 'Plain')) {
+            # The stored token moves to the chosen storage; an old plain value leaves the file too.
+            $moving = $storage -ne $before.Storage
+            if (-not $before.Readable) {
+                Stop-EngineAction -Message '저장된 토큰을 읽을 수 없어 옮기지 못했습니다. [새 토큰]에 다시 입력해 주세요.'
+            }
+            if ($moving -or (Test-EngineWindowsProtection)) {
+                $oldFile = Set-EngineStoredToken $settings $storage $before.Token
+                if ($moving) { $note = '저장된 토큰을 ' + $(if ($storage -eq 'Portable') { '포터블 저장' } else { 'Windows 보호 저장' }) + '으로 옮김' }
+            }
+        }
+        Write-EngineConfig $config
+        $after = Get-EngineTokenState $settings
+        if ($oldFile.Length -gt 0 -and $oldFile -ne $after.File) { try { Remove-EngineTokenFile $oldFile } catch { } }
+        if ($token.Length -gt 0 -and $after.Source -eq 'Environment') { $note += ' · 환경 변수 ' + $after.EnvName + '의 토큰을 먼저 사용' }
+        Write-EngineLog ('settings saved; token ' + $(if ($token.Length -gt 0) { 'replaced' } else { 'kept' }) + ', storage ' + $after.Storage)
+        $data = New-EngineTokenData $after
+        $data.TokenChanged = $token.Length -gt 0
+        $data.TokenNote = $note
+        $data.Theme = [string](Get-EngineValue $settings 'Theme' 'Normal')
+        New-EngineResponse -Message 'OK' -Data $data
+    }
+}
+
+$script:EngineActions['clearStoredToken'] = {
+    param($Request)
+    Invoke-EngineLocked {
+        $config = Read-EngineConfig
+        $settings = Get-EngineSettings $config
+        $file = (Get-EngineTokenState $settings).File
+        # Both storages are emptied; GitHubTokenStorage and the environment stay as they are.
+        Set-EngineValue $settings 'GitHubTokenProtected' ''
+        Set-EngineValue $settings 'GitHubToken' ''
+        Set-EngineValue $settings 'GitHubTokenFile' ''
+        Write-EngineConfig $config
+        Remove-EngineTokenFile $file
+        $state = Get-EngineTokenState $settings
+        $data = New-EngineTokenData $state
+        $data.TokenNote = ''
+        if ($state.Source -eq 'Environment') { $data.TokenNote = '환경 변수 ' + $state.EnvName + '의 토큰은 계속 사용합니다.' }
+        New-EngineResponse -Message 'OK' -Data $data
+    }
+}
+
+$script:EngineActions['openLogFolder'] = {
+    param($Request)
+    # The folder is made here; the program opens it.
+    $data = Get-EngineLogDirData (Read-EngineConfig)
+    [void][System.IO.Directory]::CreateDirectory($data.LogDir)
+    New-EngineResponse -Message 'OK' -Data $data
+}
+
+$script:EngineActions['githubAuthCheck'] = {
+    param($Request)
+    $state = Get-EngineTokenState (Get-EngineSettings (Read-EngineConfig))
+    $token = $state.EnvToken
+    if ($token.Length -eq 0) { $token = $state.Token }
+    $data = [ordered]@{
+        StoredPresent = [bool]$state.Present; StoredReadable = [bool]$state.Readable; Storage = [string]$state.Storage
+        Source = [string]$state.Source; EnvName = [string]$state.EnvName; Status = ''; HttpStatus = 0
+        Limit = [long]-1; Remaining = [long]-1; ResetUnix = [long]-1; CheckedUnix = [long][DateTimeOffset]::UtcNow.ToUnixTimeSeconds()
+        RetryAfterSeconds = 0; NetworkDetail = ''; LimitProblem = ''
+    }
+    # One request: the core limit of whichever token the version checks use (none = the unauthenticated limit).
+    $problem = ''
+    try { $reply = Invoke-EngineWebRequest -Uri 'https://api.github.com/rate_limit' -Token $token -TimeoutSec 30 }
+    catch {
+        $exception = $_.Exception
+        while ($null -ne $exception -and $exception -isnot [System.Net.WebException]) { $exception = $exception.InnerException }
+        $data.NetworkDetail = $(if ($null -ne $exception) { [string]$exception.Status } else { 'Unknown' })
+        $problem = 'Network'
+        $reply = $null
+    }
+    if ($null -ne $reply) {
+        $status = [int]$reply.StatusCode
+        $data.HttpStatus = $status
+        $headers = $reply.Headers
+        $number = [long]0
+        if ([long]::TryParse([string]$headers['X-RateLimit-Limit'], [ref]$number)) { $data.Limit = $number }
+        if ([long]::TryParse([string]$headers['X-RateLimit-Remaining'], [ref]$number)) { $data.Remaining = $number }
+        if ([long]::TryParse([string]$headers['X-RateLimit-Reset'], [ref]$number)) { $data.ResetUnix = $number }
+        if ([long]::TryParse([string]$headers['Retry-After'], [ref]$number)) { $data.RetryAfterSeconds = [int]$number }
+        $body = $null
+        try { $body = ([string]$reply.Text) | ConvertFrom-Json } catch { }
+        $core = Get-EngineValue (Get-EngineValue $body 'resources') 'core'
+        if ($status -eq 200 -and $null -ne $core) {
+            $data.Limit = [long](Get-EngineValue $core 'limit' $data.Limit)
+            $data.Remaining = [long](Get-EngineValue $core 'remaining' $data.Remaining)
+            $data.ResetUnix = [long](Get-EngineValue $core 'reset' $data.ResetUnix)
+        }
+        $message = [string](Get-EngineValue $body 'message' '')
+        if ($status -eq 200 -and $null -ne $core) { $problem = '' }
+        elseif ($status -eq 401 -and $token.Length -gt 0) { $problem = 'AuthFailed' }
+        elseif (($status -eq 403 -or $status -eq 429) -and ($data.RetryAfterSeconds -gt 0 -or $message -match 'secondary rate limit')) { $problem = 'TemporaryLimit' }
+        elseif (($status -eq 403 -or $status -eq 429) -and $data.Remaining -eq 0) { $problem = 'RateLimited' }
+        elseif ($status -eq 429) { $problem = 'TemporaryLimit' }
+        elseif ($status -eq 403) { $problem = 'Restricted' }
+        else { $problem = 'Unknown' }
+    }
+    if ($token.Length -eq 0) {
+        # No token to check: the answer is about the unauthenticated limit.
+        $data.Status = $(if ($state.Present -and -not $state.Readable) { 'Unreadable' } else { 'NoToken' })
+        $data.LimitProblem = $problem
+    }
+    elseif ($problem.Length -eq 0) { $data.Status = 'Authenticated' }
+    else { $data.Status = $problem }
+    Write-EngineLog ('GitHub auth check: ' + $data.Status + ' HTTP ' + $data.HttpStatus + ' source ' + $data.Source)
+    New-EngineResponse -Message 'OK' -Data $data
+}
+
 # endregion
 
 # region Records
