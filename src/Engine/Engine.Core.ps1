@@ -613,7 +613,10 @@ $script:EngineWindowsProtectionMissing = '이 PC에서는 Windows 보호 저장�
 function Test-EngineWindowsProtection {
     if ([System.Environment]::OSVersion.Platform -ne [System.PlatformID]::Win32NT) { return $false }
     if ($null -eq ('System.Security.Cryptography.ProtectedData' -as [type])) {
-        try { Add-Type -AssemblyName System.Security } catch { }
+        # Windows PowerShell 5.1 has it in System.Security, PowerShell 7 in its own assembly.
+        foreach ($assembly in @('System.Security', 'System.Security.Cryptography.ProtectedData')) {
+            try { Add-Type -AssemblyName $assembly } catch { }
+        }
     }
     return ($null -ne ('System.Security.Cryptography.ProtectedData' -as [type]))
 }
@@ -851,11 +854,14 @@ $script:EngineActions['githubAuthCheck'] = {
         StoredPresent = [bool]$state.Present; StoredReadable = [bool]$state.Readable; Storage = [string]$state.Storage
         Source = [string]$state.Source; EnvName = [string]$state.EnvName; Status = ''; HttpStatus = 0
         Limit = [long]-1; Remaining = [long]-1; ResetUnix = [long]-1; CheckedUnix = [long][DateTimeOffset]::UtcNow.ToUnixTimeSeconds()
-        RetryAfterSeconds = 0; NetworkDetail = ''; LimitProblem = ''
+        RetryAfterSeconds = 0; NetworkDetail = ''; LimitProblem = ''; Login = ''
     }
-    # One request: the core limit of whichever token the version checks use (none = the unauthenticated limit).
+    # One request with the token the version checks use: its user (login, and the core limit in the headers),
+    # or without a token the unauthenticated core limit.
+    $uri = 'https://api.github.com/rate_limit'
+    if ($token.Length -gt 0) { $uri = 'https://api.github.com/user' }
     $problem = ''
-    try { $reply = Invoke-EngineWebRequest -Uri 'https://api.github.com/rate_limit' -Token $token -TimeoutSec 30 }
+    try { $reply = Invoke-EngineWebRequest -Uri $uri -Token $token -TimeoutSec 30 }
     catch {
         $exception = $_.Exception
         while ($null -ne $exception -and $exception -isnot [System.Net.WebException]) { $exception = $exception.InnerException }
@@ -880,8 +886,9 @@ $script:EngineActions['githubAuthCheck'] = {
             $data.Remaining = [long](Get-EngineValue $core 'remaining' $data.Remaining)
             $data.ResetUnix = [long](Get-EngineValue $core 'reset' $data.ResetUnix)
         }
+        if ($status -eq 200) { $data.Login = [string](Get-EngineValue $body 'login' '') }
         $message = [string](Get-EngineValue $body 'message' '')
-        if ($status -eq 200 -and $null -ne $core) { $problem = '' }
+        if ($status -eq 200) { $problem = '' }
         elseif ($status -eq 401 -and $token.Length -gt 0) { $problem = 'AuthFailed' }
         elseif (($status -eq 403 -or $status -eq 429) -and ($data.RetryAfterSeconds -gt 0 -or $message -match 'secondary rate limit')) { $problem = 'TemporaryLimit' }
         elseif (($status -eq 403 -or $status -eq 429) -and $data.Remaining -eq 0) { $problem = 'RateLimited' }

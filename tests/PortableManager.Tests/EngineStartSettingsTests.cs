@@ -14,13 +14,15 @@ namespace PortableManager.Tests
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "pm-startsettings-" + Guid.NewGuid().ToString("N"));
         private readonly string _config;
+        // The token variable this config names (GitHubTokenEnv), so the test's token reaches only its own engine.
+        private readonly string _tokenVariable = "PM_TEST_TOKEN_" + Guid.NewGuid().ToString("N");
 
         public EngineStartSettingsTests()
         {
             Directory.CreateDirectory(Path.Combine(_root, "runtime"));
             _config = Path.Combine(_root, "runtime", "config.json");
             File.WriteAllText(_config, "{\"SchemaVersion\":4,\"Settings\":{\"Theme\":\"Normal\",\"ManagerGridColumnWidths\":[120,300],"
-                + "\"GitHubTokenEnv\":\"PM_TEST_TOKEN_" + Guid.NewGuid().ToString("N") + "\",\"Extra\":\"kept\"},\"Apps\":[]}");
+                + "\"GitHubTokenEnv\":\"" + _tokenVariable + "\",\"Extra\":\"kept\"},\"Apps\":[]}");
         }
 
         public void Dispose() { try { Directory.Delete(_root, true); } catch (IOException) { } }
@@ -138,6 +140,31 @@ namespace PortableManager.Tests
             Assert.True(response.Success, response.Message);
             Assert.Equal("diag", EngineData.String(response.Data, "LogDirSetting", ""));
             Assert.True(Directory.Exists(Path.Combine(_root, "diag")));
+        }
+
+        [Fact]
+        public void GitHubAuthCheckReportsAGoodTokenAndARefusedOne()
+        {
+            Assert.StartsWith("http://", UpstreamServer.BaseUrl);
+            try
+            {
+                Environment.SetEnvironmentVariable(_tokenVariable, "ghp_stubToken0123456789abcdefABCDEF0123");
+                EngineResponse good = Run("githubAuthCheck");
+                Assert.True(good.Success, good.Message);
+                Assert.Equal("Authenticated", EngineData.String(good.Data, "Status", ""));
+                Assert.Equal("stub-user", EngineData.String(good.Data, "Login", ""));
+                Assert.Equal(5000L, EngineData.Int64(good.Data, "Limit", -1L));
+                Assert.Equal("Environment", EngineData.String(good.Data, "Source", ""));
+
+                Environment.SetEnvironmentVariable(_tokenVariable, "ghp_revoked");
+                EngineResponse refused = Run("githubAuthCheck");
+                Assert.Equal("AuthFailed", EngineData.String(refused.Data, "Status", ""));
+                Assert.Equal(401, EngineData.Int32(refused.Data, "HttpStatus", 0));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable(_tokenVariable, null);
+            }
         }
 
         private static Dictionary<string, object> PageSettings(string token)
