@@ -6,6 +6,9 @@ export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1 MONO_IOMAP=all
 export PATH="$PATH:$HOME/.dotnet/tools"
 export FONTCONFIG_FILE="$PWD/scripts/fonts.conf"
 dotnet build PortableManager.sln -c Release -nologo -v q
+# A temp folder of this run: the engine folder of another checkout's build (same user) is not removed under it.
+export TMPDIR="$(mktemp -d)"
+trap 'rm -rf "$TMPDIR"' EXIT
 runner=$(ls "$HOME"/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 log=$(mktemp)
 status=0
