@@ -931,4 +931,235 @@ $script:EngineActions['githubAuthCheck'] = {
 # endregion
 
 # region Scheduler
+
+# One Task Scheduler task per Portable Manager folder: it starts the running PortableManager.exe
+# (PORTABLE_MANAGER_EXE, set by ProcessPowerShellEngine) with --scheduled-run, as the current user, without
+# elevation, only while that user is logged on, never a second instance while one runs. Driven through
+# schtasks.exe on Windows; elsewhere through the stand-in PORTABLE_MANAGER_SCHTASKS names (stubs/schtasks).
+# The task is this folder's own when its description carries the folder's marker and its one action is
+# exactly that exe with --scheduled-run; any other task of the same name is never changed.
+$script:EngineSchedulerDays = @('Monday', 'Tuesday', 'Wednesday', 'Thursday', 'Friday', 'Saturday', 'Sunday')
+$script:EngineSchedulerDayNames = @('월', '화', '수', '목', '금', '토', '일')
+
+function Get-EngineSchedulerIdentity {
+    $full = [System.IO.Path]::GetFullPath($script:EngineProjectRoot)
+    if ($full.Length -gt [System.IO.Path]::GetPathRoot($full).Length) { $full = $full.TrimEnd([char[]]@('\', '/')) }
+    $sha = [System.Security.Cryptography.SHA256]::Create()
+    try { $digest = $sha.ComputeHash([System.Text.Encoding]::UTF8.GetBytes($full.ToLowerInvariant())) }
+    finally { $sha.Dispose() }
+    $hash = -join ($digest | ForEach-Object { $_.ToString('x2') })
+    return @{ TaskName = 'PortableManager AutoUpdate ' + $hash.Substring(0, 12); Marker = 'PortableManagerRoot=' + $hash
+        Exe = [string]$env:PORTABLE_MANAGER_EXE }
+}
+
+function Invoke-EngineSchtasks {
+    # The output lines; a failed call stops the action with schtasks' own message.
+    param([string[]]$Arguments)
+    $exe = 'schtasks.exe'
+    if ([Environment]::OSVersion.Platform -ne [PlatformID]::Win32NT) {
+        $exe = [string]$env:PORTABLE_MANAGER_SCHTASKS
+        if ($exe.Length -eq 0) { Stop-EngineAction -Message '이 시스템에는 Windows 작업 스케줄러가 없습니다.' }
+    }
+    # Under 'Stop', Windows PowerShell 5.1 would throw at the first stderr line of a native program.
+    $ErrorActionPreference = 'Continue'
+    $lines = @(& $exe @Arguments 2>&1 | ForEach-Object { [string]$_ })
+    if ($LASTEXITCODE -ne 0) { Stop-EngineAction -Message ('작업 스케줄러 명령이 실패했습니다: ' + ($lines -join ' ').Trim()) }
+    return , $lines
+}
+
+function New-EngineSchedulerTrigger {
+    # Type, Time ("HH:mm") and Days (Monday→Sunday, only for Weekly) with the Korean description.
+    param([string]$Type, [string]$Time, $Days)
+    $names = @(); $korean = @()
+    for ($i = 0; $i -lt 7; $i++) {
+        $day = $script:EngineSchedulerDays[$i]
+        if ($Type -eq 'Weekly' -and @($Days | Where-Object { [string]$_ -eq $day }).Count -gt 0) {
+            $names += $day; $korean += $script:EngineSchedulerDayNames[$i]
+        }
+    }
+    $description = 'Windows 로그온 시'
+    if ($Type -eq 'Daily') { $description = '매일 ' + $Time }
+    if ($Type -eq 'Weekly') { $description = '매주 ' + ($korean -join ', ') + ' ' + $Time }
+    if ($Type -eq 'Logon') { $Time = '' }
+    return [ordered]@{ Type = $Type; Time = $Time; Days = @($names); Description = $description }
+}
+
+function ConvertFrom-EngineSchedulerTask {
+    # The trigger of a task definition as the page shows it; $null for any other kind of trigger.
+    param($Task)
+    $triggers = @($Task.Triggers.ChildNodes | Where-Object { $null -ne $_ -and $_.NodeType -eq 'Element' })
+    if ($triggers.Count -ne 1) { return $null }
+    $trigger = $triggers[0]
+    if ($trigger.LocalName -eq 'LogonTrigger') { return New-EngineSchedulerTrigger 'Logon' '' @() }
+    $start = [string]$trigger.StartBoundary
+    $at = $start.IndexOf('T')
+    if ($trigger.LocalName -ne 'CalendarTrigger' -or $at -lt 0 -or $start.Length -lt $at + 6) { return $null }
+    $time = $start.Substring($at + 1, 5)
+    if ($null -ne $trigger.ScheduleByDay -and @('', '1') -contains [string]$trigger.ScheduleByDay.DaysInterval) {
+        return New-EngineSchedulerTrigger 'Daily' $time @()
+    }
+    if ($null -ne $trigger.ScheduleByWeek -and @('', '1') -contains [string]$trigger.ScheduleByWeek.WeeksInterval) {
+        $days = @($trigger.ScheduleByWeek.DaysOfWeek.ChildNodes | Where-Object { $null -ne $_ } | ForEach-Object { $_.LocalName })
+        return New-EngineSchedulerTrigger 'Weekly' $time $days
+    }
+    return $null
+}
+
+function Get-EngineSchedulerStatus {
+    # Data = the page's status; Path = the task to change ("\" + TaskName unless the one match lives elsewhere).
+    $id = Get-EngineSchedulerIdentity
+    $capability = Get-EngineUpdateCapability
+    $data = [ordered]@{
+        TaskName = $id.TaskName; Exists = $false; Owned = $false; MultipleMatches = $false; State = 'Unknown'; Action = ''
+        AllowRegistration = [bool]$capability.AllowRealUpdates; LockReason = [string]$capability.LockReason
+    }
+    $path = '\' + $id.TaskName
+    # Every task of this name in any folder: "\Folder\Name","Next Run Time","Status" (several lines when it has several triggers).
+    $found = New-Object 'System.Collections.Generic.Dictionary[string,string]' ([System.StringComparer]::OrdinalIgnoreCase)
+    foreach ($line in (Invoke-EngineSchtasks @('/Query', '/FO', 'CSV', '/NH'))) {
+        if ($line -notmatch '^"([^"]*)","[^"]*","([^"]*)"') { continue }
+        $name = $Matches[1]
+        if ([string]::Equals($name.Substring($name.LastIndexOf('\') + 1), $id.TaskName, [System.StringComparison]::OrdinalIgnoreCase)) {
+            $found[$name] = $Matches[2]
+        }
+    }
+    if ($found.Count -gt 0) {
+        if (-not $found.ContainsKey($path)) { $path = @($found.Keys)[0] }
+        $data.Exists = $true
+        $data.MultipleMatches = ($found.Count -gt 1)
+        if ($found[$path].Length -gt 0) { $data.State = $found[$path] }
+        $task = ([xml]((Invoke-EngineSchtasks @('/Query', '/TN', $path, '/XML')) -join "`n")).Task
+        $execs = @($task.Actions.ChildNodes | Where-Object { $null -ne $_ -and $_.LocalName -eq 'Exec' })
+        if ($execs.Count -gt 0) {
+            $command = ([string]$execs[0].Command).Trim().Trim('"')
+            $arguments = ([string]$execs[0].Arguments).Trim()
+            $data.Action = ('"' + $command + '" ' + $arguments).Trim()
+            $data.Owned = ([string]$task.RegistrationInfo.Description).Contains($id.Marker) -and $execs.Count -eq 1 -and
+                $id.Exe.Length -gt 0 -and [string]::Equals($command, $id.Exe, [System.StringComparison]::OrdinalIgnoreCase) -and
+                $arguments -eq '--scheduled-run'
+        }
+        $trigger = ConvertFrom-EngineSchedulerTask $task
+        if ($null -ne $trigger) { $data.Trigger = $trigger }
+    }
+    return @{ Data = $data; Path = $path }
+}
+
+function Assert-EngineSchedulerChangeable {
+    param($Status)
+    if ($Status.Data.MultipleMatches) {
+        Stop-EngineAction -Message ('같은 이름의 예약 작업이 여러 개 있어 변경하지 않았습니다: ' + $Status.Data.TaskName) -ErrorCode 'SCHEDULER_AMBIGUOUS'
+    }
+    if ($Status.Data.Exists -and -not $Status.Data.Owned) {
+        Stop-EngineAction -Message ('이 Portable Manager의 것으로 확인되지 않는 같은 이름의 예약 작업이 있어 변경하지 않았습니다: ' + $Status.Path) -ErrorCode 'SCHEDULER_NOT_OWNED'
+    }
+}
+
+function New-EngineSchedulerXml {
+    param($Identity, $Trigger)
+    $user = [Environment]::UserDomainName + '\' + [Environment]::UserName
+    $invariant = [System.Globalization.CultureInfo]::InvariantCulture
+    if ($Trigger.Type -eq 'Logon') {
+        # Only this user's logon: a logon trigger for any user needs elevation.
+        $triggerXml = '<LogonTrigger><Enabled>true</Enabled><UserId>' + [System.Security.SecurityElement]::Escape($user) + '</UserId></LogonTrigger>'
+    }
+    else {
+        $schedule = '<ScheduleByDay><DaysInterval>1</DaysInterval></ScheduleByDay>'
+        if ($Trigger.Type -eq 'Weekly') {
+            $schedule = '<ScheduleByWeek><WeeksInterval>1</WeeksInterval><DaysOfWeek>' + (-join ($Trigger.Days | ForEach-Object { '<' + $_ + ' />' })) + '</DaysOfWeek></ScheduleByWeek>'
+        }
+        $triggerXml = '<CalendarTrigger><StartBoundary>' + [DateTime]::Today.ToString('yyyy-MM-dd', $invariant) + 'T' + $Trigger.Time + ':00</StartBoundary><Enabled>true</Enabled>' + $schedule + '</CalendarTrigger>'
+    }
+    $x = @{
+        Date = [DateTime]::Now.ToString('yyyy-MM-ddTHH:mm:ss', $invariant); User = [System.Security.SecurityElement]::Escape($user)
+        Marker = $Identity.Marker; Exe = [System.Security.SecurityElement]::Escape($Identity.Exe)
+        Folder = [System.Security.SecurityElement]::Escape([System.IO.Path]::GetDirectoryName($Identity.Exe))
+    }
+    return @"
+<?xml version="1.0" encoding="UTF-16"?>
+<Task version="1.2" xmlns="http://schemas.microsoft.com/windows/2004/02/mit/task">
+  <RegistrationInfo>
+    <Date>$($x.Date)</Date>
+    <Author>$($x.User)</Author>
+    <Description>Portable Manager 자동 업데이트 ($($x.Marker))</Description>
+  </RegistrationInfo>
+  <Triggers>$triggerXml</Triggers>
+  <Principals>
+    <Principal id="Author">
+      <UserId>$($x.User)</UserId>
+      <LogonType>InteractiveToken</LogonType>
+      <RunLevel>LeastPrivilege</RunLevel>
+    </Principal>
+  </Principals>
+  <Settings>
+    <MultipleInstancesPolicy>IgnoreNew</MultipleInstancesPolicy>
+    <Enabled>true</Enabled>
+  </Settings>
+  <Actions Context="Author">
+    <Exec>
+      <Command>$($x.Exe)</Command>
+      <Arguments>--scheduled-run</Arguments>
+      <WorkingDirectory>$($x.Folder)</WorkingDirectory>
+    </Exec>
+  </Actions>
+</Task>
+"@
+}
+
+$script:EngineActions['schedulerStatus'] = {
+    param($Request)
+    New-EngineResponse -Message 'OK' -Data (Get-EngineSchedulerStatus).Data
+}
+
+$script:EngineActions['saveScheduler'] = {
+    param($Request)
+    $capability = Get-EngineUpdateCapability
+    if (-not $capability.AllowRealUpdates) {
+        Stop-EngineAction -Message ('현재 DEV 안전 잠금 상태에서는 예약 작업을 등록하지 않습니다. ' + $capability.LockReason) -ErrorCode 'DEV_LOCKED'
+    }
+    $requested = [string](Get-EngineValue $Request.Data 'Type' '')
+    $type = @(@('Daily', 'Weekly', 'Logon') | Where-Object { $_ -eq $requested })
+    if ($type.Count -eq 0) { Stop-EngineAction -Message ('알 수 없는 실행 방식입니다: ' + $requested) }
+    $type = $type[0]
+    $time = [string](Get-EngineValue $Request.Data 'Time' '')
+    $parsed = [DateTime]::MinValue
+    if ($type -ne 'Logon' -and ($time -notmatch '^\d\d:\d\d$' -or -not [DateTime]::TryParseExact($time, 'HH:mm',
+            [System.Globalization.CultureInfo]::InvariantCulture, [System.Globalization.DateTimeStyles]::None, [ref]$parsed))) {
+        Stop-EngineAction -Message ('실행 시각이 올바르지 않습니다(HH:mm): ' + $time)
+    }
+    $days = @(); $sent = Get-EngineValue $Request.Data 'Days'
+    if ($null -ne $sent) { $days = @($sent) }
+    foreach ($day in $days) {
+        if ($script:EngineSchedulerDays -notcontains [string]$day) { Stop-EngineAction -Message ('알 수 없는 요일입니다: ' + [string]$day) }
+    }
+    $trigger = New-EngineSchedulerTrigger $type $time $days
+    if ($type -eq 'Weekly' -and $trigger.Days.Count -eq 0) { Stop-EngineAction -Message '매주 실행은 하나 이상의 요일을 선택해주세요.' }
+    $identity = Get-EngineSchedulerIdentity
+    if ($identity.Exe.Length -eq 0) { Stop-EngineAction -Message '실행 중인 PortableManager.exe의 위치를 알 수 없습니다.' }
+    Invoke-EngineLocked {
+        $status = Get-EngineSchedulerStatus
+        Assert-EngineSchedulerChangeable $status
+        $file = [System.IO.Path]::Combine([System.IO.Path]::GetTempPath(), 'PortableManager.Task.' + [guid]::NewGuid().ToString('N') + '.xml')
+        try {
+            # Task Scheduler reads task XML as UTF-16.
+            [System.IO.File]::WriteAllText($file, (New-EngineSchedulerXml $identity $trigger), [System.Text.Encoding]::Unicode)
+            [void](Invoke-EngineSchtasks @('/Create', '/TN', $status.Path, '/XML', $file, '/F'))
+        }
+        finally { try { [System.IO.File]::Delete($file) } catch { } }
+        Write-EngineLog ('SCHEDULER saved ' + $status.Path + ' ' + $trigger.Description)
+        New-EngineResponse -Message 'OK' -Data (Get-EngineSchedulerStatus).Data
+    }
+}
+
+$script:EngineActions['removeScheduler'] = {
+    param($Request)
+    Invoke-EngineLocked {
+        $status = Get-EngineSchedulerStatus
+        if (-not $status.Data.Exists) { Stop-EngineAction -Message ('등록된 예약 작업이 없습니다: ' + $status.Data.TaskName) }
+        Assert-EngineSchedulerChangeable $status
+        [void](Invoke-EngineSchtasks @('/Delete', '/TN', $status.Path, '/F'))
+        Write-EngineLog ('SCHEDULER removed ' + $status.Path)
+        New-EngineResponse -Message 'OK' -Data (Get-EngineSchedulerStatus).Data
+    }
+}
+
 # endregion
