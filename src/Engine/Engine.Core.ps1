@@ -366,6 +366,1282 @@ $script:EngineActions['ping'] = {
 # endregion
 
 # region Checks
+# checkVersions, versionTest, verifyApp, websiteLinkCandidates and websiteLinkProbe, and what they share
+# with the update path: Resolve-EngineSource reads an app entry's source (all eight kinds) and returns
+# its latest version and the files the rules pick; Compare-EngineVersion orders versions as the C#
+# CompareUpdaterVersions does; Read-EngineMainDb reads the main DB ({programs:[{name,version}]}).
+# None of these actions writes config.json. Every request goes through Invoke-EngineWebRequest.
+
+function Compare-EngineVersion {
+    # -1 / 0 / 1, or $null when either side cannot be parsed (VersionCheckService.CompareUpdaterVersions).
+    param([string]$Left, [string]$Right)
+    $pattern = '^\s*[vV]?([0-9]+(?:\.[0-9]+){0,3})(?:\s*,?\s*(?:(?i:build)\s*[.:]?\s*(?<build>[0-9]{1,6})|\(\s*(?i:build)\s*[.:]?\s*(?<build>[0-9]{1,6})\s*\)))?(?:-([0-9A-Za-z.-]+)|(?:[._]|\s+)?((?i:alpha|beta|rc|preview|pre)(?:[._ -]?[0-9]+)?))?(?:\s+(?i:Rev)\s*([0-9]{1,9}))?(?:\+[0-9A-Za-z.-]+)?\s*$'
+    $a = [regex]::Match($Left.Replace([char]0xA0, ' '), $pattern)
+    $b = [regex]::Match($Right.Replace([char]0xA0, ' '), $pattern)
+    if (-not $a.Success -or -not $b.Success) { return $null }
+    $ac = @($a.Groups[1].Value.Split('.'))
+    $bc = @($b.Groups[1].Value.Split('.'))
+    for ($i = 0; $i -lt 4; $i++) {
+        $x = [long]0; $y = [long]0
+        if ($i -lt $ac.Count -and -not [long]::TryParse($ac[$i], [ref]$x)) { return $null }
+        if ($i -lt $bc.Count -and -not [long]::TryParse($bc[$i], [ref]$y)) { return $null }
+        if ($x -lt $y) { return -1 }
+        if ($x -gt $y) { return 1 }
+    }
+    $aBuild = [long]0; $bBuild = [long]0
+    if ($a.Groups['build'].Success) { [void][long]::TryParse($a.Groups['build'].Value, [ref]$aBuild) }
+    if ($b.Groups['build'].Success) { [void][long]::TryParse($b.Groups['build'].Value, [ref]$bBuild) }
+    if ($aBuild -ne $bBuild) { if ($aBuild -lt $bBuild) { return -1 } else { return 1 } }
+    $aPre = $a.Groups[3].Value; if ($a.Groups[2].Success) { $aPre = $a.Groups[2].Value }
+    $bPre = $b.Groups[3].Value; if ($b.Groups[2].Success) { $bPre = $b.Groups[2].Value }
+    $aRev = [long]0; $bRev = [long]0
+    if ($a.Groups[4].Success) { [void][long]::TryParse($a.Groups[4].Value, [ref]$aRev) }
+    if ($b.Groups[4].Success) { [void][long]::TryParse($b.Groups[4].Value, [ref]$bRev) }
+    $revision = 0
+    if ($aRev -lt $bRev) { $revision = -1 } elseif ($aRev -gt $bRev) { $revision = 1 }
+    $aHas = $aPre.Trim().Length -gt 0
+    $bHas = $bPre.Trim().Length -gt 0
+    if (-not $aHas -and -not $bHas) { return $revision }
+    if (-not $aHas) { return 1 }
+    if (-not $bHas) { return -1 }
+    $ar = @([regex]::Matches($aPre, '[0-9]+|[A-Za-z]+') | ForEach-Object { $_.Value })
+    $br = @([regex]::Matches($bPre, '[0-9]+|[A-Za-z]+') | ForEach-Object { $_.Value })
+    for ($k = 0; $k -lt [Math]::Max($ar.Count, $br.Count); $k++) {
+        if ($k -ge $ar.Count) { return -1 }
+        if ($k -ge $br.Count) { return 1 }
+        $xv = [long]0; $yv = [long]0
+        $xn = [long]::TryParse($ar[$k], [ref]$xv)
+        $yn = [long]::TryParse($br[$k], [ref]$yv)
+        if ($xn -and $yn) {
+            if ($xv -lt $yv) { return -1 }
+            if ($xv -gt $yv) { return 1 }
+            continue
+        }
+        if ($xn) { return -1 }
+        if ($yn) { return 1 }
+        $cmp = [string]::Compare($ar[$k], $br[$k], [StringComparison]::OrdinalIgnoreCase)
+        if ($cmp -lt 0) { return -1 }
+        if ($cmp -gt 0) { return 1 }
+    }
+    return $revision
+}
+
+function Get-EngineVersionStatus {
+    # The C# fallback BuildVersionCheckStatus: 버전 없음 / 설치 필요 / 업데이트 확인 / 최신.
+    param([string]$Current, [string]$Latest)
+    $c = $Current.Trim(); $l = $Latest.Trim()
+    if ($l.Length -eq 0) { return '버전 없음' }
+    if ($c.Length -eq 0) { return '설치 필요' }
+    $comparison = Compare-EngineVersion $c $l
+    if ($null -ne $comparison) {
+        if ($comparison -lt 0) { return '업데이트 확인' }
+        return '최신'
+    }
+    if ([string]::Equals($c.TrimStart('v', 'V'), $l.TrimStart('v', 'V'), [StringComparison]::OrdinalIgnoreCase)) { return '최신' }
+    return '업데이트 확인'
+}
+
+function Test-EnginePreRelease {
+    # A version or file name marked as a test build (beta, rc1, Dev Test, nightly, ...).
+    param([string]$Text)
+    return [regex]::IsMatch($Text, '(?i)(?<![a-z])(alpha|beta|rc|pre|preview|dev|test|nightly|canary|snapshot)(?![a-z])')
+}
+
+function Test-EngineVersionRange {
+    # VersionRange: "6" (the 6 series), "6.4", "6.x", "6~7". A blank or unreadable range limits nothing.
+    param([string]$Version, [string]$Range)
+    $form = '(?i)^v?([0-9]{1,9}(?:\.[0-9]{1,9}){0,3})(?:\.(?:x|\*))?(?:\s*~\s*v?([0-9]{1,9}(?:\.[0-9]{1,9}){0,3})(?:\.(?:x|\*))?)?$'
+    $bounds = [regex]::Match($Range.Trim(), $form)
+    if (-not $bounds.Success) { return $true }
+    $core = [regex]::Match($Version, '[0-9]+(?:\.[0-9]+)*')
+    if (-not $core.Success) { return $false }
+    $parts = @($core.Value.Split('.') | ForEach-Object { [long]$_ })
+    $upper = $bounds.Groups[1].Value
+    if ($bounds.Groups[2].Success) { $upper = $bounds.Groups[2].Value }
+    foreach ($pair in @(@($bounds.Groups[1].Value, 1), @($upper, -1))) {
+        $limit = @($pair[0].Split('.') | ForEach-Object { [long]$_ })
+        $order = 0
+        for ($i = 0; $i -lt $limit.Count -and $order -eq 0; $i++) {
+            $x = [long]0
+            if ($i -lt $parts.Count) { $x = $parts[$i] }
+            if ($x -lt $limit[$i]) { $order = -1 } elseif ($x -gt $limit[$i]) { $order = 1 }
+        }
+        if ($order -eq (-1 * $pair[1])) { return $false }
+    }
+    return $true
+}
+
+function Test-EngineFlag {
+    param($Value)
+    if ($Value -is [bool]) { return $Value }
+    return @('true', '1', 'yes', 'on') -contains ([string]$Value).Trim().ToLowerInvariant()
+}
+
+function Get-EngineText {
+    # A trimmed string key of an app entry.
+    param($App, [string]$Name, [string]$Default = '')
+    return ([string](Get-EngineValue $App $Name $Default)).Trim()
+}
+
+function Get-EngineList {
+    # A key's value as an array: a list stays a list, one value becomes a one-item list, none is empty.
+    param($Object, [string]$Name)
+    $value = Get-EngineValue $Object $Name $null
+    if ($null -eq $value) { return , @() }
+    return , @($value)
+}
+
+function Test-EngineWildcard {
+    # WildcardRuleBuilder.Matches: the whole name, case-insensitive, "*" any run, "?" one character.
+    param([string]$Rule, [string]$Name)
+    if ($Rule.Trim().Length -eq 0) { return $false }
+    $pattern = '^' + [regex]::Escape($Rule.Trim()).Replace('\*', '.*').Replace('\?', '.') + '$'
+    return [regex]::IsMatch($Name.Trim(), $pattern, 'IgnoreCase, CultureInvariant')
+}
+
+function Get-EngineWholeMatch {
+    # The rule's first match when it covers the whole text (case-insensitive, as the C# builder
+    # matches), else $null. A broken rule stops the action.
+    param([string]$Pattern, [string]$Text)
+    try { $match = [regex]::Match($Text, $Pattern.Trim(), 'IgnoreCase, CultureInvariant') }
+    catch { Stop-EngineAction -Message ('규칙이 올바른 정규식이 아닙니다: ' + $Pattern) }
+    if ($match.Success -and $match.Index -eq 0 -and $match.Length -eq $Text.Length) { return $match }
+    return $null
+}
+
+function Get-EngineMatchVersion {
+    # The (?<version>) group of a match, else its first group, else ''.
+    param($Match)
+    if ($null -eq $Match -or -not $Match.Success) { return '' }
+    if ($Match.Groups['version'].Success) { return $Match.Groups['version'].Value.Trim() }
+    if ($Match.Groups.Count -gt 1 -and $Match.Groups[1].Success) { return $Match.Groups[1].Value.Trim() }
+    return ''
+}
+
+function Get-EngineFileNameVersion {
+    # The first dotted number of a file name that is a version (WebsiteSelectorBuilder.TryFileNameVersion):
+    # not a platform tag (win64.1.2 gives 1.2), not the 7 of .7z, not a fragment after a bare number.
+    param([string]$Text)
+    $work = [regex]::Replace($Text, '%[0-9A-Fa-f]{2}', '%__')
+    foreach ($match in [regex]::Matches($work, '(?<![0-9])[0-9]+(?:\.[0-9]+)+')) {
+        $start = $match.Index
+        $parts = @($match.Value.Split('.'))
+        if ($parts[$parts.Count - 1] -eq '7' -and [regex]::IsMatch($work.Substring($match.Index + $match.Length), '^[zZ](?![A-Za-z0-9])')) {
+            if ($parts.Count -lt 3) { continue }
+            $parts = @($parts[0..($parts.Count - 2)])
+        }
+        if ([regex]::IsMatch($work.Substring(0, $start) + $parts[0], '(?i)(?:^|[^a-z0-9])(?:x86[-_]64|x64|x86|x32|amd64|arm64|arm32|aarch64|win64|win32|i[3-6]86|ia32|ia64)$')) {
+            if ($parts.Count -lt 3) { continue }
+            $start += $parts[0].Length + 1
+            $parts = @($parts[1..($parts.Count - 1)])
+        }
+        elseif ($start -gt 0 -and $work[$start - 1] -eq '.') {
+            $previous = [regex]::Match($work.Substring(0, $start - 1), '[A-Za-z0-9]*$').Value
+            if ($previous.Length -gt 0 -and $previous -cnotmatch '[A-Za-z]') { continue }
+        }
+        return ($parts -join '.')
+    }
+    return ''
+}
+
+function Get-EngineTagVersion {
+    # A release tag as a version: "v2.5.0" gives 2.5.0; a tag with words keeps its first version.
+    param([string]$Tag)
+    $tag = $Tag.Trim()
+    if ($tag -match '^[vV](?=[0-9])') { return $tag.Substring(1) }
+    if ($tag -match '^[0-9]') { return $tag }
+    $found = [regex]::Match($tag, '(?<![0-9])[0-9]+(?:\.[0-9]+)+(?:-[0-9A-Za-z.]+)?')
+    if ($found.Success) { return $found.Value }
+    return $tag
+}
+
+function Get-EngineHttpReason {
+    param([int]$Code)
+    switch ($Code) {
+        400 { return 'Bad Request' }
+        401 { return 'Unauthorized' }
+        403 { return 'Forbidden' }
+        404 { return 'Not Found' }
+        410 { return 'Gone' }
+        429 { return 'Too Many Requests' }
+        500 { return 'Internal Server Error' }
+        502 { return 'Bad Gateway' }
+        503 { return 'Service Unavailable' }
+    }
+    return ''
+}
+
+function Invoke-EngineSourceRequest {
+    # One GET for a source read. Anything but 2xx stops with "<What> 읽기 실패: HTTP 403 Forbidden …".
+    param([string]$Url, [string]$What, [hashtable]$Headers = @{}, [switch]$AllowMissing)
+    Assert-EngineNotCancelled
+    try { $response = Invoke-EngineWebRequest -Uri $Url -Headers $Headers }
+    catch {
+        Stop-EngineAction -Message ($What + ' 읽기 실패: 서버에 연결하지 못했습니다 (' + ([Uri]$Url).Host + '): ' + $_.Exception.Message)
+    }
+    $code = [int]$response.StatusCode
+    if ($code -ge 200 -and $code -le 299) { return $response }
+    if ($AllowMissing -and $code -eq 404) { return $null }
+    $detail = ''
+    if ([string]$response.Text -match '^\s*\{') {
+        try { $detail = [string](Get-EngineValue ($response.Text | ConvertFrom-Json) 'message' '') } catch { }
+    }
+    $text = $What + ' 읽기 실패: HTTP ' + $code + ' ' + (Get-EngineHttpReason $code)
+    if ($detail.Length -gt 0) { $text += ' - ' + $detail }
+    Stop-EngineAction -Message ($text.TrimEnd() + ' (' + $Url + ')')
+}
+
+function Invoke-EngineSourceJson {
+    param([string]$Url, [string]$What, [switch]$AllowMissing)
+    $response = Invoke-EngineSourceRequest -Url $Url -What $What -Headers @{ Accept = 'application/vnd.github+json, application/json' } -AllowMissing:$AllowMissing
+    if ($null -eq $response) { return $null }
+    try { return , ([string]$response.Text | ConvertFrom-Json) }
+    catch { Stop-EngineAction -Message ($What + ' 읽기 실패: 응답이 JSON이 아닙니다 (' + $Url + ')') }
+}
+
+function ConvertTo-EnginePageText {
+    # A page's visible text: scripts and styles dropped, block ends as line breaks, entities decoded.
+    param([string]$Html)
+    $text = [regex]::Replace($Html, '(?is)<(script|style|noscript|template)\b.*?</\1\s*>', ' ')
+    $text = [regex]::Replace($text, '(?is)<!--.*?-->', ' ')
+    $text = [regex]::Replace($text, '(?i)<br\s*/?>|</(p|div|li|tr|h[1-6]|table|ul|ol|section|article|header|footer|pre|title)\s*>', "`n")
+    $text = [regex]::Replace($text, '(?s)<[^>]*>', ' ')
+    $text = [System.Net.WebUtility]::HtmlDecode($text)
+    $lines = New-Object System.Collections.Generic.List[string]
+    foreach ($line in $text.Split("`n")) {
+        $clean = [regex]::Replace($line, '[\s\u00A0]+', ' ').Trim()
+        if ($clean.Length -gt 0) { $lines.Add($clean) }
+    }
+    return ($lines -join "`n")
+}
+
+function Get-EngineAllowedHosts {
+    # The page host plus a ';' list of hosts, lower case, without repeats.
+    param([string]$PageUrl, [string]$Extra)
+    $hosts = New-Object System.Collections.Generic.List[string]
+    $all = @()
+    if ($PageUrl.Length -gt 0) { $all += ([Uri]$PageUrl).Host }
+    $all += $Extra.Split(';')
+    foreach ($name in $all) {
+        $value = ([string]$name).Trim().ToLowerInvariant()
+        if ($value.Length -gt 0 -and -not $hosts.Contains($value)) { $hosts.Add($value) }
+    }
+    return , $hosts.ToArray()
+}
+
+function Test-EngineInternalHost {
+    # IP literals and internal names are never download hosts (WebsiteHostInput).
+    param([string]$HostName)
+    $name = $HostName.Trim().TrimEnd('.').ToLowerInvariant()
+    $address = $null
+    if ([System.Net.IPAddress]::TryParse($name.Trim('[', ']'), [ref]$address)) { return $true }
+    if ($name -eq 'localhost' -or $name.IndexOf('.') -lt 0) { return $true }
+    return [regex]::IsMatch($name, '\.(local|localhost|internal|intranet|lan|home|corp)$')
+}
+
+function Get-EnginePageLinks {
+    # The page's <a href> links as link-picker candidates (WebsiteLinkCandidate), one per address.
+    param([string]$Html, [string]$BaseUrl, [string[]]$AllowedHosts)
+    $base = [Uri]$BaseUrl
+    $byHref = @{}
+    $list = New-Object System.Collections.Generic.List[object]
+    $pattern = '(?is)<a\b([^>]*?)\bhref\s*=\s*(?:"([^"]*)"|''([^'']*)''|([^\s>]+))([^>]*)>(.*?)</a\s*>'
+    foreach ($match in [regex]::Matches($Html, $pattern)) {
+        $raw = $match.Groups[2].Value + $match.Groups[3].Value + $match.Groups[4].Value
+        $raw = [System.Net.WebUtility]::HtmlDecode($raw).Trim()
+        if ($raw.Length -eq 0 -or $raw.StartsWith('#')) { continue }
+        $uri = $null
+        if (-not [Uri]::TryCreate($base, $raw, [ref]$uri)) { continue }
+        if ($uri.Scheme -ne 'http' -and $uri.Scheme -ne 'https') { continue }
+        $href = $uri.AbsoluteUri
+        $text = [regex]::Replace([System.Net.WebUtility]::HtmlDecode([regex]::Replace($match.Groups[6].Value, '(?s)<[^>]*>', ' ')), '\s+', ' ').Trim()
+        if ($byHref.ContainsKey($href)) {
+            $known = $byHref[$href]
+            if ($text.Length -gt 0 -and -not $known.Texts.Contains($text)) { $known.Texts.Add($text) }
+            continue
+        }
+        $hostName = $uri.Host.ToLowerInvariant()
+        $reason = ''
+        if (Test-EngineInternalHost $hostName) { $reason = 'IP 주소 또는 내부 주소' }
+        elseif ($AllowedHosts -notcontains $hostName) { $reason = '허용 호스트가 아님' }
+        $segment = [Uri]::UnescapeDataString($uri.AbsolutePath.Substring($uri.AbsolutePath.LastIndexOf('/') + 1))
+        $pathFile = ''
+        if ($segment -match '\.[A-Za-z0-9]{1,5}$' -and $segment -notmatch '(?i)\.(html?|php\d?|aspx?|jsp|cgi|shtml)$') { $pathFile = $segment }
+        $query = $uri.Query.TrimStart('?')
+        $queryParam = ''; $queryFile = ''
+        foreach ($pair in $query.Split('&')) {
+            $equals = $pair.IndexOf('=')
+            if ($equals -le 0) { continue }
+            $value = [Uri]::UnescapeDataString($pair.Substring($equals + 1).Replace('+', ' '))
+            if ($value -match '^[^/\\?*]+\.(zip|7z|rar|exe|msi|msix|msixbundle|appx|cab|tar|gz|tgz|xz|bz2|zst|iso|dmg|pkg|deb|rpm|apk|jar|nupkg)$') {
+                $queryParam = $pair.Substring(0, $equals); $queryFile = $value
+                break
+            }
+        }
+        $fileName = ''; $fileSource = 'none'
+        if ($pathFile.Length -gt 0) { $fileName = $pathFile; $fileSource = 'path' }
+        elseif ($queryFile.Length -gt 0) { $fileName = $queryFile; $fileSource = 'query' }
+        $texts = New-Object System.Collections.Generic.List[string]
+        if ($text.Length -gt 0) { $texts.Add($text) }
+        $candidate = [ordered]@{
+            Index = [int]$list.Count; Href = $href; Host = $hostName; Allowed = ($reason.Length -eq 0); RejectReason = $reason
+            Text = $text; Texts = $texts; PathFileName = $pathFile; QueryFileParam = $queryParam; QueryFileName = $queryFile
+            FileName = $fileName; FileNameSource = $fileSource; Query = $query
+        }
+        $byHref[$href] = $candidate
+        $list.Add($candidate)
+    }
+    foreach ($candidate in $list) { $candidate.Texts = @($candidate.Texts.ToArray()) }
+    return , $list.ToArray()
+}
+
+function Get-EngineVersionOrder {
+    # Items that carry a Version, newest first; versions that cannot be compared go last, in order.
+    param([object[]]$Items)
+    $sorted = New-Object System.Collections.Generic.List[object]
+    foreach ($item in $Items) {
+        $at = $sorted.Count
+        $comparable = $null -ne (Compare-EngineVersion ([string]$item.Version) ([string]$item.Version))
+        for ($i = 0; $i -lt $sorted.Count; $i++) {
+            $order = Compare-EngineVersion ([string]$item.Version) ([string]$sorted[$i].Version)
+            if ($null -ne $order -and $order -gt 0) { $at = $i; break }
+            if ($null -eq $order -and $comparable -and $null -eq (Compare-EngineVersion ([string]$sorted[$i].Version) '0')) { $at = $i; break }
+        }
+        $sorted.Insert($at, $item)
+    }
+    return , $sorted.ToArray()
+}
+
+function New-EngineSourceResult {
+    return [ordered]@{
+        Version = ''; Evidence = ''; Assets = (New-Object System.Collections.Generic.List[object]); AssetError = ''
+        Notes = (New-Object System.Collections.Generic.List[string]); PageText = ''; ReleaseId = ''; Held = $false
+    }
+}
+
+function Add-EngineSourceAsset {
+    param($Result, [string]$Name, [string]$Url, [long]$Size = -1, [string]$Sha256 = '')
+    $Result.Assets.Add([ordered]@{ Name = $Name; Url = $Url; Size = $Size; Sha256 = $Sha256 })
+}
+
+function Get-EngineUrlFileName {
+    param([string]$Url)
+    $path = ([Uri]$Url).AbsolutePath
+    return [Uri]::UnescapeDataString($path.Substring($path.LastIndexOf('/') + 1))
+}
+
+function ConvertTo-EngineUrlPath {
+    # A folder path ("KeePass 2.x/2.57") with each part escaped for a URL.
+    param([string]$Path)
+    $parts = @($Path.Replace('\', '/').Split('/') | Where-Object { $_.Length -gt 0 } | ForEach-Object { [Uri]::EscapeDataString($_) })
+    return ($parts -join '/')
+}
+
+function Resolve-EngineSource {
+    # The latest version of an app entry's source and the files its rules pick (Assets: Name, Url, Size,
+    # Sha256). A source that cannot be read stops with the reason; a version without a file to download
+    # leaves AssetError. Held = the latest version is outside VersionRange (not for Website, whose rules
+    # pick inside the range). Nothing is downloaded.
+    param($App, [switch]$NeedAsset)
+    $kind = Get-EngineText $App 'SourceType' 'GitHub'
+    if ($kind.Length -eq 0) { $kind = 'GitHub' }
+    $result = New-EngineSourceResult
+    switch ($kind) {
+        'GitHub' { Resolve-EngineGitHubSource -App $App -Result $result }
+        'WinGet' { Resolve-EngineWinGetSource -App $App -Result $result }
+        'Scoop' { Resolve-EngineScoopSource -App $App -Result $result }
+        'PortableApps' { Resolve-EnginePortableAppsSource -App $App -Result $result }
+        'SourceForge' { Resolve-EngineSourceForgeSource -App $App -Result $result }
+        'Website' { Resolve-EngineWebsiteSource -App $App -Result $result -NeedLink ([bool]$NeedAsset) }
+        'FileHorse' { Resolve-EngineFileHorseSource -App $App -Result $result -NeedLink ([bool]$NeedAsset) }
+        'Chocolatey' { Resolve-EngineChocolateySource -App $App -Result $result }
+        default { Stop-EngineAction -Message ('알 수 없는 출처 종류입니다: ' + $kind) }
+    }
+    $range = Get-EngineText $App 'VersionRange'
+    if ($kind -ne 'Website' -and $range.Length -gt 0 -and $result.Version.Length -gt 0 -and -not (Test-EngineVersionRange $result.Version $range)) {
+        $result.Held = $true
+        $result.Notes.Add('최신 버전 ' + $result.Version + '이(가) 버전 범위(' + $range + ') 밖이라 업데이트하지 않고 보류합니다.')
+    }
+    if ($NeedAsset -and $result.Version.Length -gt 0 -and $result.Assets.Count -eq 0 -and $result.AssetError.Length -eq 0) {
+        $result.AssetError = '규칙에 맞는 받을 파일을 찾지 못했습니다.'
+    }
+    return $result
+}
+
+function Get-EngineGitHubRepo {
+    # owner/repo from "owner/repo", a github.com address or "owner/repo.git"; '' when it is neither.
+    param([string]$Value)
+    $text = [regex]::Replace($Value.Trim(), '^(?i)(?:https?://)?(?:www\.)?github\.com/', '')
+    $text = $text.Split([char[]]@('?', '#'))[0].Trim('/')
+    $parts = @($text.Split('/'))
+    if ($parts.Count -lt 2 -or $parts[0].Length -eq 0 -or $parts[1].Length -eq 0 -or $text -match '^[A-Za-z][A-Za-z0-9+.-]*:') { return '' }
+    return $parts[0] + '/' + [regex]::Replace($parts[1], '(?i)\.git$', '')
+}
+
+function Get-EngineAssetVersion {
+    # The version in a file name: the VersionRegex capture when the app has one, else the name's version.
+    param($App, [string]$Name)
+    $rule = Get-EngineText $App 'VersionRegex'
+    if ($rule.Length -eq 0) { return Get-EngineFileNameVersion $Name }
+    try { $match = [regex]::Match($Name, $rule, 'IgnoreCase, CultureInvariant') }
+    catch { Stop-EngineAction -Message ('버전 읽기 규칙이 올바른 정규식이 아닙니다: ' + $rule) }
+    return Get-EngineMatchVersion $match
+}
+
+function Select-EngineAssets {
+    # One file per AssetRegex rule (wildcard or regex), files matching ExcludeRegex left out. Several
+    # files for one rule: the highest file-name version with SelectHighestAssetVersion, else the first.
+    param($App, [object[]]$Assets, $Result)
+    $rules = New-Object System.Collections.Generic.List[string]
+    foreach ($value in (Get-EngineList $App 'AssetRegex')) {
+        $rule = ([string]$value).Trim()
+        if ($rule.Length -gt 0) { $rules.Add($rule) }
+    }
+    $regexMode = (Get-EngineText $App 'AssetPatternMode' 'Wildcard') -eq 'Regex'
+    $exclude = Get-EngineText $App 'ExcludeRegex'
+    $highest = Test-EngineFlag (Get-EngineValue $App 'SelectHighestAssetVersion' $false)
+    $pool = New-Object System.Collections.Generic.List[object]
+    foreach ($asset in $Assets) {
+        $excluded = $false
+        if ($exclude.Length -gt 0) {
+            try { $excluded = [regex]::IsMatch($asset.Name, $exclude, 'IgnoreCase, CultureInvariant') }
+            catch { Stop-EngineAction -Message ('제외할 파일 규칙이 올바른 정규식이 아닙니다: ' + $exclude) }
+        }
+        if (-not $excluded) { $pool.Add($asset) }
+    }
+    if ($rules.Count -eq 0) {
+        if ($pool.Count -eq 1) { $Result.Assets.Add($pool[0]) }
+        else { $Result.AssetError = '파일 선택 규칙이 없습니다 (후보 파일 ' + $pool.Count + '개).' }
+        return
+    }
+    $chosen = New-Object System.Collections.Generic.List[object]
+    foreach ($rule in $rules) {
+        $hits = New-Object System.Collections.Generic.List[object]
+        foreach ($asset in $pool) {
+            $hit = $false
+            if ($regexMode) {
+                try { $hit = [regex]::IsMatch($asset.Name, $rule, 'IgnoreCase, CultureInvariant') }
+                catch { Stop-EngineAction -Message ('파일 선택 규칙이 올바른 정규식이 아닙니다: ' + $rule) }
+            }
+            else { $hit = Test-EngineWildcard $rule $asset.Name }
+            if ($hit) { $hits.Add($asset) }
+        }
+        if ($hits.Count -eq 0) {
+            $Result.AssetError = "파일 선택 규칙 '" + $rule + "'에 맞는 파일이 없습니다."
+            return
+        }
+        $pick = $hits[0]
+        if ($hits.Count -gt 1 -and $highest) {
+            $ranked = @(foreach ($hit in $hits) { [ordered]@{ Version = (Get-EngineAssetVersion $App $hit.Name); Asset = $hit } })
+            $pick = (Get-EngineVersionOrder $ranked)[0].Asset
+        }
+        elseif ($hits.Count -gt 1) {
+            $Result.Notes.Add("파일 선택 규칙 '" + $rule + "'에 맞는 파일이 " + $hits.Count + '개라 첫 번째 파일을 골랐습니다: ' + $pick.Name)
+        }
+        if (-not $chosen.Contains($pick)) { $chosen.Add($pick) }
+    }
+    foreach ($asset in $chosen) { $Result.Assets.Add($asset) }
+}
+
+function Resolve-EngineGitHubSource {
+    param($App, $Result)
+    $repo = Get-EngineGitHubRepo (Get-EngineText $App 'Repo')
+    if ($repo.Length -eq 0) { Stop-EngineAction -Message 'GitHub 저장소(owner/repo)가 비어 있거나 올바르지 않습니다.' }
+    $api = 'https://api.github.com/repos/' + $repo
+    if (Test-EngineFlag (Get-EngineValue $App 'IncludePreRelease' $false)) {
+        $release = $null
+        foreach ($item in (Invoke-EngineSourceJson -Url ($api + '/releases?per_page=20') -What ('GitHub 릴리스 목록 (' + $repo + ')'))) {
+            if ($null -ne $item -and -not (Test-EngineFlag (Get-EngineValue $item 'draft' $false))) { $release = $item; break }
+        }
+        if ($null -eq $release) { Stop-EngineAction -Message ('GitHub 저장소에 릴리스가 없습니다: ' + $repo) }
+    }
+    else { $release = Invoke-EngineSourceJson -Url ($api + '/releases/latest') -What ('GitHub 최신 릴리스 (' + $repo + ')') }
+    $Result.ReleaseId = [string](Get-EngineValue $release 'id' '')
+    $tag = [string](Get-EngineValue $release 'tag_name' '')
+    $assets = @(foreach ($asset in (Get-EngineList $release 'assets')) {
+        [ordered]@{ Name = [string]$asset.name; Url = [string]$asset.browser_download_url; Size = [long]$asset.size; Sha256 = '' }
+    })
+    Select-EngineAssets -App $App -Assets $assets -Result $Result
+    $source = Get-EngineText $App 'GitHubVersionSource'
+    $fromName = $source -eq 'FileName' -or (Get-EngineText $App 'VersionRegex').Length -gt 0 -or (Test-EngineFlag (Get-EngineValue $App 'SelectHighestAssetVersion' $false))
+    if ($Result.Assets.Count -eq 0 -or ($source -ne 'ReleaseNotes' -and -not $fromName)) {
+        $Result.Version = Get-EngineTagVersion $tag
+        $Result.Evidence = 'ReleaseTag'
+        return
+    }
+    $name = $Result.Assets[0].Name
+    $fileVersion = Get-EngineAssetVersion $App $name
+    if ($source -eq 'ReleaseNotes') {
+        $line = $null
+        foreach ($text in ([string](Get-EngineValue $release 'body' '')).Split("`n")) {
+            if ($text.IndexOf($name, [StringComparison]::OrdinalIgnoreCase) -ge 0) { $line = $text; break }
+        }
+        if ($null -eq $line) { Stop-EngineAction -Message ('릴리스 설명에 고른 파일(' + $name + ')을 가리키는 줄이 없습니다.') }
+        $rest = [regex]::Replace($line, '\(?https?://[^\s)]*\)?', ' ')
+        $rest = [regex]::Replace($rest, [regex]::Escape($name), ' ', 'IgnoreCase')
+        $lineVersion = Get-EngineFileNameVersion $rest
+        if ($lineVersion.Length -eq 0) { $lineVersion = Get-EngineFileNameVersion $line }
+        if ($lineVersion.Length -eq 0) { Stop-EngineAction -Message ('릴리스 설명의 고른 파일 줄에서 버전을 읽지 못했습니다: ' + $line.Trim()) }
+        if ($fileVersion.Length -gt 0 -and (Compare-EngineVersion $lineVersion $fileVersion) -ne 0) {
+            Stop-EngineAction -Message ('릴리스 설명의 버전(' + $lineVersion + ')과 파일 이름의 버전(' + $fileVersion + ')이 달라 확인을 마치지 못했습니다.')
+        }
+        $Result.Version = $lineVersion
+        $Result.Evidence = 'ReleaseNotes'
+        return
+    }
+    if ($fileVersion.Length -eq 0) { Stop-EngineAction -Message ('고른 파일 이름에서 버전을 읽지 못했습니다: ' + $name) }
+    $Result.Version = $fileVersion
+    $Result.Evidence = 'FileName'
+}
+
+function Read-EngineWinGetManifest {
+    # The parts of a WinGet installer manifest the check reads: top-level keys and Installers[].
+    param([string]$Text)
+    $root = @{}
+    $installers = New-Object System.Collections.Generic.List[object]
+    $inList = $false; $item = $null; $itemIndent = -1
+    foreach ($raw in $Text.Split("`n")) {
+        $line = $raw.TrimEnd("`r")
+        $content = $line.TrimStart()
+        if ($content.Length -eq 0 -or $content.StartsWith('#')) { continue }
+        $indent = $line.Length - $content.Length
+        if ($content.StartsWith('- ') -and $inList -and ($itemIndent -lt 0 -or $indent -eq $itemIndent)) {
+            $itemIndent = $indent
+            $item = @{}
+            $installers.Add($item)
+            $content = $content.Substring(2).TrimStart()
+            $indent = $indent + 2
+        }
+        elseif ($indent -eq 0) { $item = $null }
+        $pair = [regex]::Match($content, '^([A-Za-z0-9]+):\s*(.*?)\s*$')
+        if (-not $pair.Success) { continue }
+        $value = $pair.Groups[2].Value.Trim('"', "'")
+        if ($indent -eq 0 -and $null -eq $item) {
+            $inList = $pair.Groups[1].Value -eq 'Installers'
+            if ($value.Length -gt 0) { $root[$pair.Groups[1].Value] = $value }
+        }
+        elseif ($null -ne $item -and $indent -eq $itemIndent + 2 -and $value.Length -gt 0) { $item[$pair.Groups[1].Value] = $value }
+    }
+    return @{ Root = $root; Installers = $installers }
+}
+
+function Resolve-EngineWinGetSource {
+    param($App, $Result)
+    $id = Get-EngineText $App 'WinGetPackageId'
+    if ($id.Length -eq 0) { Stop-EngineAction -Message 'WinGet 프로그램 ID가 비어 있습니다.' }
+    $folder = $id.Substring(0, 1).ToLowerInvariant() + '/' + (ConvertTo-EngineUrlPath ($id.Replace('.', '/')))
+    $entries = Invoke-EngineSourceJson -Url ('https://api.github.com/repos/microsoft/winget-pkgs/contents/manifests/' + $folder) -What ('WinGet 패키지 (' + $id + ')')
+    $includePre = Test-EngineFlag (Get-EngineValue $App 'IncludePreRelease' $false)
+    # Version folders; the package's sub-packages (…/Beta/) sit beside them without a digit.
+    $versions = @(foreach ($entry in @($entries)) {
+        $name = [string](Get-EngineValue $entry 'name' '')
+        if ((Get-EngineValue $entry 'type' '') -eq 'dir' -and $name -match '[0-9]' -and ($includePre -or -not (Test-EnginePreRelease $name))) { [ordered]@{ Version = $name } }
+    })
+    $manifest = $null
+    foreach ($candidate in (Get-EngineVersionOrder $versions)) {
+        $base = 'https://raw.githubusercontent.com/microsoft/winget-pkgs/master/manifests/' + $folder + '/' + [Uri]::EscapeDataString($candidate.Version) + '/'
+        $response = Invoke-EngineSourceRequest -Url ($base + [Uri]::EscapeDataString($id) + '.installer.yaml') -What ('WinGet 설치 정보 (' + $id + ')') -AllowMissing
+        if ($null -eq $response) { $response = Invoke-EngineSourceRequest -Url ($base + [Uri]::EscapeDataString($id) + '.yaml') -What ('WinGet 설치 정보 (' + $id + ')') -AllowMissing }
+        if ($null -eq $response) { continue }
+        $manifest = Read-EngineWinGetManifest ([string]$response.Text)
+        $Result.Version = [string]$manifest.Root['PackageVersion']
+        if ($Result.Version.Length -eq 0) { $Result.Version = $candidate.Version }
+        break
+    }
+    if ($null -eq $manifest) { Stop-EngineAction -Message ('WinGet에서 이 패키지의 버전을 찾지 못했습니다: ' + $id) }
+    $Result.Evidence = 'Provider'
+    $wanted = [ordered]@{
+        Architecture = (Get-EngineText $App 'WinGetArchitecture'); InstallerType = (Get-EngineText $App 'WinGetInstallerType')
+        Scope = (Get-EngineText $App 'WinGetScope'); InstallerLocale = (Get-EngineText $App 'WinGetLocale')
+    }
+    $pool = New-Object System.Collections.Generic.List[object]
+    foreach ($installer in $manifest.Installers) {
+        $fits = $true
+        foreach ($key in $wanted.Keys) {
+            $have = [string]$installer[$key]
+            if ($have.Length -eq 0) { $have = [string]$manifest.Root[$key] }
+            if ($wanted[$key].Length -gt 0 -and -not [string]::Equals($have, $wanted[$key], [StringComparison]::OrdinalIgnoreCase)) { $fits = $false }
+        }
+        if ($fits -and ([string]$installer['InstallerUrl']).Length -gt 0) { $pool.Add($installer) }
+    }
+    if ($pool.Count -eq 0) {
+        $Result.AssetError = 'WinGet 설치 파일 중 고른 조건(아키텍처 · 형식 · 범위 · 언어)에 맞는 파일이 없습니다.'
+        return
+    }
+    $pick = $pool[0]
+    if ($wanted.Architecture.Length -eq 0) {
+        # Automatic architecture: what suits a 64-bit PC first.
+        foreach ($arch in @('x64', 'neutral', 'x86', 'arm64', 'arm')) {
+            $found = @($pool | Where-Object { $a = [string]$_['Architecture']; if ($a.Length -eq 0) { $a = [string]$manifest.Root['Architecture'] }; $a -eq $arch })
+            if ($found.Count -gt 0) { $pick = $found[0]; break }
+        }
+    }
+    Add-EngineSourceAsset -Result $Result -Name (Get-EngineUrlFileName $pick['InstallerUrl']) -Url $pick['InstallerUrl'] -Sha256 ([string]$pick['InstallerSha256'])
+}
+
+function Resolve-EngineScoopSource {
+    param($App, $Result)
+    $bucket = (Get-EngineText $App 'ScoopBucket' 'main').ToLowerInvariant()
+    if ($bucket.Length -eq 0) { $bucket = 'main' }
+    $repo = Get-EngineGitHubRepo (Get-EngineText $App 'ScoopBucketRepo')
+    if ($repo.Length -eq 0) {
+        # The known buckets (src/Infrastructure/ScoopBuckets.cs).
+        $known = @{
+            'main' = 'ScoopInstaller/Main'; 'extras' = 'ScoopInstaller/Extras'; 'versions' = 'ScoopInstaller/Versions'
+            'nirsoft' = 'ScoopInstaller/Nirsoft'; 'sysinternals' = 'niheaven/scoop-sysinternals'; 'java' = 'ScoopInstaller/Java'
+            'games' = 'Calinou/scoop-games'; 'nonportable' = 'ScoopInstaller/Nonportable'; 'php' = 'ScoopInstaller/PHP'
+            'nerd-fonts' = 'matthewjberger/scoop-nerd-fonts'
+        }
+        $repo = [string]$known[$bucket]
+    }
+    if ($repo.Length -eq 0) { Stop-EngineAction -Message ('알려지지 않은 Scoop Bucket입니다. Bucket 저장소(owner/repo)를 넣으세요: ' + $bucket) }
+    $manifestName = [regex]::Replace((Get-EngineText $App 'ScoopManifest'), '(?i)\.json$', '')
+    if ($manifestName.Length -eq 0) { Stop-EngineAction -Message 'Scoop manifest 이름이 비어 있습니다.' }
+    $manifest = Invoke-EngineSourceJson -Url ('https://raw.githubusercontent.com/' + $repo + '/master/bucket/' + [Uri]::EscapeDataString($manifestName) + '.json') -What ('Scoop manifest (' + $bucket + '/' + $manifestName + ')')
+    $Result.Version = ([string](Get-EngineValue $manifest 'version' '')).Trim()
+    $Result.Evidence = 'Provider'
+    if ($Result.Version.Length -eq 0) { Stop-EngineAction -Message ('Scoop manifest에 version이 없습니다: ' + $manifestName) }
+    $arch = (Get-EngineText $App 'ScoopArchitecture' 'x64').ToLowerInvariant()
+    $key = '64bit'
+    if ($arch -eq 'x86' -or $arch -eq '32bit') { $key = '32bit' } elseif ($arch -eq 'arm64') { $key = 'arm64' }
+    $node = Get-EngineValue (Get-EngineValue $manifest 'architecture') $key
+    $urls = Get-EngineList $node 'url'
+    $hashes = Get-EngineList $node 'hash'
+    if ($urls.Count -eq 0) { $urls = Get-EngineList $manifest 'url'; $hashes = Get-EngineList $manifest 'hash' }
+    if ($urls.Count -eq 0) {
+        $Result.AssetError = 'Scoop manifest에 이 아키텍처(' + $arch + ')의 다운로드 주소가 없습니다.'
+        return
+    }
+    if ($urls.Count -gt 1) { $Result.Notes.Add('Scoop manifest의 다운로드 주소가 ' + $urls.Count + '개라 첫 번째를 씁니다.') }
+    $url = [string]$urls[0]
+    $name = ''
+    $fragment = $url.IndexOf('#')
+    if ($fragment -ge 0) { $name = $url.Substring($fragment + 1).TrimStart('/'); $url = $url.Substring(0, $fragment) }
+    if ($name.Length -eq 0) { $name = Get-EngineUrlFileName $url }
+    $hash = ''
+    if ($hashes.Count -gt 0) { $hash = [regex]::Replace([string]$hashes[0], '^(?i)sha256:', '') }
+    Add-EngineSourceAsset -Result $Result -Name $name -Url $url -Sha256 $hash
+}
+
+function Get-EngineSourceForgeRows {
+    # Folder and file rows of a SourceForge "Files" listing: <tr title="name" class="folder|file">.
+    param([string]$Html)
+    $rows = New-Object System.Collections.Generic.List[object]
+    foreach ($match in [regex]::Matches($Html, '(?is)<tr\b([^>]*)>')) {
+        $title = [regex]::Match($match.Groups[1].Value, '(?i)\btitle\s*=\s*"([^"]*)"')
+        $class = [regex]::Match($match.Groups[1].Value, '(?i)\bclass\s*=\s*"[^"]*\b(folder|file)\b')
+        if ($title.Success -and $class.Success) {
+            $rows.Add([ordered]@{ Name = [System.Net.WebUtility]::HtmlDecode($title.Groups[1].Value); Folder = ($class.Groups[1].Value -eq 'folder') })
+        }
+    }
+    return , $rows.ToArray()
+}
+
+function Resolve-EnginePortableAppsSource {
+    param($App, $Result)
+    $folder = Get-EngineText $App 'PortableAppsFolder'
+    $prefix = Get-EngineText $App 'PortableAppsFilePrefix'
+    if ($folder.Length -eq 0 -or $prefix.Length -eq 0) { Stop-EngineAction -Message 'PortableApps 프로그램 폴더 이름과 파일 이름 접두어가 필요합니다.' }
+    $listing = 'https://sourceforge.net/projects/portableapps/files/' + (ConvertTo-EngineUrlPath $folder) + '/'
+    $response = Invoke-EngineSourceRequest -Url $listing -What ('PortableApps 폴더 (' + $folder + ')')
+    $includePre = Test-EngineFlag (Get-EngineValue $App 'IncludePreRelease' $false)
+    $allowOnline = Test-EngineFlag (Get-EngineValue $App 'PortableAppsAllowOnlineInstaller' $false)
+    $packages = @(foreach ($row in (Get-EngineSourceForgeRows ([string]$response.Text))) {
+        $match = [regex]::Match($row.Name, '^' + [regex]::Escape($prefix) + '_(.+?)\.paf\.exe$', 'IgnoreCase')
+        if ($row.Folder -or -not $match.Success) { continue }
+        $online = [regex]::IsMatch($match.Groups[1].Value, '(?i)(^|_)online(_|$)')
+        $version = [regex]::Replace($match.Groups[1].Value, '(?i)(^|_)online(?=_|$)', '').Trim('_').Replace('_', ' ')
+        if ($includePre -or -not (Test-EnginePreRelease $version)) { [ordered]@{ Version = $version; Name = $row.Name; Online = $online } }
+    })
+    $ordered = Get-EngineVersionOrder $packages
+    $pick = $null
+    foreach ($package in $ordered) { if ($allowOnline -or -not $package.Online) { $pick = $package; break } }
+    if ($null -eq $pick) {
+        if ($ordered.Count -eq 0) { Stop-EngineAction -Message ('PortableApps 폴더에서 ' + $prefix + '_버전.paf.exe 패키지를 찾지 못했습니다: ' + $folder) }
+        $Result.Version = $ordered[0].Version
+        $Result.Evidence = 'FileName'
+        $Result.AssetError = '온라인 설치형 패키지만 있습니다: ' + $ordered[0].Name
+        return
+    }
+    $Result.Version = $pick.Version
+    $Result.Evidence = 'FileName'
+    if ($ordered[0].Online -and -not $allowOnline -and $ordered[0] -ne $pick) { $Result.Notes.Add('더 새 온라인 설치형 패키지가 있습니다: ' + $ordered[0].Name) }
+    if ($pick.Online) { $Result.Notes.Add('온라인 설치형 패키지는 설치하지 않습니다: ' + $pick.Name) }
+    Add-EngineSourceAsset -Result $Result -Name $pick.Name -Url ($listing + [Uri]::EscapeDataString($pick.Name) + '/download')
+}
+
+function Resolve-EngineSourceForgeSource {
+    param($App, $Result)
+    $project = Get-EngineText $App 'SourceForgeProject'
+    $fromUrl = [regex]::Match($project, '(?i)sourceforge\.net/(?:projects|p)/([^/?#\s]+)')
+    if ($fromUrl.Success) { $project = $fromUrl.Groups[1].Value }
+    $project = $project.Trim('/')
+    if ($project.Length -eq 0) { Stop-EngineAction -Message 'SourceForge 프로젝트 ID가 비어 있습니다.' }
+    $includePre = Test-EngineFlag (Get-EngineValue $App 'IncludePreRelease' $false)
+    $folderRule = Get-EngineText $App 'SourceForgeFolderVersionRegex'
+    $fileRule = Get-EngineText $App 'SourceForgeFileRegex'
+    $path = ConvertTo-EngineUrlPath (Get-EngineText $App 'SourceForgePath')
+    $filesUrl = 'https://sourceforge.net/projects/' + $project + '/files/'
+    $listUrl = $filesUrl
+    if ($path.Length -gt 0) { $listUrl += $path + '/' }
+    $rows = Get-EngineSourceForgeRows ([string](Invoke-EngineSourceRequest -Url $listUrl -What ('SourceForge 파일 목록 (' + $project + ')')).Text)
+    $folderVersion = ''
+    if ($folderRule.Length -gt 0) {
+        $folders = @(foreach ($row in $rows) {
+            $version = Get-EngineMatchVersion (Get-EngineWholeMatch $folderRule $row.Name)
+            if ($row.Folder -and $version.Length -gt 0 -and ($includePre -or -not (Test-EnginePreRelease $version))) { [ordered]@{ Version = $version; Name = $row.Name } }
+        })
+        if ($folders.Count -eq 0) { Stop-EngineAction -Message ('SourceForge 폴더 버전 규칙에 맞는 폴더가 없습니다: ' + $folderRule) }
+        $newest = (Get-EngineVersionOrder $folders)[0]
+        $folderVersion = $newest.Version
+        $path = (($path + '/') + [Uri]::EscapeDataString($newest.Name)).TrimStart('/')
+        $rows = Get-EngineSourceForgeRows ([string](Invoke-EngineSourceRequest -Url ($filesUrl + $path + '/') -What ('SourceForge 파일 목록 (' + $project + ')')).Text)
+    }
+    $files = @(foreach ($row in $rows) {
+        if ($row.Folder) { continue }
+        $version = ''
+        if ($fileRule.Length -gt 0) {
+            $match = Get-EngineWholeMatch $fileRule $row.Name
+            if ($null -eq $match) { continue }
+            $version = Get-EngineMatchVersion $match
+        }
+        if ($includePre -or -not (Test-EnginePreRelease $row.Name)) { [ordered]@{ Version = $version; Name = $row.Name } }
+    })
+    if ($files.Count -eq 0 -or ($fileRule.Length -eq 0 -and $files.Count -gt 1)) {
+        $Result.Version = $folderVersion
+        $Result.Evidence = 'Provider'
+        if ($folderVersion.Length -eq 0) { Stop-EngineAction -Message ('SourceForge에서 파일 규칙에 맞는 파일을 찾지 못했습니다 (' + $project + ').') }
+        if ($files.Count -eq 0) { $Result.AssetError = 'SourceForge 파일 규칙에 맞는 파일이 없습니다.' }
+        else { $Result.AssetError = 'SourceForge 파일 규칙이 없습니다 (후보 파일 ' + $files.Count + '개).' }
+        return
+    }
+    $pick = (Get-EngineVersionOrder $files)[0]
+    if ($pick.Version.Length -gt 0) { $Result.Version = $pick.Version; $Result.Evidence = 'FileName' }
+    elseif ($folderVersion.Length -gt 0) { $Result.Version = $folderVersion; $Result.Evidence = 'Provider' }
+    else { $Result.Version = Get-EngineFileNameVersion $pick.Name; $Result.Evidence = 'FileName' }
+    Add-EngineSourceAsset -Result $Result -Name $pick.Name -Url ($filesUrl + (($path + '/') + [Uri]::EscapeDataString($pick.Name)).TrimStart('/') + '/download')
+}
+
+function Resolve-EngineChocolateySource {
+    param($App, $Result)
+    $id = Get-EngineText $App 'ChocolateyPackageId'
+    if ($id.Length -eq 0) { Stop-EngineAction -Message 'Chocolatey 패키지 ID가 비어 있습니다.' }
+    $feed = 'https://community.chocolatey.org/api/v2/'
+    $response = Invoke-EngineSourceRequest -Url ($feed + "FindPackagesById()?id='" + [Uri]::EscapeDataString($id) + "'") -What ('Chocolatey 패키지 (' + $id + ')')
+    try { $document = [xml][string]$response.Text }
+    catch { Stop-EngineAction -Message ('Chocolatey 응답을 읽지 못했습니다: ' + $_.Exception.Message) }
+    $includePre = Test-EngineFlag (Get-EngineValue $App 'IncludePreRelease' $false)
+    $versions = @(foreach ($entry in $document.SelectNodes("//*[local-name()='entry']")) {
+        $version = $entry.SelectSingleNode(".//*[local-name()='properties']/*[local-name()='Version']")
+        $pre = $entry.SelectSingleNode(".//*[local-name()='properties']/*[local-name()='IsPrerelease']")
+        if ($null -eq $version) { continue }
+        if ($includePre -or $null -eq $pre -or $pre.InnerText -ne 'true') { [ordered]@{ Version = $version.InnerText.Trim() } }
+    })
+    if ($versions.Count -eq 0) { Stop-EngineAction -Message ('Chocolatey에서 이 패키지를 찾지 못했습니다: ' + $id) }
+    $Result.Version = (Get-EngineVersionOrder $versions)[0].Version
+    $Result.Evidence = 'Provider'
+    $name = $id + '.' + $Result.Version + '.nupkg'
+    $payload = Get-EngineText $App 'ChocolateyPayloadPath'
+    if ($payload.Length -gt 0) { $name = $payload.Replace('\', '/').Split('/')[-1] }
+    Add-EngineSourceAsset -Result $Result -Name $name -Url ($feed + 'package/' + [Uri]::EscapeDataString($id) + '/' + [Uri]::EscapeDataString($Result.Version))
+}
+
+function Resolve-EngineFileHorseSource {
+    # The version from the FileHorse page; the file from the vendor's official page, where exactly one
+    # link must match the href rule (its (?<version>) wins over the FileHorse version).
+    param($App, $Result, [bool]$NeedLink)
+    $pageUrl = Get-EngineText $App 'FileHorsePageUrl'
+    if ($pageUrl.Length -eq 0) { Stop-EngineAction -Message 'FileHorse 페이지 주소가 비어 있습니다.' }
+    $html = [string](Invoke-EngineSourceRequest -Url $pageUrl -What 'FileHorse 페이지').Text
+    $rule = Get-EngineText $App 'FileHorseVersionRegex'
+    if ($rule.Length -gt 0) {
+        $Result.PageText = ConvertTo-EnginePageText $html
+        try {
+            $match = [regex]::Match($Result.PageText, $rule, 'IgnoreCase, CultureInvariant')
+            if (-not $match.Success) { $match = [regex]::Match($html, $rule, 'IgnoreCase, CultureInvariant') }
+        }
+        catch { Stop-EngineAction -Message ('FileHorse 버전 읽기 규칙이 올바른 정규식이 아닙니다: ' + $rule) }
+        $Result.Version = Get-EngineMatchVersion $match
+        $Result.Evidence = 'PageText'
+        if ($Result.Version.Length -eq 0) { $Result.Notes.Add('FileHorse 페이지에서 버전 읽기 규칙에 맞는 버전을 찾지 못했습니다.') }
+    }
+    else { $Result.Notes.Add('FileHorse 버전 읽기 규칙이 없습니다.') }
+    $official = Get-EngineText $App 'FileHorseOfficialPageUrl'
+    $hrefRule = Get-EngineText $App 'FileHorseOfficialHrefRegex'
+    if ($official.Length -eq 0 -or $hrefRule.Length -eq 0) {
+        if ($NeedLink) { $Result.AssetError = '공식 다운로드 페이지 주소와 링크 규칙이 필요합니다.' }
+        return
+    }
+    if (-not $NeedLink -and -not ($hrefRule -match '\(\?<version>')) { return }
+    $response = Invoke-EngineSourceRequest -Url $official -What '공식 다운로드 페이지'
+    $allowed = Get-EngineAllowedHosts $response.Url ((Get-EngineText $App 'FileHorseOfficialAllowedHosts') + ';' + ([Uri]$official).Host)
+    $includePre = Test-EngineFlag (Get-EngineValue $App 'IncludePreRelease' $false)
+    $hits = @(foreach ($link in (Get-EnginePageLinks -Html ([string]$response.Text) -BaseUrl $response.Url -AllowedHosts $allowed)) {
+        $match = Get-EngineWholeMatch $hrefRule $link.Href
+        if ($null -eq $match) { continue }
+        $version = Get-EngineMatchVersion $match
+        if ($includePre -or -not (Test-EnginePreRelease $version)) { [ordered]@{ Version = $version; Link = $link } }
+    })
+    if ($hits.Count -gt 0) {
+        $top = (Get-EngineVersionOrder $hits)[0]
+        $hits = @($hits | Where-Object { $_.Version -eq $top.Version })
+    }
+    if ($hits.Count -ne 1) {
+        $Result.AssetError = '공식 페이지에서 링크 규칙에 맞는 링크가 ' + $hits.Count + '개입니다 (하나여야 합니다).'
+        return
+    }
+    $link = $hits[0].Link
+    if ($hits[0].Version.Length -gt 0) { $Result.Version = $hits[0].Version; $Result.Evidence = 'FileName' }
+    if (-not $link.Allowed) {
+        $Result.AssetError = '허용하지 않은 다운로드 호스트입니다: ' + $link.Host
+        return
+    }
+    $name = Get-EngineText $App 'FileHorseDownloadFileName'
+    if ($name.Length -eq 0) { $name = $link.FileName }
+    if ($name.Length -eq 0) { $name = Get-EngineUrlFileName $link.Href }
+    Add-EngineSourceAsset -Result $Result -Name $name -Url $link.Href
+}
+
+function Test-EngineWebsiteLink {
+    # The saved link conditions, applied as the C# WebsiteSelectorBuilder builds and matches them: every
+    # given condition must hold; the file rule and href rule match the whole name/address
+    # (case-insensitive), the link text matches a whole text with spaces collapsed, the query value is a
+    # whole-value wildcard. Returns the file rule's match (or $true without a file rule); $null = no match.
+    param($Link, [string]$FileRule, [string]$LinkText, [string]$QueryName, [string]$QueryValue, [string]$HrefRule)
+    $result = $true
+    if ($FileRule.Length -gt 0) {
+        if ($Link.FileName.Length -eq 0) { return $null }
+        $result = Get-EngineWholeMatch $FileRule $Link.FileName
+        if ($null -eq $result) { return $null }
+    }
+    if ($LinkText.Length -gt 0) {
+        $want = [regex]::Replace($LinkText, '\s+', ' ').Trim()
+        $hit = $false
+        foreach ($text in $Link.Texts) {
+            if ([string]::Equals([regex]::Replace($text, '\s+', ' ').Trim(), $want, [StringComparison]::OrdinalIgnoreCase)) { $hit = $true }
+        }
+        if (-not $hit) { return $null }
+    }
+    if ($QueryName.Length -gt 0) {
+        $hit = $false
+        foreach ($pair in $Link.Query.Split('&')) {
+            if ($pair.Length -eq 0) { continue }
+            $equals = $pair.IndexOf('=')
+            $name = $pair; $value = ''
+            if ($equals -ge 0) { $name = $pair.Substring(0, $equals); $value = $pair.Substring($equals + 1) }
+            if ([string]::Equals($name.Trim(), $QueryName, [StringComparison]::OrdinalIgnoreCase) -and
+                ($QueryValue.Length -eq 0 -or (Test-EngineWildcard $QueryValue $value))) { $hit = $true }
+        }
+        if (-not $hit) { return $null }
+    }
+    if ($HrefRule.Length -gt 0 -and $null -eq (Get-EngineWholeMatch $HrefRule $Link.Href)) { return $null }
+    return $result
+}
+
+function Read-EngineWebsite {
+    # Reads a Website entry's page as the link picker shows it (Picker) and applies the saved rules:
+    # the chosen link, the version (file name or page text) and the plan result (Version, Assets, PlanError).
+    param($App, [bool]$NeedLink)
+    $pageUrl = Get-EngineText $App 'WebsitePageUrl'
+    $uri = $null
+    if ($pageUrl.Length -eq 0) { Stop-EngineAction -Message 'Website 다운로드 페이지 주소가 비어 있습니다.' }
+    if (-not [Uri]::TryCreate($pageUrl, [UriKind]::Absolute, [ref]$uri) -or ($uri.Scheme -ne 'http' -and $uri.Scheme -ne 'https')) {
+        Stop-EngineAction -Message ('Website 다운로드 페이지 주소가 올바르지 않습니다: ' + $pageUrl)
+    }
+    $response = Invoke-EngineSourceRequest -Url $pageUrl -What 'Website 다운로드 페이지'
+    $effective = [string]$response.Url
+    $html = [string]$response.Text
+    $allowed = Get-EngineAllowedHosts $pageUrl ((Get-EngineText $App 'WebsiteAllowedHosts') + ';' + ([Uri]$effective).Host)
+    $links = Get-EnginePageLinks -Html $html -BaseUrl $effective -AllowedHosts $allowed
+    $purpose = Get-EngineText $App 'Purpose'
+    $versionSource = Get-EngineText $App 'WebsiteVersionSource' 'FileName'
+    if ($versionSource.Length -eq 0) { $versionSource = 'FileName' }
+    if ($purpose -eq 'VersionOnly') { $versionSource = 'PageText' }
+    $text = ConvertTo-EnginePageText $html
+    $versionPage = Get-EngineText $App 'WebsiteVersionPageUrl'
+    if ($versionPage.Length -gt 0 -and $versionSource -eq 'PageText') {
+        $text = ConvertTo-EnginePageText ([string](Invoke-EngineSourceRequest -Url $versionPage -What 'Website 버전 확인 페이지').Text)
+    }
+    $range = Get-EngineText $App 'VersionRange'
+    $includePre = Test-EngineFlag (Get-EngineValue $App 'IncludePreRelease' $false)
+
+    $fileRule = Get-EngineText $App 'WebsiteFileRegex'
+    $linkText = Get-EngineText $App 'WebsiteLinkText'
+    $queryName = Get-EngineText $App 'WebsiteLinkQueryName'
+    $queryValue = Get-EngineText $App 'WebsiteLinkQueryValue'
+    $hrefRule = Get-EngineText $App 'WebsiteHrefRegex'
+    $active = ($fileRule + $linkText + $queryName + $queryValue + $hrefRule).Length -gt 0
+    $matching = New-Object System.Collections.Generic.List[object]
+    if ($active) {
+        foreach ($link in $links) {
+            $match = Test-EngineWebsiteLink $link $fileRule $linkText $queryName $queryValue $hrefRule
+            if ($null -eq $match) { continue }
+            $version = ''
+            if ($match -is [System.Text.RegularExpressions.Match]) { $version = Get-EngineMatchVersion $match }
+            if ($version.Length -eq 0) { $version = Get-EngineFileNameVersion $link.FileName }
+            $matching.Add([ordered]@{ Version = $version; Link = $link })
+        }
+    }
+    # Test builds and versions outside VersionRange are passed over; the newest remaining link wins.
+    $pool = @($matching | Where-Object {
+        ($includePre -or -not (Test-EnginePreRelease ($_.Version + ' ' + $_.Link.FileName))) -and
+        ($range.Length -eq 0 -or $_.Version.Length -eq 0 -or (Test-EngineVersionRange $_.Version $range))
+    })
+    $selected = $null
+    $selectorError = ''
+    if (-not $active) { $selectorError = '링크 조건이 없습니다. 받을 링크를 고르세요.' }
+    elseif ($matching.Count -eq 0) { $selectorError = '현재 조건에 맞는 링크가 없습니다.' }
+    elseif ($pool.Count -eq 0) { $selectorError = '조건에 맞는 링크가 모두 시험판이거나 버전 범위 밖입니다.' }
+    else {
+        $top = (Get-EngineVersionOrder $pool)[0]
+        $same = @($pool | Where-Object { $_.Version -eq $top.Version })
+        if ($same.Count -gt 1) { $selectorError = '현재 조건에 맞는 링크가 여러 개입니다 (' + $same.Count + '개).' }
+        else { $selected = $top }
+    }
+
+    # The page-text rule as the editor previews it: distinct matches in page order, at most five.
+    $rule = Get-EngineText $App 'WebsiteVersionRegex'
+    $pageVersion = ''; $pageVersionError = ''
+    $versionMatches = New-Object System.Collections.Generic.List[string]
+    $all = New-Object System.Collections.Generic.List[object]
+    if ($rule.Length -gt 0) {
+        try {
+            $regex = New-Object System.Text.RegularExpressions.Regex($rule, 'IgnoreCase, CultureInvariant')
+            if ($regex.GetGroupNames() -notcontains 'version') { $pageVersionError = '버전 찾기 규칙에 (?<version>...) 부분이 필요합니다.' }
+            else {
+                foreach ($match in $regex.Matches($text)) {
+                    $value = $match.Groups['version'].Value.Trim()
+                    if ($value.Length -eq 0 -or @($all | Where-Object { $_.Version -eq $value }).Count -gt 0) { continue }
+                    $all.Add([ordered]@{ Version = $value })
+                    if ($versionMatches.Count -lt 5) { $versionMatches.Add($value) }
+                }
+                if ($versionMatches.Count -eq 0) { $pageVersionError = '버전 찾기 규칙에 맞는 버전을 페이지에서 찾지 못했습니다.' }
+                elseif ($range.Length -eq 0) { $pageVersion = $versionMatches[0] }
+                else {
+                    $inRange = @($all | Where-Object { Test-EngineVersionRange $_.Version $range })
+                    if ($inRange.Count -gt 0) { $pageVersion = (Get-EngineVersionOrder $inRange)[0].Version }
+                    else { $pageVersionError = '페이지의 버전이 모두 버전 범위(' + $range + ') 밖입니다.' }
+                }
+            }
+        }
+        catch { $pageVersionError = '버전 찾기 규칙이 올바른 정규식이 아닙니다: ' + $_.Exception.Message }
+    }
+    $suggestedRule = '(?i)\bVersion\s*[:\-]?\s*v?(?<version>[0-9]+(?:\.[0-9]+)+)'
+    $suggested = New-Object System.Collections.Generic.List[string]
+    foreach ($match in [regex]::Matches($text, $suggestedRule)) {
+        if (-not $suggested.Contains($match.Groups['version'].Value) -and $suggested.Count -lt 5) { $suggested.Add($match.Groups['version'].Value) }
+    }
+
+    $site = [ordered]@{ Version = ''; Evidence = ''; Assets = (New-Object System.Collections.Generic.List[object]); PlanError = ''; PageText = $text }
+    $fileVersion = ''
+    if ($null -ne $selected) { $fileVersion = $selected.Version }
+    if ($versionSource -eq 'PageText') {
+        $site.Version = $pageVersion; $site.Evidence = 'PageText'
+        if ($rule.Length -eq 0) { $site.PlanError = '버전 찾기 규칙이 없습니다.' } else { $site.PlanError = $pageVersionError }
+    }
+    else {
+        $site.Version = $fileVersion; $site.Evidence = 'FileName'
+        if ($null -ne $selected -and $fileVersion.Length -eq 0) { $site.PlanError = '고른 링크의 파일 이름에서 버전을 읽지 못했습니다: ' + $selected.Link.FileName }
+    }
+    if ($NeedLink -or $versionSource -ne 'PageText') {
+        if ($null -eq $selected) { if ($site.PlanError.Length -eq 0) { $site.PlanError = $selectorError } }
+        elseif (-not $selected.Link.Allowed) {
+            if ($site.PlanError.Length -eq 0) { $site.PlanError = '허용하지 않은 다운로드 호스트입니다: ' + $selected.Link.Host }
+        }
+        elseif ($NeedLink) {
+            $name = Get-EngineText $App 'WebsiteDownloadFileName'
+            if ($name.Length -eq 0) { $name = $selected.Link.FileName }
+            if ($name.Length -eq 0) { $name = Get-EngineUrlFileName $selected.Link.Href }
+            $site.Assets.Add([ordered]@{ Name = $name; Url = $selected.Link.Href; Size = [long]-1; Sha256 = '' })
+        }
+    }
+    $selectedIndex = -1
+    if ($null -ne $selected) { $selectedIndex = [int]$selected.Link.Index }
+    $limit = 100000
+    $site.Picker = [ordered]@{
+        PageUrl = $pageUrl; EffectivePageUrl = $effective; PageHost = ([Uri]$effective).Host.ToLowerInvariant(); AllowedHosts = $allowed
+        SelectorActive = $active; VersionSource = $versionSource; SelectedIndex = $selectedIndex
+        MatchingIndexes = @(foreach ($item in $matching) { [int]$item.Link.Index }); FileVersion = $fileVersion; SelectorError = $selectorError
+        PageVersion = $pageVersion; VersionMatches = @($versionMatches.ToArray()); PageVersionError = $pageVersionError
+        SuggestedVersionRegex = ''; SuggestedVersion = ''; SuggestedVersionMatches = @($suggested.ToArray())
+        PageText = $text; PageTextTruncated = ($text.Length -gt $limit)
+        Candidates = $links; Resolver = [ordered]@{ Judged = 0; TopIndex = -1; Version = ''; VersionFrom = '' }
+    }
+    if ($suggested.Count -gt 0) { $site.Picker.SuggestedVersionRegex = $suggestedRule; $site.Picker.SuggestedVersion = $suggested[0] }
+    if ($text.Length -gt $limit) { $site.Picker.PageText = $text.Substring(0, $limit) }
+    return $site
+}
+
+function Resolve-EngineWebsiteSource {
+    param($App, $Result, [bool]$NeedLink)
+    $site = Read-EngineWebsite -App $App -NeedLink $NeedLink
+    $Result.PageText = $site.PageText
+    $Result.Evidence = $site.Evidence
+    if ($site.Version.Length -eq 0) { Stop-EngineAction -Message $site.PlanError }
+    $Result.Version = $site.Version
+    foreach ($asset in $site.Assets) { $Result.Assets.Add($asset) }
+    if ($NeedLink -and $site.Assets.Count -eq 0) { $Result.AssetError = $site.PlanError }
+}
+
+function Read-EngineMainDb {
+    # The main DB named by Settings.MainDbPath, as MainDbReader reads it: names compared trimmed and
+    # without case; a name listed twice has no version.
+    param($Config)
+    $db = @{ Configured = $false; Ok = $false; Error = ''; Versions = @{}; Duplicates = @{} }
+    $setting = ([string](Get-EngineValue (Get-EngineValue $Config 'Settings') 'MainDbPath' '')).Trim()
+    if ($setting.Length -eq 0) { return $db }
+    $db.Configured = $true
+    try {
+        $path = Resolve-EnginePath ([Environment]::ExpandEnvironmentVariables($setting))
+        if (-not [System.IO.File]::Exists($path)) { throw '메인 DB 파일이 없습니다.' }
+        if ((New-Object System.IO.FileInfo($path)).Length -gt 64MB) { throw '메인 DB가 안전 한도(64 MB)를 초과했습니다.' }
+        $bytes = [System.IO.File]::ReadAllBytes($path)
+        $start = 0
+        if ($bytes.Length -ge 3 -and $bytes[0] -eq 0xEF -and $bytes[1] -eq 0xBB -and $bytes[2] -eq 0xBF) { $start = 3 }
+        $root = $script:EngineUtf8.GetString($bytes, $start, $bytes.Length - $start) | ConvertFrom-Json
+        if ($root -isnot [System.Management.Automation.PSCustomObject] -or $null -eq $root.PSObject.Properties['programs']) { throw '메인 DB에 programs 배열이 없습니다.' }
+        foreach ($record in (Get-EngineList $root 'programs')) {
+            $name = ([string](Get-EngineValue $record 'name' '')).Trim()
+            if ($name.Length -eq 0) { continue }
+            $key = $name.ToLowerInvariant()
+            if ($db.Duplicates.ContainsKey($key)) { continue }
+            if ($db.Versions.ContainsKey($key)) { $db.Versions.Remove($key); $db.Duplicates[$key] = $true }
+            else { $db.Versions[$key] = ([string](Get-EngineValue $record 'version' '')).Trim() }
+        }
+        $db.Ok = $true
+    }
+    catch { $db.Error = $_.Exception.Message }
+    return $db
+}
+
+function Get-EngineMainDbValue {
+    # Version and reason for one name (MainDbSnapshot.Lookup).
+    param($Db, [string]$Name)
+    $value = [ordered]@{ Version = ''; Reason = '' }
+    if ($null -eq $Db -or -not $Db.Configured) { return $value }
+    $key = $Name.Trim().ToLowerInvariant()
+    if (-not $Db.Ok) { $value.Reason = '메인 DB를 읽지 못했습니다: ' + $Db.Error }
+    elseif ($Db.Duplicates.ContainsKey($key)) { $value.Reason = '메인 DB에 같은 이름이 여러 개 있습니다.' }
+    elseif (-not $Db.Versions.ContainsKey($key)) { $value.Reason = '메인 DB에 같은 이름이 없습니다.' }
+    elseif ([string]$Db.Versions[$key] -eq '') { $value.Reason = '메인 DB의 이 프로그램에 버전 값이 없습니다.' }
+    else { $value.Version = [string]$Db.Versions[$key] }
+    return $value
+}
+
+function Get-EngineCheckRow {
+    # One checkVersions row result (Index, Success, LatestVersion, CheckStatus, Note, Error; for rows
+    # that are not managed also CurrentVersion, CurrentVersionReason, CurrentVersionSource from the
+    # main DB). $Keep.Source receives the source result.
+    param($App, [int]$Index, $MainDb, [hashtable]$Keep = @{})
+    $purpose = Get-EngineText $App 'Purpose'
+    $row = [ordered]@{ Index = $Index; Name = (Get-EngineText $App 'Name'); Success = $false; LatestVersion = ''; CheckStatus = ''; Note = ''; Error = '' }
+    $current = Get-EngineText $App 'CurrentVersion'
+    if ($purpose.Length -gt 0) {
+        $db = Get-EngineMainDbValue $MainDb $row.Name
+        $current = $db.Version
+        $row.CurrentVersion = $db.Version
+        $row.CurrentVersionReason = $db.Reason
+        $row.CurrentVersionSource = ''
+        if ($db.Version.Length -gt 0) { $row.CurrentVersionSource = 'MainDb' }
+    }
+    if (Test-EngineFlag (Get-EngineValue $App 'Inactive' $false)) {
+        $row.Error = '비활성 프로그램은 확인하지 않습니다.'
+        return $row
+    }
+    try { $source = Resolve-EngineSource -App $App -NeedAsset:($purpose -ne 'VersionOnly') }
+    catch {
+        if ($_.Exception.Data.Contains('Cancelled')) { throw }
+        $row.Error = $_.Exception.Message
+        Write-EngineLog ('CHECK ' + $row.Name + ': ' + $row.Error)
+        return $row
+    }
+    $Keep.Source = $source
+    $row.LatestVersion = $source.Version
+    $notes = New-Object System.Collections.Generic.List[string]
+    foreach ($note in $source.Notes) { $notes.Add($note) }
+    if ($source.AssetError.Length -gt 0 -and $source.Version.Length -gt 0) {
+        $row.CheckStatus = '받을 파일 없음'
+        $row.Error = $source.AssetError
+        $row.Note = $notes -join ' · '
+        return $row
+    }
+    $row.Success = $true
+    if ($source.Version.Length -eq 0) { $row.CheckStatus = '버전 없음' }
+    elseif ($source.Held) {
+        $row.CheckStatus = '버전 없음'
+        if ($current.Length -gt 0) { $row.CheckStatus = '최신' }
+    }
+    elseif ($purpose.Length -gt 0 -and $current.Length -eq 0) { $row.CheckStatus = '온라인 버전 확인' }
+    else {
+        $row.CheckStatus = Get-EngineVersionStatus $current $source.Version
+        $install = Get-EngineText $App 'InstallPath'
+        if ($purpose.Length -eq 0 -and $current.Length -gt 0 -and $install.Length -gt 0 -and -not [System.IO.Directory]::Exists((Resolve-EnginePath $install))) {
+            $row.CheckStatus = '설치 필요'
+            $notes.Add('설치 폴더가 없습니다: ' + (Resolve-EnginePath $install))
+        }
+    }
+    $row.Note = $notes -join ' · '
+    return $row
+}
+
+$script:EngineActions['checkVersions'] = {
+    param($Request)
+    $data = Get-EngineValue $Request 'Data'
+    $indices = Get-EngineList $data 'Indices'
+    $names = Get-EngineList $data 'ExpectedNames'
+    $stream = Test-EngineFlag (Get-EngineValue $data 'Stream' $false)
+    $config = Read-EngineConfig
+    $apps = Get-EngineList $config 'Apps'
+    $targets = New-Object System.Collections.Generic.List[int]
+    $needDb = $null -ne (Get-EngineValue $data 'MainDbNames')
+    for ($k = 0; $k -lt $indices.Count; $k++) {
+        $index = [int]$indices[$k]
+        $expected = ''
+        if ($k -lt $names.Count) { $expected = ([string]$names[$k]).Trim() }
+        if ($index -lt 0 -or $index -ge $apps.Count -or $apps[$index] -isnot [System.Management.Automation.PSCustomObject] -or
+            -not [string]::Equals((Get-EngineText $apps[$index] 'Name'), $expected, [StringComparison]::OrdinalIgnoreCase)) {
+            Stop-EngineAction -Message '확인할 프로그램 목록이 바뀌었습니다. 목록을 새로고침한 뒤 다시 시도해주세요.'
+        }
+        $targets.Add($index)
+        if ((Get-EngineText $apps[$index] 'Purpose').Length -gt 0) { $needDb = $true }
+    }
+    $mainDb = $null
+    if ($needDb) { $mainDb = Read-EngineMainDb $config }
+    $summary = New-Object System.Collections.Generic.List[object]
+    foreach ($index in $targets) {
+        Assert-EngineNotCancelled
+        $row = Get-EngineCheckRow -App $apps[$index] -Index $index -MainDb $mainDb
+        $summary.Add($row)
+        if ($stream) {
+            Write-EngineProgress -Status '버전 확인' -Detail $row.Name -Kind 'checkItem' -Item $row -Files $summary.Count -FilesTotal $targets.Count
+        }
+    }
+    $result = [ordered]@{ Summary = @($summary.ToArray()) }
+    $dbNames = Get-EngineValue $data 'MainDbNames'
+    if ($null -ne $dbNames) {
+        $items = @()
+        if ($mainDb.Configured) {
+            $items = @(foreach ($name in (Get-EngineList $data 'MainDbNames')) {
+                $value = Get-EngineMainDbValue $mainDb ([string]$name)
+                [ordered]@{ Name = ([string]$name).Trim(); Version = $value.Version; Reason = $value.Reason }
+            })
+        }
+        $result.MainDb = [ordered]@{ Items = $items }
+    }
+    New-EngineResponse -Message 'OK' -Data $result
+}
+
+function Get-EngineTestApp {
+    param($Request)
+    $app = Get-EngineValue (Get-EngineValue $Request 'Data') 'App'
+    if ($null -eq $app) { Stop-EngineAction -Message '시험할 프로그램 설정이 없습니다.' }
+    return $app
+}
+
+$script:EngineActions['versionTest'] = {
+    param($Request)
+    $app = Get-EngineTestApp $Request
+    $mainDb = $null
+    if ((Get-EngineText $app 'Purpose').Length -gt 0) {
+        try { $mainDb = Read-EngineMainDb (Read-EngineConfig) }
+        catch { $mainDb = @{ Configured = $true; Ok = $false; Error = $_.Exception.Message } }
+    }
+    $keep = @{}
+    $row = Get-EngineCheckRow -App $app -Index -1 -MainDb $mainDb -Keep $keep
+    if ($null -eq $keep.Source) { Stop-EngineAction -Message $row.Error }
+    $source = $keep.Source
+    $note = $row.Note
+    if ($row.Error.Length -gt 0) { $note = (@($row.Error, $note) | Where-Object { $_.Length -gt 0 }) -join ' · ' }
+    $asset = ''
+    if ($source.Assets.Count -gt 0) { $asset = [string]$source.Assets[0].Name }
+    New-EngineResponse -Message 'OK' -Data ([ordered]@{
+        LatestVersion = $row.LatestVersion; CurrentVersion = [string]$row['CurrentVersion']; CurrentVersionReason = [string]$row['CurrentVersionReason']
+        CheckStatus = $row.CheckStatus; AssetName = $asset; Note = $note; VersionEvidence = $source.Evidence; PageText = $source.PageText
+    })
+}
+
+$script:EngineActions['verifyApp'] = {
+    param($Request)
+    $app = Get-EngineTestApp $Request
+    $source = Resolve-EngineSource -App $app -NeedAsset
+    if ($source.AssetError.Length -gt 0) { Stop-EngineAction -Message ($source.AssetError + ' (최신 버전 ' + $source.Version + ')') }
+    New-EngineResponse -Message 'OK' -Data ([ordered]@{
+        Version = $source.Version; AssetCount = [int]$source.Assets.Count
+        Assets = @(foreach ($asset in $source.Assets) { [ordered]@{ Name = $asset.Name } }); Note = ($source.Notes -join ' · ')
+    })
+}
+
+$script:EngineActions['websiteLinkCandidates'] = {
+    param($Request)
+    $app = Get-EngineTestApp $Request
+    $site = Read-EngineWebsite -App $app -NeedLink ((Get-EngineText $app 'Purpose') -ne 'VersionOnly')
+    $version = ''
+    if ($site.PlanError.Length -eq 0) { $version = $site.Version }
+    New-EngineResponse -Message 'OK' -Data ([ordered]@{
+        Picker = $site.Picker; Version = $version; PlanError = $site.PlanError; AssetCount = [int]$site.Assets.Count
+        Assets = @(foreach ($asset in $site.Assets) { [ordered]@{ Name = $asset.Name } })
+    })
+}
+
+$script:EngineActions['websiteLinkProbe'] = {
+    # Follows a chosen link without downloading the body (HEAD), stopping before any host that is not
+    # allowed; a failed probe is a note for the picker, not a failure.
+    param($Request)
+    $data = Get-EngineValue $Request 'Data'
+    $url = ([string](Get-EngineValue $data 'Href' '')).Trim()
+    $pageUrl = ([string](Get-EngineValue $data 'PageUrl' '')).Trim()
+    $uri = $null
+    if (-not [Uri]::TryCreate($url, [UriKind]::Absolute, [ref]$uri) -or ($uri.Scheme -ne 'http' -and $uri.Scheme -ne 'https')) {
+        Stop-EngineAction -Message ('링크 주소가 올바르지 않습니다: ' + $url)
+    }
+    $page = ''
+    if ([Uri]::IsWellFormedUriString($pageUrl, [UriKind]::Absolute)) { $page = $pageUrl }
+    $allowed = Get-EngineAllowedHosts $page ([string](Get-EngineValue $data 'AllowedHosts' ''))
+    $probe = [ordered]@{
+        FinalUrl = ''; FinalHost = ''; StatusCode = 0; ContentType = ''; ContentLength = [long]-1; ContentDispositionFileName = ''
+        FinalPathFileName = ''; SuggestedHosts = @(); Hops = @(); StopReason = ''
+    }
+    $hops = New-Object System.Collections.Generic.List[object]
+    for ($hop = 0; $hop -le 10; $hop++) {
+        $uri = [Uri]$url
+        $hostName = $uri.Host.ToLowerInvariant()
+        if (Test-EngineInternalHost $hostName) { $probe.StopReason = 'IP 주소나 내부 주소로는 요청하지 않습니다: ' + $hostName; break }
+        if ($allowed -notcontains $hostName) {
+            $probe.SuggestedHosts = @($hostName)
+            $probe.StopReason = '허용하지 않은 호스트라 요청하기 전에 멈췄습니다: ' + $hostName
+            break
+        }
+        $hops.Add([ordered]@{ Host = $hostName; Url = $url })
+        Assert-EngineNotCancelled
+        try {
+            $headers = @{}
+            if ($page.Length -gt 0) { $headers['Referer'] = $page }
+            $response = Invoke-EngineWebRequest -Uri $url -Method HEAD -Headers $headers -MaximumRedirection 0
+            if (@(405, 501) -contains [int]$response.StatusCode) { $response = Invoke-EngineWebRequest -Uri $url -Headers $headers -Range 'bytes=0-0' -MaximumRedirection 0 }
+        }
+        catch { $probe.StopReason = '연결하지 못했습니다: ' + $_.Exception.Message; break }
+        $probe.FinalUrl = $url; $probe.FinalHost = $hostName; $probe.StatusCode = [int]$response.StatusCode
+        if ($response.Location.Length -gt 0 -and [int]$response.StatusCode -ge 300 -and [int]$response.StatusCode -lt 400) {
+            if ($hop -eq 10) { $probe.StopReason = '다른 주소로 너무 많이 넘어갑니다.' }
+            $url = $response.Location
+            continue
+        }
+        $probe.ContentType = [string]$response.ContentType
+        $probe.ContentLength = [long]$response.ContentLength
+        $range = [regex]::Match([string]$response.Headers['Content-Range'], '/([0-9]+)$')
+        if ($range.Success) { $probe.ContentLength = [long]$range.Groups[1].Value }
+        $disposition = [string]$response.Headers['Content-Disposition']
+        $encoded = [regex]::Match($disposition, "(?i)filename\*\s*=\s*[^']*'[^']*'([^;]+)")
+        $plain = [regex]::Match($disposition, '(?i)filename\s*=\s*"?([^";]+)"?')
+        if ($encoded.Success) { $probe.ContentDispositionFileName = [Uri]::UnescapeDataString($encoded.Groups[1].Value.Trim()) }
+        elseif ($plain.Success) { $probe.ContentDispositionFileName = $plain.Groups[1].Value.Trim() }
+        $probe.FinalPathFileName = Get-EngineUrlFileName $url
+        break
+    }
+    $probe.Hops = @($hops.ToArray())
+    New-EngineResponse -Message 'OK' -Data ([ordered]@{ Probe = $probe })
+}
+
 # endregion
 
 # region Update

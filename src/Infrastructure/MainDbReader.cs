@@ -226,6 +226,9 @@ namespace PortableManager.App.Infrastructure
                 existing = next;
                 existingCount = i + 1;
             }
+            // Off Windows the kernel32 calls do not exist; the walk above already refused links, so
+            // the full path is the answer.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return full;
             string finalPath;
             try { finalPath = FinalPath(existing); }
             catch { if (Exists(existing)) throw; return full; }
