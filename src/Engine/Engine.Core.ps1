@@ -1118,11 +1118,18 @@ function Get-EngineHttpReason {
     return ''
 }
 
+$script:EngineSourceToken = $null
+
 function Invoke-EngineSourceRequest {
     # One GET for a source read. Anything but 2xx stops with "<What> 읽기 실패: HTTP 403 Forbidden …".
     param([string]$Url, [string]$What, [hashtable]$Headers = @{}, [switch]$AllowMissing)
     Assert-EngineNotCancelled
-    try { $response = Invoke-EngineWebRequest -Uri $Url -Headers $Headers }
+    # The effective GitHub token, read once; the web path hands it to GitHub's hosts only.
+    if ($null -eq $script:EngineSourceToken) {
+        $script:EngineSourceToken = ''
+        try { $script:EngineSourceToken = [string](Get-EngineGitHubToken (Get-EngineValue (Read-EngineConfig) 'Settings')) } catch { }
+    }
+    try { $response = Invoke-EngineWebRequest -Uri $Url -Headers $Headers -Token $script:EngineSourceToken }
     catch {
         Stop-EngineAction -Message ($What + ' 읽기 실패: 서버에 연결하지 못했습니다 (' + ([Uri]$Url).Host + '): ' + $_.Exception.Message)
     }
