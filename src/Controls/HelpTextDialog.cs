@@ -33,6 +33,22 @@ namespace PortableManager.App.Controls
         [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "RedrawWindow")]
         private static extern bool RedrawWindow(IntPtr hWnd, IntPtr rect, IntPtr region, uint flags);
 
+        // Where user32 is missing (Mono) the native calls do nothing; the body is still written.
+        private static void SafeSendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam)
+        {
+            try { SendMessage(hWnd, msg, wParam, lParam); } catch (DllNotFoundException) { } catch (EntryPointNotFoundException) { }
+        }
+
+        private static void SafeScrollTo(IntPtr hWnd, Point pos)
+        {
+            try { SendMessage(hWnd, EM_SETSCROLLPOS, IntPtr.Zero, ref pos); } catch (DllNotFoundException) { } catch (EntryPointNotFoundException) { }
+        }
+
+        private static void SafeRedraw(IntPtr hWnd, uint flags)
+        {
+            try { RedrawWindow(hWnd, IntPtr.Zero, IntPtr.Zero, flags); } catch (DllNotFoundException) { } catch (EntryPointNotFoundException) { }
+        }
+
         public HelpTextDialog(string title, string body, Rectangle workingArea)
         {
             Text = title ?? "";
@@ -194,7 +210,7 @@ namespace PortableManager.App.Controls
             // Reading Handle would create it, so the native calls run only when a handle already
             // exists.
             bool hadHandle = _body.IsHandleCreated;
-            if (hadHandle) SendMessage(_body.Handle, WM_SETREDRAW, IntPtr.Zero, IntPtr.Zero);
+            if (hadHandle) SafeSendMessage(_body.Handle, WM_SETREDRAW, IntPtr.Zero, IntPtr.Zero);
             try
             {
                 // The body is written again after the theme colours are set, so heading runs keep
@@ -203,8 +219,7 @@ namespace PortableManager.App.Controls
                 _body.Select(0, 0);
                 if (hadHandle)
                 {
-                    Point pos = new Point(0, 0);
-                    SendMessage(_body.Handle, EM_SETSCROLLPOS, IntPtr.Zero, ref pos);
+                    SafeScrollTo(_body.Handle, new Point(0, 0));
                 }
             }
             finally
@@ -213,9 +228,8 @@ namespace PortableManager.App.Controls
                 // box unpainted. The control is then repainted in full.
                 if (hadHandle)
                 {
-                    SendMessage(_body.Handle, WM_SETREDRAW, (IntPtr)1, IntPtr.Zero);
-                    RedrawWindow(_body.Handle, IntPtr.Zero, IntPtr.Zero,
-                        0x0001 | 0x0004 | 0x0100 | 0x0400);
+                    SafeSendMessage(_body.Handle, WM_SETREDRAW, (IntPtr)1, IntPtr.Zero);
+                    SafeRedraw(_body.Handle, 0x0001 | 0x0004 | 0x0100 | 0x0400);
                 }
             }
             ActiveControl = _ok;

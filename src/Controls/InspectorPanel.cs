@@ -403,8 +403,11 @@ namespace PortableManager.App.Controls {
             if (forced != null) return forced();
             // GetKeyState, not GetAsyncKeyState: SendKeys delivers over the queue, so the
             // synthetic Tab never becomes the physical async state the test would key off.
-            foreach (int key in new int[] { VK_TAB, VK_LEFT, VK_UP, VK_RIGHT, VK_DOWN })
-                if ((GetKeyState(key) & KEY_DOWN_MASK) != 0) return true;
+            // Where user32 is missing (Mono) the key state is unknown: no keyboard move is assumed.
+            try {
+                foreach (int key in new int[] { VK_TAB, VK_LEFT, VK_UP, VK_RIGHT, VK_DOWN })
+                    if ((GetKeyState(key) & KEY_DOWN_MASK) != 0) return true;
+            } catch (Exception) { return false; }
             return false;
         }
 

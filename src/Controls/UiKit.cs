@@ -130,8 +130,11 @@ namespace PortableManager.App.Controls {
             if (window == null) return false;
             // GA_ROOTOWNER climbs both parents and owners. A tip on a nested control or on an
             // owned dialog is therefore compared by its top-level owner.
-            IntPtr top = GetAncestor(window.Handle, 2); // GA_ROOTOWNER
-            return top != IntPtr.Zero && top == GetForegroundWindow();
+            // Where user32 is missing (Mono), ShowAlways=false already keeps tips to the active form.
+            try {
+                IntPtr top = GetAncestor(window.Handle, 2); // GA_ROOTOWNER
+                return top != IntPtr.Zero && top == GetForegroundWindow();
+            } catch (Exception) { return true; }
         }
 
         private static void SetTrackedTipsActive(bool active) {
@@ -152,22 +155,25 @@ namespace PortableManager.App.Controls {
         internal static int PopThreadToolTips() {
             int popped = 0;
             var name = new StringBuilder(256);
-            EnumThreadWindows(GetCurrentThreadId(), delegate(IntPtr hWnd, IntPtr lParam) {
-                name.Length = 0;
-                // Invisible windows get an empty class and never match. The buffer is cleared
-                // because it is shared across callbacks.
-                string cls = (IsWindowVisible(hWnd) && GetClassName(hWnd, name, 256) > 0) ? name.ToString() : "";
-                // This accepts the plain class name, or a longer name that holds it between dots.
-                if (string.Equals(cls, "tooltips_class32", StringComparison.OrdinalIgnoreCase) ||
-                    cls.IndexOf(".tooltips_class32.", StringComparison.OrdinalIgnoreCase) >= 0) {
-                    SendMessagePtr(hWnd, 1052, IntPtr.Zero, IntPtr.Zero); // TTM_POP
-                    // The window is hidden only if TTM_POP left it visible.
-                    if (IsWindowVisible(hWnd)) ShowWindow(hWnd, 0);       // SW_HIDE
-                    popped++;
-                }
-                // Returning true keeps the enumeration going over every thread window.
-                return true;
-            }, IntPtr.Zero);
+            // Where user32/kernel32 are missing (Mono), there is nothing to pop; the count so far is returned.
+            try {
+                EnumThreadWindows(GetCurrentThreadId(), delegate(IntPtr hWnd, IntPtr lParam) {
+                    name.Length = 0;
+                    // Invisible windows get an empty class and never match. The buffer is cleared
+                    // because it is shared across callbacks.
+                    string cls = (IsWindowVisible(hWnd) && GetClassName(hWnd, name, 256) > 0) ? name.ToString() : "";
+                    // This accepts the plain class name, or a longer name that holds it between dots.
+                    if (string.Equals(cls, "tooltips_class32", StringComparison.OrdinalIgnoreCase) ||
+                        cls.IndexOf(".tooltips_class32.", StringComparison.OrdinalIgnoreCase) >= 0) {
+                        SendMessagePtr(hWnd, 1052, IntPtr.Zero, IntPtr.Zero); // TTM_POP
+                        // The window is hidden only if TTM_POP left it visible.
+                        if (IsWindowVisible(hWnd)) ShowWindow(hWnd, 0);       // SW_HIDE
+                        popped++;
+                    }
+                    // Returning true keeps the enumeration going over every thread window.
+                    return true;
+                }, IntPtr.Zero);
+            } catch (Exception) { }
             return popped;
         }
 
