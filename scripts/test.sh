@@ -12,7 +12,10 @@ trap 'rm -rf "$TMPDIR"' EXIT
 runner=$(ls "$HOME"/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 log=$(mktemp)
 status=0
-mono "$runner" tests/PortableManager.Tests/bin/Release/net48/PortableManager.Tests.dll -noshadow -noappdomain 2>&1 | tee "$log" || status=$?
+# Tests that open windows need a display: without one the runner goes through Xvfb.
+xvfb=""
+if [ -z "${DISPLAY:-}" ] && command -v xvfb-run >/dev/null; then xvfb="xvfb-run -a"; fi
+$xvfb mono "$runner" tests/PortableManager.Tests/bin/Release/net48/PortableManager.Tests.dll -noshadow -noappdomain 2>&1 | tee "$log" || status=$?
 summary=$(grep -E 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' "$log" | tail -n 1 || true)
 rm -f "$log"
 total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$summary")

@@ -1,11 +1,18 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using PortableManager.App.Controls;
 using PortableManager.App.Engine;
 using PortableManager.App.Infrastructure;
+using PortableManager.App.Pages;
 using Xunit;
 
 namespace PortableManager.Tests
@@ -229,6 +236,126 @@ namespace PortableManager.Tests
                 Assert.Equal("ENGINE_BUSY", EngineData.String(busy.Data, "ErrorCode"));
             }
             Assert.Equal(before, File.ReadAllText(ConfigOf(root)));
+        }
+
+        // Page scenarios run on one STA thread with the WinForms context (Mono keeps its windowing on
+        // one thread), pumping messages until each ends.
+        private static readonly BlockingCollection<Action> UiWork = StartUiThread();
+
+        private static BlockingCollection<Action> StartUiThread()
+        {
+            BlockingCollection<Action> work = new BlockingCollection<Action>();
+            Thread thread = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                foreach (Action item in work.GetConsumingEnumerable()) item();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return work;
+        }
+
+        private static void OnUi(Func<Task> scenario)
+        {
+            Exception failure = null;
+            using (ManualResetEventSlim done = new ManualResetEventSlim())
+            {
+                UiWork.Add(() =>
+                {
+                    try
+                    {
+                        Task task = scenario();
+                        while (!task.IsCompleted) { Application.DoEvents(); Thread.Sleep(5); }
+                        task.GetAwaiter().GetResult();
+                    }
+                    catch (Exception error) { failure = error; }
+                    finally { done.Set(); }
+                });
+                done.Wait();
+            }
+            if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
+        }
+
+        private static object Member(object page, string name, params object[] args)
+        {
+            const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            FieldInfo field = page.GetType().GetField(name, flags);
+            return field != null ? field.GetValue(page) : page.GetType().GetMethod(name, flags).Invoke(page, args);
+        }
+
+        [Fact]
+        public void AddPageCreatesAManualEntryForEachListAddsItAndRefusesAnEmptyName()
+        {
+            string root = NewRoot(X);
+            ConfigRepository repository = new ConfigRepository(ConfigOf(root));
+            repository.Load();
+            OnUi(async () =>
+            {
+                using (AddProgramPage page = new AddProgramPage(repository, EmbeddedEngine.CreateEngine(root)))
+                {
+                    Member(page, "SearchInProvider", "GitHub");
+                    TextBox name = (TextBox)Member(page, "_manualName");
+                    name.Text = " ";
+                    await (Task)Member(page, "ManualCreateClick", null, EventArgs.Empty);
+                    Assert.Equal("프로그램 이름을 입력해주세요.", ((Label)Member(page, "_manualGuide")).Text);
+                    foreach (string purpose in new[] { "", "VersionOnly", "Installer" })
+                    {
+                        page.Purpose = purpose;
+                        // A repository address goes into Repo; "tool" becomes the name.
+                        name.Text = "https://github.com/owner/tool";
+                        await (Task)Member(page, "ManualCreateClick", null, EventArgs.Empty);
+                        Assert.True(await page.AddPreparedAppAsync(), purpose);
+                        Assert.Equal("owner/tool", Store(root).FindByName("tool", purpose).Raw["Repo"]);
+                    }
+                }
+            });
+        }
+
+        [Fact]
+        public void SharedSettingsGoToClipboardAndFileAndTheAddPageRegistersThemAfterThePreview()
+        {
+            string source = NewRoot(X, Y);
+            string target = NewRoot();
+            string clipboard = null;
+            string file = Path.Combine(source, "shared.pmshare");
+            List<string> told = new List<string>();
+            int previewRows = 0;
+            ProgramShareAction.ClipboardWriter = text => { clipboard = text; return true; };
+            ProgramShareAction.SavePathPicker = suggested => file;
+            ProgramShareAction.Notify = (title, text, icon) => told.Add(text);
+            ProgramShareAction.ImportConfirm = dialog => { previewRows = dialog.RowCount; return DialogResult.OK; };
+            try
+            {
+                OnUi(async () =>
+                {
+                    IUpdaterEngine engine = EmbeddedEngine.CreateEngine(source);
+                    Assert.Equal("설정 공유 2개 · 클립보드", await ProgramShareAction.ExportAsync(null, engine, Store(source).Items, false, CancellationToken.None));
+                    Assert.Equal("설정 공유 1개 · 파일", await ProgramShareAction.ExportAsync(null, engine, Store(source).Items.Take(1).ToList(), true, CancellationToken.None));
+                    Assert.Equal(ShareReadKind.Ok, ProgramShareCodec.Decode(File.ReadAllText(file), AppVersion.Display).Kind);
+                    ConfigRepository repository = new ConfigRepository(ConfigOf(target));
+                    repository.Load();
+                    using (AddProgramPage page = new AddProgramPage(repository, EmbeddedEngine.CreateEngine(target)))
+                    {
+                        string damaged = clipboard;
+                        ProgramShareAction.ClipboardReader = () => damaged.Replace("Bytes: ", "Bytes: 9");
+                        await page.PressImportAsync(false);
+                        Assert.Equal(ProgramShareCodec.DamagedMessage, told.Last());
+                        ProgramShareAction.ClipboardReader = () => clipboard;
+                        await page.PressImportAsync(false);
+                        Assert.Equal("2개 등록 · 0개 이미 등록됨", page.ImportStatusText);
+                    }
+                });
+                Assert.Equal(2, previewRows);
+                Assert.Equal("Xed,yak", Names(target));
+            }
+            finally
+            {
+                ProgramShareAction.ClipboardWriter = null;
+                ProgramShareAction.ClipboardReader = null;
+                ProgramShareAction.SavePathPicker = null;
+                ProgramShareAction.Notify = null;
+                ProgramShareAction.ImportConfirm = null;
+            }
         }
     }
 }
