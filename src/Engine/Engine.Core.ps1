@@ -2211,6 +2211,986 @@ $script:EngineActions['websiteLinkProbe'] = {
 # endregion
 
 # region Website helper
+# The Website setup helper: websiteHelperAnalyze (the vendor page's download links and version statements,
+# ranked, with the causes when nothing fits), websiteHelperVersionPage (statements of a separate version
+# page), websiteHelperPhraseRule (a pasted version phrase as a rule) and websiteHelperPreview ("시험": the
+# rule built from the choices, tested against the page and the file). Nothing is saved. The rules are the
+# ones the check applies (Read-EngineWebsite, Test-EngineWebsiteLink), built as WebsiteSelectorBuilder
+# builds them: the file name with its version as (?<version>...), or the escaped whole address.
+
+$script:EngineHelperVersionGroup = '(?<version>[0-9]+(?:\.[0-9]+)+)'
+$script:EngineHelperPortals = @('filehorse.com', 'softonic.com', 'uptodown.com', 'softpedia.com', 'majorgeeks.com', 'filehippo.com', 'download.cnet.com', 'malavida.com')
+$script:EngineHelperDate = '(?<![0-9])(?:(?:19|20)[0-9]{2}[-./][0-9]{1,2}[-./][0-9]{1,2}|[0-9]{1,2}[-./][0-9]{1,2}[-./](?:19|20)[0-9]{2})(?![0-9])'
+
+function New-EngineHelperStats {
+    return @{ Requests = 0; Bytes = [long]0; Watch = [System.Diagnostics.Stopwatch]::StartNew() }
+}
+
+function Get-EngineHelperInline {
+    # An HTML fragment as one line of text.
+    param([string]$Html)
+    $text = [System.Net.WebUtility]::HtmlDecode([regex]::Replace($Html, '(?s)<[^>]*>', ' '))
+    return [regex]::Replace($text, '[\s\u00A0]+', ' ').Trim()
+}
+
+function Get-EngineHelperTextVersion {
+    # The first version-like number of a text: dotted, not a date, not a size, not part of a word or file name.
+    param([string]$Text)
+    foreach ($match in [regex]::Matches($Text, '(?<![0-9A-Za-z_.\-])[vV]?(?<v>[0-9]+(?:\.[0-9]+)+)(?![0-9A-Za-z_\-]|\.[0-9A-Za-z])')) {
+        if ($match.Groups['v'].Value -match ('^' + $script:EngineHelperDate + '$')) { continue }
+        if ($Text.Substring($match.Index + $match.Length) -match '^\s*(?:[KMGT]i?B|bytes?|%)\b') { continue }
+        return $match.Groups['v'].Value
+    }
+    return ''
+}
+
+function Read-EngineHelperPage {
+    # A page as the helper reads it. An http address is tried over https first; an address whose site
+    # has no HTTPS is read over http with a notice. Ok=$false leaves the reason in Error.
+    param([string]$Url, $Stats)
+    $page = [ordered]@{ Ok = $false; Url = $Url; Html = ''; Text = ''; Title = ''; IsFile = $false; Error = ''; HttpNotice = ''; HttpsCheck = '' }
+    $uri = $null
+    if (-not [Uri]::TryCreate($Url, [UriKind]::Absolute, [ref]$uri) -or ($uri.Scheme -ne 'http' -and $uri.Scheme -ne 'https')) {
+        Stop-EngineAction -Message ('페이지 주소는 https:// 또는 http://로 시작해야 합니다: ' + $Url)
+    }
+    if (Test-EngineInternalHost $uri.Host) { Stop-EngineAction -Message ('IP 주소나 내부 주소는 읽지 않습니다: ' + $uri.Host) }
+    Write-EngineProgress -Status '페이지 읽는 중' -Detail $Url
+    $tries = @()
+    foreach ($scheme in @('https', 'http')) {
+        $builder = New-Object UriBuilder($uri)
+        $builder.Scheme = $scheme; $builder.Port = -1
+        $tries += $builder.Uri.AbsoluteUri
+    }
+    $response = $null
+    for ($i = 0; $i -lt 2 -and $null -eq $response; $i++) {
+        Assert-EngineNotCancelled
+        $Stats.Requests++
+        try { $response = Invoke-EngineWebRequest -Uri $tries[$i] -TimeoutSec 30 } catch { $response = $null }
+        if ($null -ne $response) {
+            $Stats.Requests += $response.Hops.Count - 1
+            if ($null -ne $response.Bytes) { $Stats.Bytes += $response.Bytes.Length }
+            if ($i -eq 1) {
+                $page.HttpNotice = 'HTTPS 사이트가 없어 HTTP로 읽었습니다 · 파일도 암호화되지 않은 연결로 받습니다.'
+                $page.HttpsCheck = 'HTTPS로 연결하지 못해 HTTP 주소를 씁니다.'
+            }
+            elseif ($uri.Scheme -eq 'http') { $page.HttpsCheck = 'HTTPS 주소로 바꿔 읽었습니다.' }
+        }
+    }
+    if ($null -eq $response) { $page.Error = '서버에 연결하지 못했습니다 (' + $uri.Host + ').'; return $page }
+    $page.Url = [string]$response.Url
+    $code = [int]$response.StatusCode
+    if ($code -lt 200 -or $code -gt 299) { $page.Error = ('HTTP ' + $code + ' ' + (Get-EngineHttpReason $code)).Trim(); return $page }
+    $page.Ok = $true
+    if ([string]$response.Headers['Content-Disposition'] -match '(?i)attachment' -or [string]$response.ContentType -notmatch '(?i)html|xml|^text/|^$') {
+        $page.IsFile = $true
+        return $page
+    }
+    $page.Html = [string]$response.Text
+    $page.Text = ConvertTo-EnginePageText $page.Html
+    $title = [regex]::Match($page.Html, '(?is)<title[^>]*>(.*?)</title\s*>')
+    if ($title.Success) { $page.Title = Get-EngineHelperInline $title.Groups[1].Value }
+    return $page
+}
+
+function Get-EngineHelperLinkPlaces {
+    # Where each link sits, by resolved address (the first place wins): Row = the text of its table row,
+    # list item or paragraph without the link text; Heading = the nearest heading above it.
+    param([string]$Html, [string]$BaseUrl)
+    $places = @{}
+    $base = [Uri]$BaseUrl
+    $headings = @([regex]::Matches($Html, '(?is)<h[1-6]\b[^>]*>(.*?)</h[1-6]\s*>'))
+    foreach ($match in [regex]::Matches($Html, '(?is)<a\b[^>]*?\bhref\s*=\s*(?:"([^"]*)"|''([^'']*)''|([^\s>]+))[^>]*>.*?</a\s*>')) {
+        $raw = [System.Net.WebUtility]::HtmlDecode($match.Groups[1].Value + $match.Groups[2].Value + $match.Groups[3].Value).Trim()
+        $uri = $null
+        if (-not [Uri]::TryCreate($base, $raw, [ref]$uri) -or $places.ContainsKey($uri.AbsoluteUri)) { continue }
+        $before = $Html.Substring(0, $match.Index)
+        $row = ''
+        $open = [regex]::Match($before, '<(tr|li|p|dd)\b', 'IgnoreCase, RightToLeft')
+        if ($open.Success -and $before.Substring($open.Index) -notmatch ('(?i)</' + $open.Groups[1].Value + '\s*>')) {
+            $close = [regex]::Match($Html.Substring($match.Index), '(?i)</' + $open.Groups[1].Value + '\s*>')
+            if ($close.Success) {
+                $row = Get-EngineHelperInline ($Html.Substring($open.Index, $match.Index - $open.Index) + ' ' + $Html.Substring($match.Index + $match.Length, $close.Index - $match.Length))
+            }
+        }
+        $heading = ''
+        foreach ($h in $headings) { if ($h.Index -lt $match.Index) { $heading = Get-EngineHelperInline $h.Groups[1].Value } }
+        $places[$uri.AbsoluteUri] = @{ Row = $row; Heading = $heading }
+    }
+    return $places
+}
+
+function Get-EngineHelperHostSite {
+    # The last two labels of a host: www.alpha-soft.example and dl.alpha-soft.example are one site.
+    param([string]$HostName)
+    $parts = @($HostName.ToLowerInvariant().Split('.'))
+    if ($parts.Count -le 2) { return $HostName.ToLowerInvariant() }
+    return ($parts[($parts.Count - 2)..($parts.Count - 1)] -join '.')
+}
+
+function Get-EngineHelperNameWord {
+    # The program name without spaces and punctuation, lower case, for matching file names and texts.
+    param([string]$Name)
+    return [regex]::Replace($Name.ToLowerInvariant(), '[^\p{L}\p{N}]', '')
+}
+
+function New-EngineHelperCandidate {
+    # One link as a helper row (WebsiteHelperCandidate): file kind, format, architecture, channel, role,
+    # origin, version and its source, blockers. Ranking (Older, Score, Recommended) comes later.
+    param($Link, $Page, $Place, [string]$Name)
+    $file = [string]$Link.FileName
+    $lower = $file.ToLowerInvariant()
+    $words = ($lower + ' ' + ([string]$Link.Text).ToLowerInvariant())
+    $pageUri = [Uri]$Page.Url
+    $row = [ordered]@{
+        Index = 0; Href = $Link.Href; Host = $Link.Host; Text = $Link.Text; FileName = $file; FileNameSource = $Link.FileNameSource
+        Kind = ''; KindLabel = ''; Format = ''; Architecture = ''; Channel = 'Stable'; Role = 'Main'; Variant = ''; Origin = 'Page'
+        Version = ''; VersionSource = 'None'; FileVersion = ''; VersionContext = ''; Blockers = @(); Conflicts = @(); VersionNotes = @()
+        Older = $false; Recommended = $false; Score = 0; FileStatus = ''; LeadsToPage = $false; Via = ''; ProductMatch = ''; Checked = ''
+        PositionCount = 1; SavedRule = ''
+    }
+    $m = [regex]::Match($lower, '\.(zip|7z|rar|exe|msi|msix|appx|dmg|pkg|deb|rpm|apk|appimage|tar\.gz|tar\.xz|tgz)$')
+    if ($m.Success) { $row.Format = $m.Groups[1].Value.ToUpperInvariant() }
+    if ($lower.EndsWith('.paf.exe')) { $row.Kind = 'Paf'; $row.KindLabel = 'PortableApps 설치 패키지' }
+    elseif ($row.Format -eq 'MSI') { $row.Kind = 'Msi'; $row.KindLabel = 'MSI 설치판' }
+    elseif ($row.Format -eq 'EXE' -and $lower -match 'setup|install') { $row.Kind = 'Installer'; $row.KindLabel = '설치판' }
+    elseif ($row.Format -eq 'EXE' -or ($row.Format.Length -gt 0 -and $lower -match 'portable')) { $row.Kind = 'Portable'; $row.KindLabel = '휴대용' }
+    elseif ($row.Format.Length -gt 0) { $row.Kind = 'Archive'; $row.KindLabel = '압축 파일' }
+    elseif ($file.Length -eq 0) { $row.KindLabel = '파일 이름을 알 수 없음' }
+    if ($words -match '(?<![a-z])(x64|win64|amd64|x86[-_]64|64-?bit)(?![a-z])') { $row.Architecture = 'x64' }
+    elseif ($words -match '(?<![a-z])(arm64|aarch64)(?![a-z])') { $row.Architecture = 'Arm64' }
+    elseif ($words -match '(?<![a-z])(x86|win32|32-?bit|i[3-6]86)(?![a-z])') { $row.Architecture = 'x86' }
+    $channel = [regex]::Match($words, '(?<![a-z])(beta|alpha|rc|nightly|canary|preview)(?=[^a-z]|$)')
+    if ($channel.Success) {
+        $row.Channel = @{ beta = 'Beta'; alpha = 'Alpha'; rc = 'RC'; nightly = 'Nightly'; canary = 'Canary'; preview = 'Preview' }[$channel.Groups[1].Value]
+    }
+    if ($lower -match '\.(sha1|sha256|sha512|md5)$|checksum') { $row.Role = 'Hash' }
+    elseif ($lower -match '\.(sig|asc)$') { $row.Role = 'Signature' }
+    elseif ($lower -match '(?<![a-z])(src|source)(?![a-z])') { $row.Role = 'Source' }
+    elseif ($words -match '(?<![a-z])(mac|macos|osx|linux|android)(?![a-z])' -or @('DMG', 'PKG', 'DEB', 'RPM', 'APK', 'APPIMAGE', 'TAR.GZ', 'TAR.XZ', 'TGZ') -contains $row.Format) { $row.Role = 'OtherPlatform' }
+    elseif ($lower -match 'debug|symbols|\.pdb') { $row.Role = 'Debug' }
+    elseif ($lower -match '(?<![a-z])(lang|language|translation)') { $row.Role = 'Language' }
+    $hostName = [string]$Link.Host
+    if ($hostName -match '^(ads?|adserver|track|click)\.' -or $hostName -match 'doubleclick|adnet|adservice') { $row.Origin = 'Ad' }
+    elseif (@($script:EngineHelperPortals | Where-Object { $hostName -eq $_ -or $hostName.EndsWith('.' + $_) }).Count -gt 0) { $row.Origin = 'ThirdParty' }
+    elseif ($hostName -ne $pageUri.Host.ToLowerInvariant()) {
+        if ((Get-EngineHelperHostSite $hostName) -eq (Get-EngineHelperHostSite $pageUri.Host)) { $row.Origin = 'SameSite' } else { $row.Origin = 'OtherSite' }
+    }
+    if ($file.Length -eq 0 -and @('Page', 'SameSite') -contains $row.Origin -and $Link.Href -ne $Page.Url -and
+        ($Link.Href + ' ' + $Link.Text) -match '(?i)download|다운로드|/get/|/dl/') {
+        $row.LeadsToPage = $true; $row.KindLabel = '중간 페이지'
+    }
+    $nameWord = Get-EngineHelperNameWord $Name
+    if ($nameWord.Length -gt 0 -and ($file.Length -gt 0 -or $row.LeadsToPage)) {
+        if ((Get-EngineHelperNameWord ($file + ' ' + $Link.Text)).Contains($nameWord)) { $row.ProductMatch = 'Name' } else { $row.ProductMatch = 'None' }
+    }
+    $row.FileVersion = Get-EngineFileNameVersion $file
+    $sources = @(@('FileName', $row.FileVersion), @('Own', (Get-EngineHelperTextVersion ([string]$Link.Text))))
+    if ($null -ne $Place) { $sources += , @('Row', (Get-EngineHelperTextVersion $Place.Row)); $sources += , @('Heading', (Get-EngineHelperTextVersion $Place.Heading)) }
+    $sources += , @('Title', (Get-EngineHelperTextVersion $Page.Title))
+    foreach ($source in $sources) {
+        if ($source[1].Length -gt 0) { $row.Version = $source[1]; $row.VersionSource = $source[0]; break }
+    }
+    if ($null -ne $Place) { $row.VersionContext = $Place.Row }
+    $blockers = New-Object System.Collections.Generic.List[string]
+    if ($row.Origin -eq 'Ad') { $blockers.Add('광고 링크입니다 · 받을 파일로 쓰지 않습니다.') }
+    if ($row.Origin -eq 'ThirdParty') { $blockers.Add('다운로드 포털 링크입니다 · 제작사가 배포하는 파일이 아닙니다.') }
+    if ($pageUri.Scheme -eq 'https' -and $Link.Href.StartsWith('http:')) { $blockers.Add('HTTPS가 아닌 링크입니다 · 암호화되지 않은 연결로는 받지 않습니다.') }
+    if ($Link.RejectReason -ne '' -and $Link.RejectReason -ne '허용 호스트가 아님') { $blockers.Add($Link.RejectReason) }
+    $row.Blockers = @($blockers.ToArray())
+    return $row
+}
+
+function Set-EngineHelperRanking {
+    # Older (below the newest stable program file), Score and one Recommended row: a stable program file of
+    # this site, portable first (installers first for the Installer purpose), newest, x64.
+    param([object[]]$Rows, [string]$Purpose)
+    $newest = ''
+    foreach ($row in $Rows) {
+        if ($row.Format.Length -gt 0 -and $row.Role -eq 'Main' -and $row.Channel -eq 'Stable' -and $row.Version.Length -gt 0) {
+            $order = Compare-EngineVersion $row.Version $newest
+            if ($newest.Length -eq 0 -or ($null -ne $order -and $order -gt 0)) { $newest = $row.Version }
+        }
+    }
+    $best = $null
+    foreach ($row in $Rows) {
+        if ($newest.Length -gt 0 -and $row.Version.Length -gt 0 -and $row.Format.Length -gt 0) {
+            $order = Compare-EngineVersion $row.Version $newest
+            $row.Older = ($null -ne $order -and $order -lt 0)
+        }
+        $kinds = @{ Portable = 40; Archive = 30; Installer = 15; Msi = 10; Paf = 5 }
+        if ($Purpose -eq 'Installer') { $kinds = @{ Installer = 40; Msi = 35; Portable = 15; Archive = 15; Paf = 5 } }
+        $score = 0
+        if ($kinds.ContainsKey($row.Kind)) { $score += $kinds[$row.Kind] }
+        if ($row.Architecture -eq 'x64') { $score += 5 } elseif ($row.Architecture -eq '') { $score += 3 } elseif ($row.Architecture -eq 'x86') { $score += 1 }
+        if ($row.Channel -ne 'Stable') { $score -= 30 }
+        if ($row.Role -ne 'Main') { $score -= 50 }
+        if ($row.Older) { $score -= 25 }
+        if ($row.ProductMatch -eq 'None') { $score -= 20 }
+        if ($row.Origin -eq 'OtherSite') { $score -= 10 }
+        if ($row.Blockers.Count -gt 0) { $score -= 100 }
+        $row.Score = [int]$score
+        $eligible = $row.Format.Length -gt 0 -and $row.Role -eq 'Main' -and $row.Channel -eq 'Stable' -and -not $row.Older -and $row.Blockers.Count -eq 0
+        if ($eligible -and ($null -eq $best -or $row.Score -gt $best.Score)) { $best = $row }
+    }
+    if ($null -ne $best) { $best.Recommended = $true }
+}
+
+function Get-EngineHelperRows {
+    # A page's links as ranked helper rows; with -Follow, a page without file links is followed to its
+    # download pages (same site, at most two), whose rows carry Via = the link that led there.
+    param($Page, [string]$Name, [string]$Purpose, [string]$ExtraHosts, $Stats, [switch]$Follow)
+    $found = [ordered]@{ Rows = (New-Object System.Collections.Generic.List[object]); Links = @{}; Followed = (New-Object System.Collections.Generic.List[object]); Pages = @{} }
+    $queue = New-Object System.Collections.Generic.List[object]
+    $queue.Add(@{ Page = $Page; Via = '' })
+    for ($q = 0; $q -lt $queue.Count; $q++) {
+        $current = $queue[$q].Page
+        $found.Pages[$current.Url] = $current
+        $allowed = Get-EngineAllowedHosts $current.Url $ExtraHosts
+        $links = Get-EnginePageLinks -Html $current.Html -BaseUrl $current.Url -AllowedHosts $allowed
+        $places = Get-EngineHelperLinkPlaces $current.Html $current.Url
+        $rows = @(foreach ($link in $links) {
+            $row = New-EngineHelperCandidate -Link $link -Page $current -Place $places[$link.Href] -Name $Name
+            $row.Via = [string]$queue[$q].Via
+            $found.Links[$row.Via + '|' + $link.Href] = $link
+            $row
+        })
+        foreach ($row in $rows) { $found.Rows.Add($row) }
+        if ($q -gt 0 -or -not $Follow -or @($rows | Where-Object { $_.Format.Length -gt 0 -and $_.Role -eq 'Main' }).Count -gt 0) { continue }
+        foreach ($row in @($rows | Where-Object { $_.LeadsToPage } | Select-Object -First 2)) {
+            $next = Read-EngineHelperPage -Url $row.Href -Stats $Stats
+            if ($next.Ok -and -not $next.IsFile) {
+                $queue.Add(@{ Page = $next; Via = $row.Href })
+                $found.Followed.Add([ordered]@{ To = $next.Url; Why = '다운로드 링크 "' + $row.Text + '"' })
+            }
+        }
+    }
+    $index = 0
+    foreach ($row in $found.Rows) { $row.Index = $index; $index++ }
+    Set-EngineHelperRanking -Rows $found.Rows.ToArray() -Purpose $Purpose
+    return $found
+}
+
+function ConvertTo-EngineHelperRulePart {
+    # Words of a page text as a rule part: escaped, spaces as \s+, other numbers (dates too) as any number.
+    param([string]$Text)
+    $parts = @(foreach ($word in [regex]::Split($Text.Trim(), '\s+')) {
+        if ($word.Length -eq 0) { continue }
+        [regex]::Replace([regex]::Escape($word), '[0-9]+', '[0-9]+')
+    })
+    return ($parts -join '\s+')
+}
+
+function Get-EngineHelperFirstVersion {
+    # The rule's version on a text as the check reads it: the first match, or with a range the newest
+    # match inside it. Returns Version, Index (of the version in the text), Evidence (the matched text), Error.
+    param([string]$Rule, [string]$Text, [string]$Range = '')
+    $read = @{ Version = ''; Index = -1; Start = -1; Evidence = ''; Error = '' }
+    try { $regex = New-Object System.Text.RegularExpressions.Regex($Rule, 'IgnoreCase, CultureInvariant') }
+    catch { $read.Error = '버전 찾기 규칙이 올바른 정규식이 아닙니다: ' + $_.Exception.Message; return $read }
+    if ($regex.GetGroupNames() -notcontains 'version') { $read.Error = '버전 찾기 규칙에 (?<version>...) 부분이 필요합니다.'; return $read }
+    foreach ($match in $regex.Matches($Text)) {
+        $value = $match.Groups['version'].Value.Trim()
+        if ($value.Length -eq 0) { continue }
+        if ($Range.Length -gt 0 -and -not (Test-EngineVersionRange $value $Range)) { continue }
+        if ($read.Version.Length -gt 0) {
+            $order = Compare-EngineVersion $value $read.Version
+            if ($Range.Length -eq 0 -or $null -eq $order -or $order -le 0) { continue }
+        }
+        $read.Version = $value; $read.Index = $match.Groups['version'].Index; $read.Start = $match.Index; $read.Evidence = $match.Value.Trim()
+        if ($Range.Length -eq 0) { break }
+    }
+    if ($read.Version.Length -eq 0) { $read.Error = '버전 찾기 규칙에 맞는 버전을 페이지에서 찾지 못했습니다.' }
+    return $read
+}
+
+function Get-EngineHelperAnchoredRule {
+    # A rule that reads the version at $At of $Text: the words before it on its line (fewest first, two at
+    # least when there are two) and the version group; '' when no such rule reads that place first.
+    param([string]$Text, [int]$At, [string]$Tail = '')
+    $lineStart = $Text.LastIndexOf("`n", [Math]::Max(0, $At - 1)) + 1
+    if ($At -eq 0) { $lineStart = 0 }
+    $before = $Text.Substring($lineStart, $At - $lineStart)
+    $before = [regex]::Replace($before, '[vV]$', '')
+    $words = @([regex]::Matches($before, '\S+') | ForEach-Object { $_.Value })
+    for ($k = [Math]::Min(2, $words.Count); $k -le [Math]::Min(6, $words.Count); $k++) {
+        if ($k -eq 0) { continue }
+        $part = ConvertTo-EngineHelperRulePart (($words[($words.Count - $k)..($words.Count - 1)]) -join ' ')
+        if ($part -notmatch '[A-Za-z\p{L}]') { continue }
+        $rule = $part + '\s*v?' + $script:EngineHelperVersionGroup + $Tail
+        if ((Get-EngineHelperFirstVersion $rule $Text).Index -eq $At) { return $rule }
+    }
+    return ''
+}
+
+function Find-EngineHelperStatements {
+    # A page text's version statements (websiteHelperVersionPage Candidates), each with a rule that reads
+    # the same statement again when only its number changes. Dates, sizes and numbers inside file names
+    # are not statements; pre-release numbers count only for the asked Channel.
+    param([string]$Text, [string]$Name, [string]$Channel = '')
+    $list = New-Object System.Collections.Generic.List[object]
+    $nameWord = Get-EngineHelperNameWord $Name
+    $offset = 0
+    foreach ($line in $Text.Split("`n")) {
+        $pattern = '(?<![0-9A-Za-z_.\-])[vV]?(?<v>[0-9]+(?:\.[0-9]+)+)(?<pre>[-. ]?(?:beta|alpha|rc|preview|dev)[-.]?[0-9]*)?(?![0-9A-Za-z_\-]|\.[0-9A-Za-z])'
+        foreach ($match in [regex]::Matches($line, $pattern, 'IgnoreCase')) {
+            $version = $match.Groups['v'].Value
+            if ($version -match ('^' + $script:EngineHelperDate + '$')) { continue }
+            if ($line.Substring($match.Index + $match.Length) -match '^\s*(?:[KMGT]i?B|bytes?|%)\b') { continue }
+            $pre = $match.Groups['pre'].Success -and $match.Groups['pre'].Value.Length -gt 0
+            if ($Channel.Length -eq 0 -and $pre) { continue }
+            if ($Channel.Length -gt 0 -and -not $pre -and $line -notmatch ('(?i)' + [regex]::Escape($Channel))) { continue }
+            $before = $line.Substring(0, $match.Index)
+            $source = ''
+            if ($before -match '(?i)(version|버전|ver\.?)\s*[:\-]?\s*$') { $source = 'Label' }
+            elseif ($nameWord.Length -gt 0 -and (Get-EngineHelperNameWord $before).Contains($nameWord)) {
+                if ($line -match '(?i)releas|출시') { $source = 'Release' } else { $source = 'Mention' }
+            }
+            elseif ($line -match $script:EngineHelperDate) { $source = 'Dated' }
+            elseif ($line -match '(?i)releas|출시') { $source = 'Release' }
+            if ($source.Length -eq 0) { continue }
+            $at = $offset + $match.Groups['v'].Index
+            $tail = ''
+            if ($pre) { $tail = '[-. ]?' + [regex]::Escape($match.Groups['pre'].Value.Trim('-. ').TrimEnd('0123456789'.ToCharArray())) + '[-.]?[0-9]*' }
+            $rule = Get-EngineHelperAnchoredRule -Text $Text -At $at -Tail $tail
+            $other = [regex]::Match($line, '(?i)\b(mac ?os|os ?x|linux|android|ios)\b')
+            $list.Add([ordered]@{
+                Version = $version; Source = $source; Text = $line; Rule = $rule; Ready = ($rule.Length -gt 0); Legacy = $false; Why = ''
+                Os = $(if ($other.Success) { $other.Value } else { '' }); OtherSystem = $other.Success
+            })
+        }
+        $offset += $line.Length + 1
+    }
+    $newest = ''
+    foreach ($item in $list) {
+        if ($item.OtherSystem) { continue }
+        $order = Compare-EngineVersion $item.Version $newest
+        if ($newest.Length -eq 0 -or ($null -ne $order -and $order -gt 0)) { $newest = $item.Version }
+    }
+    foreach ($item in $list) {
+        $order = Compare-EngineVersion $item.Version $newest
+        if (-not $item.OtherSystem -and $null -ne $order -and $order -lt 0) {
+            $item.Legacy = $true; $item.Ready = $false; $item.Why = '같은 페이지에 더 높은 버전 ' + $newest + '이(가) 있음'
+        }
+    }
+    return , $list.ToArray()
+}
+
+function New-EngineHelperVersionPage {
+    # The VersionPage object (§3.13) of a page that was read: statements and the recommended one (-1 when
+    # none is usable).
+    param($Page, [string]$RequestedUrl, [string]$Name, [string]$Channel, $Stats)
+    $statements = @()
+    $issues = New-Object System.Collections.Generic.List[string]
+    if (-not $Page.Ok) { $issues.Add('페이지를 읽지 못했습니다: ' + $Page.Error) }
+    elseif ($Page.IsFile) { $issues.Add('페이지가 아니라 파일 주소입니다.') }
+    else { $statements = Find-EngineHelperStatements -Text $Page.Text -Name $Name -Channel $Channel }
+    $rank = @{ Label = 4; Release = 3; Mention = 2; Dated = 1 }
+    $recommended = -1
+    for ($i = 0; $i -lt $statements.Count; $i++) {
+        $item = $statements[$i]
+        if (-not $item.Ready -or $item.Legacy -or $item.OtherSystem) { continue }
+        if ($recommended -lt 0 -or $rank[$item.Source] -gt $rank[$statements[$recommended].Source]) { $recommended = $i }
+    }
+    $notes = New-Object System.Collections.Generic.List[string]
+    if ($Page.Ok -and $statements.Count -eq 0) { $issues.Add('이 페이지에서 버전 문구를 찾지 못했습니다 (날짜는 버전으로 쓰지 않음).') }
+    elseif ($statements.Count -gt 0 -and $recommended -lt 0) { $notes.Add('규칙으로 다시 읽을 수 있는 현재 버전 문구가 없어 자동으로 고르지 않았습니다.') }
+    $url = $RequestedUrl
+    if ($Page.Ok) { $url = $Page.Url }
+    return [ordered]@{
+        VersionPageUrl = $url; EffectiveUrl = $url; Recommended = [int]$recommended; Rendered = $false
+        ReadSummary = '버전 문구 ' + $statements.Count + '개 · 요청 ' + $Stats.Requests + '회'; PlainText = [string]$Page.Text
+        Candidates = @($statements); Issues = @($issues.ToArray()); Notes = @($notes.ToArray())
+    }
+}
+
+function Get-EngineHelperPhraseNumbers {
+    # The numbers of a pasted phrase: Date, Version (dotted) or Number, with their place in the phrase.
+    param([string]$Phrase)
+    $numbers = New-Object System.Collections.Generic.List[object]
+    $taken = New-Object 'System.Collections.Generic.List[int]'
+    foreach ($match in [regex]::Matches($Phrase, $script:EngineHelperDate)) {
+        $numbers.Add([ordered]@{ Value = $match.Value; Kind = 'Date'; Index = [int]$match.Index; Length = [int]$match.Length; Spaced = $false })
+        for ($i = $match.Index; $i -lt $match.Index + $match.Length; $i++) { $taken.Add($i) }
+    }
+    foreach ($match in [regex]::Matches($Phrase, '(?<![0-9.])[0-9]+(?:\.[0-9]+)*(?![0-9])')) {
+        if ($taken.Contains($match.Index)) { continue }
+        $kind = 'Number'
+        if ($match.Value.Contains('.')) { $kind = 'Version' }
+        $numbers.Add([ordered]@{ Value = $match.Value; Kind = $kind; Index = [int]$match.Index; Length = [int]$match.Length; Spaced = $false })
+    }
+    return , @($numbers.ToArray() | Sort-Object { $_.Index })
+}
+
+function New-EngineHelperPhraseRule {
+    # websiteHelperPhraseRule's Phrase object: the phrase's version number, its place on the page, a rule
+    # that reads that place (other numbers generalised) and the next-version mock.
+    param([string]$Text, [string]$Phrase, [string]$Version, [int]$Occurrence)
+    $numbers = Get-EngineHelperPhraseNumbers $Phrase
+    $result = [ordered]@{
+        Ok = $false; State = ''; Phrase = $Phrase; Version = ''; PageVersion = ''; Location = -1; Context = ''; Rule = ''; RuleLabel = ''
+        Weak = $false; MockNext = ''; MockRead = ''; Candidates = @($numbers); Locations = @(); Problems = @(); Notes = @()
+    }
+    $versions = @($numbers | Where-Object { $_.Kind -eq 'Version' })
+    if ($versions.Count -eq 0) { $result.State = 'NoVersion'; $result.Problems = @('문구에 버전 숫자(예: 2.5.0)가 없습니다.'); return $result }
+    $chosen = @($versions | Where-Object { $_.Value -eq $Version.Trim() }) | Select-Object -First 1
+    if ($null -eq $chosen) {
+        if ($versions.Count -gt 1) { $result.State = 'NeedsChoice'; return $result }
+        $chosen = $versions[0]
+    }
+    $result.Version = $chosen.Value
+    # The literal phrase (spaces free) finds its places; the rule generalises every number.
+    $literal = ''; $rule = ''; $label = ''; $at = 0
+    foreach ($number in (@($numbers) + @($null))) {
+        $end = $Phrase.Length
+        if ($null -ne $number) { $end = $number.Index }
+        $between = $Phrase.Substring($at, $end - $at)
+        $words = [regex]::Replace([regex]::Escape($between.Trim()), '(\\ )+', '\s+')
+        if ($between.Trim().Length -gt 0) {
+            $gapBefore = ''; $gapAfter = ''
+            if ($at -gt 0 -and $between -match '^\s') { $gapBefore = '\s+' } elseif ($at -gt 0) { $gapBefore = '\s*' }
+            if ($null -ne $number -and $between -match '\s$') { $gapAfter = '\s+' } elseif ($null -ne $number) { $gapAfter = '\s*' }
+            $piece = $gapBefore + $words + $gapAfter
+        }
+        elseif ($at -gt 0 -and $null -ne $number) { $piece = '\s*' } else { $piece = '' }
+        $literal += $piece; $rule += $piece; $label += $between
+        if ($null -eq $number) { break }
+        if ($number.Index -eq $chosen.Index) {
+            $literal += '(?<version>' + [regex]::Escape($number.Value) + ')'; $rule += $script:EngineHelperVersionGroup; $label += '[버전]'
+        }
+        else {
+            $literal += [regex]::Escape($number.Value); $label += '#'
+            if ($number.Kind -eq 'Date') { $rule += '[0-9]{1,4}[-./][0-9]{1,2}[-./][0-9]{1,4}' } else { $rule += '[0-9]+(?:\.[0-9]+)*' }
+        }
+        $at = $number.Index + $number.Length
+    }
+    $result.RuleLabel = $label.Trim()
+    if ($Phrase -match '^[0-9]') { $literal = '(?<![0-9.])' + $literal }
+    if ($Phrase -match '[0-9]$') { $literal += '(?![0-9]|\.[0-9])' }
+    $places = @([regex]::Matches($Text, $literal, 'IgnoreCase'))
+    if ($places.Count -eq 0) {
+        $read = Get-EngineHelperFirstVersion $rule $Text
+        if ($read.Version.Length -eq 0) {
+            $result.State = 'NotFound'
+            $result.Problems = @('페이지에서 이 문구를 찾지 못했습니다 · 페이지에 적힌 그대로 붙여 넣었는지 확인하세요.')
+            return $result
+        }
+        $result.PageVersion = $read.Version; $result.Version = $read.Version
+        $result.Notes = @('페이지에는 지금 버전 ' + $read.Version + '이(가) 적혀 있습니다 (붙여 넣은 문구의 ' + $chosen.Value + '와 다름).')
+        $vAt = $read.Index; $pAt = $read.Start
+    }
+    else {
+        if ($places.Count -gt 1 -and ($Occurrence -lt 0 -or $Occurrence -ge $places.Count)) {
+            $result.State = 'NeedsLocation'
+            $result.Locations = @(foreach ($place in $places) {
+                $from = [Math]::Max(0, $place.Index - 40)
+                [ordered]@{ Version = $chosen.Value; Context = $Text.Substring($from, [Math]::Min($Text.Length, $place.Index + $place.Length + 40) - $from).Replace("`n", ' ') }
+            })
+            return $result
+        }
+        $pick = 0
+        if ($places.Count -gt 1) { $pick = $Occurrence }
+        $result.Location = [int]$pick
+        $vAt = $places[$pick].Groups['version'].Index; $pAt = $places[$pick].Index
+        $result.PageVersion = $chosen.Value
+    }
+    # The rule must read this place first, and a bare number says too little: words before the phrase on
+    # its line are put in front until the rule reads this place first.
+    $weak = { param($r) ($r.Replace($script:EngineHelperVersionGroup, '') -replace '\\[sdwSDW]|\[[^\]]*\]|\\.', '' -replace '[^A-Za-z\p{L}]', '').Length -lt 3 }
+    if ((Get-EngineHelperFirstVersion $rule $Text).Index -ne $vAt -or (& $weak $rule)) {
+        $start = $Text.LastIndexOf("`n", [Math]::Max(0, $pAt - 1)) + 1
+        if ($pAt -eq 0) { $start = 0 }
+        $words = @([regex]::Matches($Text.Substring($start, $pAt - $start), '\S+') | ForEach-Object { $_.Value })
+        $prefixRule = ''
+        for ($k = 1; $k -le $words.Count -and $prefixRule.Length -eq 0; $k++) {
+            $candidate = (ConvertTo-EngineHelperRulePart (($words[($words.Count - $k)..($words.Count - 1)]) -join ' ')) + '\s*' + $rule
+            if ((Get-EngineHelperFirstVersion $candidate $Text).Index -eq $vAt -and -not (& $weak $candidate)) { $prefixRule = $candidate }
+        }
+        if ($prefixRule.Length -gt 0) {
+            $rule = $prefixRule
+            $result.Notes = @($result.Notes) + @('문구만으로는 자리가 정해지지 않아 앞의 낱말까지 규칙에 넣었습니다.')
+        }
+        elseif ((Get-EngineHelperFirstVersion $rule $Text).Index -ne $vAt) {
+            $result.State = 'Ambiguous'
+            $result.Problems = @('이 문구보다 앞에 같은 모양의 문구가 있어 규칙이 다른 자리를 읽습니다 · 프로그램 이름이 함께 적힌 문구를 넣으세요.')
+            return $result
+        }
+    }
+    $lineStart = $Text.LastIndexOf("`n", [Math]::Max(0, $vAt - 1)) + 1
+    $lineEnd = $Text.IndexOf("`n", $vAt)
+    if ($lineEnd -lt 0) { $lineEnd = $Text.Length }
+    $result.Context = $Text.Substring($lineStart, $lineEnd - $lineStart)
+    $result.Rule = $rule
+    $result.Weak = & $weak $rule
+    # Next-version mock: the number bumped, an older copy of the statement and another product mixed in.
+    $current = $result.PageVersion
+    $next = Get-EngineHelperNextVersion $current
+    $mock = 'OtherApp 99.0.1 has been released' + "`n" + $Text.Substring(0, $vAt) + $next + $Text.Substring($vAt + $current.Length) + "`n" + $result.Context.Replace($current, '0.9.1')
+    $mockRead = (Get-EngineHelperFirstVersion $rule $mock).Version
+    $result.MockNext = $next; $result.MockRead = $mockRead
+    if ($mockRead -ne $next) { $result.Problems = @('다음 버전 모의 시험: ' + $next + ' 대신 ' + $mockRead + '을(를) 읽습니다.'); $result.Weak = $true }
+    $result.Ok = $true
+    $result.State = 'Ok'
+    return $result
+}
+
+function Get-EngineHelperNextVersion {
+    # The version with its last number raised by one: 2.5.0 gives 2.5.1.
+    param([string]$Version)
+    $parts = @($Version.Split('.'))
+    $parts[$parts.Count - 1] = [string]([long]$parts[$parts.Count - 1] + 1)
+    return ($parts -join '.')
+}
+
+function Get-EngineHelperRange {
+    # The helper's version range: the request's VersionRange ("-" = cleared), else the app's.
+    param($Data, $App)
+    $value = Get-EngineValue $Data 'VersionRange' $null
+    if ($null -ne $value) {
+        $text = ([string]$value).Trim()
+        if ($text -eq '-') { $text = '' }
+        return @{ Range = $text; From = 'Choice' }
+    }
+    $field = Get-EngineText $App 'VersionRange'
+    if ($field.Length -gt 0) { return @{ Range = $field; From = 'Field' } }
+    return @{ Range = ''; From = '' }
+}
+
+function Get-EngineHelperProvider {
+    # A GitHub repository or SourceForge project address: Kind and Id, else $null.
+    param([string]$Url)
+    $uri = [Uri]$Url
+    if ($uri.Host -match '^(www\.)?github\.com$') {
+        $repo = Get-EngineGitHubRepo $Url
+        if ($repo.Length -gt 0) { return @{ Kind = 'GitHub'; Id = $repo } }
+    }
+    $sf = [regex]::Match($Url, '(?i)sourceforge\.net/(?:projects|p)/([^/?#\s]+)')
+    if ($sf.Success) { return @{ Kind = 'SourceForge'; Id = $sf.Groups[1].Value } }
+    return $null
+}
+
+$script:EngineActions['websiteHelperAnalyze'] = {
+    param($Request)
+    $data = Get-EngineValue $Request 'Data'
+    $url = ([string](Get-EngineValue $data 'PageUrl' '')).Trim()
+    $name = ([string](Get-EngineValue $data 'Name' '')).Trim()
+    $purpose = ([string](Get-EngineValue $data 'Purpose' '')).Trim()
+    $extraHosts = [string](Get-EngineValue $data 'ExtraHosts' '')
+    $versionPageUrl = ([string](Get-EngineValue $data 'VersionPageUrl' '')).Trim()
+    $app = Get-EngineValue $data 'App'
+    $stats = New-EngineHelperStats
+    $range = Get-EngineHelperRange $data $app
+    $issues = New-Object System.Collections.Generic.List[string]
+    $notes = New-Object System.Collections.Generic.List[string]
+    $analysis = [ordered]@{
+        PageUrl = $url; EffectivePageUrl = ''; PageHost = ''; Kind = 'Page'; Title = ''; ProductName = ''; FileCount = 0; CandidateCount = 0
+        Requests = 0; Ms = 0; Bytes = [long]0; LinkChecks = 0; Limits = '중간 페이지 2개까지'; LimitsReached = @(); Rendered = $false; Renderer = ''
+        PlainText = ''; HttpNotice = ''; HttpsCheck = ''; StartHref = ''; EntryPoints = @(); VersionRange = $range.Range; VersionRangeFrom = $range.From
+        Issues = @(); Notes = @(); FollowedPages = @(); Candidates = @()
+    }
+    $uri = $null
+    if (-not [Uri]::TryCreate($url, [UriKind]::Absolute, [ref]$uri) -or ($uri.Scheme -ne 'http' -and $uri.Scheme -ne 'https')) {
+        Stop-EngineAction -Message ('페이지 주소는 https:// 또는 http://로 시작해야 합니다: ' + $url)
+    }
+    $provider = Get-EngineHelperProvider $url
+    if ($null -ne $provider) {
+        # GitHub and SourceForge pages get no file list: their own source kinds read them.
+        $analysis.Kind = $provider.Kind
+        $analysis.PageHost = $uri.Host.ToLowerInvariant()
+        if ($provider.Kind -eq 'GitHub') { $analysis.GitHubRepo = $provider.Id } else { $analysis.SourceForgeProject = $provider.Id }
+        $analysis.Notes = @($provider.Kind + ' 주소입니다 · ' + $provider.Kind + ' 출처로 등록하면 새 버전을 바로 읽습니다.')
+        New-EngineResponse -Message 'OK' -Data ([ordered]@{ Analysis = $analysis })
+        return
+    }
+    $page = Read-EngineHelperPage -Url $url -Stats $stats
+    $analysis.HttpNotice = $page.HttpNotice; $analysis.HttpsCheck = $page.HttpsCheck
+    if ($page.HttpsCheck.Length -gt 0) { $analysis.PageUrl = $page.Url }
+    $analysis.EffectivePageUrl = $page.Url
+    $analysis.PageHost = ([Uri]$page.Url).Host.ToLowerInvariant()
+    if (-not $page.Ok) {
+        $analysis.Kind = 'Unavailable'
+        $issues.Add('페이지를 읽지 못했습니다: ' + $page.Error)
+    }
+    elseif ($page.IsFile) {
+        $analysis.Kind = 'File'
+        $issues.Add('이 주소는 페이지가 아니라 파일입니다: ' + (Get-EngineUrlFileName $page.Url))
+    }
+    else {
+        $analysis.Title = $page.Title
+        $analysis.PlainText = $page.Text
+        if ($name.Length -gt 0 -and (Get-EngineHelperNameWord $page.Text).Contains((Get-EngineHelperNameWord $name))) { $analysis.ProductName = $name }
+        $found = Get-EngineHelperRows -Page $page -Name $name -Purpose $purpose -ExtraHosts $extraHosts -Stats $stats -Follow
+        $rows = $found.Rows.ToArray()
+        # The app's saved rules, when they are for this page: the rows they pick, the newest as the start.
+        if ($null -ne $app -and (Get-EngineText $app 'WebsitePageUrl') -eq $url) {
+            $rules = @('WebsiteFileRegex', 'WebsiteLinkText', 'WebsiteLinkQueryName', 'WebsiteLinkQueryValue', 'WebsiteHrefRegex' | ForEach-Object { Get-EngineText $app $_ })
+            if (($rules -join '').Length -gt 0) {
+                $picked = @(foreach ($row in $rows) {
+                    if ($row.Via.Length -gt 0) { continue }
+                    $match = $null
+                    try { $match = Test-EngineWebsiteLink $found.Links['|' + $row.Href] $rules[0] $rules[1] $rules[2] $rules[3] $rules[4] } catch { }
+                    if ($null -ne $match) { $row.SavedRule = 'Match'; $row }
+                })
+                if ($picked.Count -gt 0) {
+                    $start = (Get-EngineVersionOrder $picked)[0]
+                    $start.SavedRule = 'Start'; $analysis.StartHref = $start.Href
+                }
+            }
+        }
+        $files = @($rows | Where-Object { $_.Format.Length -gt 0 })
+        $analysis.FileCount = [int]$files.Count
+        $analysis.CandidateCount = [int]$rows.Count
+        $analysis.Candidates = $rows
+        $analysis.FollowedPages = @($found.Followed.ToArray())
+        # The causes, when no row can be recommended.
+        if (@($rows | Where-Object { $_.Recommended }).Count -eq 0 -and $purpose -ne 'VersionOnly') {
+            if ($rows.Count -eq 0) { $issues.Add('페이지에 링크가 없습니다 (스크립트로 만드는 페이지일 수 있음).') }
+            elseif ($files.Count -eq 0) { $issues.Add('받을 파일 링크를 찾지 못했습니다 · 파일 이름(.zip, .exe 등)이 드러난 링크가 없습니다.') }
+            foreach ($pair in @(@('Ad', '광고 링크'), @('ThirdParty', '다운로드 포털 링크'))) {
+                $count = @($rows | Where-Object { $_.Origin -eq $pair[0] }).Count
+                if ($count -gt 0) { $issues.Add($pair[1] + ' ' + $count + '개는 받을 파일로 쓰지 않습니다.') }
+            }
+            $kinds = @($files | Where-Object { $_.Role -ne 'Main' }).Count
+            if ($kinds -gt 0) { $issues.Add('프로그램 파일이 아닌 파일(다른 운영체제 · 소스 · 해시 등) ' + $kinds + '개는 권하지 않습니다.') }
+            $pre = @($files | Where-Object { $_.Channel -ne 'Stable' }).Count
+            if ($pre -gt 0) { $issues.Add('시험판 파일 ' + $pre + '개는 권하지 않습니다.') }
+        }
+    }
+    if ($purpose -eq 'VersionOnly' -and $analysis.Kind -eq 'Page') {
+        $versionSource = $page
+        $analysis.VersionPageFrom = 'A'
+        if ($versionPageUrl.Length -gt 0) {
+            $analysis.VersionPageFrom = 'B'
+            $versionSource = Read-EngineHelperPage -Url $versionPageUrl -Stats $stats
+            if (-not $versionSource.Ok) { $analysis.VersionPageError = '버전이 적힌 페이지를 읽지 못했습니다: ' + $versionSource.Error }
+        }
+        $analysis.VersionPageUrlUsed = [string]$versionSource.Url
+        $analysis.VersionPageRendered = $false
+        $analysis.VersionPage = New-EngineHelperVersionPage -Page $versionSource -RequestedUrl $versionPageUrl -Name $name -Channel '' -Stats $stats
+    }
+    $analysis.Issues = @($issues.ToArray()); $analysis.Notes = @($notes.ToArray())
+    $analysis.Requests = [int]$stats.Requests; $analysis.Bytes = [long]$stats.Bytes; $analysis.Ms = [int]$stats.Watch.ElapsedMilliseconds
+    New-EngineResponse -Message 'OK' -Data ([ordered]@{ Analysis = $analysis })
+}
+
+$script:EngineActions['websiteHelperVersionPage'] = {
+    param($Request)
+    $data = Get-EngineValue $Request 'Data'
+    $url = ([string](Get-EngineValue $data 'VersionPageUrl' '')).Trim()
+    $stats = New-EngineHelperStats
+    $page = Read-EngineHelperPage -Url $url -Stats $stats
+    if (-not $page.Ok) { Stop-EngineAction -Message ('버전이 적힌 페이지를 읽지 못했습니다: ' + $page.Error) }
+    $versionPage = New-EngineHelperVersionPage -Page $page -RequestedUrl $url -Name ([string](Get-EngineValue $data 'Name' '')) `
+        -Channel ([string](Get-EngineValue $data 'Channel' '')) -Stats $stats
+    if ($page.HttpNotice.Length -gt 0) { $versionPage.Notes = @($versionPage.Notes) + @($page.HttpNotice) }
+    New-EngineResponse -Message 'OK' -Data ([ordered]@{ VersionPage = $versionPage })
+}
+
+$script:EngineActions['websiteHelperPhraseRule'] = {
+    param($Request)
+    $data = Get-EngineValue $Request 'Data'
+    $url = ([string](Get-EngineValue $data 'PageUrl' '')).Trim()
+    $phrase = ([string](Get-EngineValue $data 'Phrase' '')).Trim()
+    if ($phrase.Length -eq 0) { Stop-EngineAction -Message '버전 문구를 넣어 주세요.' }
+    if ($phrase.Length -gt 400) { Stop-EngineAction -Message '버전 문구가 너무 깁니다 (400자까지).' }
+    $text = [string](Get-EngineValue $data 'PlainText' '')
+    $stats = New-EngineHelperStats
+    $effective = $url
+    if ($text.Length -eq 0) {
+        $page = Read-EngineHelperPage -Url $url -Stats $stats
+        if (-not $page.Ok) { Stop-EngineAction -Message ('페이지를 읽지 못했습니다: ' + $page.Error) }
+        $text = $page.Text; $effective = $page.Url
+    }
+    $rule = New-EngineHelperPhraseRule -Text $text -Phrase $phrase -Version ([string](Get-EngineValue $data 'Version' '')) `
+        -Occurrence ([int](Get-EngineValue $data 'Occurrence' -1))
+    New-EngineResponse -Message 'OK' -Data ([ordered]@{ PageUrl = $url; EffectiveUrl = $effective; Requests = [int]$stats.Requests; Phrase = $rule })
+}
+
+function Get-EngineHelperContextRule {
+    # A rule for the version shown in a piece of the page (the link's row, the heading above it, the page
+    # title): the first page line holding that text, read at that version. Rule '' when none reads it first.
+    param([string]$Text, [string]$Context)
+    $version = Get-EngineHelperTextVersion $Context
+    $found = @{ Rule = ''; Version = $version }
+    if ($version.Length -eq 0) { return $found }
+    $offset = 0
+    foreach ($line in $Text.Split("`n")) {
+        if ($line.Contains($Context) -or $Context.Contains($line)) {
+            $match = [regex]::Match($line, '(?<![0-9A-Za-z_.\-])[vV]?(?<v>' + [regex]::Escape($version) + ')(?![0-9A-Za-z_\-]|\.[0-9])')
+            if ($match.Success) {
+                $found.Rule = Get-EngineHelperAnchoredRule -Text $Text -At ($offset + $match.Groups['v'].Index)
+                return $found
+            }
+        }
+        $offset += $line.Length + 1
+    }
+    return $found
+}
+
+function Copy-EngineHelperLink {
+    # A link as the next (or an older) release would show it: every place of the version replaced.
+    param($Link, [string]$Version, [string]$To)
+    return [ordered]@{
+        Href = $Link.Href.Replace($Version, $To); FileName = $Link.FileName.Replace($Version, $To); Query = $Link.Query.Replace($Version, $To)
+        Texts = @(foreach ($text in $Link.Texts) { $text.Replace($Version, $To) }); Version = $To
+    }
+}
+
+$script:EngineActions['websiteHelperPreview'] = {
+    param($Request)
+    $data = Get-EngineValue $Request 'Data'
+    $value = { param($key) ([string](Get-EngineValue $data $key '')).Trim() }
+    $pageUrl = & $value 'PageUrl'; $href = & $value 'Href'; $via = & $value 'ViaHref'; $choice = & $value 'VersionChoice'
+    $custom = & $value 'CustomVersionRegex'; $extraHosts = & $value 'ExtraHosts'; $purpose = & $value 'Purpose'
+    $installerChoice = & $value 'InstallerChoice'; $versionPageUrl = & $value 'VersionPageUrl'; $versionPageRule = & $value 'VersionPageRule'
+    $channelChoice = & $value 'ChannelChoice'; $name = & $value 'Name'
+    $productConfirmed = Test-EngineFlag (Get-EngineValue $data 'ProductConfirmed' $false)
+    $app = Get-EngineValue $data 'App'
+    $range = Get-EngineHelperRange $data $app
+    $stats = New-EngineHelperStats
+    $versionOnly = $purpose -eq 'VersionOnly'
+    if ($installerChoice -eq 'DownloadOnly') { $purpose = 'Installer' }
+    $blockers = New-Object System.Collections.Generic.List[string]
+    $warnings = New-Object System.Collections.Generic.List[string]
+    $causes = New-Object System.Collections.Generic.List[object]
+    $tests = New-Object System.Collections.Generic.List[object]
+    $cause = { param($code, $values) if ($null -eq $values) { $values = [ordered]@{} }; $causes.Add([ordered]@{ Code = $code; Values = $values }) }
+    $preview = [ordered]@{
+        Ready = $false; Manual = $false; File = ''; Kind = ''; KindLabel = ''; Format = ''; Architecture = ''; Channel = ''; Role = ''; Origin = ''
+        Version = ''; VersionFrom = ''; VersionEvidence = ''; Href = $href; FinalUrl = ''; FinalHost = ''; PageUrl = $pageUrl; ViaHref = $via
+        StepPageUrl = ''; UrlChange = ''; Evidence = ''; Requests = 0; Ms = 0; NeedsHosts = @(); Blockers = @(); Warnings = @(); VersionNotes = @()
+        Conflicts = @(); Tests = @(); Fields = [ordered]@{}; Purpose = $purpose; ServedFileName = ''; ServedVersion = ''; Causes = @()
+        ReleaseTypes = @(); ReleaseTypeChoice = ''; VersionRange = $range.Range; VersionRangeFrom = $range.From
+    }
+    $page = Read-EngineHelperPage -Url $pageUrl -Stats $stats
+    if (-not $page.Ok -or $page.IsFile) { Stop-EngineAction -Message ('페이지를 읽지 못했습니다: ' + $page.Error + ' (' + $pageUrl + ')') }
+    if ($page.HttpNotice.Length -gt 0) { $warnings.Add($page.HttpNotice) }
+    $filePage = $page
+    if ($via.Length -gt 0 -and -not $versionOnly) {
+        # The file is on the download page the start page leads to: that page is the one to save.
+        $filePage = Read-EngineHelperPage -Url $via -Stats $stats
+        if (-not $filePage.Ok -or $filePage.IsFile) { Stop-EngineAction -Message ('중간 페이지를 읽지 못했습니다: ' + $filePage.Error + ' (' + $via + ')') }
+        $preview.StepPageUrl = $filePage.Url; $preview.UrlChange = $filePage.Url
+    }
+    $fields = $preview.Fields
+    $fields.WebsitePageUrl = $filePage.Url
+    foreach ($key in @('WebsiteVersionSource', 'WebsiteVersionRegex', 'WebsiteFileRegex', 'WebsiteHrefRegex', 'WebsiteDownloadFileName', 'WebsiteVersionPageUrl')) { $fields[$key] = '' }
+    $pageHost = ([Uri]$filePage.Url).Host.ToLowerInvariant()
+    $fields.WebsiteAllowedHosts = ((Get-EngineAllowedHosts '' $extraHosts) | Where-Object { $_ -ne $pageHost }) -join ';'
+
+    # The chosen link: a row of the page, or a pasted address read as one link of it.
+    $row = $null; $link = $null
+    if (-not $versionOnly) {
+        if ($href.Length -eq 0) { Stop-EngineAction -Message '받을 파일 링크를 고르세요.' }
+        $found = Get-EngineHelperRows -Page $filePage -Name $name -Purpose $purpose -ExtraHosts $extraHosts -Stats $stats
+        foreach ($candidate in $found.Rows) { if ($candidate.Href -eq $href) { $row = $candidate; $link = $found.Links['|' + $href]; break } }
+        if ($null -eq $row) {
+            $single = @(Get-EnginePageLinks -Html ('<a href="' + [System.Net.WebUtility]::HtmlEncode($href) + '"></a>') -BaseUrl $filePage.Url -AllowedHosts (Get-EngineAllowedHosts $filePage.Url $extraHosts))
+            if ($single.Count -eq 0) { Stop-EngineAction -Message ('링크 주소가 올바르지 않습니다: ' + $href) }
+            $link = $single[0]; $href = $link.Href; $preview.Href = $href; $preview.Manual = $true
+            $row = New-EngineHelperCandidate -Link $link -Page $filePage -Place $null -Name $name
+        }
+        foreach ($key in @('Kind', 'KindLabel', 'Format', 'Architecture', 'Channel', 'Role', 'Origin')) { $preview[$key] = $row[$key] }
+        $preview.File = $row.FileName
+        foreach ($blocker in $row.Blockers) { $blockers.Add($blocker) }
+        if ($row.Older) { $warnings.Add('페이지에 이 파일보다 새 버전의 파일이 있습니다.') }
+        if ($row.Role -ne 'Main') { & $cause 'NotProgramFile' ([ordered]@{ Role = $row.Role }); $blockers.Add('프로그램 파일이 아닙니다 (' + $row.Role + ').') }
+        if ($row.Channel -ne 'Stable' -and $channelChoice -ne $row.Channel) {
+            & $cause 'Channel' ([ordered]@{ Channel = $row.Channel }); $blockers.Add('시험판(' + $row.Channel + ') 파일입니다 · 안정판 파일을 고르세요.')
+        }
+        if ($row.ProductMatch -eq 'None' -and -not $productConfirmed) {
+            & $cause 'OtherProduct' ([ordered]@{ Unsure = 'True'; Name = $name; Doubt = $row.FileName })
+            $blockers.Add('파일 이름에 프로그램 이름(' + $name + ')이 없습니다 · 이 프로그램의 파일이 맞는지 확인하세요.')
+        }
+        if ($href -match '(?i)^https?://(www\.)?github\.com/[^/]+/[^/]+/releases/' -or $href -match '(?i)^https?://([a-z0-9-]+\.)*sourceforge\.net/') {
+            $kind = 'SourceForge'
+            if ($href -match '(?i)github\.com') { $kind = 'GitHub' }
+            & $cause 'DedicatedSource' ([ordered]@{ Kind = $kind }); $blockers.Add($kind + '에서 배포하는 파일입니다 · ' + $kind + ' 출처로 등록하세요.')
+        }
+        if ($purpose -eq '' -and @('Installer', 'Msi', 'Paf') -contains $row.Kind) {
+            & $cause 'InstallerForManage' $null
+            $preview.ExtractChoice = [ordered]@{ Offered = $true; Chosen = ($installerChoice -eq 'Extract'); Message = '설치 파일입니다 · 설치판 다운로드로 바꾸거나 다른 파일을 고르세요.' }
+            if ($installerChoice -eq 'Extract') { $blockers.Add('설치 파일 풀기 시험(EXE 추출)은 지원하지 않습니다 · 설치판 다운로드로 바꾸거나 휴대용 파일을 고르세요.') }
+            else { $blockers.Add('설치 파일입니다 · 프로그램 관리에는 휴대용 또는 압축 파일이 필요합니다.') }
+        }
+    }
+
+    # The version: the file name, or a page-text rule (a statement, a pasted or typed rule, the link's row...).
+    $fileVersion = ''
+    if ($null -ne $row) { $fileVersion = $row.FileVersion }
+    $text = $filePage.Text
+    $rule = ''; $from = ''
+    if (-not $versionOnly -and $fileVersion.Length -gt 0 -and @('', 'FileName') -contains $choice -and $versionPageRule.Length -eq 0) {
+        $fields.WebsiteVersionSource = 'FileName'
+        $preview.Version = $fileVersion; $preview.VersionFrom = 'FileName'; $preview.VersionEvidence = $row.FileName
+    }
+    else {
+        if ($versionPageRule.Length -gt 0 -or $choice -eq 'Custom') {
+            $rule = $versionPageRule; $from = 'Statement'
+            if ($versionPageRule.Length -eq 0) { $rule = $custom; $from = 'Custom' }
+            if ($versionPageUrl.Length -gt 0 -and $versionPageUrl -ne $filePage.Url -and $versionPageUrl -ne $pageUrl) {
+                $versionPage = Read-EngineHelperPage -Url $versionPageUrl -Stats $stats
+                if (-not $versionPage.Ok) { Stop-EngineAction -Message ('버전이 적힌 페이지를 읽지 못했습니다: ' + $versionPage.Error) }
+                $text = $versionPage.Text
+                $fields.WebsiteVersionPageUrl = $versionPage.Url
+                if ($from -eq 'Custom') { $from = 'CustomVersionPage' } else { $from = 'VersionPage' }
+            }
+        }
+        else {
+            $context = ''
+            $kind = $choice
+            if ($kind -eq '' -and $null -ne $row -and @('Row', 'Heading', 'Title') -contains $row.VersionSource) { $kind = $row.VersionSource }
+            if ($kind -eq 'Title') { $context = $filePage.Title }
+            elseif ($kind -eq 'Row' -and $null -ne $row) { $context = $row.VersionContext }
+            elseif ($kind -eq 'Heading') {
+                $place = (Get-EngineHelperLinkPlaces $filePage.Html $filePage.Url)[$href]
+                if ($null -ne $place) { $context = $place.Heading }
+            }
+            if (@('Row', 'Heading', 'Title') -contains $kind) { $rule = (Get-EngineHelperContextRule $text $context).Rule; $from = $kind }
+            elseif ($kind -ne 'FileName') {
+                $statements = Find-EngineHelperStatements -Text $text -Name $name
+                $best = (New-EngineHelperVersionPage -Page $filePage -RequestedUrl $filePage.Url -Name $name -Channel '' -Stats $stats).Recommended
+                if ($best -ge 0) { $rule = $statements[$best].Rule; $from = 'Statement' }
+            }
+        }
+        if ($rule.Length -eq 0) {
+            & $cause 'VersionRuleMissing' $null
+            $blockers.Add('버전 찾기 규칙을 만들지 못했습니다 · 버전 문구를 고르거나 붙여 넣으세요.')
+        }
+        else {
+            $fields.WebsiteVersionSource = 'PageText'; $fields.WebsiteVersionRegex = $rule
+            $read = Get-EngineHelperFirstVersion $rule $text $range.Range
+            $preview.Version = $read.Version; $preview.VersionFrom = $from; $preview.VersionEvidence = $read.Evidence
+            if ($read.Error.Length -gt 0) { & $cause 'NoVersion' $null; $blockers.Add($read.Error) }
+        }
+    }
+    # The link rule: the file name with its version generalised, else the whole address.
+    if ($null -ne $row) {
+        if ($fileVersion.Length -gt 0) {
+            $at = $row.FileName.IndexOf($fileVersion)
+            $fields.WebsiteFileRegex = [regex]::Escape($row.FileName.Substring(0, $at)) + $script:EngineHelperVersionGroup + [regex]::Escape($row.FileName.Substring($at + $fileVersion.Length))
+        }
+        else { $fields.WebsiteHrefRegex = [regex]::Escape($href) }
+    }
+
+    # Test 1: the link reaches a file (HEAD, redirects followed, stopping before hosts not allowed).
+    if (-not $versionOnly) {
+        Write-EngineProgress -Status '링크 확인 중' -Detail $href
+        $allowed = (Get-EngineAllowedHosts $filePage.Url $extraHosts) -join ';'
+        $answer = & $script:EngineActions['websiteLinkProbe'] ([pscustomobject]@{ Data = [pscustomobject]@{ Href = $href; PageUrl = $filePage.Url; AllowedHosts = $allowed } })
+        $probe = $answer.Data.Probe
+        $stats.Requests += @($probe.Hops).Count
+        $preview.FinalUrl = $probe.FinalUrl; $preview.FinalHost = $probe.FinalHost
+        $preview.NeedsHosts = @($probe.SuggestedHosts)
+        $served = [string]$probe.ContentDispositionFileName
+        $isPage = $probe.ContentType -match '(?i)text/html|application/xhtml' -and $served.Length -eq 0
+        $reached = @(200, 206) -contains [int]$probe.StatusCode -and -not $isPage -and $probe.StopReason.Length -eq 0
+        $detail = ''
+        if ($preview.NeedsHosts.Count -gt 0) {
+            $list = $preview.NeedsHosts -join ', '
+            $detail = '허용하지 않은 호스트 앞에서 멈췄습니다: ' + $list
+            & $cause 'HostNotAllowed' ([ordered]@{ Hosts = @($preview.NeedsHosts) }); $blockers.Add('허용하지 않은 다운로드 호스트입니다: ' + $list)
+        }
+        elseif ($reached) { $detail = '파일에 닿았습니다: ' + $(if ($served.Length -gt 0) { $served } else { $probe.FinalPathFileName }) + ' (' + $probe.FinalHost + ')' }
+        elseif ($isPage) { $detail = '파일이 아니라 웹 페이지로 이어집니다.'; & $cause 'HtmlPage' $null; $blockers.Add('링크가 파일이 아니라 웹 페이지로 이어집니다.') }
+        else {
+            $detail = $probe.StopReason
+            if ($detail.Length -eq 0) { $detail = 'HTTP ' + $probe.StatusCode + ' ' + (Get-EngineHttpReason ([int]$probe.StatusCode)) }
+            & $cause 'LinkCheckFailed' $null; $blockers.Add('링크를 확인하지 못했습니다: ' + $detail)
+        }
+        $tests.Add([ordered]@{ Name = '링크 확인'; Detail = $detail; Ok = $reached })
+        if ($served.Length -gt 0) {
+            $preview.ServedFileName = $served; $preview.ServedVersion = Get-EngineFileNameVersion $served
+            if ($preview.VersionFrom -eq 'FileName' -and $preview.ServedVersion.Length -gt 0 -and $preview.ServedVersion -ne $preview.Version) {
+                & $cause 'ServedVersionConflict' ([ordered]@{ ServedVersion = $preview.ServedVersion; Version = $preview.Version })
+            }
+        }
+        if ($preview.File.Length -eq 0) {
+            if ($served.Length -gt 0) { $preview.File = $served; $fields.WebsiteDownloadFileName = $served }
+            elseif (-not $isPage) {
+                & $cause 'FileNameUnknown' ([ordered]@{ Reached = [string]$reached })
+                $blockers.Add('받을 파일 이름을 알 수 없습니다 · 저장할 파일 이름을 넣으세요.')
+            }
+        }
+    }
+
+    # Test 2: the check as it runs after saving, with these fields.
+    Write-EngineProgress -Status '실제 확인 중' -Detail $filePage.Url
+    $check = [ordered]@{}
+    if ($null -ne $app) { foreach ($property in $app.PSObject.Properties) { $check[$property.Name] = $property.Value } }
+    $check.SourceType = 'Website'; $check.Purpose = $purpose; $check.VersionRange = $range.Range
+    foreach ($key in @('WebsiteLinkText', 'WebsiteLinkQueryName', 'WebsiteLinkQueryValue')) { $check[$key] = '' }
+    foreach ($key in $fields.Keys) { $check[$key] = $fields[$key] }
+    $ok = $false; $detail = ''
+    if ($fields.WebsiteVersionSource.Length -gt 0) {
+        try {
+            $stats.Requests++
+            if ($fields.WebsiteVersionPageUrl.Length -gt 0) { $stats.Requests++ }
+            $site = Read-EngineWebsite -App $check -NeedLink (-not $versionOnly)
+            $file = ''
+            if ($site.Assets.Count -gt 0) { $file = [string]$site.Assets[0].Name }
+            $ok = $site.PlanError.Length -eq 0 -and $site.Version -eq $preview.Version -and ($versionOnly -or ($site.Assets.Count -gt 0 -and $site.Assets[0].Url -eq $href))
+            if ($site.PlanError.Length -gt 0) { $detail = $site.PlanError } else { $detail = '버전 ' + $site.Version + $(if ($file.Length -gt 0) { ' · 파일 ' + $file } else { '' }) }
+            if ($site.Picker.SelectorError -match '여러 개') { & $cause 'MultipleMatchingLinks' ([ordered]@{ Count = [int]@($site.Picker.MatchingIndexes).Count }) }
+        }
+        catch { $detail = $_.Exception.Message }
+        if (-not $ok) {
+            if ($preview.Manual) { & $cause 'ManualLink' $null } else { & $cause 'RealCheckMismatch' $null }
+        }
+    }
+    else { $detail = '버전을 읽는 방법이 정해지지 않았습니다.' }
+    $tests.Add([ordered]@{ Name = '저장 뒤 확인과 같은 실제 확인'; Detail = $detail; Ok = $ok })
+
+    # Test 3: the next release (every place of the number raised) with an older one mixed in.
+    $next = ''; $mockOk = $false; $mockRead = ''
+    if ($preview.Version -match '^[0-9]+(\.[0-9]+)+$') {
+        $next = Get-EngineHelperNextVersion $preview.Version
+        $older = '0.9.1'
+        $mockOk = $true
+        if ($null -ne $link) {
+            $mocks = @($link; (Copy-EngineHelperLink $link $preview.Version $next); (Copy-EngineHelperLink $link $preview.Version $older))
+            if ($fileVersion.Length -eq 0) { $mocks = @($link) }
+            $picked = @(foreach ($mock in $mocks) {
+                $match = Test-EngineWebsiteLink $mock $fields.WebsiteFileRegex '' '' '' $fields.WebsiteHrefRegex
+                if ($null -eq $match) { continue }
+                $version = ''
+                if ($match -is [System.Text.RegularExpressions.Match]) { $version = Get-EngineMatchVersion $match }
+                [ordered]@{ Version = $version; Href = $mock.Href }
+            })
+            $expected = $link.Href
+            if ($fileVersion.Length -gt 0) { $expected = $link.Href.Replace($preview.Version, $next) }
+            $top = $null
+            if ($picked.Count -gt 0) { $top = (Get-EngineVersionOrder $picked)[0] }
+            if ($null -eq $top -or $top.Href -ne $expected) { $mockOk = $false }
+            if ($null -ne $top) { $mockRead = $top.Version }
+        }
+        if ($fields.WebsiteVersionSource -eq 'PageText' -and $rule.Length -gt 0) {
+            $read = Get-EngineHelperFirstVersion $rule $text
+            $mockText = $text.Substring(0, $read.Index) + $next + $text.Substring($read.Index + $preview.Version.Length) + "`n" + $read.Evidence.Replace($preview.Version, $older)
+            $mockRead = (Get-EngineHelperFirstVersion $rule $mockText).Version
+            if ($mockRead -ne $next) { $mockOk = $false }
+        }
+        if (-not $mockOk) {
+            if ($mockRead -eq $older) { & $cause 'OlderMixFailed' $null } else { & $cause 'NextVersionFailed' $null }
+        }
+    }
+    $mockDetail = '다음 버전 ' + $next + '과(와) 지난 버전을 섞어도 ' + $next + '을(를) 고릅니다.'
+    if (-not $mockOk) { $mockDetail = '다음 버전 ' + $next + '을(를) 고르지 못했습니다' + $(if ($mockRead.Length -gt 0) { ' (읽은 버전 ' + $mockRead + ')' } else { '' }) + '.' }
+    if ($next.Length -eq 0) { $mockDetail = '버전이 없어 다음 버전을 시험하지 못했습니다.' }
+    $tests.Add([ordered]@{ Name = '다음 버전 모의 시험'; Detail = $mockDetail; Ok = $mockOk })
+
+    if ($preview.Version.Length -eq 0 -and @($causes | Where-Object { $_.Code -eq 'VersionRuleMissing' -or $_.Code -eq 'NoVersion' }).Count -eq 0) { & $cause 'NoVersion' $null }
+    $statements = Find-EngineHelperStatements -Text $filePage.Text -Name $name
+    $preview.GuideEvidence = [ordered]@{
+        FileNameVersion = $fileVersion; FileName = $preview.File; PageStatement = $(if ($statements.Count -gt 0) { $statements[0].Text } else { '' })
+        PageStatements = [int]$statements.Count; VersionPageUsed = ($fields.WebsiteVersionPageUrl.Length -gt 0); VersionFrom = $preview.VersionFrom
+    }
+    $preview.Evidence = $preview.VersionEvidence
+    $preview.Tests = @($tests.ToArray()); $preview.Blockers = @($blockers.ToArray()); $preview.Warnings = @($warnings.ToArray()); $preview.Causes = @($causes.ToArray())
+    $preview.Ready = $blockers.Count -eq 0 -and $preview.Version.Length -gt 0 -and @($tests | Where-Object { -not $_.Ok }).Count -eq 0
+    $preview.Requests = [int]$stats.Requests; $preview.Ms = [int]$stats.Watch.ElapsedMilliseconds
+    New-EngineResponse -Message 'OK' -Data ([ordered]@{ Preview = $preview })
+}
+
 # endregion
 
 # region Scheduler
