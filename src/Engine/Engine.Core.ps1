@@ -2992,7 +2992,7 @@ $script:EngineActions['websiteHelperPreview'] = {
         foreach ($key in @('Kind', 'KindLabel', 'Format', 'Architecture', 'Channel', 'Role', 'Origin')) { $preview[$key] = $row[$key] }
         $preview.File = $row.FileName
         foreach ($blocker in $row.Blockers) { $blockers.Add($blocker) }
-        if ($row.Older) { $warnings.Add('페이지에 이 파일보다 새 버전의 파일이 있습니다.') }
+        if ($row.Older) { & $cause 'OlderFile' $null; $warnings.Add('페이지에 이 파일보다 새 버전의 파일이 있습니다.') }
         if ($row.Role -ne 'Main') { & $cause 'NotProgramFile' ([ordered]@{ Role = $row.Role }); $blockers.Add('프로그램 파일이 아닙니다 (' + $row.Role + ').') }
         if ($row.Channel -ne 'Stable' -and $channelChoice -ne $row.Channel) {
             & $cause 'Channel' ([ordered]@{ Channel = $row.Channel }); $blockers.Add('시험판(' + $row.Channel + ') 파일입니다 · 안정판 파일을 고르세요.')
@@ -3075,10 +3075,27 @@ $script:EngineActions['websiteHelperPreview'] = {
     # Test 1: the link reaches a file (HEAD, redirects followed, stopping before hosts not allowed).
     if (-not $versionOnly) {
         Write-EngineProgress -Status '링크 확인 중' -Detail $href
-        $allowed = (Get-EngineAllowedHosts $filePage.Url $extraHosts) -join ';'
-        $answer = & $script:EngineActions['websiteLinkProbe'] ([pscustomobject]@{ Data = [pscustomobject]@{ Href = $href; PageUrl = $filePage.Url; AllowedHosts = $allowed } })
-        $probe = $answer.Data.Probe
-        $stats.Requests += @($probe.Hops).Count
+        # A numbered mirror host (dl2.cdn.example) may be allowed as a family: its number may change.
+        $families = @(([string](Get-EngineValue $data 'ExtraHostFamilies' '')).Split(';') | ForEach-Object { $_.Trim().ToLowerInvariant() } | Where-Object { $_.Length -gt 0 })
+        $familyOf = { param($h) $m = [regex]::Match($h, '^([a-z]+)[0-9]+\.(.+\..+)$'); if ($m.Success) { $m.Groups[1].Value + '#.' + $m.Groups[2].Value } else { '' } }
+        $allowed = Get-EngineAllowedHosts $filePage.Url $extraHosts
+        $used = New-Object System.Collections.Generic.List[string]
+        for ($pass = 0; $pass -lt 3; $pass++) {
+            $answer = & $script:EngineActions['websiteLinkProbe'] ([pscustomobject]@{ Data = [pscustomobject]@{ Href = $href; PageUrl = $filePage.Url; AllowedHosts = ($allowed -join ';') } })
+            $probe = $answer.Data.Probe
+            $stats.Requests += @($probe.Hops).Count
+            $family = ''
+            if (@($probe.SuggestedHosts).Count -gt 0) { $family = & $familyOf ([string]@($probe.SuggestedHosts)[0]) }
+            if ($family.Length -eq 0 -or $families -notcontains $family) { break }
+            $allowed += @($probe.SuggestedHosts)[0]
+            if (-not $used.Contains($family)) { $used.Add($family) }
+        }
+        $preview.HostFamiliesUsed = @($used.ToArray())
+        $fields.WebsiteAllowedHostFamilies = $used -join ';'
+        if ($family.Length -gt 0 -and $families -notcontains $family) {
+            $preview.HostFamilyOffer = [ordered]@{ Host = [string]@($probe.SuggestedHosts)[0]; Family = $family
+                Scope = '이름 앞부분(' + $family.Split('#')[0] + ') 뒤의 번호만 다른 ' + $family.Substring($family.IndexOf('#') + 2) + ' 서버만 허용합니다 (예: ' + $family.Replace('#', '1') + ', ' + $family.Replace('#', '2') + ').' }
+        }
         $preview.FinalUrl = $probe.FinalUrl; $preview.FinalHost = $probe.FinalHost
         $preview.NeedsHosts = @($probe.SuggestedHosts)
         $served = [string]$probe.ContentDispositionFileName
@@ -3098,6 +3115,31 @@ $script:EngineActions['websiteHelperPreview'] = {
             & $cause 'LinkCheckFailed' $null; $blockers.Add('링크를 확인하지 못했습니다: ' + $detail)
         }
         $tests.Add([ordered]@{ Name = '링크 확인'; Detail = $detail; Ok = $reached })
+        # An encrypted archive (the zip header's flag, from its first bytes) needs the page's public
+        # password or a stored one.
+        $password = [regex]::Match($filePage.Text, '(?im)^([^\n:]*(?:password|암호|비밀번호)[^\n:]*)[:：]\s*(\S+)')
+        if ($reached -and $preview.Format -eq 'ZIP') {
+            try {
+                $stats.Requests++
+                $head = Invoke-EngineWebRequest -Uri $probe.FinalUrl -Range 'bytes=0-29' -MaximumRedirection 0 -TimeoutSec 30
+                $bytes = $head.Bytes
+                if ($null -ne $bytes -and $bytes.Length -ge 8 -and $bytes[0] -eq 0x50 -and $bytes[1] -eq 0x4B -and $bytes[2] -eq 3 -and $bytes[3] -eq 4) {
+                    $preview.ArchiveEncrypted = (($bytes[6] -band 1) -eq 1)
+                }
+            }
+            catch { }
+        }
+        $passwordChoice = & $value 'ArchivePasswordChoice'
+        if ($preview.Contains('ArchiveEncrypted') -and $preview.ArchiveEncrypted) {
+            $preview.ArchivePasswordLabel = '압축 파일 암호'
+            if ($password.Success) { $preview.ArchivePasswordLabel = $password.Groups[1].Value.Trim(); $preview.ArchivePasswordSuggestion = $password.Groups[2].Value }
+            if ($passwordChoice -eq 'Page' -and $password.Success) { $fields.ArchivePasswordMode = 'Page' }
+            elseif ($passwordChoice -eq 'Stored') { $fields.ArchivePasswordMode = 'Stored' }
+            else {
+                & $cause 'ArchivePassword' ([ordered]@{ Public = [string]$password.Success })
+                $blockers.Add('암호가 걸린 압축 파일입니다 · 압축 파일 암호를 고르세요.')
+            }
+        }
         if ($served.Length -gt 0) {
             $preview.ServedFileName = $served; $preview.ServedVersion = Get-EngineFileNameVersion $served
             if ($preview.VersionFrom -eq 'FileName' -and $preview.ServedVersion.Length -gt 0 -and $preview.ServedVersion -ne $preview.Version) {

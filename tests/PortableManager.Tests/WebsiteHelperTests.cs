@@ -48,7 +48,9 @@ namespace PortableManager.Tests
             Assert.False(first.Ready);
             Assert.Equal(new[] { "dl2.cdn-alpha.example" }, first.Cause("HostNotAllowed").Texts("Hosts").ToArray());
             Assert.StartsWith("허용하지 않은 다운로드 호스트", first.Blockers.Single());
-            choice.ExtraHosts = "dl2.cdn-alpha.example";
+            // The numbered CDN host is allowed as a family (its number may change with the next release).
+            Assert.Equal("dl2.cdn-alpha.example → dl#.cdn-alpha.example", first.FamilyOfferHost + " → " + first.FamilyOffer);
+            choice.ExtraHostFamilies = first.FamilyOffer;
             WebsiteHelperPreview ready = Preview(choice);
             Assert.True(ready.Ready, string.Join(" / ", ready.Blockers.Concat(ready.Tests.Select(t => t.Detail))));
             Assert.Equal(3, ready.TestsPassed);
@@ -57,6 +59,7 @@ namespace PortableManager.Tests
             WebsiteHelperResult result = WebsiteHelperResult.FromPreview(ready);
             Assert.Equal("https://www.alpha-soft.example/download/", result.PageUrl);
             Assert.Equal(@"QuickView-(?<version>[0-9]+(?:\.[0-9]+)+)-portable\.zip", result.FileRegex);
+            Assert.Equal("dl#.cdn-alpha.example", result.AllowedHostFamilies);
             Assert.Equal("2.5.0 (파일 이름)", result.Version + " (" + result.VersionFromLabel + ")");
             var app = new Dictionary<string, object> { { "Name", "QuickView" }, { "SourceType", "Website" }, { "CurrentVersion", "2.4.0" },
                 { "WebsitePageUrl", result.PageUrl }, { "WebsiteVersionSource", result.VersionSource }, { "WebsiteFileRegex", result.FileRegex },
@@ -81,14 +84,20 @@ namespace PortableManager.Tests
             Assert.Equal("1.1.0 · Latest version: Notely 1.1.0 (2024-05-20)", statement.Version + " · " + statement.Text);
             Assert.True(page.Candidates.Single(c => c.Version == "1.0.0").Legacy);
 
-            // 시험 with that statement: the version comes from the version page, the file from the download page.
-            WebsiteHelperPreview ready = Preview(new WebsiteHelperPreviewRequest { PageUrl = analysis.EffectivePageUrl, Href = zip.Href,
-                VersionPageUrl = page.VersionPageUrl, VersionPageRule = statement.Rule }, "Notely");
+            // 시험 with that statement: the version comes from the version page, the file from the download page;
+            // the zip is encrypted and the page publishes its password.
+            var choice = new WebsiteHelperPreviewRequest { PageUrl = analysis.EffectivePageUrl, Href = zip.Href, VersionPageUrl = page.VersionPageUrl, VersionPageRule = statement.Rule };
+            WebsiteHelperPreview locked = Preview(choice, "Notely");
+            Assert.Equal("True", locked.Cause("ArchivePassword").Text("Public"));
+            Assert.Equal("betaworks", locked.ArchivePasswordSuggestion);
+            choice.ArchivePasswordChoice = "Page";
+            WebsiteHelperPreview ready = Preview(choice, "Notely");
             Assert.True(ready.Ready, string.Join(" / ", ready.Blockers.Concat(ready.Tests.Select(t => t.Detail))));
             Assert.Equal("1.1.0 (버전 확인 페이지)", ready.Version + " (" + ready.VersionFromLabel + ")");
             WebsiteHelperResult result = WebsiteHelperResult.FromPreview(ready);
             Assert.Equal("PageText", result.VersionSource);
             Assert.Equal("http://www.beta-works.example/version.html", result.VersionPageUrl);
+            Assert.Equal("Page", result.ArchivePasswordMode);
 
             // 버전 문구 붙여넣기 on the news page: dates and line breaks are not part of the rule's version.
             WebsiteHelperPhraseResult phrase = Phrase("https://www.alpha-soft.example/news.html", "QuickView 2.5.0 has been released.", "", -1);
