@@ -2,7 +2,7 @@
 # Installs what building, testing and running Portable Manager needs on a new Debian machine.
 # Safe to run again: packages and tools already there are left as they are.
 set -euo pipefail
-packages=(mono-devel xvfb xauth libgdiplus fonts-nanum imagemagick p7zip-full)
+packages=(mono-devel xvfb xauth libgdiplus fonts-nanum imagemagick p7zip-full innoextract msitools)
 missing=()
 for p in "${packages[@]}"; do
     dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p")

@@ -2199,6 +2199,1524 @@ $script:EngineActions['websiteLinkProbe'] = {
 # endregion
 
 # region Update
+# runUpdate (install and update the managed list), downloadInstallerStream and downloadInstaller (the
+# installer list), and the startupRecovery kinds 'txn-' and 'direct-'. Per program: the source's latest
+# version and files (Resolve-EngineSource, region Checks), the decision, the download into runtime\work,
+# unpacking without running anything (7-Zip, Bandizip, innounp, lessmsi), the layout, the apply by
+# Settings.InstallApplyMode under a record in .updater-transactions, then the record in config.json and
+# the main DB. Installers are never run.
+
+$script:UpdateChunkBytes = 256KB
+$script:UpdateArchiveExtensions = @('.zip', '.7z', '.rar', '.tar', '.gz', '.tgz', '.bz2', '.tbz2', '.xz', '.txz', '.cab', '.lzh', '.lha', '.arj', '.zst', '.wim', '.iso')
+# Folders an installer makes for itself; never placed.
+$script:UpdateInstallerTemp = @('$PLUGINSDIR', '$TEMP', '{tmp}')
+# The keys that decide which file is installed and how: their values give SelectorFingerprint.
+$script:UpdateSelectorKeys = @('SourceType', 'Repo', 'WinGetPackageId', 'WinGetArchitecture', 'WinGetInstallerType', 'WinGetScope',
+    'WinGetLocale', 'ScoopBucket', 'ScoopBucketRepo', 'ScoopManifest', 'ScoopArchitecture', 'PortableAppsFolder', 'PortableAppsFilePrefix',
+    'SourceForgeProject', 'SourceForgePath', 'SourceForgeFileRegex', 'SourceForgeFolderVersionRegex', 'WebsitePageUrl', 'WebsiteFileRegex',
+    'FileHorsePageUrl', 'FileHorseOfficialPageUrl', 'FileHorseOfficialHrefRegex', 'ChocolateyPackageId', 'ChocolateyPayloadPath',
+    'AssetRegex', 'AssetPatternMode', 'ExcludeRegex', 'VersionRegex', 'VersionRange', 'GitHubVersionSource', 'IncludePreRelease',
+    'SelectHighestAssetVersion', 'InstallMode', 'UseInnounp', 'UseLessmsi', 'ForceExtract', 'InstallerExtract', 'MoveDirUp',
+    'PromoteFolder', 'PreserveItems', 'DeleteItems', 'RenameOriginal', 'RenameTarget', 'CreateFolders', 'CleanInstall')
+$script:UpdateRecordKeys = @('LastTransactionId', 'LastUpdateUtc', 'ReleaseId', 'AssetFingerprint', 'SelectorFingerprint', 'SelectorChange')
+$script:UpdateNotRun = '취소되어 실행하지 않았습니다.'
+
+function Get-UpdateStrings {
+    # A key's value as trimmed, non-empty strings (one string is a one-item list).
+    param($Object, [string]$Name)
+    $items = New-Object System.Collections.Generic.List[string]
+    $value = Get-EngineValue $Object $Name $null
+    if ($null -ne $value) {
+        foreach ($item in @($value)) {
+            $text = ([string]$item).Trim()
+            if ($text.Length -gt 0) { $items.Add($text) }
+        }
+    }
+    return , $items.ToArray()
+}
+
+function Test-UpdateSame {
+    param([string]$Left, [string]$Right)
+    return [string]::Equals($Left, $Right, [StringComparison]::OrdinalIgnoreCase)
+}
+
+function Get-UpdateSha256 {
+    param([string]$Path)
+    $sha = [System.Security.Cryptography.SHA256]::Create()
+    $stream = [IO.File]::OpenRead($Path)
+    try { return (-join ($sha.ComputeHash($stream) | ForEach-Object { $_.ToString('X2') })) }
+    finally { $stream.Dispose(); $sha.Dispose() }
+}
+
+function Get-UpdateTextHash {
+    param([string]$Text)
+    $sha = [System.Security.Cryptography.SHA256]::Create()
+    try { return (-join ($sha.ComputeHash($script:EngineUtf8.GetBytes($Text)) | ForEach-Object { $_.ToString('x2') })) }
+    finally { $sha.Dispose() }
+}
+
+function Join-UpdatePath {
+    # Base + a relative path from config ('a\b' or 'a/b'); a path that leaves the base is refused.
+    param([string]$Base, [string]$Relative)
+    $separator = [IO.Path]::DirectorySeparatorChar
+    $relative = $Relative.Replace('\', $separator).Replace('/', $separator).Trim($separator)
+    $full = [IO.Path]::GetFullPath([IO.Path]::Combine($Base, $relative))
+    if (-not $full.StartsWith($Base.TrimEnd($separator) + $separator, [StringComparison]::OrdinalIgnoreCase)) {
+        Stop-EngineAction -Message ('설치 폴더 밖을 가리키는 경로는 쓸 수 없습니다: ' + $Relative)
+    }
+    return $full
+}
+
+function Get-UpdateRelative {
+    # A path below $Base as a relative path with '\' (the form config holds).
+    param([string]$Base, [string]$Path)
+    return $Path.Substring($Base.TrimEnd([IO.Path]::DirectorySeparatorChar).Length).Replace('/', '\').Trim('\')
+}
+
+function Test-UpdateUnder {
+    # True when the relative path is one of the items or lies inside one (case-insensitive).
+    param([string]$Relative, [string[]]$Items)
+    $path = $Relative.Replace('/', '\').Trim('\')
+    foreach ($item in $Items) {
+        $rule = $item.Replace('/', '\').Trim('\')
+        if ($rule.Length -gt 0 -and ((Test-UpdateSame $path $rule) -or $path.StartsWith($rule + '\', [StringComparison]::OrdinalIgnoreCase))) { return $true }
+    }
+    return $false
+}
+
+function Remove-UpdateItem {
+    # Deletes a file or a folder with everything in it (read-only files too); a missing path is fine.
+    param([string]$Path)
+    if ([IO.Directory]::Exists($Path)) {
+        if (([IO.File]::GetAttributes($Path) -band [IO.FileAttributes]::ReparsePoint) -eq 0) {
+            foreach ($file in [IO.Directory]::GetFiles($Path, '*', [IO.SearchOption]::AllDirectories)) {
+                [IO.File]::SetAttributes($file, [IO.FileAttributes]::Normal)
+            }
+        }
+        [IO.Directory]::Delete($Path, $true)
+    }
+    elseif ([IO.File]::Exists($Path)) {
+        [IO.File]::SetAttributes($Path, [IO.FileAttributes]::Normal)
+        [IO.File]::Delete($Path)
+    }
+}
+
+function Get-UpdateEntries {
+    # The files and folders right below a folder (none when it is missing).
+    param([string]$Path)
+    if ([IO.Directory]::Exists($Path)) { [IO.Directory]::GetFileSystemEntries($Path) }
+}
+
+function Copy-UpdateTree {
+    # Copies what is inside $From into $To, overwriting. A file at or inside a $Preserve item that
+    # already exists in $To stays as it is. $Placed collects the relative paths written.
+    param([string]$From, [string]$To, [string[]]$Preserve = @(), $Placed = $null, [switch]$Cancellable)
+    [void][IO.Directory]::CreateDirectory($To)
+    foreach ($folder in [IO.Directory]::GetDirectories($From, '*', [IO.SearchOption]::AllDirectories)) {
+        [void][IO.Directory]::CreateDirectory((Join-UpdatePath $To (Get-UpdateRelative $From $folder)))
+    }
+    $count = 0
+    foreach ($file in [IO.Directory]::GetFiles($From, '*', [IO.SearchOption]::AllDirectories)) {
+        $relative = Get-UpdateRelative $From $file
+        $target = Join-UpdatePath $To $relative
+        $exists = [IO.File]::Exists($target)
+        if ($exists -and $Preserve.Count -gt 0 -and (Test-UpdateUnder $relative $Preserve)) { continue }
+        if ($Cancellable -and (++$count % 100) -eq 0) { Assert-EngineNotCancelled }
+        if ($exists) { [IO.File]::SetAttributes($target, [IO.FileAttributes]::Normal) }
+        [IO.File]::Copy($file, $target, $true)
+        if ($null -ne $Placed) { $Placed.Add($relative) }
+    }
+}
+
+function Copy-UpdateItems {
+    # Copies the listed relative items (files or folders) that exist in $From to the same place in $To.
+    param([string]$From, [string]$To, [string[]]$Items)
+    foreach ($item in $Items) {
+        $source = Join-UpdatePath $From $item
+        $target = Join-UpdatePath $To $item
+        if ([IO.Directory]::Exists($source)) {
+            Remove-UpdateItem $target
+            Copy-UpdateTree $source $target
+        }
+        elseif ([IO.File]::Exists($source)) {
+            Remove-UpdateItem $target
+            [void][IO.Directory]::CreateDirectory([IO.Path]::GetDirectoryName($target))
+            [IO.File]::Copy($source, $target, $true)
+        }
+    }
+}
+
+function Remove-UpdateListed {
+    # Deletes the listed relative items below $Base; '*' and '?' in the last part match names. Returns
+    # the relative paths deleted.
+    param([string]$Base, [string[]]$Items)
+    $removed = New-Object System.Collections.Generic.List[string]
+    foreach ($item in $Items) {
+        $path = Join-UpdatePath $Base $item
+        $leaf = [IO.Path]::GetFileName($path)
+        $targets = @($path)
+        if ($leaf.IndexOfAny([char[]]@('*', '?')) -ge 0) {
+            $parent = [IO.Path]::GetDirectoryName($path)
+            $targets = @(Get-UpdateEntries $parent | Where-Object { Test-EngineWildcard $leaf ([IO.Path]::GetFileName($_)) })
+        }
+        foreach ($target in $targets) {
+            if ([IO.File]::Exists($target) -or [IO.Directory]::Exists($target)) {
+                Remove-UpdateItem $target
+                $removed.Add((Get-UpdateRelative $Base $target))
+            }
+        }
+    }
+    return , $removed.ToArray()
+}
+
+function Write-UpdateJson {
+    # Writes a JSON file whole: a temporary file in runtime\work replaces the target (a record is never
+    # seen half written, and no stray file lands in .updater-transactions).
+    param([string]$Path, $Value)
+    $work = [IO.Path]::Combine([IO.Path]::Combine($script:EngineProjectRoot, 'runtime'), 'work')
+    [void][IO.Directory]::CreateDirectory($work)
+    [void][IO.Directory]::CreateDirectory([IO.Path]::GetDirectoryName($Path))
+    $temp = [IO.Path]::Combine($work, '.record.' + [guid]::NewGuid().ToString('N') + '.tmp')
+    try {
+        [IO.File]::WriteAllText($temp, (ConvertTo-EngineJson -Value $Value), $script:EngineUtf8)
+        if ([IO.File]::Exists($Path)) { [IO.File]::Replace($temp, $Path, [NullString]::Value) }
+        else { [IO.File]::Move($temp, $Path) }
+    }
+    finally { Remove-UpdateItem $temp }
+}
+
+function Read-UpdateJson {
+    param([string]$Path)
+    return ([IO.File]::ReadAllText($Path, $script:EngineUtf8) | ConvertFrom-Json)
+}
+
+function Get-UpdateJournalPath {
+    param([string]$Name)
+    return [IO.Path]::Combine([IO.Path]::Combine($script:EngineProjectRoot, '.updater-transactions'), $Name)
+}
+
+function Remove-UpdateJournal {
+    # Deletes a resolved record, and .updater-transactions with it once that is empty.
+    param([string]$Path)
+    Remove-UpdateItem $Path
+    $folder = [IO.Path]::GetDirectoryName($Path)
+    if ([IO.Directory]::Exists($folder) -and @(Get-UpdateEntries $folder).Count -eq 0) { try { [IO.Directory]::Delete($folder) } catch { } }
+}
+
+function Get-UpdateWorkFolder {
+    param([string]$Name)
+    $path = [IO.Path]::Combine([IO.Path]::Combine([IO.Path]::Combine($script:EngineProjectRoot, 'runtime'), 'work'), $Name)
+    Remove-UpdateItem $path
+    [void][IO.Directory]::CreateDirectory($path)
+    return $path
+}
+
+# ---- programs whose direct overwrite stopped halfway (runtime\direct-repair.json) ------------------
+
+function Get-UpdateRepairPath {
+    return [IO.Path]::Combine([IO.Path]::Combine($script:EngineProjectRoot, 'runtime'), 'direct-repair.json')
+}
+
+function Read-UpdateRepairs {
+    # The marks: {Id, Name, InstallPath, Utc}. Such a program's next update runs in Safe mode and reinstalls.
+    $path = Get-UpdateRepairPath
+    $list = New-Object System.Collections.Generic.List[object]
+    if ([IO.File]::Exists($path)) {
+        foreach ($item in (Get-EngineList (Read-UpdateJson $path) 'Apps')) { $list.Add($item) }
+    }
+    return , $list
+}
+
+function Find-UpdateRepair {
+    param($Repairs, $App)
+    $id = ([string](Get-EngineValue $App 'Id' '')).Trim()
+    foreach ($mark in $Repairs) {
+        $markId = ([string](Get-EngineValue $mark 'Id' '')).Trim()
+        if ($id.Length -gt 0 -and $markId.Length -gt 0) { if (Test-UpdateSame $id $markId) { return $mark } }
+        elseif (Test-UpdateSame ([string](Get-EngineValue $mark 'Name' '')).Trim() ([string](Get-EngineValue $App 'Name' '')).Trim()) { return $mark }
+    }
+    return $null
+}
+
+function Set-UpdateRepair {
+    # Adds ($On) or removes the mark of one program.
+    param($App, [string]$InstallPath, [bool]$On)
+    $repairs = Read-UpdateRepairs
+    $found = Find-UpdateRepair $repairs $App
+    if ($null -ne $found) { [void]$repairs.Remove($found) }
+    if ($On) {
+        $repairs.Add([ordered]@{
+            Id = ([string](Get-EngineValue $App 'Id' '')).Trim(); Name = ([string](Get-EngineValue $App 'Name' '')).Trim()
+            InstallPath = $InstallPath; Utc = [DateTime]::UtcNow.ToString('o')
+        })
+    }
+    elseif ($null -eq $found) { return }
+    if ($repairs.Count -eq 0) { Remove-UpdateItem (Get-UpdateRepairPath) }
+    else { Write-UpdateJson (Get-UpdateRepairPath) ([ordered]@{ Apps = @($repairs.ToArray()) }) }
+}
+
+# ---- downloading -----------------------------------------------------------------------------------
+
+function Get-UpdateFileName {
+    # A file name that can be written here: the asset's name, else the URL's last part.
+    param($Asset)
+    $name = ([string]$Asset.Name).Trim()
+    if ($name.Length -eq 0) { $name = [Uri]::UnescapeDataString(([Uri]$Asset.Url).AbsolutePath.Split('/')[-1]) }
+    foreach ($bad in ([IO.Path]::GetInvalidFileNameChars() + [char[]]'<>:"/\|?*')) { $name = $name.Replace([string]$bad, '_') }
+    $name = $name.Trim().TrimEnd('.')
+    if ($name.Length -eq 0) { $name = 'download.bin' }
+    return $name
+}
+
+function Get-UpdateAllowedHosts {
+    # The hosts a Website or FileHorse download may be sent on to (null = any).
+    param($App)
+    $kind = Get-EngineText $App 'SourceType' 'GitHub'
+    if (Test-UpdateSame $kind 'Website') { return , (Get-EngineAllowedHosts (Get-EngineText $App 'WebsitePageUrl') (Get-EngineText $App 'WebsiteAllowedHosts')) }
+    if (Test-UpdateSame $kind 'FileHorse') {
+        return , (Get-EngineAllowedHosts (Get-EngineText $App 'FileHorseOfficialPageUrl') (Get-EngineText $App 'FileHorseOfficialAllowedHosts'))
+    }
+    return $null
+}
+
+function Save-UpdateDownload {
+    # Downloads $Url into $Path in parts (Range requests), with progress, and heeds a cancel between parts.
+    # A redirect to a host outside $AllowedHosts (or to an IP or internal name) stops before it is asked.
+    param([string]$Url, [string]$Path, [string]$Token = '', $AllowedHosts = $null, [string]$Status = '내려받는 중',
+        [string]$Detail = '', [string]$Kind = '', [long]$Files = -1, [long]$FilesTotal = -1)
+    $url = $Url
+    $redirects = 0
+    $offset = [long]0
+    $total = [long]-1
+    $stream = [IO.File]::Create($Path)
+    try {
+        Write-EngineProgress -Status $Status -Detail $Detail -Percent 0 -Bytes 0 -Files $Files -FilesTotal $FilesTotal -Kind $Kind
+        while ($true) {
+            Assert-EngineNotCancelled
+            $range = 'bytes=' + $offset + '-' + ($offset + $script:UpdateChunkBytes - 1)
+            try { $reply = Invoke-EngineWebRequest -Uri $url -Range $range -Token $Token -MaximumRedirection 0 -TimeoutSec 300 }
+            catch { Stop-EngineAction -Message ('파일을 받지 못했습니다: 서버에 연결하지 못했습니다 (' + ([Uri]$url).Host + '): ' + $_.Exception.Message) }
+            $code = [int]$reply.StatusCode
+            if ($code -ge 300 -and $code -lt 400 -and $reply.Location) {
+                if (++$redirects -gt 10) { Stop-EngineAction -Message ('파일을 받지 못했습니다: 다른 주소로 너무 많이 이동합니다 (' + $Url + ')') }
+                $next = ([Uri]$reply.Location).Host.ToLowerInvariant()
+                if ($null -ne $AllowedHosts -and ((Test-EngineInternalHost $next) -or @($AllowedHosts) -notcontains $next)) {
+                    Stop-EngineAction -Message ('받을 파일 주소가 허용되지 않은 호스트로 이동해 받지 않았습니다: ' + $next)
+                }
+                $url = $reply.Location
+                continue
+            }
+            $bytes = $reply.Bytes
+            if ($null -eq $bytes) { $bytes = New-Object byte[] 0 }
+            if ($code -eq 416 -and $offset -eq 0) { break }
+            if ($code -eq 200) {
+                # The server sends the whole file at once.
+                $stream.SetLength(0)
+                $stream.Write($bytes, 0, $bytes.Length)
+                $offset = $bytes.Length
+                $total = $offset
+                break
+            }
+            if ($code -ne 206) { Stop-EngineAction -Message ('파일을 받지 못했습니다: HTTP ' + $code + ' ' + (Get-EngineHttpReason $code) + ' (' + $url + ')') }
+            $match = [regex]::Match([string]$reply.Headers['Content-Range'], '/(\d+)\s*$')
+            if ($match.Success) { $total = [long]$match.Groups[1].Value }
+            $stream.Write($bytes, 0, $bytes.Length)
+            $offset += $bytes.Length
+            if ($bytes.Length -eq 0 -or ($total -ge 0 -and $offset -ge $total)) { break }
+            $percent = -1
+            if ($total -gt 0) { $percent = [int][Math]::Floor($offset * 100.0 / $total) }
+            Write-EngineProgress -Status $Status -Detail $Detail -Percent $percent -Bytes $offset -BytesTotal $total -Files $Files -FilesTotal $FilesTotal -Kind $Kind
+        }
+    }
+    finally { $stream.Dispose() }
+    Write-EngineProgress -Status $Status -Detail $Detail -Percent 100 -Bytes $offset -BytesTotal $offset -Files $Files -FilesTotal $FilesTotal -Kind $Kind
+    return @{ Url = $url; Size = $offset }
+}
+
+function Add-UpdateZipSupport {
+    if ($null -eq ('System.IO.Compression.ZipFile' -as [type])) {
+        Add-Type -AssemblyName System.IO.Compression
+        Add-Type -AssemblyName System.IO.Compression.FileSystem
+    }
+}
+
+function Save-UpdateAsset {
+    # Downloads one file the source picked into $Folder under its own name. A Chocolatey package gives the
+    # file at ChocolateyPayloadPath inside it (the package's scripts are never run). A SHA-256 the source
+    # publishes must match. Returns the file's path.
+    param($App, $Asset, [string]$Folder, [string]$Token, [string]$Detail, [string]$Kind = '', [long]$Files = -1, [long]$FilesTotal = -1)
+    $name = Get-UpdateFileName $Asset
+    $path = [IO.Path]::Combine($Folder, $name)
+    $allowed = Get-UpdateAllowedHosts $App
+    if ($null -ne $allowed) { $allowed = @($allowed) + ([Uri]$Asset.Url).Host.ToLowerInvariant() }
+    $chocolatey = Test-UpdateSame (Get-EngineText $App 'SourceType') 'Chocolatey'
+    $target = $path
+    if ($chocolatey) { $target = [IO.Path]::Combine($Folder, '.package.nupkg') }
+    [void](Save-UpdateDownload -Url $Asset.Url -Path $target -Token $Token -AllowedHosts $allowed -Detail $Detail -Kind $Kind -Files $Files -FilesTotal $FilesTotal)
+    $expected = ([string]$Asset.Sha256).Trim()
+    if ($expected.Length -gt 0 -and -not (Test-UpdateSame (Get-UpdateSha256 $target) $expected)) {
+        Stop-EngineAction -Message ('받은 파일의 SHA-256이 출처에 적힌 값과 다릅니다: ' + $name)
+    }
+    if ($chocolatey) {
+        $inside = (Get-EngineText $App 'ChocolateyPayloadPath').Replace('\', '/').Trim('/')
+        if ($inside.Length -eq 0) { Stop-EngineAction -Message 'Chocolatey 패키지에서 쓸 파일(ChocolateyPayloadPath)이 정해져 있지 않습니다.' }
+        Add-UpdateZipSupport
+        $zip = [IO.Compression.ZipFile]::OpenRead($target)
+        try {
+            $entry = $null
+            foreach ($item in $zip.Entries) {
+                if (Test-UpdateSame ([Uri]::UnescapeDataString($item.FullName).Replace('\', '/')) $inside) { $entry = $item; break }
+            }
+            if ($null -eq $entry) { Stop-EngineAction -Message ('Chocolatey 패키지에 ' + $inside + ' 파일이 없습니다.') }
+            $input = $entry.Open()
+            $output = [IO.File]::Create($path)
+            try { $input.CopyTo($output) } finally { $output.Dispose(); $input.Dispose() }
+        }
+        finally { $zip.Dispose() }
+        Remove-UpdateItem $target
+    }
+    return $path
+}
+
+# ---- unpacking (no installer is ever run) -------------------------------------------------------
+
+function ConvertTo-UpdateArgument {
+    # One argument of a Windows command line, quoted as CommandLineToArgvW reads it back.
+    param([string]$Value)
+    if ($Value.Length -gt 0 -and $Value -notmatch '[\s"]') { return $Value }
+    $quoted = [regex]::Replace($Value, '(\\*)"', '$1$1\"')
+    $quoted = [regex]::Replace($quoted, '(\\+)$', '$1$1')
+    return '"' + $quoted + '"'
+}
+
+function Invoke-UpdateTool {
+    # Runs an unpacking tool and waits for it; a cancel stops it. Returns @{ Exit; Output }.
+    param([string]$Path, [string[]]$Arguments)
+    $info = New-Object System.Diagnostics.ProcessStartInfo
+    $info.FileName = $Path
+    $info.Arguments = (@($Arguments | ForEach-Object { ConvertTo-UpdateArgument $_ }) -join ' ')
+    $info.UseShellExecute = $false
+    $info.CreateNoWindow = $true
+    $info.RedirectStandardInput = $true
+    $info.RedirectStandardOutput = $true
+    $info.RedirectStandardError = $true
+    $process = [System.Diagnostics.Process]::Start($info)
+    try {
+        # A password prompt reads the closed input and fails instead of waiting.
+        $process.StandardInput.Close()
+        $output = $process.StandardOutput.ReadToEndAsync()
+        $errors = $process.StandardError.ReadToEndAsync()
+        while (-not $process.WaitForExit(200)) {
+            if (Test-EngineCancelRequested) {
+                try { $process.Kill() } catch { }
+                if (-not $process.WaitForExit(5000)) { $script:UpdateToolUncertain = $true }
+                Assert-EngineNotCancelled
+            }
+        }
+        $process.WaitForExit()
+        $text = ([string]$output.Result + "`n" + [string]$errors.Result).Trim()
+        return @{ Exit = $process.ExitCode; Output = $text }
+    }
+    finally { $process.Dispose() }
+}
+
+function Get-UpdateToolTail {
+    # The last lines a tool wrote, for a failure message.
+    param([string]$Output)
+    $lines = @($Output.Split("`n") | ForEach-Object { $_.Trim() } | Where-Object { $_.Length -gt 0 })
+    if ($lines.Count -eq 0) { return '' }
+    return (($lines | Select-Object -Last 3) -join ' / ')
+}
+
+function Find-UpdateTool {
+    # A tool's full path from Settings, '' when it is not set or not there.
+    param($Settings, [string]$Key, [string]$Default = '')
+    $value = ([string](Get-EngineValue $Settings $Key $Default)).Trim()
+    if ($value.Length -eq 0) { return '' }
+    $path = Resolve-EnginePath ([Environment]::ExpandEnvironmentVariables($value))
+    if ([IO.File]::Exists($path)) { return $path }
+    return ''
+}
+
+function Get-UpdateTool {
+    # As Find-UpdateTool; a missing tool stops with ErrorKind ArchiveToolMissing.
+    param($Settings, [string]$Key, [string]$Caption, [string]$Default = '')
+    $path = Find-UpdateTool $Settings $Key $Default
+    if ($path.Length -eq 0) {
+        Stop-EngineAction -Message ($Caption + ' 도구를 찾을 수 없습니다. [설정 → 압축 도구]의 경로를 확인하세요: ' + ([string](Get-EngineValue $Settings $Key $Default)).Trim()) -ErrorCode 'ArchiveToolMissing'
+    }
+    return $path
+}
+
+function Test-UpdateArchive {
+    # True when 7-Zip reads the file as an archive (its list runs without an error).
+    param([string]$SevenZip, [string]$File)
+    return (Invoke-UpdateTool $SevenZip @('l', '-y', '--', $File)).Exit -eq 0
+}
+
+function Expand-UpdateArchive {
+    # Unpacks an archive into $Target: with Bandizip when its path is set (7-Zip when that fails), else 7-Zip.
+    param($Settings, [string]$SevenZip, [string]$File, [string]$Target, [string]$Name)
+    $bandizip = Find-UpdateTool $Settings 'BandizipPath'
+    if ($bandizip.Length -gt 0) {
+        $run = Invoke-UpdateTool $bandizip @('x', '-y', '-aoa', ('-o:' + $Target), $File)
+        if ($run.Exit -eq 0) { return }
+        Write-EngineLog ('Bandizip failed (' + $Name + '), 7-Zip next: ' + (Get-UpdateToolTail $run.Output))
+        Remove-UpdateItem $Target
+        [void][IO.Directory]::CreateDirectory($Target)
+    }
+    $run = Invoke-UpdateTool $SevenZip @('x', '-y', ('-o' + $Target), '--', $File)
+    if ($run.Exit -ne 0) {
+        Stop-EngineAction -Message ('압축을 풀지 못했습니다 (' + $Name + '): ' + (Get-UpdateToolTail $run.Output)) -ErrorCode 'ArchiveToolFailed'
+    }
+}
+
+function Get-UpdateInstallMode {
+    # The mode in the order of the editor's InstallModeChoiceOf: a portable preparation means Auto, then
+    # SingleFile, innounp, lessmsi, Archive (or Auto with ForceExtract), Auto.
+    param($App)
+    if ((Get-EngineText $App 'PortablePrepare').Length -gt 0) { return 'Auto' }
+    $mode = Get-EngineText $App 'InstallMode' 'Auto'
+    if (Test-UpdateSame $mode 'SingleFile') { return 'SingleFile' }
+    if (Test-EngineFlag (Get-EngineValue $App 'UseInnounp' $false)) { return 'Innounp' }
+    if (Test-EngineFlag (Get-EngineValue $App 'UseLessmsi' $false)) { return 'Lessmsi' }
+    if ((Test-UpdateSame $mode 'Archive') -or (Test-EngineFlag (Get-EngineValue $App 'ForceExtract' $false))) { return 'Archive' }
+    return 'Auto'
+}
+
+function Remove-UpdateInstallerTemp {
+    # Leaves out the folders an installer makes for itself ($PLUGINSDIR, $TEMP, {tmp}); notes each one.
+    param([string]$Root, $State)
+    foreach ($name in $script:UpdateInstallerTemp) {
+        $path = [IO.Path]::Combine($Root, $name)
+        if ([IO.Directory]::Exists($path) -or [IO.File]::Exists($path)) {
+            Remove-UpdateItem $path
+            if (-not $State.Dropped.Contains($name)) { $State.Dropped.Add($name) }
+        }
+    }
+}
+
+function Expand-UpdateInno {
+    # innounp takes the files out of an Inno Setup installer; the program's files are those under {app}.
+    # Returns the folder with them, '' when the file is no Inno Setup installer.
+    param([string]$Innounp, [string]$File, [string]$Target, $State)
+    $run = Invoke-UpdateTool $Innounp @('-x', ('-d' + $Target), '-y', '-q', $File)
+    if ($run.Exit -ne 0) {
+        Write-EngineLog ('innounp: ' + (Get-UpdateToolTail $run.Output))
+        return ''
+    }
+    Remove-UpdateInstallerTemp $Target $State
+    $app = [IO.Path]::Combine($Target, '{app}')
+    if ([IO.Directory]::Exists($app)) { return $app }
+    return $Target
+}
+
+function Expand-UpdateNested {
+    # InstallerExtract: when every unpacked file is one EXE, an Inno Setup or 7-Zip installer is unpacked
+    # once more (never run). Returns the folder with its files, or '' when the EXE stays as it is.
+    param($Settings, [string]$Root, [string]$Work, $State)
+    $files = @([IO.Directory]::GetFiles($Root, '*', [IO.SearchOption]::AllDirectories))
+    if ($files.Count -ne 1 -or -not $files[0].EndsWith('.exe', [StringComparison]::OrdinalIgnoreCase)) { return '' }
+    $inner = [IO.Path]::Combine($Work, 'installer-' + (++$State.Count))
+    [void][IO.Directory]::CreateDirectory($inner)
+    $innounp = Find-UpdateTool $Settings 'InnounpPath'
+    if ($innounp.Length -gt 0) {
+        $result = Expand-UpdateInno $innounp $files[0] $inner $State
+        if ($result.Length -gt 0) { return $result }
+        Remove-UpdateItem $inner
+        [void][IO.Directory]::CreateDirectory($inner)
+    }
+    $sevenZip = Find-UpdateTool $Settings '7ZipPath'
+    if ($sevenZip.Length -gt 0 -and (Test-UpdateArchive $sevenZip $files[0])) {
+        $run = Invoke-UpdateTool $sevenZip @('x', '-y', ('-o' + $inner), '--', $files[0])
+        if ($run.Exit -eq 0) {
+            Remove-UpdateInstallerTemp $inner $State
+            return $inner
+        }
+    }
+    Remove-UpdateItem $inner
+    return ''
+}
+
+function Expand-UpdateAsset {
+    # One downloaded file unpacked (or copied) into $Tree as the app's install mode says; nothing is run.
+    # $State collects Dropped (installer temp folders), Choices and Excluded (duplicate paths); its Held
+    # says why the program is put on hold.
+    param($App, $Settings, [string]$File, [string]$Name, [string]$Tree, [string]$Work, $State)
+    $mode = Get-UpdateInstallMode $App
+    $out = [IO.Path]::Combine($Work, 'unpack-' + (++$State.Count))
+    [void][IO.Directory]::CreateDirectory($out)
+    $root = $out
+    $extension = [IO.Path]::GetExtension($Name).ToLowerInvariant()
+    $paf = $Name.EndsWith('.paf.exe', [StringComparison]::OrdinalIgnoreCase)
+    if (-not $paf -and ($mode -eq 'SingleFile' -or ($mode -eq 'Auto' -and $script:UpdateArchiveExtensions -notcontains $extension))) {
+        # Copied as it is.
+        [void][IO.Directory]::CreateDirectory($Tree)
+        [IO.File]::Copy($File, [IO.Path]::Combine($Tree, $Name), $true)
+        return
+    }
+    if (-not $paf -and $mode -eq 'Innounp') {
+        $root = Expand-UpdateInno (Get-UpdateTool $Settings 'InnounpPath' 'innounp') $File $out $State
+        if ($root.Length -eq 0) { Stop-EngineAction -Message ('Inno Setup 설치 파일이 아니거나 innounp로 풀지 못했습니다: ' + $Name) -ErrorCode 'ArchiveToolFailed' }
+    }
+    elseif (-not $paf -and $mode -eq 'Lessmsi') {
+        $lessmsi = Get-UpdateTool $Settings 'LessmsiPath' 'lessmsi' 'Unpack\lessmsi\lessmsi.exe'
+        $run = Invoke-UpdateTool $lessmsi @('x', $File, ($out + [IO.Path]::DirectorySeparatorChar))
+        if ($run.Exit -ne 0) {
+            Stop-EngineAction -Message ('MSI 파일이 아니거나 lessmsi로 풀지 못했습니다 (' + $Name + '): ' + (Get-UpdateToolTail $run.Output)) -ErrorCode 'ArchiveToolFailed'
+        }
+        $source = [IO.Path]::Combine($out, 'SourceDir')
+        if ([IO.Directory]::Exists($source)) { $root = $source }
+    }
+    else {
+        # Archive, Auto with an archive's extension, and PortableApps packages: 7-Zip lists, then unpacks.
+        $sevenZip = Get-UpdateTool $Settings '7ZipPath' '7-Zip'
+        if (-not (Test-UpdateArchive $sevenZip $File)) {
+            Stop-EngineAction -Message ('압축 파일이 아니어서 풀지 않았습니다 (설치 폴더는 바뀌지 않았습니다): ' + $Name)
+        }
+        $groups = Get-UpdateZipGroups $File
+        if ($paf) {
+            # A PortableApps package is always unpacked with 7-Zip.
+            $run = Invoke-UpdateTool $sevenZip @('x', '-y', ('-o' + $out), '--', $File)
+            if ($run.Exit -ne 0) { Stop-EngineAction -Message ('PortableApps 패키지를 7-Zip으로 풀지 못했습니다 (' + $Name + '): ' + (Get-UpdateToolTail $run.Output)) -ErrorCode 'ArchiveToolFailed' }
+        }
+        else { Expand-UpdateArchive $Settings $sevenZip $File $out $Name }
+        if ($groups.Count -gt 0) {
+            Resolve-UpdateDuplicates -App $App -Groups $groups -FileName $Name -Layer 'asset' -Root $out -State $State
+            if ($State.Held.Length -gt 0) { return }
+        }
+        if ((Test-EngineFlag (Get-EngineValue $App 'InstallerExtract' $false))) {
+            $nested = Expand-UpdateNested $Settings $out $Work $State
+            if ($nested.Length -gt 0) { $root = $nested }
+        }
+    }
+    Copy-UpdateTree $root $Tree
+}
+
+# ---- duplicate paths inside an archive ------------------------------------------------------------
+
+function Get-UpdateZipGroups {
+    # The paths a zip archive holds more than once with different content; each member with its order,
+    # size, SHA-256, a short text preview and its bytes. Other archive kinds give none.
+    param([string]$File)
+    $groups = New-Object System.Collections.Generic.List[object]
+    Add-UpdateZipSupport
+    try { $zip = [IO.Compression.ZipFile]::OpenRead($File) } catch { return , $groups.ToArray() }
+    try {
+        $byPath = [ordered]@{}
+        foreach ($entry in $zip.Entries) {
+            $path = $entry.FullName.Replace('/', '\').Trim('\')
+            if ($path.Length -eq 0 -or $entry.FullName.EndsWith('/')) { continue }
+            $key = $path.ToLowerInvariant()
+            if (-not $byPath.Contains($key)) { $byPath[$key] = New-Object System.Collections.Generic.List[object] }
+            $byPath[$key].Add($entry)
+        }
+        foreach ($key in $byPath.Keys) {
+            $entries = $byPath[$key]
+            if ($entries.Count -lt 2) { continue }
+            $members = New-Object System.Collections.Generic.List[object]
+            $hashes = @{}
+            foreach ($entry in $entries) {
+                $memory = New-Object IO.MemoryStream
+                $input = $entry.Open()
+                try { $input.CopyTo($memory) } finally { $input.Dispose() }
+                $bytes = $memory.ToArray()
+                $sha = [System.Security.Cryptography.SHA256]::Create()
+                $hash = -join ($sha.ComputeHash($bytes) | ForEach-Object { $_.ToString('X2') })
+                $sha.Dispose()
+                $hashes[$hash] = $true
+                $preview = ''
+                if ([Array]::IndexOf($bytes, [byte]0) -lt 0) {
+                    $text = $script:EngineUtf8.GetString($bytes, 0, [Math]::Min($bytes.Length, 400))
+                    $preview = $text.Substring(0, [Math]::Min($text.Length, 200))
+                }
+                $members.Add([ordered]@{ Order = $members.Count + 1; Size = [long]$bytes.Length; Sha256 = $hash; Preview = $preview; Bytes = $bytes })
+            }
+            if ($hashes.Count -gt 1) { $groups.Add([ordered]@{ Path = $entries[0].FullName.Replace('/', '\').Trim('\'); Members = $members.ToArray() }) }
+        }
+    }
+    finally { $zip.Dispose() }
+    return , $groups.ToArray()
+}
+
+function Get-UpdateInstallRelative {
+    # Where an archive path lands in the install folder: after the one-level move-up and the promoted folder.
+    param($App, [string]$Root, [string]$Path)
+    $path = $Path
+    $entries = @(Get-UpdateEntries $Root)
+    if ((Test-EngineFlag (Get-EngineValue $App 'MoveDirUp' $false)) -and $entries.Count -eq 1 -and [IO.Directory]::Exists($entries[0])) {
+        $top = [IO.Path]::GetFileName($entries[0]) + '\'
+        if ($path.StartsWith($top, [StringComparison]::OrdinalIgnoreCase)) { $path = $path.Substring($top.Length) }
+    }
+    $promote = (Get-EngineText $App 'PromoteFolder').Replace('/', '\').Trim('\') + '\'
+    if ($promote.Length -gt 1 -and $path.StartsWith($promote, [StringComparison]::OrdinalIgnoreCase)) { $path = $path.Substring($promote.Length) }
+    return $path
+}
+
+function Resolve-UpdateDuplicates {
+    # Each path held more than once is decided by a saved ArchiveDuplicateChoice line (layer:path=SHA256),
+    # else by the user (interaction ArchiveDuplicateChoice). The chosen content is written at that path;
+    # "exclude" removes it, and its install path joins DeleteItems. Without an answer the program is held.
+    param($App, [object[]]$Groups, [string]$FileName, [string]$Layer, [string]$Root, $State)
+    $saved = @{}
+    foreach ($line in ([string](Get-EngineValue $App 'ArchiveDuplicateChoice' '')).Split([char[]]"`r`n")) {
+        $text = $line.Trim()
+        $equals = $text.LastIndexOf('=')
+        if ($equals -le 0) { continue }
+        $lineLayer = 'asset'
+        $path = $text.Substring(0, $equals)
+        $prefix = [regex]::Match($path, '^(asset|installer|package):')
+        if ($prefix.Success) { $lineLayer = $prefix.Groups[1].Value; $path = $path.Substring($prefix.Length) }
+        $saved[$lineLayer + '|' + $path.Trim().Replace('/', '\').TrimStart('\').ToLowerInvariant()] = $text.Substring($equals + 1).Trim().ToUpperInvariant()
+    }
+    $decided = @{}
+    $open = New-Object System.Collections.Generic.List[object]
+    foreach ($group in $Groups) {
+        $key = $Layer + '|' + $group.Path.ToLowerInvariant()
+        $pick = $null
+        if ($saved.ContainsKey($key)) { foreach ($member in $group.Members) { if ($member.Sha256 -eq $saved[$key]) { $pick = $member } } }
+        if ($null -ne $pick) { $decided[$group.Path] = $pick } else { $open.Add($group) }
+    }
+    if ($open.Count -gt 0) {
+        $question = @(foreach ($group in $open) {
+            [ordered]@{
+                Path = $group.Path; Layer = $Layer; InstallPath = (Get-UpdateInstallRelative $App $Root $group.Path); InstallPathWhy = ''
+                Members = @(foreach ($member in $group.Members) { [ordered]@{ Order = $member.Order; Size = $member.Size; Sha256 = $member.Sha256; Preview = $member.Preview } })
+            }
+        })
+        $held = '같은 경로로 풀리는 파일 중 설치할 파일을 고르지 않아 보류했습니다: ' + (@($open | ForEach-Object { $_.Path }) -join ', ')
+        $reply = Request-EngineInteraction -Kind 'ArchiveDuplicateChoice' -Title '같은 경로의 파일이 여러 개 있음' `
+            -Message ('받은 파일 ' + $FileName + ' 안에 같은 경로로 풀리는 내용이 다른 파일이 있습니다. 설치할 파일을 골라 주세요.') `
+            -Data ([ordered]@{ Name = (Get-EngineText $App 'Name'); FileName = $FileName; GroupsJson = (ConvertTo-EngineJson -Value $question -Compress) })
+        if (-not $reply.Accepted) { $State.Held = $held; return }
+        $answers = @()
+        try { $answers = @($reply.Answer | ConvertFrom-Json) } catch { }
+        foreach ($group in $open) {
+            $choice = ''
+            foreach ($answer in $answers) {
+                if (Test-UpdateSame ([string](Get-EngineValue $answer 'Path' '')).Replace('/', '\').Trim('\') $group.Path) { $choice = ([string](Get-EngineValue $answer 'Choice' '')).Trim() }
+            }
+            if (Test-UpdateSame $choice 'exclude') {
+                $decided[$group.Path] = 'exclude'
+                $State.Excluded.Add((Get-UpdateInstallRelative $App $Root $group.Path))
+                $State.Choices.Add(@{ Layer = $Layer; Path = $group.Path; Sha256 = '' })
+                continue
+            }
+            $pick = $null
+            foreach ($member in $group.Members) { if (Test-UpdateSame $member.Sha256 $choice) { $pick = $member } }
+            if ($null -eq $pick) { $State.Held = $held; return }
+            $decided[$group.Path] = $pick
+            $State.Choices.Add(@{ Layer = $Layer; Path = $group.Path; Sha256 = $pick.Sha256 })
+        }
+    }
+    foreach ($path in @($decided.Keys)) {
+        $target = Join-UpdatePath $Root $path
+        if ($decided[$path] -is [string]) { Remove-UpdateItem $target }
+        else { [IO.File]::WriteAllBytes($target, [byte[]]$decided[$path].Bytes) }
+    }
+}
+
+function Merge-UpdateChoices {
+    # The answered duplicate choices join the app's ArchiveDuplicateChoice as DuplicateFileChoice.MergeLines
+    # writes them (an excluded path adds no line but its install path joins DeleteItems).
+    param($App, $State)
+    if ($State.Choices.Count -eq 0) { return }
+    $lines = New-Object System.Collections.Generic.List[string]
+    foreach ($line in ([string](Get-EngineValue $App 'ArchiveDuplicateChoice' '')).Split([char[]]"`r`n")) {
+        $text = $line.Trim()
+        if ($text.Length -eq 0) { continue }
+        $replaced = $false
+        foreach ($choice in $State.Choices) {
+            $path = $choice.Path.Replace('/', '\').TrimStart('\')
+            if ($text.StartsWith($choice.Layer + ':' + $path + '=', [StringComparison]::OrdinalIgnoreCase) -and $text.StartsWith($choice.Layer + ':', [StringComparison]::Ordinal)) { $replaced = $true }
+        }
+        if (-not $replaced) { $lines.Add($text) }
+    }
+    foreach ($choice in $State.Choices) {
+        if ($choice.Sha256.Length -gt 0) { $lines.Add($choice.Layer + ':' + $choice.Path.Replace('/', '\').TrimStart('\') + '=' + $choice.Sha256.ToUpperInvariant()) }
+    }
+    Set-EngineValue $App 'ArchiveDuplicateChoice' ($lines.ToArray() -join "`n")
+    if ($State.Excluded.Count -gt 0) {
+        $delete = New-Object System.Collections.Generic.List[string]
+        foreach ($item in (Get-UpdateStrings $App 'DeleteItems')) { $delete.Add($item) }
+        foreach ($item in $State.Excluded) { if (-not (Test-UpdateUnder $item $delete.ToArray())) { $delete.Add($item) } }
+        Set-EngineValue $App 'DeleteItems' @($delete.ToArray())
+    }
+}
+
+# ---- layout and placement ------------------------------------------------------------------------
+
+function Set-UpdateLayout {
+    # MoveDirUp takes the contents of a single top folder; PromoteFolder puts a sub-folder's contents at the
+    # top (a name already there or a missing folder stops the update). Returns the folder with the program.
+    param($App, [string]$Tree)
+    $root = $Tree
+    if (Test-EngineFlag (Get-EngineValue $App 'MoveDirUp' $false)) {
+        $entries = @(Get-UpdateEntries $root)
+        if ($entries.Count -eq 1 -and [IO.Directory]::Exists($entries[0])) { $root = $entries[0] }
+    }
+    $promote = Get-EngineText $App 'PromoteFolder'
+    if ($promote.Length -gt 0) {
+        $folder = Join-UpdatePath $root $promote
+        if (-not [IO.Directory]::Exists($folder)) { Stop-EngineAction -Message ('올릴 폴더가 받은 파일 안에 없어 설치하지 않았습니다: ' + $promote) }
+        $entries = @(Get-UpdateEntries $folder)
+        foreach ($entry in $entries) {
+            $target = [IO.Path]::Combine($root, [IO.Path]::GetFileName($entry))
+            if ([IO.File]::Exists($target) -or [IO.Directory]::Exists($target)) {
+                Stop-EngineAction -Message ("올릴 폴더의 '" + [IO.Path]::GetFileName($entry) + "'와(과) 같은 이름이 받은 파일의 맨 위에 이미 있어 설치하지 않았습니다.")
+            }
+        }
+        foreach ($entry in $entries) {
+            $target = [IO.Path]::Combine($root, [IO.Path]::GetFileName($entry))
+            if ([IO.Directory]::Exists($entry)) { [IO.Directory]::Move($entry, $target) } else { [IO.File]::Move($entry, $target) }
+        }
+        [IO.Directory]::Delete($folder)
+    }
+    return $root
+}
+
+function Rename-UpdateFile {
+    # RenameOriginal ('*' for the changing part) must match exactly one new file, which takes RenameTarget.
+    param($App, [string]$Root)
+    $original = Get-EngineText $App 'RenameOriginal'
+    $target = Get-EngineText $App 'RenameTarget'
+    if ($original.Length -eq 0 -or $target.Length -eq 0) { return }
+    $byPath = $original.IndexOfAny([char[]]@('\', '/')) -ge 0
+    $hits = @(foreach ($file in [IO.Directory]::GetFiles($Root, '*', [IO.SearchOption]::AllDirectories)) {
+        $name = [IO.Path]::GetFileName($file)
+        if ($byPath) { $name = Get-UpdateRelative $Root $file }
+        if (Test-EngineWildcard $original.Replace('/', '\') $name) { $file }
+    })
+    if ($hits.Count -ne 1) {
+        Stop-EngineAction -Message ("파일 이름 자동 변경 규칙 '" + $original + "'에 맞는 새 파일이 " + $hits.Count + '개라 설치를 멈췄습니다 (1개여야 합니다).')
+    }
+    $destination = [IO.Path]::Combine([IO.Path]::GetDirectoryName($hits[0]), $target)
+    if ($target.IndexOfAny([char[]]@('\', '/')) -ge 0) { $destination = Join-UpdatePath $Root $target }
+    if (-not (Test-UpdateSame $destination $hits[0])) {
+        Remove-UpdateItem $destination
+        [void][IO.Directory]::CreateDirectory([IO.Path]::GetDirectoryName($destination))
+        [IO.File]::Move($hits[0], $destination)
+    }
+    elseif ($destination -cne $hits[0]) {
+        # Only the case of the name changes.
+        $temporary = $hits[0] + '.pm-rename'
+        [IO.File]::Move($hits[0], $temporary)
+        [IO.File]::Move($temporary, $destination)
+    }
+}
+
+function Complete-UpdatePlacement {
+    # In the folder that becomes the install folder: DeleteItems go, CreateFolders are made, and with
+    # Settings.MakeVersionFolder=1 an empty " - 버전 <version>" folder replaces the earlier empty ones.
+    param($App, $Settings, [string]$Folder, [string]$Version)
+    [void](Remove-UpdateListed $Folder (Get-UpdateStrings $App 'DeleteItems'))
+    foreach ($item in (Get-UpdateStrings $App 'CreateFolders')) { [void][IO.Directory]::CreateDirectory((Join-UpdatePath $Folder $item)) }
+    if ([string](Get-EngineValue $Settings 'MakeVersionFolder' 0) -eq '1') {
+        $name = ' - 버전 ' + $Version
+        foreach ($bad in [IO.Path]::GetInvalidFileNameChars() + [char[]]'<>:"/\|?*') { $name = $name.Replace([string]$bad, '_') }
+        foreach ($entry in [IO.Directory]::GetDirectories($Folder)) {
+            $old = [IO.Path]::GetFileName($entry)
+            if ($old.StartsWith(' - 버전 ', [StringComparison]::Ordinal) -and $old -ne $name -and @(Get-UpdateEntries $entry).Count -eq 0) { [IO.Directory]::Delete($entry) }
+        }
+        [void][IO.Directory]::CreateDirectory([IO.Path]::Combine($Folder, $name))
+    }
+}
+
+function Test-UpdateExpected {
+    # Every ExpectedFiles item must be there after the placement.
+    param($App, [string]$Folder)
+    $missing = @(foreach ($item in (Get-UpdateStrings $App 'ExpectedFiles')) {
+        $path = Join-UpdatePath $Folder $item
+        if (-not [IO.File]::Exists($path) -and -not [IO.Directory]::Exists($path)) { $item }
+    })
+    if ($missing.Count -gt 0) { Stop-EngineAction -Message ('설치 후 있어야 할 파일이 없습니다: ' + ($missing -join ', ')) }
+}
+
+function Get-UpdateExeVersion {
+    # UseExeVersion: the version inside VersionExePath (blank: MainExecutable, else the one EXE at the top
+    # or the one named like the program). '' when none can be read.
+    param($App, [string]$Folder)
+    $relative = Get-EngineText $App 'VersionExePath'
+    if ($relative.Length -eq 0) { $relative = Get-EngineText $App 'MainExecutable' }
+    $path = ''
+    if ($relative.Length -gt 0) { $path = Join-UpdatePath $Folder $relative }
+    else {
+        $exes = @([IO.Directory]::GetFiles($Folder, '*.exe'))
+        $named = @($exes | Where-Object { [IO.Path]::GetFileNameWithoutExtension($_) -like ('*' + (Get-EngineText $App 'Name').Replace(' ', '') + '*') })
+        if ($exes.Count -eq 1) { $path = $exes[0] } elseif ($named.Count -eq 1) { $path = $named[0] }
+    }
+    if ($path.Length -eq 0 -or -not [IO.File]::Exists($path)) { return '' }
+    try { $info = [System.Diagnostics.FileVersionInfo]::GetVersionInfo($path) } catch { return '' }
+    foreach ($value in @($info.FileVersion, $info.ProductVersion)) {
+        $text = ([string]$value).Trim() -replace '\s*,\s*', '.'
+        if ($text -match '^\d') { return $text }
+    }
+    return ''
+}
+
+function Stop-UpdateProcesses {
+    # Closes the programs running from the install folder: those named in ProcessName, or all ($All: Safe
+    # mode and clean installs); a program that does not close is killed. $false when one may still run.
+    param([string]$Install, [string[]]$Names, [bool]$All)
+    if (-not $All -and $Names.Count -eq 0) { return $true }
+    $prefix = $Install.TrimEnd([IO.Path]::DirectorySeparatorChar) + [IO.Path]::DirectorySeparatorChar
+    $wanted = @($Names | ForEach-Object { [regex]::Replace($_, '(?i)\.exe$', '') })
+    $confirmed = $true
+    foreach ($process in @(Get-Process)) {
+        $path = ''
+        try { $path = [string]$process.Path } catch { }
+        if ($process.Id -eq $PID -or $path.Length -eq 0 -or -not $path.StartsWith($prefix, [StringComparison]::OrdinalIgnoreCase)) { continue }
+        if (-not $All -and @($wanted | Where-Object { Test-UpdateSame $_ $process.ProcessName }).Count -eq 0) { continue }
+        Write-EngineLog ('closing ' + $process.ProcessName + ' (' + $process.Id + ') ' + $path)
+        try { [void]$process.CloseMainWindow() } catch { }
+        if (-not $process.WaitForExit(3000)) {
+            try { $process.Kill() } catch { }
+            if (-not $process.WaitForExit(5000)) { $confirmed = $false }
+        }
+    }
+    return $confirmed
+}
+
+function Get-UpdateSelectorFingerprint {
+    # A hash of the settings that decide which file is installed and how (SelectorFingerprint).
+    param($App)
+    $text = New-Object System.Text.StringBuilder
+    foreach ($key in $script:UpdateSelectorKeys) {
+        $value = Get-EngineValue $App $key $null
+        if ($null -ne $value) { [void]$text.Append($key + '=' + (ConvertTo-EngineJson -Value $value -Compress) + "`n") }
+    }
+    return Get-UpdateTextHash $text.ToString()
+}
+
+function Save-UpdateRecord {
+    # The record of a finished placement, written to config.json: the commit point of an update.
+    param($Job, [string]$Folder, $Placed)
+    $app = $Job.App
+    $installed = $Job.Version
+    if (Test-EngineFlag (Get-EngineValue $app 'UseExeVersion' $false)) {
+        $exe = Get-UpdateExeVersion $app $Folder
+        if ($exe.Length -gt 0) { $installed = $exe }
+        else { $Job.Row.VersionNote = 'EXE에서 버전을 읽지 못해 출처의 버전을 기록했습니다.' }
+    }
+    Merge-UpdateChoices $app $Job.State
+    Set-EngineValue $app 'CurrentVersion' $installed
+    Set-EngineValue $app 'LastTransactionId' $Job.Txn
+    Set-EngineValue $app 'LastUpdateUtc' ([DateTime]::UtcNow.ToString('yyyy-MM-ddTHH:mm:ssZ'))
+    Set-EngineValue $app 'ReleaseId' ([string]$Job.Source.ReleaseId)
+    Set-EngineValue $app 'AssetFingerprint' $Job.Fingerprint
+    Set-EngineValue $app 'SelectorFingerprint' (Get-UpdateSelectorFingerprint $app)
+    Set-EngineValue $app 'SelectorChange' ''
+    Set-EngineValue $app 'SourceVersion' $Job.Version
+    Set-EngineValue $app 'RollbackPath' ''
+    $files = @($Placed | Sort-Object -Unique)
+    Set-EngineValue $app 'InstalledManifest' ([ordered]@{ Files = $files })
+    Write-EngineConfig $Job.Config
+    $Job.Installed = $installed
+}
+
+function Undo-UpdateTransaction {
+    # Puts the program folder back as a txn- record describes it: the rollback copy returns, a first
+    # install's new folder goes, the staging folder goes. It may run again after an interruption.
+    param($Journal)
+    $install = [string]$Journal.InstallPath
+    $rollback = [string]$Journal.RollbackPath
+    if ([IO.Directory]::Exists($rollback)) {
+        Remove-UpdateItem $install
+        [IO.Directory]::Move($rollback, $install)
+    }
+    elseif (-not [bool]$Journal.InstallExisted -and @('Swapping', 'Swapped') -contains [string]$Journal.Phase) { Remove-UpdateItem $install }
+    Remove-UpdateItem ([string]$Journal.StagePath)
+}
+
+function Invoke-UpdateSafe {
+    # Safe: the new tree is prepared beside the install folder (a copy of it plus the new files, or for a
+    # clean install the new files plus PreserveItems), then the two swap under a txn- record; any failure
+    # puts the previous folder back.
+    param($Job)
+    $install = $Job.Install
+    $existed = [IO.Directory]::Exists($install)
+    $journal = [ordered]@{
+        Kind = 'txn'; Id = $Job.Txn; AppId = [string](Get-EngineValue $Job.App 'Id' ''); Name = $Job.Name; InstallPath = $install
+        StagePath = ($install + '.pm-stage-' + $Job.Txn); RollbackPath = ($install + '.pm-rollback-' + $Job.Txn)
+        InstallExisted = $existed; Phase = 'Staging'; Utc = [DateTime]::UtcNow.ToString('o')
+    }
+    $journalPath = Get-UpdateJournalPath ('txn-' + $Job.Txn + '.json')
+    $preserve = Get-UpdateStrings $Job.App 'PreserveItems'
+    $placed = New-Object System.Collections.Generic.List[string]
+    Write-UpdateJson $journalPath $journal
+    try {
+        Write-EngineProgress -Status '새 파일 준비 중' -Detail $Job.Name
+        if ($existed -and -not $Job.Clean) { Copy-UpdateTree $install $journal.StagePath -Cancellable }
+        Copy-UpdateTree $Job.New $journal.StagePath -Preserve $preserve -Placed $placed -Cancellable
+        if ($existed -and $Job.Clean) { Copy-UpdateItems $install $journal.StagePath $preserve }
+        Complete-UpdatePlacement $Job.App $Job.Settings $journal.StagePath $Job.Version
+        Assert-EngineNotCancelled
+    }
+    catch {
+        Remove-UpdateItem $journal.StagePath
+        Remove-UpdateJournal $journalPath
+        throw
+    }
+    Enter-EngineCommit
+    try {
+        Write-EngineProgress -Status '설치 반영 중' -Detail $Job.Name
+        try {
+            $journal.Phase = 'Swapping'
+            Write-UpdateJson $journalPath $journal
+            if ($existed) { [IO.Directory]::Move($install, $journal.RollbackPath) }
+            else { [void][IO.Directory]::CreateDirectory([IO.Path]::GetDirectoryName($install)) }
+            [IO.Directory]::Move($journal.StagePath, $install)
+            $journal.Phase = 'Swapped'
+            Write-UpdateJson $journalPath $journal
+            Test-UpdateExpected $Job.App $install
+            Save-UpdateRecord $Job $install $placed
+        }
+        catch {
+            $problem = $_.Exception.Message
+            try { Undo-UpdateTransaction $journal }
+            catch {
+                $Job.Batch.RecoveryRequired = $true
+                Stop-EngineAction -Message ($problem + "`n이전 설치본으로 되돌리지 못했습니다: " + $_.Exception.Message + "`n다음에 시작할 때 기록대로 복구합니다.")
+            }
+            Remove-UpdateJournal $journalPath
+            Stop-EngineAction -Message ($problem + "`n설치 폴더는 이전 상태로 되돌렸습니다.")
+        }
+    }
+    finally { Exit-EngineCommit }
+    try {
+        Remove-UpdateItem $journal.RollbackPath
+        Remove-UpdateJournal $journalPath
+    }
+    catch {
+        # The record stays: the next start removes the rollback copy of this finished update.
+        $Job.Row.CleanupPending = $true
+        $Job.Row.CleanupReasonText = '복구용 폴더를 지우지 못했습니다: ' + $journal.RollbackPath + ' (' + $_.Exception.Message + ')'
+    }
+}
+
+function Invoke-UpdateDirect {
+    # Direct: the new files are written over the install folder (existing PreserveItems stay); DirectClean
+    # empties it first, keeping PreserveItems aside. A direct- record marks the stretch: what stops in it
+    # cannot be undone, so the program's next update runs in Safe mode.
+    param($Job)
+    $install = $Job.Install
+    $journalPath = Get-UpdateJournalPath ('direct-' + $Job.Txn + '.json')
+    $preserve = Get-UpdateStrings $Job.App 'PreserveItems'
+    $placed = New-Object System.Collections.Generic.List[string]
+    Enter-EngineCommit
+    try {
+        Write-EngineProgress -Status '설치 반영 중' -Detail $Job.Name
+        Write-UpdateJson $journalPath ([ordered]@{
+            Kind = 'direct'; Id = $Job.Txn; AppId = [string](Get-EngineValue $Job.App 'Id' ''); Name = $Job.Name; InstallPath = $install
+            Utc = [DateTime]::UtcNow.ToString('o')
+        })
+        try {
+            if ($Job.Clean -and [IO.Directory]::Exists($install)) {
+                $kept = [IO.Path]::Combine($Job.Work, 'preserved')
+                Copy-UpdateItems $install $kept $preserve
+                foreach ($entry in (Get-UpdateEntries $install)) { Remove-UpdateItem $entry }
+                Copy-UpdateTree $Job.New $install -Placed $placed
+                Copy-UpdateItems $kept $install $preserve
+            }
+            else { Copy-UpdateTree $Job.New $install -Preserve $preserve -Placed $placed }
+            Complete-UpdatePlacement $Job.App $Job.Settings $install $Job.Version
+            Test-UpdateExpected $Job.App $install
+            Save-UpdateRecord $Job $install $placed
+        }
+        catch {
+            $problem = $_.Exception.Message
+            Set-UpdateRepair $Job.App $install $true
+            Remove-UpdateJournal $journalPath
+            Stop-EngineAction -Message ($problem + "`n빠른 덮어쓰기 도중 멈춰 설치 폴더가 일부만 바뀌었을 수 있습니다. 다음 업데이트는 '안전 교체 및 자동 복구' 방식으로 진행합니다.")
+        }
+        Remove-UpdateJournal $journalPath
+    }
+    finally { Exit-EngineCommit }
+}
+
+# ---- the batch ----------------------------------------------------------------------------------
+
+function Test-UpdateCancelled {
+    param($ErrorRecord)
+    $exception = $ErrorRecord.Exception
+    while ($null -ne $exception) {
+        if ($exception.Data.Contains('Cancelled')) { return $true }
+        $exception = $exception.InnerException
+    }
+    return $false
+}
+
+function Get-UpdateTargets {
+    # The requested rows (Indices with ExpectedNames), each once, in the order of UpdateOrder.Compare (the
+    # display name in Korean order, then the position). A bad index or a changed name refuses them all.
+    param($Config, $Data, [string]$Refusal)
+    $apps = Get-EngineList $Config 'Apps'
+    $indices = Get-EngineList $Data 'Indices'
+    $names = Get-EngineList $Data 'ExpectedNames'
+    if ($indices.Count -eq 0) { Stop-EngineAction -Message '선택한 프로그램이 없습니다.' }
+    $targets = New-Object System.Collections.Generic.List[object]
+    $seen = @{}
+    for ($k = 0; $k -lt $indices.Count; $k++) {
+        $index = -1
+        [void][int]::TryParse([string]$indices[$k], [ref]$index)
+        $expected = ''
+        if ($k -lt $names.Count) { $expected = ([string]$names[$k]).Trim() }
+        if ($index -lt 0 -or $index -ge $apps.Count -or $apps[$index] -isnot [System.Management.Automation.PSCustomObject] -or
+            -not (Test-UpdateSame (Get-EngineText $apps[$index] 'Name') $expected)) { Stop-EngineAction -Message $Refusal }
+        if ($seen.ContainsKey($index)) { continue }
+        $seen[$index] = $true
+        $targets.Add(@{ Index = $index; App = $apps[$index]; Name = (Get-EngineText $apps[$index] 'Name') })
+    }
+    $compare = [System.Globalization.CultureInfo]::InvariantCulture.CompareInfo
+    try { $compare = [System.Globalization.CultureInfo]::GetCultureInfo('ko-KR').CompareInfo } catch { }
+    $options = [System.Globalization.CompareOptions]'IgnoreCase, IgnoreKanaType, IgnoreWidth'
+    $sorted = @($targets.ToArray())
+    for ($i = 1; $i -lt $sorted.Count; $i++) {
+        $item = $sorted[$i]
+        $j = $i - 1
+        while ($j -ge 0) {
+            $order = $compare.Compare($sorted[$j].Name, $item.Name, $options)
+            if ($order -lt 0 -or ($order -eq 0 -and $sorted[$j].Index -lt $item.Index)) { break }
+            $sorted[$j + 1] = $sorted[$j]
+            $j--
+        }
+        $sorted[$j + 1] = $item
+    }
+    return , $sorted
+}
+
+function Test-UpdateInstallFolder {
+    # '' when the folder may be an install folder; not the Portable Manager folder, a folder holding it, or
+    # its runtime folder.
+    param([string]$Path)
+    $separator = [IO.Path]::DirectorySeparatorChar
+    $root = $script:EngineProjectRoot.TrimEnd($separator) + $separator
+    $folder = $Path.TrimEnd($separator) + $separator
+    $runtime = [IO.Path]::Combine($script:EngineProjectRoot, 'runtime') + $separator
+    if ($root.StartsWith($folder, [StringComparison]::OrdinalIgnoreCase) -or $folder.StartsWith($runtime, [StringComparison]::OrdinalIgnoreCase)) {
+        return '이 폴더는 설치 폴더로 쓸 수 없습니다 (Portable Manager 폴더 또는 그 runtime 폴더): ' + $Path
+    }
+    return ''
+}
+
+function New-UpdatePostCheck {
+    # The row's check state after the update, with exactly the record just written (PostCheck).
+    param($App, [string]$Latest)
+    $record = [ordered]@{}
+    foreach ($key in $script:UpdateRecordKeys) { $record[$key] = [string](Get-EngineValue $App $key '') }
+    $current = Get-EngineText $App 'CurrentVersion'
+    return [ordered]@{ CheckStatus = (Get-EngineVersionStatus $current $Latest); CurrentVersion = $current; LatestVersion = $Latest; Note = ''; Record = $record }
+}
+
+function Invoke-UpdateApp {
+    # One program of runUpdate; returns its Summary row. Only a cancel is thrown.
+    param($Batch, $App)
+    $name = Get-EngineText $App 'Name'
+    if ((Get-EngineText $App 'Id').Length -eq 0) {
+        Set-EngineValue $App 'Id' ([guid]::NewGuid().ToString('D'))
+        $Batch.ConfigDirty = $true
+    }
+    $row = [ordered]@{
+        Name = [string](Get-EngineValue $App 'Name' ''); Id = (Get-EngineText $App 'Id'); Status = 'Failed'
+        OldVer = (Get-EngineText $App 'CurrentVersion'); NewVer = ''; Error = ''; ErrorKind = ''
+        CleanupPending = $false; CleanupReasonText = ''; VersionNote = ''; InstallNote = ''
+    }
+    $installSetting = Get-EngineText $App 'InstallPath'
+    if ((Get-EngineText $App 'Purpose').Length -gt 0) { $row.Error = '프로그램 관리 목록의 프로그램만 설치 · 업데이트합니다.'; return $row }
+    if (Test-EngineFlag (Get-EngineValue $App 'Inactive' $false)) { $row.Error = '비활성 프로그램은 설치 · 업데이트하지 않습니다.'; return $row }
+    if ($installSetting.Length -eq 0) { $row.Error = '설치 경로가 비어 있습니다.'; return $row }
+    $install = Resolve-EnginePath $installSetting
+    $row.Error = Test-UpdateInstallFolder $install
+    if ($row.Error.Length -gt 0) { return $row }
+
+    Write-EngineProgress -Status '최신 버전 확인 중' -Detail $name -Files $Batch.Done -FilesTotal $Batch.Total
+    try { $source = Resolve-EngineSource -App $App -NeedAsset }
+    catch {
+        if (Test-UpdateCancelled $_) { throw }
+        $row.Error = $_.Exception.Message
+        return $row
+    }
+    $latest = [string]$source.Version
+    $current = $row.OldVer
+    $notes = @($source.Notes)
+    if ($source.Held) {
+        $row.Status = 'Held'
+        $row.Error = ($notes -join "`n")
+        return $row
+    }
+    if ($latest.Length -eq 0) { $row.Error = '최신 버전을 읽지 못했습니다.'; return $row }
+    if ($source.AssetError.Length -gt 0 -or $source.Assets.Count -eq 0) {
+        $row.Error = $source.AssetError
+        if ($row.Error.Length -eq 0) { $row.Error = '규칙에 맞는 받을 파일을 찾지 못했습니다.' }
+        return $row
+    }
+    $isNew = $current.Length -eq 0 -or @(Get-UpdateEntries $install).Count -eq 0
+    $repair = Find-UpdateRepair $Batch.Repairs $App
+    $proceed = $isNew -or $null -ne $repair
+    if (-not $proceed) {
+        $order = Compare-EngineVersion $current $latest
+        $same = ($null -ne $order -and $order -eq 0) -or ($null -eq $order -and (Test-UpdateSame $current.TrimStart('v', 'V') $latest.TrimStart('v', 'V')))
+        if ($same) { $proceed = $Batch.Force }
+        elseif ($null -eq $order) {
+            $reason = '설치된 버전(' + $current + ')과 새 버전(' + $latest + ')의 형식이 달라 어느 쪽이 새 버전인지 알 수 없습니다.'
+            $reply = Request-EngineInteraction -Kind 'VersionIncomparable' -Title '버전을 비교할 수 없음' -Message $reason `
+                -Data ([ordered]@{ Name = $name; Current = $current; Release = $latest; Reason = $reason })
+            Assert-EngineNotCancelled
+            if (-not $reply.Accepted) {
+                $row.Status = 'Held'
+                $row.Error = $reason + ' 설치하지 않고 보류했습니다.'
+                return $row
+            }
+            $proceed = $true
+        }
+        elseif ($order -lt 0) { $proceed = $true }
+        elseif (Test-EngineFlag (Get-EngineValue $App 'AllowDowngrade' $false)) { $proceed = $true }
+        else { $row.VersionNote = '온라인 버전(' + $latest + ')이 설치된 버전보다 낮아 설치하지 않았습니다.' }
+    }
+    if (-not $proceed) {
+        $row.Status = 'Skipped'
+        $row.NewVer = $current
+        $row.PostCheck = New-UpdatePostCheck $App $latest
+        return $row
+    }
+
+    $txn = [guid]::NewGuid().ToString('N')
+    $work = Get-UpdateWorkFolder ('update-' + $txn)
+    $kept = @{}
+    foreach ($key in @('CurrentVersion', 'SourceVersion', 'RollbackPath', 'InstalledManifest', 'ArchiveDuplicateChoice', 'DeleteItems') + $script:UpdateRecordKeys) {
+        $kept[$key] = $App.PSObject.Properties[$key]
+        if ($null -ne $kept[$key]) { $kept[$key] = $kept[$key].Value }
+        else { $kept[$key] = [DBNull]::Value }
+    }
+    $state = @{ Count = 0; Dropped = (New-Object System.Collections.Generic.List[string]); Choices = (New-Object System.Collections.Generic.List[object])
+        Excluded = (New-Object System.Collections.Generic.List[string]); Held = '' }
+    try {
+        $downloads = [IO.Path]::Combine($work, 'download')
+        $tree = [IO.Path]::Combine($work, 'tree')
+        [void][IO.Directory]::CreateDirectory($downloads)
+        $fingerprint = New-Object System.Text.StringBuilder
+        foreach ($asset in $source.Assets) {
+            $fileName = Get-UpdateFileName $asset
+            $file = Save-UpdateAsset -App $App -Asset $asset -Folder $downloads -Token $Batch.Token -Detail ($name + ' · ' + $fileName) -Files $Batch.Done -FilesTotal $Batch.Total
+            [void]$fingerprint.Append($fileName + '|' + (Get-UpdateSha256 $file) + "`n")
+            Assert-EngineNotCancelled
+            Write-EngineProgress -Status '압축 푸는 중' -Detail ($name + ' · ' + $fileName) -Files $Batch.Done -FilesTotal $Batch.Total
+            Expand-UpdateAsset -App $App -Settings $Batch.Settings -File $file -Name $fileName -Tree $tree -Work $work -State $state
+            if ($state.Held.Length -gt 0) {
+                $row.Status = 'Held'
+                $row.Error = $state.Held
+                return $row
+            }
+        }
+        if (@(Get-UpdateEntries $tree).Count -eq 0) { Stop-EngineAction -Message '받은 파일에서 설치할 파일이 나오지 않았습니다.' }
+        $root = Set-UpdateLayout $App $tree
+        [void](Remove-UpdateListed $root ((Get-UpdateStrings $App 'DeleteItems') + $state.Excluded.ToArray()))
+        Rename-UpdateFile $App $root
+        if (@(Get-UpdateEntries $root).Count -eq 0) { Stop-EngineAction -Message '받은 파일에서 설치할 파일이 나오지 않았습니다.' }
+        Assert-EngineNotCancelled
+
+        $clean = Test-EngineFlag (Get-EngineValue $App 'CleanInstall' $false)
+        $mode = Get-EngineText $Batch.Settings 'InstallApplyMode' 'Direct'
+        if ($null -ne $repair -or ($clean -and -not (Test-UpdateSame $mode 'DirectClean'))) { $mode = 'Safe' }
+        elseif (-not (Test-UpdateSame $mode 'Safe')) { $mode = 'Direct' }
+        $processes = @((Get-EngineText $App 'ProcessName').Split([char[]]@(';', ',')) | ForEach-Object { $_.Trim() } | Where-Object { $_.Length -gt 0 })
+        if ([IO.Directory]::Exists($install) -and ($mode -eq 'Safe' -or $clean -or $processes.Count -gt 0)) {
+            Write-EngineProgress -Status '실행 중인 프로그램 닫는 중' -Detail $name -Files $Batch.Done -FilesTotal $Batch.Total
+            if (-not (Stop-UpdateProcesses $install $processes ($mode -eq 'Safe' -or $clean))) {
+                $Batch.TerminationUncertain = $true
+                Stop-EngineAction -Message '설치 폴더에서 실행 중인 프로그램이 끝났는지 확인하지 못해 설치하지 않았습니다.'
+            }
+        }
+        $job = @{
+            Batch = $Batch; App = $App; Config = $Batch.Config; Settings = $Batch.Settings; Row = $row; Name = $name; Txn = $txn
+            Install = $install; New = $root; Work = $work; Version = $latest; Source = $source; State = $state; Clean = $clean
+            Fingerprint = (Get-UpdateTextHash $fingerprint.ToString()); Installed = ''
+        }
+        if ($mode -eq 'Safe') { Invoke-UpdateSafe $job } else { Invoke-UpdateDirect $job }
+        if ($null -ne $repair) {
+            try { Set-UpdateRepair $App $install $false; $Batch.Repairs = Read-UpdateRepairs } catch { Write-EngineLog ('repair mark stays: ' + $_.Exception.Message) }
+        }
+        $row.Status = 'Updated'
+        if ($isNew) { $row.Status = 'New' }
+        $row.NewVer = $job.Installed
+        if ($notes.Count -gt 0) { $row.VersionNote = (@($row.VersionNote) + $notes | Where-Object { $_ }) -join "`n" }
+        if ($state.Dropped.Count -gt 0) { $row.InstallNote = '설치 파일 내부 항목 제외: ' + ($state.Dropped.ToArray() -join ', ') }
+        $row.PostCheck = New-UpdatePostCheck $App $latest
+        $Batch.MainDb.Add(@{ Name = $name; Version = $job.Installed; Row = $row })
+    }
+    catch {
+        foreach ($key in $kept.Keys) {
+            if ($kept[$key] -is [DBNull]) { $App.PSObject.Properties.Remove($key) } else { Set-EngineValue $App $key $kept[$key] }
+        }
+        if (Test-UpdateCancelled $_) { throw }
+        $row.Status = 'Failed'
+        $row.Error = $_.Exception.Message
+        if ($_.Exception.Data.Contains('ErrorCode')) { $row.ErrorKind = [string]$_.Exception.Data['ErrorCode'] }
+        Write-EngineLog ('UPDATE ' + $name + ' failed: ' + $row.Error + ' ' + $_.ScriptStackTrace)
+    }
+    finally {
+        try { Remove-UpdateItem $work } catch { Write-EngineLog ('work folder stays: ' + $work + ' ' + $_.Exception.Message) }
+    }
+    return $row
+}
+
+function Save-UpdateMainDb {
+    # Settings.MainDbPath ({"programs":[{"name","version"}]}): each updated program's same-named entry
+    # gets its new version. The file before the change is copied to BackupDir first (the last 20 kept).
+    param($Config, $Updates)
+    $settings = Get-EngineSettings $Config
+    $setting = ([string](Get-EngineValue $settings 'MainDbPath' '')).Trim()
+    if ($setting.Length -eq 0 -or $Updates.Count -eq 0) { return '' }
+    $path = Resolve-EnginePath ([Environment]::ExpandEnvironmentVariables($setting))
+    if (-not [IO.File]::Exists($path)) { return '메인 DB 파일이 없어 버전을 기록하지 못했습니다: ' + $path }
+    $bytes = [IO.File]::ReadAllBytes($path)
+    $bom = $bytes.Length -ge 3 -and $bytes[0] -eq 0xEF -and $bytes[1] -eq 0xBB -and $bytes[2] -eq 0xBF
+    $start = 0
+    if ($bom) { $start = 3 }
+    $root = $script:EngineUtf8.GetString($bytes, $start, $bytes.Length - $start) | ConvertFrom-Json
+    $changed = $false
+    foreach ($program in (Get-EngineList $root 'programs')) {
+        $entryName = ([string](Get-EngineValue $program 'name' '')).Trim()
+        foreach ($update in $Updates) {
+            if ($entryName.Length -gt 0 -and (Test-UpdateSame $entryName $update.Name) -and [string](Get-EngineValue $program 'version' '') -ne $update.Version) {
+                Set-EngineValue $program 'version' $update.Version
+                $changed = $true
+            }
+        }
+    }
+    if (-not $changed) { return '' }
+    $backupDir = ([string](Get-EngineValue $settings 'BackupDir' '')).Trim()
+    if ($backupDir.Length -eq 0) { $backupDir = 'Backups' }
+    $backupDir = Resolve-EnginePath $backupDir
+    [void][IO.Directory]::CreateDirectory($backupDir)
+    $base = [IO.Path]::GetFileNameWithoutExtension($path)
+    [IO.File]::Copy($path, [IO.Path]::Combine($backupDir, $base + '_' + [DateTime]::Now.ToString('yyyyMMdd_HHmmss_fff') + '.json'), $true)
+    $copies = @([IO.Directory]::GetFiles($backupDir, $base + '_*.json') | Sort-Object -Descending)
+    for ($i = 20; $i -lt $copies.Count; $i++) { Remove-UpdateItem $copies[$i] }
+    $encoding = $script:EngineUtf8
+    if ($bom) { $encoding = New-Object System.Text.UTF8Encoding($true) }
+    $temp = $path + '.' + [guid]::NewGuid().ToString('N') + '.tmp'
+    [IO.File]::WriteAllText($temp, (ConvertTo-EngineJson -Value $root), $encoding)
+    [IO.File]::Replace($temp, $path, [NullString]::Value)
+    return ''
+}
+
+function Invoke-UpdateBatch {
+    param($Request)
+    $watch = [System.Diagnostics.Stopwatch]::StartNew()
+    $config = Read-EngineConfig
+    $targets = Get-UpdateTargets $config $Request.Data '업데이트할 프로그램 목록이 바뀌었습니다. 목록을 새로고침한 뒤 다시 시도해주세요.'
+    $journals = Get-UpdateJournalPath ''
+    if ([IO.Directory]::Exists($journals) -and @([IO.Directory]::GetFileSystemEntries($journals)).Count -gt 0) {
+        Stop-EngineAction -Message '중단된 작업 기록이 남아 있어 업데이트를 시작하지 않았습니다. Portable Manager를 다시 시작하면 기록대로 먼저 복구합니다.'
+    }
+    $settings = Get-EngineSettings $config
+    $batch = @{
+        Config = $config; Settings = $settings; Token = (Get-EngineGitHubToken $settings); Repairs = (Read-UpdateRepairs)
+        Force = (Test-EngineFlag (Get-EngineValue $Request.Data 'Force' $false)); MainDb = (New-Object System.Collections.Generic.List[object])
+        ConfigDirty = $false; RecoveryRequired = $false; TerminationUncertain = $false; Total = $targets.Count; Done = 0
+    }
+    $script:UpdateToolUncertain = $false
+    $summary = New-Object System.Collections.Generic.List[object]
+    $cancelled = $false
+    foreach ($target in $targets) {
+        if (Test-EngineCancelRequested) { $cancelled = $true; break }
+        try { $row = Invoke-UpdateApp $batch $target.App }
+        catch {
+            if (-not (Test-UpdateCancelled $_)) { throw }
+            $cancelled = $true
+            break
+        }
+        $summary.Add($row)
+        $batch.Done++
+        Write-EngineLog ('UPDATE ' + $row.Name + ': ' + $row.Status + ' ' + $row.OldVer + ' -> ' + $row.NewVer + ' ' + $row.Error)
+        if ($batch.RecoveryRequired) { break }
+    }
+    $dbProblem = ''
+    try { $dbProblem = Save-UpdateMainDb $config $batch.MainDb } catch { $dbProblem = '메인 DB에 버전을 기록하지 못했습니다: ' + $_.Exception.Message }
+    if ($dbProblem.Length -gt 0) {
+        Write-EngineLog $dbProblem
+        foreach ($update in $batch.MainDb) { $update.Row.VersionNote = (@($update.Row.VersionNote, $dbProblem) | Where-Object { $_ }) -join "`n" }
+    }
+    if ($batch.ConfigDirty) { Write-EngineConfig $config }
+    $failed = @($summary | Where-Object { $_.Status -eq 'Failed' }).Count
+    Write-EngineProgress -Status '완료' -Percent 100 -Files $batch.Done -FilesTotal $batch.Total
+    $message = '업데이트를 마쳤습니다.'
+    if ($cancelled) { $message = '작업을 취소했습니다.' }
+    New-EngineResponse -Message $message -Data ([ordered]@{
+        Summary = @($summary.ToArray()); Cancelled = $cancelled; ErrorsOccurred = ($failed -gt 0)
+        TransactionRecoveryRequired = [bool]$batch.RecoveryRequired
+        ExternalToolTerminationUncertain = ([bool]$batch.TerminationUncertain -or [bool]$script:UpdateToolUncertain)
+        FatalError = ''; ElapsedMilliseconds = [int]$watch.ElapsedMilliseconds
+    })
+}
+
+$script:EngineActions['runUpdate'] = {
+    param($Request)
+    # The real-update lock holds for every caller (the scheduled run does not ask updateCapability).
+    $capability = Get-EngineUpdateCapability
+    if (-not $capability.AllowRealUpdates) { return New-EngineResponse -Success $false -Message $capability.LockReason }
+    Invoke-EngineLocked { Invoke-UpdateBatch $Request }
+}
+
+# ---- startupRecovery: txn- and direct- records ----------------------------------------------------
+
+$script:EngineRecoveryKinds['txn-'] = {
+    param([string]$Path, $Recovery)
+    # A Safe update that stopped: finished when config.json already holds its transaction (only the
+    # rollback copy is left to remove), otherwise undone.
+    $journal = Read-UpdateJson $Path
+    $name = [string]$journal.Name
+    $done = $false
+    foreach ($app in (Get-EngineList $Recovery.Config 'Apps')) {
+        if ($app -is [System.Management.Automation.PSCustomObject] -and (Test-UpdateSame (Get-EngineText $app 'LastTransactionId') ([string]$journal.Id))) { $done = $true }
+    }
+    if ($done) {
+        Write-EngineProgress -Status '끝난 업데이트의 복구용 폴더 정리 중' -Detail $name
+        Remove-UpdateItem ([string]$journal.RollbackPath)
+        Remove-UpdateItem ([string]$journal.StagePath)
+    }
+    else {
+        Write-EngineProgress -Status '중단된 업데이트를 이전 설치본으로 되돌리는 중' -Detail $name
+        Undo-UpdateTransaction $journal
+        $Recovery.RecoveryNotices.Add('중단된 업데이트를 되돌렸습니다: ' + $name + ' (' + [string]$journal.InstallPath + ')')
+    }
+    Remove-UpdateItem $Path
+}
+
+$script:EngineRecoveryKinds['direct-'] = {
+    param([string]$Path, $Recovery)
+    # A direct overwrite that stopped cannot be undone: the program is reported, and a mark in
+    # runtime\direct-repair.json sends its next update through Safe mode.
+    $journal = Read-UpdateJson $Path
+    $name = [string]$journal.Name
+    Write-EngineProgress -Status '중단된 빠른 덮어쓰기 확인 중' -Detail $name
+    Set-UpdateRepair ([pscustomobject]@{ Id = [string]$journal.AppId; Name = $name }) ([string]$journal.InstallPath) $true
+    $Recovery.DirectRepairApps.Add($name)
+    Remove-UpdateItem $Path
+}
+
+# ---- the installer list ----------------------------------------------------------------------------
+
+function Test-UpdateDownloadFolder {
+    # '' when the folder may hold downloaded installers: not the Portable Manager folder itself, not inside
+    # its runtime, log or backup folder, not inside a managed program's install folder.
+    param($Config, [string]$Folder)
+    $separator = [IO.Path]::DirectorySeparatorChar
+    $folderSlash = $Folder.TrimEnd($separator) + $separator
+    if (Test-UpdateSame $folderSlash ($script:EngineProjectRoot.TrimEnd($separator) + $separator)) { return '다운로드 저장 폴더로 Portable Manager 폴더 자체는 쓸 수 없습니다.' }
+    $backup = ([string](Get-EngineValue (Get-EngineValue $Config 'Settings') 'BackupDir' '')).Trim()
+    if ($backup.Length -eq 0) { $backup = 'Backups' }
+    $closed = @((Resolve-EnginePath 'runtime'), (Get-EngineLogDir $Config), (Resolve-EnginePath $backup))
+    foreach ($app in (Get-EngineList $Config 'Apps')) {
+        if ($app -is [System.Management.Automation.PSCustomObject] -and (Get-EngineText $app 'Purpose').Length -eq 0 -and (Get-EngineText $app 'InstallPath').Length -gt 0) {
+            $closed += Resolve-EnginePath (Get-EngineText $app 'InstallPath')
+        }
+    }
+    foreach ($path in $closed) {
+        if ($folderSlash.StartsWith($path.TrimEnd($separator) + $separator, [StringComparison]::OrdinalIgnoreCase)) {
+            return '이 폴더에는 설치 파일을 받을 수 없습니다 (Portable Manager의 runtime · 로그 · 백업 폴더 또는 관리 프로그램의 설치 폴더): ' + $Folder
+        }
+    }
+    return ''
+}
+
+function Save-UpdateInstaller {
+    # One row of the installer list: its installer file is downloaded into DownloadFolder under a name not
+    # taken yet ("name (2).ext"), never run or unpacked, and recorded.
+    param($Config, $Target, [string]$Token, [int]$Done, [int]$Total)
+    $app = $Target.App
+    $name = $Target.Name
+    $result = [ordered]@{
+        Index = [int]$Target.Index; Name = [string](Get-EngineValue $app 'Name' ''); Success = $false; File = ''; Path = ''; Size = [long]0
+        Sha256 = ''; OnlineVersion = ''; VersionEvidence = ''; NoVersion = $false; Renamed = $false; Cancelled = $false; Error = ''
+    }
+    $work = ''
+    try {
+        if (-not (Test-UpdateSame (Get-EngineText $app 'Purpose') 'Installer')) { Stop-EngineAction -Message '설치판 다운로드 목록의 프로그램이 아닙니다.' }
+        if (Test-EngineFlag (Get-EngineValue $app 'Inactive' $false)) { Stop-EngineAction -Message '비활성 프로그램은 받지 않습니다.' }
+        $setting = Get-EngineText $app 'DownloadFolder'
+        if ($setting.Length -eq 0) { $setting = 'Installers' }
+        $folder = Resolve-EnginePath $setting
+        $refusal = Test-UpdateDownloadFolder $Config $folder
+        if ($refusal.Length -gt 0) { Stop-EngineAction -Message $refusal }
+        Write-EngineProgress -Status '최신 버전 확인 중' -Detail $name -Percent 0 -Kind 'installerTransfer' -Files $Done -FilesTotal $Total
+        $source = Resolve-EngineSource -App $app -NeedAsset
+        $noVersion = Test-EngineFlag (Get-EngineValue $app 'InstallerNoVersion' $false)
+        if (-not $noVersion -and ([string]$source.Version).Length -eq 0) { Stop-EngineAction -Message '최신 버전을 읽지 못했습니다.' }
+        if ($source.AssetError.Length -gt 0) { Stop-EngineAction -Message $source.AssetError }
+        if ($source.Assets.Count -eq 0) { Stop-EngineAction -Message '규칙에 맞는 받을 파일을 찾지 못했습니다.' }
+        $asset = $source.Assets[0]
+        $fileName = Get-UpdateFileName $asset
+        $work = Get-UpdateWorkFolder ('installer-' + [guid]::NewGuid().ToString('N'))
+        $file = Save-UpdateAsset -App $app -Asset $asset -Folder $work -Token $Token -Detail ($name + ' · ' + $fileName) -Kind 'installerTransfer' -Files $Done -FilesTotal $Total
+        [void][IO.Directory]::CreateDirectory($folder)
+        $stem = [IO.Path]::GetFileNameWithoutExtension($fileName)
+        $extension = [IO.Path]::GetExtension($fileName)
+        $final = [IO.Path]::Combine($folder, $fileName)
+        for ($n = 2; [IO.File]::Exists($final) -or [IO.Directory]::Exists($final); $n++) { $final = [IO.Path]::Combine($folder, $stem + ' (' + $n + ')' + $extension) }
+        [IO.File]::Move($file, $final)
+        $result.File = [IO.Path]::GetFileName($final)
+        $result.Path = $final
+        $result.Size = [long](New-Object IO.FileInfo($final)).Length
+        $result.Sha256 = Get-UpdateSha256 $final
+        $result.NoVersion = $noVersion
+        if (-not $noVersion) { $result.OnlineVersion = [string]$source.Version }
+        $result.VersionEvidence = [string]$source.Evidence
+        $result.Renamed = $result.File -ne $fileName
+        $result.Success = $true
+        if (-not $noVersion) { Set-EngineValue $app 'LastDownloadVersion' $result.OnlineVersion }
+        $records = New-Object System.Collections.Generic.List[object]
+        foreach ($record in (Get-EngineList $app 'InstallerDownloads')) { $records.Add($record) }
+        $records.Add([ordered]@{
+            File = $result.File; Path = $final; Sha256 = $result.Sha256; Size = $result.Size; Version = $result.OnlineVersion; Utc = [DateTime]::UtcNow.ToString('o')
+        })
+        Set-EngineValue $app 'InstallerDownloads' @($records.ToArray())
+        Write-EngineConfig $Config
+    }
+    catch {
+        $result.Success = $false
+        if (Test-UpdateCancelled $_) {
+            $result.Cancelled = $true
+            $result.Error = '취소했습니다. 받던 파일은 지웠습니다.'
+        }
+        else { $result.Error = $_.Exception.Message }
+    }
+    finally {
+        if ($work.Length -gt 0) { try { Remove-UpdateItem $work } catch { } }
+    }
+    return $result
+}
+
+$script:EngineActions['downloadInstallerStream'] = {
+    param($Request)
+    $capability = Get-EngineUpdateCapability
+    if (-not $capability.AllowRealUpdates) { return New-EngineResponse -Success $false -Message $capability.LockReason }
+    Invoke-EngineLocked {
+        $config = Read-EngineConfig
+        $targets = Get-UpdateTargets $config $Request.Data '설치 파일을 받을 프로그램 목록이 바뀌었습니다. 목록을 새로고침한 뒤 다시 시도해주세요.'
+        $token = Get-EngineGitHubToken (Get-EngineSettings $config)
+        $results = New-Object System.Collections.Generic.List[object]
+        $cancelled = $false
+        foreach ($target in $targets) {
+            if (Test-EngineCancelRequested) { $cancelled = $true; break }
+            $result = Save-UpdateInstaller $config $target $token $results.Count $targets.Count
+            $results.Add($result)
+            Write-EngineLog ('INSTALLER ' + $result.Name + ': ' + $(if ($result.Success) { $result.Path } else { $result.Error }))
+            Write-EngineProgress -Status '설치 파일 받기' -Detail $result.Name -Kind 'installerItem' -Item $result -Files $results.Count -FilesTotal $targets.Count
+            if ($result.Cancelled) { $cancelled = $true; break }
+        }
+        $message = '설치 파일 받기를 마쳤습니다.'
+        if ($cancelled) { $message = '설치 파일 받기를 취소했습니다.' }
+        New-EngineResponse -Message $message -Data ([ordered]@{
+            Results = @($results.ToArray()); NotRun = [int]($targets.Count - $results.Count); Cancelled = $cancelled
+        })
+    }
+}
+
+# No caller sends it; the same work without anyone reading the progress.
+$script:EngineActions['downloadInstaller'] = $script:EngineActions['downloadInstallerStream']
+
 # endregion
 
 # region Moves
