@@ -27,6 +27,7 @@ DATA = os.path.join(os.path.dirname(os.path.abspath(__file__)), 'upstream')
 with open(os.path.join(DATA, 'hosts.json'), encoding='utf-8') as _f:
     HOSTS = json.load(_f)
 BLOCK = list(HOSTS['block'])
+SLOW = HOSTS.get('slow', {})  # logical host/path prefix -> bytes per second: a slow mirror
 RATE = {'limit': HOSTS['githubRateLimit'], 'used': {}, 'reset': time.time() + 3600}
 ARCHIVE = ('.zip', '.7z', '.paf.exe', '.nupkg')
 STAMP = 1704067200  # 2024-01-01: every built archive entry gets this time, so sizes stay the same
@@ -791,7 +792,17 @@ class Handler(BaseHTTPRequestHandler):
         self.send_header('Content-Length', str(len(body)))
         self.end_headers()
         if self.command != 'HEAD':
-            self.wfile.write(body)
+            target = (host + unquote('/' + rest)).lower()
+            rate = next((r for prefix, r in SLOW.items() if target.startswith(prefix.lower())), 0)
+            try:
+                if not rate:
+                    self.wfile.write(body)
+                for i in range(0, len(body) if rate else 0, 1024):
+                    self.wfile.write(body[i:i + 1024])
+                    self.wfile.flush()
+                    time.sleep(1024.0 / rate)
+            except (BrokenPipeError, ConnectionResetError):
+                self.close_connection = True
 
     do_HEAD = do_GET
 

@@ -3579,7 +3579,7 @@ $script:EngineRecoveryKinds['txn-'] = {
     else {
         Write-EngineProgress -Status '중단된 업데이트를 이전 설치본으로 되돌리는 중' -Detail $name
         Undo-UpdateTransaction $journal
-        $Recovery.RecoveryNotices.Add('중단된 업데이트를 되돌렸습니다: ' + $name + ' (' + [string]$journal.InstallPath + ')')
+        Write-EngineLog ('rolled back the stopped update of ' + $name + ' (' + [string]$journal.InstallPath + ')')
     }
     Remove-UpdateItem $Path
 }
