@@ -2219,7 +2219,6 @@ $script:UpdateSelectorKeys = @('SourceType', 'Repo', 'WinGetPackageId', 'WinGetA
     'SelectHighestAssetVersion', 'InstallMode', 'UseInnounp', 'UseLessmsi', 'ForceExtract', 'InstallerExtract', 'MoveDirUp',
     'PromoteFolder', 'PreserveItems', 'DeleteItems', 'RenameOriginal', 'RenameTarget', 'CreateFolders', 'CleanInstall')
 $script:UpdateRecordKeys = @('LastTransactionId', 'LastUpdateUtc', 'ReleaseId', 'AssetFingerprint', 'SelectorFingerprint', 'SelectorChange')
-$script:UpdateNotRun = '취소되어 실행하지 않았습니다.'
 
 function Get-UpdateStrings {
     # A key's value as trimmed, non-empty strings (one string is a one-item list).
@@ -2700,7 +2699,7 @@ function Expand-UpdateInno {
     # innounp takes the files out of an Inno Setup installer; the program's files are those under {app}.
     # Returns the folder with them, '' when the file is no Inno Setup installer.
     param([string]$Innounp, [string]$File, [string]$Target, $State)
-    $run = Invoke-UpdateTool $Innounp @('-x', ('-d' + $Target), '-y', '-q', $File)
+    $run = Invoke-UpdateTool $Innounp @('-x', ('-d' + $Target), '-y', $File)
     if ($run.Exit -ne 0) {
         Write-EngineLog ('innounp: ' + (Get-UpdateToolTail $run.Output))
         return ''
