@@ -70,6 +70,22 @@ namespace PortableManager.Tests
         }
 
         [Fact]
+        public void ScheduledRunUpdatesBothProgramsAndAnswersABrokenSourceWithErrors()
+        {
+            // As RunScheduledUpdate sends it: the active managed rows, every question answered no.
+            Config("Direct", QuickView, Notely, "{'Name':'Vault','Repo':'closedorg/vault','AssetRegex':'*.zip','InstallPath':'Apps/Vault'}");
+            EngineResponse clean = Update(new[] { 0, 1 }, new[] { "QuickView", "Notely" }, false);
+            Assert.True(clean.Success, clean.Message);
+            Assert.False(EngineData.Boolean(clean.Data, "ErrorsOccurred", true));
+            Assert.Equal(new[] { "Updated", "Updated" }, EngineData.List(clean.Data, "Summary").Cast<IDictionary<string, object>>().Select(r => EngineData.String(r, "Status")).ToArray());
+            EngineResponse broken = Update(new[] { 0, 1, 2 }, new[] { "QuickView", "Notely", "Vault" }, false);
+            Assert.True(broken.Success, broken.Message);
+            Assert.True(EngineData.Boolean(broken.Data, "ErrorsOccurred", false));
+            Assert.False(EngineData.Boolean(broken.Data, "TransactionRecoveryRequired", true));
+            Assert.Contains("HTTP 403", UpdateBatchResult.FromResponse(broken, new[] { "Vault" }, false).Items.Single(i => i.Name == "Vault").Detail);
+        }
+
+        [Fact]
         public void CancelStopsADownloadAndWaitsForAnApplyToFinish()
         {
             Config("Direct", QuickView, Notely, "{'Name':'SlowPad','Repo':'slowworks/slowpad','AssetRegex':'*.zip','InstallPath':'Apps/SlowPad','CurrentVersion':'1.0.0'}");
