@@ -2642,7 +2642,9 @@ function Get-UpdateTool {
     param($Settings, [string]$Key, [string]$Caption, [string]$Default = '')
     $path = Find-UpdateTool $Settings $Key $Default
     if ($path.Length -eq 0) {
-        Stop-EngineAction -Message ($Caption + ' 도구를 찾을 수 없습니다. [설정 → 압축 도구]의 경로를 확인하세요: ' + ([string](Get-EngineValue $Settings $Key $Default)).Trim()) -ErrorCode 'ArchiveToolMissing'
+        $value = ([string](Get-EngineValue $Settings $Key $Default)).Trim()
+        if ($value.Length -eq 0) { $value = '(비어 있음)' }
+        Stop-EngineAction -Message ($Caption + ' 도구를 찾을 수 없습니다: ' + $value) -ErrorCode 'ArchiveToolMissing'
     }
     return $path
 }
