@@ -2651,22 +2651,24 @@ function Get-UpdateTool {
 
 function Test-UpdateArchive {
     # True when 7-Zip reads the file as an archive (its list runs without an error).
-    param([string]$SevenZip, [string]$File)
-    return (Invoke-UpdateTool $SevenZip @('l', '-y', '--', $File)).Exit -eq 0
+    param([string]$SevenZip, [string]$File, [string]$Password = '')
+    return (Invoke-UpdateTool $SevenZip @('l', '-y', ('-p' + $Password), '--', $File)).Exit -eq 0
 }
 
 function Expand-UpdateArchive {
     # Unpacks an archive into $Target: with Bandizip when its path is set (7-Zip when that fails), else 7-Zip.
-    param($Settings, [string]$SevenZip, [string]$File, [string]$Target, [string]$Name)
+    param($Settings, [string]$SevenZip, [string]$File, [string]$Target, [string]$Name, [string]$Password = '')
     $bandizip = Find-UpdateTool $Settings 'BandizipPath'
     if ($bandizip.Length -gt 0) {
-        $run = Invoke-UpdateTool $bandizip @('x', '-y', '-aoa', ('-o:' + $Target), $File)
+        $arguments = @('x', '-y', '-aoa', ('-o:' + $Target))
+        if ($Password.Length -gt 0) { $arguments += '-p:' + $Password }
+        $run = Invoke-UpdateTool $bandizip ($arguments + $File)
         if ($run.Exit -eq 0) { return }
         Write-EngineLog ('Bandizip failed (' + $Name + '), 7-Zip next: ' + (Get-UpdateToolTail $run.Output))
         Remove-UpdateItem $Target
         [void][IO.Directory]::CreateDirectory($Target)
     }
-    $run = Invoke-UpdateTool $SevenZip @('x', '-y', ('-o' + $Target), '--', $File)
+    $run = Invoke-UpdateTool $SevenZip @('x', '-y', ('-p' + $Password), ('-o' + $Target), '--', $File)
     if ($run.Exit -ne 0) {
         Stop-EngineAction -Message ('압축을 풀지 못했습니다 (' + $Name + '): ' + (Get-UpdateToolTail $run.Output)) -ErrorCode 'ArchiveToolFailed'
     }
@@ -2683,6 +2685,29 @@ function Get-UpdateInstallMode {
     if (Test-EngineFlag (Get-EngineValue $App 'UseLessmsi' $false)) { return 'Lessmsi' }
     if ((Test-UpdateSame $mode 'Archive') -or (Test-EngineFlag (Get-EngineValue $App 'ForceExtract' $false))) { return 'Archive' }
     return 'Auto'
+}
+
+function Get-UpdateArchivePassword {
+    # ArchivePasswordMode Page: the public password on the Website page, read again each time ("암호: x");
+    # Stored: ArchivePasswordProtected, protected for the Windows user. '' = none. Never logged or shown.
+    param($App)
+    $mode = Get-EngineText $App 'ArchivePasswordMode'
+    if (Test-UpdateSame $mode 'Page') {
+        $url = Get-EngineText $App 'WebsitePageUrl'
+        if ($url.Length -eq 0) { Stop-EngineAction -Message '압축 파일 암호를 읽을 Website 페이지 주소가 없습니다.' }
+        $text = ConvertTo-EnginePageText ([string](Invoke-EngineSourceRequest -Url $url -What 'Website 페이지 (압축 파일 암호)').Text)
+        $found = [regex]::Match($text, '(?im)^([^\n:]*(?:password|암호|비밀번호)[^\n:]*)[:：]\s*(\S+)')
+        if (-not $found.Success) { Stop-EngineAction -Message 'Website 페이지에서 압축 파일 암호를 찾지 못했습니다.' }
+        return $found.Groups[2].Value
+    }
+    if (Test-UpdateSame $mode 'Stored') {
+        $blob = Get-EngineText $App 'ArchivePasswordProtected'
+        if ($blob.Length -eq 0 -or -not (Test-EngineWindowsProtection)) { Stop-EngineAction -Message '저장된 압축 파일 암호를 읽을 수 없습니다. 프로그램 설정에서 암호를 다시 입력해 주세요.' }
+        $bytes = [System.Security.Cryptography.ProtectedData]::Unprotect([Convert]::FromBase64String($blob), $null,
+            [System.Security.Cryptography.DataProtectionScope]::CurrentUser)
+        return $script:EngineUtf8.GetString($bytes)
+    }
+    return ''
 }
 
 function Remove-UpdateInstallerTemp {
@@ -2772,7 +2797,7 @@ function Expand-UpdateAsset {
     else {
         # Archive, Auto with an archive's extension, and PortableApps packages: 7-Zip lists, then unpacks.
         $sevenZip = Get-UpdateTool $Settings '7ZipPath' '7-Zip'
-        if (-not (Test-UpdateArchive $sevenZip $File)) {
+        if (-not (Test-UpdateArchive $sevenZip $File $State.Password)) {
             Stop-EngineAction -Message ('압축 파일이 아니어서 풀지 않았습니다 (설치 폴더는 바뀌지 않았습니다): ' + $Name)
         }
         $groups = Get-UpdateZipGroups $File
@@ -2781,7 +2806,7 @@ function Expand-UpdateAsset {
             $run = Invoke-UpdateTool $sevenZip @('x', '-y', ('-o' + $out), '--', $File)
             if ($run.Exit -ne 0) { Stop-EngineAction -Message ('PortableApps 패키지를 7-Zip으로 풀지 못했습니다 (' + $Name + '): ' + (Get-UpdateToolTail $run.Output)) -ErrorCode 'ArchiveToolFailed' }
         }
-        else { Expand-UpdateArchive $Settings $sevenZip $File $out $Name }
+        else { Expand-UpdateArchive $Settings $sevenZip $File $out $Name $State.Password }
         if ($groups.Count -gt 0) {
             Resolve-UpdateDuplicates -App $App -Groups $groups -FileName $Name -Layer 'asset' -Root $out -State $State
             if ($State.Held.Length -gt 0) { return }
@@ -3390,8 +3415,9 @@ function Invoke-UpdateApp {
         else { $kept[$key] = [DBNull]::Value }
     }
     $state = @{ Count = 0; Dropped = (New-Object System.Collections.Generic.List[string]); Choices = (New-Object System.Collections.Generic.List[object])
-        Excluded = (New-Object System.Collections.Generic.List[string]); Held = '' }
+        Excluded = (New-Object System.Collections.Generic.List[string]); Held = ''; Password = '' }
     try {
+        $state.Password = Get-UpdateArchivePassword $App
         $downloads = [IO.Path]::Combine($work, 'download')
         $tree = [IO.Path]::Combine($work, 'tree')
         [void][IO.Directory]::CreateDirectory($downloads)
