@@ -2567,9 +2567,9 @@ function Save-UpdateAsset {
                 if (Test-UpdateSame ([Uri]::UnescapeDataString($item.FullName).Replace('\', '/')) $inside) { $entry = $item; break }
             }
             if ($null -eq $entry) { Stop-EngineAction -Message ('Chocolatey 패키지에 ' + $inside + ' 파일이 없습니다.') }
-            $input = $entry.Open()
+            $reader = $entry.Open()
             $output = [IO.File]::Create($path)
-            try { $input.CopyTo($output) } finally { $output.Dispose(); $input.Dispose() }
+            try { $reader.CopyTo($output) } finally { $output.Dispose(); $reader.Dispose() }
         }
         finally { $zip.Dispose() }
         Remove-UpdateItem $target
@@ -2844,8 +2844,8 @@ function Get-UpdateZipGroups {
             $hashes = @{}
             foreach ($entry in $entries) {
                 $memory = New-Object IO.MemoryStream
-                $input = $entry.Open()
-                try { $input.CopyTo($memory) } finally { $input.Dispose() }
+                $reader = $entry.Open()
+                try { $reader.CopyTo($memory) } finally { $reader.Dispose() }
                 $bytes = $memory.ToArray()
                 $sha = [System.Security.Cryptography.SHA256]::Create()
                 $hash = -join ($sha.ComputeHash($bytes) | ForEach-Object { $_.ToString('X2') })
