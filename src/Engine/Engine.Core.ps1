@@ -3183,9 +3183,9 @@ function Invoke-UpdateSafe {
         Remove-UpdateJournal $journalPath
         throw
     }
+    Write-EngineProgress -Status '설치 반영 중' -Detail $Job.Name
     Enter-EngineCommit
     try {
-        Write-EngineProgress -Status '설치 반영 중' -Detail $Job.Name
         try {
             $journal.Phase = 'Swapping'
             Write-UpdateJson $journalPath $journal
@@ -3229,9 +3229,9 @@ function Invoke-UpdateDirect {
     $journalPath = Get-UpdateJournalPath ('direct-' + $Job.Txn + '.json')
     $preserve = Get-UpdateStrings $Job.App 'PreserveItems'
     $placed = New-Object System.Collections.Generic.List[string]
+    Write-EngineProgress -Status '설치 반영 중' -Detail $Job.Name
     Enter-EngineCommit
     try {
-        Write-EngineProgress -Status '설치 반영 중' -Detail $Job.Name
         Write-UpdateJson $journalPath ([ordered]@{
             Kind = 'direct'; Id = $Job.Txn; AppId = [string](Get-EngineValue $Job.App 'Id' ''); Name = $Job.Name; InstallPath = $install
             Utc = [DateTime]::UtcNow.ToString('o')
