@@ -29,7 +29,7 @@ with open(os.path.join(DATA, 'hosts.json'), encoding='utf-8') as _f:
 BLOCK = list(HOSTS['block'])
 SLOW = HOSTS.get('slow', {})  # logical host/path prefix -> bytes per second: a slow mirror
 RATE = {'limit': HOSTS['githubRateLimit'], 'used': {}, 'reset': time.time() + 3600}
-ARCHIVE = ('.zip', '.7z', '.paf.exe', '.nupkg')
+ARCHIVE = ('.zip', '.7z', '.exe', '.nupkg')  # a folder named *.exe: a 7z self-extractor (.paf.exe, setup.exe)
 STAMP = 1704067200  # 2024-01-01: every built archive entry gets this time, so sizes stay the same
 TYPES = {'.zip': 'application/zip', '.7z': 'application/x-7z-compressed', '.exe': 'application/octet-stream',
          '.msi': 'application/x-msi', '.nupkg': 'application/octet-stream', '.json': 'application/json',
@@ -116,7 +116,7 @@ _built, _lock = {}, threading.RLock()
 
 def content(path, kind=None):
     """Bytes of a data entry: a file as it is; a folder is packed into a zip (.zip, .nupkg) or 7z
-    (.7z, .paf.exe) archive, or with 7z when it holds a .password file (an encrypted archive)."""
+    (.7z, .exe: a self-extracting installer 7-Zip opens) archive, or with 7z when it holds a .password file."""
     with _lock:
         if (path, kind) not in _built:
             _built[(path, kind)] = pack(path, kind) if os.path.isdir(path) else open(path, 'rb').read()
@@ -124,7 +124,7 @@ def content(path, kind=None):
 
 
 def pack(path, kind):
-    kind = kind or ('7z' if path.lower().endswith(('.7z', '.paf.exe')) else 'zip')
+    kind = kind or ('7z' if path.lower().endswith(('.7z', '.exe')) else 'zip')
     secret = os.path.join(path, '.password')
     password = open(secret, encoding='utf-8').read().strip() if os.path.exists(secret) else ''
     if kind == 'zip' and not password:

@@ -3750,6 +3750,418 @@ $script:EngineActions['downloadInstaller'] = $script:EngineActions['downloadInst
 # endregion
 
 # region Unpack
+# layoutTree (the folder picker of PromoteFolder), extractionTrial ("EXE 추출 시험"), recognizeInstall and
+# applyExternalInstall (an install this manager did not make). Downloading, unpacking and the layout are the
+# Update region's (Save-UpdateDownload, Save-UpdateAsset, Expand-UpdateAsset, Set-UpdateLayout): no installer
+# is ever run. Only applyExternalInstall writes config.json; layoutTree keeps its lists in
+# runtime\work\layout-cache, the rest is temporary.
+
+$script:UnpackFolderLimit = 4000
+$script:UnpackSampleCount = 20
+$script:UnpackScanLimit = 20000
+
+function Get-UnpackToolHint {
+    # Why an EXE looks like a helper beside the program (uninstaller, updater, …); '' for the program itself.
+    param([string]$Name)
+    $stem = [IO.Path]::GetFileNameWithoutExtension($Name)
+    if ($stem -match '(?i)^unins\d*$|uninst') { return '제거 프로그램' }
+    if ($stem -match '(?i)update') { return '업데이트 도구' }
+    if ($stem -match '(?i)crash|report|helper|elevat|setup|install') { return '도우미 프로그램' }
+    return ''
+}
+
+function Test-UnpackNamedLike {
+    # True when the file name holds the program name (letters and digits only, case-insensitive).
+    param([string]$Name, [string]$Product)
+    $word = ($Product -replace '[^\p{L}\p{Nd}]', '').ToLowerInvariant()
+    $stem = ([IO.Path]::GetFileNameWithoutExtension($Name) -replace '[^\p{L}\p{Nd}]', '').ToLowerInvariant()
+    return $word.Length -gt 0 -and $stem.Contains($word)
+}
+
+function Get-UnpackNames {
+    # The names of the files or folders right below a folder, in name order.
+    param([string]$Path, [switch]$Folders)
+    if ($Folders) { $items = [IO.Directory]::GetDirectories($Path) } else { $items = [IO.Directory]::GetFiles($Path) }
+    $names = [string[]]@($items | ForEach-Object { [IO.Path]::GetFileName($_) })
+    [Array]::Sort($names, [StringComparer]::OrdinalIgnoreCase)
+    return , $names
+}
+
+function Find-UnpackMainExe {
+    # The program's EXE below $Root as a relative path: the shallowest one named like the program that is no
+    # helper, else the only EXE that is no helper; '' when none stands out.
+    param([string]$Root, [string]$Product)
+    $exes = @([IO.Directory]::GetFiles($Root, '*', [IO.SearchOption]::AllDirectories) |
+        Where-Object { $_.EndsWith('.exe', [StringComparison]::OrdinalIgnoreCase) -and (Get-UnpackToolHint $_).Length -eq 0 } |
+        ForEach-Object { Get-UpdateRelative $Root $_ } | Sort-Object { $_.Split('\').Count }, { $_ })
+    foreach ($exe in $exes) { if (Test-UnpackNamedLike $exe $Product) { return $exe } }
+    if ($exes.Count -eq 1) { return $exes[0] }
+    return ''
+}
+
+function Test-UnpackManagerRecord {
+    # The app has a record of an install by this manager (AppStates.HasManagerRecord).
+    param($App)
+    if ((Get-EngineText $App 'LastTransactionId').Length -gt 0) { return $true }
+    $manifest = Get-EngineValue $App 'InstalledManifest' $null
+    if ($null -eq $manifest -or $manifest -is [string]) { return $false }
+    if ($manifest -is [System.Management.Automation.PSCustomObject]) {
+        # An object without Files is a record; with Files, one entry is needed.
+        if ($null -eq $manifest.PSObject.Properties['Files']) { return $true }
+        $manifest = $manifest.Files
+        if ($null -eq $manifest -or $manifest -is [string]) { return $false }
+    }
+    return @(@($manifest) | Where-Object { $null -ne $_ }).Count -gt 0
+}
+
+# ---- layoutTree ----------------------------------------------------------------------------------
+
+function New-UnpackTree {
+    # The folders below $Root as PromoteFolderTree.From reads them, parents before children. Conflicts: the
+    # names in a folder that are already at the top (Set-UpdateLayout refuses to promote those); ConflictsIfUp:
+    # the same once the single top folder is dropped.
+    param([string]$Root, [bool]$For, [bool]$Applied, [bool]$Skipped)
+    $topFiles = Get-UnpackNames $Root
+    $topFolders = Get-UnpackNames $Root -Folders
+    $top = @($topFiles) + @($topFolders)
+    $single = ''
+    $inSingle = @()
+    if ($topFiles.Count -eq 0 -and $topFolders.Count -eq 1) {
+        $single = $topFolders[0]
+        $path = [IO.Path]::Combine($Root, $single)
+        $inSingle = @(Get-UnpackNames $path) + @(Get-UnpackNames $path -Folders)
+    }
+    $folders = New-Object System.Collections.Generic.List[object]
+    $truncated = $false
+    $stack = New-Object System.Collections.Generic.Stack[string]
+    for ($i = $topFolders.Count - 1; $i -ge 0; $i--) { $stack.Push($topFolders[$i]) }
+    while ($stack.Count -gt 0) {
+        if ($folders.Count -ge $script:UnpackFolderLimit) { $truncated = $true; break }
+        $relative = $stack.Pop()
+        $full = Join-UpdatePath $Root $relative
+        $files = Get-UnpackNames $full
+        $subs = Get-UnpackNames $full -Folders
+        $names = @($files) + @($subs)
+        $ifUp = @()
+        if ($single.Length -gt 0 -and $relative.StartsWith($single + '\', [StringComparison]::OrdinalIgnoreCase)) {
+            $ifUp = @($names | Where-Object { $inSingle -contains $_ })
+        }
+        $folders.Add([ordered]@{
+            Path = $relative; Files = [int]$files.Count; Folders = [int]$subs.Count
+            Sample = @($files | Select-Object -First $script:UnpackSampleCount)
+            Conflicts = @($names | Where-Object { $top -contains $_ }); ConflictsIfUp = $ifUp
+        })
+        for ($i = $subs.Count - 1; $i -ge 0; $i--) { $stack.Push($relative + '\' + $subs[$i]) }
+    }
+    return [ordered]@{
+        MoveDirUp = $Applied; MoveDirUpSkipped = $Skipped; ForMoveDirUp = $For; Alternate = [ordered]@{}
+        RootFiles = @($topFiles | Select-Object -First $script:UnpackSampleCount); RootFileCount = [int]$topFiles.Count
+        FileCount = [int]([IO.Directory]::GetFiles($Root, '*', [IO.SearchOption]::AllDirectories).Count)
+        Folders = @($folders.ToArray()); Truncated = $truncated
+    }
+}
+
+function Get-UnpackLayout {
+    # The tree for one MoveDirUp setting: the move-up takes a single top folder's contents, as Set-UpdateLayout does.
+    param([string]$Tree, [bool]$MoveUp)
+    $entries = @(Get-UpdateEntries $Tree)
+    $single = $entries.Count -eq 1 -and [IO.Directory]::Exists($entries[0])
+    $root = $Tree
+    if ($MoveUp -and $single) { $root = $entries[0] }
+    return New-UnpackTree $root $MoveUp ($MoveUp -and $single) ($MoveUp -and -not $single)
+}
+
+$script:EngineActions['layoutTree'] = {
+    param($Request)
+    $app = Get-EngineValue $Request.Data 'App' $null
+    if ($null -eq $app) { Stop-EngineAction -Message '프로그램 설정이 없습니다.' }
+    $config = Read-EngineConfig
+    $settings = Get-EngineSettings $config
+    $name = Get-EngineText $app 'Name'
+    $kind = Get-EngineText $app 'SourceType' 'GitHub'
+    # A PortableApps package is always looked at with the move-up.
+    $portable = Test-UpdateSame $kind 'PortableApps'
+    $moveUp = $portable -or (Test-EngineFlag (Get-EngineValue $app 'MoveDirUp' $false))
+    Write-EngineProgress -Status '폴더 선택: 최신 버전 확인 중' -Detail $name
+    $source = Resolve-EngineSource -App $app -NeedAsset
+    if ($source.AssetError.Length -gt 0) { Stop-EngineAction -Message $source.AssetError }
+    if ($source.Assets.Count -eq 0) { Stop-EngineAction -Message '규칙에 맞는 받을 파일을 찾지 못했습니다.' }
+    # The list is kept per distribution file and the settings that decide how it unpacks.
+    $identity = New-Object System.Text.StringBuilder
+    foreach ($asset in $source.Assets) { [void]$identity.Append($asset.Name + '|' + $asset.Url + '|' + $asset.Size + '|' + $asset.Sha256 + "`n") }
+    foreach ($key in @('InstallMode', 'UseInnounp', 'UseLessmsi', 'ForceExtract', 'InstallerExtract', 'PortablePrepare', 'ChocolateyPayloadPath', 'ArchiveDuplicateChoice')) {
+        [void]$identity.Append($key + '=' + [string](Get-EngineValue $app $key '') + "`n")
+    }
+    $cache = [IO.Path]::Combine([IO.Path]::Combine([IO.Path]::Combine($script:EngineProjectRoot, 'runtime'), 'work'), 'layout-cache')
+    $cacheFile = [IO.Path]::Combine($cache, (Get-UpdateTextHash $identity.ToString()) + '.json')
+    $kept = $null
+    $bytes = [long]0
+    if (-not (Test-EngineFlag (Get-EngineValue $Request.Data 'Refresh' $false)) -and [IO.File]::Exists($cacheFile)) {
+        try { $kept = Read-UpdateJson $cacheFile } catch { $kept = $null }
+    }
+    if ($null -eq $kept) {
+        $work = Get-UpdateWorkFolder ('layout-' + [guid]::NewGuid().ToString('N'))
+        try {
+            $state = @{ Count = 0; Dropped = (New-Object System.Collections.Generic.List[string]); Choices = (New-Object System.Collections.Generic.List[object])
+                Excluded = (New-Object System.Collections.Generic.List[string]); Held = ''; Password = (Get-UpdateArchivePassword $app) }
+            $tree = [IO.Path]::Combine($work, 'tree')
+            $downloads = [IO.Path]::Combine($work, 'download')
+            [void][IO.Directory]::CreateDirectory($downloads)
+            $token = Get-EngineGitHubToken $settings
+            foreach ($asset in $source.Assets) {
+                $fileName = Get-UpdateFileName $asset
+                $file = Save-UpdateAsset -App $app -Asset $asset -Folder $downloads -Token $token -Detail ($name + '  |  ' + $fileName) -Kind 'layoutTransfer'
+                $bytes += (New-Object IO.FileInfo($file)).Length
+                Assert-EngineNotCancelled
+                Write-EngineProgress -Status '폴더 선택: 작업 폴더에 푸는 중' -Detail $fileName
+                Expand-UpdateAsset -App $app -Settings $settings -File $file -Name $fileName -Tree $tree -Work $work -State $state
+                if ($state.Held.Length -gt 0) { Stop-EngineAction -Message $state.Held }
+            }
+            if (@(Get-UpdateEntries $tree).Count -eq 0) { Stop-EngineAction -Message '받은 파일에서 설치할 파일이 나오지 않았습니다.' }
+            Write-EngineProgress -Status '폴더 선택: 폴더 목록 만드는 중' -Detail $name
+            $note = '설치 프로그램은 실행하지 않음'
+            if ($state.Dropped.Count -gt 0) { $note += ' · 설치 파일 내부 항목 제외: ' + ($state.Dropped.ToArray() -join ', ') }
+            $kept = [ordered]@{
+                Version = [string]$source.Version; SourceType = $kind; Assets = @($source.Assets | ForEach-Object { Get-UpdateFileName $_ })
+                Method = 'Extract'; MethodNote = $note; CheckedUtc = [DateTime]::UtcNow.ToString('yyyy-MM-ddTHH:mm:ssZ')
+                Off = (Get-UnpackLayout $tree $false); On = (Get-UnpackLayout $tree $true)
+            }
+            [void][IO.Directory]::CreateDirectory($cache)
+            Write-UpdateJson $cacheFile $kept
+            $kept = Read-UpdateJson $cacheFile
+        }
+        finally { Remove-UpdateItem $work }
+        $fromCache = $false
+    }
+    else { $fromCache = $true }
+    $pick = $kept.Off
+    $other = $kept.On
+    if ($moveUp) { $pick = $kept.On; $other = $kept.Off }
+    foreach ($one in @($pick, $other)) {
+        foreach ($key in @('Version', 'SourceType', 'Assets', 'Method', 'MethodNote', 'CheckedUtc')) { Set-EngineValue $one $key $kept.$key }
+        Set-EngineValue $one 'FromCache' $fromCache
+        Set-EngineValue $one 'DownloadedBytes' $bytes
+    }
+    if (-not $portable) { Set-EngineValue $pick 'Alternate' $other }
+    New-EngineResponse -Message '폴더 목록을 준비했습니다.' -Data ([ordered]@{ Tree = $pick })
+}
+
+# ---- extractionTrial -----------------------------------------------------------------------------
+
+$script:EngineActions['extractionTrial'] = {
+    param($Request)
+    $data = $Request.Data
+    $watch = [System.Diagnostics.Stopwatch]::StartNew()
+    $url = Get-EngineText $data 'Url'
+    if ($url.Length -eq 0) { Stop-EngineAction -Message '시험할 파일의 주소가 없습니다.' }
+    $name = Get-UpdateFileName @{ Name = (Get-EngineText $data 'FileName'); Url = $url }
+    $product = Get-EngineText $data 'ProductName'
+    $settings = Get-EngineSettings (Read-EngineConfig)
+    $trial = [ordered]@{
+        Outcome = 'NotExtractable'; Label = '풀 수 없음'; Detail = ''; File = $name; MainExe = ''; ExpectedFile = ''
+        UseInnounp = $false; UseLessmsi = $false; MoveDirUp = $false; Ms = 0; Notes = @()
+    }
+    $notes = New-Object System.Collections.Generic.List[string]
+    $work = Get-UpdateWorkFolder ('trial-' + [guid]::NewGuid().ToString('N'))
+    try {
+        $file = [IO.Path]::Combine($work, $name)
+        [void](Save-UpdateDownload -Url $url -Path $file -Status '설치 파일 받는 중' -Detail $name)
+        Assert-EngineNotCancelled
+        # The extractors as the editor can save them, in this order; the first that gives files wins.
+        $attempts = New-Object System.Collections.Generic.List[object]
+        $paf = $name.EndsWith('.paf.exe', [StringComparison]::OrdinalIgnoreCase)
+        $extension = [IO.Path]::GetExtension($name).ToLowerInvariant()
+        if ($extension -eq '.msi') { $attempts.Add(@{ Flag = 'UseLessmsi'; Key = 'LessmsiPath'; Default = 'Unpack\lessmsi\lessmsi.exe'; Tool = 'lessmsi' }) }
+        elseif ($extension -eq '.exe' -and -not $paf) { $attempts.Add(@{ Flag = 'UseInnounp'; Key = 'InnounpPath'; Default = ''; Tool = 'innounp' }) }
+        $attempts.Add(@{ Flag = ''; Key = '7ZipPath'; Default = ''; Tool = '7-Zip' })
+        $state = @{ Count = 0; Dropped = (New-Object System.Collections.Generic.List[string]); Choices = (New-Object System.Collections.Generic.List[object])
+            Excluded = (New-Object System.Collections.Generic.List[string]); Held = ''; Password = '' }
+        $tree = ''
+        $used = $null
+        $tried = New-Object System.Collections.Generic.List[string]
+        foreach ($attempt in $attempts) {
+            if ((Find-UpdateTool $settings $attempt.Key $attempt.Default).Length -eq 0) {
+                $notes.Add($attempt.Tool + ' 도구가 없어 시도하지 않았습니다.')
+                continue
+            }
+            Write-EngineProgress -Status ($attempt.Tool + '(으)로 풀어 보는 중') -Detail $name
+            $tried.Add($attempt.Tool)
+            $app = [pscustomobject]@{
+                Name = $product; InstallMode = 'Archive'; InstallerExtract = $true; UseInnounp = ($attempt.Flag -eq 'UseInnounp')
+                UseLessmsi = ($attempt.Flag -eq 'UseLessmsi'); ArchiveDuplicateChoice = (Get-EngineText $data 'ArchiveDuplicateChoice')
+            }
+            $candidate = [IO.Path]::Combine($work, 'tree-' + $attempt.Tool)
+            try { Expand-UpdateAsset -App $app -Settings $settings -File $file -Name $name -Tree $candidate -Work $work -State $state }
+            catch {
+                if (Test-UpdateCancelled $_) { throw }
+                Write-EngineLog ('TRIAL ' + $name + ' ' + $attempt.Tool + ': ' + $_.Exception.Message)
+                $notes.Add($attempt.Tool + '(으)로 풀지 못했습니다.')
+                continue
+            }
+            if ($state.Held.Length -gt 0) { break }
+            if (@(Get-UpdateEntries $candidate).Count -gt 0) { $tree = $candidate; $used = $attempt; break }
+        }
+        if ($state.Held.Length -gt 0) {
+            $trial.Outcome = 'Failed'; $trial.Label = '같은 경로의 파일 선택 필요'; $trial.Detail = $state.Held
+        }
+        elseif ($null -eq $used) {
+            $trial.Detail = '설치 프로그램을 실행하지 않고는 이 파일을 풀 수 없습니다 (' + ($tried.ToArray() -join ' · ') + '(으)로 열리지 않음).'
+            if ($tried.Count -eq 0) { $trial.Detail = '이 파일을 풀어 볼 도구(7-Zip · innounp · lessmsi)가 설정에 없습니다.' }
+        }
+        else {
+            $trial.UseInnounp = $used.Flag -eq 'UseInnounp'
+            $trial.UseLessmsi = $used.Flag -eq 'UseLessmsi'
+            if ($state.Dropped.Count -gt 0) { $notes.Add('설치 파일 내부 항목 제외: ' + ($state.Dropped.ToArray() -join ', ')) }
+            $promote = Get-EngineText $data 'PromoteFolder'
+            $moveUp = Test-EngineFlag (Get-EngineValue $data 'MoveDirUp' $false)
+            $entries = @(Get-UpdateEntries $tree)
+            # Everything in one top folder: the result needs the one-level move-up.
+            if ($promote.Length -eq 0 -and $entries.Count -eq 1 -and [IO.Directory]::Exists($entries[0])) { $moveUp = $true }
+            try {
+                $root = Set-UpdateLayout ([pscustomobject]@{ MoveDirUp = $moveUp; PromoteFolder = $promote }) $tree
+                [void](Remove-UpdateListed $root ((Get-UpdateStrings $data 'DeleteItems') + $state.Excluded.ToArray()))
+                $trial.MoveDirUp = $moveUp -and $root -ne $tree
+                $count = [IO.Directory]::GetFiles($root, '*', [IO.SearchOption]::AllDirectories).Count
+                $main = ''
+                if ($count -gt 0) { $main = Find-UnpackMainExe $root $product }
+                if ($count -eq 0) {
+                    $trial.Outcome = 'Failed'; $trial.Label = '풀린 파일 없음'; $trial.Detail = $used.Tool + '(으)로 풀었지만 남는 파일이 없습니다.'
+                }
+                elseif ($main.Length -gt 0) {
+                    $trial.Outcome = 'MainExe'; $trial.Label = '실행 파일 찾음'; $trial.MainExe = $main; $trial.ExpectedFile = $main
+                    $trial.Detail = $used.Tool + "(으)로 풀어 실행 파일 '" + $main + "'을(를) 찾았습니다 (파일 " + $count + '개).'
+                }
+                else {
+                    $trial.Outcome = 'Extracted'; $trial.Label = '풀림'
+                    $trial.Detail = $used.Tool + '(으)로 풀었습니다 (파일 ' + $count + '개). 프로그램 실행 파일은 직접 확인하세요.'
+                }
+            }
+            catch {
+                if (Test-UpdateCancelled $_) { throw }
+                $trial.Outcome = 'Failed'; $trial.Label = '배치 규칙 실패'; $trial.Detail = $_.Exception.Message
+            }
+        }
+    }
+    finally { Remove-UpdateItem $work }
+    $trial.Notes = @($notes.ToArray())
+    $trial.Ms = [int]$watch.ElapsedMilliseconds
+    Write-EngineLog ('TRIAL ' + $name + ': ' + $trial.Outcome + ' ' + $trial.MainExe)
+    New-EngineResponse -Message $trial.Label -Data ([ordered]@{ ExtractTrial = $trial })
+}
+
+# ---- recognizeInstall and applyExternalInstall ---------------------------------------------------
+
+function Read-UnpackExe {
+    # One EXE's version resource (never run): the fields RecognizeScan reads.
+    param([string]$Root, [string]$Path, [string]$Product)
+    $relative = Get-UpdateRelative $Root $Path
+    $hint = Get-UnpackToolHint $Path
+    $kind = 'Program'
+    if ($hint.Length -gt 0) { $kind = 'Tool' }
+    elseif (Test-UnpackNamedLike $Path $Product) { $hint = '프로그램 이름과 같은 파일' }
+    $item = [ordered]@{
+        RelativePath = $relative; FileDescription = ''; ProductName = ''; FileVersion = ''; ProductVersion = ''; Version = ''; Field = ''
+        Readable = $false; Error = ''; Kind = $kind; Hint = $hint; Length = [long]0
+    }
+    try {
+        $item.Length = [long](New-Object IO.FileInfo($Path)).Length
+        $info = [System.Diagnostics.FileVersionInfo]::GetVersionInfo($Path)
+        $item.FileDescription = ([string]$info.FileDescription).Trim()
+        $item.ProductName = ([string]$info.ProductName).Trim()
+        $item.FileVersion = ([string]$info.FileVersion).Trim()
+        $item.ProductVersion = ([string]$info.ProductVersion).Trim()
+        $item.Readable = $true
+    }
+    catch { $item.Error = $_.Exception.Message }
+    # The version as Get-UpdateExeVersion reads it: FileVersion first, then ProductVersion.
+    foreach ($field in @('FileVersion', 'ProductVersion')) {
+        $text = $item[$field] -replace '\s*,\s*', '.'
+        if ($item.Version.Length -eq 0 -and $text -match '^\d') { $item.Version = $text; $item.Field = $field }
+    }
+    return $item
+}
+
+$script:EngineActions['recognizeInstall'] = {
+    param($Request)
+    $app = Get-EngineValue $Request.Data 'App' $null
+    $setting = Get-EngineText $app 'InstallPath'
+    if ($setting.Length -eq 0) { Stop-EngineAction -Message '설치 경로가 비어 있습니다.' }
+    Write-EngineProgress -Status '기존 폴더 읽는 중 (실행 파일의 버전 정보만 읽음 · 실행 · 변경 · 다운로드 없음)'
+    $root = Resolve-EnginePath ([Environment]::ExpandEnvironmentVariables($setting))
+    $product = Get-EngineText $app 'Name'
+    $candidates = New-Object System.Collections.Generic.List[object]
+    $unreadable = New-Object System.Collections.Generic.List[string]
+    $scan = [ordered]@{
+        Root = $root; FolderState = ''; FileCount = 0; Truncated = $false; Unreadable = @(); Candidates = @()
+        CurrentVersion = (Get-EngineText $app 'CurrentVersion'); ManagerRecord = (Test-UnpackManagerRecord $app)
+    }
+    if (-not [IO.Directory]::Exists($root)) { $scan.FolderState = 'Missing' }
+    else {
+        $queue = New-Object System.Collections.Generic.Queue[string]
+        $queue.Enqueue($root)
+        $count = 0
+        while ($queue.Count -gt 0 -and -not $scan.Truncated) {
+            $folder = $queue.Dequeue()
+            try {
+                $files = [IO.Directory]::GetFiles($folder)
+                $subs = [IO.Directory]::GetDirectories($folder)
+            }
+            catch {
+                if ($folder -eq $root) { $scan.FolderState = 'Unreadable' } else { $unreadable.Add((Get-UpdateRelative $root $folder)) }
+                continue
+            }
+            [Array]::Sort($files, [StringComparer]::OrdinalIgnoreCase)
+            [Array]::Sort($subs, [StringComparer]::OrdinalIgnoreCase)
+            foreach ($file in $files) {
+                if (++$count -gt $script:UnpackScanLimit) { $scan.Truncated = $true; $count--; break }
+                if (($count % 500) -eq 0) { Assert-EngineNotCancelled }
+                if ($file.EndsWith('.exe', [StringComparison]::OrdinalIgnoreCase)) { $candidates.Add((Read-UnpackExe $root $file $product)) }
+            }
+            foreach ($sub in $subs) { $queue.Enqueue($sub) }
+        }
+        $scan.FileCount = [int]$count
+        if ($scan.FolderState.Length -eq 0 -and $count -eq 0) { $scan.FolderState = 'Empty' }
+    }
+    $scan.Unreadable = @($unreadable.ToArray())
+    $scan.Candidates = @($candidates.ToArray())
+    New-EngineResponse -Message ('실행 파일 ' + $candidates.Count + '개를 찾았습니다.') -Data $scan
+}
+
+$script:EngineActions['applyExternalInstall'] = {
+    param($Request)
+    Invoke-EngineLocked {
+        $data = $Request.Data
+        $config = Read-EngineConfig
+        $apps = Get-EngineList $config 'Apps'
+        $index = -1
+        [void][int]::TryParse([string](Get-EngineValue $data 'Index' ''), [ref]$index)
+        $expectedId = Get-EngineText $data 'ExpectedId'
+        if ($index -lt 0 -or $index -ge $apps.Count -or $apps[$index] -isnot [System.Management.Automation.PSCustomObject] -or
+            -not (Test-UpdateSame (Get-EngineText $apps[$index] 'Name') (Get-EngineText $data 'ExpectedName')) -or
+            ($expectedId.Length -gt 0 -and -not (Test-UpdateSame (Get-EngineText $apps[$index] 'Id') $expectedId))) {
+            Stop-EngineAction -Message '기록할 프로그램이 바뀌었습니다. 목록을 새로고침한 뒤 다시 시도해주세요.'
+        }
+        $app = $apps[$index]
+        if (Test-UnpackManagerRecord $app) {
+            Stop-EngineAction -Message '이 프로그램은 이 관리자가 설치한 기록이 있어 기존 폴더 인식으로 바꾸지 않습니다(설치 기록과 파일은 그대로).'
+        }
+        $version = Get-EngineText $data 'Version'
+        if ($version.Length -eq 0 -or $version.Length -gt 64) { Stop-EngineAction -Message '버전은 1~64자로 입력하세요.' }
+        $source = Get-EngineText $data 'Source'
+        if (@('Exe', 'Manual') -cnotcontains $source) { Stop-EngineAction -Message ('알 수 없는 버전 근거입니다: ' + $source) }
+        $field = ''
+        if ($source -eq 'Exe') { $field = Get-EngineText $data 'Field' }
+        $record = [ordered]@{
+            Source = $source; ExePath = (Get-EngineText $data 'ExePath'); Field = $field; Version = $version
+            Utc = [DateTime]::UtcNow.ToString('yyyy-MM-ddTHH:mm:ssZ')
+        }
+        Set-EngineValue $app 'ExternalInstall' $record
+        Set-EngineValue $app 'CurrentVersion' $version
+        Write-EngineConfig $config
+        New-EngineResponse -Message '기존 프로그램 인식을 기록했습니다.' -Data ([ordered]@{ ExternalInstall = $record })
+    }
+}
+
 # endregion
 
 # region Search
