@@ -763,7 +763,9 @@ class Handler(BaseHTTPRequestHandler):
             r = route(self.command, scheme, host.lower(), unquote('/' + rest), split.query, headers)
         except Exception as e:  # a data fault shows as a server error, never as a stopped server
             r = 500, {'Content-Type': TYPES['.txt']}, ('stub error: %s\n' % e).encode('utf-8')
-        line = '%s %s://%s/%s%s -> %%s%s' % (self.command, scheme, host, rest, '?' + split.query if split.query else '',
+        # A percent-encoded path or query is doubled here, so the status can be formatted in below.
+        line = '%s %s://%s/%s%s -> %%s%s' % (self.command, scheme, host, rest.replace('%', '%%'),
+                                           ('?' + split.query if split.query else '').replace('%', '%%'),
                                            ' (auth)' if 'Authorization' in headers else '')
         if r is None:
             self.note(line % 'no answer')

@@ -477,6 +477,1088 @@ function Invoke-EngineWebRequest {
 # endregion
 
 # region Search
+# Finding a program in the outside sources and turning a hit into a draft entry; all read-only, nothing
+# is saved. searchPrograms asks the seven sources at once (one runspace each) and reports each source as
+# it ends (Kind "searchProvider"); searchProvider asks one. A source that refuses automatic lookup
+# (HTTP 403/406) is reported as such and never worked around. prepareCandidate reads the chosen hit's
+# source again and builds the draft; getGitHubReleaseAssets, sourceForgeAutoConfig, chocolateyAnalyze
+# and aggregatorAutoConfig fill the editor from one source. WinGet is read from the microsoft/winget-pkgs
+# repository and Scoop from its bucket repositories, as the checks read them.
+
+$script:SearchProviderNames = @('GitHub', 'WinGet', 'Scoop', 'PortableApps', 'SourceForge', 'FileHorse', 'Chocolatey')
+$script:SearchScoopBuckets = [ordered]@{ main = 'ScoopInstaller/Main'; extras = 'ScoopInstaller/Extras'; versions = 'ScoopInstaller/Versions' }
+$script:SearchVersionPattern = '(?<version>\d+(?:\.\d+)+)'
+
+function Get-SearchStatusText {
+    param([int]$StatusCode)
+    switch ($StatusCode) {
+        403 { return 'HTTP 403 Forbidden' }
+        404 { return 'HTTP 404 Not Found' }
+        406 { return 'HTTP 406 Not Acceptable' }
+        429 { return 'HTTP 429 Too Many Requests' }
+        default { return 'HTTP ' + $StatusCode }
+    }
+}
+
+function Get-SearchWeb {
+    # GET of a logical URL that must answer 200. A refusal (403/406) throws "… 조회가 거부되었습니다(HTTP 403
+    # Forbidden)", which the C# recognises as a refusal; -AllowMissing turns a 404 into $null.
+    param([string]$Uri, [string]$Label, [string]$Token = '', [string]$Method = 'GET', [switch]$AllowMissing)
+    try { $response = Invoke-EngineWebRequest -Uri $Uri -Method $Method -Token $Token -TimeoutSec 30 }
+    catch { throw ($Label + ' 연결 실패: ' + $_.Exception.Message) }
+    $code = [int]$response.StatusCode
+    if ($code -ge 200 -and $code -lt 300) { return $response }
+    if ($code -eq 404 -and $AllowMissing) { return $null }
+    $status = Get-SearchStatusText $code
+    if ($code -eq 403 -and [string]$response.Headers['X-RateLimit-Remaining'] -eq '0') {
+        throw ($Label + ' 조회가 거부되었습니다(' + $status + ') · GitHub API 사용 한도를 넘었습니다. 잠시 후 다시 시도하거나 설정에서 GitHub 토큰을 등록하세요.')
+    }
+    if ($code -eq 403 -or $code -eq 406) { throw ($Label + ' 조회가 거부되었습니다(' + $status + ') · 사이트가 자동 조회를 막았습니다.') }
+    if ($code -eq 404) { throw ($Label + '을(를) 찾을 수 없습니다(' + $status + ').') }
+    throw ($Label + ' 조회 실패(' + $status + ').')
+}
+
+function Test-SearchRefusal {
+    param([string]$Message)
+    return [regex]::IsMatch([string]$Message, 'HTTP 40[36]\b')
+}
+
+function Get-SearchErrorText {
+    param($ErrorRecord)
+    $exception = $ErrorRecord.Exception
+    while ($exception -is [System.Management.Automation.MethodInvocationException] -and $null -ne $exception.InnerException) {
+        $exception = $exception.InnerException
+    }
+    return [string]$exception.Message
+}
+
+function Get-SearchGitHubToken {
+    # The token the settings name: the environment variable in GitHubTokenEnv, then the portable token file.
+    try { $settings = Get-EngineValue (Read-EngineConfig) 'Settings' }
+    catch { return '' }
+    $variable = ([string](Get-EngineValue $settings 'GitHubTokenEnv' '')).Trim()
+    if ($variable.Length -gt 0) {
+        $value = [string][Environment]::GetEnvironmentVariable($variable)
+        if ($value.Trim().Length -gt 0) { return $value.Trim() }
+    }
+    $file = ([string](Get-EngineValue $settings 'GitHubTokenFile' '')).Trim()
+    if ([string](Get-EngineValue $settings 'GitHubTokenStorage' '') -eq 'Portable' -and $file.Length -gt 0) {
+        $path = Resolve-EnginePath $file
+        if ([System.IO.File]::Exists($path)) { return ([System.IO.File]::ReadAllText($path)).Trim() }
+    }
+    return ''
+}
+
+function ConvertTo-SearchKey {
+    param([string]$Text)
+    return ([string]$Text).ToLowerInvariant() -replace '[^\p{L}\p{Nd}]', ''
+}
+
+function Get-SearchMatch {
+    # How well a hit's name matches the query: 0 정확, 1 높음, 2 보통, 3 관련 (found only in its description);
+    # $null when the query's words are not in it at all.
+    param([string]$Query, [string]$Name, [string]$Id = '', [string]$Text = '')
+    $key = ConvertTo-SearchKey $Query
+    if ($key.Length -eq 0) { return $null }
+    $nameKey = ConvertTo-SearchKey $Name
+    $tailKey = ConvertTo-SearchKey (([string]$Id).Split('/')[-1])
+    $words = @(([string]$Query).ToLowerInvariant().Split(' ', [System.StringSplitOptions]::RemoveEmptyEntries))
+    $inName = ([string]$Name + ' ' + [string]$Id).ToLowerInvariant()
+    $inAll = $inName + ' ' + ([string]$Text).ToLowerInvariant()
+    if ($key -eq $nameKey -or $key -eq $tailKey) { return @{ Score = 0; Label = '정확' } }
+    if (($nameKey.Length -gt 0 -and $nameKey.StartsWith($key)) -or ($tailKey.Length -gt 0 -and $tailKey.StartsWith($key))) { return @{ Score = 1; Label = '높음' } }
+    if (@($words | Where-Object { -not $inName.Contains($_) }).Count -eq 0 -or $nameKey.Contains($key)) { return @{ Score = 2; Label = '보통' } }
+    if (@($words | Where-Object { -not $inAll.Contains($_) }).Count -eq 0) { return @{ Score = 3; Label = '관련' } }
+    return $null
+}
+
+function New-SearchRow {
+    # One search row (engine-sources.md §3.3); $Extra holds what prepareCandidate needs again.
+    param([string]$Provider, [string]$Query, [string]$Name, [string]$Id, [string]$Version = '', [string]$SourceUrl = '',
+        [string]$Text = '', [int]$Penalty = 0, [int]$Confidence = 1, $Extra = $null, [string]$MatchName = $Name)
+    $match = Get-SearchMatch -Query $Query -Name $MatchName -Id $Id -Text $Text
+    if ($null -eq $match) { return $null }
+    $row = [ordered]@{
+        Provider = $Provider; Name = $Name; Id = $Id; Version = $Version; MatchLabel = $match.Label; SourceUrl = $SourceUrl
+        VariantLabel = ''; VariantChild = $false; Score = [int]($match.Score * 10 + $Penalty); MatchScore = [int]$match.Score
+        SourceConfidence = $Confidence; ProviderRank = 0
+    }
+    if ($null -ne $Extra) { foreach ($key in @($Extra.Keys)) { $row[$key] = $Extra[$key] } }
+    return $row
+}
+
+function Compare-SearchVersion {
+    # -1, 0 or 1 by the dotted numbers; at equal numbers a release is above a pre-release (2.6.0 > 2.6.0-beta.1).
+    param([string]$A, [string]$B)
+    $left = [regex]::Match([string]$A, '\d+(?:\.\d+)*')
+    $right = [regex]::Match([string]$B, '\d+(?:\.\d+)*')
+    if (-not $left.Success -or -not $right.Success) { return [Math]::Sign([int]$left.Success - [int]$right.Success) }
+    $l = @($left.Value.Split('.') | ForEach-Object { [long]$_ })
+    $r = @($right.Value.Split('.') | ForEach-Object { [long]$_ })
+    for ($i = 0; $i -lt [Math]::Max($l.Count, $r.Count); $i++) {
+        $x = 0; $y = 0
+        if ($i -lt $l.Count) { $x = $l[$i] }
+        if ($i -lt $r.Count) { $y = $r[$i] }
+        if ($x -ne $y) { return [Math]::Sign($x - $y) }
+    }
+    $leftPre = Test-SearchPreRelease ([string]$A).Substring($left.Index + $left.Length)
+    $rightPre = Test-SearchPreRelease ([string]$B).Substring($right.Index + $right.Length)
+    return [Math]::Sign([int]$rightPre - [int]$leftPre)
+}
+
+function Test-SearchPreRelease {
+    param([string]$Text)
+    $plain = [regex]::Replace([string]$Text, '(?i)\.(zip|7z|rar|exe|msi|gz|tgz|xz|bz2)$', '')
+    return [regex]::IsMatch($plain, '(?i)(?<![a-z])(alpha|beta|rc\d*|pre|preview|dev|nightly|canary|insider)(?![a-z])')
+}
+
+function Get-SearchVersionText {
+    # The first dotted version in a name ("QuickView-2.5.0-win64.zip" → 2.5.0); a lone number after v counts too.
+    param([string]$Text)
+    $found = [regex]::Match([string]$Text, '\d+(?:\.\d+)+')
+    if ($found.Success) { return $found.Value }
+    $found = [regex]::Match([string]$Text, '(?i)(?<![a-z0-9])v?(\d+)(?![\d.])')
+    if ($found.Success) { return $found.Groups[1].Value }
+    return ''
+}
+
+function Get-SearchFileKind {
+    # What a download file is, from its name: Kind/KindLabel, Architecture, and why it is not usable (Blockers).
+    param([string]$Name)
+    $lower = ([string]$Name).ToLowerInvariant()
+    $kind = 'Other'; $label = '기타 파일'; $blockers = @()
+    if ($lower -match '\.(sha\d*|md5|sig|asc|sum|txt)$' -or $lower -match 'checksum') { $kind = 'Checksum'; $label = '체크섬·서명'; $blockers += '체크섬·서명 파일' }
+    elseif ($lower -match '(^|[-_.])(src|source)([-_.]|$)') { $kind = 'Source'; $label = '소스 코드'; $blockers += '소스 코드' }
+    elseif ($lower -match '\.(tar\.gz|tgz|tar\.xz|tar\.bz2|deb|rpm|dmg|pkg|appimage)$' -or $lower -match '(linux|macos|osx|darwin|[-_.]mac[-_.])') { $kind = 'OtherOs'; $label = '다른 운영체제용'; $blockers += '다른 운영체제용 파일' }
+    elseif ($lower.EndsWith('.paf.exe')) { $kind = 'Paf'; $label = 'PortableApps 설치 파일' }
+    elseif ($lower.EndsWith('.msi')) { $kind = 'Msi'; $label = 'MSI 설치 파일' }
+    elseif ($lower.EndsWith('.exe')) {
+        if ($lower -match '(setup|install)') { $kind = 'Installer'; $label = '설치 프로그램' }
+        elseif ($lower -match 'portable') { $kind = 'Portable'; $label = '휴대용 실행 파일' }
+        else { $kind = 'Exe'; $label = '실행 파일' }
+    }
+    elseif ($lower -match '\.(zip|7z|rar)$') {
+        if ($lower -match '(setup|install)') { $kind = 'Archive'; $label = '압축 파일(설치 프로그램 포함)' }
+        elseif ($lower -match 'portable') { $kind = 'Portable'; $label = '휴대용 압축 파일' }
+        else { $kind = 'Archive'; $label = '압축 파일' }
+    }
+    else { $blockers += '프로그램 파일이 아님' }
+    $architecture = ''
+    if ($lower -match '(arm64|aarch64)') { $architecture = 'arm64' }
+    elseif ($lower -match '(x64|x86_64|win64|amd64|64[-_ ]?bit)') { $architecture = 'x64' }
+    elseif ($lower -match '(x86|win32|i[36]86|32[-_ ]?bit)') { $architecture = 'x86' }
+    elseif ($lower -match '(?<![a-z])arm(?![a-z])') { $architecture = 'arm' }
+    $scores = @{ Portable = 50; Archive = 40; Exe = 30; Installer = 20; Msi = 15; Paf = 10 }
+    $score = 0
+    if ($scores.ContainsKey($kind)) { $score = $scores[$kind] }
+    switch ($architecture) { 'x64' { $score += 5 } '' { $score += 3 } 'x86' { $score += 1 } default { $score -= 5 } }
+    return [ordered]@{
+        Kind = $kind; KindLabel = $label; Architecture = $architecture; Blockers = @($blockers); Score = $score
+        Usable = ($blockers.Count -eq 0); Installer = (@('Installer', 'Msi', 'Paf') -contains $kind)
+        PreRelease = (Test-SearchPreRelease $Name)
+    }
+}
+
+function Get-SearchKindReasons {
+    param($Kind)
+    $reasons = @($Kind.KindLabel)
+    if ($Kind.Architecture) { $reasons += $Kind.Architecture }
+    return $reasons
+}
+
+function ConvertTo-SearchVersionRule {
+    # A regex for the whole text with its version generalised: "QuickView-2.5.0-win64.zip" gives
+    # ^QuickView-(?<version>\d+(?:\.\d+)+)-win64\.zip$. Without the version in it the text stays literal.
+    param([string]$Text, [string]$Version)
+    $escaped = [regex]::Escape([string]$Text)
+    if ($Version) {
+        $at = ([string]$Text).IndexOf($Version)
+        if ($at -ge 0) {
+            $pattern = $script:SearchVersionPattern
+            if ($Version -notmatch '\.') { $pattern = '(?<version>\d+)' }
+            $escaped = [regex]::Escape($Text.Substring(0, $at)) + $pattern + [regex]::Escape($Text.Substring($at + $Version.Length))
+        }
+    }
+    return '^' + $escaped + '$'
+}
+
+function Get-SearchHtmlText {
+    param([string]$Html)
+    return ([System.Net.WebUtility]::HtmlDecode(([regex]::Replace([string]$Html, '<[^>]+>', ' '))) -replace '\s+', ' ').Trim()
+}
+
+function Get-SearchLinks {
+    # The <a href> links of a page as absolute URLs, with their text.
+    param([string]$Html, [string]$BaseUrl)
+    $links = New-Object System.Collections.ArrayList
+    foreach ($found in [regex]::Matches([string]$Html, '(?is)<a\s[^>]*?href\s*=\s*["''](?<href>[^"''#]+)["''][^>]*>(?<text>.*?)</a>')) {
+        $href = [System.Net.WebUtility]::HtmlDecode($found.Groups['href'].Value.Trim())
+        try { $url = (New-Object Uri(([Uri]$BaseUrl), $href)).AbsoluteUri } catch { continue }
+        [void]$links.Add([ordered]@{ Url = $url; Href = $href; Text = (Get-SearchHtmlText $found.Groups['text'].Value) })
+    }
+    return , $links.ToArray()
+}
+
+function Get-SearchSourceForgeListing {
+    # The rows of a SourceForge Files page: Name, Folder (bool), Date, Size.
+    param([string]$Html)
+    $rows = New-Object System.Collections.ArrayList
+    foreach ($found in [regex]::Matches([string]$Html, '(?is)<tr\s+title="(?<name>[^"]*)"\s+class="(?<kind>file|folder)\b[^"]*"[^>]*>(?<row>.*?)</tr>')) {
+        $row = $found.Groups['row'].Value
+        $date = [regex]::Match($row, '<abbr\s+title="(?<d>\d{4}-\d{2}-\d{2})')
+        $size = [regex]::Match($row, 'headers="files_size_h"[^>]*>(?<s>[^<]*)<')
+        [void]$rows.Add([ordered]@{
+            Name = [System.Net.WebUtility]::HtmlDecode($found.Groups['name'].Value); Folder = ($found.Groups['kind'].Value -eq 'folder')
+            Date = $date.Groups['d'].Value; Size = $size.Groups['s'].Value.Trim()
+        })
+    }
+    return , $rows.ToArray()
+}
+
+function ConvertTo-SearchPathUrl {
+    # Each segment of a path escaped for a URL ("QuickView Portable/x" → "QuickView%20Portable/x").
+    param([string]$Path)
+    return (@(([string]$Path).Trim('/').Split('/') | Where-Object { $_ } | ForEach-Object { [Uri]::EscapeDataString($_) }) -join '/')
+}
+
+function Get-SearchDraftInstallPath {
+    # DefaultAppDir (relative stays relative) joined with a folder name made from the program name.
+    param([string]$Name)
+    $folder = -join @(([string]$Name).Trim().ToCharArray() | ForEach-Object { if ([int]$_ -lt 32 -or '<>:"/\|?*'.IndexOf($_) -ge 0) { '_' } else { $_ } })
+    $folder = $folder.TrimEnd('.', ' ')
+    $base = 'Apps'
+    try { $base = ([string](Get-EngineValue (Get-EngineValue (Read-EngineConfig) 'Settings') 'DefaultAppDir' 'Apps')).Trim() } catch { }
+    if ($base.Length -eq 0 -or $folder.Length -eq 0) { return '' }
+    return $base.TrimEnd('\', '/') + '\' + $folder
+}
+
+function Find-SearchGitHub {
+    param([string]$Query, [string]$Token)
+    $uri = 'https://api.github.com/search/repositories?q=' + [Uri]::EscapeDataString($Query + ' in:name,description') + '&per_page=10'
+    $found = (Get-SearchWeb -Uri $uri -Label 'GitHub 저장소 검색' -Token $Token).Text | ConvertFrom-Json
+    $rows = @()
+    foreach ($item in @($found.items)) {
+        $penalty = 0
+        if ($item.fork -eq $true) { $penalty += 3 }
+        if ($item.archived -eq $true) { $penalty += 3 }
+        $row = New-SearchRow -Provider 'GitHub' -Query $Query -Name ([string]$item.name) -Id ([string]$item.full_name) `
+            -SourceUrl ([string]$item.html_url) -Text ([string]$item.description) -Penalty $penalty -Confidence 0 `
+            -Extra ([ordered]@{ Repo = [string]$item.full_name; Description = [string]$item.description; Stars = [int]$item.stargazers_count })
+        if ($null -ne $row) { $rows += $row }
+    }
+    return @{ Rows = $rows; Notes = @() }
+}
+
+function Get-SearchWinGetPackages {
+    # Every package of microsoft/winget-pkgs from its tree: Id, Folder (manifests/…/{Id parts}) and its
+    # version folders.
+    param([string]$Token)
+    $tree = (Get-SearchWeb -Uri 'https://api.github.com/repos/microsoft/winget-pkgs/git/trees/master?recursive=1' -Label 'WinGet 저장소(microsoft/winget-pkgs)' -Token $Token).Text | ConvertFrom-Json
+    $packages = @{}
+    foreach ($item in @($tree.tree)) {
+        $found = [regex]::Match([string]$item.path, '^(?<folder>manifests/[^/]+/.+)/(?<version>[^/]+)/(?<id>[^/]+)\.yaml$')
+        if ($item.type -ne 'blob' -or -not $found.Success -or $found.Groups['id'].Value -match '\.(installer|locale\..+)$') { continue }
+        $id = $found.Groups['id'].Value
+        if (-not $packages.ContainsKey($id)) { $packages[$id] = @{ Id = $id; Folder = $found.Groups['folder'].Value; Versions = @() } }
+        $packages[$id].Versions += $found.Groups['version'].Value
+    }
+    return $packages
+}
+
+function Get-SearchWinGetLatest {
+    param($Package)
+    $latest = ''
+    foreach ($version in $Package.Versions) { if ($latest -eq '' -or (Compare-SearchVersion $version $latest) -gt 0) { $latest = $version } }
+    return $latest
+}
+
+function Get-SearchYamlValue {
+    param([string]$Yaml, [string]$Key)
+    $found = [regex]::Match([string]$Yaml, '(?m)^' + $Key + ':\s*(?<v>.*?)\s*$')
+    return $found.Groups['v'].Value.Trim("'", '"')
+}
+
+function Find-SearchWinGet {
+    param([string]$Query, [string]$Token)
+    $packages = Get-SearchWinGetPackages -Token $Token
+    $words = @($Query.ToLowerInvariant().Split(' ', [System.StringSplitOptions]::RemoveEmptyEntries))
+    $hits = @($packages.Values | Where-Object { $id = $_.Id.ToLowerInvariant(); @($words | Where-Object { -not $id.Contains($_) }).Count -eq 0 } | Sort-Object { $_.Id } | Select-Object -First 8)
+    $rows = @(); $notes = @(); $refusals = @()
+    foreach ($package in $hits) {
+        $version = Get-SearchWinGetLatest $package
+        $base = 'https://raw.githubusercontent.com/microsoft/winget-pkgs/master/' + $package.Folder + '/' + $version + '/' + $package.Id
+        try { $locale = (Get-SearchWeb -Uri ($base + '.locale.en-US.yaml') -Label ($package.Id + ' 정보') -AllowMissing).Text }
+        catch {
+            $message = Get-SearchErrorText $_
+            if (Test-SearchRefusal $message) { $refusals += $message } else { $notes += ('WinGet: ' + $message) }
+            continue
+        }
+        $name = Get-SearchYamlValue $locale 'PackageName'
+        if ($name.Length -eq 0) { $name = $package.Id }
+        $penalty = 0
+        if (Test-SearchPreRelease $version) { $penalty += 2 }
+        $row = New-SearchRow -Provider 'WinGet' -Query $Query -Name $name -Id $package.Id -Version $version `
+            -SourceUrl ('https://github.com/microsoft/winget-pkgs/tree/master/' + $package.Folder) -Text (Get-SearchYamlValue $locale 'ShortDescription') `
+            -Penalty $penalty -Confidence 0 -Extra ([ordered]@{
+                WinGetPackageId = $package.Id; Publisher = (Get-SearchYamlValue $locale 'Publisher'); ManifestPath = ($package.Folder + '/' + $version)
+                Description = (Get-SearchYamlValue $locale 'ShortDescription') })
+        if ($null -eq $row) { $row = New-SearchRow -Provider 'WinGet' -Query $Query -Name $package.Id -Id $package.Id -Version $version -SourceUrl ('https://github.com/microsoft/winget-pkgs/tree/master/' + $package.Folder) -Penalty $penalty -Confidence 0 -Extra ([ordered]@{ WinGetPackageId = $package.Id; ManifestPath = ($package.Folder + '/' + $version) }) }
+        if ($null -ne $row) { $rows += $row }
+    }
+    if ($rows.Count -eq 0 -and $refusals.Count -gt 0) { throw $refusals[0] }
+    foreach ($message in $refusals) { $notes += ('WinGet: ' + $message) }
+    # Related packages (AlphaSoft.QuickView.Beta next to AlphaSoft.QuickView) go under their main package.
+    $ordered = @()
+    foreach ($row in @($rows | Sort-Object { $_.Score }, { $_.Id })) {
+        if (@($rows | Where-Object { $row.Id.StartsWith($_.Id + '.', [System.StringComparison]::OrdinalIgnoreCase) }).Count -gt 0) { continue }
+        $children = @($rows | Where-Object { $_.Id.StartsWith($row.Id + '.', [System.StringComparison]::OrdinalIgnoreCase) })
+        if ($children.Count -gt 0) { $row.VariantLabel = '정식' }
+        $ordered += $row
+        foreach ($child in $children) {
+            $child.VariantLabel = $child.Id.Substring($row.Id.Length + 1)
+            $child.VariantChild = $true
+            $ordered += $child
+        }
+    }
+    return @{ Rows = $ordered; Notes = $notes }
+}
+
+function Find-SearchScoop {
+    param([string]$Query, [string]$Token)
+    $words = @($Query.ToLowerInvariant().Split(' ', [System.StringSplitOptions]::RemoveEmptyEntries))
+    $rows = @(); $notes = @(); $refusals = @()
+    foreach ($bucket in @($script:SearchScoopBuckets.Keys)) {
+        $repo = $script:SearchScoopBuckets[$bucket]
+        try { $tree = (Get-SearchWeb -Uri ('https://api.github.com/repos/' + $repo + '/git/trees/master?recursive=1') -Label ('Scoop ' + $bucket + ' Bucket') -Token $Token).Text | ConvertFrom-Json }
+        catch {
+            $message = Get-SearchErrorText $_
+            if (Test-SearchRefusal $message) { $refusals += $message } else { $notes += ('Scoop: ' + $message) }
+            continue
+        }
+        foreach ($item in @($tree.tree)) {
+            $found = [regex]::Match([string]$item.path, '^bucket/(?<m>[^/]+)\.json$')
+            if (-not $found.Success) { continue }
+            $manifest = $found.Groups['m'].Value
+            if (@($words | Where-Object { -not $manifest.ToLowerInvariant().Contains($_) }).Count -gt 0) { continue }
+            try { $json = (Get-SearchWeb -Uri ('https://raw.githubusercontent.com/' + $repo + '/master/bucket/' + [Uri]::EscapeDataString($manifest) + '.json') -Label ('Scoop ' + $bucket + '/' + $manifest + ' manifest')).Text | ConvertFrom-Json }
+            catch {
+                $message = Get-SearchErrorText $_
+                if (Test-SearchRefusal $message) { $refusals += $message } else { $notes += ('Scoop: ' + $message) }
+                continue
+            }
+            $penalty = 0
+            if ($bucket -eq 'versions' -or (Test-SearchPreRelease ([string]$json.version))) { $penalty += 2 }
+            $row = New-SearchRow -Provider 'Scoop' -Query $Query -Name $manifest -Id ($bucket + '/' + $manifest) -Version ([string]$json.version) `
+                -SourceUrl ('https://github.com/' + $repo + '/blob/master/bucket/' + [Uri]::EscapeDataString($manifest) + '.json') -Text ([string]$json.description) `
+                -Penalty $penalty -Confidence 0 -Extra ([ordered]@{ ScoopBucket = $bucket; ScoopBucketRepo = $repo; ScoopManifest = $manifest; Description = [string]$json.description; Homepage = [string]$json.homepage })
+            if ($null -ne $row) { $rows += $row }
+        }
+    }
+    if ($rows.Count -eq 0 -and $refusals.Count -gt 0) { throw $refusals[0] }
+    foreach ($message in $refusals) { $notes += ('Scoop: ' + $message) }
+    return @{ Rows = $rows; Notes = $notes }
+}
+
+function Get-SearchPortableAppsFolder {
+    # The packages of one PortableApps folder: the newest regular and online-installer .paf.exe
+    # ({Prefix}_{version}.paf.exe, {Prefix}_{version}_online.paf.exe); development builds are left out.
+    param([string]$Folder)
+    $url = 'https://sourceforge.net/projects/portableapps/files/' + (ConvertTo-SearchPathUrl $Folder) + '/'
+    $listing = Get-SearchSourceForgeListing (Get-SearchWeb -Uri $url -Label ('PortableApps ' + $Folder + ' 폴더')).Text
+    $info = [ordered]@{ Prefix = ''; FileName = ''; Version = ''; OnlineFileName = ''; OnlineVersion = ''; OnlineOnly = $false; OnlineNewer = $false }
+    foreach ($file in @($listing | Where-Object { -not $_.Folder })) {
+        $found = [regex]::Match($file.Name, '(?i)^(?<prefix>[^_]+)_(?<version>\d+(?:\.\d+)*)(?<tail>(?:_[a-z0-9]+)*)\.paf\.exe$')
+        if (-not $found.Success) { continue }
+        $tail = $found.Groups['tail'].Value
+        $version = $found.Groups['version'].Value
+        if ($tail -ieq '_online') {
+            if ($info.OnlineVersion -eq '' -or (Compare-SearchVersion $version $info.OnlineVersion) -gt 0) { $info.OnlineVersion = $version; $info.OnlineFileName = $file.Name; $info.Prefix = $found.Groups['prefix'].Value }
+        }
+        elseif (-not (Test-SearchPreRelease $tail.Replace('_', ' '))) {
+            if ($info.Version -eq '' -or (Compare-SearchVersion $version $info.Version) -gt 0) { $info.Version = $version; $info.FileName = $file.Name; $info.Prefix = $found.Groups['prefix'].Value }
+        }
+    }
+    $info.OnlineOnly = ($info.FileName -eq '' -and $info.OnlineFileName -ne '')
+    $info.OnlineNewer = ($info.FileName -ne '' -and $info.OnlineFileName -ne '' -and (Compare-SearchVersion $info.OnlineVersion $info.Version) -gt 0)
+    return $info
+}
+
+function Find-SearchPortableApps {
+    param([string]$Query)
+    $listing = Get-SearchSourceForgeListing (Get-SearchWeb -Uri 'https://sourceforge.net/projects/portableapps/files/' -Label 'PortableApps 목록').Text
+    $rows = @(); $notes = @(); $refusals = @()
+    $candidates = @()
+    foreach ($folder in @($listing | Where-Object { $_.Folder })) {
+        $match = Get-SearchMatch -Query $Query -Name ($folder.Name -replace '(?i)\s*portable$', '') -Id $folder.Name
+        if ($null -ne $match) { $candidates += @{ Folder = $folder.Name; Score = $match.Score } }
+    }
+    foreach ($candidate in @($candidates | Sort-Object { $_.Score } | Select-Object -First 5)) {
+        try { $info = Get-SearchPortableAppsFolder $candidate.Folder }
+        catch {
+            $message = Get-SearchErrorText $_
+            if (Test-SearchRefusal $message) { $refusals += $message } else { $notes += ('PortableApps: ' + $message) }
+            continue
+        }
+        if ($info.Prefix -eq '') { continue }
+        $version = $info.Version
+        $penalty = 0
+        if ($info.OnlineOnly) { $version = $info.OnlineVersion; $penalty = 3 }
+        $row = New-SearchRow -Provider 'PortableApps' -Query $Query -Name $candidate.Folder -MatchName ($candidate.Folder -replace '(?i)\s*portable$', '') -Id $candidate.Folder -Version $version `
+            -SourceUrl ('https://sourceforge.net/projects/portableapps/files/' + (ConvertTo-SearchPathUrl $candidate.Folder) + '/') -Penalty $penalty `
+            -Extra ([ordered]@{ PortableAppsFolder = $candidate.Folder; PortableAppsFilePrefix = $info.Prefix })
+        if ($null -ne $row) { $rows += $row }
+    }
+    if ($rows.Count -eq 0 -and $refusals.Count -gt 0) { throw $refusals[0] }
+    foreach ($message in $refusals) { $notes += ('PortableApps: ' + $message) }
+    return @{ Rows = $rows; Notes = $notes }
+}
+
+function Find-SearchSourceForge {
+    param([string]$Query)
+    $html = (Get-SearchWeb -Uri ('https://sourceforge.net/directory/?q=' + [Uri]::EscapeDataString($Query)) -Label 'SourceForge 검색').Text
+    $rows = @()
+    foreach ($found in [regex]::Matches($html, '(?is)<li\s+class="result"\s+data-project="(?<id>[^"]+)"[^>]*>(?<card>.*?)</li>')) {
+        $card = $found.Groups['card'].Value
+        $id = $found.Groups['id'].Value
+        if ($id -eq 'portableapps') { continue }
+        $name = Get-SearchHtmlText ([regex]::Match($card, '(?is)<h2[^>]*>(?<t>.*?)</h2>').Groups['t'].Value)
+        $summary = Get-SearchHtmlText ([regex]::Match($card, '(?is)class="result-heading-summary"[^>]*>(?<t>.*?)</p>').Groups['t'].Value)
+        $weekly = [regex]::Match($card, '(?i)(?<n>[\d,]+)\s+weekly downloads').Groups['n'].Value -replace ',', ''
+        $updated = [regex]::Match($card, '(?i)<time\s+datetime="(?<d>[^"]+)"').Groups['d'].Value
+        $mirror = [regex]::IsMatch($card, '(?i)class="mirror"')
+        $downloads = 0
+        [void][int]::TryParse($weekly, [ref]$downloads)
+        $penalty = 0
+        if ($mirror) { $penalty += 3 }
+        if ($name.Length -eq 0) { $name = $id }
+        $row = New-SearchRow -Provider 'SourceForge' -Query $Query -Name $name -Id $id -SourceUrl ('https://sourceforge.net/projects/' + $id + '/') `
+            -Text $summary -Penalty $penalty -Extra ([ordered]@{ SourceForgeProject = $id; Summary = $summary; LastUpdate = $updated; WeeklyDownloads = [int]$downloads; Mirror = [bool]$mirror })
+        if ($null -ne $row) { $rows += $row }
+    }
+    return @{ Rows = $rows; Notes = @() }
+}
+
+function Find-SearchFileHorse {
+    param([string]$Query)
+    $html = (Get-SearchWeb -Uri ('https://www.filehorse.com/search?q=' + [Uri]::EscapeDataString($Query)) -Label 'FileHorse 검색').Text
+    $rows = @()
+    foreach ($found in [regex]::Matches($html, '(?is)<div\s+class="search-result"[^>]*>(?<card>.*?)</div>')) {
+        $card = $found.Groups['card'].Value
+        $link = [regex]::Match($card, '(?is)<a[^>]*href="(?<u>[^"]+)"[^>]*>(?<t>.*?)</a>')
+        if (-not $link.Success) { continue }
+        $url = (New-Object Uri(([Uri]'https://www.filehorse.com/'), [System.Net.WebUtility]::HtmlDecode($link.Groups['u'].Value))).AbsoluteUri
+        $slug = [regex]::Match($url, '/download-(?<s>[^/]+)').Groups['s'].Value
+        $version = Get-SearchHtmlText ([regex]::Match($card, '(?is)class="version"[^>]*>(?<v>.*?)<').Groups['v'].Value)
+        $summary = Get-SearchHtmlText ([regex]::Match($card, '(?is)<p[^>]*>(?<t>.*?)</p>').Groups['t'].Value)
+        $row = New-SearchRow -Provider 'FileHorse' -Query $Query -Name (Get-SearchHtmlText $link.Groups['t'].Value) -Id $slug -Version $version `
+            -SourceUrl $url -Text $summary -Confidence 2 -Extra ([ordered]@{ FileHorsePageUrl = $url; Description = $summary })
+        if ($null -ne $row) { $rows += $row }
+    }
+    return @{ Rows = $rows; Notes = @() }
+}
+
+function Get-SearchChocolateyEntries {
+    # The Atom entries of a Chocolatey OData answer as Id, Version, Title, Summary, DownloadCount, flags.
+    param([string]$Xml)
+    $document = New-Object System.Xml.XmlDocument
+    $document.LoadXml($Xml)
+    $entries = @()
+    foreach ($entry in @($document.SelectNodes("//*[local-name()='entry']"))) {
+        $value = { param($name) $node = $entry.SelectSingleNode(".//*[local-name()='properties']/*[local-name()='" + $name + "']"); if ($null -eq $node) { '' } else { $node.InnerText } }
+        $count = 0
+        [void][int]::TryParse((& $value 'DownloadCount'), [ref]$count)
+        $entries += [ordered]@{
+            Id = (& $value 'Id'); Version = (& $value 'Version'); Title = (& $value 'Title'); Summary = (& $value 'Summary')
+            DownloadCount = $count; IsLatest = ((& $value 'IsLatestVersion') -eq 'true'); IsPrerelease = ((& $value 'IsPrerelease') -eq 'true')
+        }
+    }
+    return , $entries
+}
+
+function Find-SearchChocolatey {
+    param([string]$Query)
+    $term = [Uri]::EscapeDataString("'" + $Query.Replace("'", "''") + "'")
+    $uri = 'https://community.chocolatey.org/api/v2/Search()?searchTerm=' + $term + "&targetFramework=''&includePrerelease=false&`$top=10"
+    $rows = @()
+    foreach ($entry in (Get-SearchChocolateyEntries (Get-SearchWeb -Uri $uri -Label 'Chocolatey 검색').Text)) {
+        $name = $entry.Title
+        if ($name.Length -eq 0) { $name = $entry.Id }
+        $row = New-SearchRow -Provider 'Chocolatey' -Query $Query -Name $name -Id $entry.Id -Version $entry.Version `
+            -SourceUrl ('https://community.chocolatey.org/packages/' + $entry.Id) -Text $entry.Summary `
+            -Extra ([ordered]@{ ChocolateyPackageId = $entry.Id; Description = $entry.Summary; DownloadCount = [int]$entry.DownloadCount })
+        if ($null -ne $row) { $rows += $row }
+    }
+    return @{ Rows = $rows; Notes = @() }
+}
+
+function Invoke-SearchProvider {
+    # One source's answer: Provider, Rows (best first, ranked), Ok, Refused, Note, Warnings. Never throws.
+    param([string]$Provider, [string]$Query, [string]$Token)
+    $result = [ordered]@{ Provider = $Provider; Rows = @(); Ok = $true; Refused = $false; Note = ''; Warnings = @() }
+    try {
+        switch ($Provider) {
+            'GitHub' { $found = Find-SearchGitHub -Query $Query -Token $Token }
+            'WinGet' { $found = Find-SearchWinGet -Query $Query -Token $Token }
+            'Scoop' { $found = Find-SearchScoop -Query $Query -Token $Token }
+            'PortableApps' { $found = Find-SearchPortableApps -Query $Query }
+            'SourceForge' { $found = Find-SearchSourceForge -Query $Query }
+            'FileHorse' { $found = Find-SearchFileHorse -Query $Query }
+            'Chocolatey' { $found = Find-SearchChocolatey -Query $Query }
+            default { throw ('알 수 없는 검색 출처입니다: ' + $Provider) }
+        }
+        $rows = @($found.Rows)
+        if ($Provider -ne 'WinGet') { $rows = @($rows | Sort-Object { $_.Score }, { $_.MatchScore }) }
+        for ($i = 0; $i -lt $rows.Count; $i++) { $rows[$i].ProviderRank = $i }
+        $result.Rows = $rows
+        $result.Warnings = @($found.Notes)
+    }
+    catch {
+        $message = Get-SearchErrorText $_
+        $result.Ok = $false
+        $result.Refused = (Test-SearchRefusal $message)
+        $result.Note = $message
+        $result.Warnings = @($Provider + ': ' + $message)
+    }
+    return $result
+}
+
+function Invoke-SearchAllProviders {
+    # Every source in its own runspace; $OnDone gets each result as soon as that source ends.
+    param([string]$Query, [string]$Token, [scriptblock]$OnDone)
+    $state = [System.Management.Automation.Runspaces.InitialSessionState]::CreateDefault()
+    foreach ($command in @(Get-Command -CommandType Function)) {
+        if ($command.Name -like '*-Search*' -or @('Get-EngineValue', 'Invoke-EngineWebRequest') -contains $command.Name) {
+            $state.Commands.Add((New-Object System.Management.Automation.Runspaces.SessionStateFunctionEntry($command.Name, $command.Definition)))
+        }
+    }
+    $state.Variables.Add((New-Object System.Management.Automation.Runspaces.SessionStateVariableEntry('SearchScoopBuckets', $script:SearchScoopBuckets, '')))
+    $state.Variables.Add((New-Object System.Management.Automation.Runspaces.SessionStateVariableEntry('SearchVersionPattern', $script:SearchVersionPattern, '')))
+    $pool = [runspacefactory]::CreateRunspacePool(1, $script:SearchProviderNames.Count, $state, $Host)
+    $pool.Open()
+    $jobs = @()
+    try {
+        foreach ($provider in $script:SearchProviderNames) {
+            $shell = [powershell]::Create()
+            $shell.RunspacePool = $pool
+            [void]$shell.AddScript('param($Provider, $Query, $Token) $ErrorActionPreference = ''Stop''; Invoke-SearchProvider -Provider $Provider -Query $Query -Token $Token')
+            [void]$shell.AddArgument($provider).AddArgument($Query).AddArgument($Token)
+            $jobs += @{ Provider = $provider; Shell = $shell; Handle = $shell.BeginInvoke(); Done = $false }
+        }
+        $results = @{}
+        while ($results.Count -lt $jobs.Count) {
+            Assert-EngineNotCancelled
+            foreach ($job in $jobs) {
+                if ($job.Done -or -not $job.Handle.IsCompleted) { continue }
+                $job.Done = $true
+                $output = $null
+                try { $output = @($job.Shell.EndInvoke($job.Handle)) | Select-Object -Last 1 }
+                catch { $output = $null }
+                if ($null -eq $output) {
+                    $output = [ordered]@{ Provider = $job.Provider; Rows = @(); Ok = $false; Refused = $false; Note = '검색을 끝내지 못했습니다.'; Warnings = @($job.Provider + ': 검색을 끝내지 못했습니다.') }
+                }
+                $results[$job.Provider] = $output
+                & $OnDone $output $results.Count
+            }
+            if ($results.Count -lt $jobs.Count) { Start-Sleep -Milliseconds 40 }
+        }
+        return $results
+    }
+    finally {
+        foreach ($job in $jobs) { try { $job.Shell.Dispose() } catch { } }
+        try { $pool.Close(); $pool.Dispose() } catch { }
+    }
+}
+
+function Get-SearchQuery {
+    param($Request)
+    $query = ([string](Get-EngineValue $Request.Data 'Query' '')).Trim()
+    if ($query.Length -eq 0) { Stop-EngineAction -Message '검색어를 입력하세요.' }
+    return $query
+}
+
+function ConvertTo-SearchProviderStatus {
+    param($Result)
+    return [ordered]@{ Provider = $Result.Provider; Count = [int]@($Result.Rows).Count; Ok = [bool]$Result.Ok; Refused = [bool]$Result.Refused; Note = [string]$Result.Note }
+}
+
+$script:EngineActions['searchPrograms'] = {
+    param($Request)
+    $query = Get-SearchQuery $Request
+    $token = Get-SearchGitHubToken
+    $total = $script:SearchProviderNames.Count
+    $results = Invoke-SearchAllProviders -Query $query -Token $token -OnDone {
+        param($Result, $Done)
+        $item = ConvertTo-SearchProviderStatus $Result
+        $item.Rows = @($Result.Rows)
+        $item.Done = [int]$Done
+        $item.Total = [int]$total
+        Write-EngineProgress -Status ('통합 검색 중 · 출처 ' + $Done + '/' + $total + ' 끝') -Detail $Result.Provider -Kind 'searchProvider' -Item $item
+    }
+    $rows = @(); $warnings = @(); $providers = @()
+    foreach ($provider in $script:SearchProviderNames) {
+        $result = $results[$provider]
+        $rows += @($result.Rows)
+        $warnings += @($result.Warnings)
+        $providers += (ConvertTo-SearchProviderStatus $result)
+    }
+    if ($rows.Count -eq 0 -and @($providers | Where-Object { -not $_.Ok }).Count -eq 0) {
+        $message = "통합 검색 결과가 없습니다 ('" + $query + "')"
+        if ($warnings.Count -gt 0) { $message += "`n검색 중 참고`n" + ((@($warnings) | ForEach-Object { '- ' + $_ }) -join "`n") }
+        return New-EngineResponse -Success $false -Message $message -Data ([ordered]@{ Rows = @(); Warnings = @($warnings); Providers = @($providers) })
+    }
+    New-EngineResponse -Message ('검색 결과 ' + $rows.Count + '개') -Data ([ordered]@{ Rows = @($rows); Warnings = @($warnings); Providers = @($providers) })
+}
+
+$script:EngineActions['searchProvider'] = {
+    param($Request)
+    $query = Get-SearchQuery $Request
+    $provider = [string](Get-EngineValue $Request.Data 'Provider' '')
+    $known = @($script:SearchProviderNames | Where-Object { $_ -ieq $provider })
+    if ($known.Count -eq 0) { Stop-EngineAction -Message ('알 수 없는 검색 출처입니다: ' + $provider) }
+    $token = ''
+    if (@('GitHub', 'WinGet', 'Scoop') -contains $known[0]) { $token = Get-SearchGitHubToken }
+    $result = Invoke-SearchProvider -Provider $known[0] -Query $query -Token $token
+    if (-not $result.Ok) {
+        return New-EngineResponse -Success $false -Message ($known[0] + ' 검색 실패: ' + $result.Note) -Data ([ordered]@{ Providers = @(ConvertTo-SearchProviderStatus $result) })
+    }
+    New-EngineResponse -Message ('검색 결과 ' + @($result.Rows).Count + '개') -Data ([ordered]@{
+        Rows = @($result.Rows); Warnings = @($result.Warnings); Providers = @(ConvertTo-SearchProviderStatus $result) })
+}
+
+function ConvertTo-SearchRepo {
+    # owner/repo from "owner/repo" or a github.com address; "" when it is neither.
+    param([string]$Value)
+    $text = ([string]$Value).Trim() -replace '^(?i)(https?://)?(www\.)?github\.com/', ''
+    $parts = @($text.Split('?#')[0].Trim('/').Split('/'))
+    if ($parts.Count -lt 2 -or $parts[0] -notmatch '^[A-Za-z0-9][A-Za-z0-9-]*$') { return '' }
+    $name = $parts[1] -replace '(?i)\.git$', ''
+    if ($name -notmatch '^[A-Za-z0-9_.-]+$') { return '' }
+    return $parts[0] + '/' + $name
+}
+
+function Get-SearchGitHubRelease {
+    # The latest release (or, with pre-releases, the newest one that is not a draft).
+    param([string]$Repo, [bool]$IncludePreRelease, [string]$Token)
+    $label = 'GitHub 저장소 ' + $Repo
+    if ($IncludePreRelease) {
+        $list = (Get-SearchWeb -Uri ('https://api.github.com/repos/' + $Repo + '/releases?per_page=20') -Label $label -Token $Token).Text | ConvertFrom-Json
+        foreach ($release in $list) { if ($release.draft -ne $true) { return $release } }
+        throw ($label + '에 릴리스가 없습니다.')
+    }
+    $latest = Get-SearchWeb -Uri ('https://api.github.com/repos/' + $Repo + '/releases/latest') -Label $label -Token $Token -AllowMissing
+    if ($null -eq $latest) {
+        if ($null -eq (Get-SearchWeb -Uri ('https://api.github.com/repos/' + $Repo) -Label $label -Token $Token -AllowMissing)) { throw ($label + '을(를) 찾을 수 없습니다(HTTP 404 Not Found).') }
+        throw ($label + '에 정식 릴리스가 없습니다. 시험판까지 보려면 시험판 포함을 켜세요.')
+    }
+    return ($latest.Text | ConvertFrom-Json)
+}
+
+function Get-SearchTagVersion {
+    param([string]$Tag)
+    return ([string]$Tag).Trim() -replace '^(?i)(release[-_ ]?|v(?=\d))', ''
+}
+
+function Get-SearchAssetWildcard {
+    # The release file whose name is the obvious pick (a Windows program file, best by kind and x64), as a
+    # wildcard with the version part as *; "" when no single file stands out.
+    param($Assets, [string]$Version)
+    $ranked = @()
+    foreach ($asset in @($Assets)) {
+        $kind = Get-SearchFileKind ([string]$asset.name)
+        if ($kind.Usable -and -not $kind.PreRelease) { $ranked += @{ Name = [string]$asset.name; Score = $kind.Score } }
+    }
+    $ranked = @($ranked | Sort-Object { - $_.Score })
+    if ($ranked.Count -eq 0 -or ($ranked.Count -gt 1 -and $ranked[1].Score -eq $ranked[0].Score)) { return '' }
+    $name = $ranked[0].Name
+    $part = $Version
+    if (-not $part -or $name.IndexOf($part) -lt 0) { $part = Get-SearchVersionText $name }
+    if ($part -and $name.IndexOf($part) -ge 0) { return $name.Substring(0, $name.IndexOf($part)) + '*' + $name.Substring($name.IndexOf($part) + $part.Length) }
+    return $name
+}
+
+$script:EngineActions['getGitHubReleaseAssets'] = {
+    param($Request)
+    $app = Get-EngineValue $Request.Data 'App'
+    $repo = ConvertTo-SearchRepo ([string](Get-EngineValue $app 'Repo' ''))
+    if ($repo.Length -eq 0) { Stop-EngineAction -Message 'GitHub 저장소(owner/repo)를 입력하세요.' }
+    $release = Get-SearchGitHubRelease -Repo $repo -IncludePreRelease ((Get-EngineValue $app 'IncludePreRelease' $false) -eq $true) -Token (Get-SearchGitHubToken)
+    $assets = @()
+    foreach ($asset in @($release.assets)) {
+        $assets += [ordered]@{ Name = [string]$asset.name; Size = [long]$asset.size; Url = [string]$asset.browser_download_url }
+    }
+    New-EngineResponse -Message ('릴리스 파일 ' + $assets.Count + '개') -Data ([ordered]@{
+        Assets = @($assets); Version = (Get-SearchTagVersion $release.tag_name); Tag = [string]$release.tag_name; PreRelease = ($release.prerelease -eq $true) })
+}
+
+function Get-SearchSourceForgeAutoConfig {
+    # engine-sources.md §3.7: the recommended release gives the folder (and whether each version has its
+    # own folder), the folder's files become candidates with a file rule each, and the recommended file is
+    # picked when it is a usable Windows file.
+    param([string]$Project, [string]$Name)
+    $id = ([string]$Project).Trim()
+    $fromUrl = [regex]::Match($id, '(?i)sourceforge\.net/(?:projects|p)/([^/?#\s]+)')
+    if ($fromUrl.Success) { $id = $fromUrl.Groups[1].Value }
+    if ($id.Length -eq 0) { Stop-EngineAction -Message 'SourceForge 프로젝트 ID를 입력하세요.' }
+    $best = ((Get-SearchWeb -Uri ('https://sourceforge.net/projects/' + $id + '/best_release.json') -Label ('SourceForge 프로젝트 ' + $id)).Text | ConvertFrom-Json).release
+    $bestPath = ''
+    if ($null -ne $best) { $bestPath = ([string]$best.filename).Trim('/') }
+    $bestName = $bestPath.Split('/')[-1]
+    $folder = ''
+    if ($bestPath.Contains('/')) { $folder = $bestPath.Substring(0, $bestPath.LastIndexOf('/')) }
+    $version = Get-SearchVersionText $bestName
+    $path = $folder
+    $folderRule = ''
+    $leaf = $folder.Split('/')[-1]
+    if ($leaf.Length -gt 0 -and $version.Length -gt 0 -and (Get-SearchVersionText $leaf) -eq $version) {
+        # Each version has its own folder: the path is the parent, the folder is found by its version.
+        $path = ''
+        if ($folder.Contains('/')) { $path = $folder.Substring(0, $folder.LastIndexOf('/')) }
+        $folderRule = ConvertTo-SearchVersionRule -Text $leaf -Version $version
+    }
+    $pageUrl = 'https://sourceforge.net/projects/' + $id + '/files/'
+    $listing = Get-SearchSourceForgeListing (Get-SearchWeb -Uri ($pageUrl + (ConvertTo-SearchPathUrl $folder) + '/') -Label ('SourceForge ' + $id + ' 파일 목록')).Text
+    $candidates = @()
+    foreach ($file in @($listing | Where-Object { -not $_.Folder })) {
+        $kind = Get-SearchFileKind $file.Name
+        $fileVersion = Get-SearchVersionText $file.Name
+        $reasons = @(Get-SearchKindReasons $kind)
+        $blockers = @($kind.Blockers)
+        if ($file.Name -eq $bestName) { $reasons = @('SourceForge 권장 파일') + $reasons }
+        if ($version -and $fileVersion -and (Compare-SearchVersion $fileVersion $version) -lt 0) { $blockers += ('이전 버전(' + $fileVersion + ')') }
+        if ($kind.PreRelease) { $blockers += '시험판' }
+        $relative = ($folder + '/' + $file.Name).Trim('/')
+        $candidates += [ordered]@{
+            Url = 'https://sourceforge.net/projects/' + $id + '/files/' + (ConvertTo-SearchPathUrl $relative) + '/download'
+            FileName = $file.Name; Host = 'sourceforge.net'; Kind = $kind.Kind; KindLabel = $kind.KindLabel; Architecture = $kind.Architecture
+            Version = $fileVersion; Score = [int]$kind.Score; Recommended = ($blockers.Count -eq 0 -and ($file.Name -eq $bestName -or -not $kind.Installer))
+            Reasons = @($reasons); Blockers = @($blockers); LinkVersion = $fileVersion
+            SourceForgeFileRegex = (ConvertTo-SearchVersionRule -Text $file.Name -Version $fileVersion)
+            SourceForgePath = $path; SourceForgeFolderVersionRegex = $folderRule
+        }
+    }
+    $candidates = @($candidates | Sort-Object { -[int]$_.Recommended }, { - $_.Score })
+    $chosen = @($candidates | Where-Object { $_.FileName -eq $bestName -and $_.Blockers.Count -eq 0 }) | Select-Object -First 1
+    $summary = [ordered]@{
+        Provider = 'SourceForge'; Name = $Name; Version = $version; PageUrl = $pageUrl; SiteFileName = $bestName
+        DownloadUrl = ''; FileName = ''; FileKind = ''; IsPortable = $false; InstallMode = 'Auto'; Decision = 'Choose'; Complete = $false
+        Reason = '받을 파일을 고르세요.'; Warnings = @(); OtherFiles = @()
+        Fields = [ordered]@{ SourceForgeProject = $id; SourceForgePath = $path; SourceForgeFolderVersionRegex = $folderRule; SourceForgeFileRegex = '' }
+        Candidates = @($candidates)
+    }
+    if ([string]::IsNullOrEmpty($summary.Name)) { $summary.Name = $id }
+    if ($null -eq $best) { $summary.Reason = 'SourceForge가 권장 파일을 알려주지 않았습니다. 받을 파일을 고르세요.' }
+    if ($null -ne $chosen) {
+        $summary.DownloadUrl = $chosen.Url; $summary.FileName = $chosen.FileName; $summary.FileKind = $chosen.KindLabel
+        $summary.IsPortable = (@('Portable', 'Archive') -contains $chosen.Kind); $summary.Decision = 'Auto'
+        $summary.Reason = ($chosen.Reasons -join ' · '); $summary.Complete = ($chosen.SourceForgeFileRegex.Length -gt 0)
+        $summary.Fields.SourceForgeFileRegex = $chosen.SourceForgeFileRegex
+    }
+    return $summary
+}
+
+$script:EngineActions['sourceForgeAutoConfig'] = {
+    param($Request)
+    $summary = Get-SearchSourceForgeAutoConfig -Project ([string](Get-EngineValue $Request.Data 'Project' '')) -Name ([string](Get-EngineValue $Request.Data 'Name' ''))
+    New-EngineResponse -Message 'SourceForge 파일 목록 확인 (저장 안 함)' -Data ([ordered]@{ AutoConfig = $summary })
+}
+
+function Get-SearchChocolateyAnalysis {
+    # engine-sources.md §3.8: the newest stable version, its .nupkg read as a zip (scripts are never run),
+    # and the program files inside it.
+    param([string]$PackageId)
+    $id = ([string]$PackageId).Trim()
+    if ($id.Length -eq 0) { Stop-EngineAction -Message 'Chocolatey 패키지 ID를 입력하세요.' }
+    $feed = 'https://community.chocolatey.org/api/v2/'
+    $entries = Get-SearchChocolateyEntries (Get-SearchWeb -Uri ($feed + 'FindPackagesById()?id=' + [Uri]::EscapeDataString("'" + $id + "'")) -Label ('Chocolatey 패키지 ' + $id)).Text
+    $entry = @($entries | Where-Object { $_.IsLatest }) | Select-Object -First 1
+    if ($null -eq $entry) { $entry = @($entries | Sort-Object { $_.Version } -Descending) | Select-Object -First 1 }
+    if ($null -eq $entry) { Stop-EngineAction -Message ('Chocolatey 패키지를 찾을 수 없습니다: ' + $id) }
+    $package = Get-SearchWeb -Uri ($feed + 'package/' + $entry.Id + '/' + $entry.Version) -Label ('Chocolatey 패키지 ' + $entry.Id + ' ' + $entry.Version + ' 다운로드')
+    Add-Type -AssemblyName System.IO.Compression
+    $zip = New-Object System.IO.Compression.ZipArchive((New-Object System.IO.MemoryStream(, $package.Bytes)), [System.IO.Compression.ZipArchiveMode]::Read)
+    $title = $entry.Title; $downloads = $false
+    $candidates = @()
+    try {
+        foreach ($item in @($zip.Entries)) {
+            $path = $item.FullName.Replace('\', '/')
+            $lower = $path.ToLowerInvariant()
+            if ($lower.EndsWith('.nuspec')) {
+                $reader = New-Object System.IO.StreamReader($item.Open())
+                try { $spec = [xml]$reader.ReadToEnd() } finally { $reader.Dispose() }
+                $node = $spec.SelectSingleNode("//*[local-name()='title']")
+                if ($null -ne $node -and $node.InnerText) { $title = $node.InnerText }
+                continue
+            }
+            if ($lower.EndsWith('.ps1')) {
+                $reader = New-Object System.IO.StreamReader($item.Open())
+                try { $script = $reader.ReadToEnd() } finally { $reader.Dispose() }
+                if ($script -match '(?i)(-Url(64bit)?\s|Get-ChocolateyWebFile|Install-ChocolateyPackage\b)' -and $script -match '(?i)https?://') { $downloads = $true }
+                continue
+            }
+            if ($lower -notmatch '^(tools|content)/' -or $lower -match '(^|/)(_rels|package)/' -or $lower -notmatch '\.(zip|7z|rar|exe|msi)$') { continue }
+            $kind = Get-SearchFileKind ($path.Split('/')[-1])
+            $mode = 'SingleFile'
+            if ($kind.Kind -eq 'Archive' -or ($kind.Kind -eq 'Portable' -and $lower -match '\.(zip|7z|rar)$')) { $mode = 'Archive' }
+            $usable = -not $kind.Installer -and $kind.Usable
+            $blockers = @($kind.Blockers)
+            if ($kind.Installer) { $blockers += '설치 프로그램(실행하지 않음)' }
+            $candidates += [ordered]@{
+                Path = $path; Kind = $kind.Kind; KindLabel = $kind.KindLabel; Architecture = $kind.Architecture; InstallMode = $mode
+                Usable = [bool]$usable; Recommended = $false; Size = [long]$item.Length; Reasons = @(Get-SearchKindReasons $kind); Blockers = @($blockers)
+                Score = [int]$kind.Score
+            }
+        }
+    }
+    finally { $zip.Dispose() }
+    $usable = @($candidates | Where-Object { $_.Usable } | Sort-Object { - $_.Score })
+    if ($usable.Count -gt 0 -and ($usable.Count -eq 1 -or $usable[1].Score -lt $usable[0].Score)) { $usable[0].Recommended = $true }
+    $analysis = [ordered]@{
+        PackageId = $entry.Id; Version = $entry.Version; Title = $title; Status = 'Ready'; StatusLabel = ''; Message = ''
+        NeedsChoice = $false; ChosenPath = ''; Candidates = @($candidates)
+    }
+    if ($usable.Count -eq 0) {
+        if ($downloads) { $analysis.Status = 'Unsupported'; $analysis.Message = '설치 스크립트가 인터넷에서 파일을 받는 패키지라 패키지 안에 쓸 파일이 없습니다(스크립트는 실행하지 않음).' }
+        else { $analysis.Status = 'NoPayload'; $analysis.Message = '패키지 안에 쓸 프로그램 파일이 없습니다.' }
+    }
+    elseif ($usable.Count -eq 1) { $analysis.ChosenPath = $usable[0].Path }
+    else { $analysis.Status = 'NeedsChoice'; $analysis.NeedsChoice = $true }
+    return $analysis
+}
+
+$script:EngineActions['chocolateyAnalyze'] = {
+    param($Request)
+    $analysis = Get-SearchChocolateyAnalysis ([string](Get-EngineValue $Request.Data 'PackageId' ''))
+    New-EngineResponse -Message 'Chocolatey 패키지 분석 (설치 스크립트 실행 안 함 · 저장 안 함)' -Data ([ordered]@{ Chocolatey = $analysis })
+}
+
+function Get-SearchDownloadName {
+    # The file a link leads to: the last path segment, else a query value, else the link text, when it
+    # looks like a program file.
+    param($Link)
+    $pattern = '(?i)\.(zip|7z|rar|exe|msi|tar\.gz|tgz|dmg|deb|rpm|appimage)$'
+    $uri = [Uri]$Link.Url
+    $segment = [Uri]::UnescapeDataString($uri.AbsolutePath.Split('/')[-1])
+    if ($segment -match $pattern) { return @{ Name = $segment; Source = 'Path' } }
+    foreach ($pair in $uri.Query.TrimStart('?').Split('&')) {
+        $value = [Uri]::UnescapeDataString(($pair.Split('=', 2) + @(''))[1])
+        if ($value -match $pattern) { return @{ Name = $value.Split('/')[-1]; Source = 'Query' } }
+    }
+    if ($Link.Text -match $pattern -and $Link.Text -notmatch '\s') { return @{ Name = $Link.Text; Source = 'LinkText' } }
+    return $null
+}
+
+function Get-SearchHrefRule {
+    # The full-href rule for a link: the version generalised, numeric query values as \d+.
+    param([string]$Url, [string]$Version)
+    $rule = ConvertTo-SearchVersionRule -Text $Url -Version $Version
+    return [regex]::Replace($rule, '(?<=[?&][A-Za-z0-9_]+=)\d+(?=&|\$)', '\d+')
+}
+
+function Get-SearchAggregatorAutoConfig {
+    # engine-sources.md §3.6: the FileHorse page gives the name and the version; the vendor's own download
+    # page gives the files; one is picked when it clearly is the current Windows program file.
+    param([string]$PageUrl, [string]$Name)
+    $url = ([string]$PageUrl).Trim()
+    $parsed = $null
+    if (-not [Uri]::TryCreate($url, [UriKind]::Absolute, [ref]$parsed) -or $parsed.Host -notmatch '(^|\.)filehorse\.com$') {
+        Stop-EngineAction -Message 'FileHorse 프로그램 페이지 주소(https://www.filehorse.com/download-…)를 입력하세요.'
+    }
+    $html = (Get-SearchWeb -Uri $url -Label 'FileHorse 페이지').Text
+    $heading = [regex]::Match($html, '(?is)<h1[^>]*>(?<name>.*?)<span[^>]*class="version"[^>]*>(?<version>.*?)</span>')
+    $product = Get-SearchHtmlText $heading.Groups['name'].Value
+    if ($product.Length -eq 0) { $product = Get-SearchHtmlText ([regex]::Match($html, '(?is)<h1[^>]*>(?<t>.*?)</h1>').Groups['t'].Value) }
+    $version = ''
+    $line = [regex]::Match($html, '(?i)Version:\s*' + [regex]::Escape($product) + '\s+(?<v>\d+(?:\.\d+)+)')
+    if ($line.Success) { $version = $line.Groups['v'].Value } else { $version = Get-SearchVersionText (Get-SearchHtmlText $heading.Groups['version'].Value) }
+    $versionRule = ''
+    if ($version -and $product) { $versionRule = 'Version:\s*' + ([regex]::Escape($product) -replace '\\ ', '\s+') + '\s+' + $script:SearchVersionPattern }
+    $homepage = [System.Net.WebUtility]::HtmlDecode([regex]::Match($html, '(?is)Developer:\s*<a[^>]*href="(?<u>[^"]+)"').Groups['u'].Value)
+    $official = [System.Net.WebUtility]::HtmlDecode([regex]::Match($html, '(?is)Official download page:\s*<a[^>]*href="(?<u>[^"]+)"').Groups['u'].Value)
+    if ($official.Length -eq 0) { $official = $homepage }
+    if ([string]::IsNullOrEmpty($Name)) { $Name = $product }
+    $summary = [ordered]@{
+        Provider = 'FileHorse'; Name = $Name; Version = $version; VersionFound = ($version.Length -gt 0); VersionChecked = $false
+        PageUrl = $url; HomepageUrl = $homepage; OfficialPageUrl = $official; DownloadUrl = ''; FileName = ''; FileKind = ''
+        SiteFileName = ''; LinkVersion = ''; IsPortable = $false; AllowedHosts = ''; InstallMode = 'Auto'; Complete = $false
+        Decision = ''; Reason = ''; FileSearch = 'NotFound'; OtherFiles = @(); Warnings = @()
+        Fields = [ordered]@{
+            FileHorsePageUrl = $url; FileHorseVersionRegex = $versionRule; FileHorseOfficialPageUrl = $official
+            FileHorseOfficialHrefRegex = ''; FileHorseOfficialAllowedHosts = ''; FileHorseDownloadFileName = ''
+        }
+        Candidates = @()
+    }
+    if (-not $summary.VersionFound) { $summary.Warnings += 'FileHorse 페이지에서 버전을 찾지 못했습니다.' }
+    if ($official.Length -eq 0) { $summary.Reason = 'FileHorse 페이지에 공식 사이트 링크가 없습니다.'; return $summary }
+    try { $page = Get-SearchWeb -Uri $official -Label '공식 다운로드 페이지' }
+    catch {
+        # A site that refuses automatic lookup is not worked around.
+        $summary.Reason = Get-SearchErrorText $_
+        $summary.Warnings += $summary.Reason
+        return $summary
+    }
+    $official = $page.Url
+    $summary.OfficialPageUrl = $official; $summary.Fields.FileHorseOfficialPageUrl = $official
+    $pageHost = ([Uri]$official).Host
+    $links = Get-SearchLinks -Html $page.Text -BaseUrl $official
+    $seen = @{}
+    $candidates = @()
+    foreach ($link in $links) {
+        $file = Get-SearchDownloadName $link
+        if ($null -eq $file -or $seen.ContainsKey($link.Url)) { continue }
+        $seen[$link.Url] = $true
+        $kind = Get-SearchFileKind $file.Name
+        $linkVersion = Get-SearchVersionText $file.Name
+        $reasons = @(Get-SearchKindReasons $kind)
+        $blockers = @($kind.Blockers)
+        $versionMatch = 'Unknown'
+        if ($linkVersion -and $version) {
+            $order = Compare-SearchVersion $linkVersion $version
+            if ($kind.PreRelease) { $versionMatch = 'PreRelease'; $blockers += ('시험판(' + $linkVersion + ')') }
+            elseif ($order -eq 0) { $versionMatch = 'Same'; $reasons += ('FileHorse 버전 ' + $version + '과 같음') }
+            elseif ($order -lt 0) { $versionMatch = 'Older'; $blockers += ('이전 버전(' + $linkVersion + ')') }
+            else { $versionMatch = 'Newer'; $reasons += ('FileHorse보다 새 버전 ' + $linkVersion) }
+        }
+        $productMatch = 'Unknown'
+        if ((ConvertTo-SearchKey $file.Name).Contains((ConvertTo-SearchKey $product)) -and $product) { $productMatch = 'Yes' }
+        $allowed = @()
+        try {
+            $probe = Invoke-EngineWebRequest -Uri $link.Url -Method HEAD -TimeoutSec 30
+            foreach ($hop in @($probe.Hops)) { $hopHost = ([Uri]$hop).Host; if ($hopHost -ne $pageHost -and $allowed -notcontains $hopHost) { $allowed += $hopHost } }
+            if ([int]$probe.StatusCode -ge 400) { $blockers += ('링크 확인 실패(' + (Get-SearchStatusText ([int]$probe.StatusCode)) + ')') }
+        }
+        catch { $blockers += ('링크 확인 실패: ' + (Get-SearchErrorText $_)) }
+        $rule = Get-SearchHrefRule -Url $link.Url -Version $linkVersion
+        $matching = @($links | Where-Object { [regex]::IsMatch($_.Url, $rule) } | ForEach-Object { $_.Url } | Select-Object -Unique).Count
+        $warning = ''
+        if ($matching -gt 1) { $warning = '링크 규칙이 지금 페이지의 링크 ' + $matching + '개(다른 버전 포함)에 맞습니다 · 파일 찾기 테스트로 최신 파일이 골라지는지 확인하세요.' }
+        $score = [int]$kind.Score
+        if ($blockers.Count -gt 0) { $score -= 100 }
+        if ($productMatch -eq 'Yes') { $score += 5 }
+        $candidates += [ordered]@{
+            Url = $link.Url; FileName = $file.Name; Host = ([Uri]$link.Url).Host; FileNameSource = $file.Source; LinkText = $link.Text
+            Kind = $kind.Kind; KindLabel = $kind.KindLabel; Architecture = $kind.Architecture; Version = $linkVersion
+            ProductMatch = $productMatch; VersionMatch = $versionMatch; Score = $score; Recommended = $false
+            Reasons = @($reasons); Blockers = @($blockers); OfficialPageUrl = $official; HrefRule = $rule; AllowedHosts = ($allowed -join ';')
+            LinkVersion = $linkVersion; VersionChecked = ($versionMatch -eq 'Same'); RuleWarning = $warning
+            RulePinned = ($linkVersion.Length -gt 0 -and $link.Url.IndexOf($linkVersion) -lt 0)
+        }
+    }
+    $candidates = @($candidates | Sort-Object { - $_.Score })
+    foreach ($candidate in $candidates) { $candidate.Recommended = ($candidate.Blockers.Count -eq 0 -and -not (Get-SearchFileKind $candidate.FileName).Installer) }
+    $summary.Candidates = @($candidates)
+    if ($candidates.Count -eq 0) { $summary.Reason = '공식 다운로드 페이지에서 프로그램 파일 링크를 찾지 못했습니다.'; return $summary }
+    $summary.FileSearch = 'Found'
+    $top = $candidates[0]
+    $summary.OtherFiles = @($candidates | Select-Object -Skip 1 | ForEach-Object { $_.FileName })
+    $clear = $top.Recommended -and ($candidates.Count -eq 1 -or $candidates[1].Score -lt $top.Score)
+    if (-not $clear) {
+        $summary.Decision = 'Choose'
+        $summary.Reason = '공식 페이지에 받을 만한 파일이 여럿이거나 휴대용 파일이 없어 자동으로 고르지 않았습니다.'
+        return $summary
+    }
+    $summary.Decision = 'Auto'
+    $summary.DownloadUrl = $top.Url; $summary.FileName = $top.FileName; $summary.FileKind = $top.KindLabel
+    $summary.LinkVersion = $top.LinkVersion; $summary.VersionChecked = $top.VersionChecked; $summary.AllowedHosts = $top.AllowedHosts
+    $summary.IsPortable = (@('Portable', 'Archive') -contains $top.Kind)
+    $summary.Reason = ($top.Reasons -join ' · ')
+    $summary.Fields.FileHorseOfficialHrefRegex = $top.HrefRule
+    $summary.Fields.FileHorseOfficialAllowedHosts = $top.AllowedHosts
+    $summary.Complete = ($versionRule.Length -gt 0 -and -not $top.RulePinned)
+    if ($top.RuleWarning) { $summary.Warnings += $top.RuleWarning }
+    return $summary
+}
+
+$script:EngineActions['aggregatorAutoConfig'] = {
+    param($Request)
+    $provider = [string](Get-EngineValue $Request.Data 'Provider' 'FileHorse')
+    if ($provider -ne 'FileHorse') { Stop-EngineAction -Message ('자동 설정을 지원하지 않는 출처입니다: ' + $provider) }
+    $summary = Get-SearchAggregatorAutoConfig -PageUrl ([string](Get-EngineValue $Request.Data 'PageUrl' '')) -Name ([string](Get-EngineValue $Request.Data 'Name' ''))
+    New-EngineResponse -Message 'FileHorse 자동 설정 (저장 안 함)' -Data ([ordered]@{ AutoConfig = $summary })
+}
+
+$script:EngineActions['prepareCandidate'] = {
+    param($Request)
+    $candidate = Get-EngineValue $Request.Data 'Candidate'
+    $provider = [string](Get-EngineValue $candidate 'Provider' '')
+    $name = ([string](Get-EngineValue $candidate 'Name' '')).Trim()
+    $id = ([string](Get-EngineValue $candidate 'Id' '')).Trim()
+    $app = [ordered]@{ Name = $name; SourceType = $provider }
+    $data = [ordered]@{ App = $app }
+    switch ($provider) {
+        'GitHub' {
+            $repo = ConvertTo-SearchRepo ([string](Get-EngineValue $candidate 'Repo' $id))
+            if ($repo.Length -eq 0) { Stop-EngineAction -Message ('GitHub 저장소를 알 수 없습니다: ' + $id) }
+            try { $release = Get-SearchGitHubRelease -Repo $repo -IncludePreRelease $false -Token (Get-SearchGitHubToken) }
+            catch { Stop-EngineAction -Message (Get-SearchErrorText $_) }
+            $app.Repo = $repo
+            $wildcard = Get-SearchAssetWildcard -Assets $release.assets -Version (Get-SearchTagVersion $release.tag_name)
+            if ($wildcard) { $app.AssetRegex = $wildcard; $app.AssetPatternMode = 'Wildcard' }
+        }
+        'WinGet' {
+            $packageId = [string](Get-EngineValue $candidate 'WinGetPackageId' $id)
+            $manifest = [string](Get-EngineValue $candidate 'ManifestPath' '')
+            if ($manifest.Length -eq 0) {
+                $package = (Get-SearchWinGetPackages -Token (Get-SearchGitHubToken))[$packageId]
+                if ($null -eq $package) { Stop-EngineAction -Message ('WinGet 패키지를 찾을 수 없습니다: ' + $packageId) }
+                $manifest = $package.Folder + '/' + (Get-SearchWinGetLatest $package)
+            }
+            try { $installers = (Get-SearchWeb -Uri ('https://raw.githubusercontent.com/microsoft/winget-pkgs/master/' + $manifest + '/' + $packageId + '.installer.yaml') -Label ('WinGet ' + $packageId + ' 설치 정보')).Text }
+            catch { Stop-EngineAction -Message (Get-SearchErrorText $_) }
+            if ($installers -notmatch '(?m)InstallerUrl:\s*\S') { Stop-EngineAction -Message ('WinGet ' + $packageId + ' manifest에 받을 파일이 없습니다.') }
+            $app.WinGetPackageId = $packageId
+        }
+        'Scoop' {
+            $bucket = [string](Get-EngineValue $candidate 'ScoopBucket' 'main')
+            $repo = [string](Get-EngineValue $candidate 'ScoopBucketRepo' $script:SearchScoopBuckets[$bucket])
+            $manifest = [string](Get-EngineValue $candidate 'ScoopManifest' $id.Split('/')[-1])
+            try { $json = (Get-SearchWeb -Uri ('https://raw.githubusercontent.com/' + $repo + '/master/bucket/' + [Uri]::EscapeDataString($manifest) + '.json') -Label ('Scoop ' + $bucket + '/' + $manifest + ' manifest')).Text | ConvertFrom-Json }
+            catch { Stop-EngineAction -Message (Get-SearchErrorText $_) }
+            if (-not $json.version) { Stop-EngineAction -Message ('Scoop manifest에 버전이 없습니다: ' + $manifest) }
+            $app.ScoopBucket = $bucket; $app.ScoopBucketRepo = $repo; $app.ScoopManifest = $manifest
+        }
+        'PortableApps' {
+            $folder = [string](Get-EngineValue $candidate 'PortableAppsFolder' $id)
+            try { $info = Get-SearchPortableAppsFolder $folder }
+            catch { Stop-EngineAction -Message (Get-SearchErrorText $_) }
+            if ($info.Prefix -eq '') { Stop-EngineAction -Message ('PortableApps 폴더에 패키지가 없습니다: ' + $folder) }
+            $app.PortableAppsFolder = $folder; $app.PortableAppsFilePrefix = $info.Prefix; $app.InstallMode = 'Auto'; $app.MoveDirUp = $true
+            $data.PortableApps = [ordered]@{
+                FileName = $info.FileName; Version = $info.Version; OnlineFileName = $info.OnlineFileName; OnlineVersion = $info.OnlineVersion
+                OnlineOnly = [bool]$info.OnlineOnly; OnlineNewer = [bool]$info.OnlineNewer }
+        }
+        'SourceForge' {
+            try { $summary = Get-SearchSourceForgeAutoConfig -Project ([string](Get-EngineValue $candidate 'SourceForgeProject' $id)) -Name $name }
+            catch { Stop-EngineAction -Message (Get-SearchErrorText $_) }
+            foreach ($key in @($summary.Fields.Keys)) { $app[$key] = $summary.Fields[$key] }
+            $data.AutoConfig = $summary
+        }
+        'FileHorse' {
+            try { $summary = Get-SearchAggregatorAutoConfig -PageUrl ([string](Get-EngineValue $candidate 'FileHorsePageUrl' (Get-EngineValue $candidate 'SourceUrl' ''))) -Name $name }
+            catch { Stop-EngineAction -Message (Get-SearchErrorText $_) }
+            foreach ($key in @($summary.Fields.Keys)) { $app[$key] = $summary.Fields[$key] }
+            $data.AutoConfig = $summary
+        }
+        'Chocolatey' {
+            try { $analysis = Get-SearchChocolateyAnalysis ([string](Get-EngineValue $candidate 'ChocolateyPackageId' $id)) }
+            catch { Stop-EngineAction -Message (Get-SearchErrorText $_) }
+            if (@('Unsupported', 'NoPayload') -contains $analysis.Status) {
+                return New-EngineResponse -Success $false -Message ('Chocolatey 패키지 ' + $analysis.PackageId + '은(는) 쓸 수 없습니다: ' + $analysis.Message) `
+                    -Data ([ordered]@{ ErrorCode = 'CHOCOLATEY_UNSUPPORTED'; Chocolatey = $analysis })
+            }
+            $app.ChocolateyPackageId = $analysis.PackageId
+            if ($analysis.ChosenPath) {
+                $app.ChocolateyPayloadPath = $analysis.ChosenPath
+                $app.ChocolateyPayloadMode = (@($analysis.Candidates | Where-Object { $_.Path -eq $analysis.ChosenPath })[0]).InstallMode
+            }
+            $app.InstallMode = 'Auto'
+            $data.Chocolatey = $analysis
+        }
+        default { Stop-EngineAction -Message ('알 수 없는 검색 출처입니다: ' + $provider) }
+    }
+    if ($app.Name.Length -eq 0) { $app.Name = $id }
+    $app.InstallPath = Get-SearchDraftInstallPath $app.Name
+    New-EngineResponse -Message '설정 준비 완료 (저장 안 함)' -Data $data
+}
 # endregion
 
 # region Website helper
