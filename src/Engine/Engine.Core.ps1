@@ -980,23 +980,6 @@ function Get-SearchErrorText {
     return [string]$exception.Message
 }
 
-function Get-SearchGitHubToken {
-    # The token the settings name: the environment variable in GitHubTokenEnv, then the portable token file.
-    try { $settings = Get-EngineValue (Read-EngineConfig) 'Settings' }
-    catch { return '' }
-    $variable = ([string](Get-EngineValue $settings 'GitHubTokenEnv' '')).Trim()
-    if ($variable.Length -gt 0) {
-        $value = [string][Environment]::GetEnvironmentVariable($variable)
-        if ($value.Trim().Length -gt 0) { return $value.Trim() }
-    }
-    $file = ([string](Get-EngineValue $settings 'GitHubTokenFile' '')).Trim()
-    if ([string](Get-EngineValue $settings 'GitHubTokenStorage' '') -eq 'Portable' -and $file.Length -gt 0) {
-        $path = Resolve-EnginePath $file
-        if ([System.IO.File]::Exists($path)) { return ([System.IO.File]::ReadAllText($path)).Trim() }
-    }
-    return ''
-}
-
 function ConvertTo-SearchKey {
     param([string]$Text)
     return ([string]$Text).ToLowerInvariant() -replace '[^\p{L}\p{Nd}]', ''
@@ -1532,7 +1515,7 @@ function ConvertTo-SearchProviderStatus {
 $script:EngineActions['searchPrograms'] = {
     param($Request)
     $query = Get-SearchQuery $Request
-    $token = Get-SearchGitHubToken
+    $token = Get-EngineGitHubToken (Get-EngineValue (Read-EngineConfig) 'Settings')
     $total = $script:SearchProviderNames.Count
     $results = Invoke-SearchAllProviders -Query $query -Token $token -OnDone {
         param($Result, $Done)
@@ -1564,7 +1547,7 @@ $script:EngineActions['searchProvider'] = {
     $known = @($script:SearchProviderNames | Where-Object { $_ -ieq $provider })
     if ($known.Count -eq 0) { Stop-EngineAction -Message ('알 수 없는 검색 출처입니다: ' + $provider) }
     $token = ''
-    if (@('GitHub', 'WinGet', 'Scoop') -contains $known[0]) { $token = Get-SearchGitHubToken }
+    if (@('GitHub', 'WinGet', 'Scoop') -contains $known[0]) { $token = Get-EngineGitHubToken (Get-EngineValue (Read-EngineConfig) 'Settings') }
     $result = Invoke-SearchProvider -Provider $known[0] -Query $query -Token $token
     if (-not $result.Ok) {
         return New-EngineResponse -Success $false -Message ($known[0] + ' 검색 실패: ' + $result.Note) -Data ([ordered]@{ Providers = @(ConvertTo-SearchProviderStatus $result) })
@@ -1629,7 +1612,7 @@ $script:EngineActions['getGitHubReleaseAssets'] = {
     $app = Get-EngineValue $Request.Data 'App'
     $repo = ConvertTo-SearchRepo ([string](Get-EngineValue $app 'Repo' ''))
     if ($repo.Length -eq 0) { Stop-EngineAction -Message 'GitHub 저장소(owner/repo)를 입력하세요.' }
-    $release = Get-SearchGitHubRelease -Repo $repo -IncludePreRelease ((Get-EngineValue $app 'IncludePreRelease' $false) -eq $true) -Token (Get-SearchGitHubToken)
+    $release = Get-SearchGitHubRelease -Repo $repo -IncludePreRelease ((Get-EngineValue $app 'IncludePreRelease' $false) -eq $true) -Token (Get-EngineGitHubToken (Get-EngineValue (Read-EngineConfig) 'Settings'))
     $assets = @()
     foreach ($asset in @($release.assets)) {
         $assets += [ordered]@{ Name = [string]$asset.name; Size = [long]$asset.size; Url = [string]$asset.browser_download_url }
@@ -1936,7 +1919,7 @@ $script:EngineActions['prepareCandidate'] = {
         'GitHub' {
             $repo = ConvertTo-SearchRepo ([string](Get-EngineValue $candidate 'Repo' $id))
             if ($repo.Length -eq 0) { Stop-EngineAction -Message ('GitHub 저장소를 알 수 없습니다: ' + $id) }
-            try { $release = Get-SearchGitHubRelease -Repo $repo -IncludePreRelease $false -Token (Get-SearchGitHubToken) }
+            try { $release = Get-SearchGitHubRelease -Repo $repo -IncludePreRelease $false -Token (Get-EngineGitHubToken (Get-EngineValue (Read-EngineConfig) 'Settings')) }
             catch { Stop-EngineAction -Message (Get-SearchErrorText $_) }
             $app.Repo = $repo
             $wildcard = Get-SearchAssetWildcard -Assets $release.assets -Version (Get-SearchTagVersion $release.tag_name)
@@ -1946,7 +1929,7 @@ $script:EngineActions['prepareCandidate'] = {
             $packageId = [string](Get-EngineValue $candidate 'WinGetPackageId' $id)
             $manifest = [string](Get-EngineValue $candidate 'ManifestPath' '')
             if ($manifest.Length -eq 0) {
-                $package = (Get-SearchWinGetPackages -Token (Get-SearchGitHubToken))[$packageId]
+                $package = (Get-SearchWinGetPackages -Token (Get-EngineGitHubToken (Get-EngineValue (Read-EngineConfig) 'Settings')))[$packageId]
                 if ($null -eq $package) { Stop-EngineAction -Message ('WinGet 패키지를 찾을 수 없습니다: ' + $packageId) }
                 $manifest = $package.Folder + '/' + (Get-SearchWinGetLatest $package)
             }

@@ -165,18 +165,19 @@ namespace PortableManager.Tests
             EngineResponse response = Run("chocolateyAnalyze", Data("PackageId", "quickview.portable"));
 
             Assert.True(response.Success, response.Message);
-            IDictionary<string, object> analysis = EngineData.Dictionary(response.Data, "Chocolatey");
-            Assert.Equal("2.5.0", EngineData.String(analysis, "Version"));
-            IDictionary<string, object> payload = Assert.Single(Rows(analysis, "Candidates"));
-            Assert.Equal("tools/QuickView-2.5.0-win64.zip", EngineData.String(payload, "Path"));
-            Assert.Equal("Archive", EngineData.String(payload, "InstallMode"));
-            Assert.True(EngineData.Boolean(payload, "Usable"));
+            ChocolateyAnalysis analysis = ChocolateyAnalysis.From(EngineData.Dictionary(response.Data, "Chocolatey"));
+            Assert.Equal("quickview.portable", analysis.PackageId);
+            Assert.Equal("2.5.0", analysis.Version);
+            ChocolateyPayloadChoice payload = Assert.Single(analysis.UsableCandidates);
+            Assert.Equal("tools/QuickView-2.5.0-win64.zip", payload.Path);
+            Assert.Equal("Archive", payload.InstallMode);
+            Assert.Equal("x64", payload.ArchitectureLabel);
 
             // The plain package only downloads from its install script, which is never run.
             EngineResponse rejected = Run("prepareCandidate", Data("Candidate", Data("Provider", "Chocolatey", "Name", "QuickView", "Id", "quickview")));
             Assert.False(rejected.Success);
             Assert.Equal("CHOCOLATEY_UNSUPPORTED", EngineData.String(rejected.Data, "ErrorCode"));
-            Assert.Equal("Unsupported", EngineData.String(EngineData.Dictionary(rejected.Data, "Chocolatey"), "Status"));
+            Assert.StartsWith("사용할 수 없음", ChocolateyAnalysis.From(EngineData.Dictionary(rejected.Data, "Chocolatey")).StatusLabel);
         }
 
         [Fact]
