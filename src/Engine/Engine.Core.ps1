@@ -1185,7 +1185,7 @@ function Get-SearchWinGetPackages {
     # version folders.
     param([string]$Token)
     $tree = (Get-SearchWeb -Uri 'https://api.github.com/repos/microsoft/winget-pkgs/git/trees/master?recursive=1' -Label 'WinGet 저장소(microsoft/winget-pkgs)' -Token $Token).Text | ConvertFrom-Json
-    $packages = @{}
+    $packages = @{ '' = @{ Truncated = ($tree.truncated -eq $true) } }
     foreach ($item in @($tree.tree)) {
         $found = [regex]::Match([string]$item.path, '^(?<folder>manifests/[^/]+/.+)/(?<version>[^/]+)/(?<id>[^/]+)\.yaml$')
         if ($item.type -ne 'blob' -or -not $found.Success -or $found.Groups['id'].Value -match '\.(installer|locale\..+)$') { continue }
@@ -1213,8 +1213,9 @@ function Find-SearchWinGet {
     param([string]$Query, [string]$Token)
     $packages = Get-SearchWinGetPackages -Token $Token
     $words = @($Query.ToLowerInvariant().Split(' ', [System.StringSplitOptions]::RemoveEmptyEntries))
-    $hits = @($packages.Values | Where-Object { $id = $_.Id.ToLowerInvariant(); @($words | Where-Object { -not $id.Contains($_) }).Count -eq 0 } | Sort-Object { $_.Id } | Select-Object -First 8)
+    $hits = @($packages.Values | Where-Object { $id = ([string]$_.Id).ToLowerInvariant(); $id -and @($words | Where-Object { -not $id.Contains($_) }).Count -eq 0 } | Sort-Object { $_.Id } | Select-Object -First 8)
     $rows = @(); $notes = @(); $refusals = @()
+    if ($packages[''].Truncated) { $notes += 'WinGet: 저장소 목록이 잘려 일부 패키지는 찾지 못했을 수 있습니다.' }
     foreach ($package in $hits) {
         $version = Get-SearchWinGetLatest $package
         $base = 'https://raw.githubusercontent.com/microsoft/winget-pkgs/master/' + $package.Folder + '/' + $version + '/' + $package.Id
@@ -1495,8 +1496,13 @@ function Invoke-SearchAllProviders {
         return $results
     }
     finally {
-        foreach ($job in $jobs) { try { $job.Shell.Dispose() } catch { } }
-        try { $pool.Close(); $pool.Dispose() } catch { }
+        # A cancelled search does not wait for the sources still asking: they are stopped in the background.
+        $open = @($jobs | Where-Object { -not $_.Done })
+        foreach ($job in $open) { try { [void]$job.Shell.BeginStop($null, $null) } catch { } }
+        if ($open.Count -eq 0) {
+            foreach ($job in $jobs) { try { $job.Shell.Dispose() } catch { } }
+            try { $pool.Close(); $pool.Dispose() } catch { }
+        }
     }
 }
 
@@ -1560,7 +1566,7 @@ function ConvertTo-SearchRepo {
     # owner/repo from "owner/repo" or a github.com address; "" when it is neither.
     param([string]$Value)
     $text = ([string]$Value).Trim() -replace '^(?i)(https?://)?(www\.)?github\.com/', ''
-    $parts = @($text.Split('?#')[0].Trim('/').Split('/'))
+    $parts = @(($text -split '[?#]')[0].Trim('/').Split('/'))
     if ($parts.Count -lt 2 -or $parts[0] -notmatch '^[A-Za-z0-9][A-Za-z0-9-]*$') { return '' }
     $name = $parts[1] -replace '(?i)\.git$', ''
     if ($name -notmatch '^[A-Za-z0-9_.-]+$') { return '' }
