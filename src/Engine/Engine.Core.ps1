@@ -2220,35 +2220,6 @@ $script:SearchProviderNames = @('GitHub', 'WinGet', 'Scoop', 'PortableApps', 'So
 $script:SearchScoopBuckets = [ordered]@{ main = 'ScoopInstaller/Main'; extras = 'ScoopInstaller/Extras'; versions = 'ScoopInstaller/Versions' }
 $script:SearchVersionPattern = '(?<version>\d+(?:\.\d+)+)'
 
-function Get-SearchStatusText {
-    param([int]$StatusCode)
-    switch ($StatusCode) {
-        403 { return 'HTTP 403 Forbidden' }
-        404 { return 'HTTP 404 Not Found' }
-        406 { return 'HTTP 406 Not Acceptable' }
-        429 { return 'HTTP 429 Too Many Requests' }
-        default { return 'HTTP ' + $StatusCode }
-    }
-}
-
-function Get-SearchWeb {
-    # GET of a logical URL that must answer 200. A refusal (403/406) throws "… 조회가 거부되었습니다(HTTP 403
-    # Forbidden)", which the C# recognises as a refusal; -AllowMissing turns a 404 into $null.
-    param([string]$Uri, [string]$Label, [string]$Token = '', [string]$Method = 'GET', [switch]$AllowMissing)
-    try { $response = Invoke-EngineWebRequest -Uri $Uri -Method $Method -Token $Token -TimeoutSec 30 }
-    catch { throw ($Label + ' 연결 실패: ' + $_.Exception.Message) }
-    $code = [int]$response.StatusCode
-    if ($code -ge 200 -and $code -lt 300) { return $response }
-    if ($code -eq 404 -and $AllowMissing) { return $null }
-    $status = Get-SearchStatusText $code
-    if ($code -eq 403 -and [string]$response.Headers['X-RateLimit-Remaining'] -eq '0') {
-        throw ($Label + ' 조회가 거부되었습니다(' + $status + ') · GitHub API 사용 한도를 넘었습니다. 잠시 후 다시 시도하거나 설정에서 GitHub 토큰을 등록하세요.')
-    }
-    if ($code -eq 403 -or $code -eq 406) { throw ($Label + ' 조회가 거부되었습니다(' + $status + ') · 사이트가 자동 조회를 막았습니다.') }
-    if ($code -eq 404) { throw ($Label + '을(를) 찾을 수 없습니다(' + $status + ').') }
-    throw ($Label + ' 조회 실패(' + $status + ').')
-}
-
 function Test-SearchRefusal {
     param([string]$Message)
     return [regex]::IsMatch([string]$Message, 'HTTP 40[36]\b')
@@ -2301,41 +2272,6 @@ function New-SearchRow {
     return $row
 }
 
-function Compare-SearchVersion {
-    # -1, 0 or 1 by the dotted numbers; at equal numbers a release is above a pre-release (2.6.0 > 2.6.0-beta.1).
-    param([string]$A, [string]$B)
-    $left = [regex]::Match([string]$A, '\d+(?:\.\d+)*')
-    $right = [regex]::Match([string]$B, '\d+(?:\.\d+)*')
-    if (-not $left.Success -or -not $right.Success) { return [Math]::Sign([int]$left.Success - [int]$right.Success) }
-    $l = @($left.Value.Split('.') | ForEach-Object { [long]$_ })
-    $r = @($right.Value.Split('.') | ForEach-Object { [long]$_ })
-    for ($i = 0; $i -lt [Math]::Max($l.Count, $r.Count); $i++) {
-        $x = 0; $y = 0
-        if ($i -lt $l.Count) { $x = $l[$i] }
-        if ($i -lt $r.Count) { $y = $r[$i] }
-        if ($x -ne $y) { return [Math]::Sign($x - $y) }
-    }
-    $leftPre = Test-SearchPreRelease ([string]$A).Substring($left.Index + $left.Length)
-    $rightPre = Test-SearchPreRelease ([string]$B).Substring($right.Index + $right.Length)
-    return [Math]::Sign([int]$rightPre - [int]$leftPre)
-}
-
-function Test-SearchPreRelease {
-    param([string]$Text)
-    $plain = [regex]::Replace([string]$Text, '(?i)\.(zip|7z|rar|exe|msi|gz|tgz|xz|bz2)$', '')
-    return [regex]::IsMatch($plain, '(?i)(?<![a-z])(alpha|beta|rc\d*|pre|preview|dev|nightly|canary|insider)(?![a-z])')
-}
-
-function Get-SearchVersionText {
-    # The first dotted version in a name ("QuickView-2.5.0-win64.zip" → 2.5.0); a lone number after v counts too.
-    param([string]$Text)
-    $found = [regex]::Match([string]$Text, '\d+(?:\.\d+)+')
-    if ($found.Success) { return $found.Value }
-    $found = [regex]::Match([string]$Text, '(?i)(?<![a-z0-9])v?(\d+)(?![\d.])')
-    if ($found.Success) { return $found.Groups[1].Value }
-    return ''
-}
-
 function Get-SearchFileKind {
     # What a download file is, from its name: Kind/KindLabel, Architecture, and why it is not usable (Blockers).
     param([string]$Name)
@@ -2369,7 +2305,7 @@ function Get-SearchFileKind {
     return [ordered]@{
         Kind = $kind; KindLabel = $label; Architecture = $architecture; Blockers = @($blockers); Score = $score
         Usable = ($blockers.Count -eq 0); Installer = (@('Installer', 'Msi', 'Paf') -contains $kind)
-        PreRelease = (Test-SearchPreRelease $Name)
+        PreRelease = (Test-EnginePreRelease $Name)
     }
 }
 
@@ -2396,45 +2332,6 @@ function ConvertTo-SearchVersionRule {
     return '^' + $escaped + '$'
 }
 
-function Get-SearchHtmlText {
-    param([string]$Html)
-    return ([System.Net.WebUtility]::HtmlDecode(([regex]::Replace([string]$Html, '<[^>]+>', ' '))) -replace '\s+', ' ').Trim()
-}
-
-function Get-SearchLinks {
-    # The <a href> links of a page as absolute URLs, with their text.
-    param([string]$Html, [string]$BaseUrl)
-    $links = New-Object System.Collections.ArrayList
-    foreach ($found in [regex]::Matches([string]$Html, '(?is)<a\s[^>]*?href\s*=\s*["''](?<href>[^"''#]+)["''][^>]*>(?<text>.*?)</a>')) {
-        $href = [System.Net.WebUtility]::HtmlDecode($found.Groups['href'].Value.Trim())
-        try { $url = (New-Object Uri(([Uri]$BaseUrl), $href)).AbsoluteUri } catch { continue }
-        [void]$links.Add([ordered]@{ Url = $url; Href = $href; Text = (Get-SearchHtmlText $found.Groups['text'].Value) })
-    }
-    return , $links.ToArray()
-}
-
-function Get-SearchSourceForgeListing {
-    # The rows of a SourceForge Files page: Name, Folder (bool), Date, Size.
-    param([string]$Html)
-    $rows = New-Object System.Collections.ArrayList
-    foreach ($found in [regex]::Matches([string]$Html, '(?is)<tr\s+title="(?<name>[^"]*)"\s+class="(?<kind>file|folder)\b[^"]*"[^>]*>(?<row>.*?)</tr>')) {
-        $row = $found.Groups['row'].Value
-        $date = [regex]::Match($row, '<abbr\s+title="(?<d>\d{4}-\d{2}-\d{2})')
-        $size = [regex]::Match($row, 'headers="files_size_h"[^>]*>(?<s>[^<]*)<')
-        [void]$rows.Add([ordered]@{
-            Name = [System.Net.WebUtility]::HtmlDecode($found.Groups['name'].Value); Folder = ($found.Groups['kind'].Value -eq 'folder')
-            Date = $date.Groups['d'].Value; Size = $size.Groups['s'].Value.Trim()
-        })
-    }
-    return , $rows.ToArray()
-}
-
-function ConvertTo-SearchPathUrl {
-    # Each segment of a path escaped for a URL ("QuickView Portable/x" → "QuickView%20Portable/x").
-    param([string]$Path)
-    return (@(([string]$Path).Trim('/').Split('/') | Where-Object { $_ } | ForEach-Object { [Uri]::EscapeDataString($_) }) -join '/')
-}
-
 function Get-SearchDraftInstallPath {
     # DefaultAppDir (relative stays relative) joined with a folder name made from the program name.
     param([string]$Name)
@@ -2447,9 +2344,9 @@ function Get-SearchDraftInstallPath {
 }
 
 function Find-SearchGitHub {
-    param([string]$Query, [string]$Token)
+    param([string]$Query)
     $uri = 'https://api.github.com/search/repositories?q=' + [Uri]::EscapeDataString($Query + ' in:name,description') + '&per_page=10'
-    $found = (Get-SearchWeb -Uri $uri -Label 'GitHub 저장소 검색' -Token $Token).Text | ConvertFrom-Json
+    $found = Invoke-EngineSourceJson -Url $uri -What 'GitHub 저장소 검색'
     $rows = @()
     foreach ($item in @($found.items)) {
         $penalty = 0
@@ -2466,8 +2363,7 @@ function Find-SearchGitHub {
 function Get-SearchWinGetPackages {
     # Every package of microsoft/winget-pkgs from its tree: Id, Folder (manifests/…/{Id parts}) and its
     # version folders.
-    param([string]$Token)
-    $tree = (Get-SearchWeb -Uri 'https://api.github.com/repos/microsoft/winget-pkgs/git/trees/master?recursive=1' -Label 'WinGet 저장소(microsoft/winget-pkgs)' -Token $Token).Text | ConvertFrom-Json
+    $tree = Invoke-EngineSourceJson -Url 'https://api.github.com/repos/microsoft/winget-pkgs/git/trees/master?recursive=1' -What 'WinGet 저장소(microsoft/winget-pkgs)'
     $packages = @{ '' = @{ Truncated = ($tree.truncated -eq $true) } }
     foreach ($item in @($tree.tree)) {
         $found = [regex]::Match([string]$item.path, '^(?<folder>manifests/[^/]+/.+)/(?<version>[^/]+)/(?<id>[^/]+)\.yaml$')
@@ -2482,19 +2378,13 @@ function Get-SearchWinGetPackages {
 function Get-SearchWinGetLatest {
     param($Package)
     $latest = ''
-    foreach ($version in $Package.Versions) { if ($latest -eq '' -or (Compare-SearchVersion $version $latest) -gt 0) { $latest = $version } }
+    foreach ($version in $Package.Versions) { if ($latest -eq '' -or (Compare-EngineVersion $version $latest) -gt 0) { $latest = $version } }
     return $latest
 }
 
-function Get-SearchYamlValue {
-    param([string]$Yaml, [string]$Key)
-    $found = [regex]::Match([string]$Yaml, '(?m)^' + $Key + ':\s*(?<v>.*?)\s*$')
-    return $found.Groups['v'].Value.Trim("'", '"')
-}
-
 function Find-SearchWinGet {
-    param([string]$Query, [string]$Token)
-    $packages = Get-SearchWinGetPackages -Token $Token
+    param([string]$Query)
+    $packages = Get-SearchWinGetPackages
     $words = @($Query.ToLowerInvariant().Split(' ', [System.StringSplitOptions]::RemoveEmptyEntries))
     $hits = @($packages.Values | Where-Object { $id = ([string]$_.Id).ToLowerInvariant(); $id -and @($words | Where-Object { -not $id.Contains($_) }).Count -eq 0 } | Sort-Object { $_.Id } | Select-Object -First 8)
     $rows = @(); $notes = @(); $refusals = @()
@@ -2502,22 +2392,21 @@ function Find-SearchWinGet {
     foreach ($package in $hits) {
         $version = Get-SearchWinGetLatest $package
         $base = 'https://raw.githubusercontent.com/microsoft/winget-pkgs/master/' + $package.Folder + '/' + $version + '/' + $package.Id
-        try { $locale = (Get-SearchWeb -Uri ($base + '.locale.en-US.yaml') -Label ($package.Id + ' 정보') -AllowMissing).Text }
+        try { $locale = (Read-EngineWinGetManifest ([string](Invoke-EngineSourceRequest -Url ($base + '.locale.en-US.yaml') -What ('WinGet ' + $package.Id + ' 정보')).Text)).Root }
         catch {
             $message = Get-SearchErrorText $_
             if (Test-SearchRefusal $message) { $refusals += $message } else { $notes += ('WinGet: ' + $message) }
             continue
         }
-        $name = Get-SearchYamlValue $locale 'PackageName'
+        $name = [string]$locale['PackageName']
         if ($name.Length -eq 0) { $name = $package.Id }
         $penalty = 0
-        if (Test-SearchPreRelease $version) { $penalty += 2 }
+        if (Test-EnginePreRelease $version) { $penalty += 2 }
         $row = New-SearchRow -Provider 'WinGet' -Query $Query -Name $name -Id $package.Id -Version $version `
-            -SourceUrl ('https://github.com/microsoft/winget-pkgs/tree/master/' + $package.Folder) -Text (Get-SearchYamlValue $locale 'ShortDescription') `
+            -SourceUrl ('https://github.com/microsoft/winget-pkgs/tree/master/' + $package.Folder) -Text ([string]$locale['ShortDescription']) `
             -Penalty $penalty -Confidence 0 -Extra ([ordered]@{
-                WinGetPackageId = $package.Id; Publisher = (Get-SearchYamlValue $locale 'Publisher'); ManifestPath = ($package.Folder + '/' + $version)
-                Description = (Get-SearchYamlValue $locale 'ShortDescription') })
-        if ($null -eq $row) { $row = New-SearchRow -Provider 'WinGet' -Query $Query -Name $package.Id -Id $package.Id -Version $version -SourceUrl ('https://github.com/microsoft/winget-pkgs/tree/master/' + $package.Folder) -Penalty $penalty -Confidence 0 -Extra ([ordered]@{ WinGetPackageId = $package.Id; ManifestPath = ($package.Folder + '/' + $version) }) }
+                WinGetPackageId = $package.Id; Publisher = [string]$locale['Publisher']; ManifestPath = ($package.Folder + '/' + $version)
+                Description = [string]$locale['ShortDescription'] })
         if ($null -ne $row) { $rows += $row }
     }
     if ($rows.Count -eq 0 -and $refusals.Count -gt 0) { throw $refusals[0] }
@@ -2539,12 +2428,12 @@ function Find-SearchWinGet {
 }
 
 function Find-SearchScoop {
-    param([string]$Query, [string]$Token)
+    param([string]$Query)
     $words = @($Query.ToLowerInvariant().Split(' ', [System.StringSplitOptions]::RemoveEmptyEntries))
     $rows = @(); $notes = @(); $refusals = @()
     foreach ($bucket in @($script:SearchScoopBuckets.Keys)) {
         $repo = $script:SearchScoopBuckets[$bucket]
-        try { $tree = (Get-SearchWeb -Uri ('https://api.github.com/repos/' + $repo + '/git/trees/master?recursive=1') -Label ('Scoop ' + $bucket + ' Bucket') -Token $Token).Text | ConvertFrom-Json }
+        try { $tree = Invoke-EngineSourceJson -Url ('https://api.github.com/repos/' + $repo + '/git/trees/master?recursive=1') -What ('Scoop ' + $bucket + ' Bucket') }
         catch {
             $message = Get-SearchErrorText $_
             if (Test-SearchRefusal $message) { $refusals += $message } else { $notes += ('Scoop: ' + $message) }
@@ -2555,14 +2444,14 @@ function Find-SearchScoop {
             if (-not $found.Success) { continue }
             $manifest = $found.Groups['m'].Value
             if (@($words | Where-Object { -not $manifest.ToLowerInvariant().Contains($_) }).Count -gt 0) { continue }
-            try { $json = (Get-SearchWeb -Uri ('https://raw.githubusercontent.com/' + $repo + '/master/bucket/' + [Uri]::EscapeDataString($manifest) + '.json') -Label ('Scoop ' + $bucket + '/' + $manifest + ' manifest')).Text | ConvertFrom-Json }
+            try { $json = Invoke-EngineSourceJson -Url ('https://raw.githubusercontent.com/' + $repo + '/master/bucket/' + [Uri]::EscapeDataString($manifest) + '.json') -What ('Scoop ' + $bucket + '/' + $manifest + ' manifest') }
             catch {
                 $message = Get-SearchErrorText $_
                 if (Test-SearchRefusal $message) { $refusals += $message } else { $notes += ('Scoop: ' + $message) }
                 continue
             }
             $penalty = 0
-            if ($bucket -eq 'versions' -or (Test-SearchPreRelease ([string]$json.version))) { $penalty += 2 }
+            if ($bucket -eq 'versions' -or (Test-EnginePreRelease ([string]$json.version))) { $penalty += 2 }
             $row = New-SearchRow -Provider 'Scoop' -Query $Query -Name $manifest -Id ($bucket + '/' + $manifest) -Version ([string]$json.version) `
                 -SourceUrl ('https://github.com/' + $repo + '/blob/master/bucket/' + [Uri]::EscapeDataString($manifest) + '.json') -Text ([string]$json.description) `
                 -Penalty $penalty -Confidence 0 -Extra ([ordered]@{ ScoopBucket = $bucket; ScoopBucketRepo = $repo; ScoopManifest = $manifest; Description = [string]$json.description; Homepage = [string]$json.homepage })
@@ -2578,8 +2467,8 @@ function Get-SearchPortableAppsFolder {
     # The packages of one PortableApps folder: the newest regular and online-installer .paf.exe
     # ({Prefix}_{version}.paf.exe, {Prefix}_{version}_online.paf.exe); development builds are left out.
     param([string]$Folder)
-    $url = 'https://sourceforge.net/projects/portableapps/files/' + (ConvertTo-SearchPathUrl $Folder) + '/'
-    $listing = Get-SearchSourceForgeListing (Get-SearchWeb -Uri $url -Label ('PortableApps ' + $Folder + ' 폴더')).Text
+    $url = 'https://sourceforge.net/projects/portableapps/files/' + (ConvertTo-EngineUrlPath $Folder) + '/'
+    $listing = Get-EngineSourceForgeRows (Invoke-EngineSourceRequest -Url $url -What ('PortableApps ' + $Folder + ' 폴더')).Text
     $info = [ordered]@{ Prefix = ''; FileName = ''; Version = ''; OnlineFileName = ''; OnlineVersion = ''; OnlineOnly = $false; OnlineNewer = $false }
     foreach ($file in @($listing | Where-Object { -not $_.Folder })) {
         $found = [regex]::Match($file.Name, '(?i)^(?<prefix>[^_]+)_(?<version>\d+(?:\.\d+)*)(?<tail>(?:_[a-z0-9]+)*)\.paf\.exe$')
@@ -2587,20 +2476,20 @@ function Get-SearchPortableAppsFolder {
         $tail = $found.Groups['tail'].Value
         $version = $found.Groups['version'].Value
         if ($tail -ieq '_online') {
-            if ($info.OnlineVersion -eq '' -or (Compare-SearchVersion $version $info.OnlineVersion) -gt 0) { $info.OnlineVersion = $version; $info.OnlineFileName = $file.Name; $info.Prefix = $found.Groups['prefix'].Value }
+            if ($info.OnlineVersion -eq '' -or (Compare-EngineVersion $version $info.OnlineVersion) -gt 0) { $info.OnlineVersion = $version; $info.OnlineFileName = $file.Name; $info.Prefix = $found.Groups['prefix'].Value }
         }
-        elseif (-not (Test-SearchPreRelease $tail.Replace('_', ' '))) {
-            if ($info.Version -eq '' -or (Compare-SearchVersion $version $info.Version) -gt 0) { $info.Version = $version; $info.FileName = $file.Name; $info.Prefix = $found.Groups['prefix'].Value }
+        elseif (-not (Test-EnginePreRelease $tail.Replace('_', ' '))) {
+            if ($info.Version -eq '' -or (Compare-EngineVersion $version $info.Version) -gt 0) { $info.Version = $version; $info.FileName = $file.Name; $info.Prefix = $found.Groups['prefix'].Value }
         }
     }
     $info.OnlineOnly = ($info.FileName -eq '' -and $info.OnlineFileName -ne '')
-    $info.OnlineNewer = ($info.FileName -ne '' -and $info.OnlineFileName -ne '' -and (Compare-SearchVersion $info.OnlineVersion $info.Version) -gt 0)
+    $info.OnlineNewer = ($info.FileName -ne '' -and $info.OnlineFileName -ne '' -and (Compare-EngineVersion $info.OnlineVersion $info.Version) -gt 0)
     return $info
 }
 
 function Find-SearchPortableApps {
     param([string]$Query)
-    $listing = Get-SearchSourceForgeListing (Get-SearchWeb -Uri 'https://sourceforge.net/projects/portableapps/files/' -Label 'PortableApps 목록').Text
+    $listing = Get-EngineSourceForgeRows (Invoke-EngineSourceRequest -Url 'https://sourceforge.net/projects/portableapps/files/' -What 'PortableApps 목록').Text
     $rows = @(); $notes = @(); $refusals = @()
     $candidates = @()
     foreach ($folder in @($listing | Where-Object { $_.Folder })) {
@@ -2619,7 +2508,7 @@ function Find-SearchPortableApps {
         $penalty = 0
         if ($info.OnlineOnly) { $version = $info.OnlineVersion; $penalty = 3 }
         $row = New-SearchRow -Provider 'PortableApps' -Query $Query -Name $candidate.Folder -MatchName ($candidate.Folder -replace '(?i)\s*portable$', '') -Id $candidate.Folder -Version $version `
-            -SourceUrl ('https://sourceforge.net/projects/portableapps/files/' + (ConvertTo-SearchPathUrl $candidate.Folder) + '/') -Penalty $penalty `
+            -SourceUrl ('https://sourceforge.net/projects/portableapps/files/' + (ConvertTo-EngineUrlPath $candidate.Folder) + '/') -Penalty $penalty `
             -Extra ([ordered]@{ PortableAppsFolder = $candidate.Folder; PortableAppsFilePrefix = $info.Prefix })
         if ($null -ne $row) { $rows += $row }
     }
@@ -2630,14 +2519,14 @@ function Find-SearchPortableApps {
 
 function Find-SearchSourceForge {
     param([string]$Query)
-    $html = (Get-SearchWeb -Uri ('https://sourceforge.net/directory/?q=' + [Uri]::EscapeDataString($Query)) -Label 'SourceForge 검색').Text
+    $html = (Invoke-EngineSourceRequest -Url ('https://sourceforge.net/directory/?q=' + [Uri]::EscapeDataString($Query)) -What 'SourceForge 검색').Text
     $rows = @()
     foreach ($found in [regex]::Matches($html, '(?is)<li\s+class="result"\s+data-project="(?<id>[^"]+)"[^>]*>(?<card>.*?)</li>')) {
         $card = $found.Groups['card'].Value
         $id = $found.Groups['id'].Value
         if ($id -eq 'portableapps') { continue }
-        $name = Get-SearchHtmlText ([regex]::Match($card, '(?is)<h2[^>]*>(?<t>.*?)</h2>').Groups['t'].Value)
-        $summary = Get-SearchHtmlText ([regex]::Match($card, '(?is)class="result-heading-summary"[^>]*>(?<t>.*?)</p>').Groups['t'].Value)
+        $name = ConvertTo-EnginePageText ([regex]::Match($card, '(?is)<h2[^>]*>(?<t>.*?)</h2>').Groups['t'].Value)
+        $summary = ConvertTo-EnginePageText ([regex]::Match($card, '(?is)class="result-heading-summary"[^>]*>(?<t>.*?)</p>').Groups['t'].Value)
         $weekly = [regex]::Match($card, '(?i)(?<n>[\d,]+)\s+weekly downloads').Groups['n'].Value -replace ',', ''
         $updated = [regex]::Match($card, '(?i)<time\s+datetime="(?<d>[^"]+)"').Groups['d'].Value
         $mirror = [regex]::IsMatch($card, '(?i)class="mirror"')
@@ -2655,7 +2544,7 @@ function Find-SearchSourceForge {
 
 function Find-SearchFileHorse {
     param([string]$Query)
-    $html = (Get-SearchWeb -Uri ('https://www.filehorse.com/search?q=' + [Uri]::EscapeDataString($Query)) -Label 'FileHorse 검색').Text
+    $html = (Invoke-EngineSourceRequest -Url ('https://www.filehorse.com/search?q=' + [Uri]::EscapeDataString($Query)) -What 'FileHorse 검색').Text
     $rows = @()
     foreach ($found in [regex]::Matches($html, '(?is)<div\s+class="search-result"[^>]*>(?<card>.*?)</div>')) {
         $card = $found.Groups['card'].Value
@@ -2663,9 +2552,9 @@ function Find-SearchFileHorse {
         if (-not $link.Success) { continue }
         $url = (New-Object Uri(([Uri]'https://www.filehorse.com/'), [System.Net.WebUtility]::HtmlDecode($link.Groups['u'].Value))).AbsoluteUri
         $slug = [regex]::Match($url, '/download-(?<s>[^/]+)').Groups['s'].Value
-        $version = Get-SearchHtmlText ([regex]::Match($card, '(?is)class="version"[^>]*>(?<v>.*?)<').Groups['v'].Value)
-        $summary = Get-SearchHtmlText ([regex]::Match($card, '(?is)<p[^>]*>(?<t>.*?)</p>').Groups['t'].Value)
-        $row = New-SearchRow -Provider 'FileHorse' -Query $Query -Name (Get-SearchHtmlText $link.Groups['t'].Value) -Id $slug -Version $version `
+        $version = ConvertTo-EnginePageText ([regex]::Match($card, '(?is)class="version"[^>]*>(?<v>.*?)<').Groups['v'].Value)
+        $summary = ConvertTo-EnginePageText ([regex]::Match($card, '(?is)<p[^>]*>(?<t>.*?)</p>').Groups['t'].Value)
+        $row = New-SearchRow -Provider 'FileHorse' -Query $Query -Name (ConvertTo-EnginePageText $link.Groups['t'].Value) -Id $slug -Version $version `
             -SourceUrl $url -Text $summary -Confidence 2 -Extra ([ordered]@{ FileHorsePageUrl = $url; Description = $summary })
         if ($null -ne $row) { $rows += $row }
     }
@@ -2695,7 +2584,7 @@ function Find-SearchChocolatey {
     $term = [Uri]::EscapeDataString("'" + $Query.Replace("'", "''") + "'")
     $uri = 'https://community.chocolatey.org/api/v2/Search()?searchTerm=' + $term + "&targetFramework=''&includePrerelease=false&`$top=10"
     $rows = @()
-    foreach ($entry in (Get-SearchChocolateyEntries (Get-SearchWeb -Uri $uri -Label 'Chocolatey 검색').Text)) {
+    foreach ($entry in (Get-SearchChocolateyEntries (Invoke-EngineSourceRequest -Url $uri -What 'Chocolatey 검색').Text)) {
         $name = $entry.Title
         if ($name.Length -eq 0) { $name = $entry.Id }
         $row = New-SearchRow -Provider 'Chocolatey' -Query $Query -Name $name -Id $entry.Id -Version $entry.Version `
@@ -2708,13 +2597,13 @@ function Find-SearchChocolatey {
 
 function Invoke-SearchProvider {
     # One source's answer: Provider, Rows (best first, ranked), Ok, Refused, Note, Warnings. Never throws.
-    param([string]$Provider, [string]$Query, [string]$Token)
+    param([string]$Provider, [string]$Query)
     $result = [ordered]@{ Provider = $Provider; Rows = @(); Ok = $true; Refused = $false; Note = ''; Warnings = @() }
     try {
         switch ($Provider) {
-            'GitHub' { $found = Find-SearchGitHub -Query $Query -Token $Token }
-            'WinGet' { $found = Find-SearchWinGet -Query $Query -Token $Token }
-            'Scoop' { $found = Find-SearchScoop -Query $Query -Token $Token }
+            'GitHub' { $found = Find-SearchGitHub -Query $Query }
+            'WinGet' { $found = Find-SearchWinGet -Query $Query }
+            'Scoop' { $found = Find-SearchScoop -Query $Query }
             'PortableApps' { $found = Find-SearchPortableApps -Query $Query }
             'SourceForge' { $found = Find-SearchSourceForge -Query $Query }
             'FileHorse' { $found = Find-SearchFileHorse -Query $Query }
@@ -2738,16 +2627,22 @@ function Invoke-SearchProvider {
 }
 
 function Invoke-SearchAllProviders {
-    # Every source in its own runspace; $OnDone gets each result as soon as that source ends.
-    param([string]$Query, [string]$Token, [scriptblock]$OnDone)
+    # Every source in its own runspace, which gets the engine's functions, the GitHub token and the cancel
+    # folder; $OnDone gets each result as soon as that source ends.
+    param([string]$Query, [scriptblock]$OnDone)
+    $token = ''
+    try { $token = [string](Get-EngineGitHubToken (Get-EngineValue (Read-EngineConfig) 'Settings')) } catch { }
     $state = [System.Management.Automation.Runspaces.InitialSessionState]::CreateDefault()
     foreach ($command in @(Get-Command -CommandType Function)) {
-        if ($command.Name -like '*-Search*' -or @('Get-EngineValue', 'Invoke-EngineWebRequest') -contains $command.Name) {
+        if ($command.Name -like '*-Search*' -or $command.Name -like '*-Engine*') {
             $state.Commands.Add((New-Object System.Management.Automation.Runspaces.SessionStateFunctionEntry($command.Name, $command.Definition)))
         }
     }
-    $state.Variables.Add((New-Object System.Management.Automation.Runspaces.SessionStateVariableEntry('SearchScoopBuckets', $script:SearchScoopBuckets, '')))
-    $state.Variables.Add((New-Object System.Management.Automation.Runspaces.SessionStateVariableEntry('SearchVersionPattern', $script:SearchVersionPattern, '')))
+    $shared = @{ SearchScoopBuckets = $script:SearchScoopBuckets; SearchVersionPattern = $script:SearchVersionPattern
+        EngineSourceToken = $token; EngineControlDirectory = $script:EngineControlDirectory }
+    foreach ($name in $shared.Keys) {
+        $state.Variables.Add((New-Object System.Management.Automation.Runspaces.SessionStateVariableEntry($name, $shared[$name], '')))
+    }
     $pool = [runspacefactory]::CreateRunspacePool(1, $script:SearchProviderNames.Count, $state, $Host)
     $pool.Open()
     $jobs = @()
@@ -2755,8 +2650,8 @@ function Invoke-SearchAllProviders {
         foreach ($provider in $script:SearchProviderNames) {
             $shell = [powershell]::Create()
             $shell.RunspacePool = $pool
-            [void]$shell.AddScript('param($Provider, $Query, $Token) $ErrorActionPreference = ''Stop''; Invoke-SearchProvider -Provider $Provider -Query $Query -Token $Token')
-            [void]$shell.AddArgument($provider).AddArgument($Query).AddArgument($Token)
+            [void]$shell.AddScript('param($Provider, $Query) $ErrorActionPreference = ''Stop''; Invoke-SearchProvider -Provider $Provider -Query $Query')
+            [void]$shell.AddArgument($provider).AddArgument($Query)
             $jobs += @{ Provider = $provider; Shell = $shell; Handle = $shell.BeginInvoke(); Done = $false }
         }
         $results = @{}
@@ -2804,9 +2699,8 @@ function ConvertTo-SearchProviderStatus {
 $script:EngineActions['searchPrograms'] = {
     param($Request)
     $query = Get-SearchQuery $Request
-    $token = Get-EngineGitHubToken (Get-EngineValue (Read-EngineConfig) 'Settings')
     $total = $script:SearchProviderNames.Count
-    $results = Invoke-SearchAllProviders -Query $query -Token $token -OnDone {
+    $results = Invoke-SearchAllProviders -Query $query -OnDone {
         param($Result, $Done)
         $item = ConvertTo-SearchProviderStatus $Result
         $item.Rows = @($Result.Rows)
@@ -2835,9 +2729,7 @@ $script:EngineActions['searchProvider'] = {
     $provider = [string](Get-EngineValue $Request.Data 'Provider' '')
     $known = @($script:SearchProviderNames | Where-Object { $_ -ieq $provider })
     if ($known.Count -eq 0) { Stop-EngineAction -Message ('알 수 없는 검색 출처입니다: ' + $provider) }
-    $token = ''
-    if (@('GitHub', 'WinGet', 'Scoop') -contains $known[0]) { $token = Get-EngineGitHubToken (Get-EngineValue (Read-EngineConfig) 'Settings') }
-    $result = Invoke-SearchProvider -Provider $known[0] -Query $query -Token $token
+    $result = Invoke-SearchProvider -Provider $known[0] -Query $query
     if (-not $result.Ok) {
         return New-EngineResponse -Success $false -Message ($known[0] + ' 검색 실패: ' + $result.Note) -Data ([ordered]@{ Providers = @(ConvertTo-SearchProviderStatus $result) })
     }
@@ -2845,37 +2737,21 @@ $script:EngineActions['searchProvider'] = {
         Rows = @($result.Rows); Warnings = @($result.Warnings); Providers = @(ConvertTo-SearchProviderStatus $result) })
 }
 
-function ConvertTo-SearchRepo {
-    # owner/repo from "owner/repo" or a github.com address; "" when it is neither.
-    param([string]$Value)
-    $text = ([string]$Value).Trim() -replace '^(?i)(https?://)?(www\.)?github\.com/', ''
-    $parts = @(($text -split '[?#]')[0].Trim('/').Split('/'))
-    if ($parts.Count -lt 2 -or $parts[0] -notmatch '^[A-Za-z0-9][A-Za-z0-9-]*$') { return '' }
-    $name = $parts[1] -replace '(?i)\.git$', ''
-    if ($name -notmatch '^[A-Za-z0-9_.-]+$') { return '' }
-    return $parts[0] + '/' + $name
-}
-
 function Get-SearchGitHubRelease {
     # The latest release (or, with pre-releases, the newest one that is not a draft).
-    param([string]$Repo, [bool]$IncludePreRelease, [string]$Token)
+    param([string]$Repo, [bool]$IncludePreRelease)
     $label = 'GitHub 저장소 ' + $Repo
     if ($IncludePreRelease) {
-        $list = (Get-SearchWeb -Uri ('https://api.github.com/repos/' + $Repo + '/releases?per_page=20') -Label $label -Token $Token).Text | ConvertFrom-Json
+        $list = Invoke-EngineSourceJson -Url ('https://api.github.com/repos/' + $Repo + '/releases?per_page=20') -What $label
         foreach ($release in $list) { if ($release.draft -ne $true) { return $release } }
         throw ($label + '에 릴리스가 없습니다.')
     }
-    $latest = Get-SearchWeb -Uri ('https://api.github.com/repos/' + $Repo + '/releases/latest') -Label $label -Token $Token -AllowMissing
+    $latest = Invoke-EngineSourceRequest -Url ('https://api.github.com/repos/' + $Repo + '/releases/latest') -What $label -AllowMissing
     if ($null -eq $latest) {
-        if ($null -eq (Get-SearchWeb -Uri ('https://api.github.com/repos/' + $Repo) -Label $label -Token $Token -AllowMissing)) { throw ($label + '을(를) 찾을 수 없습니다(HTTP 404 Not Found).') }
+        if ($null -eq (Invoke-EngineSourceRequest -Url ('https://api.github.com/repos/' + $Repo) -What $label -AllowMissing)) { throw ($label + '을(를) 찾을 수 없습니다(HTTP 404 Not Found).') }
         throw ($label + '에 정식 릴리스가 없습니다. 시험판까지 보려면 시험판 포함을 켜세요.')
     }
     return ($latest.Text | ConvertFrom-Json)
-}
-
-function Get-SearchTagVersion {
-    param([string]$Tag)
-    return ([string]$Tag).Trim() -replace '^(?i)(release[-_ ]?|v(?=\d))', ''
 }
 
 function Get-SearchAssetWildcard {
@@ -2891,7 +2767,7 @@ function Get-SearchAssetWildcard {
     if ($ranked.Count -eq 0 -or ($ranked.Count -gt 1 -and $ranked[1].Score -eq $ranked[0].Score)) { return '' }
     $name = $ranked[0].Name
     $part = $Version
-    if (-not $part -or $name.IndexOf($part) -lt 0) { $part = Get-SearchVersionText $name }
+    if (-not $part -or $name.IndexOf($part) -lt 0) { $part = Get-EngineFileNameVersion $name }
     if ($part -and $name.IndexOf($part) -ge 0) { return $name.Substring(0, $name.IndexOf($part)) + '*' + $name.Substring($name.IndexOf($part) + $part.Length) }
     return $name
 }
@@ -2899,15 +2775,15 @@ function Get-SearchAssetWildcard {
 $script:EngineActions['getGitHubReleaseAssets'] = {
     param($Request)
     $app = Get-EngineValue $Request.Data 'App'
-    $repo = ConvertTo-SearchRepo ([string](Get-EngineValue $app 'Repo' ''))
+    $repo = Get-EngineGitHubRepo ([string](Get-EngineValue $app 'Repo' ''))
     if ($repo.Length -eq 0) { Stop-EngineAction -Message 'GitHub 저장소(owner/repo)를 입력하세요.' }
-    $release = Get-SearchGitHubRelease -Repo $repo -IncludePreRelease ((Get-EngineValue $app 'IncludePreRelease' $false) -eq $true) -Token (Get-EngineGitHubToken (Get-EngineValue (Read-EngineConfig) 'Settings'))
+    $release = Get-SearchGitHubRelease -Repo $repo -IncludePreRelease ((Get-EngineValue $app 'IncludePreRelease' $false) -eq $true)
     $assets = @()
     foreach ($asset in @($release.assets)) {
         $assets += [ordered]@{ Name = [string]$asset.name; Size = [long]$asset.size; Url = [string]$asset.browser_download_url }
     }
     New-EngineResponse -Message ('릴리스 파일 ' + $assets.Count + '개') -Data ([ordered]@{
-        Assets = @($assets); Version = (Get-SearchTagVersion $release.tag_name); Tag = [string]$release.tag_name; PreRelease = ($release.prerelease -eq $true) })
+        Assets = @($assets); Version = (Get-EngineTagVersion $release.tag_name); Tag = [string]$release.tag_name; PreRelease = ($release.prerelease -eq $true) })
 }
 
 function Get-SearchSourceForgeAutoConfig {
@@ -2919,36 +2795,36 @@ function Get-SearchSourceForgeAutoConfig {
     $fromUrl = [regex]::Match($id, '(?i)sourceforge\.net/(?:projects|p)/([^/?#\s]+)')
     if ($fromUrl.Success) { $id = $fromUrl.Groups[1].Value }
     if ($id.Length -eq 0) { Stop-EngineAction -Message 'SourceForge 프로젝트 ID를 입력하세요.' }
-    $best = ((Get-SearchWeb -Uri ('https://sourceforge.net/projects/' + $id + '/best_release.json') -Label ('SourceForge 프로젝트 ' + $id)).Text | ConvertFrom-Json).release
+    $best = (Invoke-EngineSourceJson -Url ('https://sourceforge.net/projects/' + $id + '/best_release.json') -What ('SourceForge 프로젝트 ' + $id)).release
     $bestPath = ''
     if ($null -ne $best) { $bestPath = ([string]$best.filename).Trim('/') }
     $bestName = $bestPath.Split('/')[-1]
     $folder = ''
     if ($bestPath.Contains('/')) { $folder = $bestPath.Substring(0, $bestPath.LastIndexOf('/')) }
-    $version = Get-SearchVersionText $bestName
+    $version = Get-EngineFileNameVersion $bestName
     $path = $folder
     $folderRule = ''
     $leaf = $folder.Split('/')[-1]
-    if ($leaf.Length -gt 0 -and $version.Length -gt 0 -and (Get-SearchVersionText $leaf) -eq $version) {
+    if ($leaf.Length -gt 0 -and $version.Length -gt 0 -and (Get-EngineFileNameVersion $leaf) -eq $version) {
         # Each version has its own folder: the path is the parent, the folder is found by its version.
         $path = ''
         if ($folder.Contains('/')) { $path = $folder.Substring(0, $folder.LastIndexOf('/')) }
         $folderRule = ConvertTo-SearchVersionRule -Text $leaf -Version $version
     }
     $pageUrl = 'https://sourceforge.net/projects/' + $id + '/files/'
-    $listing = Get-SearchSourceForgeListing (Get-SearchWeb -Uri ($pageUrl + (ConvertTo-SearchPathUrl $folder) + '/') -Label ('SourceForge ' + $id + ' 파일 목록')).Text
+    $listing = Get-EngineSourceForgeRows (Invoke-EngineSourceRequest -Url ($pageUrl + (ConvertTo-EngineUrlPath $folder) + '/') -What ('SourceForge ' + $id + ' 파일 목록')).Text
     $candidates = @()
     foreach ($file in @($listing | Where-Object { -not $_.Folder })) {
         $kind = Get-SearchFileKind $file.Name
-        $fileVersion = Get-SearchVersionText $file.Name
+        $fileVersion = Get-EngineFileNameVersion $file.Name
         $reasons = @(Get-SearchKindReasons $kind)
         $blockers = @($kind.Blockers)
         if ($file.Name -eq $bestName) { $reasons = @('SourceForge 권장 파일') + $reasons }
-        if ($version -and $fileVersion -and (Compare-SearchVersion $fileVersion $version) -lt 0) { $blockers += ('이전 버전(' + $fileVersion + ')') }
+        if ($version -and $fileVersion -and (Compare-EngineVersion $fileVersion $version) -lt 0) { $blockers += ('이전 버전(' + $fileVersion + ')') }
         if ($kind.PreRelease) { $blockers += '시험판' }
         $relative = ($folder + '/' + $file.Name).Trim('/')
         $candidates += [ordered]@{
-            Url = 'https://sourceforge.net/projects/' + $id + '/files/' + (ConvertTo-SearchPathUrl $relative) + '/download'
+            Url = 'https://sourceforge.net/projects/' + $id + '/files/' + (ConvertTo-EngineUrlPath $relative) + '/download'
             FileName = $file.Name; Host = 'sourceforge.net'; Kind = $kind.Kind; KindLabel = $kind.KindLabel; Architecture = $kind.Architecture
             Version = $fileVersion; Score = [int]$kind.Score; Recommended = ($blockers.Count -eq 0 -and ($file.Name -eq $bestName -or -not $kind.Installer))
             Reasons = @($reasons); Blockers = @($blockers); LinkVersion = $fileVersion
@@ -2989,11 +2865,11 @@ function Get-SearchChocolateyAnalysis {
     $id = ([string]$PackageId).Trim()
     if ($id.Length -eq 0) { Stop-EngineAction -Message 'Chocolatey 패키지 ID를 입력하세요.' }
     $feed = 'https://community.chocolatey.org/api/v2/'
-    $entries = Get-SearchChocolateyEntries (Get-SearchWeb -Uri ($feed + 'FindPackagesById()?id=' + [Uri]::EscapeDataString("'" + $id + "'")) -Label ('Chocolatey 패키지 ' + $id)).Text
+    $entries = Get-SearchChocolateyEntries (Invoke-EngineSourceRequest -Url ($feed + 'FindPackagesById()?id=' + [Uri]::EscapeDataString("'" + $id + "'")) -What ('Chocolatey 패키지 ' + $id)).Text
     $entry = @($entries | Where-Object { $_.IsLatest }) | Select-Object -First 1
-    if ($null -eq $entry) { $entry = @($entries | Sort-Object { $_.Version } -Descending) | Select-Object -First 1 }
+    if ($null -eq $entry -and $entries.Count -gt 0) { $entry = (Get-EngineVersionOrder $entries)[0] }
     if ($null -eq $entry) { Stop-EngineAction -Message ('Chocolatey 패키지를 찾을 수 없습니다: ' + $id) }
-    $package = Get-SearchWeb -Uri ($feed + 'package/' + $entry.Id + '/' + $entry.Version) -Label ('Chocolatey 패키지 ' + $entry.Id + ' ' + $entry.Version + ' 다운로드')
+    $package = Invoke-EngineSourceRequest -Url ($feed + 'package/' + $entry.Id + '/' + $entry.Version) -What ('Chocolatey 패키지 ' + $entry.Id + ' ' + $entry.Version + ' 다운로드')
     Add-Type -AssemblyName System.IO.Compression
     $zip = New-Object System.IO.Compression.ZipArchive((New-Object System.IO.MemoryStream(, $package.Bytes)), [System.IO.Compression.ZipArchiveMode]::Read)
     $title = $entry.Title; $downloads = $false
@@ -3051,22 +2927,6 @@ $script:EngineActions['chocolateyAnalyze'] = {
     New-EngineResponse -Message 'Chocolatey 패키지 분석 (설치 스크립트 실행 안 함 · 저장 안 함)' -Data ([ordered]@{ Chocolatey = $analysis })
 }
 
-function Get-SearchDownloadName {
-    # The file a link leads to: the last path segment, else a query value, else the link text, when it
-    # looks like a program file.
-    param($Link)
-    $pattern = '(?i)\.(zip|7z|rar|exe|msi|tar\.gz|tgz|dmg|deb|rpm|appimage)$'
-    $uri = [Uri]$Link.Url
-    $segment = [Uri]::UnescapeDataString($uri.AbsolutePath.Split('/')[-1])
-    if ($segment -match $pattern) { return @{ Name = $segment; Source = 'Path' } }
-    foreach ($pair in $uri.Query.TrimStart('?').Split('&')) {
-        $value = [Uri]::UnescapeDataString(($pair.Split('=', 2) + @(''))[1])
-        if ($value -match $pattern) { return @{ Name = $value.Split('/')[-1]; Source = 'Query' } }
-    }
-    if ($Link.Text -match $pattern -and $Link.Text -notmatch '\s') { return @{ Name = $Link.Text; Source = 'LinkText' } }
-    return $null
-}
-
 function Get-SearchHrefRule {
     # The full-href rule for a link: the version generalised, numeric query values as \d+.
     param([string]$Url, [string]$Version)
@@ -3083,13 +2943,13 @@ function Get-SearchAggregatorAutoConfig {
     if (-not [Uri]::TryCreate($url, [UriKind]::Absolute, [ref]$parsed) -or $parsed.Host -notmatch '(^|\.)filehorse\.com$') {
         Stop-EngineAction -Message 'FileHorse 프로그램 페이지 주소(https://www.filehorse.com/download-…)를 입력하세요.'
     }
-    $html = (Get-SearchWeb -Uri $url -Label 'FileHorse 페이지').Text
+    $html = (Invoke-EngineSourceRequest -Url $url -What 'FileHorse 페이지').Text
     $heading = [regex]::Match($html, '(?is)<h1[^>]*>(?<name>.*?)<span[^>]*class="version"[^>]*>(?<version>.*?)</span>')
-    $product = Get-SearchHtmlText $heading.Groups['name'].Value
-    if ($product.Length -eq 0) { $product = Get-SearchHtmlText ([regex]::Match($html, '(?is)<h1[^>]*>(?<t>.*?)</h1>').Groups['t'].Value) }
+    $product = ConvertTo-EnginePageText $heading.Groups['name'].Value
+    if ($product.Length -eq 0) { $product = ConvertTo-EnginePageText ([regex]::Match($html, '(?is)<h1[^>]*>(?<t>.*?)</h1>').Groups['t'].Value) }
     $version = ''
     $line = [regex]::Match($html, '(?i)Version:\s*' + [regex]::Escape($product) + '\s+(?<v>\d+(?:\.\d+)+)')
-    if ($line.Success) { $version = $line.Groups['v'].Value } else { $version = Get-SearchVersionText (Get-SearchHtmlText $heading.Groups['version'].Value) }
+    if ($line.Success) { $version = $line.Groups['v'].Value } else { $version = Get-EngineFileNameVersion (ConvertTo-EnginePageText $heading.Groups['version'].Value) }
     $versionRule = ''
     if ($version -and $product) { $versionRule = 'Version:\s*' + ([regex]::Escape($product) -replace '\\ ', '\s+') + '\s+' + $script:SearchVersionPattern }
     $homepage = [System.Net.WebUtility]::HtmlDecode([regex]::Match($html, '(?is)Developer:\s*<a[^>]*href="(?<u>[^"]+)"').Groups['u'].Value)
@@ -3109,7 +2969,7 @@ function Get-SearchAggregatorAutoConfig {
     }
     if (-not $summary.VersionFound) { $summary.Warnings += 'FileHorse 페이지에서 버전을 찾지 못했습니다.' }
     if ($official.Length -eq 0) { $summary.Reason = 'FileHorse 페이지에 공식 사이트 링크가 없습니다.'; return $summary }
-    try { $page = Get-SearchWeb -Uri $official -Label '공식 다운로드 페이지' }
+    try { $page = Invoke-EngineSourceRequest -Url $official -What '공식 다운로드 페이지' }
     catch {
         # A site that refuses automatic lookup is not worked around.
         $summary.Reason = Get-SearchErrorText $_
@@ -3119,48 +2979,52 @@ function Get-SearchAggregatorAutoConfig {
     $official = $page.Url
     $summary.OfficialPageUrl = $official; $summary.Fields.FileHorseOfficialPageUrl = $official
     $pageHost = ([Uri]$official).Host
-    $links = Get-SearchLinks -Html $page.Text -BaseUrl $official
-    $seen = @{}
+    $links = Get-EnginePageLinks -Html ([string]$page.Text) -BaseUrl $official -AllowedHosts @($pageHost)
     $candidates = @()
     foreach ($link in $links) {
-        $file = Get-SearchDownloadName $link
-        if ($null -eq $file -or $seen.ContainsKey($link.Url)) { continue }
-        $seen[$link.Url] = $true
-        $kind = Get-SearchFileKind $file.Name
-        $linkVersion = Get-SearchVersionText $file.Name
+        if ($link.FileName -notmatch '(?i)\.(zip|7z|rar|exe|msi|tar\.gz|tgz|dmg|deb|rpm|appimage)$') { continue }
+        $kind = Get-SearchFileKind $link.FileName
+        $linkVersion = Get-EngineFileNameVersion $link.FileName
         $reasons = @(Get-SearchKindReasons $kind)
         $blockers = @($kind.Blockers)
         $versionMatch = 'Unknown'
         if ($linkVersion -and $version) {
-            $order = Compare-SearchVersion $linkVersion $version
+            $order = Compare-EngineVersion $linkVersion $version
             if ($kind.PreRelease) { $versionMatch = 'PreRelease'; $blockers += ('시험판(' + $linkVersion + ')') }
             elseif ($order -eq 0) { $versionMatch = 'Same'; $reasons += ('FileHorse 버전 ' + $version + '과 같음') }
             elseif ($order -lt 0) { $versionMatch = 'Older'; $blockers += ('이전 버전(' + $linkVersion + ')') }
             else { $versionMatch = 'Newer'; $reasons += ('FileHorse보다 새 버전 ' + $linkVersion) }
         }
         $productMatch = 'Unknown'
-        if ((ConvertTo-SearchKey $file.Name).Contains((ConvertTo-SearchKey $product)) -and $product) { $productMatch = 'Yes' }
+        if ($product -and (ConvertTo-SearchKey $link.FileName).Contains((ConvertTo-SearchKey $product))) { $productMatch = 'Yes' }
         $allowed = @()
         try {
-            $probe = Invoke-EngineWebRequest -Uri $link.Url -Method HEAD -TimeoutSec 30
+            $probe = Invoke-EngineWebRequest -Uri $link.Href -Method HEAD -TimeoutSec 30
             foreach ($hop in @($probe.Hops)) { $hopHost = ([Uri]$hop).Host; if ($hopHost -ne $pageHost -and $allowed -notcontains $hopHost) { $allowed += $hopHost } }
-            if ([int]$probe.StatusCode -ge 400) { $blockers += ('링크 확인 실패(' + (Get-SearchStatusText ([int]$probe.StatusCode)) + ')') }
+            if ([int]$probe.StatusCode -ge 400) { $blockers += ('링크 확인 실패(HTTP ' + $probe.StatusCode + ' ' + (Get-EngineHttpReason ([int]$probe.StatusCode)) + ')') }
         }
         catch { $blockers += ('링크 확인 실패: ' + (Get-SearchErrorText $_)) }
-        $rule = Get-SearchHrefRule -Url $link.Url -Version $linkVersion
-        $matching = @($links | Where-Object { [regex]::IsMatch($_.Url, $rule) } | ForEach-Object { $_.Url } | Select-Object -Unique).Count
+        # As the check reads the rule: the links it matches whole, at their highest version, must be one.
+        $rule = Get-SearchHrefRule -Url $link.Href -Version $linkVersion
+        $hits = @(foreach ($other in $links) {
+            $whole = Get-EngineWholeMatch $rule $other.Href
+            $otherVersion = Get-EngineMatchVersion $whole
+            if ($null -ne $whole -and -not (Test-EnginePreRelease $otherVersion)) { [ordered]@{ Version = $otherVersion } }
+        })
+        $sameTop = 0
+        if ($hits.Count -gt 0) { $topVersion = (Get-EngineVersionOrder $hits)[0].Version; $sameTop = @($hits | Where-Object { $_.Version -eq $topVersion }).Count }
         $warning = ''
-        if ($matching -gt 1) { $warning = '링크 규칙이 지금 페이지의 링크 ' + $matching + '개(다른 버전 포함)에 맞습니다 · 파일 찾기 테스트로 최신 파일이 골라지는지 확인하세요.' }
+        if ($sameTop -gt 1) { $warning = '링크 규칙이 지금 페이지의 최신 버전 링크 ' + $sameTop + '개에 맞습니다 · 링크 규칙을 좁혀 주세요.' }
         $score = [int]$kind.Score
         if ($blockers.Count -gt 0) { $score -= 100 }
         if ($productMatch -eq 'Yes') { $score += 5 }
         $candidates += [ordered]@{
-            Url = $link.Url; FileName = $file.Name; Host = ([Uri]$link.Url).Host; FileNameSource = $file.Source; LinkText = $link.Text
+            Url = $link.Href; FileName = $link.FileName; Host = $link.Host; FileNameSource = $link.FileNameSource; LinkText = $link.Text
             Kind = $kind.Kind; KindLabel = $kind.KindLabel; Architecture = $kind.Architecture; Version = $linkVersion
             ProductMatch = $productMatch; VersionMatch = $versionMatch; Score = $score; Recommended = $false
             Reasons = @($reasons); Blockers = @($blockers); OfficialPageUrl = $official; HrefRule = $rule; AllowedHosts = ($allowed -join ';')
             LinkVersion = $linkVersion; VersionChecked = ($versionMatch -eq 'Same'); RuleWarning = $warning
-            RulePinned = ($linkVersion.Length -gt 0 -and $link.Url.IndexOf($linkVersion) -lt 0)
+            RulePinned = ($linkVersion.Length -gt 0 -and $link.Href.IndexOf($linkVersion) -lt 0)
         }
     }
     $candidates = @($candidates | Sort-Object { - $_.Score })
@@ -3206,23 +3070,23 @@ $script:EngineActions['prepareCandidate'] = {
     $data = [ordered]@{ App = $app }
     switch ($provider) {
         'GitHub' {
-            $repo = ConvertTo-SearchRepo ([string](Get-EngineValue $candidate 'Repo' $id))
+            $repo = Get-EngineGitHubRepo ([string](Get-EngineValue $candidate 'Repo' $id))
             if ($repo.Length -eq 0) { Stop-EngineAction -Message ('GitHub 저장소를 알 수 없습니다: ' + $id) }
-            try { $release = Get-SearchGitHubRelease -Repo $repo -IncludePreRelease $false -Token (Get-EngineGitHubToken (Get-EngineValue (Read-EngineConfig) 'Settings')) }
+            try { $release = Get-SearchGitHubRelease -Repo $repo -IncludePreRelease $false }
             catch { Stop-EngineAction -Message (Get-SearchErrorText $_) }
             $app.Repo = $repo
-            $wildcard = Get-SearchAssetWildcard -Assets $release.assets -Version (Get-SearchTagVersion $release.tag_name)
+            $wildcard = Get-SearchAssetWildcard -Assets $release.assets -Version (Get-EngineTagVersion $release.tag_name)
             if ($wildcard) { $app.AssetRegex = $wildcard; $app.AssetPatternMode = 'Wildcard' }
         }
         'WinGet' {
             $packageId = [string](Get-EngineValue $candidate 'WinGetPackageId' $id)
             $manifest = [string](Get-EngineValue $candidate 'ManifestPath' '')
             if ($manifest.Length -eq 0) {
-                $package = (Get-SearchWinGetPackages -Token (Get-EngineGitHubToken (Get-EngineValue (Read-EngineConfig) 'Settings')))[$packageId]
+                $package = (Get-SearchWinGetPackages)[$packageId]
                 if ($null -eq $package) { Stop-EngineAction -Message ('WinGet 패키지를 찾을 수 없습니다: ' + $packageId) }
                 $manifest = $package.Folder + '/' + (Get-SearchWinGetLatest $package)
             }
-            try { $installers = (Get-SearchWeb -Uri ('https://raw.githubusercontent.com/microsoft/winget-pkgs/master/' + $manifest + '/' + $packageId + '.installer.yaml') -Label ('WinGet ' + $packageId + ' 설치 정보')).Text }
+            try { $installers = (Invoke-EngineSourceRequest -Url ('https://raw.githubusercontent.com/microsoft/winget-pkgs/master/' + $manifest + '/' + $packageId + '.installer.yaml') -What ('WinGet ' + $packageId + ' 설치 정보')).Text }
             catch { Stop-EngineAction -Message (Get-SearchErrorText $_) }
             if ($installers -notmatch '(?m)InstallerUrl:\s*\S') { Stop-EngineAction -Message ('WinGet ' + $packageId + ' manifest에 받을 파일이 없습니다.') }
             $app.WinGetPackageId = $packageId
@@ -3231,7 +3095,7 @@ $script:EngineActions['prepareCandidate'] = {
             $bucket = [string](Get-EngineValue $candidate 'ScoopBucket' 'main')
             $repo = [string](Get-EngineValue $candidate 'ScoopBucketRepo' $script:SearchScoopBuckets[$bucket])
             $manifest = [string](Get-EngineValue $candidate 'ScoopManifest' $id.Split('/')[-1])
-            try { $json = (Get-SearchWeb -Uri ('https://raw.githubusercontent.com/' + $repo + '/master/bucket/' + [Uri]::EscapeDataString($manifest) + '.json') -Label ('Scoop ' + $bucket + '/' + $manifest + ' manifest')).Text | ConvertFrom-Json }
+            try { $json = Invoke-EngineSourceJson -Url ('https://raw.githubusercontent.com/' + $repo + '/master/bucket/' + [Uri]::EscapeDataString($manifest) + '.json') -What ('Scoop ' + $bucket + '/' + $manifest + ' manifest') }
             catch { Stop-EngineAction -Message (Get-SearchErrorText $_) }
             if (-not $json.version) { Stop-EngineAction -Message ('Scoop manifest에 버전이 없습니다: ' + $manifest) }
             $app.ScoopBucket = $bucket; $app.ScoopBucketRepo = $repo; $app.ScoopManifest = $manifest
