@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using PortableManager.App.Engine;
 using PortableManager.App.Infrastructure;
+using PortableManager.App.Pages;
 using Xunit;
 
 namespace PortableManager.Tests
@@ -80,8 +81,7 @@ namespace PortableManager.Tests
             Assert.True(response.Success, response.Message);
             IDictionary<string, object> row = Assert.Single(Rows(response.Data));
             Assert.Equal("sevenpix", EngineData.String(row, "Id"));
-            Assert.Equal(1534, EngineData.Int32(row, "WeeklyDownloads", 0));
-            Assert.Equal("Batch image converter and resizer", EngineData.String(row, "Summary"));
+            Assert.Equal("Batch image converter and resizer\r\n최근 업데이트 2024-08-20 · 이번 주 다운로드 1,534", AddProgramPage.SourceForgeDetails(row));
         }
 
         [Fact]
@@ -89,7 +89,7 @@ namespace PortableManager.Tests
         {
             EngineResponse one = Run("searchProvider", Data("Query", "vault", "Provider", "WinGet"));
             Assert.False(one.Success);
-            Assert.Matches(@"HTTP 40[36]\b", one.Message);
+            Assert.True(AddProgramPage.IsRefusal(one.Message), one.Message);
 
             EngineResponse all = Run("searchPrograms", Data("Query", "vault", "Stream", true));
             Assert.True(all.Success, all.Message);
@@ -106,7 +106,8 @@ namespace PortableManager.Tests
             EngineResponse response = Run("searchPrograms", Data("Query", "nosuchprogram", "Stream", true));
 
             Assert.False(response.Success);
-            Assert.StartsWith("통합 검색 결과가 없습니다", response.Message);
+            List<string> notes;
+            Assert.StartsWith("통합 검색 결과가 없습니다", AddProgramPage.SplitSearchFailure(response.Message, out notes));
         }
 
         [Fact]
