@@ -460,7 +460,7 @@ namespace PortableManager.App.Pages
             _stateBadge.SetState(
                 ambiguous ? "변경 차단" : !exists ? "등록 안 됨" : !owned ? "변경 차단" : "등록됨 · " + _taskState.Text,
                 ambiguous ? Theme.Danger : !exists ? Theme.Info : owned ? Theme.Success : Theme.Danger,
-                ambiguous ? Glyph.Warning : !exists ? Glyph.Pause : owned ? Glyph.Check : Glyph.Warning);
+                ambiguous ? Glyph.Warning : !exists ? Glyph.Minus : owned ? Glyph.Check : Glyph.Warning);
             // When no trigger is returned, the editor keeps whatever type, time and days the user
             // had. Only the trigger description changes.
             IDictionary<string, object> trigger = EngineData.Dictionary(response.Data, "Trigger");
