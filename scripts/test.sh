@@ -12,7 +12,11 @@ trap 'rm -rf "$TMPDIR"' EXIT
 runner=$(ls "$HOME"/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 log=$(mktemp)
 status=0
-mono "$runner" tests/PortableManager.Tests/bin/Release/net48/PortableManager.Tests.dll -noshadow -noappdomain 2>&1 | tee "$log" || status=$?
+# Windows (and the exe a test starts, which needs a display even for its command-line modes) need
+# X: without a display the runner runs under Xvfb.
+xvfb=()
+[ -n "${DISPLAY:-}" ] || xvfb=(xvfb-run -a -s "-screen 0 1920x1080x24")
+"${xvfb[@]}" mono "$runner" tests/PortableManager.Tests/bin/Release/net48/PortableManager.Tests.dll -noshadow -noappdomain 2>&1 | tee "$log" || status=$?
 summary=$(grep -E 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' "$log" | tail -n 1 || true)
 rm -f "$log"
 total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$summary")
