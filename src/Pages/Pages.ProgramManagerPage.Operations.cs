@@ -276,7 +276,7 @@ namespace PortableManager.App.Pages
                 // Each finalization gets a new job id for the sound key "update:<id>". Succeeded
                 // counts new, updated and up-to-date items; for example 2+1+3 makes 6 of Total.
                 _currentJobId = NewJobId();
-                if (_sound != null) _sound.OperationCompleted("update:" + _currentJobId, batch.Force ? CompletionKind.Force : CompletionKind.Update, batch.Total, batch.NewInstallCount + batch.UpdatedCount + batch.UpToDateCount, batch.State == UpdateTerminalState.Cancelled, batch.State == UpdateTerminalState.Failed);
+                if (_sound != null) _sound.OperationCompleted("update:" + _currentJobId, batch.Force ? CompletionKind.ForcedUpdate : CompletionKind.Update, batch.Total, batch.NewInstallCount + batch.UpdatedCount + batch.UpToDateCount, batch.State == UpdateTerminalState.Cancelled, batch.State == UpdateTerminalState.Failed);
             }
             catch (Exception ex) { AppDiagnostics.LogException("FinalizeUpdateOperation.Sound", ex); }
         }

@@ -10,6 +10,8 @@ using PortableManager.App.Infrastructure;
 namespace PortableManager.App.Pages {
     public sealed partial class ProgramManagerPage : UserControl, INavigationPage {
         internal sealed partial class SearchPopupForm : Form {
+            // Handlers of TextEdited; raised from the box's TextChanged until the popup commits.
+            Action<string> anl;
             public event Action<string> TextEdited {
                 add { anl = (Action<string>)Delegate.Combine(anl, value); }
                 remove { anl = (Action<string>)Delegate.Remove(anl, value); }
@@ -129,7 +131,7 @@ namespace PortableManager.App.Pages {
                 // second Finish call returns at once.
                 _done = true;
                 string value = _box.Text ?? "";
-                Action<string> h = ank;
+                Action<string> h = Confirmed;
                 try { if (h != null) h(value); }
                 finally { DialogResult = DialogResult.OK; Close(); }
             }

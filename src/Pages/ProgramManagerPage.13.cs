@@ -52,7 +52,7 @@ namespace PortableManager.App.Pages
 
             if (!IsManagedList)
             {
-                await CheckVersionsAsync(true);
+                await CheckLatestVersionsAsync(true);
                 return;
             }
 
@@ -88,7 +88,7 @@ namespace PortableManager.App.Pages
                 return;
             }
 
-            await CheckVersionsAsync(true);
+            await CheckLatestVersionsAsync(true);
         }
 
         private async void RefreshUpdateCapability()

@@ -31,7 +31,7 @@ namespace PortableManager.App.Pages
 
     // Cancel a running preparation and wait briefly for it to stop, then
     // answer the normal leave-with-unsaved-changes prompt.
-    private async Task<bool> TryLeaveEditorAsync()
+    internal async Task<bool> TryLeaveEditorAsync()
     {
       if (_editingRow == null) return true;
       // Polls for at most 50 × 20 ms (about one second) until the running operation clears its
@@ -48,9 +48,9 @@ namespace PortableManager.App.Pages
       try { choice = UnsavedPrompt != null ? UnsavedPrompt(_editingRow.Name) : UnsavedChangesDialog.Ask(FindForm(), _editingRow.Name, "저장", "수정 취소"); }
       finally { _leavePromptOpen = false; }
       if (choice == UnsavedChoice.Discard) { _status.Text = "수정한 내용을 저장하지 않고 닫았습니다."; return true; }
-      if (choice == UnsavedChoice.Cancel) { _status.Text = "설정 편집을 계속합니다."; if (_editor.CanFocus) _editor.Focus(); return false; }
+      if (choice == UnsavedChoice.KeepEditing) { _status.Text = "설정 편집을 계속합니다."; if (_editor.CanFocus) _editor.Focus(); return false; }
       // Leaving only succeeds if the save succeeds.
-      return await SaveEditedAppAsync();
+      return await SaveExistingAppAsync();
     }
 
     internal async Task RequestDefaultInstallPathAsync()
@@ -156,7 +156,7 @@ namespace PortableManager.App.Pages
         finally { _operationCancellation.Dispose(); _operationCancellation = null; _editor.Enabled = true; SetActionButtonsEnabled(!_updateInProgress); }
         return;
       }
-      if (_editor.IsWebsiteSource) { await VerifyWebsiteAppAsync(app, wasDirty, category); return; }
+      if (_editor.IsWebsiteSource) { await TestWebsitePickerAsync(app, wasDirty, category); return; }
       _operationCancellation = new CancellationTokenSource();
       _editor.SetBusy(true, "다운로드 출처에서 최신 버전과 규칙에 맞는 파일을 찾는 중... (저장 안 함)");
       try

@@ -188,7 +188,7 @@ namespace PortableManager.App.Pages
             try
             {
                 if (MessageBox.Show(FindForm(), message, moveFiles ? "실제 폴더 이동 확인" : "경로 변경 확인", MessageBoxButtons.YesNo, moveFiles ? MessageBoxIcon.Warning : MessageBoxIcon.Question) != DialogResult.Yes) return;
-                await ChangeSelectedToDefaultPathAsync(moveFiles);
+                await ChangeToDefaultRootAsync(moveFiles);
             }
             finally { if (!moveFiles) ReleaseChangeEngine(); }
         }

@@ -173,19 +173,19 @@ namespace PortableManager.App.Pages
             _selectionInfo = new ThemedLabel { Role = "muted", AutoSize = true, Text = "" };
 
             _checkVersion = new FlatButton("선택 버전 확인", ButtonVariant.Secondary, Glyph.Refresh);
-            _checkVersion.Click += async (_, _) => await CheckSelectedAsync(selectedOnly: true);
+            _checkVersion.Click += async (_, _) => await CheckLatestVersionsAsync(false);
             SetBarTip(_checkVersion, "선택한 프로그램의 최신 버전을 확인합니다. (F5)");
 
             _checkAllVersions = new FlatButton("전체 버전 확인", ButtonVariant.Secondary, Glyph.Refresh);
-            _checkAllVersions.Click += async (_, _) => await CheckAllInViewAsync();
+            _checkAllVersions.Click += async (_, _) => await CheckLatestVersionsAsync(true);
             SetBarTip(_checkAllVersions, "지금 보고 있는 목록의 모든 항목(검색 · 필터와 관계없이)의 최신 버전을 확인합니다. 다른 화면으로 이동해도 계속 진행됩니다. (Shift+F5)");
 
             _update = new FlatButton("설치 / 업데이트", ButtonVariant.Primary, Glyph.Download);
-            _update.Click += async (_, _) => await UpdateSelectedAsync(false);
+            _update.Click += async (_, _) => await RunUpdateAsync(false);
             SetBarTip(_update, "선택한 프로그램을 설치하거나 최신 버전으로 업데이트합니다.");
 
             _forceUpdate = new FlatButton(ForceUpdateText, ButtonVariant.Secondary, Glyph.Force);
-            _forceUpdate.Click += async (_, _) => await UpdateSelectedAsync(true);
+            _forceUpdate.Click += async (_, _) => await RunUpdateAsync(true);
             _toolTip.SetToolTip(_forceUpdate, "이미 최신이어도 다시 내려받아 설치합니다.");
 
             // Shows or hides the main DB's current versions in the list.
@@ -198,7 +198,7 @@ namespace PortableManager.App.Pages
             _toolTip.SetToolTip(_dbVersionToggle, DbVersionToggleTip);
 
             _downloadInstallers = new FlatButton("설치 파일 받기", ButtonVariant.Primary, Glyph.Download) { Visible = false };
-            _downloadInstallers.Click += async (_, _) => await DownloadSelectedInstallersAsync();
+            _downloadInstallers.Click += async (_, _) => await DownloadInstallersAsync();
             SetBarTip(_downloadInstallers, "선택한 항목의 설치 파일을 저장 폴더로 받습니다. 같은 이름의 파일은 덮어쓰지 않고 '이름 (2)'로 저장하며, 받은 파일은 실행하지 않습니다.");
 
             _edit = new FlatButton("설정 열기", ButtonVariant.Toolbar, Glyph.PanelRight);
@@ -207,11 +207,11 @@ namespace PortableManager.App.Pages
 
             _moreMenu = new ContextMenuStrip();
             _sortByName = UiKit.MenuItem("이름순 정렬", Glyph.Sort, async (_, _) => await SortByNameAsync());
-            _backupSettings = UiKit.MenuItem("선택 프로그램 설정 백업...", Glyph.Check, async (_, _) => await BackupProgramSettingsAsync());
-            _restoreSettings = UiKit.MenuItem("프로그램 설정 복원...", Glyph.Star, async (_, _) => await RestoreProgramSettingsAsync());
+            _backupSettings = UiKit.MenuItem("선택 프로그램 설정 백업...", Glyph.Check, async (_, _) => await BackupSelectedAsync());
+            _restoreSettings = UiKit.MenuItem("프로그램 설정 복원...", Glyph.Restore, async (_, _) => await ImportBackupAsync());
             _moreFolders = CreateFolderMenuItems();
             _manageCategories = UiKit.MenuItem("분류 및 색상 관리", Glyph.Tag, (_, _) => ManageCategories());
-            _deleteRegistration = UiKit.MenuItem("삭제", Glyph.X, async (_, _) => await DeleteRegistrationAsync());
+            _deleteRegistration = UiKit.MenuItem("삭제", Glyph.Trash, async (_, _) => await DeleteRegistrationAsync());
             _moreMenu.Items.AddRange(new ToolStripItem[]
             {
                 _sortByName,
@@ -297,17 +297,17 @@ namespace PortableManager.App.Pages
                 RuntimeRoot = Path.GetDirectoryName(Path.GetDirectoryName(_repository.FilePath)),
                 Dock = DockStyle.Fill,
             };
-            _editor.VerifyRequested += async (_, _) => await VerifyEditorDraftAsync();
-            _editor.GitHubAssetsRequested += async (_, _) => await PickGitHubAssetAsync();
-            _editor.SaveRequested += async (_, _) => await SaveEditedRowAsync();
-            _editor.DefaultInstallPathRequested += async (_, _) => await SuggestDefaultInstallPathAsync();
-            _editor.RecognizeInstallRequested += async (_, _) => await RecognizeInstalledProgramAsync();
+            _editor.VerifyRequested += async (_, _) => await VerifyEditedAppAsync();
+            _editor.GitHubAssetsRequested += async (_, _) => await RequestGitHubAssetsAsync();
+            _editor.SaveRequested += async (_, _) => await SaveExistingAppAsync();
+            _editor.DefaultInstallPathRequested += async (_, _) => await RequestDefaultInstallPathAsync();
+            _editor.RecognizeInstallRequested += async (_, _) => await RecognizeExternalInstallNow();
             _editor.ReleaseFileFetcher = LoadGitHubReleaseAssetsAsync;
-            _editor.AggregatorAutoFillRequested += async (_, e) => await ApplyAggregatorAutoFillAsync(e);
-            _editor.ChocolateyAnalyzeRequested += async (_, e) => await AnalyzeChocolateyAsync(e);
-            _editor.SourceForgeFilesRequested += async (_, e) => await ReadSourceForgeFilesAsync(e);
-            _editor.ExtractionTrialRequested += async (_, e) => await RunExtractionTrialAsync(e);
-            _editor.PromoteFolderTreeRequested += async (_, _) => await PromoteInstalledFolderTreeAsync();
+            _editor.AggregatorAutoFillRequested += OnEditorAggregatorAutoFillClicked;
+            _editor.ChocolateyAnalyzeRequested += OnEditorChocolateyAnalyzeClicked;
+            _editor.SourceForgeFilesRequested += OnEditorSourceForgeFilesRequested;
+            _editor.ExtractionTrialRequested += OnEditorExtractionTrialRequested;
+            _editor.PromoteFolderTreeRequested += OnEditorPromoteFolderClicked;
             _editor.WebsiteHelperRequested += (_, _) =>
             {
                 // The helper runs only while a row is being edited and no other operation or
@@ -325,7 +325,7 @@ namespace PortableManager.App.Pages
                     SetActionButtonsEnabled(!_updateInProgress);
                 }
             };
-            _editor.CancelRequested += async (_, _) => await CancelOperationAsync();
+            _editor.CancelRequested += OnEditorCloseClicked;
             _editor.MemoEnabled = true;
             _editor.MemoRequested += (_, _) => EditMemo(_editingRow);
             _editor.ProgramNameChanged += (_, _) =>
@@ -344,11 +344,11 @@ namespace PortableManager.App.Pages
             };
             _inspector.EditingChanged += (_, _) => ApplyInspectorWidth();
             _inspector.EditorHost.Controls.Add(_editor);
-            _inspector.CloseRequested += async (_, _) => await CloseEditorAsync(save: false);
-            _inspector.BackRequested += async (_, _) => await HandleEditorBackAsync();
+            _inspector.CloseRequested += OnEditorPaneHideClicked;
+            _inspector.BackRequested += OnInspectorCancelEditClicked;
             _inspector.EditButton.Click += (_, _) => BeginEditSelected();
-            _inspector.CheckButton.Click += async (_, _) => await CheckSelectedAsync(true);
-            _inspector.UpdateButton.Click += async (_, _) => await UpdateSelectedAsync(false);
+            _inspector.CheckButton.Click += async (_, _) => await CheckLatestVersionsAsync(false);
+            _inspector.UpdateButton.Click += OnInspectorSecondaryActionClicked;
             _inspector.OpenFolderButton.Click += (_, _) => OpenInstallFolder(SelectedRow());
             _inspector.OpenSourceButton.Click += (_, _) => OpenSourcePage(SelectedRow());
             _inspector.CategoryButton.Click += (_, _) => ShowAssignCategoryMenu(_inspector.CategoryButton, new Point(0, _inspector.CategoryButton.Height));
@@ -361,7 +361,7 @@ namespace PortableManager.App.Pages
             _selectErrors.Click += (_, _) => SelectRowsByCheckStatus(false);
             _clearCheckResults.Click += (_, _) => ClearVersionCheckResults();
             _summary.CancelCheckButton.Click += (_, _) => _checks.Cancel();
-            _summary.PrimaryButton.Click += async (_, _) => await UpdateSelectedAsync(false);
+            _summary.PrimaryButton.Click += async (_, _) => await RunDefaultActionAsync();
             _summary.StatusFilterRequested += status => ApplyStatusFilterFromSummary(status);
             _summary.CollapsedChanged += (_, _) =>
             {
@@ -443,7 +443,7 @@ namespace PortableManager.App.Pages
                 AutoSize = false,
                 TextAlign = ContentAlignment.MiddleRight,
             };
-            _status.TextChanged += (_, _) => StatusTextChanged?.Invoke(_status.Text);
+            _status.TextChanged += (_, _) => StatusMessage?.Invoke(_status.Text);
             _statusStrip.Controls.Add(_status);
             _statusStrip.Controls.Add(_statusRight);
             _statusStrip.Resize += (_, _) =>
@@ -460,21 +460,21 @@ namespace PortableManager.App.Pages
 
             _managerMenu = new ContextMenuStrip();
             _ctxEdit = UiKit.MenuItem("업데이트 설정 수정", Glyph.Settings, (_, _) => BeginEditRow(_contextTargetRow ?? SelectedRow()));
-            _ctxOpenFolder = UiKit.MenuItem("설치 폴더 열기", Glyph.FolderOpen, (_, _) => OpenInstallFolder(_contextTargetRow ?? SelectedRow()));
-            _ctxOpenSource = UiKit.MenuItem("원본 페이지 열기", Glyph.ExternalLink, (_, _) => OpenSourcePage(_contextTargetRow ?? SelectedRow()));
-            _ctxCheckVersion = UiKit.MenuItem("선택 버전 확인", Glyph.Refresh, async (_, _) => await CheckSelectedAsync(selectedOnly: true));
-            _ctxDownloadInstallers = UiKit.MenuItem("설치 파일 받기", Glyph.Download, async (_, _) => await DownloadSelectedInstallersAsync());
-            _ctxUpdate = UiKit.MenuItem("프로그램 설치 / 업데이트", Glyph.Download, async (_, _) => await UpdateSelectedAsync(false));
-            _ctxForceUpdate = UiKit.MenuItem("강제 설치 / 업데이트", Glyph.Force, async (_, _) => await UpdateSelectedAsync(true));
-            _ctxCategory = UiKit.MenuItem("분류 변경", Glyph.Tag);
+            _ctxOpenFolder = UiKit.MenuItem("설치 폴더 열기", Glyph.Folder, (_, _) => OpenInstallFolder(_contextTargetRow ?? SelectedRow()));
+            _ctxOpenSource = UiKit.MenuItem("원본 페이지 열기", Glyph.External, (_, _) => OpenSourcePage(_contextTargetRow ?? SelectedRow()));
+            _ctxCheckVersion = UiKit.MenuItem("선택 버전 확인", Glyph.Refresh, async (_, _) => await CheckLatestVersionsAsync(false));
+            _ctxDownloadInstallers = UiKit.MenuItem("설치 파일 받기", Glyph.Download, async (_, _) => await DownloadInstallersAsync());
+            _ctxUpdate = UiKit.MenuItem("프로그램 설치 / 업데이트", Glyph.Download, async (_, _) => await RunUpdateAsync(false));
+            _ctxForceUpdate = UiKit.MenuItem("강제 설치 / 업데이트", Glyph.Force, async (_, _) => await RunUpdateAsync(true));
+            _ctxCategory = UiKit.MenuItem("분류 변경", Glyph.Tag, null);
             _ctxSortByName = UiKit.MenuItem("이름순 정렬", Glyph.Sort, async (_, _) => await SortByNameAsync());
             _ctxFolders = CreateFolderMenuItems();
-            _ctxDeleteRegistration = UiKit.MenuItem("삭제", Glyph.X, async (_, _) => await DeleteRegistrationAsync());
-            _ctxShareClipboard = UiKit.MenuItem(ShareClipboardText, Glyph.Check, async (_, _) => await ShareSelectionAsync(false));
-            _ctxShareFile = UiKit.MenuItem(ShareFileText, Glyph.Download, async (_, _) => await ShareSelectionAsync(true));
-            _ctxShare = UiKit.MenuItem(ShareMenuText, Glyph.External);
+            _ctxDeleteRegistration = UiKit.MenuItem("삭제", Glyph.Trash, async (_, _) => await DeleteRegistrationAsync());
+            _ctxShareClipboard = UiKit.MenuItem(ShareClipboardText, Glyph.Check, async (_, _) => await ShareConfigActionAsync(false));
+            _ctxShareFile = UiKit.MenuItem(ShareFileText, Glyph.Download, async (_, _) => await ShareConfigActionAsync(true));
+            _ctxShare = UiKit.MenuItem(ShareMenuText, Glyph.External, null);
             _ctxShare.DropDownItems.AddRange(new ToolStripItem[] { _ctxShareClipboard, _ctxShareFile });
-            _ctxInactive = UiKit.MenuItem(InactiveMenuText, Glyph.Portable, async (_, _) => await ToggleInactiveSelectionAsync());
+            _ctxInactive = UiKit.MenuItem(InactiveMenuText, Glyph.Portable, async (_, _) => await SetSelectedInactiveAsync());
             _managerMenu.Items.AddRange(new ToolStripItem[]
             {
                 _ctxEdit,
@@ -519,7 +519,7 @@ namespace PortableManager.App.Pages
                 _ctxUpdate.Enabled = idle && !checking&& _realUpdatesAllowed;
                 _ctxForceUpdate.Enabled = idle && !checking&& _realUpdatesAllowed;
                 _ctxSortByName.Enabled = CanSortByName();
-                UpdateFolderMenuItems(_ctxFolders, singleSelection: true);
+                UpdateFolderMenuItems(_ctxFolders, enabled: true);
                 _ctxDeleteRegistration.Enabled = CanDeleteSelection();
                 bool shareable = CanShareSelection();
                 _ctxShare.Enabled = shareable;
@@ -606,8 +606,8 @@ namespace PortableManager.App.Pages
             // The toggle follows the session. The DB is only read when display is on and the
             // button is shown for this list.
             _dbVersionToggle.Checked = _session.DbDisplayOn;
-            ApplyDbDisplay(grayed: false);
-            if (_session.DbDisplayOn && DbButtonShown) StartDbRead(grayed: false);
+            ApplyDbDisplay(false);
+            if (_session.DbDisplayOn && DbButtonShown) StartDbRead(false);
             // Ask once whether the main DB is present.
             RefreshMainDbPresence();
 

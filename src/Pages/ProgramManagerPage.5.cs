@@ -106,7 +106,7 @@ namespace PortableManager.App.Pages
             _summary.CandidatesVisible = IsManagedList && !(selActionable == 0 && candidates > 0 && !_checks.IsRunning);
             // Copy the event to a local so an unsubscribe between the null check and the call
             // cannot cause a null invocation.
-            Action<int> reinstall = ReinstallRequested;
+            Action<int> reinstall = ActionableCountChanged;
             if (reinstall != null) { reinstall(actionableCount); }
         }
 
@@ -128,7 +128,7 @@ namespace PortableManager.App.Pages
             // This keeps every match visible before the rows are selected.
             if (_statusFilter.SelectedIndex != 0 || _categoryFilterId.Length > 0 || _search.Query.Length > 0)
             {
-                SetStatusView(actionable ? ProgramManagerPage.StatusView.Actionable : ProgramManagerPage.StatusView.Failed);
+                SetStatusView(actionable ? ProgramManagerPage.StatusView.UpdateWork : ProgramManagerPage.StatusView.Failed);
                 if (_categoryFilterId.Length > 0) { SetCategoryFilter(""); }
                 _search.Query = "";
                 ApplyView();
@@ -168,7 +168,7 @@ namespace PortableManager.App.Pages
             try
             {
                 _viewSwitch.SelectedIndex = string.Equals(_uiState.GetString("ViewMode", "List"), "Grid", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
-                _grid.Mode = _viewSwitch.SelectedIndex == 1 ? LibraryViewMode.Thumbnails : LibraryViewMode.List;
+                _grid.Mode = _viewSwitch.SelectedIndex == 1 ? LibraryViewMode.Grid : LibraryViewMode.List;
                 StatusView view = viewKept && Enum.IsDefined(typeof(StatusView), _session.StatusView)
                     ? (StatusView)_session.StatusView : StatusView.All;
                 _statusView = view;
@@ -420,24 +420,24 @@ namespace PortableManager.App.Pages
         private async void ToggleEditorForSelection()
         {
             AppItem row = SelectedRow();
-            if (row == null) { _inspector.ToggleEditor(); return; }
+            if (row == null) { SetEditorPaneVisible(!_inspectorOpen); return; }
             // Toggling on the row the inspector already shows as the only selection closes the
             // inspector.
             bool deselected = _grid.IsSelected(row)
-                && _grid.SelectedItems.Length == 1
+                && _grid.SelectedItems.Count == 1
                 && _inspectorOpen
                 && _inspector != null
                 && ReferenceEquals(_inspector.Item, row);
             if (deselected)
             {
-                _inspector.HideInspector(focusGrid: false);
+                SetEditorPaneVisible(false);
                 return;
             }
             bool sameEdit = _inspector != null
                 && _inspector.Editing
                 && ReferenceEquals(_editingRow, row)
                 && _grid.IsSelected(row)
-                && _grid.SelectedItems.Length == 1;
+                && _grid.SelectedItems.Count == 1;
             if (sameEdit)
             {
                 _editor.Focus();
@@ -478,7 +478,7 @@ namespace PortableManager.App.Pages
             if (!await TryLeaveEditorAsync()) { return; }
             // An update or operation may have started while the prompt was open.
             if (IsDisposed || _updateInProgress || _operationCancellation != null) { return; }
-            AppItem current = _grid.PrimaryItem;
+            AppItem current = SelectedRow();
             // Rows are compared by instance, not by name: duplicate names are valid catalog data.
             if (!ReferenceEquals(current, row)) { return; }
             OpenEditorForRow(row);

@@ -18,22 +18,22 @@ namespace PortableManager.App.Pages
             FolderMenuItems items = new FolderMenuItems();
             items.DefaultPathOnly = UiKit.MenuItem(FolderPathOnlyText, Glyph.Folder, async delegate
             {
-                await ChangeDefaultPathAsync(false);
+                await BatchChangeDefaultDirectoryAsync(false);
             });
             items.DefaultPathMove = UiKit.MenuItem(FolderMoveText, Glyph.Folder, async delegate
             {
-                await ChangeDefaultPathAsync(true);
+                await BatchChangeDefaultDirectoryAsync(true);
             });
             items.DefaultPath = UiKit.MenuItem(ManagedDefaultParentText, Glyph.Folder, null);
             items.DefaultPath.DropDownItems.AddRange(new ToolStripItem[] { items.DefaultPathOnly, items.DefaultPathMove });
 
             items.CustomRootOnly = UiKit.MenuItem(FolderPathOnlyText, Glyph.Edit, async delegate
             {
-                await ChangeCustomRootAsync(false);
+                await ChangeToCustomRootAsync(false);
             });
             items.CustomRootMove = UiKit.MenuItem(FolderMoveText, Glyph.Folder, async delegate
             {
-                await ChangeCustomRootAsync(true);
+                await ChangeToCustomRootAsync(true);
             });
             items.CustomRoot = UiKit.MenuItem(ManagedCustomParentText, Glyph.Folder, null);
             items.CustomRoot.DropDownItems.AddRange(new ToolStripItem[] { items.CustomRootOnly, items.CustomRootMove });

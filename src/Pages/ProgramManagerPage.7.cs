@@ -201,7 +201,7 @@ namespace PortableManager.App.Pages {
             _linkView.SendToBack();
 
             _linkOpenSelected = new FlatButton(LinkOpenSelectedText, ButtonVariant.Primary, Glyph.External) { Visible = false };
-            _linkOpenSelected.Click += async delegate { await OpenLinksAsync(new List<LinkItem>(_linkView.SelectedLinks), LinkOpenSelectedText); };
+            _linkOpenSelected.Click += async delegate { await OpenLinksAsync(new List<LinkItem>(_linkView.SelectedItems), LinkOpenSelectedText); };
             _toolTip.SetToolTip(_linkOpenSelected, "선택한 링크를 기본 브라우저에서 엽니다. 30개 이상이면 먼저 묻습니다.");
             _linkOpenAll = new FlatButton(LinkOpenAllText, ButtonVariant.Secondary, Glyph.External) { Visible = false };
             _linkOpenAll.Click += async delegate { await OpenLinksAsync(new List<LinkItem>(_links.ActiveItems), LinkOpenAllText); };
