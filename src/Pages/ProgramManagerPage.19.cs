@@ -89,6 +89,12 @@ namespace PortableManager.App.Pages
             }
         }
 
+        /// <summary>
+        /// Optional replacement for the warning box shown when activating fails in part or in
+        /// whole. It receives the same text the status line shows.
+        /// </summary>
+        internal Action<string> InactiveFailureOverride { get; set; }
+
         private async void OnActivateSelectedClick(object sender, EventArgs e)
         {
             await ActivateSelectedAsync();

@@ -36,6 +36,13 @@ namespace PortableManager.App.Pages
             // anchors starts fresh with this page.
             _session = session ?? new ListSessionState();
             _sound = sound;
+            // The page's own tool tip, update tracker, order-save queue and inactive-tab lookups
+            // exist before any control or handler below reads them.
+            _toolTip = UiKit.CreateToolTip();
+            _updateTracker = new UpdateOperationTracker();
+            _pendingOrderMoves = new Queue<OrderMove>();
+            _inactivePrograms = new Dictionary<string, AppItem>();
+            _inactiveLinks = new Dictionary<string, LinkItem>();
             // Ownership is decided by whether store was passed. Only then does disposal below
             // release icons and uiState.
             _ownsServices = store is null;

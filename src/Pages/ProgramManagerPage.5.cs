@@ -404,6 +404,86 @@ namespace PortableManager.App.Pages
             return base.ProcessCmdKey(ref msg, keyData);
         }
 
+        /// <summary>Type-to-search: a letter or digit typed while the shown list has focus opens
+        /// the search popup with that character. True when the key was used here.</summary>
+        private bool SearchPopupKey(ref Message msg, Keys keyData)
+        {
+            const int WM_KEYDOWN = 0x0100;
+            if (msg.Msg != WM_KEYDOWN) { return false; }
+            // Bit 30 of lParam marks an auto-repeat. Holding the key that closed the popup (Enter,
+            // Tab, Esc) must not go on to act on the list, so its repeats are swallowed.
+            bool repeat = ((long)msg.LParam & 0x40000000L) != 0;
+            if (_searchPopupClosingKey != Keys.None)
+            {
+                if (repeat && keyData == _searchPopupClosingKey) { return true; }
+                _searchPopupClosingKey = Keys.None;
+            }
+            if (_searchPopupOpen || (keyData & (Keys.Control | Keys.Alt)) != 0) { return false; }
+            Control list = _inactiveMode ? (Control)_inactiveView : _linkMode ? (Control)_linkView : _grid;
+            if (list == null || !list.Visible || !list.ContainsFocus) { return false; }
+            Keys key = keyData & Keys.KeyCode;
+            bool shift = (keyData & Keys.Shift) != 0;
+            string typed;
+            if (key >= Keys.A && key <= Keys.Z) { typed = ((char)('a' + (key - Keys.A))).ToString(); }
+            else if (key >= Keys.D0 && key <= Keys.D9 && !shift) { typed = ((char)('0' + (key - Keys.D0))).ToString(); }
+            else if (key >= Keys.NumPad0 && key <= Keys.NumPad9) { typed = ((char)('0' + (key - Keys.NumPad0))).ToString(); }
+            // An IME composing Hangul reports ProcessKey: the popup opens empty and the typing
+            // goes on there.
+            else if (key == Keys.ProcessKey) { typed = ""; }
+            else { return false; }
+            if (shift) { typed = typed.ToUpperInvariant(); }
+            _searchPopupOpen = true;
+            // Opened after this key message has been handled, not from inside it.
+            BeginInvoke((MethodInvoker)delegate { ShowSearchPopup(list, typed); });
+            return true;
+        }
+
+        private void ShowSearchPopup(Control list, string typed)
+        {
+            try
+            {
+                if (IsDisposed) { return; }
+                using (SearchPopupForm popup = new SearchPopupForm(typed))
+                {
+                    // Small lists filter as the text changes. A long list filters once per burst
+                    // of edits: one pending filter reads the text as it stands when it runs.
+                    popup.TextEdited += delegate(string text)
+                    {
+                        if (_search.ImmediateSearch) { ApplyPopupQuery(text); return; }
+                        if (_liveSearchWaiting) { return; }
+                        _liveSearchWaiting = true;
+                        BeginInvoke((MethodInvoker)delegate
+                        {
+                            _liveSearchWaiting = false;
+                            if (!popup.IsDisposed) { ApplyPopupQuery(popup.Input.Text ?? ""); }
+                        });
+                    };
+                    popup.Confirmed += delegate(string text) { ApplyPopupQuery(text); };
+                    // The popup selects its text when shown; the typed character is kept with the
+                    // caret after it, so the next key adds to it.
+                    popup.Shown += delegate { popup.Input.SelectionStart = popup.Input.TextLength; popup.Input.SelectionLength = 0; };
+                    popup.StartPosition = FormStartPosition.Manual;
+                    Point at = _search.PointToScreen(new Point(_search.Width - popup.Width, _search.Height + Theme.S(4)));
+                    Rectangle screen = Screen.FromControl(this).WorkingArea;
+                    popup.Location = new Point(Math.Max(screen.Left, Math.Min(at.X, screen.Right - popup.Width)), Math.Max(screen.Top, Math.Min(at.Y, screen.Bottom - popup.Height)));
+                    popup.ShowDialog(FindForm());
+                    _searchPopupClosingKey = popup.ClosedByKey;
+                }
+                if (!IsDisposed && list.Visible && list.CanFocus) { list.Focus(); }
+            }
+            finally
+            {
+                _searchPopupOpen = false;
+            }
+        }
+
+        private void ApplyPopupQuery(string text)
+        {
+            if (IsDisposed || string.Equals(_search.Query, (text ?? "").Trim(), StringComparison.Ordinal)) { return; }
+            _search.Query = text;
+            ApplyView();
+        }
+
         private void ApplyUpdateCapabilityToButtons()
         {
             bool idle = !_updateInProgress && _operationCancellation == null && !_checks.IsRunning;

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using PortableManager.App.Controls;
@@ -496,6 +497,93 @@ namespace PortableManager.App.Pages
                 + "\r\n\r\n목록에서 등록만 지웁니다.\r\n설치된 실제 파일과 폴더는 삭제되지 않습니다.";
         }
 
+        /// <summary>
+        /// Removes the selected registrations from config.json after a confirmation. The C# fast
+        /// path (RegistrationRemoval) does it when it can; the cases it hands over go to the
+        /// engine's removeApps. Program folders are never touched.
+        /// </summary>
+        private async Task DeleteRegistrationAsync()
+        {
+            if (OrderSaveBlocks() || !CanDeleteSelection())
+            {
+                return;
+            }
+            List<AppItem> rows = SelectedRows();
+            if (rows.Count == 0)
+            {
+                return;
+            }
+            if (MessageBox.Show(FindForm(), DeleteConfirmationText(rows), "등록 삭제",
+                MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK)
+            {
+                return;
+            }
+            // Indices and names are built in one loop, so position i describes the same row in
+            // each list.
+            List<int> indices = new List<int>();
+            List<string> names = new List<string>();
+            List<string> ids = new List<string>();
+            foreach (AppItem row in rows)
+            {
+                indices.Add(row.Index);
+                names.Add(row.Name ?? "");
+                ids.Add(row.EngineId ?? "");
+            }
+            _operationCancellation = new CancellationTokenSource();
+            SetActionButtonsEnabled(false);
+            _status.Text = "선택한 " + rows.Count + "개 프로그램의 등록 설정을 삭제하는 중...";
+            bool removed = false;
+            try
+            {
+                RegistrationRemovalResult fast = RegistrationRemoval.TryRemove(_repository.FilePath, indices, names);
+                AppDiagnostics.Log("REMOVE fast path: " + fast.Outcome + " " + fast.ElapsedMilliseconds + " ms " + fast.Note);
+                int count = fast.RemovedCount;
+                if (fast.Outcome == RegistrationRemovalOutcome.Refused || fast.Outcome == RegistrationRemovalOutcome.Busy)
+                {
+                    _status.Text = "등록 삭제 안 함: " + fast.Message.Replace("\r\n", " ");
+                    MessageBox.Show(FindForm(), fast.Message, "등록 삭제", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    return;
+                }
+                if (fast.Outcome == RegistrationRemovalOutcome.UseEngine)
+                {
+                    EngineRequest request = new EngineRequest { Action = "removeApps" };
+                    request.Data["Indices"] = indices.ToArray();
+                    request.Data["ExpectedNames"] = names.ToArray();
+                    request.Data["ExpectedIds"] = ids.ToArray();
+                    EngineResponse response = await _engine.ExecuteAsync(request, _operationCancellation.Token);
+                    if (!response.Success)
+                    {
+                        _status.Text = "등록 삭제 실패: " + response.Message;
+                        MessageBox.Show(FindForm(), "등록 설정을 삭제하지 못했습니다.\r\n\r\n" + response.Message, "등록 삭제 오류", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        return;
+                    }
+                    count = EngineData.Int32(response.Data, "Removed", rows.Count);
+                }
+                removed = true;
+                _store.Reload(true);
+                _status.Text = count + "개 프로그램의 등록 설정을 삭제했습니다. 설치된 파일과 폴더는 그대로입니다.";
+            }
+            catch (OperationCanceledException) { _status.Text = "등록 삭제가 취소되었습니다."; }
+            catch (Exception error)
+            {
+                _status.Text = "등록 삭제 오류: " + error.Message;
+                MessageBox.Show(FindForm(), "등록 설정을 삭제하지 못했습니다.\r\n\r\n" + error.Message, "등록 삭제 오류", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            finally
+            {
+                _operationCancellation.Dispose();
+                _operationCancellation = null;
+                SetActionButtonsEnabled(!_updateInProgress);
+            }
+            // The editor of a deleted row has nothing left to save, so it is closed.
+            if (removed && _editingRow != null && rows.Contains(_editingRow))
+            {
+                _editingRow = null;
+                _editor.LoadApp(null);
+                ShowInspectorDetails();
+            }
+        }
+
         private void SelectRowsByNames(IList<string> names)
         {
             if (names == null || names.Count == 0)
@@ -603,6 +691,141 @@ namespace PortableManager.App.Pages
             }
             _orderSaveDebounce.Stop();
             StartOrderSaveWorker();
+        }
+
+        /// <summary>
+        /// Queues one drag move and shows it at once. The save waits for the debounce timer, so a
+        /// burst of drags ends in one moveAppOrder request.
+        /// </summary>
+        private void MoveRowToIndexAsync(AppItem moving, int targetIndex)
+        {
+            // The first move of a queue fixes the baseline that every queued index refers to.
+            if (_pendingOrderMoves.Count == 0)
+            {
+                _orderBase = new List<AppItem>(_store.Items);
+            }
+            // The source is the row's place after the moves already queued, as the replay in
+            // TryBuildQueuedOrder expects.
+            _pendingOrderMoves.Enqueue(new OrderMove { SourceIndex = _store.Items.IndexOf(moving), TargetIndex = targetIndex, Name = moving.Name });
+            ApplyOptimisticRowMove(moving, targetIndex);
+            _orderSaveDebounce.Stop();
+            _orderSaveDebounce.Start();
+        }
+
+        /// <summary>
+        /// Drains the queued moves into one moveAppOrder request. Only one worker runs at a time;
+        /// moves queued while it saves start the next run when it ends.
+        /// </summary>
+        private async void StartOrderSaveWorker()
+        {
+            if (_orderSaveWorkerRunning || _pendingOrderMoves.Count == 0)
+            {
+                return;
+            }
+            _orderSaveWorkerRunning = true;
+            List<OrderMove> moves = new List<OrderMove>();
+            while (_pendingOrderMoves.Count > 0)
+            {
+                moves.Add(_pendingOrderMoves.Dequeue());
+            }
+            string failure = null;
+            try
+            {
+                string[] expectedKeys;
+                int[] newOrder;
+                List<AppItem> savedAfter;
+                bool built = TryBuildQueuedOrder(moves, out expectedKeys, out newOrder, out savedAfter);
+                // Moves dropped from here on start a new queue with the order they see.
+                _orderBase = null;
+                if (!built)
+                {
+                    failure = "옮긴 순서를 맞춰 보지 못했습니다";
+                }
+                else
+                {
+                    EngineRequest request = new EngineRequest { Action = "moveAppOrder" };
+                    request.Data["ExpectedKeys"] = expectedKeys;
+                    request.Data["NewOrder"] = newOrder;
+                    EngineResponse response = await _engine.ExecuteAsync(request, CancellationToken.None);
+                    if (!response.Success)
+                    {
+                        failure = response.Message;
+                    }
+                }
+            }
+            catch (Exception error)
+            {
+                AppDiagnostics.LogException("OrderSave", error);
+                failure = error.Message;
+            }
+            finally
+            {
+                _orderSaveWorkerRunning = false;
+            }
+            if (IsDisposed)
+            {
+                return;
+            }
+            if (failure != null)
+            {
+                // A refused save loses the queue: the list goes back to the saved order.
+                _pendingOrderMoves.Clear();
+                _orderBase = null;
+                _store.Reload(true);
+                _status.Text = "목록 순서를 저장하지 못했습니다: " + failure + " · 저장된 순서로 목록을 다시 읽었습니다. 필요하면 순서를 다시 바꿔 주세요.";
+                return;
+            }
+            if (_pendingOrderMoves.Count > 0)
+            {
+                StartOrderSaveWorker();
+                return;
+            }
+            _store.Reload(true);
+            _status.Text = "목록 순서를 저장했습니다.";
+        }
+
+        /// <summary>
+        /// Sorts the shown list by name inside each category, in the slots its rows already hold,
+        /// and saves the new order through sortAppsByName.
+        /// </summary>
+        private async Task SortByNameAsync()
+        {
+            if (OrderSaveBlocks() || !CanSortByName())
+            {
+                return;
+            }
+            NameSortPlan plan = NameSortPlan.Build(_store.Items, AllRows(), CategoryIdOf);
+            if (!plan.Changed)
+            {
+                _status.Text = "이미 이름순으로 정렬되어 있습니다.";
+                return;
+            }
+            _operationCancellation = new CancellationTokenSource();
+            SetActionButtonsEnabled(false);
+            _status.Text = "목록을 분류별 이름순으로 정렬하는 중...";
+            try
+            {
+                EngineRequest request = new EngineRequest { Action = "sortAppsByName" };
+                request.Data["ExpectedKeys"] = plan.ExpectedKeys;
+                request.Data["NewOrder"] = plan.NewOrder;
+                EngineResponse response = await _engine.ExecuteAsync(request, _operationCancellation.Token);
+                if (!response.Success)
+                {
+                    _status.Text = "이름순 정렬 실패: " + response.Message;
+                    MessageBox.Show(FindForm(), "목록을 이름순으로 정렬하지 못했습니다.\r\n\r\n" + response.Message, "이름순 정렬 오류", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return;
+                }
+                _store.Reload(true);
+                _status.Text = "목록을 분류별 이름순으로 정렬했습니다.";
+            }
+            catch (OperationCanceledException) { _status.Text = "이름순 정렬이 취소되었습니다."; }
+            catch (Exception error) { _status.Text = "이름순 정렬 오류: " + error.Message; }
+            finally
+            {
+                _operationCancellation.Dispose();
+                _operationCancellation = null;
+                SetActionButtonsEnabled(!_updateInProgress);
+            }
         }
 
         private bool TryBuildQueuedOrder(List<OrderMove> moves, out string[] expectedKeys, out int[] newOrder, out List<AppItem> savedAfter)

@@ -515,6 +515,207 @@ namespace PortableManager.App.Pages {
             _actionBar.Invalidate();
         }
 
+        // 링크 한 개의 이름 · 버전 · 주소를 고친다. 고칠 수 없는 값이면 창을 닫지 않고 그 아래에 까닭을 보인다.
+        void EditLink(LinkItem item) {
+            if (item == null) return;
+            using (var dialog = new LinkEditDialog("링크 편집", item.Name, item.Version, item.Url)) {
+                while (dialog.ShowDialog(FindForm()) == DialogResult.OK) {
+                    string url, why;
+                    if (!LinkStore.TryCheckUrl(dialog.LinkUrl, out url, out why)) { dialog.ShowError(why); continue; }
+                    try {
+                        _links.Update(item.Id, dialog.LinkName, dialog.LinkVersion, url);
+                        _status.Text = "링크를 고쳤습니다: " + dialog.LinkName;
+                        return;
+                    } catch (ArgumentException invalid) {
+                        // A rejected value (empty name, duplicate, too long) keeps the dialog open.
+                        dialog.ShowError(invalid.Message);
+                    } catch (Exception error) {
+                        ShowLinkSaveError(error);
+                        return;
+                    }
+                }
+            }
+        }
+
+        // 링크 목록의 오른쪽 클릭 메뉴 — 선택한 링크에 대해 연다 · 고친다 · 버전을 복사한다 · 분류를 바꾼다 · 비활성으로 옮긴다 · 지운다.
+        void ShowLinkMenu(LinkItem item, Point at) {
+            List<LinkItem> selected = _linkView.SelectedItems;
+            if (selected.Count == 0) return;
+            LinkItem target = item ?? selected[0];
+            var ids = new List<string>();
+            foreach (LinkItem link in selected) ids.Add(link.Id);
+            _linkMenu.Items.Clear();
+            var open = UiKit.MenuItem(selected.Count == 1 ? "링크 열기" : LinkOpenSelectedText, Glyph.External,
+                async delegate { await OpenLinksAsync(selected, "링크"); });
+            open.Enabled = !_linkOpening;
+            var edit = UiKit.MenuItem("링크 편집...", Glyph.Edit, delegate { EditLink(target); });
+            edit.Enabled = selected.Count == 1;
+            string copy = LinkStore.VersionCopyText(target.Version);
+            var copyVersion = UiKit.MenuItem(LinkCopyVersionText, Glyph.Check, delegate {
+                _status.Text = LinkVersionTextBox.WriteClipboard(copy) ? "버전을 복사했습니다: " + copy : "클립보드에 복사하지 못했습니다. 잠시 후 다시 하세요.";
+            });
+            copyVersion.Enabled = selected.Count == 1 && copy.Length > 0;
+            var category = UiKit.MenuItem("분류 변경", Glyph.Tag, null);
+            string currentId = selected.Count == 1 ? LinkStore.CategoryOf(target.CategoryId, _linkCategories) : "";
+            foreach (CategoryInfo info in _linkCategories.Categories) {
+                string id = info.Id;
+                var choice = new ToolStripMenuItem(info.Name, UiKit.ColorSwatch(info.Color, Theme.S(16)), delegate { SetLinkCategory(ids, id); });
+                choice.Checked = id == currentId;
+                category.DropDownItems.Add(choice);
+            }
+            category.DropDownItems.Add(new ToolStripSeparator());
+            category.DropDownItems.Add(UiKit.MenuItem("새 분류 만들기...", Glyph.Add, delegate {
+                using (var dialog = new InputDialog("분류 추가", "새 분류 이름", "")) {
+                    if (dialog.ShowDialog(FindForm()) != DialogResult.OK || dialog.Value.Length == 0) return;
+                    try {
+                        CategoryInfo added = _linkCategories.Add(dialog.Value, Theme.CategoryPalette[_linkCategories.Categories.Count % Theme.CategoryPalette.Length]);
+                        SetLinkCategory(ids, added.Id);
+                    } catch (ArgumentException ex) { _status.Text = ex.Message; }
+                }
+            }));
+            var inactive = UiKit.MenuItem(InactiveMenuText, Glyph.Portable, delegate { DeactivateSelectedLinks(); });
+            inactive.Enabled = !_linkOpening;
+            var remove = UiKit.MenuItem("삭제", Glyph.Trash, delegate {
+                string names = selected.Count == 1 ? "'" + target.Name + "'" : selected.Count + "개 링크";
+                if (MessageBox.Show(FindForm(), names + "를 링크 목록에서 삭제할까요?", "링크 삭제",
+                    MessageBoxButtons.OKCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.OK) return;
+                try {
+                    int n = _links.Remove(ids);
+                    _status.Text = n + "개 링크를 삭제했습니다.";
+                } catch (Exception error) { ShowLinkSaveError(error); }
+            });
+            remove.Enabled = !_linkOpening;
+            _linkMenu.Items.AddRange(new ToolStripItem[] {
+                open, edit, copyVersion, new ToolStripSeparator(), category, new ToolStripSeparator(), inactive, remove,
+            });
+            UiKit.StyleMenu(_linkMenu);
+            _linkMenu.Show(_linkView, at);
+        }
+
+        void SetLinkCategory(List<string> ids, string categoryId) {
+            try {
+                _links.SetCategory(ids, categoryId);
+                CategoryInfo category = _linkCategories.Get(categoryId);
+                _status.Text = ids.Count + "개 링크 분류 변경 · " + (category == null ? "미분류" : category.Name);
+            } catch (Exception error) { ShowLinkSaveError(error); }
+        }
+
+        // 링크 목록의 분류 단추 — 프로그램 목록의 ShowCategoryMenu와 같은 모양으로 링크 분류를 고른다.
+        void ShowLinkCategoryMenu() {
+            _categoryMenu.Items.Clear();
+            ToolStripMenuItem all = UiKit.MenuItem("전체 분류 (그룹으로 보기)", Glyph.Library, delegate { SetLinkCategoryFilter(""); });
+            all.Checked = _linkCategoryFilterId.Length == 0;
+            _categoryMenu.Items.Add(all);
+            _categoryMenu.Items.Add(new ToolStripSeparator());
+            foreach (CategoryInfo category in _linkCategories.Categories) {
+                string id = category.Id;
+                int count = _links.CountInCategory(id, _linkCategories);
+                ToolStripMenuItem item = new ToolStripMenuItem(category.Name + "   " + count,
+                    UiKit.ColorSwatch(category.Color, Theme.S(16)), delegate { SetLinkCategoryFilter(id); });
+                item.Checked = _linkCategoryFilterId == id;
+                _categoryMenu.Items.Add(item);
+            }
+            UiKit.StyleMenu(_categoryMenu);
+            _categoryMenu.Show(_categoryFilterButton, new Point(0, _categoryFilterButton.Height + Theme.S(2)));
+        }
+
+        void SetLinkCategoryFilter(string id) {
+            // An unknown id falls back to every category, as SetCategoryFilter does for programs.
+            _linkCategoryFilterId = id != null && _linkCategories.Get(id) != null ? id : "";
+            SetLinkCategoryButtonText();
+            ApplyView();
+        }
+
+        void SetLinkCategoryButtonText() {
+            CategoryInfo category = _linkCategoryFilterId.Length == 0 ? null : _linkCategories.Get(_linkCategoryFilterId);
+            _categoryFilterButton.Text = category == null ? "분류: 전체" : "분류: " + category.Name;
+            _categoryFilterButton.Checked = category != null;
+            _categoryFilterButton.FitWidth();
+        }
+
+        // 링크 목록의 정렬 단추 — 목록 순서와 이름 중 하나. 고른 값은 다음 실행에도 남긴다.
+        void ShowLinkSortMenu() {
+            _sortMenu.Items.Clear();
+            string[,] modes = { { "Order", "목록 순서" }, { "Name", "이름" } };
+            for (int i = 0; i < modes.GetLength(0); i++) {
+                // Each delegate keeps its own copy of the mode, not the shared loop index.
+                string mode = modes[i, 0];
+                ToolStripMenuItem item = new ToolStripMenuItem(modes[i, 1], null, delegate {
+                    _linkSortMode = mode;
+                    SetLinkSortButtonText();
+                    if (_uiState != null) _uiState.Set("LinkSort", _linkSortMode);
+                    ApplyLinkView();
+                    LayoutActionBar();
+                });
+                item.Checked = _linkSortMode == mode;
+                _sortMenu.Items.Add(item);
+            }
+            UiKit.StyleMenu(_sortMenu);
+            _sortMenu.Show(_sortButton, new Point(0, _sortButton.Height + Theme.S(2)));
+        }
+
+        void SetLinkSortButtonText() {
+            _sortButton.Text = "정렬: " + (_linkSortMode == "Name" ? "이름" : "목록 순서");
+        }
+
+        // 링크 목록의 '더 보기' — 링크 백업 · 복원과 링크 등록 화면으로 가기.
+        void ShowLinkMoreMenu() {
+            _linkMoreMenu.Items.Clear();
+            var backup = UiKit.MenuItem("링크 백업...", Glyph.Backup, delegate { BackupLinks(); });
+            backup.Enabled = _links.Count > 0;
+            _linkMoreMenu.Items.Add(backup);
+            _linkMoreMenu.Items.Add(UiKit.MenuItem("링크 복원...", Glyph.Restore, delegate { RestoreLinks(); }));
+            _linkMoreMenu.Items.Add(new ToolStripSeparator());
+            _linkMoreMenu.Items.Add(UiKit.MenuItem(LinkRegisterText, Glyph.Add, delegate {
+                var h = LinkRegisterRequested; if (h != null) h(this, EventArgs.Empty);
+            }));
+            UiKit.StyleMenu(_linkMoreMenu);
+            _linkMoreMenu.Show(_more, new Point(0, _more.Height + Theme.S(2)));
+        }
+
+        void BackupLinks() {
+            using (var dialog = new SaveFileDialog { Filter = "링크 백업 JSON (*.json)|*.json", DefaultExt = "json", AddExtension = true, RestoreDirectory = true, FileName = "Links_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".json" }) {
+                string folder = GetBackupDialogDirectory();
+                if (Directory.Exists(folder)) dialog.InitialDirectory = folder;
+                if (dialog.ShowDialog(FindForm()) != DialogResult.OK) return;
+                try {
+                    // Every link is written, inactive ones included, with the categories they use.
+                    int count = _links.ExportTo(dialog.FileName, null, _linkCategories);
+                    _status.Text = "링크 " + count + "개를 백업했습니다: " + dialog.FileName;
+                } catch (Exception error) {
+                    _status.Text = "링크 백업 오류: " + error.Message;
+                    MessageBox.Show(FindForm(), "링크를 백업하지 못했습니다.\r\n\r\n" + error.Message, "링크 백업 오류", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
+            }
+        }
+
+        void RestoreLinks() {
+            using (var dialog = new OpenFileDialog { Filter = "링크 백업 JSON (*.json)|*.json", CheckFileExists = true, Multiselect = false, RestoreDirectory = true }) {
+                string folder = GetBackupDialogDirectory();
+                if (Directory.Exists(folder)) dialog.InitialDirectory = folder;
+                if (dialog.ShowDialog(FindForm()) != DialogResult.OK) return;
+                try {
+                    LinkImportReport report = _links.ImportFrom(dialog.FileName, _linkCategories);
+                    string text = "링크 " + report.Added + "개를 불러왔습니다"
+                        + (report.Kept > 0 ? " · 이미 있는 링크 " + report.Kept + "개는 건너뜀" : "")
+                        + (report.Invalid > 0 ? " · 쓸 수 없는 항목 " + report.Invalid + "개는 건너뜀" : "")
+                        + (report.CategoriesMade > 0 ? " · 새 분류 " + report.CategoriesMade + "개" : "") + ".";
+                    _status.Text = text;
+                    MessageBox.Show(FindForm(), text, "링크 복원", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                } catch (Exception error) {
+                    _status.Text = "링크 복원 오류: " + error.Message;
+                    MessageBox.Show(FindForm(), "링크 백업 파일을 불러오지 못했습니다.\r\n\r\n" + error.Message, "링크 복원 오류", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
+            }
+        }
+
+        // 링크 파일을 저장하지 못했을 때 — 상태 줄과 알림 창으로 알린다(목록은 저장 전 상태 그대로).
+        void ShowLinkSaveError(Exception error) {
+            string message = error == null ? "" : error.Message;
+            _status.Text = "링크를 저장하지 못했습니다: " + message;
+            MessageBox.Show(FindForm(), "링크를 저장하지 못했습니다. 목록은 바꾸기 전 그대로입니다.\r\n\r\n" + message, "링크 저장 오류", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        }
+
         internal Func<int, DialogResult> LinkConfirmOverride { get; set; }
         internal Action<List<string>> LinkFailureOverride { get; set; }
         internal bool LinkOpening { get { return _linkOpening; } }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -18,6 +19,52 @@ namespace PortableManager.App.Pages
         /// match, but "page" does not.
         /// </summary>
         private const string SensitiveQueryNamePattern = "(?i)^(?:[a-z0-9_.%-]*(?:token|secret|signature|credential|passw(?:or)?d|passcode|pass[_.-]?phrase|session|sessid|jwt|hmac|ticket|nonce|verifier)(?:[_.-][a-z0-9_.%-]*|id|s)?|(?:[a-z0-9_.%-]*[_.-])?(?:x-)?(?:api|access|auth|secret|private|client|app|resource|license|sas|signing|download|dl|product|serial|subscription|user|aws|awsaccess|account|shared|sharedaccess|storage|master|consumer|oauth|enc|encryption|decryption|merchant|partner|licence|activation|registration|reg|cd|unlock|developer|dev|admin|service|customer|priv)[_-]?key(?:[_.-]?id|s|[_.-]?v?[0-9]+)?|[a-z0-9_.%-]*(?:secret|private|access|api|signing|encryption|pass|session|token|login|install|secure|licen[cs]e)[_.-]?key(?:[_.-]?id|s|[_.-]?v?[0-9]+)?|(?:access|activation|licen[cs]e|unlock|verification)[_-]?code|(?:x-)?key(?:[_.-]?id|s|[_.-]?v?[0-9]+)?|key-pair-id|(?:[a-z0-9_.-]*[_.-])?sig|(?:o?auth[_-]?)?code|auth|authorization|pwd|pw|pass|torrent[_-]?pass|(?:x-)?sign|sid|t?otp|hdnts|hdnea|verify|x-goog-[a-z-]+|x-amz-[a-z-]+)$";
+
+        /// <summary>
+        /// Builds the inactive tab inside the page body: a read-only list of inactive programs and
+        /// links grouped by their original list, and a detail pane on its right. Both stay hidden
+        /// until EnterInactiveMode shows them.
+        /// </summary>
+        private void InitInactive(Panel body)
+        {
+            _inactiveGroups = new List<CategoryInfo>();
+            for (int i = 0; i < InactiveGroupIds.Length; i++)
+            {
+                _inactiveGroups.Add(new CategoryInfo { Id = InactiveGroupIds[i], Name = InactiveGroupNames[i], Color = InactiveGroupColors[i], Order = i });
+            }
+            _inactiveSortMode = _uiState.GetString("InactiveSort", "Order") == "Name" ? "Name" : "Order";
+
+            // Read-only rows: no open badge and no double-click edit. The third column holds the
+            // program's source or the link's address.
+            _inactiveView = new LinkListView { Dock = DockStyle.Fill, Visible = false, ReadOnlyRows = true, LinkHeader = "출처 · 주소" };
+            _inactiveView.SelectionChanged += delegate { OnInactiveSelectionChanged(); };
+            _inactiveMenu = new ContextMenuStrip();
+            _inactiveView.MenuRequested += delegate(LinkItem item, Point at)
+            {
+                if (BuildInactiveMenu(item)) { _inactiveMenu.Show(_inactiveView, at); }
+            };
+
+            _inactiveDetail = new Surface { Dock = DockStyle.Right, Visible = false, BorderSides = AnchorStyles.Left, Padding = new Padding(Theme.S(14), Theme.S(12), Theme.S(10), Theme.S(12)) };
+            _inactiveDetailText = new TextBox
+            {
+                Dock = DockStyle.Fill,
+                Multiline = true,
+                ReadOnly = true,
+                WordWrap = true,
+                ScrollBars = ScrollBars.Vertical,
+                BorderStyle = BorderStyle.None,
+                Font = Theme.BodyFont,
+            };
+            _inactiveDetail.Controls.Add(_inactiveDetailText);
+
+            body.Controls.Add(_inactiveView);
+            body.Controls.Add(_inactiveDetail);
+            // Like the link list, the hidden controls go to the back so they never cover the grid.
+            _inactiveView.SendToBack();
+            _inactiveDetail.SendToBack();
+            body.Resize += delegate { FitInactiveDetail(); };
+            Disposed += delegate { _inactiveMenu.Dispose(); };
+        }
 
         private void FitInactiveDetail()
         {

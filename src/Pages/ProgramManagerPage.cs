@@ -281,6 +281,148 @@ namespace PortableManager.App.Pages
         #endregion
 
         /// <summary>
+        /// Builds the fixed tables: the inactive tab's groups and the read-only settings view of
+        /// InactiveSettingsText. Captions and choice texts are the editor's own (AppEditorControl),
+        /// so a stored setting reads the same here as where it is edited. A map turns a stored
+        /// choice value into its label; a blank value is never listed.
+        /// </summary>
+        static ProgramManagerPage()
+        {
+            // Index order is the inactive list's group order and the purpose mapping of
+            // ApplyInactiveView: managed, version-only, installer, then links.
+            InactiveGroupIds = new[] { "Manage", AppPurposes.VersionOnly, AppPurposes.Installer, LinkListPurpose };
+            InactiveGroupNames = new[] { AppPurposes.ListLabel(AppPurposes.Manage), AppPurposes.ListLabel(AppPurposes.VersionOnly), AppPurposes.ListLabel(AppPurposes.Installer), "링크" };
+            InactiveGroupColors = new[] { Theme.CategoryPalette[0], Theme.CategoryPalette[1], Theme.CategoryPalette[2], Theme.CategoryPalette[3] };
+            // Filled by the engine-record work; saveExistingApp then sends these loaded values as Base.
+            EngineRecordFields = new string[0];
+
+            Gh = new[] { "GitHub" };
+            Wg = new[] { "WinGet" };
+            Sc = new[] { "Scoop" };
+            Pa = new[] { "PortableApps" };
+            Sf = new[] { "SourceForge" };
+            Ws = new[] { "Website" };
+            Fh = new[] { "FileHorse" };
+            Ch = new[] { "Chocolatey" };
+
+            WinGetTypeMap = new[,] { { "zip", "ZIP" }, { "inno", "Inno Setup" }, { "wix", "WiX" }, { "msi", "MSI" }, { "nullsoft", "NSIS" }, { "exe", "EXE" }, { "burn", "Burn" }, { "msix", "MSIX" }, { "portable", "Portable" } };
+            WinGetScopeMap = new[,] { { "user", "사용자" }, { "machine", "컴퓨터" } };
+            AssetModeMap = new[,] { { "Wildcard", "와일드카드 (쉬운 방식 · 권장)" }, { "Regex", "정규식" } };
+            GitHubVersionSourceMap = new[,] { { "FileName", "고른 파일 이름" }, { "ReleaseNotes", "릴리스 설명의 고른 파일 줄" } };
+            WebsiteVersionSourceMap = new[,] { { "FileName", "파일명에서 추출 (기존 방식)" }, { "PageText", "페이지 본문에서 추출" } };
+            LinkKindMap = new[,] { { "Click", "다운로드 버튼을 눌러 파일 주소 확인" }, { "Form", "다운로드 폼 제출" } };
+            ChannelMap = new[,] { { "Stable", "안정판만" } };
+            ScopeMap = new[,] { { "Link", "고른 링크의 자리(행 · 묶음 · 구역)" } };
+            PasswordModeMap = new[,] { { "Page", "공식 페이지의 공개 암호 사용" }, { "Stored", "직접 입력한 암호 (이 PC에 보호 저장)" } };
+            PatchMap = new[,] { { AppEditorControl.ProgramPatchAimp, AppEditorControl.ProgramPatchAimpLabel } };
+
+            SourceFields = new[]
+            {
+                F("Repo", "GitHub 저장소", sources: Gh),
+                F("IncludePreRelease", "프리릴리스 포함", kind: "b", sources: Gh),
+                F("AssetPatternMode", "파일 선택 규칙 방식", M + I, sources: Gh, map: AssetModeMap),
+                F("AssetRegex", "파일 선택 규칙", M + I, "lines", Gh),
+                F("ExcludeRegex", "제외할 파일 규칙", M + I, sources: Gh),
+                F("SelectHighestAssetVersion", "여러 파일 중 파일명 버전이 가장 높은 항목 선택", M + I, "b", Gh),
+                F("WinGetPackageId", "프로그램 ID", sources: Wg),
+                F("WinGetArchitecture", "아키텍처", sources: Wg),
+                F("WinGetInstallerType", "설치 파일 형식", sources: Wg, map: WinGetTypeMap),
+                F("WinGetScope", "설치 범위", sources: Wg, map: WinGetScopeMap),
+                F("WinGetLocale", "언어/로캘", sources: Wg),
+                F("ScoopBucket", "Bucket", sources: Sc),
+                F("ScoopBucketRepo", "Bucket 저장소", sources: Sc),
+                F("ScoopManifest", "Scoop 패키지 이름 (manifest)", sources: Sc),
+                F("ScoopArchitecture", "아키텍처", sources: Sc),
+                F("PortableAppsFolder", "프로그램 폴더 이름", sources: Pa),
+                F("PortableAppsFilePrefix", "파일 이름 접두어", sources: Pa),
+                F("PortableAppsAllowOnlineInstaller", "온라인 설치형 패키지 허용", kind: "b", sources: Pa),
+                F("SourceForgeProject", "프로젝트 주소 또는 ID", sources: Sf),
+                F("SourceForgePath", "프로젝트 하위 경로", sources: Sf),
+                F("SourceForgeFileRegex", "다운로드 파일 규칙", sources: Sf),
+                F("SourceForgeFolderVersionRegex", "폴더 버전 읽기 규칙", sources: Sf),
+                F("WebsitePageUrl", "다운로드 페이지 주소", sources: Ws),
+                F("WebsiteVersionPageUrl", "버전 확인 페이지 주소 (선택)", sources: Ws),
+                F("WebsiteVersionSource", "버전 찾기 방식", sources: Ws, map: WebsiteVersionSourceMap),
+                F("WebsiteVersionRegex", "버전 찾기 규칙", sources: Ws),
+                F("WebsiteFileRegex", "다운로드 파일 규칙", M + I, sources: Ws),
+                F("WebsiteLinkText", "다운로드 링크의 글자", M + I, sources: Ws),
+                F("WebsiteLinkQueryName", "주소의 항목 이름", M + I, sources: Ws),
+                F("WebsiteLinkQueryValue", "주소 항목의 값 조건", M + I, sources: Ws),
+                F("WebsiteHrefRegex", "다운로드 주소 조건 (고급)", M + I, sources: Ws),
+                F("WebsiteDownloadFileName", AppEditorControl.DownloadFileNameCaption, M + I, sources: Ws),
+                F("WebsiteAllowedHosts", "다운로드를 허용할 서버", M + I, sources: Ws),
+                F("FileHorsePageUrl", "FileHorse 페이지 주소", sources: Fh),
+                F("FileHorseVersionRegex", "FileHorse 버전 읽기 규칙", sources: Fh),
+                F("FileHorseOfficialPageUrl", "공식 다운로드 페이지", sources: Fh),
+                F("FileHorseOfficialHrefRegex", "공식 다운로드 링크 규칙", sources: Fh),
+                F("FileHorseOfficialAllowedHosts", "공식 다운로드 허용 호스트", sources: Fh),
+                F("FileHorseDownloadFileName", "저장할 파일 이름", sources: Fh),
+                F("ChocolateyPackageId", "프로그램 ID", sources: Ch),
+                F("ChocolateyPayloadPath", "패키지 내부 파일 경로", sources: Ch),
+                F("ChocolateyPreferCliQuery", "설치된 Chocolatey CLI가 있으면 메타데이터 조회에 우선 사용", kind: "b", sources: Ch),
+            };
+
+            // The keys the Website helper writes that have no field in the editor
+            // (AppEditorControl.WebsiteExtraFieldNames), captioned as the helper's preview names them.
+            WebsiteHelperFields = new[]
+            {
+                F("WebsiteLinkContext", "링크 연결 단어"),
+                F("WebsiteLinkChannel", "채널", map: ChannelMap),
+                F("WebsiteVersionScope", "버전 읽는 곳", map: ScopeMap),
+                F("WebsiteLinkOwnWords", "링크 자체의 단어"),
+                F("WebsiteLinkKind", "다운로드 링크 방식", map: LinkKindMap),
+                F("WebsiteRenderPage", "다운로드 페이지를 브라우저로 그려서 읽기", kind: "b"),
+                F("WebsiteVersionPageRender", "버전 확인 페이지를 브라우저로 그려서 읽기", kind: "b"),
+                F("WebsiteStepHrefRegex", "중간 페이지의 링크 규칙"),
+                F("WebsiteStepFileRegex", "중간 페이지의 파일 규칙"),
+                F("WebsiteStepKind", "중간 페이지의 링크 방식", map: LinkKindMap),
+                F("WebsiteStep2HrefRegex", "두 번째 중간 페이지의 링크 규칙"),
+                F("WebsiteStep2FileRegex", "두 번째 중간 페이지의 파일 규칙"),
+                F("WebsiteStep2Kind", "두 번째 중간 페이지의 링크 방식", map: LinkKindMap),
+                F("WebsiteClickNextRegex", "다음 페이지 버튼 규칙"),
+                F("WebsiteClickNext2Regex", "그다음 페이지 버튼 규칙"),
+                F("WebsiteAllowedHostFamilies", "번호가 바뀌는 서버 묶음 (동의함)"),
+                F("WebsiteProductAlias", "제품의 다른 이름"),
+            };
+
+            // The editor's "버전 규칙" section.
+            VersionFields = new[]
+            {
+                F("VersionRange", "버전 범위"),
+                F("GitHubVersionSource", "버전 근거", map: GitHubVersionSourceMap),
+                F("VersionRegex", "버전 읽기 규칙"),
+                F("UseExeVersion", "exe 내부 버전 사용", kind: "b"),
+                F("VersionExePath", "버전 확인 EXE 상대경로"),
+            };
+
+            // The editor's "설치 폴더", "설치 동작" and "추가 옵션" sections; the install mode and
+            // the rename pair are written by InactiveSettingsText itself.
+            ManageFields = new[]
+            {
+                F("InstallPath", "설치 경로"),
+                F("InstallerExtract", AppEditorControl.ExtractExtraCaption, kind: "b"),
+                F("CleanInstall", "클린 설치", kind: "b"),
+                F("PreserveItems", "보존할 폴더/파일", kind: "l"),
+                F("DeleteItems", "삭제할 폴더/파일", kind: "l"),
+                F("ArchiveDuplicateChoice", "중복 파일 처리 설정", kind: "lines"),
+                F("MoveDirUp", "압축 해제 후 하위 폴더 1단 올리기", kind: "b"),
+                F("PromoteFolder", "올릴 폴더"),
+                F("ExpectedFiles", "설치 뒤 확인 파일", kind: "l"),
+                F("ArchivePasswordMode", "압축 파일 암호", map: PasswordModeMap),
+                F("CreateFolders", "필요 폴더 생성"),
+                F("AllowDowngrade", "낮은 버전 설치 허용", kind: "b"),
+                F("PortablePrepare", AppEditorControl.ProgramPatchCaption, map: PatchMap),
+            };
+
+            // The editor's "설치판 다운로드" section.
+            InstallerFields = new[]
+            {
+                F("DownloadFolder", "다운로드 저장 폴더"),
+                F("InstallerNoVersion", "버전 없이 파일만 받기", kind: "b"),
+            };
+        }
+
+        /// <summary>
         /// The Win32 GetFocus returns the focused window only for the calling thread's message
         /// queue. It returns IntPtr.Zero when that thread has no focus, so it must be called on the
         /// UI thread.
