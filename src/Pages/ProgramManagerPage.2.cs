@@ -43,6 +43,13 @@ namespace PortableManager.App.Pages
             _pendingOrderMoves = new Queue<OrderMove>();
             _inactivePrograms = new Dictionary<string, AppItem>();
             _inactiveLinks = new Dictionary<string, LinkItem>();
+            // The view starts on the managed list with no filter and no query; the handlers that
+            // run while RestoreViewState picks the saved view read these before it sets them.
+            _listPurpose = "";
+            _categoryFilterId = "";
+            _linkCategoryFilterId = "";
+            _linkQuery = "";
+            _inactiveQuery = "";
             // Ownership is decided by whether store was passed. Only then does disposal below
             // release icons and uiState.
             _ownsServices = store is null;
