@@ -404,8 +404,9 @@ namespace PortableManager.App.Pages
             return base.ProcessCmdKey(ref msg, keyData);
         }
 
-        /// <summary>Type-to-search: a letter or digit typed while the shown list has focus opens
-        /// the search popup with that character. True when the key was used here.</summary>
+        /// <summary>Type-to-search: a character typed while the shown list has focus opens the
+        /// search popup with that character. Letters on the program list stay the list's own
+        /// jump to a name (AppLibraryView.OnKeyPress). True when the key was used here.</summary>
         private bool SearchPopupKey(ref Message msg, Keys keyData)
         {
             const int WM_KEYDOWN = 0x0100;
@@ -424,11 +425,15 @@ namespace PortableManager.App.Pages
             Keys key = keyData & Keys.KeyCode;
             bool shift = (keyData & Keys.Shift) != 0;
             string typed;
-            if (key >= Keys.A && key <= Keys.Z) { typed = ((char)('a' + (key - Keys.A))).ToString(); }
+            if (key >= Keys.A && key <= Keys.Z)
+            {
+                if (list == _grid) { return false; }
+                typed = ((char)('a' + (key - Keys.A))).ToString();
+            }
             else if (key >= Keys.D0 && key <= Keys.D9 && !shift) { typed = ((char)('0' + (key - Keys.D0))).ToString(); }
             else if (key >= Keys.NumPad0 && key <= Keys.NumPad9) { typed = ((char)('0' + (key - Keys.NumPad0))).ToString(); }
-            // An IME composing Hangul reports ProcessKey: the popup opens empty and the typing
-            // goes on there.
+            // An IME composing Hangul reports ProcessKey, which no list handles: the popup opens
+            // empty and the typing goes on there.
             else if (key == Keys.ProcessKey) { typed = ""; }
             else { return false; }
             if (shift) { typed = typed.ToUpperInvariant(); }
