@@ -613,7 +613,7 @@ namespace PortableManager.App.Infrastructure
             int count = 0;
             // Any row that reached a settled status other than failed or cancelled counts as
             // succeeded.
-            foreach (var row in rows) if (row.Status != AppStatus.Failed && row.Status != AppStatus.Cancelled && row.Status != AppStatus.Checking && row.Status != AppStatus.NotChecked) count++;
+            foreach (var row in rows) if (row.Status != AppStatus.Failed && row.Status != AppStatus.Cancelled && row.Status != AppStatus.Checking && row.Status != AppStatus.Unchecked) count++;
             return count;
         }
 
