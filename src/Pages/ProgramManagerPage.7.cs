@@ -515,7 +515,8 @@ namespace PortableManager.App.Pages {
             _actionBar.Invalidate();
         }
 
-        // 링크 한 개의 이름 · 버전 · 주소를 고친다. 고칠 수 없는 값이면 창을 닫지 않고 그 아래에 까닭을 보인다.
+        // Edits one link's name, version and address. A value the store refuses keeps the dialog
+        // open with the reason under the fields.
         void EditLink(LinkItem item) {
             if (item == null) return;
             using (var dialog = new LinkEditDialog("링크 편집", item.Name, item.Version, item.Url)) {
@@ -537,7 +538,8 @@ namespace PortableManager.App.Pages {
             }
         }
 
-        // 링크 목록의 오른쪽 클릭 메뉴 — 선택한 링크에 대해 연다 · 고친다 · 버전을 복사한다 · 분류를 바꾼다 · 비활성으로 옮긴다 · 지운다.
+        // Right-click menu of the link list: open, edit, copy the version, change the category,
+        // move to the inactive tab or delete the selected links.
         void ShowLinkMenu(LinkItem item, Point at) {
             List<LinkItem> selected = _linkView.SelectedItems;
             if (selected.Count == 0) return;
@@ -600,7 +602,7 @@ namespace PortableManager.App.Pages {
             } catch (Exception error) { ShowLinkSaveError(error); }
         }
 
-        // 링크 목록의 분류 단추 — 프로그램 목록의 ShowCategoryMenu와 같은 모양으로 링크 분류를 고른다.
+        // The category button on the link list: the link twin of ShowCategoryMenu.
         void ShowLinkCategoryMenu() {
             _categoryMenu.Items.Clear();
             ToolStripMenuItem all = UiKit.MenuItem("전체 분류 (그룹으로 보기)", Glyph.Library, delegate { SetLinkCategoryFilter(""); });
@@ -633,7 +635,7 @@ namespace PortableManager.App.Pages {
             _categoryFilterButton.FitWidth();
         }
 
-        // 링크 목록의 정렬 단추 — 목록 순서와 이름 중 하나. 고른 값은 다음 실행에도 남긴다.
+        // The sort button on the link list: list order or name, kept in the UI state.
         void ShowLinkSortMenu() {
             _sortMenu.Items.Clear();
             string[,] modes = { { "Order", "목록 순서" }, { "Name", "이름" } };
@@ -658,7 +660,7 @@ namespace PortableManager.App.Pages {
             _sortButton.Text = "정렬: " + (_linkSortMode == "Name" ? "이름" : "목록 순서");
         }
 
-        // 링크 목록의 '더 보기' — 링크 백업 · 복원과 링크 등록 화면으로 가기.
+        // "More" on the link list: back up or restore the links, or go to the link register screen.
         void ShowLinkMoreMenu() {
             _linkMoreMenu.Items.Clear();
             var backup = UiKit.MenuItem("링크 백업...", Glyph.Backup, delegate { BackupLinks(); });
@@ -709,7 +711,8 @@ namespace PortableManager.App.Pages {
             }
         }
 
-        // 링크 파일을 저장하지 못했을 때 — 상태 줄과 알림 창으로 알린다(목록은 저장 전 상태 그대로).
+        // A link file that could not be saved: the status line and a message box say so (the store
+        // has already put the list back as it was).
         void ShowLinkSaveError(Exception error) {
             string message = error == null ? "" : error.Message;
             _status.Text = "링크를 저장하지 못했습니다: " + message;
