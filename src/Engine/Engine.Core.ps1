@@ -2199,15 +2199,2907 @@ $script:EngineActions['websiteLinkProbe'] = {
 # endregion
 
 # region Update
+# runUpdate (install and update the managed list), downloadInstallerStream and downloadInstaller (the
+# installer list), and the startupRecovery kinds 'txn-' and 'direct-'. Per program: the source's latest
+# version and files (Resolve-EngineSource, region Checks), the decision, the download into runtime\work,
+# unpacking without running anything (7-Zip, Bandizip, innounp, lessmsi), the layout, the apply by
+# Settings.InstallApplyMode under a record in .updater-transactions, then the record in config.json and
+# the main DB. Installers are never run.
+
+$script:UpdateChunkBytes = 256KB
+$script:UpdateArchiveExtensions = @('.zip', '.7z', '.rar', '.tar', '.gz', '.tgz', '.bz2', '.tbz2', '.xz', '.txz', '.cab', '.lzh', '.lha', '.arj', '.zst', '.wim', '.iso')
+# Folders an installer makes for itself; never placed.
+$script:UpdateInstallerTemp = @('$PLUGINSDIR', '$TEMP', '{tmp}')
+# The keys that decide which file is installed and how: their values give SelectorFingerprint.
+$script:UpdateSelectorKeys = @('SourceType', 'Repo', 'WinGetPackageId', 'WinGetArchitecture', 'WinGetInstallerType', 'WinGetScope',
+    'WinGetLocale', 'ScoopBucket', 'ScoopBucketRepo', 'ScoopManifest', 'ScoopArchitecture', 'PortableAppsFolder', 'PortableAppsFilePrefix',
+    'SourceForgeProject', 'SourceForgePath', 'SourceForgeFileRegex', 'SourceForgeFolderVersionRegex', 'WebsitePageUrl', 'WebsiteFileRegex',
+    'FileHorsePageUrl', 'FileHorseOfficialPageUrl', 'FileHorseOfficialHrefRegex', 'ChocolateyPackageId', 'ChocolateyPayloadPath',
+    'AssetRegex', 'AssetPatternMode', 'ExcludeRegex', 'VersionRegex', 'VersionRange', 'GitHubVersionSource', 'IncludePreRelease',
+    'SelectHighestAssetVersion', 'InstallMode', 'UseInnounp', 'UseLessmsi', 'ForceExtract', 'InstallerExtract', 'MoveDirUp',
+    'PromoteFolder', 'PreserveItems', 'DeleteItems', 'RenameOriginal', 'RenameTarget', 'CreateFolders', 'CleanInstall')
+$script:UpdateRecordKeys = @('LastTransactionId', 'LastUpdateUtc', 'ReleaseId', 'AssetFingerprint', 'SelectorFingerprint', 'SelectorChange')
+
+function Get-UpdateStrings {
+    # A key's value as trimmed, non-empty strings (one string is a one-item list).
+    param($Object, [string]$Name)
+    $items = New-Object System.Collections.Generic.List[string]
+    $value = Get-EngineValue $Object $Name $null
+    if ($null -ne $value) {
+        foreach ($item in @($value)) {
+            $text = ([string]$item).Trim()
+            if ($text.Length -gt 0) { $items.Add($text) }
+        }
+    }
+    return , $items.ToArray()
+}
+
+function Test-UpdateSame {
+    param([string]$Left, [string]$Right)
+    return [string]::Equals($Left, $Right, [StringComparison]::OrdinalIgnoreCase)
+}
+
+function Get-UpdateSha256 {
+    param([string]$Path)
+    $sha = [System.Security.Cryptography.SHA256]::Create()
+    $stream = [IO.File]::OpenRead($Path)
+    try { return (-join ($sha.ComputeHash($stream) | ForEach-Object { $_.ToString('X2') })) }
+    finally { $stream.Dispose(); $sha.Dispose() }
+}
+
+function Get-UpdateTextHash {
+    param([string]$Text)
+    $sha = [System.Security.Cryptography.SHA256]::Create()
+    try { return (-join ($sha.ComputeHash($script:EngineUtf8.GetBytes($Text)) | ForEach-Object { $_.ToString('x2') })) }
+    finally { $sha.Dispose() }
+}
+
+function Join-UpdatePath {
+    # Base + a relative path from config ('a\b' or 'a/b'); a path that leaves the base is refused.
+    param([string]$Base, [string]$Relative)
+    $separator = [IO.Path]::DirectorySeparatorChar
+    $relative = $Relative.Replace('\', $separator).Replace('/', $separator).Trim($separator)
+    $full = [IO.Path]::GetFullPath([IO.Path]::Combine($Base, $relative))
+    if (-not $full.StartsWith($Base.TrimEnd($separator) + $separator, [StringComparison]::OrdinalIgnoreCase)) {
+        Stop-EngineAction -Message ('설치 폴더 밖을 가리키는 경로는 쓸 수 없습니다: ' + $Relative)
+    }
+    return $full
+}
+
+function Get-UpdateRelative {
+    # A path below $Base as a relative path with '\' (the form config holds).
+    param([string]$Base, [string]$Path)
+    return $Path.Substring($Base.TrimEnd([IO.Path]::DirectorySeparatorChar).Length).Replace('/', '\').Trim('\')
+}
+
+function Test-UpdateUnder {
+    # True when the relative path is one of the items or lies inside one (case-insensitive).
+    param([string]$Relative, [string[]]$Items)
+    $path = $Relative.Replace('/', '\').Trim('\')
+    foreach ($item in $Items) {
+        $rule = $item.Replace('/', '\').Trim('\')
+        if ($rule.Length -gt 0 -and ((Test-UpdateSame $path $rule) -or $path.StartsWith($rule + '\', [StringComparison]::OrdinalIgnoreCase))) { return $true }
+    }
+    return $false
+}
+
+function Remove-UpdateItem {
+    # Deletes a file or a folder with everything in it (read-only files too); a missing path is fine.
+    param([string]$Path)
+    if ([IO.Directory]::Exists($Path)) {
+        if (([IO.File]::GetAttributes($Path) -band [IO.FileAttributes]::ReparsePoint) -eq 0) {
+            foreach ($file in [IO.Directory]::GetFiles($Path, '*', [IO.SearchOption]::AllDirectories)) {
+                [IO.File]::SetAttributes($file, [IO.FileAttributes]::Normal)
+            }
+        }
+        [IO.Directory]::Delete($Path, $true)
+    }
+    elseif ([IO.File]::Exists($Path)) {
+        [IO.File]::SetAttributes($Path, [IO.FileAttributes]::Normal)
+        [IO.File]::Delete($Path)
+    }
+}
+
+function Get-UpdateEntries {
+    # The files and folders right below a folder (none when it is missing).
+    param([string]$Path)
+    if ([IO.Directory]::Exists($Path)) { [IO.Directory]::GetFileSystemEntries($Path) }
+}
+
+function Copy-UpdateTree {
+    # Copies what is inside $From into $To, overwriting. A file at or inside a $Preserve item that
+    # already exists in $To stays as it is. $Placed collects the relative paths written.
+    param([string]$From, [string]$To, [string[]]$Preserve = @(), $Placed = $null, [switch]$Cancellable)
+    [void][IO.Directory]::CreateDirectory($To)
+    foreach ($folder in [IO.Directory]::GetDirectories($From, '*', [IO.SearchOption]::AllDirectories)) {
+        [void][IO.Directory]::CreateDirectory((Join-UpdatePath $To (Get-UpdateRelative $From $folder)))
+    }
+    $count = 0
+    foreach ($file in [IO.Directory]::GetFiles($From, '*', [IO.SearchOption]::AllDirectories)) {
+        $relative = Get-UpdateRelative $From $file
+        $target = Join-UpdatePath $To $relative
+        $exists = [IO.File]::Exists($target)
+        if ($exists -and $Preserve.Count -gt 0 -and (Test-UpdateUnder $relative $Preserve)) { continue }
+        if ($Cancellable -and (++$count % 100) -eq 0) { Assert-EngineNotCancelled }
+        if ($exists) { [IO.File]::SetAttributes($target, [IO.FileAttributes]::Normal) }
+        [IO.File]::Copy($file, $target, $true)
+        if ($null -ne $Placed) { $Placed.Add($relative) }
+    }
+}
+
+function Copy-UpdateItems {
+    # Copies the listed relative items (files or folders) that exist in $From to the same place in $To.
+    param([string]$From, [string]$To, [string[]]$Items)
+    foreach ($item in $Items) {
+        $source = Join-UpdatePath $From $item
+        $target = Join-UpdatePath $To $item
+        if ([IO.Directory]::Exists($source)) {
+            Remove-UpdateItem $target
+            Copy-UpdateTree $source $target
+        }
+        elseif ([IO.File]::Exists($source)) {
+            Remove-UpdateItem $target
+            [void][IO.Directory]::CreateDirectory([IO.Path]::GetDirectoryName($target))
+            [IO.File]::Copy($source, $target, $true)
+        }
+    }
+}
+
+function Remove-UpdateListed {
+    # Deletes the listed relative items below $Base; '*' and '?' in the last part match names. Returns
+    # the relative paths deleted.
+    param([string]$Base, [string[]]$Items)
+    $removed = New-Object System.Collections.Generic.List[string]
+    foreach ($item in $Items) {
+        $path = Join-UpdatePath $Base $item
+        $leaf = [IO.Path]::GetFileName($path)
+        $targets = @($path)
+        if ($leaf.IndexOfAny([char[]]@('*', '?')) -ge 0) {
+            $parent = [IO.Path]::GetDirectoryName($path)
+            $targets = @(Get-UpdateEntries $parent | Where-Object { Test-EngineWildcard $leaf ([IO.Path]::GetFileName($_)) })
+        }
+        foreach ($target in $targets) {
+            if ([IO.File]::Exists($target) -or [IO.Directory]::Exists($target)) {
+                Remove-UpdateItem $target
+                $removed.Add((Get-UpdateRelative $Base $target))
+            }
+        }
+    }
+    return , $removed.ToArray()
+}
+
+function Write-UpdateJson {
+    # Writes a JSON file whole: a temporary file in runtime\work replaces the target (a record is never
+    # seen half written, and no stray file lands in .updater-transactions).
+    param([string]$Path, $Value)
+    $work = [IO.Path]::Combine([IO.Path]::Combine($script:EngineProjectRoot, 'runtime'), 'work')
+    [void][IO.Directory]::CreateDirectory($work)
+    [void][IO.Directory]::CreateDirectory([IO.Path]::GetDirectoryName($Path))
+    $temp = [IO.Path]::Combine($work, '.record.' + [guid]::NewGuid().ToString('N') + '.tmp')
+    try {
+        [IO.File]::WriteAllText($temp, (ConvertTo-EngineJson -Value $Value), $script:EngineUtf8)
+        if ([IO.File]::Exists($Path)) { [IO.File]::Replace($temp, $Path, [NullString]::Value) }
+        else { [IO.File]::Move($temp, $Path) }
+    }
+    finally { Remove-UpdateItem $temp }
+}
+
+function Read-UpdateJson {
+    param([string]$Path)
+    return ([IO.File]::ReadAllText($Path, $script:EngineUtf8) | ConvertFrom-Json)
+}
+
+function Get-UpdateJournalPath {
+    param([string]$Name)
+    return [IO.Path]::Combine([IO.Path]::Combine($script:EngineProjectRoot, '.updater-transactions'), $Name)
+}
+
+function Remove-UpdateJournal {
+    # Deletes a resolved record, and .updater-transactions with it once that is empty.
+    param([string]$Path)
+    Remove-UpdateItem $Path
+    $folder = [IO.Path]::GetDirectoryName($Path)
+    if ([IO.Directory]::Exists($folder) -and @(Get-UpdateEntries $folder).Count -eq 0) { try { [IO.Directory]::Delete($folder) } catch { } }
+}
+
+function Get-UpdateWorkFolder {
+    param([string]$Name)
+    $path = [IO.Path]::Combine([IO.Path]::Combine([IO.Path]::Combine($script:EngineProjectRoot, 'runtime'), 'work'), $Name)
+    Remove-UpdateItem $path
+    [void][IO.Directory]::CreateDirectory($path)
+    return $path
+}
+
+# ---- programs whose direct overwrite stopped halfway (runtime\direct-repair.json) ------------------
+
+function Get-UpdateRepairPath {
+    return [IO.Path]::Combine([IO.Path]::Combine($script:EngineProjectRoot, 'runtime'), 'direct-repair.json')
+}
+
+function Read-UpdateRepairs {
+    # The marks: {Id, Name, InstallPath, Utc}. Such a program's next update runs in Safe mode and reinstalls.
+    $path = Get-UpdateRepairPath
+    $list = New-Object System.Collections.Generic.List[object]
+    if ([IO.File]::Exists($path)) {
+        foreach ($item in (Get-EngineList (Read-UpdateJson $path) 'Apps')) { $list.Add($item) }
+    }
+    return , $list
+}
+
+function Find-UpdateRepair {
+    param($Repairs, $App)
+    $id = ([string](Get-EngineValue $App 'Id' '')).Trim()
+    foreach ($mark in $Repairs) {
+        $markId = ([string](Get-EngineValue $mark 'Id' '')).Trim()
+        if ($id.Length -gt 0 -and $markId.Length -gt 0) { if (Test-UpdateSame $id $markId) { return $mark } }
+        elseif (Test-UpdateSame ([string](Get-EngineValue $mark 'Name' '')).Trim() ([string](Get-EngineValue $App 'Name' '')).Trim()) { return $mark }
+    }
+    return $null
+}
+
+function Set-UpdateRepair {
+    # Adds ($On) or removes the mark of one program.
+    param($App, [string]$InstallPath, [bool]$On)
+    $repairs = Read-UpdateRepairs
+    $found = Find-UpdateRepair $repairs $App
+    if ($null -ne $found) { [void]$repairs.Remove($found) }
+    if ($On) {
+        $repairs.Add([ordered]@{
+            Id = ([string](Get-EngineValue $App 'Id' '')).Trim(); Name = ([string](Get-EngineValue $App 'Name' '')).Trim()
+            InstallPath = $InstallPath; Utc = [DateTime]::UtcNow.ToString('o')
+        })
+    }
+    elseif ($null -eq $found) { return }
+    if ($repairs.Count -eq 0) { Remove-UpdateItem (Get-UpdateRepairPath) }
+    else { Write-UpdateJson (Get-UpdateRepairPath) ([ordered]@{ Apps = @($repairs.ToArray()) }) }
+}
+
+# ---- downloading -----------------------------------------------------------------------------------
+
+function Get-UpdateFileName {
+    # A file name that can be written here: the asset's name, else the URL's last part.
+    param($Asset)
+    $name = ([string]$Asset.Name).Trim()
+    if ($name.Length -eq 0) { $name = [Uri]::UnescapeDataString(([Uri]$Asset.Url).AbsolutePath.Split('/')[-1]) }
+    foreach ($bad in ([IO.Path]::GetInvalidFileNameChars() + [char[]]'<>:"/\|?*')) { $name = $name.Replace([string]$bad, '_') }
+    $name = $name.Trim().TrimEnd('.')
+    if ($name.Length -eq 0) { $name = 'download.bin' }
+    return $name
+}
+
+function Get-UpdateAllowedHosts {
+    # The hosts a Website or FileHorse download may be sent on to (null = any).
+    param($App)
+    $kind = Get-EngineText $App 'SourceType' 'GitHub'
+    if (Test-UpdateSame $kind 'Website') { return , (Get-EngineAllowedHosts (Get-EngineText $App 'WebsitePageUrl') (Get-EngineText $App 'WebsiteAllowedHosts')) }
+    if (Test-UpdateSame $kind 'FileHorse') {
+        return , (Get-EngineAllowedHosts (Get-EngineText $App 'FileHorseOfficialPageUrl') (Get-EngineText $App 'FileHorseOfficialAllowedHosts'))
+    }
+    return $null
+}
+
+function Save-UpdateDownload {
+    # Downloads $Url into $Path in parts (Range requests), with progress, and heeds a cancel between parts.
+    # A redirect to a host outside $AllowedHosts (or to an IP or internal name) stops before it is asked.
+    param([string]$Url, [string]$Path, [string]$Token = '', $AllowedHosts = $null, [string]$Status = '내려받는 중',
+        [string]$Detail = '', [string]$Kind = '', [long]$Files = -1, [long]$FilesTotal = -1)
+    $url = $Url
+    $redirects = 0
+    $offset = [long]0
+    $total = [long]-1
+    $stream = [IO.File]::Create($Path)
+    try {
+        Write-EngineProgress -Status $Status -Detail $Detail -Percent 0 -Bytes 0 -Files $Files -FilesTotal $FilesTotal -Kind $Kind
+        while ($true) {
+            Assert-EngineNotCancelled
+            $range = 'bytes=' + $offset + '-' + ($offset + $script:UpdateChunkBytes - 1)
+            try { $reply = Invoke-EngineWebRequest -Uri $url -Range $range -Token $Token -MaximumRedirection 0 -TimeoutSec 300 }
+            catch { Stop-EngineAction -Message ('파일을 받지 못했습니다: 서버에 연결하지 못했습니다 (' + ([Uri]$url).Host + '): ' + $_.Exception.Message) }
+            $code = [int]$reply.StatusCode
+            if ($code -ge 300 -and $code -lt 400 -and $reply.Location) {
+                if (++$redirects -gt 10) { Stop-EngineAction -Message ('파일을 받지 못했습니다: 다른 주소로 너무 많이 이동합니다 (' + $Url + ')') }
+                $next = ([Uri]$reply.Location).Host.ToLowerInvariant()
+                if ($null -ne $AllowedHosts -and ((Test-EngineInternalHost $next) -or @($AllowedHosts) -notcontains $next)) {
+                    Stop-EngineAction -Message ('받을 파일 주소가 허용되지 않은 호스트로 이동해 받지 않았습니다: ' + $next)
+                }
+                $url = $reply.Location
+                continue
+            }
+            $bytes = $reply.Bytes
+            if ($null -eq $bytes) { $bytes = New-Object byte[] 0 }
+            if ($code -eq 416 -and $offset -eq 0) { break }
+            if ($code -eq 200) {
+                # The server sends the whole file at once.
+                $stream.SetLength(0)
+                $stream.Write($bytes, 0, $bytes.Length)
+                $offset = $bytes.Length
+                $total = $offset
+                break
+            }
+            if ($code -ne 206) { Stop-EngineAction -Message ('파일을 받지 못했습니다: HTTP ' + $code + ' ' + (Get-EngineHttpReason $code) + ' (' + $url + ')') }
+            $match = [regex]::Match([string]$reply.Headers['Content-Range'], '/(\d+)\s*$')
+            if ($match.Success) { $total = [long]$match.Groups[1].Value }
+            $stream.Write($bytes, 0, $bytes.Length)
+            $offset += $bytes.Length
+            if ($bytes.Length -eq 0 -or ($total -ge 0 -and $offset -ge $total)) { break }
+            $percent = -1
+            if ($total -gt 0) { $percent = [int][Math]::Floor($offset * 100.0 / $total) }
+            Write-EngineProgress -Status $Status -Detail $Detail -Percent $percent -Bytes $offset -BytesTotal $total -Files $Files -FilesTotal $FilesTotal -Kind $Kind
+        }
+    }
+    finally { $stream.Dispose() }
+    Write-EngineProgress -Status $Status -Detail $Detail -Percent 100 -Bytes $offset -BytesTotal $offset -Files $Files -FilesTotal $FilesTotal -Kind $Kind
+    return @{ Url = $url; Size = $offset }
+}
+
+function Add-UpdateZipSupport {
+    if ($null -eq ('System.IO.Compression.ZipFile' -as [type])) {
+        Add-Type -AssemblyName System.IO.Compression
+        Add-Type -AssemblyName System.IO.Compression.FileSystem
+    }
+}
+
+function Save-UpdateAsset {
+    # Downloads one file the source picked into $Folder under its own name. A Chocolatey package gives the
+    # file at ChocolateyPayloadPath inside it (the package's scripts are never run). A SHA-256 the source
+    # publishes must match. Returns the file's path.
+    param($App, $Asset, [string]$Folder, [string]$Token, [string]$Detail, [string]$Kind = '', [long]$Files = -1, [long]$FilesTotal = -1)
+    $name = Get-UpdateFileName $Asset
+    $path = [IO.Path]::Combine($Folder, $name)
+    $allowed = Get-UpdateAllowedHosts $App
+    if ($null -ne $allowed) { $allowed = @($allowed) + ([Uri]$Asset.Url).Host.ToLowerInvariant() }
+    $chocolatey = Test-UpdateSame (Get-EngineText $App 'SourceType') 'Chocolatey'
+    $target = $path
+    if ($chocolatey) { $target = [IO.Path]::Combine($Folder, '.package.nupkg') }
+    [void](Save-UpdateDownload -Url $Asset.Url -Path $target -Token $Token -AllowedHosts $allowed -Detail $Detail -Kind $Kind -Files $Files -FilesTotal $FilesTotal)
+    $expected = ([string]$Asset.Sha256).Trim()
+    if ($expected.Length -gt 0 -and -not (Test-UpdateSame (Get-UpdateSha256 $target) $expected)) {
+        Stop-EngineAction -Message ('받은 파일의 SHA-256이 출처에 적힌 값과 다릅니다: ' + $name)
+    }
+    if ($chocolatey) {
+        $inside = (Get-EngineText $App 'ChocolateyPayloadPath').Replace('\', '/').Trim('/')
+        if ($inside.Length -eq 0) { Stop-EngineAction -Message 'Chocolatey 패키지에서 쓸 파일(ChocolateyPayloadPath)이 정해져 있지 않습니다.' }
+        Add-UpdateZipSupport
+        $zip = [IO.Compression.ZipFile]::OpenRead($target)
+        try {
+            $entry = $null
+            foreach ($item in $zip.Entries) {
+                if (Test-UpdateSame ([Uri]::UnescapeDataString($item.FullName).Replace('\', '/')) $inside) { $entry = $item; break }
+            }
+            if ($null -eq $entry) { Stop-EngineAction -Message ('Chocolatey 패키지에 ' + $inside + ' 파일이 없습니다.') }
+            $reader = $entry.Open()
+            $output = [IO.File]::Create($path)
+            try { $reader.CopyTo($output) } finally { $output.Dispose(); $reader.Dispose() }
+        }
+        finally { $zip.Dispose() }
+        Remove-UpdateItem $target
+    }
+    return $path
+}
+
+# ---- unpacking (no installer is ever run) -------------------------------------------------------
+
+function ConvertTo-UpdateArgument {
+    # One argument of a Windows command line, quoted as CommandLineToArgvW reads it back.
+    param([string]$Value)
+    if ($Value.Length -gt 0 -and $Value -notmatch '[\s"]') { return $Value }
+    $quoted = [regex]::Replace($Value, '(\\*)"', '$1$1\"')
+    $quoted = [regex]::Replace($quoted, '(\\+)$', '$1$1')
+    return '"' + $quoted + '"'
+}
+
+function Invoke-UpdateTool {
+    # Runs an unpacking tool and waits for it; a cancel stops it. Returns @{ Exit; Output }.
+    param([string]$Path, [string[]]$Arguments)
+    $info = New-Object System.Diagnostics.ProcessStartInfo
+    $info.FileName = $Path
+    $info.Arguments = (@($Arguments | ForEach-Object { ConvertTo-UpdateArgument $_ }) -join ' ')
+    $info.UseShellExecute = $false
+    $info.CreateNoWindow = $true
+    $info.RedirectStandardInput = $true
+    $info.RedirectStandardOutput = $true
+    $info.RedirectStandardError = $true
+    $process = [System.Diagnostics.Process]::Start($info)
+    try {
+        # A password prompt reads the closed input and fails instead of waiting.
+        $process.StandardInput.Close()
+        $output = $process.StandardOutput.ReadToEndAsync()
+        $errors = $process.StandardError.ReadToEndAsync()
+        while (-not $process.WaitForExit(200)) {
+            if (Test-EngineCancelRequested) {
+                try { $process.Kill() } catch { }
+                if (-not $process.WaitForExit(5000)) { $script:UpdateToolUncertain = $true }
+                Assert-EngineNotCancelled
+            }
+        }
+        $process.WaitForExit()
+        $text = ([string]$output.Result + "`n" + [string]$errors.Result).Trim()
+        return @{ Exit = $process.ExitCode; Output = $text }
+    }
+    finally { $process.Dispose() }
+}
+
+function Get-UpdateToolTail {
+    # The last lines a tool wrote, for a failure message.
+    param([string]$Output)
+    $lines = @($Output.Split("`n") | ForEach-Object { $_.Trim() } | Where-Object { $_.Length -gt 0 })
+    if ($lines.Count -eq 0) { return '' }
+    return (($lines | Select-Object -Last 3) -join ' / ')
+}
+
+function Find-UpdateTool {
+    # A tool's full path from Settings, '' when it is not set or not there.
+    param($Settings, [string]$Key, [string]$Default = '')
+    $value = ([string](Get-EngineValue $Settings $Key $Default)).Trim()
+    if ($value.Length -eq 0) { return '' }
+    $path = Resolve-EnginePath ([Environment]::ExpandEnvironmentVariables($value))
+    if ([IO.File]::Exists($path)) { return $path }
+    return ''
+}
+
+function Get-UpdateTool {
+    # As Find-UpdateTool; a missing tool stops with ErrorKind ArchiveToolMissing.
+    param($Settings, [string]$Key, [string]$Caption, [string]$Default = '')
+    $path = Find-UpdateTool $Settings $Key $Default
+    if ($path.Length -eq 0) {
+        $value = ([string](Get-EngineValue $Settings $Key $Default)).Trim()
+        if ($value.Length -eq 0) { $value = '(비어 있음)' }
+        Stop-EngineAction -Message ($Caption + ' 도구를 찾을 수 없습니다: ' + $value) -ErrorCode 'ArchiveToolMissing'
+    }
+    return $path
+}
+
+function Test-UpdateArchive {
+    # True when 7-Zip reads the file as an archive (its list runs without an error).
+    param([string]$SevenZip, [string]$File, [string]$Password = '')
+    return (Invoke-UpdateTool $SevenZip @('l', '-y', ('-p' + $Password), '--', $File)).Exit -eq 0
+}
+
+function Expand-UpdateArchive {
+    # Unpacks an archive into $Target: with Bandizip when its path is set (7-Zip when that fails), else 7-Zip.
+    param($Settings, [string]$SevenZip, [string]$File, [string]$Target, [string]$Name, [string]$Password = '')
+    $bandizip = Find-UpdateTool $Settings 'BandizipPath'
+    if ($bandizip.Length -gt 0) {
+        $arguments = @('x', '-y', '-aoa', ('-o:' + $Target))
+        if ($Password.Length -gt 0) { $arguments += '-p:' + $Password }
+        $run = Invoke-UpdateTool $bandizip ($arguments + $File)
+        if ($run.Exit -eq 0) { return }
+        Write-EngineLog ('Bandizip failed (' + $Name + '), 7-Zip next: ' + (Get-UpdateToolTail $run.Output))
+        Remove-UpdateItem $Target
+        [void][IO.Directory]::CreateDirectory($Target)
+    }
+    $run = Invoke-UpdateTool $SevenZip @('x', '-y', ('-p' + $Password), ('-o' + $Target), '--', $File)
+    if ($run.Exit -ne 0) {
+        Stop-EngineAction -Message ('압축을 풀지 못했습니다 (' + $Name + '): ' + (Get-UpdateToolTail $run.Output)) -ErrorCode 'ArchiveToolFailed'
+    }
+}
+
+function Get-UpdateInstallMode {
+    # The mode in the order of the editor's InstallModeChoiceOf: a portable preparation means Auto, then
+    # SingleFile, innounp, lessmsi, Archive (or Auto with ForceExtract), Auto.
+    param($App)
+    if ((Get-EngineText $App 'PortablePrepare').Length -gt 0) { return 'Auto' }
+    $mode = Get-EngineText $App 'InstallMode' 'Auto'
+    if (Test-UpdateSame $mode 'SingleFile') { return 'SingleFile' }
+    if (Test-EngineFlag (Get-EngineValue $App 'UseInnounp' $false)) { return 'Innounp' }
+    if (Test-EngineFlag (Get-EngineValue $App 'UseLessmsi' $false)) { return 'Lessmsi' }
+    if ((Test-UpdateSame $mode 'Archive') -or (Test-EngineFlag (Get-EngineValue $App 'ForceExtract' $false))) { return 'Archive' }
+    return 'Auto'
+}
+
+function Get-UpdateArchivePassword {
+    # ArchivePasswordMode Page: the public password on the Website page, read again each time ("암호: x");
+    # Stored: ArchivePasswordProtected, protected for the Windows user. '' = none. Never logged or shown.
+    param($App)
+    $mode = Get-EngineText $App 'ArchivePasswordMode'
+    if (Test-UpdateSame $mode 'Page') {
+        $url = Get-EngineText $App 'WebsitePageUrl'
+        if ($url.Length -eq 0) { Stop-EngineAction -Message '압축 파일 암호를 읽을 Website 페이지 주소가 없습니다.' }
+        $text = ConvertTo-EnginePageText ([string](Invoke-EngineSourceRequest -Url $url -What 'Website 페이지 (압축 파일 암호)').Text)
+        $found = [regex]::Match($text, '(?im)^([^\n:]*(?:password|암호|비밀번호)[^\n:]*)[:：]\s*(\S+)')
+        if (-not $found.Success) { Stop-EngineAction -Message 'Website 페이지에서 압축 파일 암호를 찾지 못했습니다.' }
+        return $found.Groups[2].Value
+    }
+    if (Test-UpdateSame $mode 'Stored') {
+        $blob = Get-EngineText $App 'ArchivePasswordProtected'
+        if ($blob.Length -eq 0 -or -not (Test-EngineWindowsProtection)) { Stop-EngineAction -Message '저장된 압축 파일 암호를 읽을 수 없습니다. 프로그램 설정에서 암호를 다시 입력해 주세요.' }
+        $bytes = [System.Security.Cryptography.ProtectedData]::Unprotect([Convert]::FromBase64String($blob), $null,
+            [System.Security.Cryptography.DataProtectionScope]::CurrentUser)
+        return $script:EngineUtf8.GetString($bytes)
+    }
+    return ''
+}
+
+function Remove-UpdateInstallerTemp {
+    # Leaves out the folders an installer makes for itself ($PLUGINSDIR, $TEMP, {tmp}); notes each one.
+    param([string]$Root, $State)
+    foreach ($name in $script:UpdateInstallerTemp) {
+        $path = [IO.Path]::Combine($Root, $name)
+        if ([IO.Directory]::Exists($path) -or [IO.File]::Exists($path)) {
+            Remove-UpdateItem $path
+            if (-not $State.Dropped.Contains($name)) { $State.Dropped.Add($name) }
+        }
+    }
+}
+
+function Expand-UpdateInno {
+    # innounp takes the files out of an Inno Setup installer; the program's files are those under {app}.
+    # Returns the folder with them, '' when the file is no Inno Setup installer.
+    param([string]$Innounp, [string]$File, [string]$Target, $State)
+    $run = Invoke-UpdateTool $Innounp @('-x', ('-d' + $Target), '-y', $File)
+    if ($run.Exit -ne 0) {
+        Write-EngineLog ('innounp: ' + (Get-UpdateToolTail $run.Output))
+        return ''
+    }
+    Remove-UpdateInstallerTemp $Target $State
+    $app = [IO.Path]::Combine($Target, '{app}')
+    if ([IO.Directory]::Exists($app)) { return $app }
+    return $Target
+}
+
+function Expand-UpdateNested {
+    # InstallerExtract: when every unpacked file is one EXE, an Inno Setup or 7-Zip installer is unpacked
+    # once more (never run). Returns the folder with its files, or '' when the EXE stays as it is.
+    param($Settings, [string]$Root, [string]$Work, $State)
+    $files = @([IO.Directory]::GetFiles($Root, '*', [IO.SearchOption]::AllDirectories))
+    if ($files.Count -ne 1 -or -not $files[0].EndsWith('.exe', [StringComparison]::OrdinalIgnoreCase)) { return '' }
+    $inner = [IO.Path]::Combine($Work, 'installer-' + (++$State.Count))
+    [void][IO.Directory]::CreateDirectory($inner)
+    $innounp = Find-UpdateTool $Settings 'InnounpPath'
+    if ($innounp.Length -gt 0) {
+        $result = Expand-UpdateInno $innounp $files[0] $inner $State
+        if ($result.Length -gt 0) { return $result }
+        Remove-UpdateItem $inner
+        [void][IO.Directory]::CreateDirectory($inner)
+    }
+    $sevenZip = Find-UpdateTool $Settings '7ZipPath'
+    if ($sevenZip.Length -gt 0 -and (Test-UpdateArchive $sevenZip $files[0])) {
+        $run = Invoke-UpdateTool $sevenZip @('x', '-y', ('-o' + $inner), '--', $files[0])
+        if ($run.Exit -eq 0) {
+            Remove-UpdateInstallerTemp $inner $State
+            return $inner
+        }
+    }
+    Remove-UpdateItem $inner
+    return ''
+}
+
+function Expand-UpdateAsset {
+    # One downloaded file unpacked (or copied) into $Tree as the app's install mode says; nothing is run.
+    # $State collects Dropped (installer temp folders), Choices and Excluded (duplicate paths); its Held
+    # says why the program is put on hold.
+    param($App, $Settings, [string]$File, [string]$Name, [string]$Tree, [string]$Work, $State)
+    $mode = Get-UpdateInstallMode $App
+    $out = [IO.Path]::Combine($Work, 'unpack-' + (++$State.Count))
+    [void][IO.Directory]::CreateDirectory($out)
+    $root = $out
+    $extension = [IO.Path]::GetExtension($Name).ToLowerInvariant()
+    $paf = $Name.EndsWith('.paf.exe', [StringComparison]::OrdinalIgnoreCase)
+    if (-not $paf -and ($mode -eq 'SingleFile' -or ($mode -eq 'Auto' -and $script:UpdateArchiveExtensions -notcontains $extension))) {
+        # Copied as it is.
+        [void][IO.Directory]::CreateDirectory($Tree)
+        [IO.File]::Copy($File, [IO.Path]::Combine($Tree, $Name), $true)
+        return
+    }
+    if (-not $paf -and $mode -eq 'Innounp') {
+        $root = Expand-UpdateInno (Get-UpdateTool $Settings 'InnounpPath' 'innounp') $File $out $State
+        if ($root.Length -eq 0) { Stop-EngineAction -Message ('Inno Setup 설치 파일이 아니거나 innounp로 풀지 못했습니다: ' + $Name) -ErrorCode 'ArchiveToolFailed' }
+    }
+    elseif (-not $paf -and $mode -eq 'Lessmsi') {
+        $lessmsi = Get-UpdateTool $Settings 'LessmsiPath' 'lessmsi' 'Unpack\lessmsi\lessmsi.exe'
+        $run = Invoke-UpdateTool $lessmsi @('x', $File, ($out + [IO.Path]::DirectorySeparatorChar))
+        if ($run.Exit -ne 0) {
+            Stop-EngineAction -Message ('MSI 파일이 아니거나 lessmsi로 풀지 못했습니다 (' + $Name + '): ' + (Get-UpdateToolTail $run.Output)) -ErrorCode 'ArchiveToolFailed'
+        }
+        $source = [IO.Path]::Combine($out, 'SourceDir')
+        if ([IO.Directory]::Exists($source)) { $root = $source }
+    }
+    else {
+        # Archive, Auto with an archive's extension, and PortableApps packages: 7-Zip lists, then unpacks.
+        $sevenZip = Get-UpdateTool $Settings '7ZipPath' '7-Zip'
+        if (-not (Test-UpdateArchive $sevenZip $File $State.Password)) {
+            Stop-EngineAction -Message ('압축 파일이 아니어서 풀지 않았습니다 (설치 폴더는 바뀌지 않았습니다): ' + $Name)
+        }
+        $groups = Get-UpdateZipGroups $File
+        if ($paf) {
+            # A PortableApps package is always unpacked with 7-Zip.
+            $run = Invoke-UpdateTool $sevenZip @('x', '-y', ('-o' + $out), '--', $File)
+            if ($run.Exit -ne 0) { Stop-EngineAction -Message ('PortableApps 패키지를 7-Zip으로 풀지 못했습니다 (' + $Name + '): ' + (Get-UpdateToolTail $run.Output)) -ErrorCode 'ArchiveToolFailed' }
+        }
+        else { Expand-UpdateArchive $Settings $sevenZip $File $out $Name $State.Password }
+        if ($groups.Count -gt 0) {
+            Resolve-UpdateDuplicates -App $App -Groups $groups -FileName $Name -Layer 'asset' -Root $out -State $State
+            if ($State.Held.Length -gt 0) { return }
+        }
+        if ((Test-EngineFlag (Get-EngineValue $App 'InstallerExtract' $false))) {
+            $nested = Expand-UpdateNested $Settings $out $Work $State
+            if ($nested.Length -gt 0) { $root = $nested }
+        }
+    }
+    Copy-UpdateTree $root $Tree
+}
+
+# ---- duplicate paths inside an archive ------------------------------------------------------------
+
+function Get-UpdateZipGroups {
+    # The paths a zip archive holds more than once with different content; each member with its order,
+    # size, SHA-256, a short text preview and its bytes. Other archive kinds give none.
+    param([string]$File)
+    $groups = New-Object System.Collections.Generic.List[object]
+    Add-UpdateZipSupport
+    try { $zip = [IO.Compression.ZipFile]::OpenRead($File) } catch { return , $groups.ToArray() }
+    try {
+        $byPath = [ordered]@{}
+        foreach ($entry in $zip.Entries) {
+            $path = $entry.FullName.Replace('/', '\').Trim('\')
+            if ($path.Length -eq 0 -or $entry.FullName.EndsWith('/')) { continue }
+            $key = $path.ToLowerInvariant()
+            if (-not $byPath.Contains($key)) { $byPath[$key] = New-Object System.Collections.Generic.List[object] }
+            $byPath[$key].Add($entry)
+        }
+        foreach ($key in $byPath.Keys) {
+            $entries = $byPath[$key]
+            if ($entries.Count -lt 2) { continue }
+            $members = New-Object System.Collections.Generic.List[object]
+            $hashes = @{}
+            foreach ($entry in $entries) {
+                $memory = New-Object IO.MemoryStream
+                $reader = $entry.Open()
+                try { $reader.CopyTo($memory) } finally { $reader.Dispose() }
+                $bytes = $memory.ToArray()
+                $sha = [System.Security.Cryptography.SHA256]::Create()
+                $hash = -join ($sha.ComputeHash($bytes) | ForEach-Object { $_.ToString('X2') })
+                $sha.Dispose()
+                $hashes[$hash] = $true
+                $preview = ''
+                if ([Array]::IndexOf($bytes, [byte]0) -lt 0) {
+                    $text = $script:EngineUtf8.GetString($bytes, 0, [Math]::Min($bytes.Length, 400))
+                    $preview = $text.Substring(0, [Math]::Min($text.Length, 200))
+                }
+                $members.Add([ordered]@{ Order = $members.Count + 1; Size = [long]$bytes.Length; Sha256 = $hash; Preview = $preview; Bytes = $bytes })
+            }
+            if ($hashes.Count -gt 1) { $groups.Add([ordered]@{ Path = $entries[0].FullName.Replace('/', '\').Trim('\'); Members = $members.ToArray() }) }
+        }
+    }
+    finally { $zip.Dispose() }
+    return , $groups.ToArray()
+}
+
+function Get-UpdateInstallRelative {
+    # Where an archive path lands in the install folder: after the one-level move-up and the promoted folder.
+    param($App, [string]$Root, [string]$Path)
+    $path = $Path
+    $entries = @(Get-UpdateEntries $Root)
+    if ((Test-EngineFlag (Get-EngineValue $App 'MoveDirUp' $false)) -and $entries.Count -eq 1 -and [IO.Directory]::Exists($entries[0])) {
+        $top = [IO.Path]::GetFileName($entries[0]) + '\'
+        if ($path.StartsWith($top, [StringComparison]::OrdinalIgnoreCase)) { $path = $path.Substring($top.Length) }
+    }
+    $promote = (Get-EngineText $App 'PromoteFolder').Replace('/', '\').Trim('\') + '\'
+    if ($promote.Length -gt 1 -and $path.StartsWith($promote, [StringComparison]::OrdinalIgnoreCase)) { $path = $path.Substring($promote.Length) }
+    return $path
+}
+
+function Resolve-UpdateDuplicates {
+    # Each path held more than once is decided by a saved ArchiveDuplicateChoice line (layer:path=SHA256),
+    # else by the user (interaction ArchiveDuplicateChoice). The chosen content is written at that path;
+    # "exclude" removes it, and its install path joins DeleteItems. Without an answer the program is held.
+    param($App, [object[]]$Groups, [string]$FileName, [string]$Layer, [string]$Root, $State)
+    $saved = @{}
+    foreach ($line in ([string](Get-EngineValue $App 'ArchiveDuplicateChoice' '')).Split([char[]]"`r`n")) {
+        $text = $line.Trim()
+        $equals = $text.LastIndexOf('=')
+        if ($equals -le 0) { continue }
+        $lineLayer = 'asset'
+        $path = $text.Substring(0, $equals)
+        $prefix = [regex]::Match($path, '^(asset|installer|package):')
+        if ($prefix.Success) { $lineLayer = $prefix.Groups[1].Value; $path = $path.Substring($prefix.Length) }
+        $saved[$lineLayer + '|' + $path.Trim().Replace('/', '\').TrimStart('\').ToLowerInvariant()] = $text.Substring($equals + 1).Trim().ToUpperInvariant()
+    }
+    $decided = @{}
+    $open = New-Object System.Collections.Generic.List[object]
+    foreach ($group in $Groups) {
+        $key = $Layer + '|' + $group.Path.ToLowerInvariant()
+        $pick = $null
+        if ($saved.ContainsKey($key)) { foreach ($member in $group.Members) { if ($member.Sha256 -eq $saved[$key]) { $pick = $member } } }
+        if ($null -ne $pick) { $decided[$group.Path] = $pick } else { $open.Add($group) }
+    }
+    if ($open.Count -gt 0) {
+        $question = @(foreach ($group in $open) {
+            [ordered]@{
+                Path = $group.Path; Layer = $Layer; InstallPath = (Get-UpdateInstallRelative $App $Root $group.Path); InstallPathWhy = ''
+                Members = @(foreach ($member in $group.Members) { [ordered]@{ Order = $member.Order; Size = $member.Size; Sha256 = $member.Sha256; Preview = $member.Preview } })
+            }
+        })
+        $held = '같은 경로로 풀리는 파일 중 설치할 파일을 고르지 않아 보류했습니다: ' + (@($open | ForEach-Object { $_.Path }) -join ', ')
+        $reply = Request-EngineInteraction -Kind 'ArchiveDuplicateChoice' -Title '같은 경로의 파일이 여러 개 있음' `
+            -Message ('받은 파일 ' + $FileName + ' 안에 같은 경로로 풀리는 내용이 다른 파일이 있습니다. 설치할 파일을 골라 주세요.') `
+            -Data ([ordered]@{ Name = (Get-EngineText $App 'Name'); FileName = $FileName; GroupsJson = (ConvertTo-EngineJson -Value $question -Compress) })
+        if (-not $reply.Accepted) { $State.Held = $held; return }
+        $answers = @()
+        try { $answers = @($reply.Answer | ConvertFrom-Json) } catch { }
+        foreach ($group in $open) {
+            $choice = ''
+            foreach ($answer in $answers) {
+                if (Test-UpdateSame ([string](Get-EngineValue $answer 'Path' '')).Replace('/', '\').Trim('\') $group.Path) { $choice = ([string](Get-EngineValue $answer 'Choice' '')).Trim() }
+            }
+            if (Test-UpdateSame $choice 'exclude') {
+                $decided[$group.Path] = 'exclude'
+                $State.Excluded.Add((Get-UpdateInstallRelative $App $Root $group.Path))
+                $State.Choices.Add(@{ Layer = $Layer; Path = $group.Path; Sha256 = '' })
+                continue
+            }
+            $pick = $null
+            foreach ($member in $group.Members) { if (Test-UpdateSame $member.Sha256 $choice) { $pick = $member } }
+            if ($null -eq $pick) { $State.Held = $held; return }
+            $decided[$group.Path] = $pick
+            $State.Choices.Add(@{ Layer = $Layer; Path = $group.Path; Sha256 = $pick.Sha256 })
+        }
+    }
+    foreach ($path in @($decided.Keys)) {
+        $target = Join-UpdatePath $Root $path
+        if ($decided[$path] -is [string]) { Remove-UpdateItem $target }
+        else { [IO.File]::WriteAllBytes($target, [byte[]]$decided[$path].Bytes) }
+    }
+}
+
+function Merge-UpdateChoices {
+    # The answered duplicate choices join the app's ArchiveDuplicateChoice as DuplicateFileChoice.MergeLines
+    # writes them (an excluded path adds no line but its install path joins DeleteItems).
+    param($App, $State)
+    if ($State.Choices.Count -eq 0) { return }
+    $lines = New-Object System.Collections.Generic.List[string]
+    foreach ($line in ([string](Get-EngineValue $App 'ArchiveDuplicateChoice' '')).Split([char[]]"`r`n")) {
+        $text = $line.Trim()
+        if ($text.Length -eq 0) { continue }
+        $replaced = $false
+        foreach ($choice in $State.Choices) {
+            $path = $choice.Path.Replace('/', '\').TrimStart('\')
+            if ($text.StartsWith($choice.Layer + ':' + $path + '=', [StringComparison]::OrdinalIgnoreCase) -and $text.StartsWith($choice.Layer + ':', [StringComparison]::Ordinal)) { $replaced = $true }
+        }
+        if (-not $replaced) { $lines.Add($text) }
+    }
+    foreach ($choice in $State.Choices) {
+        if ($choice.Sha256.Length -gt 0) { $lines.Add($choice.Layer + ':' + $choice.Path.Replace('/', '\').TrimStart('\') + '=' + $choice.Sha256.ToUpperInvariant()) }
+    }
+    Set-EngineValue $App 'ArchiveDuplicateChoice' ($lines.ToArray() -join "`n")
+    if ($State.Excluded.Count -gt 0) {
+        $delete = New-Object System.Collections.Generic.List[string]
+        foreach ($item in (Get-UpdateStrings $App 'DeleteItems')) { $delete.Add($item) }
+        foreach ($item in $State.Excluded) { if (-not (Test-UpdateUnder $item $delete.ToArray())) { $delete.Add($item) } }
+        Set-EngineValue $App 'DeleteItems' @($delete.ToArray())
+    }
+}
+
+# ---- layout and placement ------------------------------------------------------------------------
+
+function Set-UpdateLayout {
+    # MoveDirUp takes the contents of a single top folder; PromoteFolder puts a sub-folder's contents at the
+    # top (a name already there or a missing folder stops the update). Returns the folder with the program.
+    param($App, [string]$Tree)
+    $root = $Tree
+    if (Test-EngineFlag (Get-EngineValue $App 'MoveDirUp' $false)) {
+        $entries = @(Get-UpdateEntries $root)
+        if ($entries.Count -eq 1 -and [IO.Directory]::Exists($entries[0])) { $root = $entries[0] }
+    }
+    $promote = Get-EngineText $App 'PromoteFolder'
+    if ($promote.Length -gt 0) {
+        $folder = Join-UpdatePath $root $promote
+        if (-not [IO.Directory]::Exists($folder)) { Stop-EngineAction -Message ('올릴 폴더가 받은 파일 안에 없어 설치하지 않았습니다: ' + $promote) }
+        $entries = @(Get-UpdateEntries $folder)
+        foreach ($entry in $entries) {
+            $target = [IO.Path]::Combine($root, [IO.Path]::GetFileName($entry))
+            if ([IO.File]::Exists($target) -or [IO.Directory]::Exists($target)) {
+                Stop-EngineAction -Message ("올릴 폴더의 '" + [IO.Path]::GetFileName($entry) + "'와(과) 같은 이름이 받은 파일의 맨 위에 이미 있어 설치하지 않았습니다.")
+            }
+        }
+        foreach ($entry in $entries) {
+            $target = [IO.Path]::Combine($root, [IO.Path]::GetFileName($entry))
+            if ([IO.Directory]::Exists($entry)) { [IO.Directory]::Move($entry, $target) } else { [IO.File]::Move($entry, $target) }
+        }
+        [IO.Directory]::Delete($folder)
+    }
+    return $root
+}
+
+function Rename-UpdateFile {
+    # RenameOriginal ('*' for the changing part) must match exactly one new file, which takes RenameTarget.
+    param($App, [string]$Root)
+    $original = Get-EngineText $App 'RenameOriginal'
+    $target = Get-EngineText $App 'RenameTarget'
+    if ($original.Length -eq 0 -or $target.Length -eq 0) { return }
+    $byPath = $original.IndexOfAny([char[]]@('\', '/')) -ge 0
+    $hits = @(foreach ($file in [IO.Directory]::GetFiles($Root, '*', [IO.SearchOption]::AllDirectories)) {
+        $name = [IO.Path]::GetFileName($file)
+        if ($byPath) { $name = Get-UpdateRelative $Root $file }
+        if (Test-EngineWildcard $original.Replace('/', '\') $name) { $file }
+    })
+    if ($hits.Count -ne 1) {
+        Stop-EngineAction -Message ("파일 이름 자동 변경 규칙 '" + $original + "'에 맞는 새 파일이 " + $hits.Count + '개라 설치를 멈췄습니다 (1개여야 합니다).')
+    }
+    $destination = [IO.Path]::Combine([IO.Path]::GetDirectoryName($hits[0]), $target)
+    if ($target.IndexOfAny([char[]]@('\', '/')) -ge 0) { $destination = Join-UpdatePath $Root $target }
+    if (-not (Test-UpdateSame $destination $hits[0])) {
+        Remove-UpdateItem $destination
+        [void][IO.Directory]::CreateDirectory([IO.Path]::GetDirectoryName($destination))
+        [IO.File]::Move($hits[0], $destination)
+    }
+    elseif ($destination -cne $hits[0]) {
+        # Only the case of the name changes.
+        $temporary = $hits[0] + '.pm-rename'
+        [IO.File]::Move($hits[0], $temporary)
+        [IO.File]::Move($temporary, $destination)
+    }
+}
+
+function Complete-UpdatePlacement {
+    # In the folder that becomes the install folder: DeleteItems go, CreateFolders are made, and with
+    # Settings.MakeVersionFolder=1 an empty " - 버전 <version>" folder replaces the earlier empty ones.
+    param($App, $Settings, [string]$Folder, [string]$Version)
+    [void](Remove-UpdateListed $Folder (Get-UpdateStrings $App 'DeleteItems'))
+    foreach ($item in (Get-UpdateStrings $App 'CreateFolders')) { [void][IO.Directory]::CreateDirectory((Join-UpdatePath $Folder $item)) }
+    if ([string](Get-EngineValue $Settings 'MakeVersionFolder' 0) -eq '1') {
+        $name = ' - 버전 ' + $Version
+        foreach ($bad in [IO.Path]::GetInvalidFileNameChars() + [char[]]'<>:"/\|?*') { $name = $name.Replace([string]$bad, '_') }
+        foreach ($entry in [IO.Directory]::GetDirectories($Folder)) {
+            $old = [IO.Path]::GetFileName($entry)
+            if ($old.StartsWith(' - 버전 ', [StringComparison]::Ordinal) -and $old -ne $name -and @(Get-UpdateEntries $entry).Count -eq 0) { [IO.Directory]::Delete($entry) }
+        }
+        [void][IO.Directory]::CreateDirectory([IO.Path]::Combine($Folder, $name))
+    }
+}
+
+function Test-UpdateExpected {
+    # Every ExpectedFiles item must be there after the placement.
+    param($App, [string]$Folder)
+    $missing = @(foreach ($item in (Get-UpdateStrings $App 'ExpectedFiles')) {
+        $path = Join-UpdatePath $Folder $item
+        if (-not [IO.File]::Exists($path) -and -not [IO.Directory]::Exists($path)) { $item }
+    })
+    if ($missing.Count -gt 0) { Stop-EngineAction -Message ('설치 후 있어야 할 파일이 없습니다: ' + ($missing -join ', ')) }
+}
+
+function Get-UpdateExeVersion {
+    # UseExeVersion: the version inside VersionExePath (blank: MainExecutable, else the one EXE at the top
+    # or the one named like the program). '' when none can be read.
+    param($App, [string]$Folder)
+    $relative = Get-EngineText $App 'VersionExePath'
+    if ($relative.Length -eq 0) { $relative = Get-EngineText $App 'MainExecutable' }
+    $path = ''
+    if ($relative.Length -gt 0) { $path = Join-UpdatePath $Folder $relative }
+    else {
+        $exes = @([IO.Directory]::GetFiles($Folder, '*.exe'))
+        $named = @($exes | Where-Object { [IO.Path]::GetFileNameWithoutExtension($_) -like ('*' + (Get-EngineText $App 'Name').Replace(' ', '') + '*') })
+        if ($exes.Count -eq 1) { $path = $exes[0] } elseif ($named.Count -eq 1) { $path = $named[0] }
+    }
+    if ($path.Length -eq 0 -or -not [IO.File]::Exists($path)) { return '' }
+    try { $info = [System.Diagnostics.FileVersionInfo]::GetVersionInfo($path) } catch { return '' }
+    foreach ($value in @($info.FileVersion, $info.ProductVersion)) {
+        $text = ([string]$value).Trim() -replace '\s*,\s*', '.'
+        if ($text -match '^\d') { return $text }
+    }
+    return ''
+}
+
+function Stop-UpdateProcesses {
+    # Closes the programs running from the install folder: those named in ProcessName, or all ($All: Safe
+    # mode and clean installs); a program that does not close is killed. $false when one may still run.
+    param([string]$Install, [string[]]$Names, [bool]$All)
+    if (-not $All -and $Names.Count -eq 0) { return $true }
+    $prefix = $Install.TrimEnd([IO.Path]::DirectorySeparatorChar) + [IO.Path]::DirectorySeparatorChar
+    $wanted = @($Names | ForEach-Object { [regex]::Replace($_, '(?i)\.exe$', '') })
+    $confirmed = $true
+    foreach ($process in @(Get-Process)) {
+        $path = ''
+        try { $path = [string]$process.Path } catch { }
+        if ($process.Id -eq $PID -or $path.Length -eq 0 -or -not $path.StartsWith($prefix, [StringComparison]::OrdinalIgnoreCase)) { continue }
+        if (-not $All -and @($wanted | Where-Object { Test-UpdateSame $_ $process.ProcessName }).Count -eq 0) { continue }
+        Write-EngineLog ('closing ' + $process.ProcessName + ' (' + $process.Id + ') ' + $path)
+        try { [void]$process.CloseMainWindow() } catch { }
+        if (-not $process.WaitForExit(3000)) {
+            try { $process.Kill() } catch { }
+            if (-not $process.WaitForExit(5000)) { $confirmed = $false }
+        }
+    }
+    return $confirmed
+}
+
+function Get-UpdateSelectorFingerprint {
+    # A hash of the settings that decide which file is installed and how (SelectorFingerprint).
+    param($App)
+    $text = New-Object System.Text.StringBuilder
+    foreach ($key in $script:UpdateSelectorKeys) {
+        $value = Get-EngineValue $App $key $null
+        if ($null -ne $value) { [void]$text.Append($key + '=' + (ConvertTo-EngineJson -Value $value -Compress) + "`n") }
+    }
+    return Get-UpdateTextHash $text.ToString()
+}
+
+function Save-UpdateRecord {
+    # The record of a finished placement, written to config.json: the commit point of an update.
+    param($Job, [string]$Folder, $Placed)
+    $app = $Job.App
+    $installed = $Job.Version
+    if (Test-EngineFlag (Get-EngineValue $app 'UseExeVersion' $false)) {
+        $exe = Get-UpdateExeVersion $app $Folder
+        if ($exe.Length -gt 0) { $installed = $exe }
+        else { $Job.Row.VersionNote = 'EXE에서 버전을 읽지 못해 출처의 버전을 기록했습니다.' }
+    }
+    Merge-UpdateChoices $app $Job.State
+    Set-EngineValue $app 'CurrentVersion' $installed
+    Set-EngineValue $app 'LastTransactionId' $Job.Txn
+    Set-EngineValue $app 'LastUpdateUtc' ([DateTime]::UtcNow.ToString('yyyy-MM-ddTHH:mm:ssZ'))
+    Set-EngineValue $app 'ReleaseId' ([string]$Job.Source.ReleaseId)
+    Set-EngineValue $app 'AssetFingerprint' $Job.Fingerprint
+    Set-EngineValue $app 'SelectorFingerprint' (Get-UpdateSelectorFingerprint $app)
+    Set-EngineValue $app 'SelectorChange' ''
+    Set-EngineValue $app 'SourceVersion' $Job.Version
+    Set-EngineValue $app 'RollbackPath' ''
+    $files = @($Placed | Sort-Object -Unique)
+    Set-EngineValue $app 'InstalledManifest' ([ordered]@{ Files = $files })
+    Write-EngineConfig $Job.Config
+    $Job.Installed = $installed
+}
+
+function Undo-UpdateTransaction {
+    # Puts the program folder back as a txn- record describes it: the rollback copy returns, a first
+    # install's new folder goes, the staging folder goes. It may run again after an interruption.
+    param($Journal)
+    $install = [string]$Journal.InstallPath
+    $rollback = [string]$Journal.RollbackPath
+    if ([IO.Directory]::Exists($rollback)) {
+        Remove-UpdateItem $install
+        [IO.Directory]::Move($rollback, $install)
+    }
+    elseif (-not [bool]$Journal.InstallExisted -and @('Swapping', 'Swapped') -contains [string]$Journal.Phase) { Remove-UpdateItem $install }
+    Remove-UpdateItem ([string]$Journal.StagePath)
+}
+
+function Invoke-UpdateSafe {
+    # Safe: the new tree is prepared beside the install folder (a copy of it plus the new files, or for a
+    # clean install the new files plus PreserveItems), then the two swap under a txn- record; any failure
+    # puts the previous folder back.
+    param($Job)
+    $install = $Job.Install
+    $existed = [IO.Directory]::Exists($install)
+    $journal = [ordered]@{
+        Kind = 'txn'; Id = $Job.Txn; AppId = [string](Get-EngineValue $Job.App 'Id' ''); Name = $Job.Name; InstallPath = $install
+        StagePath = ($install + '.pm-stage-' + $Job.Txn); RollbackPath = ($install + '.pm-rollback-' + $Job.Txn)
+        InstallExisted = $existed; Phase = 'Staging'; Utc = [DateTime]::UtcNow.ToString('o')
+    }
+    $journalPath = Get-UpdateJournalPath ('txn-' + $Job.Txn + '.json')
+    $preserve = Get-UpdateStrings $Job.App 'PreserveItems'
+    $placed = New-Object System.Collections.Generic.List[string]
+    Write-UpdateJson $journalPath $journal
+    try {
+        Write-EngineProgress -Status '새 파일 준비 중' -Detail $Job.Name
+        if ($existed -and -not $Job.Clean) { Copy-UpdateTree $install $journal.StagePath -Cancellable }
+        Copy-UpdateTree $Job.New $journal.StagePath -Preserve $preserve -Placed $placed -Cancellable
+        if ($existed -and $Job.Clean) { Copy-UpdateItems $install $journal.StagePath $preserve }
+        Complete-UpdatePlacement $Job.App $Job.Settings $journal.StagePath $Job.Version
+        Assert-EngineNotCancelled
+    }
+    catch {
+        Remove-UpdateItem $journal.StagePath
+        Remove-UpdateJournal $journalPath
+        throw
+    }
+    Write-EngineProgress -Status '설치 반영 중' -Detail $Job.Name
+    Enter-EngineCommit
+    try {
+        try {
+            $journal.Phase = 'Swapping'
+            Write-UpdateJson $journalPath $journal
+            if ($existed) { [IO.Directory]::Move($install, $journal.RollbackPath) }
+            else { [void][IO.Directory]::CreateDirectory([IO.Path]::GetDirectoryName($install)) }
+            [IO.Directory]::Move($journal.StagePath, $install)
+            $journal.Phase = 'Swapped'
+            Write-UpdateJson $journalPath $journal
+            Test-UpdateExpected $Job.App $install
+            Save-UpdateRecord $Job $install $placed
+        }
+        catch {
+            $problem = $_.Exception.Message
+            try { Undo-UpdateTransaction $journal }
+            catch {
+                $Job.Batch.RecoveryRequired = $true
+                Stop-EngineAction -Message ($problem + "`n이전 설치본으로 되돌리지 못했습니다: " + $_.Exception.Message + "`n다음에 시작할 때 기록대로 복구합니다.")
+            }
+            Remove-UpdateJournal $journalPath
+            Stop-EngineAction -Message ($problem + "`n설치 폴더는 이전 상태로 되돌렸습니다.")
+        }
+    }
+    finally { Exit-EngineCommit }
+    try {
+        Remove-UpdateItem $journal.RollbackPath
+        Remove-UpdateJournal $journalPath
+    }
+    catch {
+        # The record stays: the next start removes the rollback copy of this finished update.
+        $Job.Row.CleanupPending = $true
+        $Job.Row.CleanupReasonText = '복구용 폴더를 지우지 못했습니다: ' + $journal.RollbackPath + ' (' + $_.Exception.Message + ')'
+    }
+}
+
+function Invoke-UpdateDirect {
+    # Direct: the new files are written over the install folder (existing PreserveItems stay); DirectClean
+    # empties it first, keeping PreserveItems aside. A direct- record marks the stretch: what stops in it
+    # cannot be undone, so the program's next update runs in Safe mode.
+    param($Job)
+    $install = $Job.Install
+    $journalPath = Get-UpdateJournalPath ('direct-' + $Job.Txn + '.json')
+    $preserve = Get-UpdateStrings $Job.App 'PreserveItems'
+    $placed = New-Object System.Collections.Generic.List[string]
+    Write-EngineProgress -Status '설치 반영 중' -Detail $Job.Name
+    Enter-EngineCommit
+    try {
+        Write-UpdateJson $journalPath ([ordered]@{
+            Kind = 'direct'; Id = $Job.Txn; AppId = [string](Get-EngineValue $Job.App 'Id' ''); Name = $Job.Name; InstallPath = $install
+            Utc = [DateTime]::UtcNow.ToString('o')
+        })
+        try {
+            if ($Job.Clean -and [IO.Directory]::Exists($install)) {
+                $kept = [IO.Path]::Combine($Job.Work, 'preserved')
+                Copy-UpdateItems $install $kept $preserve
+                foreach ($entry in (Get-UpdateEntries $install)) { Remove-UpdateItem $entry }
+                Copy-UpdateTree $Job.New $install -Placed $placed
+                Copy-UpdateItems $kept $install $preserve
+            }
+            else { Copy-UpdateTree $Job.New $install -Preserve $preserve -Placed $placed }
+            Complete-UpdatePlacement $Job.App $Job.Settings $install $Job.Version
+            Test-UpdateExpected $Job.App $install
+            Save-UpdateRecord $Job $install $placed
+        }
+        catch {
+            $problem = $_.Exception.Message
+            Set-UpdateRepair $Job.App $install $true
+            Remove-UpdateJournal $journalPath
+            Stop-EngineAction -Message ($problem + "`n빠른 덮어쓰기 도중 멈춰 설치 폴더가 일부만 바뀌었을 수 있습니다. 다음 업데이트는 '안전 교체 및 자동 복구' 방식으로 진행합니다.")
+        }
+        Remove-UpdateJournal $journalPath
+    }
+    finally { Exit-EngineCommit }
+}
+
+# ---- the batch ----------------------------------------------------------------------------------
+
+function Test-UpdateCancelled {
+    param($ErrorRecord)
+    $exception = $ErrorRecord.Exception
+    while ($null -ne $exception) {
+        if ($exception.Data.Contains('Cancelled')) { return $true }
+        $exception = $exception.InnerException
+    }
+    return $false
+}
+
+function Get-UpdateTargets {
+    # The requested rows (Indices with ExpectedNames), each once, in the order of UpdateOrder.Compare (the
+    # display name in Korean order, then the position). A bad index or a changed name refuses them all.
+    param($Config, $Data, [string]$Refusal)
+    $apps = Get-EngineList $Config 'Apps'
+    $indices = Get-EngineList $Data 'Indices'
+    $names = Get-EngineList $Data 'ExpectedNames'
+    if ($indices.Count -eq 0) { Stop-EngineAction -Message '선택한 프로그램이 없습니다.' }
+    $targets = New-Object System.Collections.Generic.List[object]
+    $seen = @{}
+    for ($k = 0; $k -lt $indices.Count; $k++) {
+        $index = -1
+        [void][int]::TryParse([string]$indices[$k], [ref]$index)
+        $expected = ''
+        if ($k -lt $names.Count) { $expected = ([string]$names[$k]).Trim() }
+        if ($index -lt 0 -or $index -ge $apps.Count -or $apps[$index] -isnot [System.Management.Automation.PSCustomObject] -or
+            -not (Test-UpdateSame (Get-EngineText $apps[$index] 'Name') $expected)) { Stop-EngineAction -Message $Refusal }
+        if ($seen.ContainsKey($index)) { continue }
+        $seen[$index] = $true
+        $targets.Add(@{ Index = $index; App = $apps[$index]; Name = (Get-EngineText $apps[$index] 'Name') })
+    }
+    $compare = [System.Globalization.CultureInfo]::InvariantCulture.CompareInfo
+    try { $compare = [System.Globalization.CultureInfo]::GetCultureInfo('ko-KR').CompareInfo } catch { }
+    $options = [System.Globalization.CompareOptions]'IgnoreCase, IgnoreKanaType, IgnoreWidth'
+    $sorted = @($targets.ToArray())
+    for ($i = 1; $i -lt $sorted.Count; $i++) {
+        $item = $sorted[$i]
+        $j = $i - 1
+        while ($j -ge 0) {
+            $order = $compare.Compare($sorted[$j].Name, $item.Name, $options)
+            if ($order -lt 0 -or ($order -eq 0 -and $sorted[$j].Index -lt $item.Index)) { break }
+            $sorted[$j + 1] = $sorted[$j]
+            $j--
+        }
+        $sorted[$j + 1] = $item
+    }
+    return , $sorted
+}
+
+function Test-UpdateInstallFolder {
+    # '' when the folder may be an install folder; not the Portable Manager folder, a folder holding it, or
+    # its runtime folder.
+    param([string]$Path)
+    $separator = [IO.Path]::DirectorySeparatorChar
+    $root = $script:EngineProjectRoot.TrimEnd($separator) + $separator
+    $folder = $Path.TrimEnd($separator) + $separator
+    $runtime = [IO.Path]::Combine($script:EngineProjectRoot, 'runtime') + $separator
+    if ($root.StartsWith($folder, [StringComparison]::OrdinalIgnoreCase) -or $folder.StartsWith($runtime, [StringComparison]::OrdinalIgnoreCase)) {
+        return '이 폴더는 설치 폴더로 쓸 수 없습니다 (Portable Manager 폴더 또는 그 runtime 폴더): ' + $Path
+    }
+    return ''
+}
+
+function New-UpdatePostCheck {
+    # The row's check state after the update, with exactly the record just written (PostCheck).
+    param($App, [string]$Latest)
+    $record = [ordered]@{}
+    foreach ($key in $script:UpdateRecordKeys) { $record[$key] = [string](Get-EngineValue $App $key '') }
+    $current = Get-EngineText $App 'CurrentVersion'
+    return [ordered]@{ CheckStatus = (Get-EngineVersionStatus $current $Latest); CurrentVersion = $current; LatestVersion = $Latest; Note = ''; Record = $record }
+}
+
+function Invoke-UpdateApp {
+    # One program of runUpdate; returns its Summary row. Only a cancel is thrown.
+    param($Batch, $App)
+    $name = Get-EngineText $App 'Name'
+    if ((Get-EngineText $App 'Id').Length -eq 0) {
+        Set-EngineValue $App 'Id' ([guid]::NewGuid().ToString('D'))
+        $Batch.ConfigDirty = $true
+    }
+    $row = [ordered]@{
+        Name = [string](Get-EngineValue $App 'Name' ''); Id = (Get-EngineText $App 'Id'); Status = 'Failed'
+        OldVer = (Get-EngineText $App 'CurrentVersion'); NewVer = ''; Error = ''; ErrorKind = ''
+        CleanupPending = $false; CleanupReasonText = ''; VersionNote = ''; InstallNote = ''
+    }
+    $installSetting = Get-EngineText $App 'InstallPath'
+    if ((Get-EngineText $App 'Purpose').Length -gt 0) { $row.Error = '프로그램 관리 목록의 프로그램만 설치 · 업데이트합니다.'; return $row }
+    if (Test-EngineFlag (Get-EngineValue $App 'Inactive' $false)) { $row.Error = '비활성 프로그램은 설치 · 업데이트하지 않습니다.'; return $row }
+    if ($installSetting.Length -eq 0) { $row.Error = '설치 경로가 비어 있습니다.'; return $row }
+    $install = Resolve-EnginePath $installSetting
+    $row.Error = Test-UpdateInstallFolder $install
+    if ($row.Error.Length -gt 0) { return $row }
+
+    Write-EngineProgress -Status '최신 버전 확인 중' -Detail $name -Files $Batch.Done -FilesTotal $Batch.Total
+    try { $source = Resolve-EngineSource -App $App -NeedAsset }
+    catch {
+        if (Test-UpdateCancelled $_) { throw }
+        $row.Error = $_.Exception.Message
+        return $row
+    }
+    $latest = [string]$source.Version
+    $current = $row.OldVer
+    $notes = @($source.Notes)
+    if ($source.Held) {
+        $row.Status = 'Held'
+        $row.Error = ($notes -join "`n")
+        return $row
+    }
+    if ($latest.Length -eq 0) { $row.Error = '최신 버전을 읽지 못했습니다.'; return $row }
+    if ($source.AssetError.Length -gt 0 -or $source.Assets.Count -eq 0) {
+        $row.Error = $source.AssetError
+        if ($row.Error.Length -eq 0) { $row.Error = '규칙에 맞는 받을 파일을 찾지 못했습니다.' }
+        return $row
+    }
+    $isNew = $current.Length -eq 0 -or @(Get-UpdateEntries $install).Count -eq 0
+    $repair = Find-UpdateRepair $Batch.Repairs $App
+    $proceed = $isNew -or $null -ne $repair
+    if (-not $proceed) {
+        $order = Compare-EngineVersion $current $latest
+        $same = ($null -ne $order -and $order -eq 0) -or ($null -eq $order -and (Test-UpdateSame $current.TrimStart('v', 'V') $latest.TrimStart('v', 'V')))
+        if ($same) { $proceed = $Batch.Force }
+        elseif ($null -eq $order) {
+            $reason = '설치된 버전(' + $current + ')과 새 버전(' + $latest + ')의 형식이 달라 어느 쪽이 새 버전인지 알 수 없습니다.'
+            $reply = Request-EngineInteraction -Kind 'VersionIncomparable' -Title '버전을 비교할 수 없음' -Message $reason `
+                -Data ([ordered]@{ Name = $name; Current = $current; Release = $latest; Reason = $reason })
+            Assert-EngineNotCancelled
+            if (-not $reply.Accepted) {
+                $row.Status = 'Held'
+                $row.Error = $reason + ' 설치하지 않고 보류했습니다.'
+                return $row
+            }
+            $proceed = $true
+        }
+        elseif ($order -lt 0) { $proceed = $true }
+        elseif (Test-EngineFlag (Get-EngineValue $App 'AllowDowngrade' $false)) { $proceed = $true }
+        else { $row.VersionNote = '온라인 버전(' + $latest + ')이 설치된 버전보다 낮아 설치하지 않았습니다.' }
+    }
+    if (-not $proceed) {
+        $row.Status = 'Skipped'
+        $row.NewVer = $current
+        $row.PostCheck = New-UpdatePostCheck $App $latest
+        return $row
+    }
+
+    $txn = [guid]::NewGuid().ToString('N')
+    $work = Get-UpdateWorkFolder ('update-' + $txn)
+    $kept = @{}
+    foreach ($key in @('CurrentVersion', 'SourceVersion', 'RollbackPath', 'InstalledManifest', 'ArchiveDuplicateChoice', 'DeleteItems') + $script:UpdateRecordKeys) {
+        $kept[$key] = $App.PSObject.Properties[$key]
+        if ($null -ne $kept[$key]) { $kept[$key] = $kept[$key].Value }
+        else { $kept[$key] = [DBNull]::Value }
+    }
+    $state = @{ Count = 0; Dropped = (New-Object System.Collections.Generic.List[string]); Choices = (New-Object System.Collections.Generic.List[object])
+        Excluded = (New-Object System.Collections.Generic.List[string]); Held = ''; Password = '' }
+    try {
+        $state.Password = Get-UpdateArchivePassword $App
+        $downloads = [IO.Path]::Combine($work, 'download')
+        $tree = [IO.Path]::Combine($work, 'tree')
+        [void][IO.Directory]::CreateDirectory($downloads)
+        $fingerprint = New-Object System.Text.StringBuilder
+        foreach ($asset in $source.Assets) {
+            $fileName = Get-UpdateFileName $asset
+            $file = Save-UpdateAsset -App $App -Asset $asset -Folder $downloads -Token $Batch.Token -Detail ($name + ' · ' + $fileName) -Files $Batch.Done -FilesTotal $Batch.Total
+            [void]$fingerprint.Append($fileName + '|' + (Get-UpdateSha256 $file) + "`n")
+            Assert-EngineNotCancelled
+            Write-EngineProgress -Status '압축 푸는 중' -Detail ($name + ' · ' + $fileName) -Files $Batch.Done -FilesTotal $Batch.Total
+            Expand-UpdateAsset -App $App -Settings $Batch.Settings -File $file -Name $fileName -Tree $tree -Work $work -State $state
+            if ($state.Held.Length -gt 0) {
+                $row.Status = 'Held'
+                $row.Error = $state.Held
+                return $row
+            }
+        }
+        if (@(Get-UpdateEntries $tree).Count -eq 0) { Stop-EngineAction -Message '받은 파일에서 설치할 파일이 나오지 않았습니다.' }
+        $root = Set-UpdateLayout $App $tree
+        [void](Remove-UpdateListed $root ((Get-UpdateStrings $App 'DeleteItems') + $state.Excluded.ToArray()))
+        Rename-UpdateFile $App $root
+        if (@(Get-UpdateEntries $root).Count -eq 0) { Stop-EngineAction -Message '받은 파일에서 설치할 파일이 나오지 않았습니다.' }
+        Assert-EngineNotCancelled
+
+        $clean = Test-EngineFlag (Get-EngineValue $App 'CleanInstall' $false)
+        $mode = Get-EngineText $Batch.Settings 'InstallApplyMode' 'Direct'
+        if ($null -ne $repair -or ($clean -and -not (Test-UpdateSame $mode 'DirectClean'))) { $mode = 'Safe' }
+        elseif (-not (Test-UpdateSame $mode 'Safe')) { $mode = 'Direct' }
+        $processes = @((Get-EngineText $App 'ProcessName').Split([char[]]@(';', ',')) | ForEach-Object { $_.Trim() } | Where-Object { $_.Length -gt 0 })
+        if ([IO.Directory]::Exists($install) -and ($mode -eq 'Safe' -or $clean -or $processes.Count -gt 0)) {
+            Write-EngineProgress -Status '실행 중인 프로그램 닫는 중' -Detail $name -Files $Batch.Done -FilesTotal $Batch.Total
+            if (-not (Stop-UpdateProcesses $install $processes ($mode -eq 'Safe' -or $clean))) {
+                $Batch.TerminationUncertain = $true
+                Stop-EngineAction -Message '설치 폴더에서 실행 중인 프로그램이 끝났는지 확인하지 못해 설치하지 않았습니다.'
+            }
+        }
+        $job = @{
+            Batch = $Batch; App = $App; Config = $Batch.Config; Settings = $Batch.Settings; Row = $row; Name = $name; Txn = $txn
+            Install = $install; New = $root; Work = $work; Version = $latest; Source = $source; State = $state; Clean = $clean
+            Fingerprint = (Get-UpdateTextHash $fingerprint.ToString()); Installed = ''
+        }
+        if ($mode -eq 'Safe') { Invoke-UpdateSafe $job } else { Invoke-UpdateDirect $job }
+        if ($null -ne $repair) {
+            try { Set-UpdateRepair $App $install $false; $Batch.Repairs = Read-UpdateRepairs } catch { Write-EngineLog ('repair mark stays: ' + $_.Exception.Message) }
+        }
+        $row.Status = 'Updated'
+        if ($isNew) { $row.Status = 'New' }
+        $row.NewVer = $job.Installed
+        if ($notes.Count -gt 0) { $row.VersionNote = (@($row.VersionNote) + $notes | Where-Object { $_ }) -join "`n" }
+        if ($state.Dropped.Count -gt 0) { $row.InstallNote = '설치 파일 내부 항목 제외: ' + ($state.Dropped.ToArray() -join ', ') }
+        $row.PostCheck = New-UpdatePostCheck $App $latest
+        $Batch.MainDb.Add(@{ Name = $name; Version = $job.Installed; Row = $row })
+    }
+    catch {
+        foreach ($key in $kept.Keys) {
+            if ($kept[$key] -is [DBNull]) { $App.PSObject.Properties.Remove($key) } else { Set-EngineValue $App $key $kept[$key] }
+        }
+        if (Test-UpdateCancelled $_) { throw }
+        $row.Status = 'Failed'
+        $row.Error = $_.Exception.Message
+        if ($_.Exception.Data.Contains('ErrorCode')) { $row.ErrorKind = [string]$_.Exception.Data['ErrorCode'] }
+        Write-EngineLog ('UPDATE ' + $name + ' failed: ' + $row.Error + ' ' + $_.ScriptStackTrace)
+    }
+    finally {
+        try { Remove-UpdateItem $work } catch { Write-EngineLog ('work folder stays: ' + $work + ' ' + $_.Exception.Message) }
+    }
+    return $row
+}
+
+function Save-UpdateMainDb {
+    # Settings.MainDbPath ({"programs":[{"name","version"}]}): each updated program's same-named entry
+    # gets its new version. The file before the change is copied to BackupDir first (the last 20 kept).
+    param($Config, $Updates)
+    $settings = Get-EngineSettings $Config
+    $setting = ([string](Get-EngineValue $settings 'MainDbPath' '')).Trim()
+    if ($setting.Length -eq 0 -or $Updates.Count -eq 0) { return '' }
+    $path = Resolve-EnginePath ([Environment]::ExpandEnvironmentVariables($setting))
+    if (-not [IO.File]::Exists($path)) { return '메인 DB 파일이 없어 버전을 기록하지 못했습니다: ' + $path }
+    $bytes = [IO.File]::ReadAllBytes($path)
+    $bom = $bytes.Length -ge 3 -and $bytes[0] -eq 0xEF -and $bytes[1] -eq 0xBB -and $bytes[2] -eq 0xBF
+    $start = 0
+    if ($bom) { $start = 3 }
+    $root = $script:EngineUtf8.GetString($bytes, $start, $bytes.Length - $start) | ConvertFrom-Json
+    $changed = $false
+    foreach ($program in (Get-EngineList $root 'programs')) {
+        $entryName = ([string](Get-EngineValue $program 'name' '')).Trim()
+        foreach ($update in $Updates) {
+            if ($entryName.Length -gt 0 -and (Test-UpdateSame $entryName $update.Name) -and [string](Get-EngineValue $program 'version' '') -ne $update.Version) {
+                Set-EngineValue $program 'version' $update.Version
+                $changed = $true
+            }
+        }
+    }
+    if (-not $changed) { return '' }
+    $backupDir = ([string](Get-EngineValue $settings 'BackupDir' '')).Trim()
+    if ($backupDir.Length -eq 0) { $backupDir = 'Backups' }
+    $backupDir = Resolve-EnginePath $backupDir
+    [void][IO.Directory]::CreateDirectory($backupDir)
+    $base = [IO.Path]::GetFileNameWithoutExtension($path)
+    [IO.File]::Copy($path, [IO.Path]::Combine($backupDir, $base + '_' + [DateTime]::Now.ToString('yyyyMMdd_HHmmss_fff') + '.json'), $true)
+    $copies = @([IO.Directory]::GetFiles($backupDir, $base + '_*.json') | Sort-Object -Descending)
+    for ($i = 20; $i -lt $copies.Count; $i++) { Remove-UpdateItem $copies[$i] }
+    $encoding = $script:EngineUtf8
+    if ($bom) { $encoding = New-Object System.Text.UTF8Encoding($true) }
+    $temp = $path + '.' + [guid]::NewGuid().ToString('N') + '.tmp'
+    [IO.File]::WriteAllText($temp, (ConvertTo-EngineJson -Value $root), $encoding)
+    [IO.File]::Replace($temp, $path, [NullString]::Value)
+    return ''
+}
+
+function Invoke-UpdateBatch {
+    param($Request)
+    $watch = [System.Diagnostics.Stopwatch]::StartNew()
+    $config = Read-EngineConfig
+    $targets = Get-UpdateTargets $config $Request.Data '업데이트할 프로그램 목록이 바뀌었습니다. 목록을 새로고침한 뒤 다시 시도해주세요.'
+    $journals = Get-UpdateJournalPath ''
+    if ([IO.Directory]::Exists($journals) -and @([IO.Directory]::GetFileSystemEntries($journals)).Count -gt 0) {
+        Stop-EngineAction -Message '중단된 작업 기록이 남아 있어 업데이트를 시작하지 않았습니다. Portable Manager를 다시 시작하면 기록대로 먼저 복구합니다.'
+    }
+    $settings = Get-EngineSettings $config
+    $batch = @{
+        Config = $config; Settings = $settings; Token = (Get-EngineGitHubToken $settings); Repairs = (Read-UpdateRepairs)
+        Force = (Test-EngineFlag (Get-EngineValue $Request.Data 'Force' $false)); MainDb = (New-Object System.Collections.Generic.List[object])
+        ConfigDirty = $false; RecoveryRequired = $false; TerminationUncertain = $false; Total = $targets.Count; Done = 0
+    }
+    $script:UpdateToolUncertain = $false
+    $summary = New-Object System.Collections.Generic.List[object]
+    $cancelled = $false
+    foreach ($target in $targets) {
+        if (Test-EngineCancelRequested) { $cancelled = $true; break }
+        try { $row = Invoke-UpdateApp $batch $target.App }
+        catch {
+            if (-not (Test-UpdateCancelled $_)) { throw }
+            $cancelled = $true
+            break
+        }
+        $summary.Add($row)
+        $batch.Done++
+        Write-EngineLog ('UPDATE ' + $row.Name + ': ' + $row.Status + ' ' + $row.OldVer + ' -> ' + $row.NewVer + ' ' + $row.Error)
+        if ($batch.RecoveryRequired) { break }
+    }
+    $dbProblem = ''
+    try { $dbProblem = Save-UpdateMainDb $config $batch.MainDb } catch { $dbProblem = '메인 DB에 버전을 기록하지 못했습니다: ' + $_.Exception.Message }
+    if ($dbProblem.Length -gt 0) {
+        Write-EngineLog $dbProblem
+        foreach ($update in $batch.MainDb) { $update.Row.VersionNote = (@($update.Row.VersionNote, $dbProblem) | Where-Object { $_ }) -join "`n" }
+    }
+    if ($batch.ConfigDirty) { Write-EngineConfig $config }
+    $failed = @($summary | Where-Object { $_.Status -eq 'Failed' }).Count
+    Write-EngineProgress -Status '완료' -Percent 100 -Files $batch.Done -FilesTotal $batch.Total
+    $message = '업데이트를 마쳤습니다.'
+    if ($cancelled) { $message = '작업을 취소했습니다.' }
+    New-EngineResponse -Message $message -Data ([ordered]@{
+        Summary = @($summary.ToArray()); Cancelled = $cancelled; ErrorsOccurred = ($failed -gt 0)
+        TransactionRecoveryRequired = [bool]$batch.RecoveryRequired
+        ExternalToolTerminationUncertain = ([bool]$batch.TerminationUncertain -or [bool]$script:UpdateToolUncertain)
+        FatalError = ''; ElapsedMilliseconds = [int]$watch.ElapsedMilliseconds
+    })
+}
+
+$script:EngineActions['runUpdate'] = {
+    param($Request)
+    # The real-update lock holds for every caller (the scheduled run does not ask updateCapability).
+    $capability = Get-EngineUpdateCapability
+    if (-not $capability.AllowRealUpdates) { return New-EngineResponse -Success $false -Message $capability.LockReason }
+    Invoke-EngineLocked { Invoke-UpdateBatch $Request }
+}
+
+# ---- startupRecovery: txn- and direct- records ----------------------------------------------------
+
+$script:EngineRecoveryKinds['txn-'] = {
+    param([string]$Path, $Recovery)
+    # A Safe update that stopped: finished when config.json already holds its transaction (only the
+    # rollback copy is left to remove), otherwise undone.
+    $journal = Read-UpdateJson $Path
+    $name = [string]$journal.Name
+    $done = $false
+    foreach ($app in (Get-EngineList $Recovery.Config 'Apps')) {
+        if ($app -is [System.Management.Automation.PSCustomObject] -and (Test-UpdateSame (Get-EngineText $app 'LastTransactionId') ([string]$journal.Id))) { $done = $true }
+    }
+    if ($done) {
+        Write-EngineProgress -Status '끝난 업데이트의 복구용 폴더 정리 중' -Detail $name
+        Remove-UpdateItem ([string]$journal.RollbackPath)
+        Remove-UpdateItem ([string]$journal.StagePath)
+    }
+    else {
+        Write-EngineProgress -Status '중단된 업데이트를 이전 설치본으로 되돌리는 중' -Detail $name
+        Undo-UpdateTransaction $journal
+        Write-EngineLog ('rolled back the stopped update of ' + $name + ' (' + [string]$journal.InstallPath + ')')
+    }
+    Remove-UpdateItem $Path
+}
+
+$script:EngineRecoveryKinds['direct-'] = {
+    param([string]$Path, $Recovery)
+    # A direct overwrite that stopped cannot be undone: the program is reported, and a mark in
+    # runtime\direct-repair.json sends its next update through Safe mode.
+    $journal = Read-UpdateJson $Path
+    $name = [string]$journal.Name
+    Write-EngineProgress -Status '중단된 빠른 덮어쓰기 확인 중' -Detail $name
+    Set-UpdateRepair ([pscustomobject]@{ Id = [string]$journal.AppId; Name = $name }) ([string]$journal.InstallPath) $true
+    $Recovery.DirectRepairApps.Add($name)
+    Remove-UpdateItem $Path
+}
+
+# ---- the installer list ----------------------------------------------------------------------------
+
+function Test-UpdateDownloadFolder {
+    # '' when the folder may hold downloaded installers: not the Portable Manager folder itself, not inside
+    # its runtime, log or backup folder, not inside a managed program's install folder.
+    param($Config, [string]$Folder)
+    $separator = [IO.Path]::DirectorySeparatorChar
+    $folderSlash = $Folder.TrimEnd($separator) + $separator
+    if (Test-UpdateSame $folderSlash ($script:EngineProjectRoot.TrimEnd($separator) + $separator)) { return '다운로드 저장 폴더로 Portable Manager 폴더 자체는 쓸 수 없습니다.' }
+    $backup = ([string](Get-EngineValue (Get-EngineValue $Config 'Settings') 'BackupDir' '')).Trim()
+    if ($backup.Length -eq 0) { $backup = 'Backups' }
+    $closed = @((Resolve-EnginePath 'runtime'), (Get-EngineLogDir $Config), (Resolve-EnginePath $backup))
+    foreach ($app in (Get-EngineList $Config 'Apps')) {
+        if ($app -is [System.Management.Automation.PSCustomObject] -and (Get-EngineText $app 'Purpose').Length -eq 0 -and (Get-EngineText $app 'InstallPath').Length -gt 0) {
+            $closed += Resolve-EnginePath (Get-EngineText $app 'InstallPath')
+        }
+    }
+    foreach ($path in $closed) {
+        if ($folderSlash.StartsWith($path.TrimEnd($separator) + $separator, [StringComparison]::OrdinalIgnoreCase)) {
+            return '이 폴더에는 설치 파일을 받을 수 없습니다 (Portable Manager의 runtime · 로그 · 백업 폴더 또는 관리 프로그램의 설치 폴더): ' + $Folder
+        }
+    }
+    return ''
+}
+
+function Save-UpdateInstaller {
+    # One row of the installer list: its installer file is downloaded into DownloadFolder under a name not
+    # taken yet ("name (2).ext"), never run or unpacked, and recorded.
+    param($Config, $Target, [string]$Token, [int]$Done, [int]$Total)
+    $app = $Target.App
+    $name = $Target.Name
+    $result = [ordered]@{
+        Index = [int]$Target.Index; Name = [string](Get-EngineValue $app 'Name' ''); Success = $false; File = ''; Path = ''; Size = [long]0
+        Sha256 = ''; OnlineVersion = ''; VersionEvidence = ''; NoVersion = $false; Renamed = $false; Cancelled = $false; Error = ''
+    }
+    $work = ''
+    try {
+        if (-not (Test-UpdateSame (Get-EngineText $app 'Purpose') 'Installer')) { Stop-EngineAction -Message '설치판 다운로드 목록의 프로그램이 아닙니다.' }
+        if (Test-EngineFlag (Get-EngineValue $app 'Inactive' $false)) { Stop-EngineAction -Message '비활성 프로그램은 받지 않습니다.' }
+        $setting = Get-EngineText $app 'DownloadFolder'
+        if ($setting.Length -eq 0) { $setting = 'Installers' }
+        $folder = Resolve-EnginePath $setting
+        $refusal = Test-UpdateDownloadFolder $Config $folder
+        if ($refusal.Length -gt 0) { Stop-EngineAction -Message $refusal }
+        Write-EngineProgress -Status '최신 버전 확인 중' -Detail $name -Percent 0 -Kind 'installerTransfer' -Files $Done -FilesTotal $Total
+        $source = Resolve-EngineSource -App $app -NeedAsset
+        $noVersion = Test-EngineFlag (Get-EngineValue $app 'InstallerNoVersion' $false)
+        if (-not $noVersion -and ([string]$source.Version).Length -eq 0) { Stop-EngineAction -Message '최신 버전을 읽지 못했습니다.' }
+        if ($source.AssetError.Length -gt 0) { Stop-EngineAction -Message $source.AssetError }
+        if ($source.Assets.Count -eq 0) { Stop-EngineAction -Message '규칙에 맞는 받을 파일을 찾지 못했습니다.' }
+        $asset = $source.Assets[0]
+        $fileName = Get-UpdateFileName $asset
+        $work = Get-UpdateWorkFolder ('installer-' + [guid]::NewGuid().ToString('N'))
+        $file = Save-UpdateAsset -App $app -Asset $asset -Folder $work -Token $Token -Detail ($name + ' · ' + $fileName) -Kind 'installerTransfer' -Files $Done -FilesTotal $Total
+        [void][IO.Directory]::CreateDirectory($folder)
+        $stem = [IO.Path]::GetFileNameWithoutExtension($fileName)
+        $extension = [IO.Path]::GetExtension($fileName)
+        $final = [IO.Path]::Combine($folder, $fileName)
+        for ($n = 2; [IO.File]::Exists($final) -or [IO.Directory]::Exists($final); $n++) { $final = [IO.Path]::Combine($folder, $stem + ' (' + $n + ')' + $extension) }
+        [IO.File]::Move($file, $final)
+        $result.File = [IO.Path]::GetFileName($final)
+        $result.Path = $final
+        $result.Size = [long](New-Object IO.FileInfo($final)).Length
+        $result.Sha256 = Get-UpdateSha256 $final
+        $result.NoVersion = $noVersion
+        if (-not $noVersion) { $result.OnlineVersion = [string]$source.Version }
+        $result.VersionEvidence = [string]$source.Evidence
+        $result.Renamed = $result.File -ne $fileName
+        $result.Success = $true
+        if (-not $noVersion) { Set-EngineValue $app 'LastDownloadVersion' $result.OnlineVersion }
+        $records = New-Object System.Collections.Generic.List[object]
+        foreach ($record in (Get-EngineList $app 'InstallerDownloads')) { $records.Add($record) }
+        $records.Add([ordered]@{
+            File = $result.File; Path = $final; Sha256 = $result.Sha256; Size = $result.Size; Version = $result.OnlineVersion; Utc = [DateTime]::UtcNow.ToString('o')
+        })
+        Set-EngineValue $app 'InstallerDownloads' @($records.ToArray())
+        Write-EngineConfig $Config
+    }
+    catch {
+        $result.Success = $false
+        if (Test-UpdateCancelled $_) {
+            $result.Cancelled = $true
+            $result.Error = '취소했습니다. 받던 파일은 지웠습니다.'
+        }
+        else { $result.Error = $_.Exception.Message }
+    }
+    finally {
+        if ($work.Length -gt 0) { try { Remove-UpdateItem $work } catch { } }
+    }
+    return $result
+}
+
+$script:EngineActions['downloadInstallerStream'] = {
+    param($Request)
+    $capability = Get-EngineUpdateCapability
+    if (-not $capability.AllowRealUpdates) { return New-EngineResponse -Success $false -Message $capability.LockReason }
+    Invoke-EngineLocked {
+        $config = Read-EngineConfig
+        $targets = Get-UpdateTargets $config $Request.Data '설치 파일을 받을 프로그램 목록이 바뀌었습니다. 목록을 새로고침한 뒤 다시 시도해주세요.'
+        $token = Get-EngineGitHubToken (Get-EngineSettings $config)
+        $results = New-Object System.Collections.Generic.List[object]
+        $cancelled = $false
+        foreach ($target in $targets) {
+            if (Test-EngineCancelRequested) { $cancelled = $true; break }
+            $result = Save-UpdateInstaller $config $target $token $results.Count $targets.Count
+            $results.Add($result)
+            Write-EngineLog ('INSTALLER ' + $result.Name + ': ' + $(if ($result.Success) { $result.Path } else { $result.Error }))
+            Write-EngineProgress -Status '설치 파일 받기' -Detail $result.Name -Kind 'installerItem' -Item $result -Files $results.Count -FilesTotal $targets.Count
+            if ($result.Cancelled) { $cancelled = $true; break }
+        }
+        $message = '설치 파일 받기를 마쳤습니다.'
+        if ($cancelled) { $message = '설치 파일 받기를 취소했습니다.' }
+        New-EngineResponse -Message $message -Data ([ordered]@{
+            Results = @($results.ToArray()); NotRun = [int]($targets.Count - $results.Count); Cancelled = $cancelled
+        })
+    }
+}
+
+# No caller sends it; the same work without anyone reading the progress.
+$script:EngineActions['downloadInstaller'] = $script:EngineActions['downloadInstallerStream']
+
 # endregion
 
 # region Moves
 # endregion
 
 # region Unpack
+# layoutTree (the folder picker of PromoteFolder), extractionTrial ("EXE 추출 시험"), recognizeInstall and
+# applyExternalInstall (an install this manager did not make). Downloading, unpacking and the layout are the
+# Update region's (Save-UpdateDownload, Save-UpdateAsset, Expand-UpdateAsset, Set-UpdateLayout): no installer
+# is ever run. Only applyExternalInstall writes config.json; layoutTree keeps its lists in
+# runtime\work\layout-cache, the rest is temporary.
+
+$script:UnpackFolderLimit = 4000
+$script:UnpackSampleCount = 20
+$script:UnpackScanLimit = 20000
+
+function Get-UnpackToolHint {
+    # Why an EXE looks like a helper beside the program (uninstaller, updater, …); '' for the program itself.
+    param([string]$Name)
+    $stem = [IO.Path]::GetFileNameWithoutExtension($Name)
+    if ($stem -match '(?i)^unins\d*$|uninst') { return '제거 프로그램' }
+    if ($stem -match '(?i)update') { return '업데이트 도구' }
+    if ($stem -match '(?i)crash|report|helper|elevat|setup|install') { return '도우미 프로그램' }
+    return ''
+}
+
+function Test-UnpackNamedLike {
+    # True when the file name holds the program name (letters and digits only, case-insensitive).
+    param([string]$Name, [string]$Product)
+    $word = ($Product -replace '[^\p{L}\p{Nd}]', '').ToLowerInvariant()
+    $stem = ([IO.Path]::GetFileNameWithoutExtension($Name) -replace '[^\p{L}\p{Nd}]', '').ToLowerInvariant()
+    return $word.Length -gt 0 -and $stem.Contains($word)
+}
+
+function Get-UnpackNames {
+    # The names of the files or folders right below a folder, in name order.
+    param([string]$Path, [switch]$Folders)
+    if ($Folders) { $items = [IO.Directory]::GetDirectories($Path) } else { $items = [IO.Directory]::GetFiles($Path) }
+    $names = [string[]]@($items | ForEach-Object { [IO.Path]::GetFileName($_) })
+    [Array]::Sort($names, [StringComparer]::OrdinalIgnoreCase)
+    return , $names
+}
+
+function Find-UnpackMainExe {
+    # The program's EXE below $Root as a relative path: the shallowest one named like the program that is no
+    # helper, else the only EXE that is no helper; '' when none stands out.
+    param([string]$Root, [string]$Product)
+    $exes = @([IO.Directory]::GetFiles($Root, '*', [IO.SearchOption]::AllDirectories) |
+        Where-Object { $_.EndsWith('.exe', [StringComparison]::OrdinalIgnoreCase) -and (Get-UnpackToolHint $_).Length -eq 0 } |
+        ForEach-Object { Get-UpdateRelative $Root $_ } | Sort-Object { $_.Split('\').Count }, { $_ })
+    foreach ($exe in $exes) { if (Test-UnpackNamedLike $exe $Product) { return $exe } }
+    if ($exes.Count -eq 1) { return $exes[0] }
+    return ''
+}
+
+function Test-UnpackManagerRecord {
+    # The app has a record of an install by this manager (AppStates.HasManagerRecord).
+    param($App)
+    if ((Get-EngineText $App 'LastTransactionId').Length -gt 0) { return $true }
+    $manifest = Get-EngineValue $App 'InstalledManifest' $null
+    if ($null -eq $manifest -or $manifest -is [string]) { return $false }
+    if ($manifest -is [System.Management.Automation.PSCustomObject]) {
+        # An object without Files is a record; with Files, one entry is needed.
+        if ($null -eq $manifest.PSObject.Properties['Files']) { return $true }
+        $manifest = $manifest.Files
+        if ($null -eq $manifest -or $manifest -is [string]) { return $false }
+    }
+    return @(@($manifest) | Where-Object { $null -ne $_ }).Count -gt 0
+}
+
+# ---- layoutTree ----------------------------------------------------------------------------------
+
+function New-UnpackTree {
+    # The folders below $Root as PromoteFolderTree.From reads them, parents before children. Conflicts: the
+    # names in a folder that are already at the top (Set-UpdateLayout refuses to promote those); ConflictsIfUp:
+    # the same once the single top folder is dropped.
+    param([string]$Root, [bool]$For, [bool]$Applied, [bool]$Skipped)
+    $topFiles = Get-UnpackNames $Root
+    $topFolders = Get-UnpackNames $Root -Folders
+    $top = @($topFiles) + @($topFolders)
+    $single = ''
+    $inSingle = @()
+    if ($topFiles.Count -eq 0 -and $topFolders.Count -eq 1) {
+        $single = $topFolders[0]
+        $path = [IO.Path]::Combine($Root, $single)
+        $inSingle = @(Get-UnpackNames $path) + @(Get-UnpackNames $path -Folders)
+    }
+    $folders = New-Object System.Collections.Generic.List[object]
+    $truncated = $false
+    $stack = New-Object System.Collections.Generic.Stack[string]
+    for ($i = $topFolders.Count - 1; $i -ge 0; $i--) { $stack.Push($topFolders[$i]) }
+    while ($stack.Count -gt 0) {
+        if ($folders.Count -ge $script:UnpackFolderLimit) { $truncated = $true; break }
+        $relative = $stack.Pop()
+        $full = Join-UpdatePath $Root $relative
+        $files = Get-UnpackNames $full
+        $subs = Get-UnpackNames $full -Folders
+        $names = @($files) + @($subs)
+        $ifUp = @()
+        if ($single.Length -gt 0 -and $relative.StartsWith($single + '\', [StringComparison]::OrdinalIgnoreCase)) {
+            $ifUp = @($names | Where-Object { $inSingle -contains $_ })
+        }
+        $folders.Add([ordered]@{
+            Path = $relative; Files = [int]$files.Count; Folders = [int]$subs.Count
+            Sample = @($files | Select-Object -First $script:UnpackSampleCount)
+            Conflicts = @($names | Where-Object { $top -contains $_ }); ConflictsIfUp = $ifUp
+        })
+        for ($i = $subs.Count - 1; $i -ge 0; $i--) { $stack.Push($relative + '\' + $subs[$i]) }
+    }
+    return [ordered]@{
+        MoveDirUp = $Applied; MoveDirUpSkipped = $Skipped; ForMoveDirUp = $For; Alternate = [ordered]@{}
+        RootFiles = @($topFiles | Select-Object -First $script:UnpackSampleCount); RootFileCount = [int]$topFiles.Count
+        FileCount = [int]([IO.Directory]::GetFiles($Root, '*', [IO.SearchOption]::AllDirectories).Count)
+        Folders = @($folders.ToArray()); Truncated = $truncated
+    }
+}
+
+function Get-UnpackLayout {
+    # The tree for one MoveDirUp setting: the move-up takes a single top folder's contents, as Set-UpdateLayout does.
+    param([string]$Tree, [bool]$MoveUp)
+    $entries = @(Get-UpdateEntries $Tree)
+    $single = $entries.Count -eq 1 -and [IO.Directory]::Exists($entries[0])
+    $root = $Tree
+    if ($MoveUp -and $single) { $root = $entries[0] }
+    return New-UnpackTree $root $MoveUp ($MoveUp -and $single) ($MoveUp -and -not $single)
+}
+
+$script:EngineActions['layoutTree'] = {
+    param($Request)
+    $app = Get-EngineValue $Request.Data 'App' $null
+    if ($null -eq $app) { Stop-EngineAction -Message '프로그램 설정이 없습니다.' }
+    $config = Read-EngineConfig
+    $settings = Get-EngineSettings $config
+    $name = Get-EngineText $app 'Name'
+    $kind = Get-EngineText $app 'SourceType' 'GitHub'
+    # A PortableApps package is always looked at with the move-up.
+    $portable = Test-UpdateSame $kind 'PortableApps'
+    $moveUp = $portable -or (Test-EngineFlag (Get-EngineValue $app 'MoveDirUp' $false))
+    Write-EngineProgress -Status '폴더 선택: 최신 버전 확인 중' -Detail $name
+    $source = Resolve-EngineSource -App $app -NeedAsset
+    if ($source.AssetError.Length -gt 0) { Stop-EngineAction -Message $source.AssetError }
+    if ($source.Assets.Count -eq 0) { Stop-EngineAction -Message '규칙에 맞는 받을 파일을 찾지 못했습니다.' }
+    # The list is kept per distribution file and the settings that decide how it unpacks.
+    $identity = New-Object System.Text.StringBuilder
+    foreach ($asset in $source.Assets) { [void]$identity.Append($asset.Name + '|' + $asset.Url + '|' + $asset.Size + '|' + $asset.Sha256 + "`n") }
+    foreach ($key in @('InstallMode', 'UseInnounp', 'UseLessmsi', 'ForceExtract', 'InstallerExtract', 'PortablePrepare', 'ChocolateyPayloadPath', 'ArchiveDuplicateChoice')) {
+        [void]$identity.Append($key + '=' + [string](Get-EngineValue $app $key '') + "`n")
+    }
+    $cache = [IO.Path]::Combine([IO.Path]::Combine([IO.Path]::Combine($script:EngineProjectRoot, 'runtime'), 'work'), 'layout-cache')
+    $cacheFile = [IO.Path]::Combine($cache, (Get-UpdateTextHash $identity.ToString()) + '.json')
+    $kept = $null
+    $bytes = [long]0
+    if (-not (Test-EngineFlag (Get-EngineValue $Request.Data 'Refresh' $false)) -and [IO.File]::Exists($cacheFile)) {
+        try { $kept = Read-UpdateJson $cacheFile } catch { $kept = $null }
+    }
+    if ($null -eq $kept) {
+        $work = Get-UpdateWorkFolder ('layout-' + [guid]::NewGuid().ToString('N'))
+        try {
+            $state = @{ Count = 0; Dropped = (New-Object System.Collections.Generic.List[string]); Choices = (New-Object System.Collections.Generic.List[object])
+                Excluded = (New-Object System.Collections.Generic.List[string]); Held = ''; Password = (Get-UpdateArchivePassword $app) }
+            $tree = [IO.Path]::Combine($work, 'tree')
+            $downloads = [IO.Path]::Combine($work, 'download')
+            [void][IO.Directory]::CreateDirectory($downloads)
+            $token = Get-EngineGitHubToken $settings
+            foreach ($asset in $source.Assets) {
+                $fileName = Get-UpdateFileName $asset
+                $file = Save-UpdateAsset -App $app -Asset $asset -Folder $downloads -Token $token -Detail ($name + '  |  ' + $fileName) -Kind 'layoutTransfer'
+                $bytes += (New-Object IO.FileInfo($file)).Length
+                Assert-EngineNotCancelled
+                Write-EngineProgress -Status '폴더 선택: 작업 폴더에 푸는 중' -Detail $fileName
+                Expand-UpdateAsset -App $app -Settings $settings -File $file -Name $fileName -Tree $tree -Work $work -State $state
+                if ($state.Held.Length -gt 0) { Stop-EngineAction -Message $state.Held }
+            }
+            if (@(Get-UpdateEntries $tree).Count -eq 0) { Stop-EngineAction -Message '받은 파일에서 설치할 파일이 나오지 않았습니다.' }
+            Write-EngineProgress -Status '폴더 선택: 폴더 목록 만드는 중' -Detail $name
+            $note = '설치 프로그램은 실행하지 않음'
+            if ($state.Dropped.Count -gt 0) { $note += ' · 설치 파일 내부 항목 제외: ' + ($state.Dropped.ToArray() -join ', ') }
+            $kept = [ordered]@{
+                Version = [string]$source.Version; SourceType = $kind; Assets = @($source.Assets | ForEach-Object { Get-UpdateFileName $_ })
+                Method = 'Extract'; MethodNote = $note; CheckedUtc = [DateTime]::UtcNow.ToString('yyyy-MM-ddTHH:mm:ssZ')
+                Off = (Get-UnpackLayout $tree $false); On = (Get-UnpackLayout $tree $true)
+            }
+            [void][IO.Directory]::CreateDirectory($cache)
+            Write-UpdateJson $cacheFile $kept
+            $kept = Read-UpdateJson $cacheFile
+        }
+        finally { Remove-UpdateItem $work }
+        $fromCache = $false
+    }
+    else { $fromCache = $true }
+    $pick = $kept.Off
+    $other = $kept.On
+    if ($moveUp) { $pick = $kept.On; $other = $kept.Off }
+    foreach ($one in @($pick, $other)) {
+        foreach ($key in @('Version', 'SourceType', 'Assets', 'Method', 'MethodNote', 'CheckedUtc')) { Set-EngineValue $one $key $kept.$key }
+        Set-EngineValue $one 'FromCache' $fromCache
+        Set-EngineValue $one 'DownloadedBytes' $bytes
+    }
+    if (-not $portable) { Set-EngineValue $pick 'Alternate' $other }
+    New-EngineResponse -Message '폴더 목록을 준비했습니다.' -Data ([ordered]@{ Tree = $pick })
+}
+
+# ---- extractionTrial -----------------------------------------------------------------------------
+
+$script:EngineActions['extractionTrial'] = {
+    param($Request)
+    $data = $Request.Data
+    $watch = [System.Diagnostics.Stopwatch]::StartNew()
+    $url = Get-EngineText $data 'Url'
+    if ($url.Length -eq 0) { Stop-EngineAction -Message '시험할 파일의 주소가 없습니다.' }
+    $name = Get-UpdateFileName @{ Name = (Get-EngineText $data 'FileName'); Url = $url }
+    $product = Get-EngineText $data 'ProductName'
+    $settings = Get-EngineSettings (Read-EngineConfig)
+    $trial = [ordered]@{
+        Outcome = 'NotExtractable'; Label = '풀 수 없음'; Detail = ''; File = $name; MainExe = ''; ExpectedFile = ''
+        UseInnounp = $false; UseLessmsi = $false; MoveDirUp = $false; Ms = 0; Notes = @()
+    }
+    $notes = New-Object System.Collections.Generic.List[string]
+    $work = Get-UpdateWorkFolder ('trial-' + [guid]::NewGuid().ToString('N'))
+    try {
+        $file = [IO.Path]::Combine($work, $name)
+        [void](Save-UpdateDownload -Url $url -Path $file -Status '설치 파일 받는 중' -Detail $name)
+        Assert-EngineNotCancelled
+        # The extractors as the editor can save them, in this order; the first that gives files wins.
+        $attempts = New-Object System.Collections.Generic.List[object]
+        $paf = $name.EndsWith('.paf.exe', [StringComparison]::OrdinalIgnoreCase)
+        $extension = [IO.Path]::GetExtension($name).ToLowerInvariant()
+        if ($extension -eq '.msi') { $attempts.Add(@{ Flag = 'UseLessmsi'; Key = 'LessmsiPath'; Default = 'Unpack\lessmsi\lessmsi.exe'; Tool = 'lessmsi' }) }
+        elseif ($extension -eq '.exe' -and -not $paf) { $attempts.Add(@{ Flag = 'UseInnounp'; Key = 'InnounpPath'; Default = ''; Tool = 'innounp' }) }
+        $attempts.Add(@{ Flag = ''; Key = '7ZipPath'; Default = ''; Tool = '7-Zip' })
+        $state = @{ Count = 0; Dropped = (New-Object System.Collections.Generic.List[string]); Choices = (New-Object System.Collections.Generic.List[object])
+            Excluded = (New-Object System.Collections.Generic.List[string]); Held = ''; Password = '' }
+        $tree = ''
+        $used = $null
+        $tried = New-Object System.Collections.Generic.List[string]
+        foreach ($attempt in $attempts) {
+            if ((Find-UpdateTool $settings $attempt.Key $attempt.Default).Length -eq 0) {
+                $notes.Add($attempt.Tool + ' 도구가 없어 시도하지 않았습니다.')
+                continue
+            }
+            Write-EngineProgress -Status ($attempt.Tool + '(으)로 풀어 보는 중') -Detail $name
+            $tried.Add($attempt.Tool)
+            $app = [pscustomobject]@{
+                Name = $product; InstallMode = 'Archive'; InstallerExtract = $true; UseInnounp = ($attempt.Flag -eq 'UseInnounp')
+                UseLessmsi = ($attempt.Flag -eq 'UseLessmsi'); ArchiveDuplicateChoice = (Get-EngineText $data 'ArchiveDuplicateChoice')
+            }
+            $candidate = [IO.Path]::Combine($work, 'tree-' + $attempt.Tool)
+            try { Expand-UpdateAsset -App $app -Settings $settings -File $file -Name $name -Tree $candidate -Work $work -State $state }
+            catch {
+                if (Test-UpdateCancelled $_) { throw }
+                Write-EngineLog ('TRIAL ' + $name + ' ' + $attempt.Tool + ': ' + $_.Exception.Message)
+                $notes.Add($attempt.Tool + '(으)로 풀지 못했습니다.')
+                continue
+            }
+            if ($state.Held.Length -gt 0) { break }
+            if (@(Get-UpdateEntries $candidate).Count -gt 0) { $tree = $candidate; $used = $attempt; break }
+        }
+        if ($state.Held.Length -gt 0) {
+            $trial.Outcome = 'Failed'; $trial.Label = '같은 경로의 파일 선택 필요'; $trial.Detail = $state.Held
+        }
+        elseif ($null -eq $used) {
+            $trial.Detail = '설치 프로그램을 실행하지 않고는 이 파일을 풀 수 없습니다 (' + ($tried.ToArray() -join ' · ') + '(으)로 열리지 않음).'
+            if ($tried.Count -eq 0) { $trial.Detail = '이 파일을 풀어 볼 도구(7-Zip · innounp · lessmsi)가 설정에 없습니다.' }
+        }
+        else {
+            $trial.UseInnounp = $used.Flag -eq 'UseInnounp'
+            $trial.UseLessmsi = $used.Flag -eq 'UseLessmsi'
+            if ($state.Dropped.Count -gt 0) { $notes.Add('설치 파일 내부 항목 제외: ' + ($state.Dropped.ToArray() -join ', ')) }
+            $promote = Get-EngineText $data 'PromoteFolder'
+            $moveUp = Test-EngineFlag (Get-EngineValue $data 'MoveDirUp' $false)
+            $entries = @(Get-UpdateEntries $tree)
+            # Everything in one top folder: the result needs the one-level move-up.
+            if ($promote.Length -eq 0 -and $entries.Count -eq 1 -and [IO.Directory]::Exists($entries[0])) { $moveUp = $true }
+            try {
+                $root = Set-UpdateLayout ([pscustomobject]@{ MoveDirUp = $moveUp; PromoteFolder = $promote }) $tree
+                [void](Remove-UpdateListed $root ((Get-UpdateStrings $data 'DeleteItems') + $state.Excluded.ToArray()))
+                $trial.MoveDirUp = $moveUp -and $root -ne $tree
+                $count = [IO.Directory]::GetFiles($root, '*', [IO.SearchOption]::AllDirectories).Count
+                $main = ''
+                if ($count -gt 0) { $main = Find-UnpackMainExe $root $product }
+                if ($count -eq 0) {
+                    $trial.Outcome = 'Failed'; $trial.Label = '풀린 파일 없음'; $trial.Detail = $used.Tool + '(으)로 풀었지만 남는 파일이 없습니다.'
+                }
+                elseif ($main.Length -gt 0) {
+                    $trial.Outcome = 'MainExe'; $trial.Label = '실행 파일 찾음'; $trial.MainExe = $main; $trial.ExpectedFile = $main
+                    $trial.Detail = $used.Tool + "(으)로 풀어 실행 파일 '" + $main + "'을(를) 찾았습니다 (파일 " + $count + '개).'
+                }
+                else {
+                    $trial.Outcome = 'Extracted'; $trial.Label = '풀림'
+                    $trial.Detail = $used.Tool + '(으)로 풀었습니다 (파일 ' + $count + '개). 프로그램 실행 파일은 직접 확인하세요.'
+                }
+            }
+            catch {
+                if (Test-UpdateCancelled $_) { throw }
+                $trial.Outcome = 'Failed'; $trial.Label = '배치 규칙 실패'; $trial.Detail = $_.Exception.Message
+            }
+        }
+    }
+    finally { Remove-UpdateItem $work }
+    $trial.Notes = @($notes.ToArray())
+    $trial.Ms = [int]$watch.ElapsedMilliseconds
+    Write-EngineLog ('TRIAL ' + $name + ': ' + $trial.Outcome + ' ' + $trial.MainExe)
+    New-EngineResponse -Message $trial.Label -Data ([ordered]@{ ExtractTrial = $trial })
+}
+
+# ---- recognizeInstall and applyExternalInstall ---------------------------------------------------
+
+function Read-UnpackExe {
+    # One EXE's version resource (never run): the fields RecognizeScan reads.
+    param([string]$Root, [string]$Path, [string]$Product)
+    $relative = Get-UpdateRelative $Root $Path
+    $hint = Get-UnpackToolHint $Path
+    $kind = 'Program'
+    if ($hint.Length -gt 0) { $kind = 'Tool' }
+    elseif (Test-UnpackNamedLike $Path $Product) { $hint = '프로그램 이름과 같은 파일' }
+    $item = [ordered]@{
+        RelativePath = $relative; FileDescription = ''; ProductName = ''; FileVersion = ''; ProductVersion = ''; Version = ''; Field = ''
+        Readable = $false; Error = ''; Kind = $kind; Hint = $hint; Length = [long]0
+    }
+    try {
+        $item.Length = [long](New-Object IO.FileInfo($Path)).Length
+        $info = [System.Diagnostics.FileVersionInfo]::GetVersionInfo($Path)
+        $item.FileDescription = ([string]$info.FileDescription).Trim()
+        $item.ProductName = ([string]$info.ProductName).Trim()
+        $item.FileVersion = ([string]$info.FileVersion).Trim()
+        $item.ProductVersion = ([string]$info.ProductVersion).Trim()
+        $item.Readable = $true
+    }
+    catch { $item.Error = $_.Exception.Message }
+    # The version as Get-UpdateExeVersion reads it: FileVersion first, then ProductVersion.
+    foreach ($field in @('FileVersion', 'ProductVersion')) {
+        $text = $item[$field] -replace '\s*,\s*', '.'
+        if ($item.Version.Length -eq 0 -and $text -match '^\d') { $item.Version = $text; $item.Field = $field }
+    }
+    return $item
+}
+
+$script:EngineActions['recognizeInstall'] = {
+    param($Request)
+    $app = Get-EngineValue $Request.Data 'App' $null
+    $setting = Get-EngineText $app 'InstallPath'
+    if ($setting.Length -eq 0) { Stop-EngineAction -Message '설치 경로가 비어 있습니다.' }
+    Write-EngineProgress -Status '기존 폴더 읽는 중 (실행 파일의 버전 정보만 읽음 · 실행 · 변경 · 다운로드 없음)'
+    $root = Resolve-EnginePath ([Environment]::ExpandEnvironmentVariables($setting))
+    $product = Get-EngineText $app 'Name'
+    $candidates = New-Object System.Collections.Generic.List[object]
+    $unreadable = New-Object System.Collections.Generic.List[string]
+    $scan = [ordered]@{
+        Root = $root; FolderState = ''; FileCount = 0; Truncated = $false; Unreadable = @(); Candidates = @()
+        CurrentVersion = (Get-EngineText $app 'CurrentVersion'); ManagerRecord = (Test-UnpackManagerRecord $app)
+    }
+    if (-not [IO.Directory]::Exists($root)) { $scan.FolderState = 'Missing' }
+    else {
+        $queue = New-Object System.Collections.Generic.Queue[string]
+        $queue.Enqueue($root)
+        $count = 0
+        while ($queue.Count -gt 0 -and -not $scan.Truncated) {
+            $folder = $queue.Dequeue()
+            try {
+                $files = [IO.Directory]::GetFiles($folder)
+                $subs = [IO.Directory]::GetDirectories($folder)
+            }
+            catch {
+                if ($folder -eq $root) { $scan.FolderState = 'Unreadable' } else { $unreadable.Add((Get-UpdateRelative $root $folder)) }
+                continue
+            }
+            [Array]::Sort($files, [StringComparer]::OrdinalIgnoreCase)
+            [Array]::Sort($subs, [StringComparer]::OrdinalIgnoreCase)
+            foreach ($file in $files) {
+                if (++$count -gt $script:UnpackScanLimit) { $scan.Truncated = $true; $count--; break }
+                if (($count % 500) -eq 0) { Assert-EngineNotCancelled }
+                if ($file.EndsWith('.exe', [StringComparison]::OrdinalIgnoreCase)) { $candidates.Add((Read-UnpackExe $root $file $product)) }
+            }
+            foreach ($sub in $subs) { $queue.Enqueue($sub) }
+        }
+        $scan.FileCount = [int]$count
+        if ($scan.FolderState.Length -eq 0 -and $count -eq 0) { $scan.FolderState = 'Empty' }
+    }
+    $scan.Unreadable = @($unreadable.ToArray())
+    $scan.Candidates = @($candidates.ToArray())
+    New-EngineResponse -Message ('실행 파일 ' + $candidates.Count + '개를 찾았습니다.') -Data $scan
+}
+
+$script:EngineActions['applyExternalInstall'] = {
+    param($Request)
+    Invoke-EngineLocked {
+        $data = $Request.Data
+        $config = Read-EngineConfig
+        $apps = Get-EngineList $config 'Apps'
+        $index = -1
+        [void][int]::TryParse([string](Get-EngineValue $data 'Index' ''), [ref]$index)
+        $expectedId = Get-EngineText $data 'ExpectedId'
+        if ($index -lt 0 -or $index -ge $apps.Count -or $apps[$index] -isnot [System.Management.Automation.PSCustomObject] -or
+            -not (Test-UpdateSame (Get-EngineText $apps[$index] 'Name') (Get-EngineText $data 'ExpectedName')) -or
+            ($expectedId.Length -gt 0 -and -not (Test-UpdateSame (Get-EngineText $apps[$index] 'Id') $expectedId))) {
+            Stop-EngineAction -Message '기록할 프로그램이 바뀌었습니다. 목록을 새로고침한 뒤 다시 시도해주세요.'
+        }
+        $app = $apps[$index]
+        if (Test-UnpackManagerRecord $app) {
+            Stop-EngineAction -Message '이 프로그램은 이 관리자가 설치한 기록이 있어 기존 폴더 인식으로 바꾸지 않습니다(설치 기록과 파일은 그대로).'
+        }
+        $version = Get-EngineText $data 'Version'
+        if ($version.Length -eq 0 -or $version.Length -gt 64) { Stop-EngineAction -Message '버전은 1~64자로 입력하세요.' }
+        $source = Get-EngineText $data 'Source'
+        if (@('Exe', 'Manual') -cnotcontains $source) { Stop-EngineAction -Message ('알 수 없는 버전 근거입니다: ' + $source) }
+        $field = ''
+        if ($source -eq 'Exe') { $field = Get-EngineText $data 'Field' }
+        $record = [ordered]@{
+            Source = $source; ExePath = (Get-EngineText $data 'ExePath'); Field = $field; Version = $version
+            Utc = [DateTime]::UtcNow.ToString('yyyy-MM-ddTHH:mm:ssZ')
+        }
+        Set-EngineValue $app 'ExternalInstall' $record
+        Set-EngineValue $app 'CurrentVersion' $version
+        Write-EngineConfig $config
+        New-EngineResponse -Message '기존 프로그램 인식을 기록했습니다.' -Data ([ordered]@{ ExternalInstall = $record })
+    }
+}
+
 # endregion
 
 # region Search
+# Finding a program in the outside sources and turning a hit into a draft entry; all read-only, nothing
+# is saved. searchPrograms asks the seven sources at once (one runspace each) and reports each source as
+# it ends (Kind "searchProvider"); searchProvider asks one. A source that refuses automatic lookup
+# (HTTP 403/406) is reported as such and never worked around. prepareCandidate reads the chosen hit's
+# source again and builds the draft; getGitHubReleaseAssets, sourceForgeAutoConfig, chocolateyAnalyze
+# and aggregatorAutoConfig fill the editor from one source. WinGet is read from the microsoft/winget-pkgs
+# repository and Scoop from its bucket repositories, as the checks read them.
+
+$script:SearchProviderNames = @('GitHub', 'WinGet', 'Scoop', 'PortableApps', 'SourceForge', 'FileHorse', 'Chocolatey')
+$script:SearchScoopBuckets = [ordered]@{ main = 'ScoopInstaller/Main'; extras = 'ScoopInstaller/Extras'; versions = 'ScoopInstaller/Versions' }
+$script:SearchVersionPattern = '(?<version>\d+(?:\.\d+)+)'
+
+function Test-SearchRefusal {
+    param([string]$Message)
+    return [regex]::IsMatch([string]$Message, 'HTTP 40[36]\b')
+}
+
+function Get-SearchErrorText {
+    param($ErrorRecord)
+    $exception = $ErrorRecord.Exception
+    while ($exception -is [System.Management.Automation.MethodInvocationException] -and $null -ne $exception.InnerException) {
+        $exception = $exception.InnerException
+    }
+    return [string]$exception.Message
+}
+
+function ConvertTo-SearchKey {
+    param([string]$Text)
+    return ([string]$Text).ToLowerInvariant() -replace '[^\p{L}\p{Nd}]', ''
+}
+
+function Get-SearchMatch {
+    # How well a hit's name matches the query: 0 정확, 1 높음, 2 보통, 3 관련 (found only in its description);
+    # $null when the query's words are not in it at all.
+    param([string]$Query, [string]$Name, [string]$Id = '', [string]$Text = '')
+    $key = ConvertTo-SearchKey $Query
+    if ($key.Length -eq 0) { return $null }
+    $nameKey = ConvertTo-SearchKey $Name
+    $tailKey = ConvertTo-SearchKey (([string]$Id).Split('/')[-1])
+    $words = @(([string]$Query).ToLowerInvariant().Split(' ', [System.StringSplitOptions]::RemoveEmptyEntries))
+    $inName = ([string]$Name + ' ' + [string]$Id).ToLowerInvariant()
+    $inAll = $inName + ' ' + ([string]$Text).ToLowerInvariant()
+    if ($key -eq $nameKey -or $key -eq $tailKey) { return @{ Score = 0; Label = '정확' } }
+    if (($nameKey.Length -gt 0 -and $nameKey.StartsWith($key)) -or ($tailKey.Length -gt 0 -and $tailKey.StartsWith($key))) { return @{ Score = 1; Label = '높음' } }
+    if (@($words | Where-Object { -not $inName.Contains($_) }).Count -eq 0 -or $nameKey.Contains($key)) { return @{ Score = 2; Label = '보통' } }
+    if (@($words | Where-Object { -not $inAll.Contains($_) }).Count -eq 0) { return @{ Score = 3; Label = '관련' } }
+    return $null
+}
+
+function New-SearchRow {
+    # One search row (engine-sources.md §3.3); $Extra holds what prepareCandidate needs again.
+    param([string]$Provider, [string]$Query, [string]$Name, [string]$Id, [string]$Version = '', [string]$SourceUrl = '',
+        [string]$Text = '', [int]$Penalty = 0, [int]$Confidence = 1, $Extra = $null, [string]$MatchName = $Name)
+    $match = Get-SearchMatch -Query $Query -Name $MatchName -Id $Id -Text $Text
+    if ($null -eq $match) { return $null }
+    $row = [ordered]@{
+        Provider = $Provider; Name = $Name; Id = $Id; Version = $Version; MatchLabel = $match.Label; SourceUrl = $SourceUrl
+        VariantLabel = ''; VariantChild = $false; Score = [int]($match.Score * 10 + $Penalty); MatchScore = [int]$match.Score
+        SourceConfidence = $Confidence; ProviderRank = 0
+    }
+    if ($null -ne $Extra) { foreach ($key in @($Extra.Keys)) { $row[$key] = $Extra[$key] } }
+    return $row
+}
+
+function Get-SearchFileKind {
+    # What a download file is, from its name: Kind/KindLabel, Architecture, and why it is not usable (Blockers).
+    param([string]$Name)
+    $lower = ([string]$Name).ToLowerInvariant()
+    $kind = 'Other'; $label = '기타 파일'; $blockers = @()
+    if ($lower -match '\.(sha\d*|md5|sig|asc|sum|txt)$' -or $lower -match 'checksum') { $kind = 'Checksum'; $label = '체크섬·서명'; $blockers += '체크섬·서명 파일' }
+    elseif ($lower -match '(^|[-_.])(src|source)([-_.]|$)') { $kind = 'Source'; $label = '소스 코드'; $blockers += '소스 코드' }
+    elseif ($lower -match '\.(tar\.gz|tgz|tar\.xz|tar\.bz2|deb|rpm|dmg|pkg|appimage)$' -or $lower -match '(linux|macos|osx|darwin|[-_.]mac[-_.])') { $kind = 'OtherOs'; $label = '다른 운영체제용'; $blockers += '다른 운영체제용 파일' }
+    elseif ($lower.EndsWith('.paf.exe')) { $kind = 'Paf'; $label = 'PortableApps 설치 파일' }
+    elseif ($lower.EndsWith('.msi')) { $kind = 'Msi'; $label = 'MSI 설치 파일' }
+    elseif ($lower.EndsWith('.exe')) {
+        if ($lower -match '(setup|install)') { $kind = 'Installer'; $label = '설치 프로그램' }
+        elseif ($lower -match 'portable') { $kind = 'Portable'; $label = '휴대용 실행 파일' }
+        else { $kind = 'Exe'; $label = '실행 파일' }
+    }
+    elseif ($lower -match '\.(zip|7z|rar)$') {
+        if ($lower -match '(setup|install)') { $kind = 'Archive'; $label = '압축 파일(설치 프로그램 포함)' }
+        elseif ($lower -match 'portable') { $kind = 'Portable'; $label = '휴대용 압축 파일' }
+        else { $kind = 'Archive'; $label = '압축 파일' }
+    }
+    else { $blockers += '프로그램 파일이 아님' }
+    $architecture = ''
+    if ($lower -match '(arm64|aarch64)') { $architecture = 'arm64' }
+    elseif ($lower -match '(x64|x86_64|win64|amd64|64[-_ ]?bit)') { $architecture = 'x64' }
+    elseif ($lower -match '(x86|win32|i[36]86|32[-_ ]?bit)') { $architecture = 'x86' }
+    elseif ($lower -match '(?<![a-z])arm(?![a-z])') { $architecture = 'arm' }
+    $scores = @{ Portable = 50; Archive = 40; Exe = 30; Installer = 20; Msi = 15; Paf = 10 }
+    $score = 0
+    if ($scores.ContainsKey($kind)) { $score = $scores[$kind] }
+    switch ($architecture) { 'x64' { $score += 5 } '' { $score += 3 } 'x86' { $score += 1 } default { $score -= 5 } }
+    return [ordered]@{
+        Kind = $kind; KindLabel = $label; Architecture = $architecture; Blockers = @($blockers); Score = $score
+        Usable = ($blockers.Count -eq 0); Installer = (@('Installer', 'Msi', 'Paf') -contains $kind)
+        PreRelease = (Test-EnginePreRelease $Name)
+    }
+}
+
+function Get-SearchKindReasons {
+    param($Kind)
+    $reasons = @($Kind.KindLabel)
+    if ($Kind.Architecture) { $reasons += $Kind.Architecture }
+    return $reasons
+}
+
+function ConvertTo-SearchVersionRule {
+    # A regex for the whole text with its version generalised: "QuickView-2.5.0-win64.zip" gives
+    # ^QuickView-(?<version>\d+(?:\.\d+)+)-win64\.zip$. Without the version in it the text stays literal.
+    param([string]$Text, [string]$Version)
+    $escaped = [regex]::Escape([string]$Text)
+    if ($Version) {
+        $at = ([string]$Text).IndexOf($Version)
+        if ($at -ge 0) {
+            $pattern = $script:SearchVersionPattern
+            if ($Version -notmatch '\.') { $pattern = '(?<version>\d+)' }
+            $escaped = [regex]::Escape($Text.Substring(0, $at)) + $pattern + [regex]::Escape($Text.Substring($at + $Version.Length))
+        }
+    }
+    return '^' + $escaped + '$'
+}
+
+function Get-SearchDraftInstallPath {
+    # DefaultAppDir (relative stays relative) joined with a folder name made from the program name.
+    param([string]$Name)
+    $folder = -join @(([string]$Name).Trim().ToCharArray() | ForEach-Object { if ([int]$_ -lt 32 -or '<>:"/\|?*'.IndexOf($_) -ge 0) { '_' } else { $_ } })
+    $folder = $folder.TrimEnd('.', ' ')
+    $base = 'Apps'
+    try { $base = ([string](Get-EngineValue (Get-EngineValue (Read-EngineConfig) 'Settings') 'DefaultAppDir' 'Apps')).Trim() } catch { }
+    if ($base.Length -eq 0 -or $folder.Length -eq 0) { return '' }
+    return $base.TrimEnd('\', '/') + '\' + $folder
+}
+
+function Find-SearchGitHub {
+    param([string]$Query)
+    $uri = 'https://api.github.com/search/repositories?q=' + [Uri]::EscapeDataString($Query + ' in:name,description') + '&per_page=10'
+    $found = Invoke-EngineSourceJson -Url $uri -What 'GitHub 저장소 검색'
+    $rows = @()
+    foreach ($item in @($found.items)) {
+        $penalty = 0
+        if ($item.fork -eq $true) { $penalty += 3 }
+        if ($item.archived -eq $true) { $penalty += 3 }
+        $row = New-SearchRow -Provider 'GitHub' -Query $Query -Name ([string]$item.name) -Id ([string]$item.full_name) `
+            -SourceUrl ([string]$item.html_url) -Text ([string]$item.description) -Penalty $penalty -Confidence 0 `
+            -Extra ([ordered]@{ Repo = [string]$item.full_name; Description = [string]$item.description; Stars = [int]$item.stargazers_count })
+        if ($null -ne $row) { $rows += $row }
+    }
+    return @{ Rows = $rows; Notes = @() }
+}
+
+function Get-SearchWinGetPackages {
+    # Every package of microsoft/winget-pkgs from its tree: Id, Folder (manifests/…/{Id parts}) and its
+    # version folders.
+    $tree = Invoke-EngineSourceJson -Url 'https://api.github.com/repos/microsoft/winget-pkgs/git/trees/master?recursive=1' -What 'WinGet 저장소(microsoft/winget-pkgs)'
+    $packages = @{ '' = @{ Truncated = ($tree.truncated -eq $true) } }
+    foreach ($item in @($tree.tree)) {
+        $found = [regex]::Match([string]$item.path, '^(?<folder>manifests/[^/]+/.+)/(?<version>[^/]+)/(?<id>[^/]+)\.yaml$')
+        if ($item.type -ne 'blob' -or -not $found.Success -or $found.Groups['id'].Value -match '\.(installer|locale\..+)$') { continue }
+        $id = $found.Groups['id'].Value
+        if (-not $packages.ContainsKey($id)) { $packages[$id] = @{ Id = $id; Folder = $found.Groups['folder'].Value; Versions = @() } }
+        $packages[$id].Versions += $found.Groups['version'].Value
+    }
+    return $packages
+}
+
+function Get-SearchWinGetLatest {
+    param($Package)
+    $latest = ''
+    foreach ($version in $Package.Versions) { if ($latest -eq '' -or (Compare-EngineVersion $version $latest) -gt 0) { $latest = $version } }
+    return $latest
+}
+
+function Find-SearchWinGet {
+    param([string]$Query)
+    $packages = Get-SearchWinGetPackages
+    $words = @($Query.ToLowerInvariant().Split(' ', [System.StringSplitOptions]::RemoveEmptyEntries))
+    $hits = @($packages.Values | Where-Object { $id = ([string]$_.Id).ToLowerInvariant(); $id -and @($words | Where-Object { -not $id.Contains($_) }).Count -eq 0 } | Sort-Object { $_.Id } | Select-Object -First 8)
+    $rows = @(); $notes = @(); $refusals = @()
+    if ($packages[''].Truncated) { $notes += 'WinGet: 저장소 목록이 잘려 일부 패키지는 찾지 못했을 수 있습니다.' }
+    foreach ($package in $hits) {
+        $version = Get-SearchWinGetLatest $package
+        $base = 'https://raw.githubusercontent.com/microsoft/winget-pkgs/master/' + $package.Folder + '/' + $version + '/' + $package.Id
+        try { $locale = (Read-EngineWinGetManifest ([string](Invoke-EngineSourceRequest -Url ($base + '.locale.en-US.yaml') -What ('WinGet ' + $package.Id + ' 정보')).Text)).Root }
+        catch {
+            $message = Get-SearchErrorText $_
+            if (Test-SearchRefusal $message) { $refusals += $message } else { $notes += ('WinGet: ' + $message) }
+            continue
+        }
+        $name = [string]$locale['PackageName']
+        if ($name.Length -eq 0) { $name = $package.Id }
+        $penalty = 0
+        if (Test-EnginePreRelease $version) { $penalty += 2 }
+        $row = New-SearchRow -Provider 'WinGet' -Query $Query -Name $name -Id $package.Id -Version $version `
+            -SourceUrl ('https://github.com/microsoft/winget-pkgs/tree/master/' + $package.Folder) -Text ([string]$locale['ShortDescription']) `
+            -Penalty $penalty -Confidence 0 -Extra ([ordered]@{
+                WinGetPackageId = $package.Id; Publisher = [string]$locale['Publisher']; ManifestPath = ($package.Folder + '/' + $version)
+                Description = [string]$locale['ShortDescription'] })
+        if ($null -ne $row) { $rows += $row }
+    }
+    if ($rows.Count -eq 0 -and $refusals.Count -gt 0) { throw $refusals[0] }
+    foreach ($message in $refusals) { $notes += ('WinGet: ' + $message) }
+    # Related packages (AlphaSoft.QuickView.Beta next to AlphaSoft.QuickView) go under their main package.
+    $ordered = @()
+    foreach ($row in @($rows | Sort-Object { $_.Score }, { $_.Id })) {
+        if (@($rows | Where-Object { $row.Id.StartsWith($_.Id + '.', [System.StringComparison]::OrdinalIgnoreCase) }).Count -gt 0) { continue }
+        $children = @($rows | Where-Object { $_.Id.StartsWith($row.Id + '.', [System.StringComparison]::OrdinalIgnoreCase) })
+        if ($children.Count -gt 0) { $row.VariantLabel = '정식' }
+        $ordered += $row
+        foreach ($child in $children) {
+            $child.VariantLabel = $child.Id.Substring($row.Id.Length + 1)
+            $child.VariantChild = $true
+            $ordered += $child
+        }
+    }
+    return @{ Rows = $ordered; Notes = $notes }
+}
+
+function Find-SearchScoop {
+    param([string]$Query)
+    $words = @($Query.ToLowerInvariant().Split(' ', [System.StringSplitOptions]::RemoveEmptyEntries))
+    $rows = @(); $notes = @(); $refusals = @()
+    foreach ($bucket in @($script:SearchScoopBuckets.Keys)) {
+        $repo = $script:SearchScoopBuckets[$bucket]
+        try { $tree = Invoke-EngineSourceJson -Url ('https://api.github.com/repos/' + $repo + '/git/trees/master?recursive=1') -What ('Scoop ' + $bucket + ' Bucket') }
+        catch {
+            $message = Get-SearchErrorText $_
+            if (Test-SearchRefusal $message) { $refusals += $message } else { $notes += ('Scoop: ' + $message) }
+            continue
+        }
+        foreach ($item in @($tree.tree)) {
+            $found = [regex]::Match([string]$item.path, '^bucket/(?<m>[^/]+)\.json$')
+            if (-not $found.Success) { continue }
+            $manifest = $found.Groups['m'].Value
+            if (@($words | Where-Object { -not $manifest.ToLowerInvariant().Contains($_) }).Count -gt 0) { continue }
+            try { $json = Invoke-EngineSourceJson -Url ('https://raw.githubusercontent.com/' + $repo + '/master/bucket/' + [Uri]::EscapeDataString($manifest) + '.json') -What ('Scoop ' + $bucket + '/' + $manifest + ' manifest') }
+            catch {
+                $message = Get-SearchErrorText $_
+                if (Test-SearchRefusal $message) { $refusals += $message } else { $notes += ('Scoop: ' + $message) }
+                continue
+            }
+            $penalty = 0
+            if ($bucket -eq 'versions' -or (Test-EnginePreRelease ([string]$json.version))) { $penalty += 2 }
+            $row = New-SearchRow -Provider 'Scoop' -Query $Query -Name $manifest -Id ($bucket + '/' + $manifest) -Version ([string]$json.version) `
+                -SourceUrl ('https://github.com/' + $repo + '/blob/master/bucket/' + [Uri]::EscapeDataString($manifest) + '.json') -Text ([string]$json.description) `
+                -Penalty $penalty -Confidence 0 -Extra ([ordered]@{ ScoopBucket = $bucket; ScoopBucketRepo = $repo; ScoopManifest = $manifest; Description = [string]$json.description; Homepage = [string]$json.homepage })
+            if ($null -ne $row) { $rows += $row }
+        }
+    }
+    if ($rows.Count -eq 0 -and $refusals.Count -gt 0) { throw $refusals[0] }
+    foreach ($message in $refusals) { $notes += ('Scoop: ' + $message) }
+    return @{ Rows = $rows; Notes = $notes }
+}
+
+function Get-SearchPortableAppsFolder {
+    # The packages of one PortableApps folder: the newest regular and online-installer .paf.exe
+    # ({Prefix}_{version}.paf.exe, {Prefix}_{version}_online.paf.exe); development builds are left out.
+    param([string]$Folder)
+    $url = 'https://sourceforge.net/projects/portableapps/files/' + (ConvertTo-EngineUrlPath $Folder) + '/'
+    $listing = Get-EngineSourceForgeRows (Invoke-EngineSourceRequest -Url $url -What ('PortableApps ' + $Folder + ' 폴더')).Text
+    $info = [ordered]@{ Prefix = ''; FileName = ''; Version = ''; OnlineFileName = ''; OnlineVersion = ''; OnlineOnly = $false; OnlineNewer = $false }
+    foreach ($file in @($listing | Where-Object { -not $_.Folder })) {
+        $found = [regex]::Match($file.Name, '(?i)^(?<prefix>[^_]+)_(?<version>\d+(?:\.\d+)*)(?<tail>(?:_[a-z0-9]+)*)\.paf\.exe$')
+        if (-not $found.Success) { continue }
+        $tail = $found.Groups['tail'].Value
+        $version = $found.Groups['version'].Value
+        if ($tail -ieq '_online') {
+            if ($info.OnlineVersion -eq '' -or (Compare-EngineVersion $version $info.OnlineVersion) -gt 0) { $info.OnlineVersion = $version; $info.OnlineFileName = $file.Name; $info.Prefix = $found.Groups['prefix'].Value }
+        }
+        elseif (-not (Test-EnginePreRelease $tail.Replace('_', ' '))) {
+            if ($info.Version -eq '' -or (Compare-EngineVersion $version $info.Version) -gt 0) { $info.Version = $version; $info.FileName = $file.Name; $info.Prefix = $found.Groups['prefix'].Value }
+        }
+    }
+    $info.OnlineOnly = ($info.FileName -eq '' -and $info.OnlineFileName -ne '')
+    $info.OnlineNewer = ($info.FileName -ne '' -and $info.OnlineFileName -ne '' -and (Compare-EngineVersion $info.OnlineVersion $info.Version) -gt 0)
+    return $info
+}
+
+function Find-SearchPortableApps {
+    param([string]$Query)
+    $listing = Get-EngineSourceForgeRows (Invoke-EngineSourceRequest -Url 'https://sourceforge.net/projects/portableapps/files/' -What 'PortableApps 목록').Text
+    $rows = @(); $notes = @(); $refusals = @()
+    $candidates = @()
+    foreach ($folder in @($listing | Where-Object { $_.Folder })) {
+        $match = Get-SearchMatch -Query $Query -Name ($folder.Name -replace '(?i)\s*portable$', '') -Id $folder.Name
+        if ($null -ne $match) { $candidates += @{ Folder = $folder.Name; Score = $match.Score } }
+    }
+    foreach ($candidate in @($candidates | Sort-Object { $_.Score } | Select-Object -First 5)) {
+        try { $info = Get-SearchPortableAppsFolder $candidate.Folder }
+        catch {
+            $message = Get-SearchErrorText $_
+            if (Test-SearchRefusal $message) { $refusals += $message } else { $notes += ('PortableApps: ' + $message) }
+            continue
+        }
+        if ($info.Prefix -eq '') { continue }
+        $version = $info.Version
+        $penalty = 0
+        if ($info.OnlineOnly) { $version = $info.OnlineVersion; $penalty = 3 }
+        $row = New-SearchRow -Provider 'PortableApps' -Query $Query -Name $candidate.Folder -MatchName ($candidate.Folder -replace '(?i)\s*portable$', '') -Id $candidate.Folder -Version $version `
+            -SourceUrl ('https://sourceforge.net/projects/portableapps/files/' + (ConvertTo-EngineUrlPath $candidate.Folder) + '/') -Penalty $penalty `
+            -Extra ([ordered]@{ PortableAppsFolder = $candidate.Folder; PortableAppsFilePrefix = $info.Prefix })
+        if ($null -ne $row) { $rows += $row }
+    }
+    if ($rows.Count -eq 0 -and $refusals.Count -gt 0) { throw $refusals[0] }
+    foreach ($message in $refusals) { $notes += ('PortableApps: ' + $message) }
+    return @{ Rows = $rows; Notes = $notes }
+}
+
+function Find-SearchSourceForge {
+    param([string]$Query)
+    $html = (Invoke-EngineSourceRequest -Url ('https://sourceforge.net/directory/?q=' + [Uri]::EscapeDataString($Query)) -What 'SourceForge 검색').Text
+    $rows = @()
+    foreach ($found in [regex]::Matches($html, '(?is)<li\s+class="result"\s+data-project="(?<id>[^"]+)"[^>]*>(?<card>.*?)</li>')) {
+        $card = $found.Groups['card'].Value
+        $id = $found.Groups['id'].Value
+        if ($id -eq 'portableapps') { continue }
+        $name = ConvertTo-EnginePageText ([regex]::Match($card, '(?is)<h2[^>]*>(?<t>.*?)</h2>').Groups['t'].Value)
+        $summary = ConvertTo-EnginePageText ([regex]::Match($card, '(?is)class="result-heading-summary"[^>]*>(?<t>.*?)</p>').Groups['t'].Value)
+        $weekly = [regex]::Match($card, '(?i)(?<n>[\d,]+)\s+weekly downloads').Groups['n'].Value -replace ',', ''
+        $updated = [regex]::Match($card, '(?i)<time\s+datetime="(?<d>[^"]+)"').Groups['d'].Value
+        $mirror = [regex]::IsMatch($card, '(?i)class="mirror"')
+        $downloads = 0
+        [void][int]::TryParse($weekly, [ref]$downloads)
+        $penalty = 0
+        if ($mirror) { $penalty += 3 }
+        if ($name.Length -eq 0) { $name = $id }
+        $row = New-SearchRow -Provider 'SourceForge' -Query $Query -Name $name -Id $id -SourceUrl ('https://sourceforge.net/projects/' + $id + '/') `
+            -Text $summary -Penalty $penalty -Extra ([ordered]@{ SourceForgeProject = $id; Summary = $summary; LastUpdate = $updated; WeeklyDownloads = [int]$downloads; Mirror = [bool]$mirror })
+        if ($null -ne $row) { $rows += $row }
+    }
+    return @{ Rows = $rows; Notes = @() }
+}
+
+function Find-SearchFileHorse {
+    param([string]$Query)
+    $html = (Invoke-EngineSourceRequest -Url ('https://www.filehorse.com/search?q=' + [Uri]::EscapeDataString($Query)) -What 'FileHorse 검색').Text
+    $rows = @()
+    foreach ($found in [regex]::Matches($html, '(?is)<div\s+class="search-result"[^>]*>(?<card>.*?)</div>')) {
+        $card = $found.Groups['card'].Value
+        $link = [regex]::Match($card, '(?is)<a[^>]*href="(?<u>[^"]+)"[^>]*>(?<t>.*?)</a>')
+        if (-not $link.Success) { continue }
+        $url = (New-Object Uri(([Uri]'https://www.filehorse.com/'), [System.Net.WebUtility]::HtmlDecode($link.Groups['u'].Value))).AbsoluteUri
+        $slug = [regex]::Match($url, '/download-(?<s>[^/]+)').Groups['s'].Value
+        $version = ConvertTo-EnginePageText ([regex]::Match($card, '(?is)class="version"[^>]*>(?<v>.*?)<').Groups['v'].Value)
+        $summary = ConvertTo-EnginePageText ([regex]::Match($card, '(?is)<p[^>]*>(?<t>.*?)</p>').Groups['t'].Value)
+        $row = New-SearchRow -Provider 'FileHorse' -Query $Query -Name (ConvertTo-EnginePageText $link.Groups['t'].Value) -Id $slug -Version $version `
+            -SourceUrl $url -Text $summary -Confidence 2 -Extra ([ordered]@{ FileHorsePageUrl = $url; Description = $summary })
+        if ($null -ne $row) { $rows += $row }
+    }
+    return @{ Rows = $rows; Notes = @() }
+}
+
+function Get-SearchChocolateyEntries {
+    # The Atom entries of a Chocolatey OData answer as Id, Version, Title, Summary, DownloadCount, flags.
+    param([string]$Xml)
+    $document = New-Object System.Xml.XmlDocument
+    $document.LoadXml($Xml)
+    $entries = @()
+    foreach ($entry in @($document.SelectNodes("//*[local-name()='entry']"))) {
+        $value = { param($name) $node = $entry.SelectSingleNode(".//*[local-name()='properties']/*[local-name()='" + $name + "']"); if ($null -eq $node) { '' } else { $node.InnerText } }
+        $count = 0
+        [void][int]::TryParse((& $value 'DownloadCount'), [ref]$count)
+        $entries += [ordered]@{
+            Id = (& $value 'Id'); Version = (& $value 'Version'); Title = (& $value 'Title'); Summary = (& $value 'Summary')
+            DownloadCount = $count; IsLatest = ((& $value 'IsLatestVersion') -eq 'true'); IsPrerelease = ((& $value 'IsPrerelease') -eq 'true')
+        }
+    }
+    return , $entries
+}
+
+function Find-SearchChocolatey {
+    param([string]$Query)
+    $term = [Uri]::EscapeDataString("'" + $Query.Replace("'", "''") + "'")
+    $uri = 'https://community.chocolatey.org/api/v2/Search()?searchTerm=' + $term + "&targetFramework=''&includePrerelease=false&`$top=10"
+    $rows = @()
+    foreach ($entry in (Get-SearchChocolateyEntries (Invoke-EngineSourceRequest -Url $uri -What 'Chocolatey 검색').Text)) {
+        $name = $entry.Title
+        if ($name.Length -eq 0) { $name = $entry.Id }
+        $row = New-SearchRow -Provider 'Chocolatey' -Query $Query -Name $name -Id $entry.Id -Version $entry.Version `
+            -SourceUrl ('https://community.chocolatey.org/packages/' + $entry.Id) -Text $entry.Summary `
+            -Extra ([ordered]@{ ChocolateyPackageId = $entry.Id; Description = $entry.Summary; DownloadCount = [int]$entry.DownloadCount })
+        if ($null -ne $row) { $rows += $row }
+    }
+    return @{ Rows = $rows; Notes = @() }
+}
+
+function Invoke-SearchProvider {
+    # One source's answer: Provider, Rows (best first, ranked), Ok, Refused, Note, Warnings. Never throws.
+    param([string]$Provider, [string]$Query)
+    $result = [ordered]@{ Provider = $Provider; Rows = @(); Ok = $true; Refused = $false; Note = ''; Warnings = @() }
+    try {
+        switch ($Provider) {
+            'GitHub' { $found = Find-SearchGitHub -Query $Query }
+            'WinGet' { $found = Find-SearchWinGet -Query $Query }
+            'Scoop' { $found = Find-SearchScoop -Query $Query }
+            'PortableApps' { $found = Find-SearchPortableApps -Query $Query }
+            'SourceForge' { $found = Find-SearchSourceForge -Query $Query }
+            'FileHorse' { $found = Find-SearchFileHorse -Query $Query }
+            'Chocolatey' { $found = Find-SearchChocolatey -Query $Query }
+            default { throw ('알 수 없는 검색 출처입니다: ' + $Provider) }
+        }
+        $rows = @($found.Rows)
+        if ($Provider -ne 'WinGet') { $rows = @($rows | Sort-Object { $_.Score }, { $_.MatchScore }) }
+        for ($i = 0; $i -lt $rows.Count; $i++) { $rows[$i].ProviderRank = $i }
+        $result.Rows = $rows
+        $result.Warnings = @($found.Notes)
+    }
+    catch {
+        $message = Get-SearchErrorText $_
+        $result.Ok = $false
+        $result.Refused = (Test-SearchRefusal $message)
+        $result.Note = $message
+        $result.Warnings = @($Provider + ': ' + $message)
+    }
+    return $result
+}
+
+function Invoke-SearchAllProviders {
+    # Every source in its own runspace, which gets the engine's functions, the GitHub token and the cancel
+    # folder; $OnDone gets each result as soon as that source ends.
+    param([string]$Query, [scriptblock]$OnDone)
+    $token = ''
+    try { $token = [string](Get-EngineGitHubToken (Get-EngineValue (Read-EngineConfig) 'Settings')) } catch { }
+    $state = [System.Management.Automation.Runspaces.InitialSessionState]::CreateDefault()
+    foreach ($command in @(Get-Command -CommandType Function)) {
+        if ($command.Name -like '*-Search*' -or $command.Name -like '*-Engine*') {
+            $state.Commands.Add((New-Object System.Management.Automation.Runspaces.SessionStateFunctionEntry($command.Name, $command.Definition)))
+        }
+    }
+    $shared = @{ SearchScoopBuckets = $script:SearchScoopBuckets; SearchVersionPattern = $script:SearchVersionPattern
+        EngineSourceToken = $token; EngineControlDirectory = $script:EngineControlDirectory }
+    foreach ($name in $shared.Keys) {
+        $state.Variables.Add((New-Object System.Management.Automation.Runspaces.SessionStateVariableEntry($name, $shared[$name], '')))
+    }
+    $pool = [runspacefactory]::CreateRunspacePool(1, $script:SearchProviderNames.Count, $state, $Host)
+    $pool.Open()
+    $jobs = @()
+    try {
+        foreach ($provider in $script:SearchProviderNames) {
+            $shell = [powershell]::Create()
+            $shell.RunspacePool = $pool
+            [void]$shell.AddScript('param($Provider, $Query) $ErrorActionPreference = ''Stop''; Invoke-SearchProvider -Provider $Provider -Query $Query')
+            [void]$shell.AddArgument($provider).AddArgument($Query)
+            $jobs += @{ Provider = $provider; Shell = $shell; Handle = $shell.BeginInvoke(); Done = $false }
+        }
+        $results = @{}
+        while ($results.Count -lt $jobs.Count) {
+            Assert-EngineNotCancelled
+            foreach ($job in $jobs) {
+                if ($job.Done -or -not $job.Handle.IsCompleted) { continue }
+                $job.Done = $true
+                $output = $null
+                try { $output = @($job.Shell.EndInvoke($job.Handle)) | Select-Object -Last 1 }
+                catch { $output = $null }
+                if ($null -eq $output) {
+                    $output = [ordered]@{ Provider = $job.Provider; Rows = @(); Ok = $false; Refused = $false; Note = '검색을 끝내지 못했습니다.'; Warnings = @($job.Provider + ': 검색을 끝내지 못했습니다.') }
+                }
+                $results[$job.Provider] = $output
+                & $OnDone $output $results.Count
+            }
+            if ($results.Count -lt $jobs.Count) { Start-Sleep -Milliseconds 40 }
+        }
+        return $results
+    }
+    finally {
+        # A cancelled search does not wait for the sources still asking: they are stopped in the background.
+        $open = @($jobs | Where-Object { -not $_.Done })
+        foreach ($job in $open) { try { [void]$job.Shell.BeginStop($null, $null) } catch { } }
+        if ($open.Count -eq 0) {
+            foreach ($job in $jobs) { try { $job.Shell.Dispose() } catch { } }
+            try { $pool.Close(); $pool.Dispose() } catch { }
+        }
+    }
+}
+
+function Get-SearchQuery {
+    param($Request)
+    $query = ([string](Get-EngineValue $Request.Data 'Query' '')).Trim()
+    if ($query.Length -eq 0) { Stop-EngineAction -Message '검색어를 입력하세요.' }
+    return $query
+}
+
+function ConvertTo-SearchProviderStatus {
+    param($Result)
+    return [ordered]@{ Provider = $Result.Provider; Count = [int]@($Result.Rows).Count; Ok = [bool]$Result.Ok; Refused = [bool]$Result.Refused; Note = [string]$Result.Note }
+}
+
+$script:EngineActions['searchPrograms'] = {
+    param($Request)
+    $query = Get-SearchQuery $Request
+    $total = $script:SearchProviderNames.Count
+    $results = Invoke-SearchAllProviders -Query $query -OnDone {
+        param($Result, $Done)
+        $item = ConvertTo-SearchProviderStatus $Result
+        $item.Rows = @($Result.Rows)
+        $item.Done = [int]$Done
+        $item.Total = [int]$total
+        Write-EngineProgress -Status ('통합 검색 중 · 출처 ' + $Done + '/' + $total + ' 끝') -Detail $Result.Provider -Kind 'searchProvider' -Item $item
+    }
+    $rows = @(); $warnings = @(); $providers = @()
+    foreach ($provider in $script:SearchProviderNames) {
+        $result = $results[$provider]
+        $rows += @($result.Rows)
+        $warnings += @($result.Warnings)
+        $providers += (ConvertTo-SearchProviderStatus $result)
+    }
+    if ($rows.Count -eq 0 -and @($providers | Where-Object { -not $_.Ok }).Count -eq 0) {
+        $message = "통합 검색 결과가 없습니다 ('" + $query + "')"
+        if ($warnings.Count -gt 0) { $message += "`n검색 중 참고`n" + ((@($warnings) | ForEach-Object { '- ' + $_ }) -join "`n") }
+        return New-EngineResponse -Success $false -Message $message -Data ([ordered]@{ Rows = @(); Warnings = @($warnings); Providers = @($providers) })
+    }
+    New-EngineResponse -Message ('검색 결과 ' + $rows.Count + '개') -Data ([ordered]@{ Rows = @($rows); Warnings = @($warnings); Providers = @($providers) })
+}
+
+$script:EngineActions['searchProvider'] = {
+    param($Request)
+    $query = Get-SearchQuery $Request
+    $provider = [string](Get-EngineValue $Request.Data 'Provider' '')
+    $known = @($script:SearchProviderNames | Where-Object { $_ -ieq $provider })
+    if ($known.Count -eq 0) { Stop-EngineAction -Message ('알 수 없는 검색 출처입니다: ' + $provider) }
+    $result = Invoke-SearchProvider -Provider $known[0] -Query $query
+    if (-not $result.Ok) {
+        return New-EngineResponse -Success $false -Message ($known[0] + ' 검색 실패: ' + $result.Note) -Data ([ordered]@{ Providers = @(ConvertTo-SearchProviderStatus $result) })
+    }
+    New-EngineResponse -Message ('검색 결과 ' + @($result.Rows).Count + '개') -Data ([ordered]@{
+        Rows = @($result.Rows); Warnings = @($result.Warnings); Providers = @(ConvertTo-SearchProviderStatus $result) })
+}
+
+function Get-SearchGitHubRelease {
+    # The latest release (or, with pre-releases, the newest one that is not a draft).
+    param([string]$Repo, [bool]$IncludePreRelease)
+    $label = 'GitHub 저장소 ' + $Repo
+    if ($IncludePreRelease) {
+        $list = Invoke-EngineSourceJson -Url ('https://api.github.com/repos/' + $Repo + '/releases?per_page=20') -What $label
+        foreach ($release in $list) { if ($release.draft -ne $true) { return $release } }
+        throw ($label + '에 릴리스가 없습니다.')
+    }
+    $latest = Invoke-EngineSourceRequest -Url ('https://api.github.com/repos/' + $Repo + '/releases/latest') -What $label -AllowMissing
+    if ($null -eq $latest) {
+        if ($null -eq (Invoke-EngineSourceRequest -Url ('https://api.github.com/repos/' + $Repo) -What $label -AllowMissing)) { throw ($label + '을(를) 찾을 수 없습니다(HTTP 404 Not Found).') }
+        throw ($label + '에 정식 릴리스가 없습니다. 시험판까지 보려면 시험판 포함을 켜세요.')
+    }
+    return ($latest.Text | ConvertFrom-Json)
+}
+
+function Get-SearchAssetWildcard {
+    # The release file whose name is the obvious pick (a Windows program file, best by kind and x64), as a
+    # wildcard with the version part as *; "" when no single file stands out.
+    param($Assets, [string]$Version)
+    $ranked = @()
+    foreach ($asset in @($Assets)) {
+        $kind = Get-SearchFileKind ([string]$asset.name)
+        if ($kind.Usable -and -not $kind.PreRelease) { $ranked += @{ Name = [string]$asset.name; Score = $kind.Score } }
+    }
+    $ranked = @($ranked | Sort-Object { - $_.Score })
+    if ($ranked.Count -eq 0 -or ($ranked.Count -gt 1 -and $ranked[1].Score -eq $ranked[0].Score)) { return '' }
+    $name = $ranked[0].Name
+    $part = $Version
+    if (-not $part -or $name.IndexOf($part) -lt 0) { $part = Get-EngineFileNameVersion $name }
+    if ($part -and $name.IndexOf($part) -ge 0) { return $name.Substring(0, $name.IndexOf($part)) + '*' + $name.Substring($name.IndexOf($part) + $part.Length) }
+    return $name
+}
+
+$script:EngineActions['getGitHubReleaseAssets'] = {
+    param($Request)
+    $app = Get-EngineValue $Request.Data 'App'
+    $repo = Get-EngineGitHubRepo ([string](Get-EngineValue $app 'Repo' ''))
+    if ($repo.Length -eq 0) { Stop-EngineAction -Message 'GitHub 저장소(owner/repo)를 입력하세요.' }
+    $release = Get-SearchGitHubRelease -Repo $repo -IncludePreRelease ((Get-EngineValue $app 'IncludePreRelease' $false) -eq $true)
+    $assets = @()
+    foreach ($asset in @($release.assets)) {
+        $assets += [ordered]@{ Name = [string]$asset.name; Size = [long]$asset.size; Url = [string]$asset.browser_download_url }
+    }
+    New-EngineResponse -Message ('릴리스 파일 ' + $assets.Count + '개') -Data ([ordered]@{
+        Assets = @($assets); Version = (Get-EngineTagVersion $release.tag_name); Tag = [string]$release.tag_name; PreRelease = ($release.prerelease -eq $true) })
+}
+
+function Get-SearchSourceForgeAutoConfig {
+    # engine-sources.md §3.7: the recommended release gives the folder (and whether each version has its
+    # own folder), the folder's files become candidates with a file rule each, and the recommended file is
+    # picked when it is a usable Windows file.
+    param([string]$Project, [string]$Name)
+    $id = ([string]$Project).Trim()
+    $fromUrl = [regex]::Match($id, '(?i)sourceforge\.net/(?:projects|p)/([^/?#\s]+)')
+    if ($fromUrl.Success) { $id = $fromUrl.Groups[1].Value }
+    if ($id.Length -eq 0) { Stop-EngineAction -Message 'SourceForge 프로젝트 ID를 입력하세요.' }
+    $best = (Invoke-EngineSourceJson -Url ('https://sourceforge.net/projects/' + $id + '/best_release.json') -What ('SourceForge 프로젝트 ' + $id)).release
+    $bestPath = ''
+    if ($null -ne $best) { $bestPath = ([string]$best.filename).Trim('/') }
+    $bestName = $bestPath.Split('/')[-1]
+    $folder = ''
+    if ($bestPath.Contains('/')) { $folder = $bestPath.Substring(0, $bestPath.LastIndexOf('/')) }
+    $version = Get-EngineFileNameVersion $bestName
+    $path = $folder
+    $folderRule = ''
+    $leaf = $folder.Split('/')[-1]
+    if ($leaf.Length -gt 0 -and $version.Length -gt 0 -and (Get-EngineFileNameVersion $leaf) -eq $version) {
+        # Each version has its own folder: the path is the parent, the folder is found by its version.
+        $path = ''
+        if ($folder.Contains('/')) { $path = $folder.Substring(0, $folder.LastIndexOf('/')) }
+        $folderRule = ConvertTo-SearchVersionRule -Text $leaf -Version $version
+    }
+    $pageUrl = 'https://sourceforge.net/projects/' + $id + '/files/'
+    $listing = Get-EngineSourceForgeRows (Invoke-EngineSourceRequest -Url ($pageUrl + (ConvertTo-EngineUrlPath $folder) + '/') -What ('SourceForge ' + $id + ' 파일 목록')).Text
+    $candidates = @()
+    foreach ($file in @($listing | Where-Object { -not $_.Folder })) {
+        $kind = Get-SearchFileKind $file.Name
+        $fileVersion = Get-EngineFileNameVersion $file.Name
+        $reasons = @(Get-SearchKindReasons $kind)
+        $blockers = @($kind.Blockers)
+        if ($file.Name -eq $bestName) { $reasons = @('SourceForge 권장 파일') + $reasons }
+        if ($version -and $fileVersion -and (Compare-EngineVersion $fileVersion $version) -lt 0) { $blockers += ('이전 버전(' + $fileVersion + ')') }
+        if ($kind.PreRelease) { $blockers += '시험판' }
+        $relative = ($folder + '/' + $file.Name).Trim('/')
+        $candidates += [ordered]@{
+            Url = 'https://sourceforge.net/projects/' + $id + '/files/' + (ConvertTo-EngineUrlPath $relative) + '/download'
+            FileName = $file.Name; Host = 'sourceforge.net'; Kind = $kind.Kind; KindLabel = $kind.KindLabel; Architecture = $kind.Architecture
+            Version = $fileVersion; Score = [int]$kind.Score; Recommended = ($blockers.Count -eq 0 -and ($file.Name -eq $bestName -or -not $kind.Installer))
+            Reasons = @($reasons); Blockers = @($blockers); LinkVersion = $fileVersion
+            SourceForgeFileRegex = (ConvertTo-SearchVersionRule -Text $file.Name -Version $fileVersion)
+            SourceForgePath = $path; SourceForgeFolderVersionRegex = $folderRule
+        }
+    }
+    $candidates = @($candidates | Sort-Object { -[int]$_.Recommended }, { - $_.Score })
+    $chosen = @($candidates | Where-Object { $_.FileName -eq $bestName -and $_.Blockers.Count -eq 0 }) | Select-Object -First 1
+    $summary = [ordered]@{
+        Provider = 'SourceForge'; Name = $Name; Version = $version; PageUrl = $pageUrl; SiteFileName = $bestName
+        DownloadUrl = ''; FileName = ''; FileKind = ''; IsPortable = $false; InstallMode = 'Auto'; Decision = 'Choose'; Complete = $false
+        Reason = '받을 파일을 고르세요.'; Warnings = @(); OtherFiles = @()
+        Fields = [ordered]@{ SourceForgeProject = $id; SourceForgePath = $path; SourceForgeFolderVersionRegex = $folderRule; SourceForgeFileRegex = '' }
+        Candidates = @($candidates)
+    }
+    if ([string]::IsNullOrEmpty($summary.Name)) { $summary.Name = $id }
+    if ($null -eq $best) { $summary.Reason = 'SourceForge가 권장 파일을 알려주지 않았습니다. 받을 파일을 고르세요.' }
+    if ($null -ne $chosen) {
+        $summary.DownloadUrl = $chosen.Url; $summary.FileName = $chosen.FileName; $summary.FileKind = $chosen.KindLabel
+        $summary.IsPortable = (@('Portable', 'Archive') -contains $chosen.Kind); $summary.Decision = 'Auto'
+        $summary.Reason = ($chosen.Reasons -join ' · '); $summary.Complete = ($chosen.SourceForgeFileRegex.Length -gt 0)
+        $summary.Fields.SourceForgeFileRegex = $chosen.SourceForgeFileRegex
+    }
+    return $summary
+}
+
+$script:EngineActions['sourceForgeAutoConfig'] = {
+    param($Request)
+    $summary = Get-SearchSourceForgeAutoConfig -Project ([string](Get-EngineValue $Request.Data 'Project' '')) -Name ([string](Get-EngineValue $Request.Data 'Name' ''))
+    New-EngineResponse -Message 'SourceForge 파일 목록 확인 (저장 안 함)' -Data ([ordered]@{ AutoConfig = $summary })
+}
+
+function Get-SearchChocolateyAnalysis {
+    # engine-sources.md §3.8: the newest stable version, its .nupkg read as a zip (scripts are never run),
+    # and the program files inside it.
+    param([string]$PackageId)
+    $id = ([string]$PackageId).Trim()
+    if ($id.Length -eq 0) { Stop-EngineAction -Message 'Chocolatey 패키지 ID를 입력하세요.' }
+    $feed = 'https://community.chocolatey.org/api/v2/'
+    $entries = Get-SearchChocolateyEntries (Invoke-EngineSourceRequest -Url ($feed + 'FindPackagesById()?id=' + [Uri]::EscapeDataString("'" + $id + "'")) -What ('Chocolatey 패키지 ' + $id)).Text
+    $entry = @($entries | Where-Object { $_.IsLatest }) | Select-Object -First 1
+    if ($null -eq $entry -and $entries.Count -gt 0) { $entry = (Get-EngineVersionOrder $entries)[0] }
+    if ($null -eq $entry) { Stop-EngineAction -Message ('Chocolatey 패키지를 찾을 수 없습니다: ' + $id) }
+    $package = Invoke-EngineSourceRequest -Url ($feed + 'package/' + $entry.Id + '/' + $entry.Version) -What ('Chocolatey 패키지 ' + $entry.Id + ' ' + $entry.Version + ' 다운로드')
+    Add-Type -AssemblyName System.IO.Compression
+    $zip = New-Object System.IO.Compression.ZipArchive((New-Object System.IO.MemoryStream(, $package.Bytes)), [System.IO.Compression.ZipArchiveMode]::Read)
+    $title = $entry.Title; $downloads = $false
+    $candidates = @()
+    try {
+        foreach ($item in @($zip.Entries)) {
+            $path = $item.FullName.Replace('\', '/')
+            $lower = $path.ToLowerInvariant()
+            if ($lower.EndsWith('.nuspec')) {
+                $reader = New-Object System.IO.StreamReader($item.Open())
+                try { $spec = [xml]$reader.ReadToEnd() } finally { $reader.Dispose() }
+                $node = $spec.SelectSingleNode("//*[local-name()='title']")
+                if ($null -ne $node -and $node.InnerText) { $title = $node.InnerText }
+                continue
+            }
+            if ($lower.EndsWith('.ps1')) {
+                $reader = New-Object System.IO.StreamReader($item.Open())
+                try { $script = $reader.ReadToEnd() } finally { $reader.Dispose() }
+                if ($script -match '(?i)(-Url(64bit)?\s|Get-ChocolateyWebFile|Install-ChocolateyPackage\b)' -and $script -match '(?i)https?://') { $downloads = $true }
+                continue
+            }
+            if ($lower -notmatch '^(tools|content)/' -or $lower -match '(^|/)(_rels|package)/' -or $lower -notmatch '\.(zip|7z|rar|exe|msi)$') { continue }
+            $kind = Get-SearchFileKind ($path.Split('/')[-1])
+            $mode = 'SingleFile'
+            if ($kind.Kind -eq 'Archive' -or ($kind.Kind -eq 'Portable' -and $lower -match '\.(zip|7z|rar)$')) { $mode = 'Archive' }
+            $usable = -not $kind.Installer -and $kind.Usable
+            $blockers = @($kind.Blockers)
+            if ($kind.Installer) { $blockers += '설치 프로그램(실행하지 않음)' }
+            $candidates += [ordered]@{
+                Path = $path; Kind = $kind.Kind; KindLabel = $kind.KindLabel; Architecture = $kind.Architecture; InstallMode = $mode
+                Usable = [bool]$usable; Recommended = $false; Size = [long]$item.Length; Reasons = @(Get-SearchKindReasons $kind); Blockers = @($blockers)
+                Score = [int]$kind.Score
+            }
+        }
+    }
+    finally { $zip.Dispose() }
+    $usable = @($candidates | Where-Object { $_.Usable } | Sort-Object { - $_.Score })
+    if ($usable.Count -gt 0 -and ($usable.Count -eq 1 -or $usable[1].Score -lt $usable[0].Score)) { $usable[0].Recommended = $true }
+    $analysis = [ordered]@{
+        PackageId = $entry.Id; Version = $entry.Version; Title = $title; Status = 'Ready'; StatusLabel = ''; Message = ''
+        NeedsChoice = $false; ChosenPath = ''; Candidates = @($candidates)
+    }
+    if ($usable.Count -eq 0) {
+        if ($downloads) { $analysis.Status = 'Unsupported'; $analysis.Message = '설치 스크립트가 인터넷에서 파일을 받는 패키지라 패키지 안에 쓸 파일이 없습니다(스크립트는 실행하지 않음).' }
+        else { $analysis.Status = 'NoPayload'; $analysis.Message = '패키지 안에 쓸 프로그램 파일이 없습니다.' }
+    }
+    elseif ($usable.Count -eq 1) { $analysis.ChosenPath = $usable[0].Path }
+    else { $analysis.Status = 'NeedsChoice'; $analysis.NeedsChoice = $true }
+    return $analysis
+}
+
+$script:EngineActions['chocolateyAnalyze'] = {
+    param($Request)
+    $analysis = Get-SearchChocolateyAnalysis ([string](Get-EngineValue $Request.Data 'PackageId' ''))
+    New-EngineResponse -Message 'Chocolatey 패키지 분석 (설치 스크립트 실행 안 함 · 저장 안 함)' -Data ([ordered]@{ Chocolatey = $analysis })
+}
+
+function Get-SearchHrefRule {
+    # The full-href rule for a link: the version generalised, numeric query values as \d+.
+    param([string]$Url, [string]$Version)
+    $rule = ConvertTo-SearchVersionRule -Text $Url -Version $Version
+    return [regex]::Replace($rule, '(?<=[?&][A-Za-z0-9_]+=)\d+(?=&|\$)', '\d+')
+}
+
+function Get-SearchAggregatorAutoConfig {
+    # engine-sources.md §3.6: the FileHorse page gives the name and the version; the vendor's own download
+    # page gives the files; one is picked when it clearly is the current Windows program file.
+    param([string]$PageUrl, [string]$Name)
+    $url = ([string]$PageUrl).Trim()
+    $parsed = $null
+    if (-not [Uri]::TryCreate($url, [UriKind]::Absolute, [ref]$parsed) -or $parsed.Host -notmatch '(^|\.)filehorse\.com$') {
+        Stop-EngineAction -Message 'FileHorse 프로그램 페이지 주소(https://www.filehorse.com/download-…)를 입력하세요.'
+    }
+    $html = (Invoke-EngineSourceRequest -Url $url -What 'FileHorse 페이지').Text
+    $heading = [regex]::Match($html, '(?is)<h1[^>]*>(?<name>.*?)<span[^>]*class="version"[^>]*>(?<version>.*?)</span>')
+    $product = ConvertTo-EnginePageText $heading.Groups['name'].Value
+    if ($product.Length -eq 0) { $product = ConvertTo-EnginePageText ([regex]::Match($html, '(?is)<h1[^>]*>(?<t>.*?)</h1>').Groups['t'].Value) }
+    $version = ''
+    $line = [regex]::Match($html, '(?i)Version:\s*' + [regex]::Escape($product) + '\s+(?<v>\d+(?:\.\d+)+)')
+    if ($line.Success) { $version = $line.Groups['v'].Value } else { $version = Get-EngineFileNameVersion (ConvertTo-EnginePageText $heading.Groups['version'].Value) }
+    $versionRule = ''
+    if ($version -and $product) { $versionRule = 'Version:\s*' + ([regex]::Escape($product) -replace '\\ ', '\s+') + '\s+' + $script:SearchVersionPattern }
+    $homepage = [System.Net.WebUtility]::HtmlDecode([regex]::Match($html, '(?is)Developer:\s*<a[^>]*href="(?<u>[^"]+)"').Groups['u'].Value)
+    $official = [System.Net.WebUtility]::HtmlDecode([regex]::Match($html, '(?is)Official download page:\s*<a[^>]*href="(?<u>[^"]+)"').Groups['u'].Value)
+    if ($official.Length -eq 0) { $official = $homepage }
+    if ([string]::IsNullOrEmpty($Name)) { $Name = $product }
+    $summary = [ordered]@{
+        Provider = 'FileHorse'; Name = $Name; Version = $version; VersionFound = ($version.Length -gt 0); VersionChecked = $false
+        PageUrl = $url; HomepageUrl = $homepage; OfficialPageUrl = $official; DownloadUrl = ''; FileName = ''; FileKind = ''
+        SiteFileName = ''; LinkVersion = ''; IsPortable = $false; AllowedHosts = ''; InstallMode = 'Auto'; Complete = $false
+        Decision = ''; Reason = ''; FileSearch = 'NotFound'; OtherFiles = @(); Warnings = @()
+        Fields = [ordered]@{
+            FileHorsePageUrl = $url; FileHorseVersionRegex = $versionRule; FileHorseOfficialPageUrl = $official
+            FileHorseOfficialHrefRegex = ''; FileHorseOfficialAllowedHosts = ''; FileHorseDownloadFileName = ''
+        }
+        Candidates = @()
+    }
+    if (-not $summary.VersionFound) { $summary.Warnings += 'FileHorse 페이지에서 버전을 찾지 못했습니다.' }
+    if ($official.Length -eq 0) { $summary.Reason = 'FileHorse 페이지에 공식 사이트 링크가 없습니다.'; return $summary }
+    try { $page = Invoke-EngineSourceRequest -Url $official -What '공식 다운로드 페이지' }
+    catch {
+        # A site that refuses automatic lookup is not worked around.
+        $summary.Reason = Get-SearchErrorText $_
+        $summary.Warnings += $summary.Reason
+        return $summary
+    }
+    $official = $page.Url
+    $summary.OfficialPageUrl = $official; $summary.Fields.FileHorseOfficialPageUrl = $official
+    $pageHost = ([Uri]$official).Host
+    $links = Get-EnginePageLinks -Html ([string]$page.Text) -BaseUrl $official -AllowedHosts @($pageHost)
+    $candidates = @()
+    foreach ($link in $links) {
+        if ($link.FileName -notmatch '(?i)\.(zip|7z|rar|exe|msi|tar\.gz|tgz|dmg|deb|rpm|appimage)$') { continue }
+        $kind = Get-SearchFileKind $link.FileName
+        $linkVersion = Get-EngineFileNameVersion $link.FileName
+        $reasons = @(Get-SearchKindReasons $kind)
+        $blockers = @($kind.Blockers)
+        $versionMatch = 'Unknown'
+        if ($linkVersion -and $version) {
+            $order = Compare-EngineVersion $linkVersion $version
+            if ($kind.PreRelease) { $versionMatch = 'PreRelease'; $blockers += ('시험판(' + $linkVersion + ')') }
+            elseif ($order -eq 0) { $versionMatch = 'Same'; $reasons += ('FileHorse 버전 ' + $version + '과 같음') }
+            elseif ($order -lt 0) { $versionMatch = 'Older'; $blockers += ('이전 버전(' + $linkVersion + ')') }
+            else { $versionMatch = 'Newer'; $reasons += ('FileHorse보다 새 버전 ' + $linkVersion) }
+        }
+        $productMatch = 'Unknown'
+        if ($product -and (ConvertTo-SearchKey $link.FileName).Contains((ConvertTo-SearchKey $product))) { $productMatch = 'Yes' }
+        $allowed = @()
+        try {
+            $probe = Invoke-EngineWebRequest -Uri $link.Href -Method HEAD -TimeoutSec 30
+            foreach ($hop in @($probe.Hops)) { $hopHost = ([Uri]$hop).Host; if ($hopHost -ne $pageHost -and $allowed -notcontains $hopHost) { $allowed += $hopHost } }
+            if ([int]$probe.StatusCode -ge 400) { $blockers += ('링크 확인 실패(HTTP ' + $probe.StatusCode + ' ' + (Get-EngineHttpReason ([int]$probe.StatusCode)) + ')') }
+        }
+        catch { $blockers += ('링크 확인 실패: ' + (Get-SearchErrorText $_)) }
+        # As the check reads the rule: the links it matches whole, at their highest version, must be one.
+        $rule = Get-SearchHrefRule -Url $link.Href -Version $linkVersion
+        $hits = @(foreach ($other in $links) {
+            $whole = Get-EngineWholeMatch $rule $other.Href
+            $otherVersion = Get-EngineMatchVersion $whole
+            if ($null -ne $whole -and -not (Test-EnginePreRelease $otherVersion)) { [ordered]@{ Version = $otherVersion } }
+        })
+        $sameTop = 0
+        if ($hits.Count -gt 0) { $topVersion = (Get-EngineVersionOrder $hits)[0].Version; $sameTop = @($hits | Where-Object { $_.Version -eq $topVersion }).Count }
+        $warning = ''
+        if ($sameTop -gt 1) { $warning = '링크 규칙이 지금 페이지의 최신 버전 링크 ' + $sameTop + '개에 맞습니다 · 링크 규칙을 좁혀 주세요.' }
+        $score = [int]$kind.Score
+        if ($blockers.Count -gt 0) { $score -= 100 }
+        if ($productMatch -eq 'Yes') { $score += 5 }
+        $candidates += [ordered]@{
+            Url = $link.Href; FileName = $link.FileName; Host = $link.Host; FileNameSource = $link.FileNameSource; LinkText = $link.Text
+            Kind = $kind.Kind; KindLabel = $kind.KindLabel; Architecture = $kind.Architecture; Version = $linkVersion
+            ProductMatch = $productMatch; VersionMatch = $versionMatch; Score = $score; Recommended = $false
+            Reasons = @($reasons); Blockers = @($blockers); OfficialPageUrl = $official; HrefRule = $rule; AllowedHosts = ($allowed -join ';')
+            LinkVersion = $linkVersion; VersionChecked = ($versionMatch -eq 'Same'); RuleWarning = $warning
+            RulePinned = ($linkVersion.Length -gt 0 -and $link.Href.IndexOf($linkVersion) -lt 0)
+        }
+    }
+    $candidates = @($candidates | Sort-Object { - $_.Score })
+    foreach ($candidate in $candidates) { $candidate.Recommended = ($candidate.Blockers.Count -eq 0 -and -not (Get-SearchFileKind $candidate.FileName).Installer) }
+    $summary.Candidates = @($candidates)
+    if ($candidates.Count -eq 0) { $summary.Reason = '공식 다운로드 페이지에서 프로그램 파일 링크를 찾지 못했습니다.'; return $summary }
+    $summary.FileSearch = 'Found'
+    $top = $candidates[0]
+    $summary.OtherFiles = @($candidates | Select-Object -Skip 1 | ForEach-Object { $_.FileName })
+    $clear = $top.Recommended -and ($candidates.Count -eq 1 -or $candidates[1].Score -lt $top.Score)
+    if (-not $clear) {
+        $summary.Decision = 'Choose'
+        $summary.Reason = '공식 페이지에 받을 만한 파일이 여럿이거나 휴대용 파일이 없어 자동으로 고르지 않았습니다.'
+        return $summary
+    }
+    $summary.Decision = 'Auto'
+    $summary.DownloadUrl = $top.Url; $summary.FileName = $top.FileName; $summary.FileKind = $top.KindLabel
+    $summary.LinkVersion = $top.LinkVersion; $summary.VersionChecked = $top.VersionChecked; $summary.AllowedHosts = $top.AllowedHosts
+    $summary.IsPortable = (@('Portable', 'Archive') -contains $top.Kind)
+    $summary.Reason = ($top.Reasons -join ' · ')
+    $summary.Fields.FileHorseOfficialHrefRegex = $top.HrefRule
+    $summary.Fields.FileHorseOfficialAllowedHosts = $top.AllowedHosts
+    $summary.Complete = ($versionRule.Length -gt 0 -and -not $top.RulePinned)
+    if ($top.RuleWarning) { $summary.Warnings += $top.RuleWarning }
+    return $summary
+}
+
+$script:EngineActions['aggregatorAutoConfig'] = {
+    param($Request)
+    $provider = [string](Get-EngineValue $Request.Data 'Provider' 'FileHorse')
+    if ($provider -ne 'FileHorse') { Stop-EngineAction -Message ('자동 설정을 지원하지 않는 출처입니다: ' + $provider) }
+    $summary = Get-SearchAggregatorAutoConfig -PageUrl ([string](Get-EngineValue $Request.Data 'PageUrl' '')) -Name ([string](Get-EngineValue $Request.Data 'Name' ''))
+    New-EngineResponse -Message 'FileHorse 자동 설정 (저장 안 함)' -Data ([ordered]@{ AutoConfig = $summary })
+}
+
+$script:EngineActions['prepareCandidate'] = {
+    param($Request)
+    $candidate = Get-EngineValue $Request.Data 'Candidate'
+    $provider = [string](Get-EngineValue $candidate 'Provider' '')
+    $name = ([string](Get-EngineValue $candidate 'Name' '')).Trim()
+    $id = ([string](Get-EngineValue $candidate 'Id' '')).Trim()
+    $app = [ordered]@{ Name = $name; SourceType = $provider }
+    $data = [ordered]@{ App = $app }
+    switch ($provider) {
+        'GitHub' {
+            $repo = Get-EngineGitHubRepo ([string](Get-EngineValue $candidate 'Repo' $id))
+            if ($repo.Length -eq 0) { Stop-EngineAction -Message ('GitHub 저장소를 알 수 없습니다: ' + $id) }
+            try { $release = Get-SearchGitHubRelease -Repo $repo -IncludePreRelease $false }
+            catch { Stop-EngineAction -Message (Get-SearchErrorText $_) }
+            $app.Repo = $repo
+            $wildcard = Get-SearchAssetWildcard -Assets $release.assets -Version (Get-EngineTagVersion $release.tag_name)
+            if ($wildcard) { $app.AssetRegex = $wildcard; $app.AssetPatternMode = 'Wildcard' }
+        }
+        'WinGet' {
+            $packageId = [string](Get-EngineValue $candidate 'WinGetPackageId' $id)
+            $manifest = [string](Get-EngineValue $candidate 'ManifestPath' '')
+            if ($manifest.Length -eq 0) {
+                $package = (Get-SearchWinGetPackages)[$packageId]
+                if ($null -eq $package) { Stop-EngineAction -Message ('WinGet 패키지를 찾을 수 없습니다: ' + $packageId) }
+                $manifest = $package.Folder + '/' + (Get-SearchWinGetLatest $package)
+            }
+            try { $installers = (Invoke-EngineSourceRequest -Url ('https://raw.githubusercontent.com/microsoft/winget-pkgs/master/' + $manifest + '/' + $packageId + '.installer.yaml') -What ('WinGet ' + $packageId + ' 설치 정보')).Text }
+            catch { Stop-EngineAction -Message (Get-SearchErrorText $_) }
+            if ($installers -notmatch '(?m)InstallerUrl:\s*\S') { Stop-EngineAction -Message ('WinGet ' + $packageId + ' manifest에 받을 파일이 없습니다.') }
+            $app.WinGetPackageId = $packageId
+        }
+        'Scoop' {
+            $bucket = [string](Get-EngineValue $candidate 'ScoopBucket' 'main')
+            $repo = [string](Get-EngineValue $candidate 'ScoopBucketRepo' $script:SearchScoopBuckets[$bucket])
+            $manifest = [string](Get-EngineValue $candidate 'ScoopManifest' $id.Split('/')[-1])
+            try { $json = Invoke-EngineSourceJson -Url ('https://raw.githubusercontent.com/' + $repo + '/master/bucket/' + [Uri]::EscapeDataString($manifest) + '.json') -What ('Scoop ' + $bucket + '/' + $manifest + ' manifest') }
+            catch { Stop-EngineAction -Message (Get-SearchErrorText $_) }
+            if (-not $json.version) { Stop-EngineAction -Message ('Scoop manifest에 버전이 없습니다: ' + $manifest) }
+            $app.ScoopBucket = $bucket; $app.ScoopBucketRepo = $repo; $app.ScoopManifest = $manifest
+        }
+        'PortableApps' {
+            $folder = [string](Get-EngineValue $candidate 'PortableAppsFolder' $id)
+            try { $info = Get-SearchPortableAppsFolder $folder }
+            catch { Stop-EngineAction -Message (Get-SearchErrorText $_) }
+            if ($info.Prefix -eq '') { Stop-EngineAction -Message ('PortableApps 폴더에 패키지가 없습니다: ' + $folder) }
+            $app.PortableAppsFolder = $folder; $app.PortableAppsFilePrefix = $info.Prefix; $app.InstallMode = 'Auto'; $app.MoveDirUp = $true
+            $data.PortableApps = [ordered]@{
+                FileName = $info.FileName; Version = $info.Version; OnlineFileName = $info.OnlineFileName; OnlineVersion = $info.OnlineVersion
+                OnlineOnly = [bool]$info.OnlineOnly; OnlineNewer = [bool]$info.OnlineNewer }
+        }
+        'SourceForge' {
+            try { $summary = Get-SearchSourceForgeAutoConfig -Project ([string](Get-EngineValue $candidate 'SourceForgeProject' $id)) -Name $name }
+            catch { Stop-EngineAction -Message (Get-SearchErrorText $_) }
+            foreach ($key in @($summary.Fields.Keys)) { $app[$key] = $summary.Fields[$key] }
+            $data.AutoConfig = $summary
+        }
+        'FileHorse' {
+            try { $summary = Get-SearchAggregatorAutoConfig -PageUrl ([string](Get-EngineValue $candidate 'FileHorsePageUrl' (Get-EngineValue $candidate 'SourceUrl' ''))) -Name $name }
+            catch { Stop-EngineAction -Message (Get-SearchErrorText $_) }
+            foreach ($key in @($summary.Fields.Keys)) { $app[$key] = $summary.Fields[$key] }
+            $data.AutoConfig = $summary
+        }
+        'Chocolatey' {
+            try { $analysis = Get-SearchChocolateyAnalysis ([string](Get-EngineValue $candidate 'ChocolateyPackageId' $id)) }
+            catch { Stop-EngineAction -Message (Get-SearchErrorText $_) }
+            if (@('Unsupported', 'NoPayload') -contains $analysis.Status) {
+                return New-EngineResponse -Success $false -Message ('Chocolatey 패키지 ' + $analysis.PackageId + '은(는) 쓸 수 없습니다: ' + $analysis.Message) `
+                    -Data ([ordered]@{ ErrorCode = 'CHOCOLATEY_UNSUPPORTED'; Chocolatey = $analysis })
+            }
+            $app.ChocolateyPackageId = $analysis.PackageId
+            if ($analysis.ChosenPath) {
+                $app.ChocolateyPayloadPath = $analysis.ChosenPath
+                $app.ChocolateyPayloadMode = (@($analysis.Candidates | Where-Object { $_.Path -eq $analysis.ChosenPath })[0]).InstallMode
+            }
+            $app.InstallMode = 'Auto'
+            $data.Chocolatey = $analysis
+        }
+        default { Stop-EngineAction -Message ('알 수 없는 검색 출처입니다: ' + $provider) }
+    }
+    if ($app.Name.Length -eq 0) { $app.Name = $id }
+    $app.InstallPath = Get-SearchDraftInstallPath $app.Name
+    New-EngineResponse -Message '설정 준비 완료 (저장 안 함)' -Data $data
+}
 # endregion
 
 # region Website helper
