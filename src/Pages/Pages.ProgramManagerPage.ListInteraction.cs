@@ -26,7 +26,9 @@ namespace PortableManager.App.Pages
                 }
                 if (_searchPopupOpen) return true;
                 if (!this.ContainsFocus) return false;
-                Control focused = Control.FromChildHandle(GetFocusedHandle());
+                Control focused;
+                // Where user32 is missing (Mono) no interaction is taken to be open.
+                try { focused = Control.FromChildHandle(GetFocusedHandle()); } catch (Exception) { return false; }
                 return focused is TextBoxBase || focused is ComboBox;
             }
         }

@@ -105,7 +105,9 @@ namespace PortableManager.App.Pages {
                 if (_done) return;
                 bool composing = false;
                 if (_box.IsHandleCreated) {
-                    IntPtr hImc = ImmGetContext(_box.Handle);
+                    // Where imm32 is missing (Mono) there is no composition to complete.
+                    IntPtr hImc = IntPtr.Zero;
+                    try { hImc = ImmGetContext(_box.Handle); } catch (DllNotFoundException) { } catch (EntryPointNotFoundException) { }
                     if (hImc != IntPtr.Zero) {
                         try {
                             // Completing a pending composition adds its text to the box only after
