@@ -203,7 +203,7 @@ namespace PortableManager.App.Pages
         int _mainDbPresenceAnswered;
         bool _leavePromptOpen;
         Action _testEnded;
-        static readonly string[] EngineRecordFields = { "Id", "CurrentVersion", "LastTransactionId", "LastUpdateUtc", "ReleaseId", "AssetFingerprint", "SelectorFingerprint", "SelectorChange", "ETag", "SourceVersion", "RollbackPath", "InstalledManifest", "ExternalInstall", "Inactive", "InactiveUtc", "LegacyVersionCapture", "ArchivePasswordProtected", "LastDownloadVersion" };
+        static readonly string[] EngineRecordFields;
         List<string> _lastInstallerLines;
         bool _lastOperationWasInstaller;
         InstallerDownloadResult _lastInstallerResult;
@@ -293,8 +293,9 @@ namespace PortableManager.App.Pages
             InactiveGroupIds = new[] { "Manage", AppPurposes.VersionOnly, AppPurposes.Installer, LinkListPurpose };
             InactiveGroupNames = new[] { AppPurposes.ListLabel(AppPurposes.Manage), AppPurposes.ListLabel(AppPurposes.VersionOnly), AppPurposes.ListLabel(AppPurposes.Installer), "링크" };
             InactiveGroupColors = new[] { Theme.CategoryPalette[0], Theme.CategoryPalette[1], Theme.CategoryPalette[2], Theme.CategoryPalette[3] };
-            // Filled by the engine-record work; saveExistingApp then sends these loaded values as Base.
-            EngineRecordFields = new string[0];
+            // The fields the engine owns (the engine keeps the same list): saveExistingApp sends their loaded
+            // values as Base, and the stored value wins wherever an update changed it meanwhile.
+            EngineRecordFields = new[] { "Id", "CurrentVersion", "LastTransactionId", "LastUpdateUtc", "ReleaseId", "AssetFingerprint", "SelectorFingerprint", "SelectorChange", "ETag", "SourceVersion", "RollbackPath", "InstalledManifest", "ExternalInstall", "Inactive", "InactiveUtc", "LegacyVersionCapture", "ArchivePasswordProtected", "LastDownloadVersion" };
 
             Gh = new[] { "GitHub" };
             Wg = new[] { "WinGet" };
