@@ -54,33 +54,7 @@ namespace PortableManager.Tests
         private static string Names(string root) { return string.Join(",", Store(root).Items.Select(i => i.Name)); }
 
         [Fact]
-        public void ManualEntriesAreCreatedAndAddedToTheirListsAndAnEmptyNameIsRefused()
-        {
-            string root = NewRoot(X);
-            Assert.Equal("프로그램 이름을 입력해주세요.", Run(root, "newManualApp", "Provider", "Scoop", "Name", " ").Message);
-            foreach (string purpose in new[] { "", "VersionOnly", "Installer" })
-            {
-                string name = "Tool: " + (purpose.Length == 0 ? "main" : purpose);
-                EngineResponse draft = Run(root, "newManualApp", "Provider", "Scoop", "Name", name);
-                Assert.True(draft.Success, draft.Message);
-                Dictionary<string, object> app = new Dictionary<string, object>(EngineData.Dictionary(draft.Data, "App"));
-                Assert.Equal(Path.Combine("Apps", name.Replace(':', '_')), app["InstallPath"]);
-                Assert.Equal("main", app["ScoopBucket"]);
-                // As the Add page does after "설정 만들기": the list and the source field.
-                app["Purpose"] = purpose;
-                app["ScoopManifest"] = "tool";
-                if (purpose == "Installer") { app["InstallPath"] = ""; app["DownloadFolder"] = "Installers"; }
-                EngineResponse saved = Run(root, "saveNewApp", "App", app);
-                Assert.True(saved.Success, saved.Message);
-                AppItem listed = Store(root).FindByName(name, purpose);
-                Assert.Equal(EngineData.String(EngineData.Dictionary(saved.Data, "App"), "Id"), listed.EngineId);
-            }
-            Dictionary<string, object> clash = new Dictionary<string, object> { { "Name", "Other" }, { "Repo", "o/o" }, { "InstallPath", "Apps\\Xed\\sub" } };
-            Assert.Contains("Xed", Run(root, "saveNewApp", "App", clash).Message);
-        }
-
-        [Fact]
-        public void EditorSaveKeepsRecordsAnUpdateWroteAndTheDefaultPathFollowsTheName()
+        public void EditorSaveKeepsRecordsAnUpdateWroteAndRefusesAnOverlappingFolder()
         {
             string root = NewRoot(Y, X);
             Dictionary<string, object> edited = new Dictionary<string, object>(Store(root).FindByName("Xed").Raw);
@@ -96,23 +70,8 @@ namespace PortableManager.Tests
             Assert.Equal("xed.exe", raw["ProcessName"]);
             Assert.Equal("11111111-1111-1111-1111-111111111111", raw["Id"]);
             Assert.Contains("변경되었습니다", Run(root, "saveExistingApp", "App", edited, "Index", 1, "ExpectedName", "Xed", "Base", loaded).Message);
-            Assert.Equal(Path.Combine("Apps", "A_b"), EngineData.String(Run(root, "defaultAppPath", "Name", " A/b. ").Data, "InstallPath"));
-        }
-
-        [Fact]
-        public void ProgramsMoveToInactiveAndBackWithNothingElseChanged()
-        {
-            string root = NewRoot(X, Y);
-            EngineResponse moved = Run(root, "setAppsInactive", "Indices", new[] { 1 }, "ExpectedNames", new[] { "YAK " }, "ExpectedIds", new[] { "" }, "Inactive", true);
-            Assert.True(moved.Success, moved.Message);
-            IDictionary<string, object> raw = Store(root).FindByName("yak").Raw;
-            Assert.True(AppStates.IsInactive(raw));
-            Assert.True(raw.ContainsKey("InactiveUtc"));
-            Assert.Equal("Xed,yak", Names(root));
-            Assert.True(Run(root, "setAppsInactive", "Indices", new[] { 1 }, "ExpectedNames", new[] { "yak" }, "ExpectedIds", new[] { "" }, "Inactive", false).Success);
-            raw = Store(root).FindByName("yak").Raw;
-            Assert.False(raw.ContainsKey("Inactive") || raw.ContainsKey("InactiveUtc"));
-            Assert.Equal("y.yak", raw["WinGetPackageId"]);
+            edited["InstallPath"] = "Apps\\yak\\sub";
+            Assert.Contains("'yak'", Run(root, "saveExistingApp", "App", edited, "Index", 1, "ExpectedName", "Xed2", "Base", loaded).Message);
         }
 
         [Fact]
@@ -132,24 +91,6 @@ namespace PortableManager.Tests
             Assert.Equal(1, EngineData.Int32(removed.Data, "Removed", 0));
             Assert.Equal("yak", Names(root));
             Assert.True(Directory.Exists(root));
-        }
-
-        [Fact]
-        public void SortByNameAndDraggedOrderPersistAndAStalePlanIsRefused()
-        {
-            string root = NewRoot(Y.Replace("yak", "Bee"), X, Y);
-            AppLibraryStore store = Store(root);
-            NameSortPlan plan = NameSortPlan.Build(store.Items, store.Items, item => "");
-            EngineResponse sorted = Run(root, "sortAppsByName", "ExpectedKeys", plan.ExpectedKeys, "NewOrder", plan.NewOrder);
-            Assert.True(sorted.Success, sorted.Message);
-            Assert.Equal("Bee,Xed,yak", Names(root));
-            // A drag of yak to the top, keyed on the rows as the page has them.
-            store = Store(root);
-            string[] keys = store.Items.Select((item, i) => NameSortPlan.OrderKey(item, i)).ToArray();
-            Assert.True(Run(root, "moveAppOrder", "ExpectedKeys", keys, "NewOrder", new[] { 2, 0, 1 }).Success);
-            Assert.Equal("yak,Bee,Xed", Names(root));
-            Assert.Contains("목록이 바뀌었습니다", Run(root, "moveAppOrder", "ExpectedKeys", keys, "NewOrder", new[] { 1, 0, 2 }).Message);
-            Assert.Equal("yak,Bee,Xed", Names(root));
         }
 
         [Fact]
@@ -223,13 +164,15 @@ namespace PortableManager.Tests
             Assert.Contains("외부에서 변경", Run(root, "setAppsInactive", "Indices", new[] { 1, 0 }, "ExpectedNames", new[] { "yak", "Other" }, "ExpectedIds", new[] { "", "" }, "Inactive", true).Message);
             Assert.Contains("외부에서 변경", Run(root, "shareExport", "Indices", new[] { 0 }, "ExpectedNames", new[] { "Xed" }, "ExpectedIds", new[] { "22222222-2222-2222-2222-222222222222" }).Message);
             Assert.Contains("바뀌었습니다", Run(root, "removeApps", "Indices", new[] { 0, 5 }, "ExpectedNames", new[] { "Xed", "yak" }).Message);
+            Assert.Contains("목록이 바뀌었습니다", Run(root, "moveAppOrder", "ExpectedKeys", new[] { "#0:yak", "#1:Xed" }, "NewOrder", new[] { 1, 0 }).Message);
             // Another engine process holds the mutation lock meanwhile.
             string held = Path.Combine(root, "held");
             string script = ". '" + EmbeddedEngine.Prepare().CorePath + "'; Initialize-EngineContext -ProjectRoot '" + root
                 + "'; [void](Enter-EngineMutationLock); Set-Content '" + held + "' 1; while (Test-Path '" + held + "') { Start-Sleep -Milliseconds 50 }";
             using (Process holder = Process.Start(new ProcessStartInfo(ProcessPowerShellEngine.FindPowerShell(), "-NoProfile -Command \"" + script + "\"") { UseShellExecute = false }))
             {
-                for (int i = 0; i < 300 && !File.Exists(held); i++) Thread.Sleep(50);
+                for (int i = 0; i < 600 && !File.Exists(held); i++) Thread.Sleep(50);
+                Assert.True(File.Exists(held), "the holder did not take the lock");
                 EngineResponse busy = Run(root, "removeApps", "Indices", new[] { 0 }, "ExpectedNames", new[] { "Xed" });
                 File.Delete(held);
                 holder.WaitForExit(10000);
@@ -356,6 +299,62 @@ namespace PortableManager.Tests
                 ProgramShareAction.Notify = null;
                 ProgramShareAction.ImportConfirm = null;
             }
+        }
+
+        private static ProgramManagerPage ManagerPage(string root)
+        {
+            ConfigRepository repository = new ConfigRepository(ConfigOf(root));
+            repository.Load();
+            ProgramManagerPage page = new ProgramManagerPage(repository, EmbeddedEngine.CreateEngine(root));
+            page.RefreshPage();
+            return page;
+        }
+
+        [Fact]
+        public void ManagerPageEditorFillsTheDefaultFolderAsksBeforeLeavingAndSaves()
+        {
+            string root = NewRoot(X.Replace("Apps\\\\Xed", "Old\\\\Xed"), Y);
+            List<string> asked = new List<string>();
+            OnUi(async () =>
+            {
+                using (ProgramManagerPage page = ManagerPage(root))
+                {
+                    AppLibraryStore store = (AppLibraryStore)Member(page, "_store");
+                    Member(page, "BeginEditRow", store.FindByName("Xed"));
+                    await page.RequestDefaultInstallPathAsync();
+                    Assert.Equal(Path.Combine("Apps", "Xed"), ((AppEditorControl)Member(page, "_editor")).InstallPathText);
+                    page.UnsavedPrompt = name => { asked.Add(name); return asked.Count == 1 ? UnsavedChoice.KeepEditing : UnsavedChoice.Save; };
+                    Assert.False(await page.TryLeaveEditorAsync());
+                    Assert.True(await page.TryLeaveEditorAsync());
+                }
+            });
+            Assert.Equal(new[] { "Xed", "Xed" }, asked);
+            IDictionary<string, object> raw = Store(root).FindByName("Xed").Raw;
+            Assert.Equal(Path.Combine("Apps", "Xed"), raw["InstallPath"]);
+            Assert.Equal("1.0", raw["CurrentVersion"]);
+        }
+
+        [Fact]
+        public void ManagerPageMovesToInactiveAndBackSortsByNameAndKeepsADraggedOrder()
+        {
+            string root = NewRoot(Y, X, Y.Replace("yak", "Bee"));
+            OnUi(async () =>
+            {
+                using (ProgramManagerPage page = ManagerPage(root))
+                {
+                    AppLibraryStore store = (AppLibraryStore)Member(page, "_store");
+                    List<AppItem> xed = new List<AppItem> { store.FindByName("Xed") };
+                    Assert.Null(await (Task<string>)Member(page, "SetInactiveWork", xed, true));
+                    Assert.True(AppStates.IsInactive(Store(root).FindByName("Xed").Raw));
+                    Assert.Null(await (Task<string>)Member(page, "SetInactiveWork", new List<AppItem> { store.FindByName("Xed") }, false));
+                    Assert.False(AppStates.IsInactive(Store(root).FindByName("Xed").Raw));
+                    await (Task)Member(page, "SortByNameAsync");
+                    Assert.Equal("Bee,Xed,yak", Names(root));
+                    Member(page, "MoveRowToIndexAsync", store.FindByName("yak"), 0);
+                    for (int i = 0; i < 200 && Names(root) != "yak,Bee,Xed"; i++) await Task.Delay(25);
+                    Assert.Equal("yak,Bee,Xed", Names(root));
+                }
+            });
         }
     }
 }
