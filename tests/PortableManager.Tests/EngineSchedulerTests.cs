@@ -6,7 +6,10 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 using PortableManager.App.Engine;
+using PortableManager.App.Pages;
 using Xunit;
 
 namespace PortableManager.Tests
@@ -120,6 +123,82 @@ namespace PortableManager.Tests
             Assert.Contains("여러 개", Save("Weekly", "07:00", "Monday").Message);
             Assert.False(Run("removeScheduler").Success);
             Assert.Equal("매일 03:00", EngineData.String(EngineData.Dictionary(Run("schedulerStatus").Data, "Trigger"), "Description"));
+        }
+
+        [Fact]
+        public void PageRegistersChangesToWeeklyRefusesWeeklyWithoutADayAndDeletes()
+        {
+            // The real page on a shown form, on an STA thread with its own message loop.
+            Exception failure = null;
+            var thread = new Thread(() =>
+            {
+                var form = new Form { Width = 1400, Height = 800 };
+                var page = new SchedulerPage(EmbeddedEngine.CreateEngine(_root));
+                form.Controls.Add(page);
+                form.Shown += async delegate
+                {
+                    try { await DrivePage(page); }
+                    catch (Exception error) { failure = error; }
+                    finally { form.Close(); }
+                };
+                Application.Run(form);
+            });
+            thread.IsBackground = true;
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            Assert.True(thread.Join(TimeSpan.FromMinutes(3)), "the page did not finish");
+            if (failure != null) throw new Exception("page: " + failure.Message, failure);
+        }
+
+        private async Task DrivePage(SchedulerPage page)
+        {
+            Func<string, object> field = name => typeof(SchedulerPage).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(page);
+            Func<string, string> text = name => ((Control)field(name)).Text;
+            var days = (Dictionary<string, CheckBox>)field("_dayChecks");
+            Func<Task> idle = async () => { while (page.BusyForPageRebuild) await Task.Delay(50); };
+            page.RefreshPage();
+            await idle();
+            Assert.Equal("등록 안 됨", text("_taskState"));
+
+            ((Button)field("_save")).PerformClick();
+            await idle();
+            Assert.Equal("예약 작업을 저장했습니다.", text("_status"));
+            Assert.Equal("Ready", text("_taskState"));
+            Assert.Equal("매일 03:00", text("_taskTrigger"));
+            Assert.Equal(_command, text("_taskAction"));
+
+            ((ComboBox)field("_type")).SelectedIndex = 1;
+            ((Button)field("_save")).PerformClick();
+            Assert.Equal("매주 실행은 하나 이상의 요일을 선택해주세요.", text("_status"));
+            days["Monday"].Checked = days["Friday"].Checked = true;
+            ((ComboBox)field("_hour")).SelectedIndex = 7;
+            ((Button)field("_save")).PerformClick();
+            await idle();
+            Assert.Equal("매주 월, 금 07:00", text("_taskTrigger"));
+
+            // A reload puts the task's trigger back into the editor.
+            ((ComboBox)field("_type")).SelectedIndex = 0;
+            days["Monday"].Checked = false;
+            page.RefreshPage();
+            await idle();
+            Assert.Equal(1, ((ComboBox)field("_type")).SelectedIndex);
+            Assert.Equal(new[] { "Monday", "Friday" }, days.Where(day => day.Value.Checked).Select(day => day.Key));
+            Assert.Equal("07시", text("_hour"));
+
+            // The confirmation is answered Yes from a timer that runs inside its modal loop.
+            var confirm = new System.Windows.Forms.Timer { Interval = 100 };
+            confirm.Tick += delegate
+            {
+                foreach (Form open in Application.OpenForms.Cast<Form>().ToList())
+                    if (open != page.FindForm()) { confirm.Stop(); open.DialogResult = DialogResult.Yes; }
+            };
+            confirm.Start();
+            ((Button)field("_delete")).PerformClick();
+            confirm.Dispose();
+            await idle();
+            Assert.Equal("예약 작업을 삭제했습니다.", text("_status"));
+            Assert.Equal("등록 안 됨", text("_taskState"));
+            Assert.False(((Button)field("_delete")).Enabled);
         }
 
         private void Foreign(string path)
