@@ -2202,6 +2202,467 @@ $script:EngineActions['websiteLinkProbe'] = {
 # endregion
 
 # region Moves
+# Moving programs and installer files: batchDefaultPath, batchCustomRootPreview → batchCustomRoot (install
+# folders) and installerFolderPreview → installerFolderChange (the installer list's DownloadFolder).
+# A change that moves files keeps a journal <root>\.updater-transactions\move-<time>-<id>.json:
+#     Phase 'Move' while they move; each move's State goes Pending → Copied (a folder copied whole to another
+#     drive, its original not yet gone) → Moved. Phase 'Commit' once every move is done, before config is
+#     written; the record then holds the config changes (Apps) and the moves (Moves).
+# startupRecovery undoes a 'Move' record and finishes a 'Commit' one. Path-only changes write config alone.
+
+function Assert-MoveAllowed {
+    # Moving files counts as a real change: refused under the DEV lock. Path-only changes stay open.
+    $capability = Get-EngineUpdateCapability
+    if (-not $capability.AllowRealUpdates) { Stop-EngineAction -Message $capability.LockReason }
+}
+
+function ConvertTo-MoveSetting {
+    # A folder as it is stored: relative when it lies under the program folder.
+    param([string]$Full)
+    $root = $script:EngineProjectRoot.TrimEnd([char[]]@('\', '/'))
+    if ($Full.Length -gt $root.Length + 1 -and (Test-RecordInside $root $Full)) { return $Full.Substring($root.Length + 1) }
+    return $Full
+}
+
+function Test-MoveExists {
+    param([string]$Path, [bool]$Folder)
+    if ($Folder) { return [System.IO.Directory]::Exists($Path) }
+    return [System.IO.File]::Exists($Path)
+}
+
+function Copy-MoveFolder {
+    # The whole tree of From into To; files already in To are overwritten.
+    param([string]$From, [string]$To)
+    [void][System.IO.Directory]::CreateDirectory($To)
+    foreach ($file in [System.IO.Directory]::GetFiles($From)) {
+        [System.IO.File]::Copy($file, [System.IO.Path]::Combine($To, [System.IO.Path]::GetFileName($file)), $true)
+    }
+    foreach ($folder in [System.IO.Directory]::GetDirectories($From)) {
+        Copy-MoveFolder $folder ([System.IO.Path]::Combine($To, [System.IO.Path]::GetFileName($folder)))
+    }
+}
+
+function Move-MoveItem {
+    # A folder or file from From to To. A folder bound for another drive is copied whole, $Copied runs (the
+    # journal notes it), and only then does the original go.
+    param([string]$From, [string]$To, [bool]$Folder, [scriptblock]$Copied = $null)
+    [void][System.IO.Directory]::CreateDirectory([System.IO.Path]::GetDirectoryName($To))
+    if (-not $Folder) { [System.IO.File]::Move($From, $To); return }
+    # An empty folder in the way (the plan refuses one that holds anything).
+    if ([System.IO.Directory]::Exists($To)) { [System.IO.Directory]::Delete($To, $false) }
+    if (Test-RecordSame ([System.IO.Path]::GetPathRoot($From)) ([System.IO.Path]::GetPathRoot($To))) {
+        [System.IO.Directory]::Move($From, $To)
+        return
+    }
+    Copy-MoveFolder $From $To
+    if ($null -ne $Copied) { & $Copied }
+    [System.IO.Directory]::Delete($From, $true)
+}
+
+function Undo-MoveItem {
+    # Puts one move of a record back. $Save keeps the record's State. Returns a notice line when it had
+    # to act or found nothing, "" when the move never started.
+    param($Move, [scriptblock]$Save)
+    $from = [string](Get-EngineValue $Move 'From' '')
+    $to = [string](Get-EngineValue $Move 'To' '')
+    $folder = [bool](Get-EngineValue $Move 'Folder' $false)
+    $name = "'" + [string](Get-EngineValue $Move 'Name' '') + "' "
+    $fromThere = Test-MoveExists $from $folder
+    if (-not (Test-MoveExists $to $folder)) {
+        if ($fromThere) { return '' }
+        return ($name + '원래 위치와 새 위치 어디에도 없습니다. 확인해주세요: ' + $from + ' → ' + $to)
+    }
+    if ($fromThere -and [string](Get-EngineValue $Move 'State' '') -eq 'Pending') {
+        # The copy stopped part way: the original is whole, the partial copy goes.
+        if ($folder) { [System.IO.Directory]::Delete($to, $true) } else { [System.IO.File]::Delete($to) }
+        return ($name + '옮기다 멈춘 사본을 지웠습니다. 원래 위치를 확인해주세요: ' + $from)
+    }
+    # The new place holds the whole copy from here on, also when putting it back stops part way.
+    Set-EngineValue $Move 'State' 'Moved'
+    & $Save
+    if ($fromThere) {
+        # The original went only part way: the copy gives back what it lost, then goes.
+        if ($folder) { Copy-MoveFolder $to $from; [System.IO.Directory]::Delete($to, $true) }
+        else { [System.IO.File]::Copy($to, $from, $true); [System.IO.File]::Delete($to) }
+    }
+    else { Move-MoveItem $to $from $folder }
+    return ($name + '중단된 이동을 되돌렸습니다. 원래 위치를 확인해주세요: ' + $from)
+}
+
+function Save-MoveJournal {
+    # Through a temp file beside it; a temp file left by a stop is discarded by recovery (the record it
+    # would have replaced is one step behind, which recovery handles the same way).
+    param([string]$Path, $Record)
+    $temp = $Path + '.tmp'
+    [System.IO.File]::WriteAllText($temp, (ConvertTo-EngineJson $Record), $script:EngineUtf8)
+    if ([System.IO.File]::Exists($Path)) { [System.IO.File]::Replace($temp, $Path, [NullString]::Value) }
+    else { [System.IO.File]::Move($temp, $Path) }
+}
+
+function Find-MoveApp {
+    # The entry a record line names: by Id, or by index and name when it had none.
+    param($Apps, $Entry)
+    $id = [string](Get-EngineValue $Entry 'Id' '')
+    foreach ($app in $Apps) {
+        if ($id.Length -gt 0 -and $app -is [System.Management.Automation.PSCustomObject] -and (Test-RecordSame (Get-RecordText $app 'Id') $id)) { return $app }
+    }
+    $index = [int](Get-EngineValue $Entry 'Index' -1)
+    if ($id.Length -gt 0 -or $index -lt 0 -or $index -ge $Apps.Count) { return $null }
+    $app = $Apps[$index]
+    if ($app -is [System.Management.Automation.PSCustomObject] -and (Test-RecordSame (Get-RecordText $app 'Name') ([string](Get-EngineValue $Entry 'Name' '')))) { return $app }
+    return $null
+}
+
+function Complete-MoveConfig {
+    # Writes the record's config changes: the new settings, and the download records of moved files.
+    param($Config, $Record)
+    $apps = Get-RecordList $Config 'Apps'
+    foreach ($change in (Get-RecordList $Record 'Apps')) {
+        $app = Find-MoveApp $apps $change
+        if ($null -ne $app) { Set-EngineValue $app ([string]$change.Field) ([string]$change.Value) }
+    }
+    foreach ($move in (Get-RecordList $Record 'Moves')) {
+        $app = Find-MoveApp $apps $move
+        if ($null -eq $app -or $move.Folder) { continue }
+        foreach ($download in (Get-RecordList $app 'InstallerDownloads')) {
+            $path = Get-RecordText $download 'Path'
+            if ($path.Length -gt 0 -and (Test-RecordSame (Resolve-EnginePath $path) ([string]$move.From))) { Set-EngineValue $download 'Path' ([string]$move.To) }
+        }
+    }
+    Save-RecordConfig $Config $apps
+}
+
+function Close-MoveProcesses {
+    # Programs running from the folder are closed first: the window is asked to close, then the process ends.
+    param([string]$Folder)
+    foreach ($process in [System.Diagnostics.Process]::GetProcesses()) {
+        $file = ''
+        try { $file = [string]$process.MainModule.FileName } catch { }
+        if ($file.Length -eq 0 -or -not (Test-RecordInside $Folder $file)) { continue }
+        Write-EngineLog ('CLOSE ' + $file)
+        try { if ($process.CloseMainWindow()) { [void]$process.WaitForExit(5000) } } catch { }
+        if (-not $process.HasExited) { $process.Kill(); [void]$process.WaitForExit(5000) }
+    }
+}
+
+function Invoke-MovePlan {
+    # Moves what $Moves lists, then writes the config changes. A failed move puts back the ones done, and
+    # nothing changes. Runs under the mutation lock. Returns @{ Moved; RecoveryRequired }.
+    param($Config, [string]$Action, $Changes, $Moves)
+    $record = [ordered]@{ Action = $Action; Utc = [DateTime]::UtcNow.ToString('o'); Phase = 'Move'; Apps = @($Changes); Moves = @($Moves) }
+    if ($Moves.Count -eq 0) {
+        Complete-MoveConfig $Config $record
+        return @{ Moved = 0; RecoveryRequired = $false }
+    }
+    Assert-EngineNotCancelled
+    $folder = Resolve-EnginePath '.updater-transactions'
+    [void][System.IO.Directory]::CreateDirectory($folder)
+    $path = [System.IO.Path]::Combine($folder, 'move-' + [DateTime]::UtcNow.ToString('yyyyMMddHHmmss') + '-' + [guid]::NewGuid().ToString('N') + '.json')
+    $save = { Save-MoveJournal $path $record }
+    & $save
+    Enter-EngineCommit
+    try {
+        $done = 0
+        try {
+            foreach ($move in $Moves) {
+                Write-EngineProgress -Status '옮기는 중' -Detail $move.Name -Files $done -FilesTotal $Moves.Count
+                if ($move.Folder) { Close-MoveProcesses $move.From }
+                Move-MoveItem $move.From $move.To $move.Folder { $move.State = 'Copied'; & $save }
+                $move.State = 'Moved'
+                & $save
+                $done++
+            }
+        }
+        catch {
+            $problem = $_.Exception.Message
+            try {
+                for ($i = $Moves.Count - 1; $i -ge 0; $i--) { [void](Undo-MoveItem $Moves[$i] $save) }
+                [System.IO.File]::Delete($path)
+            }
+            catch {
+                Stop-EngineAction -Message ('옮기지 못했고 되돌리기도 마치지 못했습니다. 프로그램을 다시 시작하면 기록대로 되돌립니다: ' + $problem)
+            }
+            Stop-EngineAction -Message ('옮기지 못해 이미 옮긴 것도 되돌렸습니다. 아무것도 바꾸지 않았습니다: ' + $problem)
+        }
+        $record.Phase = 'Commit'
+        & $save
+        Complete-MoveConfig $Config $record
+        $left = $false
+        try { [System.IO.File]::Delete($path) } catch { $left = $true }
+        return @{ Moved = $done; RecoveryRequired = $left }
+    }
+    finally { Exit-EngineCommit }
+}
+
+$script:EngineRecoveryKinds['move-'] = {
+    param([string]$Path, $Recovery)
+    if ($Path.EndsWith('.tmp', [System.StringComparison]::OrdinalIgnoreCase)) { [System.IO.File]::Delete($Path); return }
+    $record = [System.IO.File]::ReadAllText($Path, $script:EngineUtf8) | ConvertFrom-Json
+    $moves = Get-RecordList $record 'Moves'
+    $save = { Save-MoveJournal $Path $record }
+    for ($i = $moves.Count - 1; $i -ge 0; $i--) {
+        $move = $moves[$i]
+        Write-EngineProgress -Status '중단된 폴더 이동 복구 중' -Detail ([string]$move.Name) -Files ($moves.Count - 1 - $i) -FilesTotal $moves.Count
+        if ([string]$record.Phase -eq 'Commit') {
+            $Recovery.RecoveryNotices.Add("'" + [string]$move.Name + "' 중단된 이동을 마무리했습니다. 새 위치를 확인해주세요: " + [string]$move.To)
+            continue
+        }
+        $notice = Undo-MoveItem $move $save
+        if ($notice.Length -gt 0) { $Recovery.RecoveryNotices.Add($notice) }
+    }
+    # Every move is done in a 'Commit' record: its config changes are written before the record goes.
+    if ([string]$record.Phase -eq 'Commit') { Complete-MoveConfig $Recovery.Config $record }
+    [System.IO.File]::Delete($Path)
+}
+
+function Get-MovePathPlan {
+    # The rows of an install-folder change. $Root "" = the default folder rule (engine-settings.md §2.11);
+    # otherwise Root\<last folder name of the current InstallPath>.
+    param($Config, $Data, [string]$Target, [bool]$Move, [string]$Root)
+    $apps = Get-RecordList $Config 'Apps'
+    $rows = Select-RecordRows $apps $Data $Target
+    $planned = [object[]]$apps.Clone()
+    $plan = New-Object System.Collections.Generic.List[object]
+    foreach ($index in $rows) {
+        $app = $apps[$index]
+        $oldPath = Get-RecordText $app 'InstallPath'
+        $oldFull = ''
+        if ($oldPath.Length -gt 0) { try { $oldFull = Resolve-EnginePath $oldPath } catch { } }
+        $newPath = ''
+        $reason = '이 이름으로는 폴더 이름을 만들 수 없습니다.'
+        if ($Root.Length -eq 0) { $newPath = [string](Get-RecordDefaultPath $Config (Get-RecordText $app 'Name')) }
+        else {
+            $reason = '지금 설치 경로가 없어 새 경로를 정할 수 없습니다.'
+            $leaf = [System.IO.Path]::GetFileName($oldFull.TrimEnd([char[]]@('\', '/')))
+            if ($leaf.Length -gt 0) { $newPath = ConvertTo-MoveSetting ([System.IO.Path]::Combine($Root, $leaf)) }
+        }
+        $newFull = ''
+        if ($newPath.Length -gt 0) { $newFull = Resolve-EnginePath $newPath; $reason = '' }
+        $row = [ordered]@{ Index = [int]$index; Name = (Get-RecordText $app 'Name'); Id = (Get-RecordText $app 'Id'); Status = 'Change'
+            Blocked = $false; Reason = $reason; OldPath = $oldPath; OldFull = $oldFull; NewPath = $newPath; NewFull = $newFull; WillMove = $false }
+        if ($reason.Length -eq 0 -and $oldFull.Length -gt 0 -and (Test-RecordSame $oldFull $newFull)) { $row.Status = 'Same' }
+        elseif ($reason.Length -eq 0 -and $Move -and $oldFull.Length -gt 0 -and [System.IO.Directory]::Exists($oldFull)) {
+            if ((Test-RecordInside $oldFull $newFull) -or (Test-RecordInside $newFull $oldFull)) { $row.Reason = '지금 폴더와 새 폴더가 겹쳐 옮길 수 없습니다.' }
+            elseif ([System.IO.File]::Exists($newFull) -or ([System.IO.Directory]::Exists($newFull) -and @([System.IO.Directory]::GetFileSystemEntries($newFull)).Count -gt 0)) {
+                $row.Reason = '옮길 곳에 이미 파일이 있습니다: ' + $newFull
+            }
+            else { $row.WillMove = $true }
+        }
+        if ($row.Status -eq 'Change' -and $row.Reason.Length -eq 0) {
+            $copy = Copy-RecordApp $app
+            Set-EngineValue $copy 'InstallPath' $newPath
+            $planned[$index] = $copy
+        }
+        $plan.Add($row)
+    }
+    # The new folders pass a save's check among the planned entries: not the root or runtime, no overlap.
+    foreach ($row in $plan) {
+        if ($row.Status -eq 'Change' -and $row.Reason.Length -eq 0) { $row.Reason = [string](Get-RecordProblem $planned[$row.Index] $planned $row.Index) }
+        if ($row.Reason.Length -gt 0) { $row.Status = 'Blocked'; $row.Blocked = $true; $row.WillMove = $false }
+    }
+    return , $plan.ToArray()
+}
+
+function Invoke-MovePaths {
+    # Applies an install-folder plan: the changed rows get their new path, the folders that exist move.
+    param($Config, [string]$Action, $Plan)
+    $changes = New-Object System.Collections.Generic.List[object]
+    $moves = New-Object System.Collections.Generic.List[object]
+    foreach ($row in $Plan) {
+        if ($row.Status -ne 'Change') { continue }
+        $changes.Add([ordered]@{ Index = $row.Index; Id = $row.Id; Name = $row.Name; Field = 'InstallPath'; Value = $row.NewPath })
+        if ($row.WillMove) {
+            $moves.Add([ordered]@{ Index = $row.Index; Id = $row.Id; Name = $row.Name; From = $row.OldFull; To = $row.NewFull; Folder = $true; State = 'Pending' })
+        }
+    }
+    $result = Invoke-MovePlan $Config $Action $changes.ToArray() $moves.ToArray()
+    New-EngineResponse -Message 'OK' -Data ([ordered]@{
+        ChangedCount = [int]$changes.Count; MoveCompletedCount = [int]$result.Moved; RecoveryRequired = [bool]$result.RecoveryRequired })
+}
+
+function Get-MoveCustomRootPreview {
+    param($Config, $Data)
+    $root = Get-RecordText $Data 'Root'
+    if ($root.Length -eq 0) { Stop-EngineAction -Message '새 설치 폴더를 골라주세요.' }
+    $rootFull = Resolve-EnginePath $root
+    $move = (Get-RecordText $Data 'Mode') -eq 'Move'
+    $rows = Get-MovePathPlan $Config $Data '설치 폴더를 바꿀' $move $rootFull
+    $changes = 0; $moves = 0; $blocked = 0; $firstBlocked = $null
+    $parts = New-Object System.Collections.Generic.List[string]
+    $parts.Add([string]$move + '|' + $rootFull)
+    foreach ($row in $rows) {
+        if ($row.Blocked) { $blocked++; if ($null -eq $firstBlocked) { $firstBlocked = $row } }
+        elseif ($row.Status -eq 'Change') { $changes++ }
+        if ($row.WillMove) { $moves++ }
+        $parts.Add([string]$row.Index + '|' + $row.Id + '|' + $row.Name + '|' + $row.Status + '|' + $row.OldFull + '|' + $row.NewPath + '|' + [string]$row.WillMove)
+    }
+    $sha = [System.Security.Cryptography.SHA256]::Create()
+    try { $digest = $sha.ComputeHash($script:EngineUtf8.GetBytes(($parts.ToArray() -join "`n"))) }
+    finally { $sha.Dispose() }
+    $blockText = ''
+    if ($blocked -gt 0) { $blockText = '바꿀 수 없는 프로그램이 ' + $blocked + "개 있습니다. '" + $firstBlocked.Name + "': " + $firstBlocked.Reason }
+    elseif ($changes -eq 0) { $blockText = '선택한 프로그램이 모두 이미 이 위치에 있어 바꿀 것이 없습니다.' }
+    $mode = 'PathOnly'
+    if ($move) { $mode = 'Move' }
+    return [ordered]@{ Root = $root; RootFull = $rootFull; Mode = $mode; PlanKey = (-join ($digest | ForEach-Object { $_.ToString('x2') }))
+        CanApply = ($blockText.Length -eq 0); BlockText = $blockText; ChangeCount = [int]$changes; MoveCount = [int]$moves
+        BlockedCount = [int]$blocked; Rows = @($rows) }
+}
+
+$script:EngineActions['batchDefaultPath'] = {
+    param($Request)
+    $move = (Get-RecordText $Request.Data 'Mode') -eq 'Move'
+    if ($move) { Assert-MoveAllowed }
+    Invoke-EngineLocked {
+        $config = Read-EngineConfig
+        $plan = Get-MovePathPlan $config $Request.Data '경로를 바꿀' $move ''
+        foreach ($row in $plan) { if ($row.Blocked) { Stop-EngineAction -Message ("'" + $row.Name + "': " + $row.Reason) } }
+        Invoke-MovePaths $config 'batchDefaultPath' $plan
+    }
+}
+
+$script:EngineActions['batchCustomRootPreview'] = {
+    param($Request)
+    New-EngineResponse -Message 'OK' -Data ([ordered]@{ Preview = (Get-MoveCustomRootPreview (Read-EngineConfig) $Request.Data) })
+}
+
+$script:EngineActions['batchCustomRoot'] = {
+    param($Request)
+    if ((Get-RecordText $Request.Data 'Mode') -eq 'Move') { Assert-MoveAllowed }
+    Invoke-EngineLocked {
+        $config = Read-EngineConfig
+        $preview = Get-MoveCustomRootPreview $config $Request.Data
+        if ($preview.PlanKey -ne (Get-RecordText $Request.Data 'ExpectedPlanKey')) {
+            Stop-EngineAction -Message '확인한 뒤 프로그램 목록이나 폴더가 바뀌었습니다. 다시 확인해주세요.'
+        }
+        if (-not $preview.CanApply) { Stop-EngineAction -Message $preview.BlockText }
+        Invoke-MovePaths $config 'batchCustomRoot' $preview.Rows
+    }
+}
+
+function Get-MoveFolderProblem {
+    # Where installer files may not be saved: the program folder itself, its runtime, log, backup and
+    # journal folders, a managed program's install folder. "" when the folder may be used.
+    param($Config, $Apps, [string]$Folder)
+    if (Test-RecordSame $Folder.TrimEnd([char[]]@('\', '/')) $script:EngineProjectRoot.TrimEnd([char[]]@('\', '/'))) {
+        return '프로그램 폴더 자체에는 설치 파일을 저장할 수 없습니다.'
+    }
+    $backup = Get-RecordText (Get-EngineValue $Config 'Settings') 'BackupDir'
+    if ($backup.Length -eq 0) { $backup = 'Backups' }
+    foreach ($own in @((Resolve-EnginePath 'runtime'), (Get-EngineLogDir $Config), (Resolve-EnginePath $backup), (Resolve-EnginePath '.updater-transactions'))) {
+        if (Test-RecordInside $own $Folder) { return ('이 폴더에는 설치 파일을 저장할 수 없습니다: ' + $own) }
+    }
+    foreach ($app in $Apps) {
+        if ($app -isnot [System.Management.Automation.PSCustomObject] -or (Get-RecordPurpose $app) -ne '') { continue }
+        $path = Get-RecordText $app 'InstallPath'
+        if ($path.Length -gt 0 -and (Test-RecordInside (Resolve-EnginePath $path) $Folder)) {
+            return ("'" + (Get-RecordText $app 'Name') + "'의 설치 폴더에는 설치 파일을 저장할 수 없습니다.")
+        }
+    }
+    return ''
+}
+
+function Get-MoveInstallerPlan {
+    # installerFolderPreview's Data: the new folder and, per program, its folder now and its recorded downloads.
+    param($Config, $Data)
+    $apps = Get-RecordList $Config 'Apps'
+    $rows = Select-RecordRows $apps $Data '저장 폴더를 바꿀'
+    $setting = 'Installers'
+    if ((Get-RecordText $Data 'Mode') -eq 'Custom') {
+        $target = Get-RecordText $Data 'Target'
+        if ($target.Length -eq 0) { Stop-EngineAction -Message '설치 파일을 저장할 폴더를 골라주세요.' }
+        $setting = ConvertTo-MoveSetting (Resolve-EnginePath $target)
+    }
+    $folder = Resolve-EnginePath $setting
+    $problem = Get-MoveFolderProblem $Config $apps $folder
+    if ($problem.Length -gt 0) { Stop-EngineAction -Message $problem }
+    $items = New-Object System.Collections.Generic.List[object]
+    foreach ($index in $rows) {
+        $app = $apps[$index]
+        $current = Get-RecordText $app 'DownloadFolder'
+        $currentFolder = ''; $currentError = ''
+        $resolve = $current
+        if ($resolve.Length -eq 0) { $resolve = 'Installers' }
+        try { $currentFolder = Resolve-EnginePath $resolve } catch { $currentError = '지금 저장 폴더 경로가 올바르지 않습니다: ' + $current }
+        $files = New-Object System.Collections.Generic.List[object]
+        foreach ($download in (Get-RecordList $app 'InstallerDownloads')) {
+            $path = Get-RecordText $download 'Path'
+            $full = ''
+            if ($path.Length -gt 0) { try { $full = Resolve-EnginePath $path } catch { } }
+            if ($full.Length -eq 0) { continue }
+            $exists = [System.IO.File]::Exists($full)
+            # Identified: the file is the one the download record describes (size and hash).
+            $why = '파일이 없습니다.'
+            if ($exists) {
+                $size = [long](Get-EngineValue $download 'Size' 0)
+                $hash = Get-RecordText $download 'Sha256'
+                $why = ''
+                if ($size -le 0 -and $hash.Length -eq 0) { $why = '받은 기록에 크기와 해시가 없어 이 프로그램의 파일인지 확인할 수 없습니다.' }
+                elseif ($size -gt 0 -and (New-Object System.IO.FileInfo($full)).Length -ne $size) { $why = '받은 기록과 크기가 다릅니다.' }
+                elseif ($hash.Length -gt 0 -and -not (Test-RecordSame (Get-FileHash -LiteralPath $full -Algorithm SHA256).Hash $hash)) { $why = '받은 기록과 내용이 다릅니다.' }
+            }
+            $files.Add([ordered]@{ File = [System.IO.Path]::GetFileName($full); Path = $full; Source = '다운로드 기록'
+                Identified = ($exists -and $why.Length -eq 0); Exists = $exists; Why = $why })
+        }
+        $items.Add([ordered]@{ Index = [int]$index; Name = (Get-RecordText $app 'Name'); Id = (Get-RecordText $app 'Id'); CurrentSetting = $current
+            CurrentFolder = $currentFolder; CurrentError = $currentError; Same = (Test-RecordSame $currentFolder $folder); Files = $files.ToArray() })
+    }
+    return [ordered]@{ NewSetting = $setting; NewFolder = $folder; Items = $items.ToArray() }
+}
+
+function Get-MoveFreeName {
+    # Folder\File, or "name (2).ext", "name (3).ext"… when the name is taken on disk or in this batch.
+    param([string]$Folder, [string]$File, $Taken)
+    $base = [System.IO.Path]::GetFileNameWithoutExtension($File)
+    $extension = [System.IO.Path]::GetExtension($File)
+    for ($n = 1; ; $n++) {
+        $name = $File
+        if ($n -gt 1) { $name = $base + ' (' + $n + ')' + $extension }
+        $path = [System.IO.Path]::Combine($Folder, $name)
+        if (-not [System.IO.File]::Exists($path) -and -not [System.IO.Directory]::Exists($path) -and $Taken.Add($path)) { return $path }
+    }
+}
+
+$script:EngineActions['installerFolderPreview'] = {
+    param($Request)
+    New-EngineResponse -Message 'OK' -Data (Get-MoveInstallerPlan (Read-EngineConfig) $Request.Data)
+}
+
+$script:EngineActions['installerFolderChange'] = {
+    param($Request)
+    $moveFiles = (Get-EngineValue $Request.Data 'MoveFiles' $false) -eq $true
+    if ($moveFiles) { Assert-MoveAllowed }
+    Invoke-EngineLocked {
+        $config = Read-EngineConfig
+        $plan = Get-MoveInstallerPlan $config $Request.Data
+        $changes = New-Object System.Collections.Generic.List[object]
+        $moves = New-Object System.Collections.Generic.List[object]
+        $items = New-Object System.Collections.Generic.List[object]
+        $taken = New-Object System.Collections.Generic.HashSet[string]([System.StringComparer]::OrdinalIgnoreCase)
+        foreach ($item in $plan.Items) {
+            if (-not $item.Same) { $changes.Add([ordered]@{ Index = $item.Index; Id = $item.Id; Name = $item.Name; Field = 'DownloadFolder'; Value = $plan.NewSetting }) }
+            $moved = New-Object System.Collections.Generic.List[object]
+            $kept = New-Object System.Collections.Generic.List[object]
+            $missing = 0
+            foreach ($file in $item.Files) {
+                if (-not $file.Exists) { $missing++; continue }
+                if (-not $moveFiles -or -not $file.Identified) { $kept.Add([ordered]@{ File = $file.File; Why = $file.Why }); continue }
+                if (Test-RecordSame ([System.IO.Path]::GetDirectoryName($file.Path)) $plan.NewFolder) {
+                    $moved.Add([ordered]@{ From = $file.Path; To = $file.Path; Same = $true; Renamed = $false })
+                    continue
+                }
+                $to = Get-MoveFreeName $plan.NewFolder $file.File $taken
+                $moves.Add([ordered]@{ Index = $item.Index; Id = $item.Id; Name = $item.Name; From = $file.Path; To = $to; Folder = $false; State = 'Pending' })
+                $moved.Add([ordered]@{ From = $file.Path; To = $to; Same = $false; Renamed = ([System.IO.Path]::GetFileName($to) -ne $file.File) })
+            }
+            $items.Add([ordered]@{ Name = $item.Name; Moved = $moved.ToArray(); Kept = $kept.ToArray(); MissingCount = [int]$missing })
+        }
+        $result = Invoke-MovePlan $config 'installerFolderChange' $changes.ToArray() $moves.ToArray()
+        New-EngineResponse -Message 'OK' -Data ([ordered]@{ NewFolder = $plan.NewFolder; MovedCount = [int]$result.Moved
+            RecoveryRequired = [bool]$result.RecoveryRequired; Items = $items.ToArray() })
+    }
+}
+
 # endregion
 
 # region Unpack
