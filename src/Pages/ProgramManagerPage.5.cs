@@ -106,7 +106,7 @@ namespace PortableManager.App.Pages
             _summary.CandidatesVisible = IsManagedList && !(selActionable == 0 && candidates > 0 && !_checks.IsRunning);
             // Copy the event to a local so an unsubscribe between the null check and the call
             // cannot cause a null invocation.
-            Action<int> reinstall = ReinstallRequested;
+            Action<int> reinstall = ActionableCountChanged;
             if (reinstall != null) { reinstall(actionableCount); }
         }
 
@@ -128,7 +128,7 @@ namespace PortableManager.App.Pages
             // This keeps every match visible before the rows are selected.
             if (_statusFilter.SelectedIndex != 0 || _categoryFilterId.Length > 0 || _search.Query.Length > 0)
             {
-                SetStatusView(actionable ? ProgramManagerPage.StatusView.Actionable : ProgramManagerPage.StatusView.Failed);
+                SetStatusView(actionable ? ProgramManagerPage.StatusView.UpdateWork : ProgramManagerPage.StatusView.Failed);
                 if (_categoryFilterId.Length > 0) { SetCategoryFilter(""); }
                 _search.Query = "";
                 ApplyView();
@@ -168,7 +168,7 @@ namespace PortableManager.App.Pages
             try
             {
                 _viewSwitch.SelectedIndex = string.Equals(_uiState.GetString("ViewMode", "List"), "Grid", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
-                _grid.Mode = _viewSwitch.SelectedIndex == 1 ? LibraryViewMode.Thumbnails : LibraryViewMode.List;
+                _grid.Mode = _viewSwitch.SelectedIndex == 1 ? LibraryViewMode.Grid : LibraryViewMode.List;
                 StatusView view = viewKept && Enum.IsDefined(typeof(StatusView), _session.StatusView)
                     ? (StatusView)_session.StatusView : StatusView.All;
                 _statusView = view;
@@ -404,6 +404,91 @@ namespace PortableManager.App.Pages
             return base.ProcessCmdKey(ref msg, keyData);
         }
 
+        /// <summary>Type-to-search: a character typed while the shown list has focus opens the
+        /// search popup with that character. Letters on the program list stay the list's own
+        /// jump to a name (AppLibraryView.OnKeyPress). True when the key was used here.</summary>
+        private bool SearchPopupKey(ref Message msg, Keys keyData)
+        {
+            const int WM_KEYDOWN = 0x0100;
+            if (msg.Msg != WM_KEYDOWN) { return false; }
+            // Bit 30 of lParam marks an auto-repeat. Holding the key that closed the popup (Enter,
+            // Tab, Esc) must not go on to act on the list, so its repeats are swallowed.
+            bool repeat = ((long)msg.LParam & 0x40000000L) != 0;
+            if (_searchPopupClosingKey != Keys.None)
+            {
+                if (repeat && keyData == _searchPopupClosingKey) { return true; }
+                _searchPopupClosingKey = Keys.None;
+            }
+            if (_searchPopupOpen || (keyData & (Keys.Control | Keys.Alt)) != 0) { return false; }
+            Control list = _inactiveMode ? (Control)_inactiveView : _linkMode ? (Control)_linkView : _grid;
+            if (list == null || !list.Visible || !list.ContainsFocus) { return false; }
+            Keys key = keyData & Keys.KeyCode;
+            bool shift = (keyData & Keys.Shift) != 0;
+            string typed;
+            if (key >= Keys.A && key <= Keys.Z)
+            {
+                if (list == _grid) { return false; }
+                typed = ((char)('a' + (key - Keys.A))).ToString();
+            }
+            else if (key >= Keys.D0 && key <= Keys.D9 && !shift) { typed = ((char)('0' + (key - Keys.D0))).ToString(); }
+            else if (key >= Keys.NumPad0 && key <= Keys.NumPad9) { typed = ((char)('0' + (key - Keys.NumPad0))).ToString(); }
+            // An IME composing Hangul reports ProcessKey, which no list handles: the popup opens
+            // empty and the typing goes on there.
+            else if (key == Keys.ProcessKey) { typed = ""; }
+            else { return false; }
+            if (shift) { typed = typed.ToUpperInvariant(); }
+            _searchPopupOpen = true;
+            // Opened after this key message has been handled, not from inside it.
+            BeginInvoke((MethodInvoker)delegate { ShowSearchPopup(list, typed); });
+            return true;
+        }
+
+        private void ShowSearchPopup(Control list, string typed)
+        {
+            try
+            {
+                if (IsDisposed) { return; }
+                using (SearchPopupForm popup = new SearchPopupForm(typed))
+                {
+                    // Small lists filter as the text changes. A long list filters once per burst
+                    // of edits: one pending filter reads the text as it stands when it runs.
+                    popup.TextEdited += delegate(string text)
+                    {
+                        if (_search.ImmediateSearch) { ApplyPopupQuery(text); return; }
+                        if (_liveSearchWaiting) { return; }
+                        _liveSearchWaiting = true;
+                        BeginInvoke((MethodInvoker)delegate
+                        {
+                            _liveSearchWaiting = false;
+                            if (!popup.IsDisposed) { ApplyPopupQuery(popup.Input.Text ?? ""); }
+                        });
+                    };
+                    popup.Confirmed += delegate(string text) { ApplyPopupQuery(text); };
+                    // The popup selects its text when shown; the typed character is kept with the
+                    // caret after it, so the next key adds to it.
+                    popup.Shown += delegate { popup.Input.SelectionStart = popup.Input.TextLength; popup.Input.SelectionLength = 0; };
+                    popup.StartPosition = FormStartPosition.Manual;
+                    Point at = _search.PointToScreen(new Point(_search.Width - popup.Width, _search.Height + Theme.S(4)));
+                    Rectangle screen = Screen.FromControl(this).WorkingArea;
+                    popup.Location = new Point(Math.Max(screen.Left, Math.Min(at.X, screen.Right - popup.Width)), Math.Max(screen.Top, Math.Min(at.Y, screen.Bottom - popup.Height)));
+                    popup.ShowDialog(FindForm());
+                    _searchPopupClosingKey = popup.ClosedByKey;
+                }
+                if (!IsDisposed && list.Visible && list.CanFocus) { list.Focus(); }
+            }
+            finally
+            {
+                _searchPopupOpen = false;
+            }
+        }
+
+        private void ApplyPopupQuery(string text)
+        {
+            if (IsDisposed || string.Equals(_search.Query, (text ?? "").Trim(), StringComparison.Ordinal)) { return; }
+            _search.Query = text;
+            ApplyView();
+        }
+
         private void ApplyUpdateCapabilityToButtons()
         {
             bool idle = !_updateInProgress && _operationCancellation == null && !_checks.IsRunning;
@@ -420,24 +505,24 @@ namespace PortableManager.App.Pages
         private async void ToggleEditorForSelection()
         {
             AppItem row = SelectedRow();
-            if (row == null) { _inspector.ToggleEditor(); return; }
+            if (row == null) { SetEditorPaneVisible(!_inspectorOpen); return; }
             // Toggling on the row the inspector already shows as the only selection closes the
             // inspector.
             bool deselected = _grid.IsSelected(row)
-                && _grid.SelectedItems.Length == 1
+                && _grid.SelectedItems.Count == 1
                 && _inspectorOpen
                 && _inspector != null
                 && ReferenceEquals(_inspector.Item, row);
             if (deselected)
             {
-                _inspector.HideInspector(focusGrid: false);
+                SetEditorPaneVisible(false);
                 return;
             }
             bool sameEdit = _inspector != null
                 && _inspector.Editing
                 && ReferenceEquals(_editingRow, row)
                 && _grid.IsSelected(row)
-                && _grid.SelectedItems.Length == 1;
+                && _grid.SelectedItems.Count == 1;
             if (sameEdit)
             {
                 _editor.Focus();
@@ -478,7 +563,7 @@ namespace PortableManager.App.Pages
             if (!await TryLeaveEditorAsync()) { return; }
             // An update or operation may have started while the prompt was open.
             if (IsDisposed || _updateInProgress || _operationCancellation != null) { return; }
-            AppItem current = _grid.PrimaryItem;
+            AppItem current = SelectedRow();
             // Rows are compared by instance, not by name: duplicate names are valid catalog data.
             if (!ReferenceEquals(current, row)) { return; }
             OpenEditorForRow(row);
