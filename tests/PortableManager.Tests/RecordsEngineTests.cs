@@ -1,11 +1,9 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -181,44 +179,6 @@ namespace PortableManager.Tests
             Assert.Equal(before, File.ReadAllText(ConfigOf(root)));
         }
 
-        // Page scenarios run on one STA thread with the WinForms context (Mono keeps its windowing on
-        // one thread), pumping messages until each ends.
-        private static readonly BlockingCollection<Action> UiWork = StartUiThread();
-
-        private static BlockingCollection<Action> StartUiThread()
-        {
-            BlockingCollection<Action> work = new BlockingCollection<Action>();
-            Thread thread = new Thread(() =>
-            {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                foreach (Action item in work.GetConsumingEnumerable()) item();
-            }) { IsBackground = true };
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            return work;
-        }
-
-        private static void OnUi(Func<Task> scenario)
-        {
-            Exception failure = null;
-            using (ManualResetEventSlim done = new ManualResetEventSlim())
-            {
-                UiWork.Add(() =>
-                {
-                    try
-                    {
-                        Task task = scenario();
-                        while (!task.IsCompleted) { Application.DoEvents(); Thread.Sleep(5); }
-                        task.GetAwaiter().GetResult();
-                    }
-                    catch (Exception error) { failure = error; }
-                    finally { done.Set(); }
-                });
-                done.Wait();
-            }
-            if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
-        }
-
         private static object Member(object page, string name, params object[] args)
         {
             const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
@@ -232,7 +192,7 @@ namespace PortableManager.Tests
             string root = NewRoot(X);
             ConfigRepository repository = new ConfigRepository(ConfigOf(root));
             repository.Load();
-            OnUi(async () =>
+            UiThread.Run(async () =>
             {
                 using (AddProgramPage page = new AddProgramPage(repository, EmbeddedEngine.CreateEngine(root)))
                 {
@@ -269,7 +229,7 @@ namespace PortableManager.Tests
             ProgramShareAction.ImportConfirm = dialog => { previewRows = dialog.RowCount; return DialogResult.OK; };
             try
             {
-                OnUi(async () =>
+                UiThread.Run(async () =>
                 {
                     IUpdaterEngine engine = EmbeddedEngine.CreateEngine(source);
                     Assert.Equal("설정 공유 2개 · 클립보드", await ProgramShareAction.ExportAsync(null, engine, Store(source).Items, false, CancellationToken.None));
@@ -315,7 +275,7 @@ namespace PortableManager.Tests
         {
             string root = NewRoot(X.Replace("Apps\\\\Xed", "Old\\\\Xed"), Y);
             List<string> asked = new List<string>();
-            OnUi(async () =>
+            UiThread.Run(async () =>
             {
                 using (ProgramManagerPage page = ManagerPage(root))
                 {
@@ -338,7 +298,7 @@ namespace PortableManager.Tests
         public void ManagerPageMovesToInactiveAndBackSortsByNameAndKeepsADraggedOrder()
         {
             string root = NewRoot(Y, X, Y.Replace("yak", "Bee"));
-            OnUi(async () =>
+            UiThread.Run(async () =>
             {
                 using (ProgramManagerPage page = ManagerPage(root))
                 {
