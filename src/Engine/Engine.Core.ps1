@@ -1162,7 +1162,7 @@ function Write-RecordFile {
     $temp = [System.IO.Path]::Combine($folder, '.' + [System.IO.Path]::GetFileName($Path) + '.' + [guid]::NewGuid().ToString('N') + '.tmp')
     try {
         [System.IO.File]::WriteAllText($temp, $Text, $script:EngineUtf8)
-        if ([System.IO.File]::Exists($Path)) { [System.IO.File]::Replace($temp, $Path, $null) }
+        if ([System.IO.File]::Exists($Path)) { [System.IO.File]::Replace($temp, $Path, [NullString]::Value) }
         else { [System.IO.File]::Move($temp, $Path) }
     }
     finally {
