@@ -255,7 +255,7 @@ namespace PortableManager.Tests
             return work;
         }
 
-        private static void OnUi(Func<Task> scenario)
+        internal static void OnUi(Func<Task> scenario)
         {
             Exception failure = null;
             using (ManualResetEventSlim done = new ManualResetEventSlim())

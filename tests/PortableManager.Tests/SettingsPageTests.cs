@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using PortableManager.App.Engine;
@@ -115,10 +114,10 @@ namespace PortableManager.Tests
             await Press(page, "_save", () => Status(page).StartsWith("설정 저장 완료"));
         }
 
-        // Shows the page in a window on the UI thread, as the program does, and waits for the token status.
+        // Shows the page in a window on the tests' one UI thread, as the program does, and waits for the token status.
         private void OnPage(Func<SettingsPage, Task> job)
         {
-            UiThread.Run(async () =>
+            RecordsEngineTests.OnUi(async () =>
             {
                 var repository = new ConfigRepository(_config);
                 repository.Load();
@@ -158,42 +157,6 @@ namespace PortableManager.Tests
             var config = new ConfigRepository(_config);
             config.Load();
             return config;
-        }
-    }
-
-    /// <summary>
-    /// One UI thread with a message loop for the whole test run: Mono's Windows Forms does not take a
-    /// second thread's message loop after the first one ended. Run posts a job to it and waits.
-    /// </summary>
-    internal static class UiThread
-    {
-        private static readonly Lazy<Control> Loop = new Lazy<Control>(() =>
-        {
-            Control anchor = null;
-            var ready = new ManualResetEventSlim();
-            var thread = new Thread(() =>
-            {
-                anchor = new Control();
-                anchor.CreateControl();
-                ready.Set();
-                Application.Run();
-            }) { IsBackground = true };
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            ready.Wait();
-            return anchor;
-        });
-
-        internal static void Run(Func<Task> job)
-        {
-            var done = new TaskCompletionSource<bool>();
-            Loop.Value.BeginInvoke((MethodInvoker)async delegate
-            {
-                try { await job(); done.SetResult(true); }
-                catch (Exception error) { done.SetException(error); }
-            });
-            Assert.True(Task.WhenAny(done.Task, Task.Delay(TimeSpan.FromMinutes(3))).Result == done.Task, "the window's job did not finish");
-            done.Task.GetAwaiter().GetResult();
         }
     }
 }
