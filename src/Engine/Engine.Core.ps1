@@ -5919,8 +5919,11 @@ $script:EngineActions['websiteHelperPreview'] = {
         if ($versionPageRule.Length -gt 0 -or $choice -eq 'Custom') {
             $rule = $versionPageRule; $from = 'Statement'
             if ($versionPageRule.Length -eq 0) { $rule = $custom; $from = 'Custom' }
-            if ($versionPageUrl.Length -gt 0 -and $versionPageUrl -ne $filePage.Url -and $versionPageUrl -ne $pageUrl) {
-                $versionPage = Read-EngineHelperPage -Url $versionPageUrl -Stats $stats
+            # A rule made on the analysed page reads that page, also when the file is on the page it leads to.
+            if ($versionPageUrl.Length -eq 0 -and $filePage.Url -ne $page.Url) { $versionPageUrl = $page.Url }
+            if ($versionPageUrl.Length -gt 0 -and $versionPageUrl -ne $filePage.Url) {
+                $versionPage = $page
+                if ($versionPageUrl -ne $pageUrl -and $versionPageUrl -ne $page.Url) { $versionPage = Read-EngineHelperPage -Url $versionPageUrl -Stats $stats }
                 if (-not $versionPage.Ok) { Stop-EngineAction -Message ('버전이 적힌 페이지를 읽지 못했습니다: ' + $versionPage.Error) }
                 $text = $versionPage.Text
                 $fields.WebsiteVersionPageUrl = $versionPage.Url

@@ -115,6 +115,20 @@ namespace PortableManager.Tests
         }
 
         [Fact]
+        public void APhrasePastedFromTheStartPageIsReadThereWhenTheFileIsOnTheFollowedPage()
+        {
+            // The helper's paste window searches the analysed page; the file comes from the download page it leads to.
+            WebsiteHelperAnalysis analysis = Analyze("https://www.alpha-soft.example/", "");
+            WebsiteHelperCandidate pick = analysis.Candidates.Single(c => c.Recommended);
+            WebsiteHelperPhraseResult phrase = Phrase(analysis.EffectivePageUrl, "Current version: 2.5.0", "", -1);
+            WebsiteHelperPreview ready = Preview(new WebsiteHelperPreviewRequest { PageUrl = analysis.EffectivePageUrl, Href = pick.Href, ViaHref = pick.Via,
+                ExtraHostFamilies = "dl#.cdn-alpha.example", VersionChoice = "Custom", CustomVersionRegex = phrase.Rule });
+            Assert.True(ready.Ready, string.Join(" / ", ready.Blockers.Concat(ready.Tests.Select(t => t.Detail))));
+            WebsiteHelperResult result = WebsiteHelperResult.FromPreview(ready);
+            Assert.Equal("https://www.alpha-soft.example/download/ · https://www.alpha-soft.example/", result.PageUrl + " · " + result.VersionPageUrl);
+        }
+
+        [Fact]
         public void NothingFoundAndSeveralMatchesAreExplained()
         {
             // A page without links, a blocked site, a link that leads to a page, a phrase that is not there.
