@@ -5004,17 +5004,6 @@ function ConvertTo-SearchVersionRule {
     return '^' + $escaped + '$'
 }
 
-function Get-SearchDraftInstallPath {
-    # DefaultAppDir (relative stays relative) joined with a folder name made from the program name.
-    param([string]$Name)
-    $folder = -join @(([string]$Name).Trim().ToCharArray() | ForEach-Object { if ([int]$_ -lt 32 -or '<>:"/\|?*'.IndexOf($_) -ge 0) { '_' } else { $_ } })
-    $folder = $folder.TrimEnd('.', ' ')
-    $base = 'Apps'
-    try { $base = ([string](Get-EngineValue (Get-EngineValue (Read-EngineConfig) 'Settings') 'DefaultAppDir' 'Apps')).Trim() } catch { }
-    if ($base.Length -eq 0 -or $folder.Length -eq 0) { return '' }
-    return $base.TrimEnd('\', '/') + '\' + $folder
-}
-
 function Find-SearchGitHub {
     param([string]$Query)
     $uri = 'https://api.github.com/search/repositories?q=' + [Uri]::EscapeDataString($Query + ' in:name,description') + '&per_page=10'
@@ -5812,7 +5801,10 @@ $script:EngineActions['prepareCandidate'] = {
         default { Stop-EngineAction -Message ('알 수 없는 검색 출처입니다: ' + $provider) }
     }
     if ($app.Name.Length -eq 0) { $app.Name = $id }
-    $app.InstallPath = Get-SearchDraftInstallPath $app.Name
+    # As newManualApp drafts a new entry: the default folder, and the clean-install default of the settings.
+    $config = Read-EngineConfig
+    $app.InstallPath = [string](Get-RecordDefaultPath $config $app.Name)
+    $app.CleanInstall = ((Get-RecordText (Get-EngineValue $config 'Settings') 'NewProgramCleanInstall') -eq '1')
     New-EngineResponse -Message '설정 준비 완료 (저장 안 함)' -Data $data
 }
 # endregion

@@ -255,7 +255,7 @@ namespace PortableManager.Tests
             return work;
         }
 
-        private static void OnUi(Func<Task> scenario)
+        internal static void OnUi(Func<Task> scenario)
         {
             Exception failure = null;
             using (ManualResetEventSlim done = new ManualResetEventSlim())
@@ -276,7 +276,7 @@ namespace PortableManager.Tests
             if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
         }
 
-        private static object Member(object page, string name, params object[] args)
+        internal static object Member(object page, string name, params object[] args)
         {
             const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
             FieldInfo field = page.GetType().GetField(name, flags);

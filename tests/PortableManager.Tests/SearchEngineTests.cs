@@ -6,6 +6,8 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 using PortableManager.App.Engine;
 using PortableManager.App.Infrastructure;
 using PortableManager.App.Pages;
@@ -123,7 +125,41 @@ namespace PortableManager.Tests
             Assert.Equal("GitHub", EngineData.String(app, "SourceType"));
             Assert.Equal("alphasoft/quickview", EngineData.String(app, "Repo"));
             Assert.Equal("QuickView-*-win64.zip", EngineData.String(app, "AssetRegex"));
-            Assert.Equal(@"Apps\quickview", EngineData.String(app, "InstallPath"));
+            Assert.Equal(Path.Combine("Apps", "quickview"), EngineData.String(app, "InstallPath"));
+        }
+
+        [Fact]
+        public void AddPageSearchesAllSourcesPreparesTheChosenRowAddsItAndShowsTheGuideForARefusingSource()
+        {
+            ConfigRepository repository = new ConfigRepository(Path.Combine(_root, "runtime", "config.json"));
+            repository.Load();
+            RecordsEngineTests.OnUi(async () =>
+            {
+                using (AddProgramPage page = new AddProgramPage(repository, _engine))
+                {
+                    Func<string, Task> search = async query =>
+                    {
+                        ((TextBox)RecordsEngineTests.Member(page, "_query")).Text = query;
+                        RecordsEngineTests.Member(page, "BeginSearch");
+                        while (page.BusyForPageRebuild) await Task.Delay(20);
+                    };
+                    await search("QuickView");
+                    Assert.StartsWith("검색 결과 ", page.SearchStatusText);
+                    List<string> shown = Enumerable.Range(0, page.ResultCount).Select(page.ResultSummary).ToList();
+                    Assert.Contains("WinGet|└ QuickView Beta|AlphaSoft.QuickView.Beta|Beta|관련 버전", shown);
+                    page.SelectResult(shown.FindIndex(r => r.StartsWith("GitHub|quickview|")));
+                    await (Task)RecordsEngineTests.Member(page, "VerifyAndPopulate");
+                    Assert.True(await page.AddPreparedAppAsync(), page.SearchStatusText);
+                    string config = File.ReadAllText(Path.Combine(_root, "runtime", "config.json"));
+                    Assert.Contains("\"Repo\": \"alphasoft/quickview\"", config);
+                    Assert.Contains("\"AssetRegex\": \"QuickView-*-win64.zip\"", config);
+
+                    RecordsEngineTests.Member(page, "SearchInProvider", "WinGet");
+                    await search("vault");
+                    Assert.True(page.BlockedGuideVisible, page.SearchStatusText);
+                    Assert.StartsWith("WinGet가 자동 조회를 차단했습니다.", page.BlockedGuideText);
+                }
+            });
         }
 
         [Fact]
