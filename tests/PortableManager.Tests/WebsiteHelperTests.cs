@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 using System.Web.Script.Serialization;
+using PortableManager.App.Controls;
 using PortableManager.App.Engine;
 using PortableManager.App.Infrastructure;
 using PortableManager.App.Pages;
@@ -115,17 +118,50 @@ namespace PortableManager.Tests
         }
 
         [Fact]
-        public void APhrasePastedFromTheStartPageIsReadThereWhenTheFileIsOnTheFollowedPage()
+        public void TheProgramsEditorOpensTheHelperAppliesItsTestedChoiceAndSavesWhatTheNextCheckUses()
         {
-            // The helper's paste window searches the analysed page; the file comes from the download page it leads to.
-            WebsiteHelperAnalysis analysis = Analyze("https://www.alpha-soft.example/", "");
-            WebsiteHelperCandidate pick = analysis.Candidates.Single(c => c.Recommended);
-            WebsiteHelperPhraseResult phrase = Phrase(analysis.EffectivePageUrl, "Current version: 2.5.0", "", -1);
-            WebsiteHelperPreview ready = Preview(new WebsiteHelperPreviewRequest { PageUrl = analysis.EffectivePageUrl, Href = pick.Href, ViaHref = pick.Via,
-                ExtraHostFamilies = "dl#.cdn-alpha.example", VersionChoice = "Custom", CustomVersionRegex = phrase.Rule });
-            Assert.True(ready.Ready, string.Join(" / ", ready.Blockers.Concat(ready.Tests.Select(t => t.Detail))));
-            WebsiteHelperResult result = WebsiteHelperResult.FromPreview(ready);
-            Assert.Equal("https://www.alpha-soft.example/download/ · https://www.alpha-soft.example/", result.PageUrl + " · " + result.VersionPageUrl);
+            string config = Path.Combine(_root, "runtime", "config.json");
+            File.WriteAllText(config, "{\"SchemaVersion\":4,\"Settings\":{},\"Apps\":[{\"Name\":\"QuickView\",\"SourceType\":\"Website\",\"CurrentVersion\":\"2.4.0\","
+                + "\"InstallPath\":\"Apps\\\\QuickView\",\"WebsitePageUrl\":\"https://www.alpha-soft.example/\"}]}");
+            var repository = new ConfigRepository(config);
+            repository.Load();
+            RecordsEngineTests.OnUi(async () =>
+            {
+                using (var page = new ProgramManagerPage(repository, _engine))
+                {
+                    var rows = (AppLibraryStore)RecordsEngineTests.Member(page, "_store");
+                    rows.Reload(true);
+                    RecordsEngineTests.Member(page, "OpenEditorForRow", rows.Items[0]);
+                    var editor = (AppEditorControl)RecordsEngineTests.Member(page, "_editor");
+                    string shown = "";
+                    // The real dialog, shown modally: analyze the vendor page, paste its version phrase (the file is on the download
+                    // page it leads to), test (allowing the CDN), apply; then the editor saves.
+                    editor.WebsiteHelperShowOverride = dialog =>
+                    {
+                        dialog.ConfirmHook = question => true;
+                        dialog.PhraseDialogOverride = phrase =>
+                        {
+                            phrase.PhraseText = "Current version: 2.5.0";
+                            phrase.Shown += async delegate { await phrase.FindAsync(); if (!phrase.MakeRule()) phrase.Close(); };
+                            return phrase.ShowDialog();
+                        };
+                        dialog.Shown += async delegate
+                        {
+                            await dialog.AnalyzeAsync();
+                            await dialog.PastePhraseAsync();
+                            shown = dialog.StatusText;
+                            if (!dialog.ApplyChoice()) dialog.Close();
+                        };
+                        return dialog.ShowDialog();
+                    };
+                    ((Button)RecordsEngineTests.Member(editor, "_websiteHelperButton")).PerformClick();
+                    Assert.True(await (Task<bool>)RecordsEngineTests.Member(page, "SaveExistingAppAsync"), shown);
+                }
+            });
+            var store = new AppLibraryStore(repository);
+            store.Reload(true);
+            new VersionCheckService(_engine, store).RunAsync(store.Items, true).GetAwaiter().GetResult();
+            Assert.Equal("2.5.0 · https://www.alpha-soft.example/", store.Items[0].LatestVersion + " · " + EngineData.String(store.Items[0].Raw, "WebsiteVersionPageUrl"));
         }
 
         [Fact]
