@@ -128,26 +128,17 @@ namespace PortableManager.Tests
         [Fact]
         public void PageRegistersChangesToWeeklyRefusesWeeklyWithoutADayAndDeletes()
         {
-            // The real page on a shown form, on an STA thread with its own message loop.
-            Exception failure = null;
-            var thread = new Thread(() =>
+            // The real page on a shown form, on the tests' one UI thread (Mono keeps its windowing on one thread).
+            RecordsEngineTests.OnUi(async () =>
             {
-                var form = new Form { Width = 1400, Height = 800 };
-                var page = new SchedulerPage(EmbeddedEngine.CreateEngine(_root));
-                form.Controls.Add(page);
-                form.Shown += async delegate
+                using (var form = new Form { Width = 1400, Height = 800 })
                 {
-                    try { await DrivePage(page); }
-                    catch (Exception error) { failure = error; }
-                    finally { form.Close(); }
-                };
-                Application.Run(form);
+                    var page = new SchedulerPage(EmbeddedEngine.CreateEngine(_root));
+                    form.Controls.Add(page);
+                    form.Show();
+                    await DrivePage(page);
+                }
             });
-            thread.IsBackground = true;
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            Assert.True(thread.Join(TimeSpan.FromMinutes(3)), "the page did not finish");
-            if (failure != null) throw new Exception("page: " + failure.Message, failure);
         }
 
         private async Task DrivePage(SchedulerPage page)
