@@ -5,6 +5,7 @@ cd "$(dirname "$0")/.."
 export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1 MONO_IOMAP=all
 export PATH="$PATH:$HOME/.dotnet/tools"
 export FONTCONFIG_FILE="$PWD/scripts/fonts.conf"
+export ALSA_CONFIG_PATH="$PWD/scripts/alsa-null.conf"
 dotnet build PortableManager.sln -c Release -nologo -v q
 # A temp folder of this run: the engine folder of another checkout's build (same user) is not removed under it.
 export TMPDIR="$(mktemp -d)"

@@ -818,8 +818,10 @@ namespace PortableManager.App
                 if (forms[i] != null && forms[i].Modal && !forms[i].IsDisposed) return false;
             }
             // Message boxes are native windows that are not listed in OpenForms, but they disable
-            // this window, so this check catches them.
-            if (IsHandleCreated && !IsWindowEnabled(Handle)) return false;
+            // this window, so this check catches them. Where user32 is missing (Mono) the form's own
+            // Enabled stands in.
+            try { if (IsHandleCreated && !IsWindowEnabled(Handle)) return false; }
+            catch (Exception) { return Enabled; }
             return true;
         }
 
@@ -833,16 +835,28 @@ namespace PortableManager.App
                 && _settingsCheckWindow.IsHandleCreated ? _settingsCheckWindow.Handle : IntPtr.Zero;
             // EnumThreadWindows lists the thread's top-level windows. The callback returns false
             // to stop at the first visible one.
-            EnumThreadWindows(GetCurrentThreadId(),
-                (window, unused) =>
-                {
-                    if (window != main && window != settingsCheck && IsWindowVisible(window))
+            try
+            {
+                EnumThreadWindows(GetCurrentThreadId(),
+                    (window, unused) =>
                     {
-                        shown = true;
-                        return false;
-                    }
-                    return true;
-                }, IntPtr.Zero);
+                        if (window != main && window != settingsCheck && IsWindowVisible(window))
+                        {
+                            shown = true;
+                            return false;
+                        }
+                        return true;
+                    }, IntPtr.Zero);
+            }
+            catch (Exception)
+            {
+                // Where user32/kernel32 are missing (Mono) the open forms are scanned instead.
+                foreach (Form form in Application.OpenForms)
+                {
+                    if (form != null && form != this && form != _settingsCheckWindow && !form.IsDisposed && form.Visible)
+                        return true;
+                }
+            }
             return shown;
         }
 
@@ -1262,9 +1276,13 @@ namespace PortableManager.App
                 {
                     // WM_SETREDRAW 0 stops _content from painting until the matching message. Both
                     // the catch and the finally turn painting back on, and lockedRedraw keeps that
-                    // from being sent twice.
-                    SendRedrawMessage(_content.Handle, 11 /* WM_SETREDRAW */, IntPtr.Zero, IntPtr.Zero);
-                    lockedRedraw = true;
+                    // from being sent twice. Where user32 is missing (Mono) the recolor runs unlocked.
+                    try
+                    {
+                        SendRedrawMessage(_content.Handle, 11 /* WM_SETREDRAW */, IntPtr.Zero, IntPtr.Zero);
+                        lockedRedraw = true;
+                    }
+                    catch (Exception) { }
                 }
                 int changed = Theme.RecolorTree(this, previous, target);
                 // Copied first so forms opened or closed while recoloring cannot change the

@@ -525,8 +525,9 @@ namespace PortableManager.App {
             if (richReady) {
                 // Saved before any colour change and put back afterwards, so recolouring leaves
                 // the caret, selection and scroll position where they were. This is done only once
-                // a handle exists, because the messages need one.
-                SendPointMessage(rich.Handle, EM_GETSCROLLPOS, IntPtr.Zero, ref previousScroll);
+                // a handle exists, because the messages need one. Where user32 is missing (Mono)
+                // the scroll position is left as it is.
+                try { SendPointMessage(rich.Handle, EM_GETSCROLLPOS, IntPtr.Zero, ref previousScroll); } catch (Exception) { }
                 selectionStart = rich.SelectionStart;
                 selectionLength = rich.SelectionLength;
             }
@@ -557,7 +558,7 @@ namespace PortableManager.App {
             RecolorFields(control, from, to);
             if (richReady) {
                 rich.Select(selectionStart, selectionLength);
-                SendPointMessage(rich.Handle, EM_SETSCROLLPOS, IntPtr.Zero, ref previousScroll);
+                try { SendPointMessage(rich.Handle, EM_SETSCROLLPOS, IntPtr.Zero, ref previousScroll); } catch (Exception) { }
             }
 
             // A SearchBox's children are not visited; ApplyControlTree stops at the same place.

@@ -151,47 +151,50 @@ namespace PortableManager.App.Pages {
             }
             protected override void WndProc(ref Message m) {
                 if (m.Msg == WM_MOUSEWHEEL && IsHandleCreated) {
-                    long wp = m.WParam.ToInt64();
-                    int keys = (int)(wp & 0xFFFF);
-                    if ((keys & (MK_SHIFT | MK_CONTROL)) == 0) {
-                        int delta = (short)((wp >> 16) & 0xFFFF);
-                        // A change of wheel direction drops the leftover remainder, so reversing
-                        // scrolls at once instead of first paying off the old direction.
-                        if (delta > 0 != _wheelRest > 0) _wheelRest = 0;
-                        _wheelRest += delta;
-                        // Integer division truncates toward zero and keeps the sign. With a rest
-                        // of -200 this gives steps = -1 and leaves -80 for the next notch. Three
-                        // 40-unit deltas add up to one step.
-                        int steps = _wheelRest / WHEEL_DELTA;
-                        if (steps != 0) {
-                            _wheelRest -= steps * WHEEL_DELTA;
-                            int lines = SystemInformation.MouseWheelScrollLines;
-                            if (lines < 0 || lines > 1000) {
-                                // 페이지 단위 설정: 칸당 SB_PAGEUP/SB_PAGEDOWN을 보낸다.
-                                for (int i = 0; i < Math.Abs(steps); i++)
-                                    SendMessage(Handle, WM_VSCROLL, (IntPtr)(steps > 0 ? 2 : 3), IntPtr.Zero);
-                            } else if (lines > 0) {
-                                // A forward wheel gives a positive delta but must scroll up, hence
-                                // the negated count: one notch with 3 lines sends -3.
-                                SendMessage(Handle, EM_LINESCROLL, IntPtr.Zero, (IntPtr)(-steps * lines));
-                                // 마지막 페이지를 넘겨 구르지 않도록 스크롤 위치를 한계값으로 맞춘다.
-                                SCROLLINFO info = new SCROLLINFO { cbSize = Marshal.SizeOf(typeof(SCROLLINFO)), fMask = 0x0001 | 0x0002 };
-                                if (GetScrollInfo(Handle, SB_VERT, ref info)) {
-                                    // Highest allowed top position: with nMax 999 and nPage 200
-                                    // the limit is 800, so the last page stays full.
-                                    int limit = Math.Max(0, info.nMax - Math.Max(0, info.nPage - 1));
-                                    Point pos = new Point(0, 0);
-                                    SendMessage(Handle, EM_GETSCROLLPOS, IntPtr.Zero, ref pos);
-                                    if (pos.Y > limit) { pos.Y = limit; SendMessage(Handle, EM_SETSCROLLPOS, IntPtr.Zero, ref pos); }
+                    // Where user32 is missing (Mono) the wheel falls through to the control's own handling.
+                    try {
+                        long wp = m.WParam.ToInt64();
+                        int keys = (int)(wp & 0xFFFF);
+                        if ((keys & (MK_SHIFT | MK_CONTROL)) == 0) {
+                            int delta = (short)((wp >> 16) & 0xFFFF);
+                            // A change of wheel direction drops the leftover remainder, so reversing
+                            // scrolls at once instead of first paying off the old direction.
+                            if (delta > 0 != _wheelRest > 0) _wheelRest = 0;
+                            _wheelRest += delta;
+                            // Integer division truncates toward zero and keeps the sign. With a rest
+                            // of -200 this gives steps = -1 and leaves -80 for the next notch. Three
+                            // 40-unit deltas add up to one step.
+                            int steps = _wheelRest / WHEEL_DELTA;
+                            if (steps != 0) {
+                                _wheelRest -= steps * WHEEL_DELTA;
+                                int lines = SystemInformation.MouseWheelScrollLines;
+                                if (lines < 0 || lines > 1000) {
+                                    // 페이지 단위 설정: 칸당 SB_PAGEUP/SB_PAGEDOWN을 보낸다.
+                                    for (int i = 0; i < Math.Abs(steps); i++)
+                                        SendMessage(Handle, WM_VSCROLL, (IntPtr)(steps > 0 ? 2 : 3), IntPtr.Zero);
+                                } else if (lines > 0) {
+                                    // A forward wheel gives a positive delta but must scroll up, hence
+                                    // the negated count: one notch with 3 lines sends -3.
+                                    SendMessage(Handle, EM_LINESCROLL, IntPtr.Zero, (IntPtr)(-steps * lines));
+                                    // 마지막 페이지를 넘겨 구르지 않도록 스크롤 위치를 한계값으로 맞춘다.
+                                    SCROLLINFO info = new SCROLLINFO { cbSize = Marshal.SizeOf(typeof(SCROLLINFO)), fMask = 0x0001 | 0x0002 };
+                                    if (GetScrollInfo(Handle, SB_VERT, ref info)) {
+                                        // Highest allowed top position: with nMax 999 and nPage 200
+                                        // the limit is 800, so the last page stays full.
+                                        int limit = Math.Max(0, info.nMax - Math.Max(0, info.nPage - 1));
+                                        Point pos = new Point(0, 0);
+                                        SendMessage(Handle, EM_GETSCROLLPOS, IntPtr.Zero, ref pos);
+                                        if (pos.Y > limit) { pos.Y = limit; SendMessage(Handle, EM_SETSCROLLPOS, IntPtr.Zero, ref pos); }
+                                    }
                                 }
                             }
+                            // The message is consumed here so the base control does not scroll a
+                            // second time. When lines is 0 nothing scrolls but the wheel is still
+                            // swallowed.
+                            m.Result = IntPtr.Zero;
+                            return;
                         }
-                        // The message is consumed here so the base control does not scroll a
-                        // second time. When lines is 0 nothing scrolls but the wheel is still
-                        // swallowed.
-                        m.Result = IntPtr.Zero;
-                        return;
-                    }
+                    } catch (DllNotFoundException) { } catch (EntryPointNotFoundException) { }
                 }
                 // Shift or Ctrl with the wheel reaches here unchanged and gets the control's own
                 // handling.
@@ -547,8 +550,8 @@ namespace PortableManager.App.Pages {
             // Redraw is turned off only when the card is shown and has a handle. The flag makes
             // EndArticleUpdate a no-op when this was skipped.
             if (_redrawSuspended || _articleCard == null || !_articleCard.IsHandleCreated || !_articleCard.Visible) return;
-            SendMessage(_articleCard.Handle, WM_SETREDRAW, IntPtr.Zero, IntPtr.Zero);
-            if (_content.IsHandleCreated) SendMessage(_content.Handle, WM_SETREDRAW, IntPtr.Zero, IntPtr.Zero);
+            SafeSendMessage(_articleCard.Handle, WM_SETREDRAW, IntPtr.Zero, IntPtr.Zero);
+            if (_content.IsHandleCreated) SafeSendMessage(_content.Handle, WM_SETREDRAW, IntPtr.Zero, IntPtr.Zero);
             _redrawSuspended = true;
         }
 
@@ -561,13 +564,22 @@ namespace PortableManager.App.Pages {
             const uint RDW_UPDATENOW = 0x0100;
             const uint RDW_FRAME = 0x0400;
             const uint flags = RDW_INVALIDATE | RDW_ERASE | RDW_ALLCHILDREN | RDW_UPDATENOW | RDW_FRAME;
-            if (_content.IsHandleCreated) SendMessage(_content.Handle, WM_SETREDRAW, (IntPtr)1, IntPtr.Zero);
-            SendMessage(_articleCard.Handle, WM_SETREDRAW, (IntPtr)1, IntPtr.Zero);
+            if (_content.IsHandleCreated) SafeSendMessage(_content.Handle, WM_SETREDRAW, (IntPtr)1, IntPtr.Zero);
+            SafeSendMessage(_articleCard.Handle, WM_SETREDRAW, (IntPtr)1, IntPtr.Zero);
             // Waits for the compositor before the forced repaint. A system without dwmapi skips
             // the wait.
             try { DwmFlush(); } catch (DllNotFoundException) { } catch (EntryPointNotFoundException) { }
             // WM_SETREDRAW 1만으로는 자식 컨트롤이 다시 그려지지 않을 수 있어 강제 갱신을 보낸다.
-            RedrawWindow(_articleCard.Handle, IntPtr.Zero, IntPtr.Zero, flags);
+            try { RedrawWindow(_articleCard.Handle, IntPtr.Zero, IntPtr.Zero, flags); } catch (DllNotFoundException) { } catch (EntryPointNotFoundException) { }
+        }
+
+        // Where user32 is missing (Mono) the native calls do nothing; the article is still written.
+        private static void SafeSendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam) {
+            try { SendMessage(hWnd, msg, wParam, lParam); } catch (DllNotFoundException) { } catch (EntryPointNotFoundException) { }
+        }
+
+        private static void SafeScrollPos(IntPtr hWnd, int msg, ref Point pos) {
+            try { SendMessage(hWnd, msg, IntPtr.Zero, ref pos); } catch (DllNotFoundException) { } catch (EntryPointNotFoundException) { }
         }
 
         [DllImport("user32.dll", EntryPoint = "RedrawWindow")]
@@ -585,8 +597,8 @@ namespace PortableManager.App.Pages {
             int savedSelStart = _content.SelectionStart;
             int savedSelLength = _content.SelectionLength;
             Point savedScrollPos = new Point(0, 0);
-            SendMessage(_content.Handle, EM_GETSCROLLPOS, IntPtr.Zero, ref savedScrollPos);
-            SendMessage(_content.Handle, WM_SETREDRAW, IntPtr.Zero, IntPtr.Zero);
+            SafeScrollPos(_content.Handle, EM_GETSCROLLPOS, ref savedScrollPos);
+            SafeSendMessage(_content.Handle, WM_SETREDRAW, IntPtr.Zero, IntPtr.Zero);
             try {
                 // 원본 줄마다 제목 여부를 판정해 같은 종류가 이어지는 구간을 한 번에 칠한다.
                 string[] lines = (selectedTopic.Content ?? "").Replace("\r\n", "\n").Split('\n');
@@ -618,8 +630,8 @@ namespace PortableManager.App.Pages {
             } finally {
                 // Redraw is turned back on before the scroll position is restored, so the control
                 // lands where the reader left it.
-                SendMessage(_content.Handle, WM_SETREDRAW, (IntPtr)1, IntPtr.Zero);
-                SendMessage(_content.Handle, EM_SETSCROLLPOS, IntPtr.Zero, ref savedScrollPos);
+                SafeSendMessage(_content.Handle, WM_SETREDRAW, (IntPtr)1, IntPtr.Zero);
+                SafeScrollPos(_content.Handle, EM_SETSCROLLPOS, ref savedScrollPos);
                 _content.Invalidate();
             }
         }
@@ -636,7 +648,7 @@ namespace PortableManager.App.Pages {
         private void ScrollArticleToTop() {
             if (!_content.IsHandleCreated) return;
             Point pos = new Point(0, 0);
-            SendMessage(_content.Handle, EM_SETSCROLLPOS, IntPtr.Zero, ref pos);
+            SafeScrollPos(_content.Handle, EM_SETSCROLLPOS, ref pos);
         }
 
         private void RenderArticle(string text, string highlight) {
