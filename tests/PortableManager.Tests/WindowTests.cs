@@ -127,6 +127,90 @@ namespace PortableManager.Tests
             });
         }
 
+        [Fact]
+        public void AMemoIsWrittenShownByMiddleClickAndDeleted()
+        {
+            Ui(() =>
+            {
+                MainForm form = Open();
+                ProgramManagerPage page = Get<ProgramManagerPage>(form, "_programManagerPage");
+                string answer = "포터블 메모";
+                page.MemoEditPrompt = (name, current) => answer;
+                AppItem alpha = Rows(page)[1];
+                Call(page, "BeginEditRow", alpha);
+                Until(() => page.CanShellCancel, "the editor opens");
+                Control memoButton = Get<Control>(Get<AppEditorControl>(page, "_editor"), "_memoButton");
+                Call(memoButton, "OnClick", EventArgs.Empty);
+                Assert.Equal(answer, page.Memos.Get(alpha.EngineId, "Alpha"));
+
+                // The middle button over the window shows the memo; over the memo it closes it.
+                var filter = Get<IMessageFilter>(form, "_inputFilter");
+                Action<IntPtr> middle = handle =>
+                {
+                    Message down = Message.Create(handle, 0x0207, IntPtr.Zero, IntPtr.Zero), up = Message.Create(handle, 0x0208, IntPtr.Zero, IntPtr.Zero);
+                    Assert.True(filter.PreFilterMessage(ref down) && filter.PreFilterMessage(ref up));
+                };
+                middle(Get<Control>(page, "_grid").Handle);
+                Until(() => page.OpenMemoView != null && page.OpenMemoView.Visible, "the memo window shows");
+                Assert.Equal(answer, page.OpenMemoView.BodyText);
+                middle(page.OpenMemoView.Handle);
+                Until(() => page.OpenMemoView == null, "the memo window closes");
+
+                answer = "";
+                Call(memoButton, "OnClick", EventArgs.Empty);
+                Assert.False(page.Memos.Has(alpha.EngineId, "Alpha"));
+            });
+        }
+
+        [Fact]
+        public void CategoriesAreAssignedFromTheMenuByDraggingOntoAGroupAndManaged()
+        {
+            Ui(() =>
+            {
+                ProgramManagerPage page = Get<ProgramManagerPage>(Open(), "_programManagerPage");
+                CategoryStore categories = Get<CategoryStore>(page, "_categories");
+                AppLibraryView grid = Get<AppLibraryView>(page, "_grid");
+                CategoryInfo tools = categories.FindByName("도구");
+                AppItem beta = Rows(page)[2];
+                grid.SelectOnly(beta, false);
+                var menu = new ToolStripMenuItem();
+                Call(page, "BuildAssignCategoryItems", menu.DropDownItems);
+                menu.DropDownItems.Cast<ToolStripItem>().First(i => i.Text == "도구").PerformClick();
+                Assert.Equal(tools.Id, categories.Resolve(beta).Id);
+                Assert.Equal(new[] { "Kappa", "Alpha", "Beta" }, Names(page));
+
+                // Drag Alpha by the mouse onto the header of the uncategorised group.
+                CategoryInfo other = categories.Add("기타", System.Drawing.Color.Teal);
+                categories.Assign(beta, other.Id);
+                Call(page, "ApplyView");
+                var entries = Get<System.Collections.IList>(grid, "_entries").Cast<object>().ToList();
+                Func<Func<object, bool>, System.Drawing.Point> at = pick =>
+                {
+                    var bounds = Get<System.Drawing.Rectangle>(entries.First(pick), "Bounds");
+                    return new System.Drawing.Point(bounds.X + 20, bounds.Y + bounds.Height / 2 - Get<int>(grid, "_scrollY") + Get<int>(grid, "HeaderHeight"));
+                };
+                var from = at(e => Get<AppItem>(e, "Item") != null && Get<AppItem>(e, "Item").Name == "Alpha");
+                var to = at(e => Get<bool>(e, "IsHeader") && Get<CategoryInfo>(e, "Category").Id == other.Id);
+                Call(grid, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, from.X, from.Y, 0));
+                Call(grid, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, to.X, to.Y, 0));
+                Call(grid, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, to.X, to.Y + 1, 0));
+                Call(grid, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, to.X, to.Y + 1, 0));
+                Assert.Equal(other.Id, categories.Resolve(Rows(page).First(r => r.Name == "Alpha")).Id);
+
+                // The manager dialog moves "기타" up before "도구"; the order is saved at once.
+                WhenShown<CategoryManagerDialog>(dialog =>
+                {
+                    var list = Get<ListView>(dialog, "_list");
+                    list.Items.Cast<ListViewItem>().First(i => i.Text.StartsWith("기타")).Selected = true;
+                    Call(dialog, "MoveSelected", -1);
+                    dialog.Close();
+                });
+                Call(page, "ManageCategories");
+                Assert.True(categories.OrderOf(other.Id) < categories.OrderOf(tools.Id));
+                Assert.True(new CategoryStore(Path.Combine(_root, "runtime")).OrderOf(other.Id) < new CategoryStore(Path.Combine(_root, "runtime")).OrderOf(tools.Id));
+            });
+        }
+
         // ---- the UI thread and a few ways in ----
 
         private MainForm Open()
@@ -145,6 +229,20 @@ namespace PortableManager.Tests
 
         private static void Ui(Action body) { UiThread.Run(body); }
         private static void Until(Func<bool> condition, string what) { UiThread.Until(condition, what); }
+
+        // Acts on the first shown window of the type (a modal dialog, once its own loop runs).
+        private static void WhenShown<T>(Action<T> act) where T : Form
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                T shown = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                if (shown == null) return;
+                timer.Dispose();
+                act(shown);
+            };
+            timer.Start();
+        }
 
         private static T Get<T>(object target, string name)
         {
