@@ -211,6 +211,82 @@ namespace PortableManager.Tests
             });
         }
 
+        [Fact]
+        public void LinksAreRegisteredOpenedEditedCopiedCategorisedSortedBackedUpRestoredDeactivatedAndDeleted()
+        {
+            var opened = new List<string>();
+            LinkOpener.OpenOverride = opened.Add;
+            try
+            {
+                Ui(() =>
+                {
+                    MainForm form = Open();
+                    form.ShowLinkEntry();
+                    var add = (AddProgramPage)Get<Dictionary<string, Control>>(form, "_pages")["add"];
+                    foreach (string[] link in new[] { new[] { "Zulu 문서", "1.0", "https://zulu.example/docs" }, new[] { "Alpha 홈", "v2.5", "https://alpha.example/" } })
+                    {
+                        Get<TextBox>(add, "_linkName").Text = link[0];
+                        Get<TextBox>(add, "_linkVersion").Text = link[1];
+                        Get<TextBox>(add, "_linkUrl").Text = link[2];
+                        add.AddLinkFromPanel();
+                    }
+                    Call(Get<Control>(add, "_linkShowList"), "OnClick", EventArgs.Empty);
+                    ProgramManagerPage page = Get<ProgramManagerPage>(form, "_programManagerPage");
+                    Assert.True(page.LinkMode);
+                    Assert.Equal(2, page.LinkView.ShownCount);
+
+                    page.LinkConfirmOverride = count => DialogResult.OK;
+                    Call(page.LinkOpenAllButton, "OnClick", EventArgs.Empty);
+                    Until(() => !page.LinkOpening && opened.Count == 2, "both links open");
+                    LinkItem zulu = page.Links.Items.First(l => l.Name == "Zulu 문서");
+                    Func<string, ToolStripMenuItem> menu = text =>
+                    {
+                        page.LinkView.ClearSelection();
+                        zulu = page.Links.Items.First(l => l.Name == "Zulu 문서");
+                        Get<HashSet<string>>(page.LinkView, "_selected").Add(zulu.Id);
+                        Call(page, "ShowLinkMenu", zulu, System.Drawing.Point.Empty);
+                        return Get<ContextMenuStrip>(page, "_linkMenu").Items.OfType<ToolStripMenuItem>().First(i => i.Text == text);
+                    };
+                    menu("링크 열기").PerformClick();
+                    Until(() => !page.LinkOpening && opened.Count == 3, "one link opens");
+                    Assert.Equal("https://zulu.example/docs", opened[2]);
+
+                    WhenShown<LinkEditDialog>(dialog =>
+                    {
+                        Get<TextBox>(dialog, "_version").Text = "1.1";
+                        dialog.DialogResult = DialogResult.OK;
+                    });
+                    menu("링크 편집...").PerformClick();
+                    Assert.Equal("1.1", page.Links.Items.First(l => l.Id == zulu.Id).Version);
+                    menu(ProgramManagerPage.LinkCopyVersionText).PerformClick();
+                    Assert.Equal(LinkStore.VersionCopyText("1.1"), Clipboard.GetText());
+                    CategoryInfo docs = page.LinkCategories.Add("문서", System.Drawing.Color.Olive);
+                    menu("분류 변경").DropDownItems.OfType<ToolStripMenuItem>().First(i => i.Text == "문서").PerformClick();
+                    Assert.Equal(docs.Id, page.Links.Items.First(l => l.Id == zulu.Id).CategoryId);
+                    Get<ContextMenuStrip>(page, "_linkMenu").Close();
+
+                    Call(page, "ShowLinkSortMenu");
+                    Get<ContextMenuStrip>(page, "_sortMenu").Items.OfType<ToolStripMenuItem>().First(i => i.Text == "이름").PerformClick();
+                    Assert.Equal("Name", Get<string>(page, "_linkSortMode"));
+
+                    string backup = Path.Combine(_root, "links-backup.json");
+                    AnswerFileDialog(backup);
+                    Call(page, "BackupLinks");
+                    Assert.True(File.Exists(backup));
+                    WhenShown<Form>(box => box.GetType().Name == "MessageBoxForm", box => Get<Button[]>(box, "buttons")[0].PerformClick());
+                    menu("삭제").PerformClick();
+                    Assert.Equal(1, page.Links.Count);
+                    AnswerFileDialog(backup);
+                    WhenShown<Form>(box => box.GetType().Name == "MessageBoxForm", box => Get<Button[]>(box, "buttons")[0].PerformClick());
+                    Call(page, "RestoreLinks");
+                    Assert.Equal(2, page.Links.Count);
+                    menu(ProgramManagerPage.InactiveMenuText).PerformClick();
+                    Assert.Single(page.Links.InactiveItems);
+                });
+            }
+            finally { LinkOpener.OpenOverride = null; }
+        }
+
         // ---- the UI thread and a few ways in ----
 
         private MainForm Open()
@@ -231,17 +307,30 @@ namespace PortableManager.Tests
         private static void Until(Func<bool> condition, string what) { UiThread.Until(condition, what); }
 
         // Acts on the first shown window of the type (a modal dialog, once its own loop runs).
-        private static void WhenShown<T>(Action<T> act) where T : Form
+        private static void WhenShown<T>(Action<T> act) where T : Form { WhenShown<T>(f => true, act); }
+
+        private static void WhenShown<T>(Func<T, bool> pick, Action<T> act) where T : Form
         {
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += (s, e) =>
             {
-                T shown = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                T shown = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && pick(f));
                 if (shown == null) return;
                 timer.Dispose();
                 act(shown);
             };
             timer.Start();
+        }
+
+        // Mono's file dialog: the path typed into its name box, then Save/Open.
+        private static void AnswerFileDialog(string path)
+        {
+            WhenShown<Form>(f => f.GetType().Name == "DialogForm", f =>
+            {
+                object dialog = Get<object>(f, "owner");
+                Get<ComboBox>(dialog, "fileNameComboBox").Text = path;
+                Get<Button>(dialog, "openSaveButton").PerformClick();
+            });
         }
 
         private static T Get<T>(object target, string name)
