@@ -287,6 +287,59 @@ namespace PortableManager.Tests
             finally { LinkOpener.OpenOverride = null; }
         }
 
+        [Fact]
+        public void TheInstallFolderOpensInTheFileManagerStandInAndTheSourcePageAddressIsBuilt()
+        {
+            string stub = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(WindowTests).Assembly.Location), "../../../../../stubs/totalcmd"));
+            string log = Path.Combine(_root, "opened.log");
+            File.WriteAllText(_config, "{\"SchemaVersion\":4,\"Settings\":{\"FolderOpenMethod\":\"TC_New\",\"TotalCommanderPath\":\"" + stub + "\"},\"Apps\":[" + Apps + "]}");
+            Environment.SetEnvironmentVariable("PM_TOTALCMD_LOG", log);
+            Ui(() =>
+            {
+                ProgramManagerPage page = Get<ProgramManagerPage>(Open(), "_programManagerPage");
+                AppItem alpha = Rows(page)[1];
+                Call(page, "OpenInstallFolder", alpha);
+                Until(() => File.Exists(log), "the file manager stand-in runs");
+                Assert.Equal("/N /L=" + Path.Combine(_root, "Apps", "Alpha"), File.ReadAllText(log).Trim());
+                Assert.Equal("https://github.com/alpha-dev/alpha", Call(page, "BuildSourceUrl", alpha));
+            });
+        }
+
+        [Fact]
+        public void TheEditorsInstallBehaviourDialogsShowAndReturnTheirChoices()
+        {
+            File.WriteAllText(_config, File.ReadAllText(_config).Replace("\"Category\":\"도구\"}", "\"Category\":\"도구\",\"ArchiveDuplicateChoice\":\"asset:bin\\\\tool.exe=ABCDEF0123456789AB\"}"));
+            Ui(() =>
+            {
+                ProgramManagerPage page = Get<ProgramManagerPage>(Open(), "_programManagerPage");
+                Call(page, "BeginEditRow", Rows(page)[1]);
+                Until(() => page.CanShellCancel, "the editor opens");
+                AppEditorControl editor = Get<AppEditorControl>(page, "_editor");
+                WhenShown<RelativeItemsDialog>(dialog => { dialog.TypeAndAdd("settings.ini"); dialog.DialogResult = DialogResult.OK; });
+                editor.OpenPreserveManager();
+                Assert.Equal(new[] { "settings.ini" }, editor.PreserveItemsValue);
+                WhenShown<RelativeItemsDialog>(dialog => { dialog.TypeAndAdd("readme.txt"); dialog.DialogResult = DialogResult.OK; });
+                editor.OpenDeleteManager();
+                Assert.Equal(new[] { "readme.txt" }, editor.DeleteItemsValue);
+                WhenShown<RenameRuleDialog>(dialog =>
+                {
+                    Get<TextBox>(dialog, "_original").Text = "alpha-*-x64.exe";
+                    Get<TextBox>(dialog, "_target").Text = "alpha.exe";
+                    dialog.DialogResult = DialogResult.OK;
+                });
+                Call(Get<Control>(editor, "_renameSettings"), "OnClick", EventArgs.Empty);
+                Assert.Equal("alpha.exe", Get<string>(editor, "_renameTarget"));
+                WhenShown<DuplicateChoiceSettingsDialog>(dialog =>
+                {
+                    Get<ListView>(dialog, "_list").Items[0].Selected = true;
+                    Call(Descendants(dialog).First(c => c.Text == "선택 지우기"), "OnClick", EventArgs.Empty);
+                    dialog.DialogResult = DialogResult.OK;
+                });
+                Call(Get<Control>(editor, "_duplicateManager"), "OnClick", EventArgs.Empty);
+                Assert.Equal("", Get<string>(editor, "_helperDuplicateChoice"));
+            });
+        }
+
         // ---- the UI thread and a few ways in ----
 
         private MainForm Open()
@@ -331,6 +384,15 @@ namespace PortableManager.Tests
                 Get<ComboBox>(dialog, "fileNameComboBox").Text = path;
                 Get<Button>(dialog, "openSaveButton").PerformClick();
             });
+        }
+
+        private static IEnumerable<Control> Descendants(Control root)
+        {
+            foreach (Control child in root.Controls)
+            {
+                yield return child;
+                foreach (Control inner in Descendants(child)) yield return inner;
+            }
         }
 
         private static T Get<T>(object target, string name)
