@@ -340,12 +340,82 @@ namespace PortableManager.Tests
             });
         }
 
+        [Fact]
+        public void HelpShowsTheTopicsSearchesAndKeepsTheFontSize()
+        {
+            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(MainForm).Assembly.Location), "runtime", "help.json"), Path.Combine(_root, "runtime", "help.json"));
+            Ui(() =>
+            {
+                MainForm form = Open();
+                Call(form, "OnKeyDown", new KeyEventArgs(Keys.D4));
+                var help = (HelpPage)Get<Dictionary<string, Control>>(form, "_pages")["help"];
+                ListBox topics = Get<ListBox>(help, "_topics");
+                int all = topics.Items.Count;
+                Assert.True(all > 5);
+                Assert.Equal(Get<string>(topics.Items[0], "Title"), help.ArticleTitleText);
+                Get<SearchBox>(help, "_search").InnerTextBox.Text = "링크";
+                Until(() => topics.Items.Count > 0 && topics.Items.Count < all, "the search narrows the topics");
+                Call(Get<Control>(help, "_fontPlus"), "OnClick", EventArgs.Empty);
+                Until(() => File.ReadAllText(_config).Contains("\"HelpTextFontSizeTenths\": 115"), "the font size is saved");
+                form.Close();
+                Call(Open(), "OnKeyDown", new KeyEventArgs(Keys.D4));
+                Assert.Equal(115, Get<int>(Application.OpenForms.OfType<MainForm>().Last().Controls.Cast<Control>().SelectMany(Descendants).OfType<HelpPage>().First(), "_fontTenths"));
+            });
+        }
+
+        [Fact]
+        public void AThemeSavedOnTheSettingsPageRecoloursTheRunningWindowAndPersists()
+        {
+            try
+            {
+                Ui(() =>
+                {
+                    MainForm form = Open();
+                    Call(form, "OnKeyDown", new KeyEventArgs(Keys.D4));
+                    Call(form, "OnKeyDown", new KeyEventArgs(Keys.D5));
+                    var settings = (SettingsPage)Get<Dictionary<string, Control>>(form, "_pages")["settings"];
+                    ComboBox theme = Get<ComboBox>(settings, "_theme");
+                    theme.SelectedItem = theme.Items.Cast<object>().First(i => Get<string>(i, "Value") == "Dark");
+                    Call(Get<Control>(settings, "_save"), "OnClick", EventArgs.Empty);
+                    Until(() => Get<Control>(settings, "_status").Text.StartsWith("설정 저장 완료 · 테마 즉시 적용"), "the settings are saved");
+                    Assert.True(Theme.Name == "Dark" && form.LastRecolorControls > 0);
+                    Assert.Equal(Theme.Background, settings.BackColor);
+                    Assert.Contains("\"Dark\"", File.ReadAllText(_config));
+                });
+            }
+            finally { Theme.Configure("Normal"); }
+        }
+
+        [Fact]
+        public void ClosingSavesTheWindowPlaceAndColumnWidthsForTheNextStart()
+        {
+            int[] widths = null;
+            Ui(() =>
+            {
+                MainForm form = Open();
+                form.Bounds = new System.Drawing.Rectangle(60, 40, 1300, 800);
+                AppLibraryView grid = Get<AppLibraryView>(Get<ProgramManagerPage>(form, "_programManagerPage"), "_grid");
+                grid.SetColumnWidths(grid.GetColumnWidths().Select(w => w + 20).ToArray());
+                widths = grid.GetColumnWidths();
+                form.Close();
+            });
+            Assert.Contains("\"ManagerWindowWidth\": 1300", File.ReadAllText(_config));
+            Ui(() =>
+            {
+                MainForm form = Open();
+                Assert.Equal(new System.Drawing.Rectangle(60, 40, 1300, 800), form.Bounds);
+                Assert.Equal(widths, Get<AppLibraryView>(Get<ProgramManagerPage>(form, "_programManagerPage"), "_grid").GetColumnWidths());
+            });
+        }
+
         // ---- the UI thread and a few ways in ----
 
         private MainForm Open()
         {
             var repository = new ConfigRepository(_config);
             repository.Load();
+            // As Program.Main does before it builds the window.
+            Theme.Configure(UiThemePreference.Resolve(Path.GetDirectoryName(_config), repository.GetSettingString("Theme", "Normal")));
             var form = new MainForm(repository, EmbeddedEngine.CreateEngine(_root));
             form.Show();
             Control bar = Get<Control>(form, "_statusBar");
