@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -73,7 +74,7 @@ namespace PortableManager.Tests
                 Message esc = new Message();
                 Assert.True((bool)Call(form, "ProcessCmdKey", esc, Keys.Escape));
                 Until(() => !page.CanShellCancel, "Esc leaves the editor");
-                form.Close();
+                Close(form);
             });
         }
 
@@ -115,7 +116,7 @@ namespace PortableManager.Tests
                 Get<SegmentedControl>(page, "_viewSwitch").SelectedIndex = 1;
                 Assert.Equal(LibraryViewMode.Grid, Get<AppLibraryView>(page, "_grid").Mode);
                 lists.SelectedIndex = 1;
-                form.Close();
+                Close(form);
             });
             Assert.Contains("\"Grid\"", File.ReadAllText(Path.Combine(_root, "runtime", UiStateStore.FileName)));
             Ui(() =>
@@ -357,7 +358,7 @@ namespace PortableManager.Tests
                 Until(() => topics.Items.Count > 0 && topics.Items.Count < all, "the search narrows the topics");
                 Call(Get<Control>(help, "_fontPlus"), "OnClick", EventArgs.Empty);
                 Until(() => File.ReadAllText(_config).Contains("\"HelpTextFontSizeTenths\": 115"), "the font size is saved");
-                form.Close();
+                Close(form);
                 Call(Open(), "OnKeyDown", new KeyEventArgs(Keys.D4));
                 Assert.Equal(115, Get<int>(Application.OpenForms.OfType<MainForm>().Last().Controls.Cast<Control>().SelectMany(Descendants).OfType<HelpPage>().First(), "_fontTenths"));
             });
@@ -397,7 +398,7 @@ namespace PortableManager.Tests
                 AppLibraryView grid = Get<AppLibraryView>(Get<ProgramManagerPage>(form, "_programManagerPage"), "_grid");
                 grid.SetColumnWidths(grid.GetColumnWidths().Select(w => w + 20).ToArray());
                 widths = grid.GetColumnWidths();
-                form.Close();
+                Close(form);
             });
             Assert.Contains("\"ManagerWindowWidth\": 1300", File.ReadAllText(_config));
             Ui(() =>
@@ -406,6 +407,53 @@ namespace PortableManager.Tests
                 Assert.Equal(new System.Drawing.Rectangle(60, 40, 1300, 800), form.Bounds);
                 Assert.Equal(widths, Get<AppLibraryView>(Get<ProgramManagerPage>(form, "_programManagerPage"), "_grid").GetColumnWidths());
             });
+        }
+
+        [Fact]
+        public void StartWithoutAConfigSaysSoAndWithTheEngineBusyStillOpensTheWindow()
+        {
+            string exe = Path.Combine(_root, "PortableManager.exe");
+            File.Copy(typeof(MainForm).Assembly.Location, exe);
+            File.Move(_config, _config + ".away");
+            Assert.Contains("runtime\\config.json을 찾을 수 없습니다", RunExeUntil(exe, "EXCEPTION Program.Main"));
+            File.Move(_config + ".away", _config);
+
+            // Another run holds the engine's lock file (flock, as .NET locks FileShare.None on Linux).
+            string held = Path.Combine(_root, ".updater.instance.lock");
+            using (Process hold = Process.Start(new ProcessStartInfo("flock", "\"" + held + "\" sleep 120") { UseShellExecute = false }))
+            {
+                try
+                {
+                    for (int i = 0; i < 100 && !File.Exists(held); i++) Thread.Sleep(50);
+                    string log = RunExeUntil(exe, "EnginePing");
+                    Assert.Contains("STARTUP_RECOVERY_DEFERRED_BUSY", log);
+                    Assert.Contains("ConfigLoaded Apps=7", log);
+                }
+                finally { hold.Kill(); }
+            }
+        }
+
+        // Starts the built program as the start script does and returns its log once the marker is in it.
+        private string RunExeUntil(string exe, string marker)
+        {
+            string logs = Path.Combine(_root, "logs");
+            if (Directory.Exists(logs)) Directory.Delete(logs, true);
+            using (Process run = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, WorkingDirectory = _root }))
+            {
+                try
+                {
+                    string log = "";
+                    for (int i = 0; i < 1200 && !log.Contains(marker); i++)
+                    {
+                        Thread.Sleep(100);
+                        if (Directory.Exists(logs)) log = string.Concat(Directory.GetFiles(logs, "CSharpUI_*.log").Select(f => File.ReadAllText(f)));
+                    }
+                    Assert.False(run.HasExited, "the program ended: " + log);
+                    Assert.Contains(marker, log);
+                    return log;
+                }
+                finally { if (!run.HasExited) run.Kill(); }
+            }
         }
 
         // ---- the UI thread and a few ways in ----
@@ -422,6 +470,9 @@ namespace PortableManager.Tests
             Until(() => !Get<string>(bar, "_engineText").Contains("확인 중"), "the engine answers");
             return form;
         }
+
+        // A close waits while any engine change runs (EngineActivity counts them process-wide).
+        private static void Close(Form form) { form.Close(); Until(() => form.IsDisposed, "the window closes"); }
 
         private static List<AppItem> Rows(ProgramManagerPage page) { return Get<AppLibraryView>(page, "_grid").VisualItems; }
         private static string[] Names(ProgramManagerPage page) { return Rows(page).Select(r => r.Name).ToArray(); }
