@@ -128,25 +128,19 @@ namespace PortableManager.Tests
         [Fact]
         public void PageRegistersChangesToWeeklyRefusesWeeklyWithoutADayAndDeletes()
         {
-            // The real page on a shown form, on an STA thread with its own message loop.
+            // The real page on a shown form, on the test run's one UI thread.
             Exception failure = null;
-            var thread = new Thread(() =>
+            UiThread.Run(() =>
             {
                 var form = new Form { Width = 1400, Height = 800 };
                 var page = new SchedulerPage(EmbeddedEngine.CreateEngine(_root));
                 form.Controls.Add(page);
-                form.Shown += async delegate
-                {
-                    try { await DrivePage(page); }
-                    catch (Exception error) { failure = error; }
-                    finally { form.Close(); }
-                };
-                Application.Run(form);
+                form.Show();
+                Task drive = DrivePage(page);
+                UiThread.Until(() => drive.IsCompleted, "the page finishes", 180000);
+                if (drive.IsFaulted) failure = drive.Exception.InnerException;
+                form.Close();
             });
-            thread.IsBackground = true;
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            Assert.True(thread.Join(TimeSpan.FromMinutes(3)), "the page did not finish");
             if (failure != null) throw new Exception("page: " + failure.Message, failure);
         }
 

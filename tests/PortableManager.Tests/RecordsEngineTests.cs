@@ -238,22 +238,9 @@ namespace PortableManager.Tests
             Assert.Equal(before, File.ReadAllText(ConfigOf(root)));
         }
 
-        // Page scenarios run on one STA thread with the WinForms context (Mono keeps its windowing on
-        // one thread), pumping messages until each ends.
-        private static readonly BlockingCollection<Action> UiWork = StartUiThread();
-
-        private static BlockingCollection<Action> StartUiThread()
-        {
-            BlockingCollection<Action> work = new BlockingCollection<Action>();
-            Thread thread = new Thread(() =>
-            {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                foreach (Action item in work.GetConsumingEnumerable()) item();
-            }) { IsBackground = true };
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            return work;
-        }
+        // Page scenarios run on the one UI thread of the test run (Mono keeps its windowing on one
+        // thread), pumping messages until each ends.
+        private static readonly BlockingCollection<Action> UiWork = UiThread.Queue;
 
         private static void OnUi(Func<Task> scenario)
         {

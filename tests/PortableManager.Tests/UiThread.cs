@@ -15,22 +15,35 @@ namespace PortableManager.Tests
         private static readonly BlockingCollection<Action> Work = new BlockingCollection<Action>();
         private static Thread _thread;
 
+        // The work queue of the one UI thread (started on first use, with the WinForms context).
+        public static BlockingCollection<Action> Queue
+        {
+            get
+            {
+                lock (Work)
+                {
+                    if (_thread == null)
+                    {
+                        _thread = new Thread(() =>
+                        {
+                            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                            foreach (Action next in Work.GetConsumingEnumerable()) next();
+                        }) { IsBackground = true };
+                        _thread.SetApartmentState(ApartmentState.STA);
+                        _thread.Start();
+                    }
+                }
+                return Work;
+            }
+        }
+
         // Runs the body on the UI thread and waits for it; forms it leaves open are disposed.
         public static void Run(Action body)
         {
-            lock (Work)
-            {
-                if (_thread == null)
-                {
-                    _thread = new Thread(() => { foreach (Action next in Work.GetConsumingEnumerable()) next(); }) { IsBackground = true };
-                    _thread.SetApartmentState(ApartmentState.STA);
-                    _thread.Start();
-                }
-            }
             Exception error = null;
             using (var done = new ManualResetEventSlim())
             {
-                Work.Add(() =>
+                Queue.Add(() =>
                 {
                     try { body(); }
                     catch (Exception ex) { error = ex; }
