@@ -1162,7 +1162,7 @@ function Write-RecordFile {
     $temp = [System.IO.Path]::Combine($folder, '.' + [System.IO.Path]::GetFileName($Path) + '.' + [guid]::NewGuid().ToString('N') + '.tmp')
     try {
         [System.IO.File]::WriteAllText($temp, $Text, $script:EngineUtf8)
-        if ([System.IO.File]::Exists($Path)) { [System.IO.File]::Replace($temp, $Path, $null) }
+        if ([System.IO.File]::Exists($Path)) { [System.IO.File]::Replace($temp, $Path, [NullString]::Value) }
         else { [System.IO.File]::Move($temp, $Path) }
     }
     finally {
@@ -5465,17 +5465,6 @@ function ConvertTo-SearchVersionRule {
     return '^' + $escaped + '$'
 }
 
-function Get-SearchDraftInstallPath {
-    # DefaultAppDir (relative stays relative) joined with a folder name made from the program name.
-    param([string]$Name)
-    $folder = -join @(([string]$Name).Trim().ToCharArray() | ForEach-Object { if ([int]$_ -lt 32 -or '<>:"/\|?*'.IndexOf($_) -ge 0) { '_' } else { $_ } })
-    $folder = $folder.TrimEnd('.', ' ')
-    $base = 'Apps'
-    try { $base = ([string](Get-EngineValue (Get-EngineValue (Read-EngineConfig) 'Settings') 'DefaultAppDir' 'Apps')).Trim() } catch { }
-    if ($base.Length -eq 0 -or $folder.Length -eq 0) { return '' }
-    return $base.TrimEnd('\', '/') + '\' + $folder
-}
-
 function Find-SearchGitHub {
     param([string]$Query)
     $uri = 'https://api.github.com/search/repositories?q=' + [Uri]::EscapeDataString($Query + ' in:name,description') + '&per_page=10'
@@ -6273,7 +6262,10 @@ $script:EngineActions['prepareCandidate'] = {
         default { Stop-EngineAction -Message ('알 수 없는 검색 출처입니다: ' + $provider) }
     }
     if ($app.Name.Length -eq 0) { $app.Name = $id }
-    $app.InstallPath = Get-SearchDraftInstallPath $app.Name
+    # As newManualApp drafts a new entry: the default folder, and the clean-install default of the settings.
+    $config = Read-EngineConfig
+    $app.InstallPath = [string](Get-RecordDefaultPath $config $app.Name)
+    $app.CleanInstall = ((Get-RecordText (Get-EngineValue $config 'Settings') 'NewProgramCleanInstall') -eq '1')
     New-EngineResponse -Message '설정 준비 완료 (저장 안 함)' -Data $data
 }
 # endregion
@@ -7095,8 +7087,11 @@ $script:EngineActions['websiteHelperPreview'] = {
         if ($versionPageRule.Length -gt 0 -or $choice -eq 'Custom') {
             $rule = $versionPageRule; $from = 'Statement'
             if ($versionPageRule.Length -eq 0) { $rule = $custom; $from = 'Custom' }
-            if ($versionPageUrl.Length -gt 0 -and $versionPageUrl -ne $filePage.Url -and $versionPageUrl -ne $pageUrl) {
-                $versionPage = Read-EngineHelperPage -Url $versionPageUrl -Stats $stats
+            # A rule made on the analysed page reads that page, also when the file is on the page it leads to.
+            if ($versionPageUrl.Length -eq 0 -and $filePage.Url -ne $page.Url) { $versionPageUrl = $page.Url }
+            if ($versionPageUrl.Length -gt 0 -and $versionPageUrl -ne $filePage.Url) {
+                $versionPage = $page
+                if ($versionPageUrl -ne $pageUrl -and $versionPageUrl -ne $page.Url) { $versionPage = Read-EngineHelperPage -Url $versionPageUrl -Stats $stats }
                 if (-not $versionPage.Ok) { Stop-EngineAction -Message ('버전이 적힌 페이지를 읽지 못했습니다: ' + $versionPage.Error) }
                 $text = $versionPage.Text
                 $fields.WebsiteVersionPageUrl = $versionPage.Url

@@ -128,17 +128,20 @@ namespace PortableManager.Tests
         [Fact]
         public void PageRegistersChangesToWeeklyRefusesWeeklyWithoutADayAndDeletes()
         {
-            // The real page on a shown form, on the run's UI thread.
-            UiThread.Run(async () =>
+            // The real page on a shown form, on the test run's one UI thread.
+            Exception failure = null;
+            UiThread.Run(() =>
             {
-                using (var form = new Form { Width = 1400, Height = 800 })
-                {
-                    var page = new SchedulerPage(EmbeddedEngine.CreateEngine(_root));
-                    form.Controls.Add(page);
-                    form.Show();
-                    await DrivePage(page);
-                }
+                var form = new Form { Width = 1400, Height = 800 };
+                var page = new SchedulerPage(EmbeddedEngine.CreateEngine(_root));
+                form.Controls.Add(page);
+                form.Show();
+                Task drive = DrivePage(page);
+                UiThread.Until(() => drive.IsCompleted, "the page finishes", 180000);
+                if (drive.IsFaulted) failure = drive.Exception.InnerException;
+                form.Close();
             });
+            if (failure != null) throw new Exception("page: " + failure.Message, failure);
         }
 
         private async Task DrivePage(SchedulerPage page)

@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -179,7 +181,32 @@ namespace PortableManager.Tests
             Assert.Equal(before, File.ReadAllText(ConfigOf(root)));
         }
 
-        private static object Member(object page, string name, params object[] args)
+        // Page scenarios run on the one UI thread of the test run (Mono keeps its windowing on one
+        // thread), pumping messages until each ends.
+        private static readonly BlockingCollection<Action> UiWork = UiThread.Queue;
+
+        internal static void OnUi(Func<Task> scenario)
+        {
+            Exception failure = null;
+            using (ManualResetEventSlim done = new ManualResetEventSlim())
+            {
+                UiWork.Add(() =>
+                {
+                    try
+                    {
+                        Task task = scenario();
+                        while (!task.IsCompleted) { Application.DoEvents(); Thread.Sleep(5); }
+                        task.GetAwaiter().GetResult();
+                    }
+                    catch (Exception error) { failure = error; }
+                    finally { done.Set(); }
+                });
+                done.Wait();
+            }
+            if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
+        }
+
+        internal static object Member(object page, string name, params object[] args)
         {
             const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
             FieldInfo field = page.GetType().GetField(name, flags);
@@ -192,7 +219,7 @@ namespace PortableManager.Tests
             string root = NewRoot(X);
             ConfigRepository repository = new ConfigRepository(ConfigOf(root));
             repository.Load();
-            UiThread.Run(async () =>
+            OnUi(async () =>
             {
                 using (AddProgramPage page = new AddProgramPage(repository, EmbeddedEngine.CreateEngine(root)))
                 {
@@ -229,7 +256,7 @@ namespace PortableManager.Tests
             ProgramShareAction.ImportConfirm = dialog => { previewRows = dialog.RowCount; return DialogResult.OK; };
             try
             {
-                UiThread.Run(async () =>
+                OnUi(async () =>
                 {
                     IUpdaterEngine engine = EmbeddedEngine.CreateEngine(source);
                     Assert.Equal("설정 공유 2개 · 클립보드", await ProgramShareAction.ExportAsync(null, engine, Store(source).Items, false, CancellationToken.None));
@@ -275,7 +302,7 @@ namespace PortableManager.Tests
         {
             string root = NewRoot(X.Replace("Apps\\\\Xed", "Old\\\\Xed"), Y);
             List<string> asked = new List<string>();
-            UiThread.Run(async () =>
+            OnUi(async () =>
             {
                 using (ProgramManagerPage page = ManagerPage(root))
                 {
@@ -298,7 +325,7 @@ namespace PortableManager.Tests
         public void ManagerPageMovesToInactiveAndBackSortsByNameAndKeepsADraggedOrder()
         {
             string root = NewRoot(Y, X, Y.Replace("yak", "Bee"));
-            UiThread.Run(async () =>
+            OnUi(async () =>
             {
                 using (ProgramManagerPage page = ManagerPage(root))
                 {

@@ -1,51 +1,74 @@
 using System;
 using System.Collections.Concurrent;
-using System.Runtime.ExceptionServices;
+using System.Diagnostics;
+using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Windows.Forms;
+using Xunit;
 
 namespace PortableManager.Tests
 {
-    // Mono's WinForms serves one UI thread per process: a second one, even after the first ended,
-    // hangs. Every test that drives a page runs its scenario here, on the one STA thread of the run.
+    // One STA thread for every window test of the run: under Mono a second UI thread in the same process
+    // never gets its posted continuations (a window's Shown/await chain stalls), so all windows live here.
     internal static class UiThread
     {
-        private static readonly BlockingCollection<Action> Work = Start();
+        private static readonly BlockingCollection<Action> Work = new BlockingCollection<Action>();
+        private static Thread _thread;
 
-        private static BlockingCollection<Action> Start()
+        // The work queue of the one UI thread (started on first use, with the WinForms context).
+        public static BlockingCollection<Action> Queue
         {
-            BlockingCollection<Action> work = new BlockingCollection<Action>();
-            Thread thread = new Thread(() =>
+            get
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                foreach (Action item in work.GetConsumingEnumerable()) item();
-            }) { IsBackground = true };
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            return work;
+                lock (Work)
+                {
+                    if (_thread == null)
+                    {
+                        _thread = new Thread(() =>
+                        {
+                            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                            foreach (Action next in Work.GetConsumingEnumerable()) next();
+                        }) { IsBackground = true };
+                        _thread.SetApartmentState(ApartmentState.STA);
+                        _thread.Start();
+                    }
+                }
+                return Work;
+            }
         }
 
-        // Runs the scenario there, pumping messages until it ends; its failure is rethrown here.
-        public static void Run(Func<Task> scenario)
+        // Runs the body on the UI thread and waits for it; forms it leaves open are disposed.
+        public static void Run(Action body)
         {
-            Exception failure = null;
-            using (ManualResetEventSlim done = new ManualResetEventSlim())
+            Exception error = null;
+            using (var done = new ManualResetEventSlim())
             {
-                Work.Add(() =>
+                Queue.Add(() =>
                 {
-                    try
+                    try { body(); }
+                    catch (Exception ex) { error = ex; }
+                    finally
                     {
-                        Task task = scenario();
-                        while (!task.IsCompleted) { Application.DoEvents(); Thread.Sleep(5); }
-                        task.GetAwaiter().GetResult();
+                        foreach (Form open in Application.OpenForms.Cast<Form>().ToList()) open.Dispose();
+                        done.Set();
                     }
-                    catch (Exception error) { failure = error; }
-                    finally { done.Set(); }
                 });
-                if (!done.Wait(TimeSpan.FromMinutes(3))) throw new TimeoutException("the page scenario did not finish");
+                Assert.True(done.Wait(240000), "the window test did not end");
             }
-            if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
+            if (error != null) throw new Exception("on the UI thread: " + error.Message, error);
+        }
+
+        // Runs the message loop until the condition holds.
+        public static void Until(Func<bool> condition, string what, int ms = 60000)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > ms) throw new TimeoutException("waited for: " + what);
+                Application.DoEvents();
+                Thread.Sleep(15);
+            }
+            Application.DoEvents();
         }
     }
 }

@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 using System.Web.Script.Serialization;
+using PortableManager.App.Controls;
 using PortableManager.App.Engine;
 using PortableManager.App.Infrastructure;
 using PortableManager.App.Pages;
@@ -112,6 +115,53 @@ namespace PortableManager.Tests
                 { "WebsiteVersionSource", result.VersionSource }, { "WebsiteVersionRegex", result.VersionRegex }, { "WebsiteFileRegex", result.FileRegex },
                 { "WebsiteVersionPageUrl", result.VersionPageUrl } });
             Assert.Equal("2.5.0", row.LatestVersion);
+        }
+
+        [Fact]
+        public void TheProgramsEditorOpensTheHelperAppliesItsTestedChoiceAndSavesWhatTheNextCheckUses()
+        {
+            string config = Path.Combine(_root, "runtime", "config.json");
+            File.WriteAllText(config, "{\"SchemaVersion\":4,\"Settings\":{},\"Apps\":[{\"Name\":\"QuickView\",\"SourceType\":\"Website\",\"CurrentVersion\":\"2.4.0\","
+                + "\"InstallPath\":\"Apps\\\\QuickView\",\"WebsitePageUrl\":\"https://www.alpha-soft.example/\"}]}");
+            var repository = new ConfigRepository(config);
+            repository.Load();
+            RecordsEngineTests.OnUi(async () =>
+            {
+                using (var page = new ProgramManagerPage(repository, _engine))
+                {
+                    var rows = (AppLibraryStore)RecordsEngineTests.Member(page, "_store");
+                    rows.Reload(true);
+                    RecordsEngineTests.Member(page, "OpenEditorForRow", rows.Items[0]);
+                    var editor = (AppEditorControl)RecordsEngineTests.Member(page, "_editor");
+                    string shown = "";
+                    // The real dialog, shown modally: analyze the vendor page, paste its version phrase (the file is on the download
+                    // page it leads to), test (allowing the CDN), apply; then the editor saves.
+                    editor.WebsiteHelperShowOverride = dialog =>
+                    {
+                        dialog.ConfirmHook = question => true;
+                        dialog.PhraseDialogOverride = phrase =>
+                        {
+                            phrase.PhraseText = "Current version: 2.5.0";
+                            phrase.Shown += async delegate { await phrase.FindAsync(); if (!phrase.MakeRule()) phrase.Close(); };
+                            return phrase.ShowDialog();
+                        };
+                        dialog.Shown += async delegate
+                        {
+                            await dialog.AnalyzeAsync();
+                            await dialog.PastePhraseAsync();
+                            shown = dialog.StatusText;
+                            if (!dialog.ApplyChoice()) dialog.Close();
+                        };
+                        return dialog.ShowDialog();
+                    };
+                    ((Button)RecordsEngineTests.Member(editor, "_websiteHelperButton")).PerformClick();
+                    Assert.True(await (Task<bool>)RecordsEngineTests.Member(page, "SaveExistingAppAsync"), shown);
+                }
+            });
+            var store = new AppLibraryStore(repository);
+            store.Reload(true);
+            new VersionCheckService(_engine, store).RunAsync(store.Items, true).GetAwaiter().GetResult();
+            Assert.Equal("2.5.0 · https://www.alpha-soft.example/", store.Items[0].LatestVersion + " · " + EngineData.String(store.Items[0].Raw, "WebsiteVersionPageUrl"));
         }
 
         [Fact]
