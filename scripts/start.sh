@@ -2,7 +2,7 @@
 # Starts Portable Manager under a virtual X display. Arguments go to the program.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-export PATH="$PATH:$HOME/.dotnet/tools" MONO_IOMAP=all FONTCONFIG_FILE="$PWD/scripts/fonts.conf"
+export PATH="$PATH:$HOME/.dotnet/tools:$PWD/stubs" MONO_IOMAP=all FONTCONFIG_FILE="$PWD/scripts/fonts.conf"
 # A null sound device (scripts/alsa-null.conf) unless another ALSA configuration is named.
 export ALSA_CONFIG_PATH="${ALSA_CONFIG_PATH:-$PWD/scripts/alsa-null.conf}"
 # The Task Scheduler stand-in unless another is named. PORTABLE_MANAGER_UPSTREAM (the stand-in server,
