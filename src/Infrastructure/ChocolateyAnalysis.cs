@@ -19,17 +19,8 @@ namespace PortableManager.App.Infrastructure {
         public readonly List<string> Blockers = new List<string>();
 
         public string ArchitectureLabel {
-            get {
-                // The same labels as DownloadChoice.ArchitectureLabel.
-                var value = (Architecture ?? "").Trim().ToLowerInvariant();
-                switch (value) {
-                    case "x64": return "x64";
-                    case "x86": return "x86";
-                    case "arm64": return "ARM64";
-                    case "arm": return "ARM";
-                    default: return "표시 없음";
-                }
-            }
+            // The same labels as DownloadChoice.ArchitectureLabel.
+            get { return DownloadChoice.ArchitectureLabelOf(Architecture); }
         }
 
         public string ReasonText { get { return String.Join(" · ", (Usable ? Reasons : Blockers).ToArray()); } }

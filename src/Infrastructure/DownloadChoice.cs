@@ -39,17 +39,19 @@ namespace PortableManager.App.Infrastructure {
             get { return SourceForgeFileRegex.Length > 0 || (HrefRule.Length > 0 && FileName.Length > 0); }
         }
         public string ArchitectureLabel {
-            get {
-                // Trimmed and ignoring case, so " X64 " maps to "x64"; empty or unknown values map
-                // to the "not shown" label.
-                var value = (Architecture ?? "").Trim().ToLowerInvariant();
-                switch (value) {
-                    case "x64": return "x64";
-                    case "x86": return "x86";
-                    case "arm64": return "ARM64";
-                    case "arm": return "ARM";
-                    default: return "표시 없음";
-                }
+            get { return ArchitectureLabelOf(Architecture); }
+        }
+
+        internal static string ArchitectureLabelOf(string architecture) {
+            // Trimmed and ignoring case, so " X64 " maps to "x64"; empty or unknown values map
+            // to the "not shown" label.
+            var value = (architecture ?? "").Trim().ToLowerInvariant();
+            switch (value) {
+                case "x64": return "x64";
+                case "x86": return "x86";
+                case "arm64": return "ARM64";
+                case "arm": return "ARM";
+                default: return "표시 없음";
             }
         }
 
