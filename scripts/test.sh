@@ -3,7 +3,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1 MONO_IOMAP=all
-export PATH="$PATH:$HOME/.dotnet/tools"
+export PATH="$PATH:$HOME/.dotnet/tools:$PWD/stubs"
 export FONTCONFIG_FILE="$PWD/scripts/fonts.conf"
 export ALSA_CONFIG_PATH="$PWD/scripts/alsa-null.conf"
 dotnet build PortableManager.sln -c Release -nologo -v q

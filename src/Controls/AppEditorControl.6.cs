@@ -289,7 +289,7 @@ namespace PortableManager.App.Controls
                 // UseShellExecute hands the address to the default browser. Any failure above,
                 // including the rejections, ends up as a warning box that shows the exception's
                 // message.
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
+                LogFolderOpener.ShellOpen(url);
             }
             catch (Exception error)
             {

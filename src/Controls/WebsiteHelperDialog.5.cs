@@ -617,7 +617,7 @@ namespace PortableManager.App.Controls
                 {
                     // Both paths receive the normalized AbsoluteUri, not the raw text.
                     // UseShellExecute passes it to the default handler for the address.
-                    Process.Start(new ProcessStartInfo { FileName = uri.AbsoluteUri, UseShellExecute = true });
+                    LogFolderOpener.ShellOpen(uri.AbsoluteUri);
                 }
                 SetStatus("브라우저에서 열었습니다: " + uri.AbsoluteUri);
             }

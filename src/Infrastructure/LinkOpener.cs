@@ -65,10 +65,7 @@ namespace PortableManager.App.Infrastructure
                     else
                     {
                         // 표준 기본 브라우저. 프로세스가 바로 끝나도 창만 뜨면 성공이므로, 기다리지 않고 버림.
-                        var psi = new ProcessStartInfo(url) { UseShellExecute = true };
-                        // Start can return null when no new process starts; using accepts null, so
-                        // this still counts as opened.
-                        using (Process.Start(psi)) { }
+                        LogFolderOpener.ShellOpen(url);
                     }
                 }
                 catch (Exception ex) { failures.Add(it.Name + " - " + ex.Message); }

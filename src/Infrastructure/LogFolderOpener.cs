@@ -229,6 +229,12 @@ namespace PortableManager.App.Infrastructure
                 UseShellExecute = true,
                 Verb = "open"
             };
+            // Off Windows, Mono's shell execute would hand the path to xdg-open, but Debian's Mono 6.8
+            // never runs it, so xdg-open is run here by name.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                startInfo = new ProcessStartInfo("xdg-open", "\"" + path + "\"") { UseShellExecute = false };
+            }
             // The process handle is released at once. Process.Start can return null when no new
             // process starts, and using accepts null.
             using (Process.Start(startInfo))

@@ -359,7 +359,7 @@ namespace PortableManager.App.Pages {
             try {
                 // A set BrowserOpener replaces the shell launch. Any failure is shown in the
                 // status line instead of being thrown.
-                if (BrowserOpener != null) { BrowserOpener(url); } else { Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true }); }
+                if (BrowserOpener != null) { BrowserOpener(url); } else { LogFolderOpener.ShellOpen(url); }
                 _searchStatus.Text = "브라우저에서 열었습니다: " + url;
             } catch (Exception ex) { _searchStatus.Text = "브라우저를 열지 못했습니다: " + ex.Message; }
         }

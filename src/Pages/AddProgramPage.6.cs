@@ -216,7 +216,7 @@ namespace PortableManager.App.Pages
 			{
 				// BrowserOpener, when set, replaces the shell launch.
 				if (BrowserOpener != null) BrowserOpener(uri.AbsoluteUri);
-				else Process.Start(new ProcessStartInfo { FileName = uri.AbsoluteUri, UseShellExecute = true });
+				else LogFolderOpener.ShellOpen(uri.AbsoluteUri);
 				_searchStatus.Text = "원본 페이지 열기: " + candidate.Provider + " · " + candidate.Id;
 			}
 			catch (Exception ex)

@@ -345,7 +345,7 @@ namespace PortableManager.App.Pages {
                 Uri? uri;
                 // Only absolute http and https links are opened. Other detected links are ignored.
                 if (Uri.TryCreate(e.LinkText, UriKind.Absolute, out uri) && (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp)) {
-                    try { Process.Start(new ProcessStartInfo { FileName = uri.AbsoluteUri, UseShellExecute = true }); }
+                    try { LogFolderOpener.ShellOpen(uri.AbsoluteUri); }
                     catch (Exception ex) { _status.Text = "링크를 열지 못했습니다: " + ex.Message; }
                 }
             };

@@ -47,7 +47,7 @@ namespace PortableManager.App.Pages {
                     }
                 }
                 // With shell execute, opening a folder path launches the default folder handler.
-                Process.Start(new ProcessStartInfo { FileName = dir, UseShellExecute = true });
+                LogFolderOpener.ShellOpen(dir);
                 _status.Text = label + " 열기: " + row.Name;
             } catch (Exception ex) {
                 _status.Text = label + "를 열지 못했습니다: " + ex.Message;
@@ -67,7 +67,7 @@ namespace PortableManager.App.Pages {
                 return;
             }
             try {
-                Process.Start(new ProcessStartInfo { FileName = uri.AbsoluteUri, UseShellExecute = true });
+                LogFolderOpener.ShellOpen(uri.AbsoluteUri);
                 _status.Text = "원본 페이지 열기: " + row.Name;
             } catch (Exception ex) {
                 _status.Text = "원본 페이지를 열지 못했습니다: " + ex.Message;

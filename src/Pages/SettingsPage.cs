@@ -774,11 +774,7 @@ namespace PortableManager.App.Pages
                         }
                         else
                         {
-                            var startInfo = new ProcessStartInfo(url);
-                            startInfo.UseShellExecute = true;
-                            // A using block with a null Process is allowed, so a start that
-                            // returns no process is not treated as an error.
-                            using (Process.Start(startInfo)) { }
+                            LogFolderOpener.ShellOpen(url);
                         }
                         return (string)null;
                     }

@@ -289,12 +289,13 @@ namespace PortableManager.Tests
         }
 
         [Fact]
-        public void TheInstallFolderOpensInTheFileManagerStandInAndTheSourcePageAddressIsBuilt()
+        public void TheInstallFolderOpensInTheFileManagerStandInAndTheSourcePageInTheBrowserStandIn()
         {
             string stub = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(WindowTests).Assembly.Location), "../../../../../stubs/totalcmd"));
             string log = Path.Combine(_root, "opened.log");
             File.WriteAllText(_config, "{\"SchemaVersion\":4,\"Settings\":{\"FolderOpenMethod\":\"TC_New\",\"TotalCommanderPath\":\"" + stub + "\"},\"Apps\":[" + Apps + "]}");
             Environment.SetEnvironmentVariable("PM_TOTALCMD_LOG", log);
+            Environment.SetEnvironmentVariable("PM_XDG_OPEN_LOG", log + ".browser");
             Ui(() =>
             {
                 ProgramManagerPage page = Get<ProgramManagerPage>(Open(), "_programManagerPage");
@@ -302,7 +303,9 @@ namespace PortableManager.Tests
                 Call(page, "OpenInstallFolder", alpha);
                 Until(() => File.Exists(log), "the file manager stand-in runs");
                 Assert.Equal("/N /L=" + Path.Combine(_root, "Apps", "Alpha"), File.ReadAllText(log).Trim());
-                Assert.Equal("https://github.com/alpha-dev/alpha", Call(page, "BuildSourceUrl", alpha));
+                Call(page, "OpenSourcePage", alpha);
+                Until(() => File.Exists(log + ".browser"), "the browser stand-in runs");
+                Assert.Equal("https://github.com/alpha-dev/alpha", File.ReadAllText(log + ".browser").Trim());
             });
         }
 
