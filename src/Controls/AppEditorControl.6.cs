@@ -286,7 +286,7 @@ namespace PortableManager.App.Controls
                     if (!sourceType.Equals("Website", StringComparison.OrdinalIgnoreCase))
                         throw new InvalidOperationException("허용된 다운로드 출처의 주소가 아닙니다.");
                 }
-                // UseShellExecute hands the address to the default browser. Any failure above,
+                // The shell open hands the address to the default browser. Any failure above,
                 // including the rejections, ends up as a warning box that shows the exception's
                 // message.
                 LogFolderOpener.ShellOpen(url);

@@ -607,7 +607,7 @@ namespace PortableManager.App.Controls
             }
             try
             {
-                // When BrowserOpener is set it replaces Process.Start, for example to open pages
+                // When BrowserOpener is set it replaces the shell open, for example to open pages
                 // without starting a real browser.
                 if (BrowserOpener != null)
                 {
@@ -616,7 +616,7 @@ namespace PortableManager.App.Controls
                 else
                 {
                     // Both paths receive the normalized AbsoluteUri, not the raw text.
-                    // UseShellExecute passes it to the default handler for the address.
+                    // The shell open passes it to the default handler for the address.
                     LogFolderOpener.ShellOpen(uri.AbsoluteUri);
                 }
                 SetStatus("브라우저에서 열었습니다: " + uri.AbsoluteUri);
