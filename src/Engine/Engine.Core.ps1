@@ -4055,7 +4055,8 @@ function Invoke-UpdateApp {
     $name = Get-EngineText $App 'Name'
     if ((Get-EngineText $App 'Id').Length -eq 0) {
         Set-EngineValue $App 'Id' ([guid]::NewGuid().ToString('D'))
-        $Batch.ConfigDirty = $true
+        # Saved at once: a direct- record or repair mark of this run names the Id, and so must config.json.
+        Write-EngineConfig $Batch.Config
     }
     $row = [ordered]@{
         Name = [string](Get-EngineValue $App 'Name' ''); Id = (Get-EngineText $App 'Id'); Status = 'Failed'
@@ -4256,7 +4257,7 @@ function Invoke-UpdateBatch {
     $batch = @{
         Config = $config; Settings = $settings; Token = (Get-EngineGitHubToken $settings); Repairs = (Read-UpdateRepairs)
         Force = (Test-EngineFlag (Get-EngineValue $Request.Data 'Force' $false)); MainDb = (New-Object System.Collections.Generic.List[object])
-        ConfigDirty = $false; RecoveryRequired = $false; TerminationUncertain = $false; Total = $targets.Count; Done = 0
+        RecoveryRequired = $false; TerminationUncertain = $false; Total = $targets.Count; Done = 0
     }
     $script:UpdateToolUncertain = $false
     $summary = New-Object System.Collections.Generic.List[object]
@@ -4280,7 +4281,6 @@ function Invoke-UpdateBatch {
         Write-EngineLog $dbProblem
         foreach ($update in $batch.MainDb) { $update.Row.VersionNote = (@($update.Row.VersionNote, $dbProblem) | Where-Object { $_ }) -join "`n" }
     }
-    if ($batch.ConfigDirty) { Write-EngineConfig $config }
     $failed = @($summary | Where-Object { $_.Status -eq 'Failed' }).Count
     Write-EngineProgress -Status '완료' -Percent 100 -Files $batch.Done -FilesTotal $batch.Total
     $message = '업데이트를 마쳤습니다.'

@@ -192,19 +192,7 @@ namespace PortableManager.Tests
         public void AKilledSafeUpdateIsRolledBackAtTheNextStartAndADirectOneIsReported()
         {
             Config("Safe", QuickView);
-            for (int i = 0; i < 4000; i++) Put("Apps/QuickView/data/f" + i + ".txt", "x");
-            // The engine script notes its process id before the real bridge runs the request.
-            string wrapper = Path.Combine(_root, "wrapper.ps1");
-            File.WriteAllText(wrapper, "param([string]$RequestFile,[string]$ProjectRoot,[string]$ControlDirectory='')\n"
-                + "[IO.File]::WriteAllText((Join-Path $ProjectRoot 'engine.pid'), [string]$PID)\n"
-                + "& '" + EmbeddedEngine.Prepare().BridgePath + "' -RequestFile $RequestFile -ProjectRoot $ProjectRoot -ControlDirectory $ControlDirectory\n", new UTF8Encoding(true));
-            var request = new EngineRequest { Action = "runUpdate" };
-            request.Data["Indices"] = new[] { 0 };
-            request.Data["ExpectedNames"] = new[] { "QuickView" };
-            new ProcessPowerShellEngine(wrapper, _root).ExecuteStreamingAsync(request, new Sync(p =>
-            {
-                if (p.Status == "새 파일 준비 중") System.Diagnostics.Process.GetProcessById(int.Parse(Read("engine.pid"))).Kill();
-            }), null, CancellationToken.None).GetAwaiter().GetResult();
+            KillUpdateWhen(p => p.Status == "새 파일 준비 중");
             Assert.Single(Directory.GetFiles(Path.Combine(_root, ".updater-transactions"), "txn-*"));
 
             // A direct overwrite that stopped is reported, and that program's next update runs in Safe mode.
@@ -222,6 +210,55 @@ namespace PortableManager.Tests
             Assert.True(Update(new[] { 0 }, new[] { "QuickView" }, false).Success);
             Assert.NotEqual("old", Read("Apps/QuickView/QuickView.exe"));
             Assert.False(File.Exists(Path.Combine(_root, "runtime", "direct-repair.json")));
+        }
+
+        [Fact]
+        public void AKilledFastOverwriteOfAProgramWithoutIdIsReinstalledInSafeModeAndTheMarkCleared()
+        {
+            // A hand-written entry without an Id: the Id the interrupted run gave it is the one the mark names.
+            Config("DirectClean", QuickView);
+            string journals = Path.Combine(_root, ".updater-transactions");
+            KillUpdateWhen(p =>
+            {
+                if (p.Status != "설치 반영 중") return false;
+                SpinWait.SpinUntil(() => Directory.Exists(journals) && Directory.GetFiles(journals, "direct-*").Length > 0, 30000);
+                return true;
+            });
+            EngineResponse start = Engine().ExecuteStreamingAsync(new EngineRequest { Action = "startupRecovery" }, null, i => false, CancellationToken.None).GetAwaiter().GetResult();
+            Assert.Equal(new object[] { "QuickView" }, EngineData.List(start.Data, "DirectRepairApps").Cast<object>().ToArray());
+            string mark = Read("runtime/direct-repair.json");
+            string id = ConfigValue.String(Store().Items[0].Raw, "Id");
+            Assert.NotEqual("", id);
+            Assert.Contains(id, mark);
+
+            var statuses = new List<string>();
+            var request = new EngineRequest { Action = "runUpdate" };
+            request.Data["Indices"] = new[] { 0 };
+            request.Data["ExpectedNames"] = new[] { "QuickView" };
+            EngineResponse response = Engine().ExecuteStreamingAsync(request, new Sync(p => statuses.Add(p.Status)), i => false, CancellationToken.None).GetAwaiter().GetResult();
+            Assert.Equal(UpdateItemCategory.Updated, UpdateBatchResult.FromResponse(response, new[] { "QuickView" }, false).Items.Single().Category);
+            Assert.Contains("새 파일 준비 중", statuses);
+            Assert.False(File.Exists(Path.Combine(_root, "runtime", "direct-repair.json")));
+            Assert.Equal(id, ConfigValue.String(Store().Items[0].Raw, "Id"));
+        }
+
+        // Kills the engine process of a QuickView update (4,000 extra files) at the first progress `when` accepts.
+        private void KillUpdateWhen(Func<EngineProgress, bool> when)
+        {
+            for (int i = 0; i < 4000; i++) Put("Apps/QuickView/data/f" + i + ".txt", "x");
+            // The engine script notes its process id before the real bridge runs the request.
+            string wrapper = Path.Combine(_root, "wrapper.ps1");
+            File.WriteAllText(wrapper, "param([string]$RequestFile,[string]$ProjectRoot,[string]$ControlDirectory='')\n"
+                + "[IO.File]::WriteAllText((Join-Path $ProjectRoot 'engine.pid'), [string]$PID)\n"
+                + "& '" + EmbeddedEngine.Prepare().BridgePath + "' -RequestFile $RequestFile -ProjectRoot $ProjectRoot -ControlDirectory $ControlDirectory\n", new UTF8Encoding(true));
+            var request = new EngineRequest { Action = "runUpdate" };
+            request.Data["Indices"] = new[] { 0 };
+            request.Data["ExpectedNames"] = new[] { "QuickView" };
+            bool killed = false;
+            new ProcessPowerShellEngine(wrapper, _root).ExecuteStreamingAsync(request, new Sync(p =>
+            {
+                if (!killed && when(p)) { killed = true; System.Diagnostics.Process.GetProcessById(int.Parse(Read("engine.pid"))).Kill(); }
+            }), null, CancellationToken.None).GetAwaiter().GetResult();
         }
 
         private sealed class Sync : IProgress<EngineProgress>
