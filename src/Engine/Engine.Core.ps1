@@ -1898,6 +1898,21 @@ function Get-EngineAllowedHosts {
     return , $hosts.ToArray()
 }
 
+function Get-EngineHostFamily {
+    # A numbered mirror host's family (dl2.cdn.example: dl#.cdn.example), else ''.
+    param([string]$HostName)
+    $m = [regex]::Match($HostName, '^([a-z]+)[0-9]+\.(.+\..+)$')
+    if ($m.Success) { return $m.Groups[1].Value + '#.' + $m.Groups[2].Value }
+    return ''
+}
+
+function Test-EngineAllowedHost {
+    # The host, or its numbered family, is in the list Get-EngineAllowedHosts made.
+    param($AllowedHosts, [string]$HostName)
+    $family = Get-EngineHostFamily $HostName
+    return (@($AllowedHosts) -contains $HostName) -or ($family.Length -gt 0 -and @($AllowedHosts) -contains $family)
+}
+
 function Test-EngineInternalHost {
     # IP literals and internal names are never download hosts (WebsiteHostInput).
     param([string]$HostName)
@@ -1932,7 +1947,7 @@ function Get-EnginePageLinks {
         $hostName = $uri.Host.ToLowerInvariant()
         $reason = ''
         if (Test-EngineInternalHost $hostName) { $reason = 'IP 주소 또는 내부 주소' }
-        elseif ($AllowedHosts -notcontains $hostName) { $reason = '허용 호스트가 아님' }
+        elseif (-not (Test-EngineAllowedHost $AllowedHosts $hostName)) { $reason = '허용 호스트가 아님' }
         $segment = [Uri]::UnescapeDataString($uri.AbsolutePath.Substring($uri.AbsolutePath.LastIndexOf('/') + 1))
         $pathFile = ''
         if ($segment -match '\.[A-Za-z0-9]{1,5}$' -and $segment -notmatch '(?i)\.(html?|php\d?|aspx?|jsp|cgi|shtml)$') { $pathFile = $segment }
@@ -2520,7 +2535,7 @@ function Read-EngineWebsite {
     $response = Invoke-EngineSourceRequest -Url $pageUrl -What 'Website 다운로드 페이지'
     $effective = [string]$response.Url
     $html = [string]$response.Text
-    $allowed = Get-EngineAllowedHosts $pageUrl ((Get-EngineText $App 'WebsiteAllowedHosts') + ';' + ([Uri]$effective).Host)
+    $allowed = Get-EngineAllowedHosts $pageUrl ((Get-EngineText $App 'WebsiteAllowedHosts') + ';' + (Get-EngineText $App 'WebsiteAllowedHostFamilies') + ';' + ([Uri]$effective).Host)
     $links = Get-EnginePageLinks -Html $html -BaseUrl $effective -AllowedHosts $allowed
     $purpose = Get-EngineText $App 'Purpose'
     $versionSource = Get-EngineText $App 'WebsiteVersionSource' 'FileName'
@@ -3183,10 +3198,10 @@ function Get-UpdateFileName {
 }
 
 function Get-UpdateAllowedHosts {
-    # The hosts a Website or FileHorse download may be sent on to (null = any).
+    # The hosts a Website or FileHorse download may be sent on to (null = any); a Website's agreed families too.
     param($App)
     $kind = Get-EngineText $App 'SourceType' 'GitHub'
-    if (Test-UpdateSame $kind 'Website') { return , (Get-EngineAllowedHosts (Get-EngineText $App 'WebsitePageUrl') (Get-EngineText $App 'WebsiteAllowedHosts')) }
+    if (Test-UpdateSame $kind 'Website') { return , (Get-EngineAllowedHosts (Get-EngineText $App 'WebsitePageUrl') ((Get-EngineText $App 'WebsiteAllowedHosts') + ';' + (Get-EngineText $App 'WebsiteAllowedHostFamilies'))) }
     if (Test-UpdateSame $kind 'FileHorse') {
         return , (Get-EngineAllowedHosts (Get-EngineText $App 'FileHorseOfficialPageUrl') (Get-EngineText $App 'FileHorseOfficialAllowedHosts'))
     }
@@ -3214,7 +3229,7 @@ function Save-UpdateDownload {
             if ($code -ge 300 -and $code -lt 400 -and $reply.Location) {
                 if (++$redirects -gt 10) { Stop-EngineAction -Message ('파일을 받지 못했습니다: 다른 주소로 너무 많이 이동합니다 (' + $Url + ')') }
                 $next = ([Uri]$reply.Location).Host.ToLowerInvariant()
-                if ($null -ne $AllowedHosts -and ((Test-EngineInternalHost $next) -or @($AllowedHosts) -notcontains $next)) {
+                if ($null -ne $AllowedHosts -and ((Test-EngineInternalHost $next) -or -not (Test-EngineAllowedHost $AllowedHosts $next))) {
                     Stop-EngineAction -Message ('받을 파일 주소가 허용되지 않은 호스트로 이동해 받지 않았습니다: ' + $next)
                 }
                 $url = $reply.Location
@@ -7140,7 +7155,6 @@ $script:EngineActions['websiteHelperPreview'] = {
         Write-EngineProgress -Status '링크 확인 중' -Detail $href
         # A numbered mirror host (dl2.cdn.example) may be allowed as a family: its number may change.
         $families = @(([string](Get-EngineValue $data 'ExtraHostFamilies' '')).Split(';') | ForEach-Object { $_.Trim().ToLowerInvariant() } | Where-Object { $_.Length -gt 0 })
-        $familyOf = { param($h) $m = [regex]::Match($h, '^([a-z]+)[0-9]+\.(.+\..+)$'); if ($m.Success) { $m.Groups[1].Value + '#.' + $m.Groups[2].Value } else { '' } }
         $allowed = Get-EngineAllowedHosts $filePage.Url $extraHosts
         $used = New-Object System.Collections.Generic.List[string]
         for ($pass = 0; $pass -lt 3; $pass++) {
@@ -7148,7 +7162,7 @@ $script:EngineActions['websiteHelperPreview'] = {
             $probe = $answer.Data.Probe
             $stats.Requests += @($probe.Hops).Count
             $family = ''
-            if (@($probe.SuggestedHosts).Count -gt 0) { $family = & $familyOf ([string]@($probe.SuggestedHosts)[0]) }
+            if (@($probe.SuggestedHosts).Count -gt 0) { $family = Get-EngineHostFamily ([string]@($probe.SuggestedHosts)[0]) }
             if ($family.Length -eq 0 -or $families -notcontains $family) { break }
             $allowed += @($probe.SuggestedHosts)[0]
             if (-not $used.Contains($family)) { $used.Add($family) }

@@ -242,6 +242,23 @@ namespace PortableManager.Tests
             Assert.Equal(id, ConfigValue.String(Store().Items[0].Raw, "Id"));
         }
 
+        [Fact]
+        public void AWebsiteUpdateFollowsTheAgreedNumberedMirrorFamilyAndNoOtherHost()
+        {
+            // The page's /get/ links redirect to dl2.cdn-alpha.example; only the helper's agreed family allows it.
+            string site = "{'Name':'QuickView','SourceType':'Website','WebsitePageUrl':'https://www.alpha-soft.example/download/','InstallPath':'Apps/QuickView',"
+                + "'WebsiteFileRegex':'QuickView-(?<version>[0-9]+(?:\\\\.[0-9]+)+)-portable\\\\.zip','CurrentVersion':'2.4.0','WebsiteAllowedHostFamilies':'";
+            Config("Direct", site + "dl#.cdn-beta.example'}");
+            UpdateItemResult refused = UpdateBatchResult.FromResponse(Update(new[] { 0 }, new[] { "QuickView" }, false), new[] { "QuickView" }, false).Items.Single();
+            Assert.Equal(UpdateItemCategory.Failed, refused.Category);
+            Assert.Contains("허용되지 않은 호스트로 이동해 받지 않았습니다: dl2.cdn-alpha.example", refused.Detail);
+            Assert.Equal("old", Read("Apps/QuickView/QuickView.exe"));
+            Config("Direct", site + "dl#.cdn-alpha.example'}");
+            UpdateItemResult updated = UpdateBatchResult.FromResponse(Update(new[] { 0 }, new[] { "QuickView" }, false), new[] { "QuickView" }, false).Items.Single();
+            Assert.Equal("2.5.0", updated.ResultVersion);
+            Assert.Equal(UpdateItemCategory.Updated, updated.Category);
+        }
+
         // Kills the engine process of a QuickView update (4,000 extra files) at the first progress `when` accepts.
         private void KillUpdateWhen(Func<EngineProgress, bool> when)
         {
