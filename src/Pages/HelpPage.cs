@@ -372,6 +372,15 @@ namespace PortableManager.App.Pages {
                     catch (ArgumentOutOfRangeException) { }
                 }));
             };
+            // RefreshPage fills the list before ShowPage shows the page, and Mono's ListBox, filled and
+            // selected while hidden, opens one row down; the list is re-applied once it is shown and laid out.
+            EventHandler firstShown = null;
+            firstShown = delegate {
+                if (!Visible || !IsHandleCreated) return;
+                VisibleChanged -= firstShown;
+                BeginInvoke(new MethodInvoker(ApplyFilter));
+            };
+            VisibleChanged += firstShown;
         }
 
         public void RefreshPage() {

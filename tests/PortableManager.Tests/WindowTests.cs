@@ -357,6 +357,10 @@ namespace PortableManager.Tests
                 int all = topics.Items.Count;
                 Assert.True(all > 5);
                 Assert.Equal(Get<string>(topics.Items[0], "Title"), help.ArticleTitleText);
+                // The first view: topic 1 heads the list, selected, and the row drawn second opens topic 2.
+                UiThread.Until(() => topics.TopIndex == 0, "topic 1 heads the list", 5000);
+                Assert.Equal(0, topics.SelectedIndex);
+                Assert.Equal(1, topics.IndexFromPoint(topics.GetItemRectangle(1).Location));
                 Get<SearchBox>(help, "_search").InnerTextBox.Text = "링크";
                 Until(() => topics.Items.Count > 0 && topics.Items.Count < all, "the search narrows the topics");
                 Call(Get<Control>(help, "_fontPlus"), "OnClick", EventArgs.Empty);
