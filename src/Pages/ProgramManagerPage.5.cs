@@ -452,7 +452,7 @@ namespace PortableManager.App.Pages
                 {
                     // Small lists filter as the text changes. A long list filters once per burst
                     // of edits: one pending filter reads the text as it stands when it runs.
-                    popup.TextEdited += delegate(string text)
+                    Action<string> edited = delegate(string text)
                     {
                         if (_search.ImmediateSearch) { ApplyPopupQuery(text); return; }
                         if (_liveSearchWaiting) { return; }
@@ -463,6 +463,9 @@ namespace PortableManager.App.Pages
                             if (!popup.IsDisposed) { ApplyPopupQuery(popup.Input.Text ?? ""); }
                         });
                     };
+                    popup.TextEdited += edited;
+                    // The typed character came with the popup, before any edit: it filters at once.
+                    if (typed.Length > 0) { edited(typed); }
                     popup.Confirmed += delegate(string text) { ApplyPopupQuery(text); };
                     // The popup selects its text when shown; the typed character is kept with the
                     // caret after it, so the next key adds to it.

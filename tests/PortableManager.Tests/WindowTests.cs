@@ -106,6 +106,15 @@ namespace PortableManager.Tests
                 Call(page, "SetCategoryFilter", Get<CategoryStore>(page, "_categories").FindByName("도구").Id);
                 Assert.Equal(new[] { "Kappa", "Alpha" }, Names(page));
                 Call(page, "SetCategoryFilter", "");
+                // A digit typed on the list opens the search popup with it, which filters at once (small list, then deferred).
+                foreach (var typed in new[] { new { Key = "5", Immediate = true, Names = "Kappa" }, new { Key = "2", Immediate = false, Names = "Alpha Beta" } })
+                {
+                    string seen = null;
+                    WhenShown<ProgramManagerPage.SearchPopupForm>(popup => { seen = string.Join(" ", Names(page)); popup.Confirm(); });
+                    Get<SearchBox>(page, "_search").ImmediateSearch = typed.Immediate;
+                    Call(page, "ShowSearchPopup", Get<AppLibraryView>(page, "_grid"), typed.Key);
+                    Assert.Equal(typed.Names, seen);
+                }
                 Get<SearchBox>(page, "_search").InnerTextBox.Text = "bet";
                 Until(() => Names(page).SequenceEqual(new[] { "Beta" }), "the search narrows the list");
                 Get<SearchBox>(page, "_search").InnerTextBox.Text = "";
