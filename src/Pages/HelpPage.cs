@@ -374,11 +374,17 @@ namespace PortableManager.App.Pages {
             };
             // RefreshPage fills the list before ShowPage shows the page, and Mono's ListBox, filled and
             // selected while hidden, opens one row down; the list is re-applied once it is shown and laid out.
+            // With no topics loaded LoadHelp's message stays, and with topics its status line is kept.
             EventHandler firstShown = null;
             firstShown = delegate {
                 if (!Visible || !IsHandleCreated) return;
                 VisibleChanged -= firstShown;
-                BeginInvoke(new MethodInvoker(ApplyFilter));
+                BeginInvoke(new MethodInvoker(() => {
+                    if (_allTopics.Count == 0) return;
+                    string status = _status.Text;
+                    ApplyFilter();
+                    _status.Text = status;
+                }));
             };
             VisibleChanged += firstShown;
         }

@@ -356,6 +356,18 @@ namespace PortableManager.Tests
         [Fact]
         public void HelpShowsTheTopicsSearchesAndKeepsTheFontSize()
         {
+            Ui(() =>
+            {
+                // Without help.json the first view, once shown and re-applied, still says so.
+                MainForm form = Open();
+                Call(form, "OnKeyDown", new KeyEventArgs(Keys.D4));
+                var help = (HelpPage)Get<Dictionary<string, Control>>(form, "_pages")["help"];
+                int spins = 0;
+                Until(() => ++spins > 20, "the first view settles");
+                Assert.Equal("도움말 데이터 파일이 없습니다: " + Path.Combine(_root, "runtime", "help.json"), Get<Control>(help, "_status").Text);
+                Assert.NotEqual("검색 결과 없음", help.ArticleTitleText);
+                Close(form);
+            });
             File.Copy(Path.Combine(Path.GetDirectoryName(typeof(MainForm).Assembly.Location), "runtime", "help.json"), Path.Combine(_root, "runtime", "help.json"));
             Ui(() =>
             {
@@ -370,6 +382,7 @@ namespace PortableManager.Tests
                 UiThread.Until(() => topics.TopIndex == 0, "topic 1 heads the list", 5000);
                 Assert.Equal(0, topics.SelectedIndex);
                 Assert.Equal(1, topics.IndexFromPoint(topics.GetItemRectangle(1).Location));
+                Assert.Equal("도움말 " + all + "개 항목", Get<Control>(help, "_status").Text);
                 Get<SearchBox>(help, "_search").InnerTextBox.Text = "링크";
                 Until(() => topics.Items.Count > 0 && topics.Items.Count < all, "the search narrows the topics");
                 Call(Get<Control>(help, "_fontPlus"), "OnClick", EventArgs.Empty);
