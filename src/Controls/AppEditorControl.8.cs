@@ -592,8 +592,10 @@ namespace PortableManager.App.Controls
                 root = Path.GetFullPath(Path.Combine(baseDir, raw.Replace('/', Path.DirectorySeparatorChar)));
             }
 
-            // Trailing separators are removed, so the result never ends in one.
-            root = root.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            // Trailing separators are removed, except where that would cut into the root, so a
+            // drive root such as "D:\" keeps its separator.
+            var trimmed = root.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            if (trimmed.Length >= Path.GetPathRoot(root).Length) root = trimmed;
             if (requireExists && !Directory.Exists(root))
                 throw new DirectoryNotFoundException("현재 설치 폴더가 존재하지 않습니다: " + root);
             return root;
