@@ -1251,6 +1251,9 @@ namespace PortableManager.App.Controls
                 _dragging = false;
                 _autoScroll.Stop();
                 _dropTarget = null;
+                _dropCategoryId = null;
+                _mouseDownOnItem = false;
+                _mouseDownItem = null;
                 Cursor = Cursors.Default;
                 Invalidate();
                 e.Handled = true;

@@ -201,6 +201,13 @@ namespace PortableManager.Tests
                 };
                 var from = at(e => Get<AppItem>(e, "Item") != null && Get<AppItem>(e, "Item").Name == "Alpha");
                 var to = at(e => Get<bool>(e, "IsHeader") && Get<CategoryInfo>(e, "Category").Id == other.Id);
+                // Escape cancels the drag; moving on with the button still held does not start it again.
+                Call(grid, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, from.X, from.Y, 0));
+                Call(grid, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, to.X, to.Y, 0));
+                Call(grid, "OnKeyDown", new KeyEventArgs(Keys.Escape));
+                Call(grid, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, to.X, to.Y + 1, 0));
+                Call(grid, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, to.X, to.Y + 1, 0));
+                Assert.NotEqual(other.Id, categories.Resolve(Rows(page).First(r => r.Name == "Alpha")).Id);
                 Call(grid, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, from.X, from.Y, 0));
                 Call(grid, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, to.X, to.Y, 0));
                 Call(grid, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, to.X, to.Y + 1, 0));
