@@ -132,7 +132,7 @@ namespace PortableManager.App.Controls
             };
             UiKit.SetCue(_otherUrl, "https://공식 사이트의 소식 · 업데이트 내역 페이지");
             // A pre-filled other URL starts the dialog in other-page mode.
-            if (_otherUrl.Text.Length > 0) { _onOther.Checked = true; }
+            if (_otherUrl.Text.Length > 0) { _onOther.Checked = true; _onPage.Checked = false; }
             _onPage.CheckedChanged += (Sender, Event) =>
             {
                 _otherUrl.Enabled = _onOther.Checked;

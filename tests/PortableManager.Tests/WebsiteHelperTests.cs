@@ -107,6 +107,18 @@ namespace PortableManager.Tests
             Assert.True(phrase.Ok, string.Join(" / ", phrase.Problems));
             Assert.Equal("QuickView [버전] has been released.", phrase.RuleLabel);
             Assert.Equal("2.5.1", phrase.MockRead);
+            // The phrase window opened on the other page (the version page) switches back to the analysed page.
+            RecordsEngineTests.OnUi(async () =>
+            {
+                using (var dialog = new VersionPhraseDialog("https://www.alpha-soft.example/news.html", "", "", "http://www.beta-works.example/version.html",
+                    (request, progress, stop) => WebsiteHelperAction.PhraseRuleAsync(_engine, request, progress, stop)))
+                {
+                    dialog.PhraseText = "QuickView 2.5.0 has been released.";
+                    dialog.Shown += async delegate { ((RadioButton)RecordsEngineTests.Member(dialog, "_onPage")).PerformClick(); await dialog.FindAsync(); dialog.Close(); };
+                    dialog.ShowDialog();
+                    Assert.Equal(phrase.RuleLabel + " · ", dialog.Last.RuleLabel + " · " + dialog.OtherPageUrl);
+                }
+            });
 
             // Both rules, saved, give the next check its versions (version only and with a file).
             AppItem row = CheckSaved(new Dictionary<string, object> { { "Name", "QuickView" }, { "SourceType", "Website" }, { "Purpose", "VersionOnly" },
