@@ -346,7 +346,7 @@ namespace PortableManager.App.Infrastructure
                 string name = (pair.Key.Name ?? "").Trim();
                 if (name.Length == 0) continue;
                 // Never overwrite a memo the user already wrote here.
-                if (_memos.ContainsKey(AppKeys.For(pair.Key.EngineId, name))) continue;
+                if (HasForDisplay(pair.Key.EngineId, name)) continue;
                 string text = Normalize(pair.Value);
                 if (text.Trim().Length == 0) continue;
                 _memos[AppKeys.For(pair.Key.EngineId, name)] = new Entry

@@ -116,6 +116,11 @@ namespace PortableManager.Tests
             MemoStore restoredMemos = new MemoStore(Path.Combine(target, "runtime"));
             restoredMemos.ImportSidecar(file, new List<RestoredProgram> { new RestoredProgram { Name = "Xed", EngineId = (string)raw["Id"] } });
             Assert.Equal("메모", restoredMemos.Get((string)raw["Id"], "Xed"));
+            // A memo the user wrote here before the program had an id is kept, not hidden by the imported one.
+            MemoStore ownMemos = new MemoStore(Path.Combine(target, "own"));
+            ownMemos.Set("", "Xed", "내 메모");
+            Assert.Equal(0, ownMemos.ImportSidecar(file, new List<RestoredProgram> { new RestoredProgram { Name = "Xed", EngineId = (string)raw["Id"] } }));
+            Assert.Equal("내 메모", ownMemos.Get((string)raw["Id"], "Xed"));
             // A name already in the list cancels the whole restore.
             Assert.Contains("Xed", Run(target, "importAppSettings", "InputPath", file).Message);
             Assert.Equal("Other,Xed", Names(target));
