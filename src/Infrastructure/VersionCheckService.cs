@@ -329,6 +329,7 @@ namespace PortableManager.App.Infrastructure
             // write the same rows afterwards; this lock serializes them per row.
             int streamedErrors = 0;
             object applyLock = new object();
+            var streamedOk = new HashSet<AppItem>();
             var progress = new Progress<EngineProgress>(p =>
             {
                 if (p == null || p.Item == null || !string.Equals(p.Kind, "checkItem", StringComparison.Ordinal)) return;
@@ -353,6 +354,7 @@ namespace PortableManager.App.Infrastructure
                             _changedRows++;
                         }
                         else if (!ApplyRow(row, p.Item)) streamedErrors++;
+                        else streamedOk.Add(row);
                     }
                     // Example: 5 targets, 1 excluded, 3 applied gives Completed 4.
                     Completed = Math.Min(Total, excluded + applied.Count);
@@ -439,10 +441,14 @@ namespace PortableManager.App.Infrastructure
                 // The ref flag makes finally release the lock only when it was taken.
                 Monitor.Enter(applyLock, ref apply);
                 errors += streamedErrors;
-                // This runs after the streamed rows were applied, so for non-managed rows the
-                // reading covers, its values replace the DbVersion fields ApplyRow set from the
-                // stream. Rows applied from Summary below set them again from their own data.
-                if (readMainDb && response.Success) TakeMainDb(response);
+                // This runs after the streamed rows were applied, so only rows without a successful
+                // streamed result are seeded; those keep the DbVersion fields ApplyRow set.
+                // Rows applied from Summary below set them again from their own data.
+                if (readMainDb && response.Success)
+                {
+                    _checkRows = rows.Where(r => !streamedOk.Contains(r)).ToList();
+                    TakeMainDb(response);
+                }
                 if (!response.Success)
                 {
                     // A failed response marks every row still unresolved in this run with the
