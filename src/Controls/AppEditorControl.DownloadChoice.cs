@@ -62,7 +62,7 @@ public sealed partial class AppEditorControl : UserControl
         if (raw.IndexOfAny(new[] { '\r', '\n', '\t' }) >= 0 || raw.Any(c => c < ' '))
             throw new InvalidOperationException("이름에 줄바꿈 · 탭 같은 제어 문자가 있어 등록할 수 없습니다.");
 
-        var root_ = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        var normalizedRoot = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         string candidate;
         if (fullPath)
             candidate = raw;
@@ -75,7 +75,7 @@ public sealed partial class AppEditorControl : UserControl
             // Plain concatenation instead of Path.Combine keeps the typed text as is, so the
             // read-back check below can compare it exactly. Example: root "C:\App" and "a/b.ini"
             // give "C:\App\a\b.ini".
-            candidate = root_ + Path.DirectorySeparatorChar
+            candidate = normalizedRoot + Path.DirectorySeparatorChar
                       + raw.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
         }
 
@@ -89,7 +89,7 @@ public sealed partial class AppEditorControl : UserControl
         catch (PathTooLongException) { throw new InvalidOperationException("경로가 너무 길어 등록할 수 없습니다(Windows 경로 길이 한도): '" + raw + "'"); }
         catch (Exception) { throw new InvalidOperationException("Windows에서 쓸 수 없는 문자가 있어 등록할 수 없습니다: '" + raw + "'"); }
 
-        var prefix = root_ + Path.DirectorySeparatorChar;
+        var prefix = normalizedRoot + Path.DirectorySeparatorChar;
         if (!full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("설치 폴더 밖의 항목은 선택할 수 없습니다.");
         var relative = full.Substring(prefix.Length).TrimEnd(Path.DirectorySeparatorChar);

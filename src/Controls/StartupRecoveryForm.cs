@@ -340,15 +340,15 @@ namespace PortableManager.App.Controls
                 Graphics g = e.Graphics;
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 var rail = new Rectangle(0, 0, Width - 1, Height - 1);
-                float rail_radius = Math.Max(1f, Height / 2f);
-                Theme.FillRound(g, Theme.Blend(Theme.Background, Theme.Border, 90), rail, rail_radius);
+                float railRadius = Math.Max(1f, Height / 2f);
+                Theme.FillRound(g, Theme.Blend(Theme.Background, Theme.Border, 90), rail, railRadius);
                 if (_percent >= 0)
                 {
                     // A 400 px rail at 25% fills 100 px.
                     int fill = (int)Math.Round(rail.Width * _percent / 100.0);
                     if (fill > 0)
                         Theme.FillRound(g, Theme.Accent,
-                            new Rectangle(0, 0, Math.Max(fill, Height), Height - 1), rail_radius);
+                            new Rectangle(0, 0, Math.Max(fill, Height), Height - 1), railRadius);
                 }
                 else
                 {
@@ -357,7 +357,7 @@ namespace PortableManager.App.Controls
                     // its right end. Intersect clips whatever lies outside.
                     int start = (int)((rail.Width + segment) * (_phase / 200.0)) - segment;
                     var seg = Rectangle.Intersect(rail, new Rectangle(start, 0, segment, Height - 1));
-                    if (seg.Width > 0) Theme.FillRound(g, Theme.Accent, seg, rail_radius);
+                    if (seg.Width > 0) Theme.FillRound(g, Theme.Accent, seg, railRadius);
                 }
             }
 

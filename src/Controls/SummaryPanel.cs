@@ -151,10 +151,10 @@ namespace PortableManager.App.Controls
             }
         }
 
-        public void UpdateStats(int total, int update, int install, int latest, int failed, int unchecked_, int noVersion, int selected, int sameVersionWork = 0)
+        public void UpdateStats(int total, int update, int install, int latest, int failed, int uncheckedCount, int noVersion, int selected, int sameVersionWork = 0)
         {
             _total = total; _latest = latest; _selected = selected;
-            BuildStats(total, update, install, latest, failed, unchecked_, noVersion, selected, sameVersionWork);
+            BuildStats(total, update, install, latest, failed, uncheckedCount, noVersion, selected, sameVersionWork);
             LayoutChildren();
             Invalidate();
         }
@@ -214,7 +214,7 @@ namespace PortableManager.App.Controls
             Invalidate();
         }
 
-        private void BuildStats(int total, int update, int install, int latest, int failed, int unchecked_, int noVersion, int selected, int sameVersionWork = 0)
+        private void BuildStats(int total, int update, int install, int latest, int failed, int uncheckedCount, int noVersion, int selected, int sameVersionWork = 0)
         {
             _stats.Clear();
             // A bucket the other lists can never produce renders its sentinel text instead of a
@@ -231,7 +231,7 @@ namespace PortableManager.App.Controls
                 _stats.Add(new Stat { Label = "재적용 · 복구 필요", Value = sameVersionWork, Color = Theme.Accent, Glyph = Glyph.Refresh, Filter = AppStatus.Reapply });
             _stats.Add(new Stat { Label = "최신", Value = latest, Color = Theme.Success, Glyph = Glyph.Check, Filter = AppStatus.Latest });
             _stats.Add(new Stat { Label = "오류", Value = failed, Color = Theme.Danger, Glyph = Glyph.Error, Filter = AppStatus.Failed });
-            _stats.Add(new Stat { Label = "미확인", Value = unchecked_ + noVersion, Color = Theme.Info, Glyph = Glyph.Dot, Filter = AppStatus.Unchecked });
+            _stats.Add(new Stat { Label = "미확인", Value = uncheckedCount + noVersion, Color = Theme.Info, Glyph = Glyph.Dot, Filter = AppStatus.Unchecked });
             _stats.Add(new Stat { Label = "선택됨", Value = selected, Color = Theme.Accent, Glyph = Glyph.Check, Filter = null });
         }
 

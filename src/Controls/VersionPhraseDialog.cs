@@ -101,7 +101,7 @@ namespace PortableManager.App.Controls
             // A new phrase makes any earlier version or place choice meaningless, because both
             // refer to the numbers and places found for the old phrase. Without this reset, a
             // stale Version or Occurrence would be sent with the next search.
-            _phrase.TextChanged += (Sender, Event) =>
+            _phrase.TextChanged += (s, e) =>
             {
                 _chosenVersion = "";
                 _chosenPlace = -1;
@@ -133,18 +133,18 @@ namespace PortableManager.App.Controls
             UiKit.SetCue(_otherUrl, "https://공식 사이트의 소식 · 업데이트 내역 페이지");
             // A pre-filled other URL starts the dialog in other-page mode.
             if (_otherUrl.Text.Length > 0) { _onOther.Checked = true; _onPage.Checked = false; }
-            _onPage.CheckedChanged += (Sender, Event) =>
+            _onPage.CheckedChanged += (s, e) =>
             {
                 _otherUrl.Enabled = _onOther.Checked;
                 ResultOutdated();
             };
-            _otherUrl.TextChanged += (Sender, Event) => ResultOutdated();
+            _otherUrl.TextChanged += (s, e) => ResultOutdated();
             // The CheckedChanged handler is attached after the initial Checked value is set, so
             // the enabled state is applied here by hand.
             _otherUrl.Enabled = _onOther.Checked;
 
             _find = new FlatButton("문구 위치 찾기", ButtonVariant.Secondary, Glyph.Search);
-            _find.Click += async (Sender, Event) => await FindAsync();
+            _find.Click += async (s, e) => await FindAsync();
 
             _marked = new RichTextBox
             {
@@ -174,7 +174,7 @@ namespace PortableManager.App.Controls
                 Font = Theme.BodyFont,
                 Visible = false
             };
-            _choices.SelectionChangeCommitted += async (Sender, Event) => await ChooseAsync();
+            _choices.SelectionChangeCommitted += async (s, e) => await ChooseAsync();
 
             _result = new TextBox
             {
@@ -196,10 +196,10 @@ namespace PortableManager.App.Controls
                 Font = Theme.BodyFont,
                 BackColor = Color.Transparent
             };
-            _showRule.CheckedChanged += (Sender, Event) => ShowResult();
+            _showRule.CheckedChanged += (s, e) => ShowResult();
 
             _make = new FlatButton("규칙 만들기", ButtonVariant.Primary, Glyph.Check) { Enabled = false };
-            _make.Click += (Sender, Event) => Make();
+            _make.Click += (s, e) => Make();
             _close = new FlatButton("닫기", ButtonVariant.Secondary, Glyph.None) { DialogResult = DialogResult.Cancel };
 
             _status = new OperationStatusPill { BackColor = Theme.Background };
@@ -210,7 +210,7 @@ namespace PortableManager.App.Controls
                 _result, _showRule, _make, _close, _status
             });
             CancelButton = _close;
-            Resize += (Sender, Event) => LayoutParts(_guideLabel);
+            Resize += (s, e) => LayoutParts(_guideLabel);
             LayoutParts(guide);
             ShowResult();
         }

@@ -60,12 +60,12 @@ namespace PortableManager.App.Infrastructure
                 if (text == null) throw new IOException("메인 DB가 읽는 동안 바뀌어 이번 확인에서는 쓰지 않았습니다.");
 
                 var serializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue, RecursionLimit = 102 };
-                var raw_object = serializer.DeserializeObject(text);
+                var parsed = serializer.DeserializeObject(text);
                 // Runs before any lookup because Member and HasMember match names
                 // case-insensitively and would silently take whichever spelling came first;
                 // rejecting case-only duplicates keeps every lookup unambiguous.
-                AssertNoCaseOnlyDuplicateKeys(raw_object, 0);
-                var root = raw_object as IDictionary<string, object>;
+                AssertNoCaseOnlyDuplicateKeys(parsed, 0);
+                var root = parsed as IDictionary<string, object>;
                 var programs = root == null ? null : Member(root, "programs");
                 // A present but null "programs" yields an empty, successful snapshot rather than
                 // an error.

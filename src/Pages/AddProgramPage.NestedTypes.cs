@@ -43,17 +43,17 @@ namespace PortableManager.App.Pages {
         };
         #endregion
 
-        private void OnWebsiteHelperClick(object param0, EventArgs param1) { OpenWebsiteHelper(); }
+        private void OnWebsiteHelperClick(object sender, EventArgs e) { OpenWebsiteHelper(); }
 
-        private void OnPurposeSwitchSelected(object param0, EventArgs param1) { OnPurposeSwitchChanged(); SyncPurposeStack(); }
+        private void OnPurposeSwitchSelected(object sender, EventArgs e) { OnPurposeSwitchChanged(); SyncPurposeStack(); }
         // Push the editor's Purpose to the switch.
-        private void OnEditorPurposeChanged(object param0, EventArgs param1) { string v = _editor.Purpose; _purpose = v; _purposeSwitch.SelectedIndex = v == "VersionOnly" ? 1 : (v == "Installer" ? 2 : 0); }
+        private void OnEditorPurposeChanged(object sender, EventArgs e) { string v = _editor.Purpose; _purpose = v; _purposeSwitch.SelectedIndex = v == "VersionOnly" ? 1 : (v == "Installer" ? 2 : 0); }
         #region ── Layout ──
-        void OnPageResize(object param0, EventArgs param1) { LayoutPanes(); PlaceOperationToast(); }
-        private void OnToastAnchorMoved(object param0, EventArgs param1) { PlaceOperationToast(); }
+        void OnPageResize(object sender, EventArgs e) { LayoutPanes(); PlaceOperationToast(); }
+        private void OnToastAnchorMoved(object sender, EventArgs e) { PlaceOperationToast(); }
         // When hidden outside a busy phase, reset the status pill.
-        void OnPageVisibleChanged(object param0, EventArgs param1) { if (!this.Visible && _opStatus.Phase != OperationPhase.Busy) _opStatus.Reset(); }
-        void OnPageParentChanged(object param0, EventArgs param1) {
+        void OnPageVisibleChanged(object sender, EventArgs e) { if (!this.Visible && _opStatus.Phase != OperationPhase.Busy) _opStatus.Reset(); }
+        void OnPageParentChanged(object sender, EventArgs e) {
             // The refresh is deferred until the reparenting finishes. Visibility and disposal are
             // checked again inside the callback because either can change before it runs.
             if (this.Visible && this.IsHandleCreated)
@@ -126,7 +126,7 @@ namespace PortableManager.App.Pages {
                 SearchWinGet = new FlatButton("WinGet에서 검색", ButtonVariant.Primary, Glyph.Search); OtherSource = new FlatButton("다른 출처 선택", ButtonVariant.Secondary, Glyph.ChevronLeft);
                 Controls.AddRange(new Control[] { _title, _body, OpenSite, UseWebsite, SearchWinGet, OtherSource, _note });
                 // Vertical scrolling keeps the note and every action reachable in a short host.
-                AutoScroll = true; Theme.ApplyNativeTheme(this); Resize += (param0, param1) => LayoutParts();
+                AutoScroll = true; Theme.ApplyNativeTheme(this); Resize += (s, e) => LayoutParts();
             }
             // Flat summary: title + body + every action + note.
             public string SummaryText { get { return _title.Text + " | " + _body.Text.Replace("\r\n", " ") + " | " + OpenSite.Text + " | " + UseWebsite.Text + " | " + SearchWinGet.Text + " | " + OtherSource.Text + " | " + _note.Text; } }

@@ -138,7 +138,7 @@ namespace PortableManager.App.Pages
                 null);
         }
 
-        private void OnSearchProviderEnded(SearchRun run, ScopeResults @partial, EngineProgress p)
+        private void OnSearchProviderEnded(SearchRun run, ScopeResults partial, EngineProgress p)
         {
             // Reports from a run that has been cancelled or replaced are ignored by reference,
             // even if their query text matches the current one.
@@ -147,20 +147,20 @@ namespace PortableManager.App.Pages
             string provider = EngineData.String(p.Item, "Provider", "");
             // A second report for the same provider is ignored so its rows are not added twice.
             // Reports with an empty provider name are ignored as well.
-            if (provider.Length == 0 || @partial.Providers.Exists(delegate(ProviderStatus s) { return string.Equals(s.Provider, provider, StringComparison.OrdinalIgnoreCase); })) return;
+            if (provider.Length == 0 || partial.Providers.Exists(delegate(ProviderStatus s) { return string.Equals(s.Provider, provider, StringComparison.OrdinalIgnoreCase); })) return;
 
             List<SearchCandidate> batch = ReadCandidates(p.Item);
-            @partial.Rows.AddRange(batch);
-            @partial.Providers.Add(new ProviderStatus { Provider = provider, Count = batch.Count, Ok = EngineData.Boolean(p.Item, "Ok", true), Refused = EngineData.Boolean(p.Item, "Refused", false), Note = EngineData.String(p.Item, "Note", "") });
+            partial.Rows.AddRange(batch);
+            partial.Providers.Add(new ProviderStatus { Provider = provider, Count = batch.Count, Ok = EngineData.Boolean(p.Item, "Ok", true), Refused = EngineData.Boolean(p.Item, "Refused", false), Note = EngineData.String(p.Item, "Note", "") });
 
             // When the engine leaves out Done or Total, the count received so far and the provider
             // list length are used instead.
-            int done = EngineData.Int32(p.Item, "Done", @partial.Providers.Count);
+            int done = EngineData.Int32(p.Item, "Done", partial.Providers.Count);
             int total = EngineData.Int32(p.Item, "Total", SearchProviders.Length);
             List<string> waiting = new List<string>();
             // The waiting list is built only while providers remain.
-            if (done < total) foreach (string name in SearchProviders) if (!@partial.Providers.Exists(delegate(ProviderStatus s) { return string.Equals(s.Provider, name, StringComparison.OrdinalIgnoreCase); })) waiting.Add(ProviderTitle(name));
-            @partial.Status = "통합 검색 중 · 출처 " + done + "/" + total + " 끝 · 지금까지 " + @partial.Rows.Count + "개 ('" + run.Query + "')" + (waiting.Count > 0 ? " · 찾는 중: " + string.Join(", ", waiting.ToArray()) : "");
+            if (done < total) foreach (string name in SearchProviders) if (!partial.Providers.Exists(delegate(ProviderStatus s) { return string.Equals(s.Provider, name, StringComparison.OrdinalIgnoreCase); })) waiting.Add(ProviderTitle(name));
+            partial.Status = "통합 검색 중 · 출처 " + done + "/" + total + " 끝 · 지금까지 " + partial.Rows.Count + "개 ('" + run.Query + "')" + (waiting.Count > 0 ? " · 찾는 중: " + string.Join(", ", waiting.ToArray()) : "");
             _opStatus.Progress(run.Operation, "검색 중 · 출처 " + done + "/" + total);
 
             // 아직 이 화면에 그릴 수 있는 검색일 때만 그립니다.
@@ -175,10 +175,10 @@ namespace PortableManager.App.Pages
             string freshQuery = QueryKey(run.Query);
             // Expanded groups belong to a query, so they are cleared when the query key changes.
             if (_expandedQuery != freshQuery) { _expandedGroups.Clear(); _expandedQuery = freshQuery; }
-            BindResultsKeepingPlace(BuildGroupedView(@partial), run.PickedRow);
-            _shownPartial = @partial;
+            BindResultsKeepingPlace(BuildGroupedView(partial), run.PickedRow);
+            _shownPartial = partial;
             run.ShownRows = true;
-            SetSearchStatus(@partial.Status, null);
+            SetSearchStatus(partial.Status, null);
         }
 
         /// <summary>

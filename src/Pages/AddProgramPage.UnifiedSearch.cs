@@ -293,7 +293,7 @@ namespace PortableManager.App.Pages
             ShowBlockedGuide("", "");
             run.Operation = _opStatus.Begin("검색 중 · 통합 검색");
             int op = run.Operation;
-            var @out = new ScopeResults { Query = query };
+            var combined = new ScopeResults { Query = query };
             var segments = new Dictionary<string, ScopeResults>(StringComparer.OrdinalIgnoreCase);
             bool canceled = false;
             try
@@ -323,25 +323,25 @@ namespace PortableManager.App.Pages
                 {
                     List<string> sdiag;
                     string smsg = SplitSearchFailure(response.Message, out sdiag);
-                    @out.Notes = sdiag;
+                    combined.Notes = sdiag;
                     // A failure whose message starts with "통합 검색 결과가 없습니다" is shown as an empty
                     // result, not as a search failure.
-                    @out.Status = smsg.StartsWith("통합 검색 결과가 없습니다", StringComparison.Ordinal)
+                    combined.Status = smsg.StartsWith("통합 검색 결과가 없습니다", StringComparison.Ordinal)
                         ? "검색 결과 없음 ('" + query + "')"
                         : "검색 실패: " + ShortenSearchWarning(smsg);
                 }
                 else
                 {
-                    @out.Rows = ReadCandidates(response.Data);
-                    @out.Notes = CollectSearchNotes(response.Data, null);
-                    @out.Providers = ReadProviderStatuses(response.Data, @out.Rows);
-                    foreach (var status in @out.Providers)
+                    combined.Rows = ReadCandidates(response.Data);
+                    combined.Notes = CollectSearchNotes(response.Data, null);
+                    combined.Providers = ReadProviderStatuses(response.Data, combined.Rows);
+                    foreach (var status in combined.Providers)
                     {
                         string provider = status.Provider;
                         var segment = new ScopeResults
                         {
                             Query = query,
-                            Rows = @out.Rows.FindAll(c => string.Equals(
+                            Rows = combined.Rows.FindAll(c => string.Equals(
                                 c.Provider, provider, StringComparison.OrdinalIgnoreCase)),
                         };
                         if (status.Ok)
@@ -361,25 +361,25 @@ namespace PortableManager.App.Pages
                     // The order matters. Rows win first. Failure is reported only when at least
                     // one provider was tried and none answered. No providers and no rows gives the
                     // plain "no result" text.
-                    bool anyAnswered = @out.Providers.Exists(s => s.Ok);
-                    if (@out.Rows.Count > 0)
-                        @out.Status = "검색 결과 " + @out.Rows.Count + "개 ('" + query + "')";
-                    else if (!anyAnswered && @out.Providers.Count > 0)
+                    bool anyAnswered = combined.Providers.Exists(s => s.Ok);
+                    if (combined.Rows.Count > 0)
+                        combined.Status = "검색 결과 " + combined.Rows.Count + "개 ('" + query + "')";
+                    else if (!anyAnswered && combined.Providers.Count > 0)
                         // every attempted source unavailable, not a real answer
-                        @out.Status = "검색 실패: 모든 출처에서 결과를 가져오지 못했습니다 ('"
+                        combined.Status = "검색 실패: 모든 출처에서 결과를 가져오지 못했습니다 ('"
                             + query + "')";
                     else
-                        @out.Status = "검색 결과 없음 ('" + query + "')";
+                        combined.Status = "검색 결과 없음 ('" + query + "')";
                 }
             }
             catch (OperationCanceledException)
             {
-                @out.Status = "검색이 취소되었습니다.";
+                combined.Status = "검색이 취소되었습니다.";
                 canceled = true;
             }
             catch (Exception ex)
             {
-                @out.Status = "검색 오류: " + ex.Message;
+                combined.Status = "검색 오류: " + ex.Message;
             }
             finally
             {
@@ -393,12 +393,12 @@ namespace PortableManager.App.Pages
                     if (ReferenceEquals(_operationCancellation, run.Cancel))
                         _operationCancellation = null;
                     UpdateSearchButtonText();
-                    FinishSearchStatus(op, @out.Status, @out.Rows.Count);
+                    FinishSearchStatus(op, combined.Status, combined.Rows.Count);
                     string qKey = QueryKey(query);
                     // a cancelled search leaves the session cache untouched
                     if (!canceled)
                     {
-                        _resultCache[CacheKey(qKey, "")] = @out;
+                        _resultCache[CacheKey(qKey, "")] = combined;
                         foreach (KeyValuePair<string, ScopeResults> segment in segments)
                             _resultCache[CacheKey(qKey, segment.Key)] = segment.Value;
                     }
