@@ -601,23 +601,23 @@ namespace PortableManager.App.Controls
         /// <summary>설정 점검 보고서의 결과 항목에서 해당 입력 칸으로 이동한다. 실제로 보이는 칸에 포커스와 스크롤을 맞추고 true.</summary>
         internal bool GoToConfigField(string key)
         {
-            string key2 = key ?? "";
+            string fieldKey = key ?? "";
             if (IsWebsiteSource)
             {
-                switch (key2)
+                switch (fieldKey)
                 {
                     case "WebsitePageUrl":
                     case "WebsiteFileRegex":
                     case "WebsiteAllowedHosts":
                     case "WebsiteVersionRegex":
                     case "WebsiteDownloadFileName":
-                        _websiteFailureField = key2;
+                        _websiteFailureField = fieldKey;
                         OpenWebsiteManualSettings();
                         return true;
                 }
             }
             Control cell;
-            switch (key2)
+            switch (fieldKey)
             {
                 case "Name": cell = _name; break;
                 case "InstallPath": cell = _installPath; break;
@@ -648,7 +648,7 @@ namespace PortableManager.App.Controls
             if (cell != null && !cell.Visible)
             {
                 // 접혀 숨은 칸에는 포커스도 스크롤도 못 준다 — 펼쳐서 보여 준다.
-                if (key2.StartsWith("Website", StringComparison.Ordinal))
+                if (fieldKey.StartsWith("Website", StringComparison.Ordinal))
                 {
                     SetWebsiteDetailsOpen(true);
                 }
@@ -667,15 +667,15 @@ namespace PortableManager.App.Controls
                 catch (ArgumentException)
                 {
                 }
-                SetStatus("설정 점검 결과의 칸으로 왔습니다: " + key2);
+                SetStatus("설정 점검 결과의 칸으로 왔습니다: " + fieldKey);
                 return true;
             }
             // Unknown keys and keys without a cell here only get a status line saying where the
             // item is edited, and the method returns false.
-            string where = key2 == "PreserveItems" || key2 == "DeleteItems" ? "[더 보기]의 보존 · 삭제 항목 관리"
-                : (key2 == "RenameOriginal" || key2 == "RenameTarget" ? "[더 보기]의 이름 바꾸기"
-                : (key2 == "ExpectedFiles" ? "[더 보기]의 설치 뒤 확인 파일" : "편집기"));
-            SetStatus("설정 점검 결과의 칸 " + key2 + "은(는) " + where + "에서 바꿉니다.");
+            string where = fieldKey == "PreserveItems" || fieldKey == "DeleteItems" ? "[더 보기]의 보존 · 삭제 항목 관리"
+                : (fieldKey == "RenameOriginal" || fieldKey == "RenameTarget" ? "[더 보기]의 이름 바꾸기"
+                : (fieldKey == "ExpectedFiles" ? "[더 보기]의 설치 뒤 확인 파일" : "편집기"));
+            SetStatus("설정 점검 결과의 칸 " + fieldKey + "은(는) " + where + "에서 바꿉니다.");
             return false;
         }
 

@@ -99,7 +99,7 @@ namespace PortableManager.App.Controls
             BackColor = Theme.Background;
             // Row and header heights come from Theme.S, so the layout is rebuilt when the theme is
             // reapplied.
-            Layout2();
+            LayoutRows();
             Invalidate();
         }
 
@@ -130,7 +130,7 @@ namespace PortableManager.App.Controls
             {
                 _anchorId = null;
             }
-            Layout2();
+            LayoutRows();
             Invalidate();
             // Listeners are notified on every SetItems, even when the selection is unchanged.
             RaiseSelection();
@@ -247,7 +247,7 @@ namespace PortableManager.App.Controls
         /// 펼쳐진 그룹만 행을 만듭니다 — 접으면 같은 카테고리의 행을 더 만들지 않습니다.
         /// 접혀도 머리의 건수는 _items 에서 그대로 셉니다.
         /// </summary>
-        private void Layout2()
+        private void LayoutRows()
         {
             _rows.Clear();
             int y = ColumnHeaderHeight;
@@ -272,7 +272,7 @@ namespace PortableManager.App.Controls
                 {
                     int n;
                     counts.TryGetValue(cat.Id, out n);
-                    // Row bounds store only Top and Height. Width comes from Width2 at paint and
+                    // Row bounds store only Top and Height. Width comes from RowWidth at paint and
                     // hit time, so a width change needs no new row layout.
                     _rows.Add(new Row { IsHeader = true, Category = cat, GroupCount = n, Bounds = new Rectangle(0, y, 0, HeaderHeight) });
                     y += HeaderHeight;
@@ -350,11 +350,11 @@ namespace PortableManager.App.Controls
         {
             base.OnResize(e);
             // A height change decides whether the scrollbar is needed and sets its LargeChange.
-            Layout2();
+            LayoutRows();
         }
 
         private int Offset { get { return _scroll.Visible ? _scroll.Value : 0; } }
-        private int Width2 { get { return ClientSize.Width - (_scroll.Visible ? _scroll.Width : 0); } }
+        private int RowWidth { get { return ClientSize.Width - (_scroll.Visible ? _scroll.Width : 0); } }
 
         private CategoryInfo CategoryOf(LinkItem item)
         {
@@ -400,7 +400,7 @@ namespace PortableManager.App.Controls
         {
             var g = e.Graphics;
             g.Clear(Theme.Background);
-            int width = Width2;
+            int width = RowWidth;
             int top = Offset;
             // With FixedGroups in grouped mode, the empty message is not drawn because the
             // zero-count headers fill the list instead.
@@ -599,7 +599,7 @@ namespace PortableManager.App.Controls
             int step = e.KeyCode == Keys.Down ? RowHeight : e.KeyCode == Keys.Up ? -RowHeight : e.KeyCode == Keys.PageDown ? _scroll.LargeChange : e.KeyCode == Keys.PageUp ? -_scroll.LargeChange : 0;
             if (step != 0)
             {
-                // The same reachable maximum as in Layout2 applies. Arrows move one row and
+                // The same reachable maximum as in LayoutRows applies. Arrows move one row and
                 // PageUp/PageDown move one view height.
                 int max = Math.Max(0, _scroll.Maximum - _scroll.LargeChange + 1);
                 _scroll.Value = Math.Max(0, Math.Min(max, _scroll.Value + step));
@@ -614,7 +614,7 @@ namespace PortableManager.App.Controls
                 return "";
             }
             var row = _rows[rowIndex];
-            var r = new Rectangle(0, row.Bounds.Top - Offset, Width2, row.Bounds.Height);
+            var r = new Rectangle(0, row.Bounds.Top - Offset, RowWidth, row.Bounds.Height);
             Rectangle check, name, version, link, open;
             Columns(r.Width, out check, out name, out version, out link, out open, r);
             // When ReadOnlyRows is set, the badge rectangle has zero width, and the check also
@@ -723,7 +723,7 @@ namespace PortableManager.App.Controls
             if (hit == -2)
             {
                 Rectangle check, name, version, link, open;
-                Columns(Width2, out check, out name, out version, out link, out open, new Rectangle(0, 0, Width2, ColumnHeaderHeight));
+                Columns(RowWidth, out check, out name, out version, out link, out open, new Rectangle(0, 0, RowWidth, ColumnHeaderHeight));
                 if (check.Contains(e.Location))
                 {
                     bool all = ShownCount > 0 && SelectedCount == ShownCount;
@@ -743,7 +743,7 @@ namespace PortableManager.App.Controls
                 {
                     _collapsed.Add(catId);
                 }
-                Layout2();
+                LayoutRows();
                 Invalidate();
                 // Folding changes which rows exist, and SelectedCount and SelectedItems depend on
                 // those rows, so listeners are told even though _selected did not change.

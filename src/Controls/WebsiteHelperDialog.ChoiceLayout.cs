@@ -195,16 +195,16 @@ namespace PortableManager.App.Controls
             if (hostRow)
             {
                 _hostAllow.FitWidth();
-                int allowerH = Math.Max(_hostAllow.Height, _hostInput.Height);
+                int hostRowHeight = Math.Max(_hostAllow.Height, _hostInput.Height);
                 // Width needed for one line: label, gap, a minimum S(180) input, gap and the allow
                 // button. If it does not fit, the label goes on its own line; if the input and
                 // button still do not fit side by side, all three are stacked.
                 int wanted = _hostLabel.Width + gap + Theme.S(180) + gap + _hostAllow.Width;
                 if (wanted <= width)
                 {
-                    _hostLabel.Location = new Point(pad, row2 + (allowerH - _hostLabel.Height) / 2);
+                    _hostLabel.Location = new Point(pad, row2 + (hostRowHeight - _hostLabel.Height) / 2);
                     _hostAllow.Location = new Point(width - _hostAllow.Width, row2);
-                    _hostInput.SetBounds(_hostLabel.Right + gap, row2 + (allowerH - _hostInput.Height) / 2,
+                    _hostInput.SetBounds(_hostLabel.Right + gap, row2 + (hostRowHeight - _hostInput.Height) / 2,
                         Math.Max(Theme.S(120), _hostAllow.Left - gap - _hostLabel.Right - gap), _hostInput.Height);
                 }
                 else
@@ -214,7 +214,7 @@ namespace PortableManager.App.Controls
                     if (Theme.S(180) + gap + _hostAllow.Width <= width - pad)
                     {
                         _hostAllow.Location = new Point(width - _hostAllow.Width, row2);
-                        _hostInput.SetBounds(pad, row2 + (allowerH - _hostInput.Height) / 2,
+                        _hostInput.SetBounds(pad, row2 + (hostRowHeight - _hostInput.Height) / 2,
                             Math.Max(Theme.S(120), _hostAllow.Left - gap - pad), _hostInput.Height);
                     }
                     else
@@ -224,10 +224,10 @@ namespace PortableManager.App.Controls
                         _hostAllow.Location = new Point(pad, row2);
                         // The button now sits alone on its line, so the step below advances by the
                         // button's height only.
-                        allowerH = _hostAllow.Height;
+                        hostRowHeight = _hostAllow.Height;
                     }
                 }
-                row2 += allowerH + Theme.S(4);
+                row2 += hostRowHeight + Theme.S(4);
                 Size notePref = _hostNote.GetPreferredSize(new Size(Math.Max(Theme.S(160), width - pad), 0));
                 int noteH = notePref.Height + Theme.S(2);
                 _hostNote.SetBounds(pad, row2, Math.Max(Theme.S(160), width - pad), noteH);

@@ -716,7 +716,7 @@ namespace PortableManager.App.Controls
 
             // A preview's conflicts take precedence over the selected candidate's. With neither,
             // the list is empty.
-            List<string> openposts = p != null ? p.Conflicts : (selected != null ? selected.Conflicts : new List<string>());
+            List<string> conflicts = p != null ? p.Conflicts : (selected != null ? selected.Conflicts : new List<string>());
             // With no preview, a pasted manual link makes the candidate's version irrelevant, so a
             // missing version there does not start the no-version guide.
             bool noversion = p != null
@@ -730,16 +730,16 @@ namespace PortableManager.App.Controls
 
             // Conflicting versions are handled before a missing version. When both apply, only the
             // conflict guide is shown.
-            if (openposts.Count > 0)
+            if (conflicts.Count > 0)
             {
                 if (_purposeNow == "VersionOnly")
                 {
-                    ShowGuide("서로 다른 버전이 표시되어 자동으로 고르지 못했습니다: " + String.Join(", ", openposts.ToArray())
+                    ShowGuide("서로 다른 버전이 표시되어 자동으로 고르지 못했습니다: " + String.Join(", ", conflicts.ToArray())
                         + ".\r\n지금 할 수 있는 일: 목록에서 이 프로그램의 버전 문구를 고르거나, 버전 문구를 붙여 넣으세요.",
                         new[] { "PickStatement", "Paste" });
                     return;
                 }
-                ShowGuide("서로 다른 버전이 표시되어 자동으로 고르지 못했습니다: " + String.Join(", ", openposts.ToArray())
+                ShowGuide("서로 다른 버전이 표시되어 자동으로 고르지 못했습니다: " + String.Join(", ", conflicts.ToArray())
                     + ".\r\n지금 할 수 있는 일: 버전 확인 방법을 직접 고르거나, 이 프로그램의 버전 문구를 붙여 넣으세요.",
                     new[] { "Method", "Paste" });
                 return;

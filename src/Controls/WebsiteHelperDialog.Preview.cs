@@ -297,7 +297,7 @@ namespace PortableManager.App.Controls {
                 foreach (var h in added) _pendingHosts.Remove(h);
                 UpdateHostList();
             }
-            string note2 = _hostAllowedNow.Length > 0 ? ("서버 " + _hostAllowedNow + "은(는) 허용됐습니다 · ") : "";
+            string allowedNote = _hostAllowedNow.Length > 0 ? ("서버 " + _hostAllowedNow + "은(는) 허용됐습니다 · ") : "";
             _hostAllowedNow = "";
             UpdateHostNote();
             // Status priority is Ready, then an unsafe pending host, then the first blocker, then
@@ -310,9 +310,9 @@ namespace PortableManager.App.Controls {
                 SetStatus("이 파일의 서버(" + string.Join(", ", _pendingHosts.ToArray()) + ")는 허용을 권하지 않습니다: " + _hostUnsafeReason
                           + " · 다른 파일을 고르세요.");
             else if (first.Blockers.Count > 0)
-                SetStatus(note2 + (note2.Length > 0 ? "남은 문제: " : "적용할 수 없습니다: ") + first.Blockers[0] + " · 이유를 확인하세요.");
+                SetStatus(allowedNote + (allowedNote.Length > 0 ? "남은 문제: " : "적용할 수 없습니다: ") + first.Blockers[0] + " · 이유를 확인하세요.");
             else
-                SetStatus(note2 + "시험 실패 (" + first.TestsPassed + "/" + first.Tests.Count + " 통과) · 실패한 시험을 확인하세요.");
+                SetStatus(allowedNote + "시험 실패 (" + first.TestsPassed + "/" + first.Tests.Count + " 통과) · 실패한 시험을 확인하세요.");
             GuideAfterTest(first, null);
             UpdateVersionResult();
             if (_detailProviderKind.Length > 0 && _detailProviderButton.Visible)

@@ -23,12 +23,12 @@ namespace PortableManager.App.Controls
             // Scrolling needs real screen positions, so this waits until both handles exist, and a
             // hidden part is never scrolled to.
             if (host == null || part == null || !host.IsHandleCreated || !part.IsHandleCreated || !part.Visible) return;
-            Rectangle part0 = host.RectangleToClient(part.RectangleToScreen(part.ClientRectangle));
-            Rectangle visible = Rectangle.Intersect(part0, host.ClientRectangle);
+            Rectangle partBounds = host.RectangleToClient(part.RectangleToScreen(part.ClientRectangle));
+            Rectangle visible = Rectangle.Intersect(partBounds, host.ClientRectangle);
             // The visible part must be half the host's height, at least 120 scaled, but never more
             // than the part's own height. Example: a 300-high part in a 400-high host needs 200
             // visible; with 200 or more showing, the view does not jump.
-            int want = Math.Min(part0.Height, Math.Max(Theme.S(120), host.ClientSize.Height / 2));
+            int want = Math.Min(partBounds.Height, Math.Max(Theme.S(120), host.ClientSize.Height / 2));
             if (visible.Height >= want) return;
             host.ScrollControlIntoView(part);
         }
@@ -73,22 +73,22 @@ namespace PortableManager.App.Controls
                     _mainSplitMoved = false;
                 }
                 int total = side ? _mainSplit.Width : _mainSplit.Height;
-                int rightMin = side ? Theme.S(660) : Theme.S(200);
-                int topMin = side ? Theme.S(320) : Theme.S(150);
+                int bodyMin = side ? Theme.S(660) : Theme.S(200);
+                int detailMin = side ? Theme.S(320) : Theme.S(150);
                 // With no room for both minimums, nothing more is set. After a flip the minimums
                 // stay at 25 until a later resize.
-                if (total < rightMin + topMin + _mainSplit.SplitterWidth) return;
-                // Panel1 gets 62% side by side or 60% stacked, kept between rightMin and total
-                // minus topMin minus the splitter. Example at scale 1 with a 4 px splitter: total
+                if (total < bodyMin + detailMin + _mainSplit.SplitterWidth) return;
+                // Panel1 gets 62% side by side or 60% stacked, kept between bodyMin and total
+                // minus detailMin minus the splitter. Example at scale 1 with a 4 px splitter: total
                 // 1200 side by side gives min(876, 744) = 744.
-                int want0 = Math.Max(rightMin, Math.Min(total - topMin - _mainSplit.SplitterWidth, (int)(total * (side ? 0.62 : 0.60))));
+                int distance = Math.Max(bodyMin, Math.Min(total - detailMin - _mainSplit.SplitterWidth, (int)(total * (side ? 0.62 : 0.60))));
                 // A distance the user dragged is kept. A difference of 1 px or less is left alone
                 // to avoid needless moves.
-                if (!_mainSplitMoved && Math.Abs(_mainSplit.SplitterDistance - want0) > 1) _mainSplit.SplitterDistance = want0;
+                if (!_mainSplitMoved && Math.Abs(_mainSplit.SplitterDistance - distance) > 1) _mainSplit.SplitterDistance = distance;
                 // Real minimums go in only after the distance fits them; setting them first could
                 // throw against the old distance.
-                _mainSplit.Panel1MinSize = rightMin;
-                _mainSplit.Panel2MinSize = topMin;
+                _mainSplit.Panel1MinSize = bodyMin;
+                _mainSplit.Panel2MinSize = detailMin;
             }
             catch (InvalidOperationException) { }
             catch (ArgumentOutOfRangeException) { }

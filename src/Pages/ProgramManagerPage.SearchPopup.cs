@@ -81,11 +81,11 @@ namespace PortableManager.App.Pages {
             protected override bool ProcessCmdKey(ref Message msg, Keys keyData) {
                 // Bit 30 of a WM_KEYDOWN lParam is set when the key was already down, so this flag
                 // is true only for auto-repeats of a held key.
-                bool ime = msg.Msg == 0x0100 && (((long)msg.LParam & 0x40000000L) != 0);
+                bool repeat = msg.Msg == 0x0100 && (((long)msg.LParam & 0x40000000L) != 0);
                 if (keyData == Keys.Return || keyData == Keys.Tab || keyData == Keys.Escape) {
                     // Swallowing repeats means holding Enter or Escape acts only once and does not
                     // fall through to base handling.
-                    if (ime) return true; // auto-repetición mantenida
+                    if (repeat) return true;
                     // The first Escape on non-empty text only clears it; a second Escape commits
                     // the empty text.
                     if (keyData == Keys.Escape && (_box.Text ?? "").Length > 0) {

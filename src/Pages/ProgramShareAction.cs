@@ -89,8 +89,8 @@ namespace PortableManager.App.Pages {
             var text = ProgramShareCodec.Encode(json, count);
             string where;
             if (toFile) {
-                var names2 = EngineData.List(response.Data, "Names");
-                string first = names2 != null && names2.Count > 0 ? Convert.ToString(names2[0]) : "";
+                var exportedNames = EngineData.List(response.Data, "Names");
+                string first = exportedNames != null && exportedNames.Count > 0 ? Convert.ToString(exportedNames[0]) : "";
                 // With 3 programs and a first name of "7-Zip", this suggests "7-Zip 외 2개". With
                 // one program, it is just the first name.
                 string baseName = SafeFileName(count == 1 ? first : first + " 외 " + (count - 1) + "개");
