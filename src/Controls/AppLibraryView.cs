@@ -7,7 +7,7 @@ using PortableManager.App.Infrastructure;
 
 namespace PortableManager.App.Controls
 {
-    // Full-owner-drawn library surface (R4 list view + card wall). All state is internal
+    // Full-owner-drawn library surface (list view + card wall). All state is internal
     // items; painting, hit testing, keyboard & drag/drop stay in this class.
     internal sealed class AppLibraryView : Control, IThemedControl, IThemeColorRefresh
     {
@@ -20,8 +20,8 @@ namespace PortableManager.App.Controls
         public bool ShowCategoryColumn { get; set; }
 
         // Why the list is empty after applying search/filter; drawn as a small,
-        // accent-colored line above the existing empty title. Null or empty keeps the layout
-        // below exactly as it is today.
+        // accent-colored line above the existing empty title. Null or empty leaves the layout
+        // below unchanged.
         private string _emptyCondition;
         public string EmptyCondition
         {
@@ -869,7 +869,7 @@ namespace PortableManager.App.Controls
 
             if (part == "check")
             {
-                // approved asymmetry: checkbox click = toggle only, focus follows
+                // A checkbox click only toggles the item; focus follows it.
                 if (!_selected.Remove(item)) { _selected.Add(item); }
                 _focused = item;
                 _anchor = item;
