@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
+using PortableManager.App.Infrastructure;
 
 namespace PortableManager.App.Controls
 {
@@ -39,7 +40,7 @@ namespace PortableManager.App.Controls
             var header = new ThemedLabel { Text = "메모 · " + name, Role = "section", AutoSize = false, AutoEllipsis = true, Dock = DockStyle.Top, Height = Theme.S(34), UseMnemonic = false };
             var hint = new ThemedLabel { Text = "이 프로그램 전용 메모입니다. 프로그램 목록에서 이 프로그램의 상세 정보가 열려 있을 때 마우스 휠 클릭으로 크게 볼 수 있습니다.", Role = "muted", AutoSize = false, Dock = DockStyle.Top, Height = Theme.S(42), UseMnemonic = false };
             // MaxLength must stay equal to the limit shown by UpdateCount.
-            _text = new MemoTextBox { Multiline = true, AcceptsReturn = true, AcceptsTab = false, WordWrap = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, MaxLength = 20000, Font = Theme.BodyFont, Text = _original };
+            _text = new MemoTextBox { Multiline = true, AcceptsReturn = true, AcceptsTab = false, WordWrap = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, MaxLength = MemoStore.MaxLength, Font = Theme.BodyFont, Text = _original };
             var editSurface = new Surface { Dock = DockStyle.Fill, Padding = Theme.P(10, 8, 4, 8) };
             editSurface.Controls.Add(_text);
 
@@ -109,7 +110,7 @@ namespace PortableManager.App.Controls
         private void UpdateCount()
         {
             // TextLength counts UTF-16 characters, which is the same unit MaxLength uses.
-            _count.Text = _text.TextLength.ToString("N0") + " / " + 20000.ToString("N0") + "자 · Enter 줄바꿈 · Ctrl+S 저장";
+            _count.Text = _text.TextLength.ToString("N0") + " / " + MemoStore.MaxLength.ToString("N0") + "자 · Enter 줄바꿈 · Ctrl+S 저장";
         }
 
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)

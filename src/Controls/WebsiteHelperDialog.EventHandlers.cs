@@ -63,7 +63,7 @@ namespace PortableManager.App.Controls
         {
             // The custom rule is only usable with advanced mode on, so choosing it turns advanced
             // on.
-            if (_versionChoice.SelectedIndex == 5 && !_advanced.Checked)
+            if (_versionChoice.SelectedIndex == CustomChoiceIndex && !_advanced.Checked)
                 _advanced.Checked = true;
             OnChoiceChanged();
         }
@@ -72,7 +72,7 @@ namespace PortableManager.App.Controls
         {
             // When advanced mode is turned off, a selected custom rule falls back to automatic, so
             // no hidden rule stays in effect.
-            if (!_advanced.Checked && _versionChoice.SelectedIndex == 5)
+            if (!_advanced.Checked && _versionChoice.SelectedIndex == CustomChoiceIndex)
                 _versionChoice.SelectedIndex = 0;
             LayoutChoicePanel();
             if (_lastPreview != null)

@@ -84,7 +84,7 @@ namespace PortableManager.App.Pages {
                 int shown = 0;
                 for (int index = 0; index < group.Rows.Count; index++) {
                     if (!group.Rows[index].VariantChild) { shown++; }
-                    if (shown > 3) { visibleBest = index; break; }
+                    if (shown > GroupPreviewRows) { visibleBest = index; break; }
                 }
                 // Hidden is taken before expansion, so an expanded group keeps its expander row
                 // and can be collapsed again.

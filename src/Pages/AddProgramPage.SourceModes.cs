@@ -159,9 +159,9 @@ namespace PortableManager.App.Pages
             ThemedLabel nameLabel = new ThemedLabel { Text = "이름 (필수)", Role = "caption", AutoSize = true };
             ThemedLabel versionLabel = new ThemedLabel { Text = "버전 (선택 · 적은 그대로 보여 주기만 합니다)", Role = "caption", AutoSize = true };
             ThemedLabel urlLabel = new ThemedLabel { Text = "링크 (필수 · http:// 또는 https://로 시작하는 주소)", Role = "caption", AutoSize = true };
-            _linkName = new TextBox { Font = Theme.Font(11F), BorderStyle = BorderStyle.FixedSingle, MaxLength = 200 };
-            _linkVersion = new LinkVersionTextBox { Font = Theme.Font(11F), BorderStyle = BorderStyle.FixedSingle, MaxLength = 100 };
-            _linkUrl = new TextBox { Font = Theme.Font(11F), BorderStyle = BorderStyle.FixedSingle, MaxLength = 8000 };
+            _linkName = new TextBox { Font = Theme.Font(11F), BorderStyle = BorderStyle.FixedSingle, MaxLength = LinkStore.MaxNameLength };
+            _linkVersion = new LinkVersionTextBox { Font = Theme.Font(11F), BorderStyle = BorderStyle.FixedSingle, MaxLength = LinkStore.MaxVersionLength };
+            _linkUrl = new TextBox { Font = Theme.Font(11F), BorderStyle = BorderStyle.FixedSingle, MaxLength = LinkStore.MaxUrlLength };
             // 어떤 입력인지 알려 줍니다 — 입력칸 안의 회색 글자는 값이 아니므로 레이블 문구를 그대로 적는 일을 막습니다.
             UiKit.SetCue(_linkName, "예: 사용 설명서");
             UiKit.SetCue(_linkVersion, "예: 2026-11 판 (비워 둬도 됩니다)");
@@ -564,7 +564,7 @@ namespace PortableManager.App.Pages
                     _filterStrip.SetState(provider, failed ? -1 : count, failed, tip);
                 }
                 // The empty key is the all-sources tab.
-                _filterStrip.SetState("", -1, false, unifiedResults == null ? "모든 출처의 대표 결과" : "모든 출처의 대표 결과 · 출처마다 " + 3 + "개씩 보이고, 나머지는 '다른 결과 N개 보기'를 누르면 보입니다");
+                _filterStrip.SetState("", -1, false, unifiedResults == null ? "모든 출처의 대표 결과" : "모든 출처의 대표 결과 · 출처마다 " + GroupPreviewRows + "개씩 보이고, 나머지는 '다른 결과 N개 보기'를 누르면 보입니다");
             }
             finally { _filterStrip.EndUpdate(); }
             FitFilterStrip();

@@ -213,7 +213,7 @@ namespace PortableManager.App.Pages
             // inactive total.
             for (int i = 0; i < 3 && i < _listSwitch.Count; i++) { _listSwitch.SetCount(i, managedCounts[i]); }
             if (_listSwitch.Count > 3) { _listSwitch.SetCount(3, _links.ActiveCount); }
-            if (_listSwitch.Count > 4) { _listSwitch.SetCount(4, total); }
+            if (_listSwitch.Count > InactiveTabIndex) { _listSwitch.SetCount(InactiveTabIndex, total); }
             // For example, 3 of 10 shown gives "3 / 10개"; all 10 shown gives "10개".
             _countLabel.Text = rows.Count == total ? total + "개" : rows.Count + " / " + total + "개";
             // The selection text and detail depend on the rebuilt rows and lookups.

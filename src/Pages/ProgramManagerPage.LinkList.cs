@@ -241,7 +241,7 @@ namespace PortableManager.App.Pages {
             if (_linkMode) { ApplyLinkView(); return; }
             if (_listSwitch.Count > 3) _listSwitch.SetCount(3, _links.ActiveCount);
             // 휴지통 칸은 활성 + 비활성 통합이므로 주소 목록의 변경으로도 다시 센다.
-            if (_listSwitch.Count > 4) _listSwitch.SetCount(4, InactiveTotal());
+            if (_listSwitch.Count > InactiveTabIndex) _listSwitch.SetCount(InactiveTabIndex, InactiveTotal());
         }
 
         void EnterLinkMode() {
@@ -389,7 +389,7 @@ namespace PortableManager.App.Pages {
                 counts[purpose == "VersionOnly" ? 1 : purpose == "Installer" ? 2 : 0]++;
             }
             for (int i = 0; i < 3 && i < _listSwitch.Count; i++) _listSwitch.SetCount(i, counts[i]);
-            if (_listSwitch.Count > 4) _listSwitch.SetCount(4, inactive);
+            if (_listSwitch.Count > InactiveTabIndex) _listSwitch.SetCount(InactiveTabIndex, inactive);
             // For example, 3 of 10 links shown gives "3 / 10개", and all shown gives "10개".
             _countLabel.Text = shown.Count == all.Count ? (all.Count + "개") : (shown.Count + " / " + all.Count + "개");
             OnLinkSelectionChanged();

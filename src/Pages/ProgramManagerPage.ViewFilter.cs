@@ -208,7 +208,7 @@ namespace PortableManager.App.Pages
                 _listSwitch.SetCount(i, listCounts[i]);
             // Tab 3 holds the active link count and tab 4 the inactive count.
             if (_listSwitch.Count > 3 && _links != null) _listSwitch.SetCount(3, _links.ActiveCount);
-            if (_listSwitch.Count > 4) _listSwitch.SetCount(4, inactiveCount);
+            if (_listSwitch.Count > InactiveTabIndex) _listSwitch.SetCount(InactiveTabIndex, inactiveCount);
             // 순서 정렬이고 검색·필터가 걸려 있지 않을 때만 끌어서 순서를 바꿀 수 있다.
             _grid.AllowReorder = _sortMode == "Order" && query.Length == 0 && filterIndex == 0;
             _grid.ShowCategoryColumn = !groupByCategory;
@@ -535,8 +535,8 @@ namespace PortableManager.App.Pages
             if (string.Equals(key, _actionBarLayoutKey, StringComparison.Ordinal)) return;
             // Levels 0 to 4 are tried in order and the first that fits wins. If none fits, level 5
             // is applied without measuring.
-            int level = 5;
-            for (int i = 0; i < 5; i++)
+            int level = ActionBarLevel.Last;
+            for (int i = 0; i < ActionBarLevel.Last; i++)
                 if (TryLayoutActionBar(i)) { level = i; break; }
             ApplyActionBarLayout(level);
             // The key is read again after applying the layout because applying can change button
@@ -638,7 +638,7 @@ namespace PortableManager.App.Pages
             int editRight = moreRight - Theme.S(6) - editWidth;
             int viewRight = editRight - ViewGap(level) - _viewSwitch.Width;
             int sortLeft = viewRight - Theme.S(6) - _sortButton.MeasureWidth(_sortButton.Text, ActionBarLevel.SortIcon(level));
-            return x <= sortLeft - Theme.S(12) || level >= 5;
+            return x <= sortLeft - Theme.S(12) || level >= ActionBarLevel.Last;
         }
 
         private int MeasureSelectionInfo()

@@ -205,7 +205,7 @@ namespace PortableManager.App.Pages
                 _inactiveSortMode = _uiState.GetString("InactiveSort", "Order") == "Name" ? "Name" : "Order";
                 if (string.Equals(_uiState.GetString("ListPurpose", ""), InactiveListPurpose, StringComparison.Ordinal))
                 {
-                    _listSwitch.SelectedIndex = 4;
+                    _listSwitch.SelectedIndex = InactiveTabIndex;
                 }
             }
             finally
