@@ -269,7 +269,7 @@ namespace PortableManager.App {
                 Info = Color.FromArgb(128, 145, 166);
             } else if (normalized.Equals("Graphite", StringComparison.OrdinalIgnoreCase)) {
                 Name = "Graphite"; IsDark = true;
-                Background = Color.FromArgb(Space24, Space24, 26);
+                Background = Color.FromArgb(24, 24, 26);
                 Card = Color.FromArgb(32, 32, 35); SurfaceElevated = Color.FromArgb(41, 41, 45);
                 SurfaceAlt = Color.FromArgb(37, 37, 40);
                 Hover = Color.FromArgb(45, 45, 49); Sidebar = Color.FromArgb(18, 18, 20);
@@ -286,9 +286,9 @@ namespace PortableManager.App {
                 Info = Color.FromArgb(142, 142, 150);
             } else if (normalized.Equals("Dark", StringComparison.OrdinalIgnoreCase)) {
                 Name = "Dark"; IsDark = true;
-                Background = Color.FromArgb(17, 20, Space24); Card = Color.FromArgb(Space24, 28, 33);
+                Background = Color.FromArgb(17, 20, 24); Card = Color.FromArgb(24, 28, 33);
                 SurfaceElevated = Color.FromArgb(31, 36, 42); SurfaceAlt = Color.FromArgb(28, 32, 38);
-                Hover = Color.FromArgb(34, 40, 47); Sidebar = Color.FromArgb(11, 13, Space16);
+                Hover = Color.FromArgb(34, 40, 47); Sidebar = Color.FromArgb(11, 13, 16);
                 SidebarHover = Color.FromArgb(28, 33, 40); SidebarText = Color.FromArgb(236, 240, 245);
                 SidebarMuted = Color.FromArgb(140, 151, 163); Text = Color.FromArgb(232, 236, 241);
                 Muted = Color.FromArgb(154, 165, 177); DisabledText = Color.FromArgb(98, 108, 119);
@@ -305,7 +305,7 @@ namespace PortableManager.App {
                 Color lightAccent = Color.FromArgb(47, 111, 235);
                 Color lightCanvas = Color.FromArgb(238, 241, 245);
                 if (normalized.Equals("Blue", StringComparison.OrdinalIgnoreCase)) {
-                    Name = "Blue"; lightAccent = Color.FromArgb(Space24, 110, 196);
+                    Name = "Blue"; lightAccent = Color.FromArgb(24, 110, 196);
                     lightCanvas = Color.FromArgb(232, 239, 247);
                 } else if (normalized.Equals("Pastel", StringComparison.OrdinalIgnoreCase)) {
                     Name = "Pastel"; lightAccent = Color.FromArgb(160, 78, 124);
@@ -328,7 +328,7 @@ namespace PortableManager.App {
             }
             // Derived tokens are computed after the branch from each theme's final values, so no
             // theme needs its own copy.
-            Selection = Blend(Card, Accent, IsDark ? Space24 : 13);
+            Selection = Blend(Card, Accent, IsDark ? 24 : 13);
             SelectionBorder = Blend(Card, Accent, IsDark ? 70 : 60);
             SidebarActive = Blend(Sidebar, Accent, IsDark ? 26 : 20);
             SidebarActiveIcon = IsDark ? Blend(Accent, Color.White, 25) : Blend(Accent, Color.Black, 8);
@@ -336,7 +336,7 @@ namespace PortableManager.App {
             BadgeText = IsDark ? Background : Text;
             HelpMarkerRing = IsDark ? Blend(Accent, Color.White, 18) : Accent;
             HelpMarkerGlyph = IsDark ? Blend(Accent, Color.White, 34) : Blend(Accent, Color.Black, 14);
-            HelpMarkerFill = Blend(Card, Accent, IsDark ? Space16 : 9);
+            HelpMarkerFill = Blend(Card, Accent, IsDark ? 16 : 9);
             HelpMarkerHoverRing = IsDark ? Blend(Accent, Color.White, 26) : Blend(Accent, Color.Black, 10);
             HelpMarkerHoverFill = Accent;
             HelpMarkerHoverGlyph = AccentText;
@@ -682,7 +682,7 @@ namespace PortableManager.App {
         /// </summary>
         public static Color ReadableOn(Color background) {
             double luminance = (0.299 * background.R + 0.587 * background.G + 0.114 * background.B) / 255.0;
-            return luminance > 0.6 ? Color.FromArgb(Space24, 28, 33) : Color.White;
+            return luminance > 0.6 ? Color.FromArgb(24, 28, 33) : Color.White;
         }
 
         /// <summary>
