@@ -873,7 +873,7 @@ namespace PortableManager.App
                     ? "저장하지 못한 테마를 되돌리는 중입니다. 진행 중인 작업이 끝난 뒤 프로그램 화면에서, 다른 화면에 있으면 화면을 바꿀 때 이전 테마로 돌아갑니다."
                     : "테마는 저장했습니다. 진행 중인 작업이 끝난 뒤 프로그램 화면에서, 다른 화면에 있으면 화면을 바꿀 때 적용합니다.");
             // Only a forward change is reported to the settings page, never an undo.
-            if (undo == false)
+            if (!undo)
             {
                 foreach (var page in _pages.Values)
                 {

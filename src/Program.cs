@@ -279,7 +279,7 @@ namespace PortableManager.App
                     // Only a window that was handed to Application.Run counts as adopted. Any
                     // other prebuilt window is discarded in the finally block, including one left
                     // over when startup ends early or throws.
-                    prebuiltAdopted = (object)form == (object)prebuilt;
+                    prebuiltAdopted = form == prebuilt;
                     Application.Run(form);
                     AppDiagnostics.Log("APP_EXIT_NORMAL");
                 }

@@ -557,8 +557,7 @@ namespace PortableManager.App.Controls
             _versionRange = AddText(ver, "버전 범위", null);
             UiKit.SetCue(_versionRange, "예: 6 (6 계열만) · 6.4 · 6~7 · 비우면 제한 없음");
             _versionRange.TextChanged += delegate { if (!_loadingValues) UpdateSaveGate(); };
-            EditorSection verSrc = ver;
-            _githubVersionSource = AddChoice(verSrc, "버전 근거", new[]
+            _githubVersionSource = AddChoice(ver, "버전 근거", new[]
             {
                 new EditorChoice("", "릴리스 태그 (기본)"),
                 new EditorChoice("FileName", "고른 파일 이름"),

@@ -64,7 +64,7 @@ namespace PortableManager.App.Controls
             // the panel stays put instead of moving to an empty line.
             foreach (FlatButton b in new FlatButton[] { _pastePhrase, _openVersionPage, _openManualLink, _openHostRow, _openRange })
             {
-                bool manualAction = (object)b == _openManualLink || (object)b == _openHostRow;
+                bool manualAction = b == _openManualLink || b == _openHostRow;
                 // Paste-link and host buttons are skipped in version-only mode, so they leave no
                 // gap in the flow.
                 if (manualAction && versionOnly) { continue; }

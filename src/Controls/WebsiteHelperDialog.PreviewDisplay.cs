@@ -651,7 +651,7 @@ namespace PortableManager.App.Controls
             bool addressKept = AnalysisAddressKept;
             // Version-only checks can be tested without a download link. Every other purpose needs
             // a current href.
-            _test.Enabled = !_busy && offerable != false && addressKept != false
+            _test.Enabled = !_busy && offerable && addressKept
               && (_purposeNow == "VersionOnly" || CurrentHref().Length > 0);
             // The same key match as in ApplyChoice, so the button never offers an apply that would
             // be refused.
@@ -660,7 +660,7 @@ namespace PortableManager.App.Controls
             // These buttons exist only once their rows have been built, hence the null checks.
             if (_pastePhrase != null)
             {
-                _pastePhrase.Enabled = !_busy && offerable != false && addressKept != false && PhraseRuleAnalyzer != null;
+                _pastePhrase.Enabled = !_busy && offerable && addressKept && PhraseRuleAnalyzer != null;
                 _openVersionPage.Enabled = !_busy;
                 _openManualLink.Enabled = !_busy;
             }

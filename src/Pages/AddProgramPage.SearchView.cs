@@ -140,7 +140,7 @@ namespace PortableManager.App.Pages {
             if (option == null) { return; }
             // Selecting the item that is already selected raises no change event, so the handler
             // is called directly to still switch modes.
-            if (_sources.SelectedItem == (object)option) { OnSourceChanged(); } else { _sources.SelectedItem = option; }
+            if (_sources.SelectedItem == option) { OnSourceChanged(); } else { _sources.SelectedItem = option; }
             if (_query.CanFocus) { _query.Focus(); _query.SelectAll(); }
         }
         // Reporting accessors so screenshot verification can read the live layout.
@@ -321,7 +321,7 @@ namespace PortableManager.App.Pages {
         private void SelectSourceValue(string value) {
             SourceOption option = FindOption(value);
             if (option == null) { return; }
-            if (_sources.SelectedItem == (object)option) { OnSourceChanged(); } else { _sources.SelectedItem = option; }
+            if (_sources.SelectedItem == option) { OnSourceChanged(); } else { _sources.SelectedItem = option; }
             if (_manualPanel.Visible && _manualName.CanFocus) { _manualName.Focus(); _manualName.SelectionStart = _manualName.TextLength; }
         }
         private void SearchWinGetInstead(string query) {

@@ -544,7 +544,7 @@ namespace PortableManager.App.Pages
             {
                 foreach (object item in (IEnumerable)value)
                 {
-                    items.Add(item == null ? "" : (item is IDictionary || (item is string == false && item is IEnumerable)) ? "(읽을 수 없는 형식의 항목)" : Convert.ToString(item, CultureInfo.InvariantCulture));
+                    items.Add(item == null ? "" : (item is IDictionary || (!(item is string) && item is IEnumerable)) ? "(읽을 수 없는 형식의 항목)" : Convert.ToString(item, CultureInfo.InvariantCulture));
                 }
             }
             else { items.Add(Convert.ToString(value, CultureInfo.InvariantCulture) ?? ""); }

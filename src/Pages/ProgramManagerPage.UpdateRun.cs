@@ -69,8 +69,7 @@ namespace PortableManager.App.Pages
                 // it false for FinalizeUpdateOperation.
                 resetRequested = true;
                 EngineResponse response = await _engine.ExecuteStreamingAsync(request, progressMonitor, ConfirmInteraction, _operationCancellation.Token);
-                EngineResponse completed = response;
-                batchResult = UpdateBatchResult.FromResponse(completed, expectedNames, force);
+                batchResult = UpdateBatchResult.FromResponse(response, expectedNames, force);
             }
             catch (OperationCanceledException)
             {
@@ -79,8 +78,7 @@ namespace PortableManager.App.Pages
             catch (Exception exception)
             {
                 AppDiagnostics.LogException("RunUpdateAsync", exception);
-                var failureResult = UpdateBatchResult.FromFailure(exception.Message, expectedNames, force);
-                batchResult = failureResult;
+                batchResult = UpdateBatchResult.FromFailure(exception.Message, expectedNames, force);
             }
             finally
             {
