@@ -331,17 +331,9 @@ namespace PortableManager.App.Controls {
         private bool _layingOut;
         private bool _twoColumns;
         private bool _loadingValues;
-        private EventHandler ExtractionTrialRequested2;
-        private EventHandler ExtractionTrialRequested3;
-        private EventHandler ExtractionTrialRequested4;
-        private EventHandler ExtractionTrialRequested5;
-        private EventHandler ExtractionTrialRequested6;
-        private EventHandler ExtractionTrialRequested7;
         private readonly EditorSection _basicsSection;
         private readonly FlatButton _memoButton;
         private bool _memoEnabled;
-        private EventHandler ChocolateyAnalyzeRequested2;
-        private EventHandler ChocolateyAnalyzeRequested3;
         private Action _preparationCancel;
         private bool _verifyEnabledBefore;
         private string _cancelToolTipBefore;
@@ -351,7 +343,6 @@ namespace PortableManager.App.Controls {
         private bool _extractExtraHolding;
         private bool _promoteRowsShown;
         private Dictionary<string, string> _websiteExtraFields;
-        private EventHandler WebsiteHelperOpened1;
         private bool _websiteHelperShown;
     }
 }
