@@ -23,7 +23,7 @@ public sealed class UpdateItemResult
 	public string PostCheckWhy { get; set; }
 
 	/// <summary>
-	/// Only CheckOnly, Updated and UpToDate count as success; PostCheck is not consulted.
+	/// Only NewInstall, Updated and UpToDate count as success; PostCheck is not consulted.
 	/// </summary>
 	public bool Succeeded
 	{

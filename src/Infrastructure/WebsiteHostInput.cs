@@ -97,11 +97,6 @@ namespace PortableManager.App.Infrastructure
                     error = "도메인 형식이 아닌 이름은 허용하지 않습니다: " + host;
                     return false;
                 }
-                if (Internal.IsMatch(host))
-                {
-                    error = "내부 네트워크 이름은 허용하지 않습니다: " + host;
-                    return false;
-                }
                 // Non-ASCII labels are converted to their ASCII (punycode) form.
                 if (HasNonAscii(host))
                 {
@@ -113,6 +108,12 @@ namespace PortableManager.App.Infrastructure
                         error = "서버 이름을 해석하지 못했습니다: " + Short(part);
                         return false;
                     }
+                }
+                // Checked on the mapped form, so full-width letters cannot hide an internal suffix.
+                if (Internal.IsMatch(host))
+                {
+                    error = "내부 네트워크 이름은 허용하지 않습니다: " + host;
+                    return false;
                 }
                 if (!HostForm.IsMatch(host))
                 {

@@ -53,6 +53,11 @@ namespace PortableManager.Tests
             Assert.StartsWith("허용하지 않은 다운로드 호스트", first.Blockers.Single());
             // The numbered CDN host is allowed as a family (its number may change with the next release).
             Assert.Equal("dl2.cdn-alpha.example → dl#.cdn-alpha.example", first.FamilyOfferHost + " → " + first.FamilyOffer);
+            // A server typed by hand is judged as DNS reads it: full-width letters do not hide an internal name.
+            List<string> typed;
+            string refusal;
+            Assert.False(WebsiteHostInput.TryParse("dl.build.\uFF43\uFF4F\uFF52\uFF50", out typed, out refusal));
+            Assert.Equal("내부 네트워크 이름은 허용하지 않습니다: dl.build.corp", refusal);
             choice.ExtraHostFamilies = first.FamilyOffer;
             WebsiteHelperPreview ready = Preview(choice);
             Assert.True(ready.Ready, string.Join(" / ", ready.Blockers.Concat(ready.Tests.Select(t => t.Detail))));
